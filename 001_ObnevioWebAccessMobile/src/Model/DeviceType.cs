@@ -1,0 +1,13 @@
+using System.Web;
+
+namespace Obnevio.WebAccessMobile.Model
+{
+    /// <summary>
+    /// Values are positional from zero, so reordering changes their numbers.
+    /// </summary>
+    public enum DeviceType
+    {
+        Phone,
+        Pad
+    }
+}
