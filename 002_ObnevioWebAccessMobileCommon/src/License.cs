@@ -102,7 +102,7 @@ namespace Obnevio.WebAccessMobileCommon
             else
             {
                 string error = StringTable.GetString("UNABLE_TO_LOCATE_A_LICENSE_FILE_FOR_WEB_ACCESS");
-                AppServerLogger.LogError(error.Replace("Web Access", "Obnevio App Server"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Low);
+                AppServerLogger.LogError(error.Replace("Web Access", "Obnevio App Server"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Critical);
                 // The message text is rebranded by replacing "Web Access" in the shared resource
                 // string before it is logged and thrown.
                 throw new LicenseException(error.Replace("Web Access", "Obnevio App Server"));
@@ -142,13 +142,13 @@ namespace Obnevio.WebAccessMobileCommon
                     if (this.appinfo == null)
                     {
                         string error = StringTable.GetString("UNABLE_TO_LOCATE_A_LICENSE_FILE_FOR_WEB_ACCESS");
-                        AppServerLogger.LogError(error.Replace("Web Access", "Obnevio App Server"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Low);
+                        AppServerLogger.LogError(error.Replace("Web Access", "Obnevio App Server"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Critical);
                         throw new LicenseException(error.Replace("Web Access", "Obnevio App Server"));
                     }
                     if (!CheckVersion(appinfo.Version))
                     {
                         //incorrect version
-                        AppServerLogger.LogError(string.Format(StringTable.GetString("LICENSE_FILE_INCORRECT_VERSION"), _requiredMajorVersion + "." + _requiredMinorVersion), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Low);
+                        AppServerLogger.LogError(string.Format(StringTable.GetString("LICENSE_FILE_INCORRECT_VERSION"), _requiredMajorVersion + "." + _requiredMinorVersion), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Critical);
                         throw new LicenseException(string.Format(StringTable.GetString("LICENSE_FILE_INCORRECT_VERSION"), _requiredMajorVersion + "." + _requiredMinorVersion));
                     }
 
@@ -157,7 +157,7 @@ namespace Obnevio.WebAccessMobileCommon
                     bool isBeta = (features != null && features.Contains("Beta"));
                     if (isBeta)
                     {
-                        AppServerLogger.LogError(StringTable.GetString("BETA_LICENSE_NOT_ALLOWED"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Low);
+                        AppServerLogger.LogError(StringTable.GetString("BETA_LICENSE_NOT_ALLOWED"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Critical);
                         throw new LicenseException(StringTable.GetString("BETA_LICENSE_NOT_ALLOWED"));
                     }
 
@@ -169,12 +169,12 @@ namespace Obnevio.WebAccessMobileCommon
 
                     if (vec == ValidationErrorCode.MismatchedHostFingerprint)
                     {
-                        AppServerLogger.LogError(StringTable.GetString("LICENSE_FILE_MISMATCHED_HOST_FINGERPRINT"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Low);
+                        AppServerLogger.LogError(StringTable.GetString("LICENSE_FILE_MISMATCHED_HOST_FINGERPRINT"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Critical);
                         throw new LicenseException(StringTable.GetString("LICENSE_FILE_MISMATCHED_HOST_FINGERPRINT"));
                     }
                     else if (vec == ValidationErrorCode.Expired)
                     {
-                        AppServerLogger.LogError(StringTable.GetString("LICENSE_EXPIRED"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Low);
+                        AppServerLogger.LogError(StringTable.GetString("LICENSE_EXPIRED"), AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Critical);
                         throw new LicenseException(StringTable.GetString("LICENSE_EXPIRED"));
                     }
                     // Stored only after every check passes; all later members cast this back to
@@ -184,21 +184,21 @@ namespace Obnevio.WebAccessMobileCommon
             }
             catch (InvalidLicenseException invalidLicenseException)
             {
-                AppServerLogger.LogException(invalidLicenseException, WAMLoggingOptions.LogLevel.Low, AppServerLogger.ErrorType.Service, StringTable.GetString("INVALID_LICENSE_EXCEPTION"));
+                AppServerLogger.LogException(invalidLicenseException, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, StringTable.GetString("INVALID_LICENSE_EXCEPTION"));
                 throw new LicenseException(string.Format(StringTable.GetString("INVALID_LICENSE_EXCEPTION"), invalidLicenseException.Message));
             }
             catch (LicenseReaderException licenseReaderException)
             {
-                AppServerLogger.LogException(licenseReaderException, WAMLoggingOptions.LogLevel.Low, AppServerLogger.ErrorType.Service, StringTable.GetString("INVALID_LICENSE_EXCEPTION"));
+                AppServerLogger.LogException(licenseReaderException, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, StringTable.GetString("INVALID_LICENSE_EXCEPTION"));
                 throw new LicenseException(string.Format(StringTable.GetString("LICENSE_READER_EXCEPTION"), licenseReaderException.Message));
             }
             catch (COMException e)
             {
                 string unableToFind = StringTable.GetString("UNABLE_TO_FIND_LICENSE_FILE_FOR_WEB_ACCESS_IN_LOCATION_PROMPT");
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Low, AppServerLogger.ErrorType.Service,
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service,
                         unableToFind.Replace("Web Access", "Obnevio App Server") + " " + installDir + ".  " + StringTable.GetString("ORIGINAL_ERROR_PROMPT"));
                 throw new LicenseException(unableToFind.Replace("Web Access", "Obnevio App Server") + " " + installDir + ".  "
-                        + StringTable.GetString("ORIGINAL_ERROR_PROMPT") + " " + ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Trace).Message);
+                        + StringTable.GetString("ORIGINAL_ERROR_PROMPT") + " " + ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Debug).Message);
             }
         }
 
@@ -368,7 +368,7 @@ namespace Obnevio.WebAccessMobileCommon
                     catch (Exception e)
                     {
                         //cannot find specific culture, we leave the lang string unchanged
-                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Trace, ErrorType.Generic);
+                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Debug, ErrorType.Generic);
                     }
                 }
 

@@ -1,17 +1,10 @@
 using System;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccessMobileCommon.Exceptions;
 using Obnevio.WebAccessMobileCommon.Util;
-using WebAccessMobileCommon.Workflow;
-using PDFEngine.Contracts.Helpers;
-using PDFEngine.Contracts.Classes;
 using Obnevio.DocumentServices;
 using System.Security.Principal;
-using WebAccess.Security.Authentication.CentralAuthentication;
 #if !XAMARIN
-using Settings = Obnevio.WebAccessMobileCommon.Util.Settings;
 using System.Web;
-using BusinessHelpers;
 #else
 using Xamarin.Forms;
 #endif

@@ -9,7 +9,7 @@ using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobileConfig.Util;
 using System.Configuration;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileConfig.Configurations;
 
 namespace Obnevio.WebAccessMobileCommon
@@ -67,7 +67,7 @@ namespace Obnevio.WebAccessMobileCommon
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.ERROR);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
             }
         }
         protected string GetLocalPath(Token t)
@@ -183,7 +183,7 @@ namespace Obnevio.WebAccessMobileCommon
                         success = true;
                         return localFilePath;
                     }
-                    AppServerLogger.LogException(exception, WAMLoggingOptions.LogLevel.ERROR,
+                    AppServerLogger.LogException(exception, WAMLoggingOptions.LogLevel.Critical,
                         AppServerLogger.ErrorType.Service, "Method: GetLocalFile");
                     throw;
                 }

@@ -3,27 +3,18 @@ using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Common;
 using System;
 using System.Collections.Generic;
-using TransformObjectNet;
 using WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileCommon.Util;
 using System.Web;
-using LTRepository;
 using static Obnevio.WebAccessMobileCommon.Util.WAMWatermark;
 using Web.Util;
 using System.Collections.Concurrent;
 using ICSharpCode.SharpZipLib.Zip;
 using static Obnevio.WebAccessMobileCommon.Util.AppServerLogger;
 using System.Drawing.Imaging;
-using WebAccessMobileCommon.Workers;
-using Obnevio.Repository;
-using Obnevio.WebAccessMobileCommon.Constants;
-using Obnevio.WebAccessMobileCommon.Workers;
 using Obnevio.WebAccessMobileConfig.Util;
-using Obnevio.WebAccessMobileConfig.Configuration;
 using static Obnevio.WebAccessMobileCommon.Util.WAMEntryUtil;
 using Obnevio.WebAccessMobileCommon.Connection;
-using Obnevio.WebAccessMobileCommon.Databases;
-using Obnevio.WebAccessMobileCommon.Objects;
 
 namespace Obnevio.WebAccessMobileCommon
 {

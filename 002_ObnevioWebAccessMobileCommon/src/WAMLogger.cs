@@ -469,7 +469,7 @@ namespace Obnevio.WebAccessMobileCommon
         {
             try
             {
-                if (OperationMode.Mode == OperationMode.MobileMode.Cluster)
+                if (OperationMode.Mode == Mode.OnPremises)
                 {
                     InitSqlite();
                     using (SQLiteConnection dbconnect = NewSqliteConnection())
@@ -507,7 +507,7 @@ namespace Obnevio.WebAccessMobileCommon
         {
             try
             {
-                if (OperationMode.Mode == OperationMode.MobileMode.Cluster)
+                if (OperationMode.Mode == Mode.OnPremises)
                 {
                     InitSqlite();
                     using (SQLiteConnection dbconnect = NewSqliteConnection())
@@ -530,7 +530,7 @@ namespace Obnevio.WebAccessMobileCommon
 
         public static List<WAMUploadManager.UploadFileEntryInfo> GetUploadList() {
             var result = new List<WAMUploadManager.UploadFileEntryInfo>();
-            if (OperationMode.Mode == OperationMode.MobileMode.Cluster)
+            if (OperationMode.Mode == Mode.OnPremises)
             {
                 InitSqlite();
                 using (SQLiteConnection dbconnect = NewSqliteConnection())

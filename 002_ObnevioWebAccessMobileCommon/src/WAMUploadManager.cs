@@ -245,7 +245,7 @@ namespace Obnevio.WebAccessMobileCommon
             }
             catch (Exception ex)
             {
-                Util.AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Warning,
+                Util.AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Important,
                     Util.AppServerLogger.ErrorType.Generic);
             }
         }
@@ -291,7 +291,7 @@ namespace Obnevio.WebAccessMobileCommon
             }
             catch (Exception e)
             {
-                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Warning,
+                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Important,
                     Util.AppServerLogger.ErrorType.Generic);
             }
         }
@@ -325,7 +325,7 @@ namespace Obnevio.WebAccessMobileCommon
             }
             catch (Exception e)
             {
-                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Warning,
+                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Important,
                     Util.AppServerLogger.ErrorType.Generic);
             }
         }
@@ -947,7 +947,7 @@ namespace Obnevio.WebAccessMobileCommon
             }
             catch (Exception e)
             {
-                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error,
+                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical,
                     Util.AppServerLogger.ErrorType.Service);
                 return false;
             }
@@ -997,7 +997,7 @@ namespace Obnevio.WebAccessMobileCommon
             }
             catch (Exception e)
             {
-                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error,
+                Util.AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical,
                     Util.AppServerLogger.ErrorType.Generic);
             }
         }

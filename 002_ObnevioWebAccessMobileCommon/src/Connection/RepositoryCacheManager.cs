@@ -83,7 +83,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic, null);
+                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                     }
                     // Marked initialized even if a constructor threw, so a failed cache stays null
                     // until Clear runs.
@@ -136,7 +136,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Service, "Method: Clear");
+                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, "Method: Clear");
                     }
                     m_BitmapCache = null;
                 }
@@ -576,7 +576,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic, null);
+                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 }
                 // Set even after an exception, so a failed load is cached as an empty or partial
                 // map until ClearTagProperties or Clear runs.
@@ -618,7 +618,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic, null);
+                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 }
                 // Cached even after a failure, until ClearTemplateProperties or Clear runs.
                 m_templateProperties = properties;
@@ -659,7 +659,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic, null);
+                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 }
                 // Cached even after a failure, until ClearFieldProperties or Clear runs.
                 m_fieldProperties = properties;

@@ -223,7 +223,7 @@ public sealed class WAMConnectionManager
         }
         catch (Exception ex)
         {
-            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
         }
         persistedRepo.Value = repo = new WAMRepository(session, repoReg, this.SessionID, token);
         return true;
@@ -254,7 +254,7 @@ public sealed class WAMConnectionManager
         }
         catch (Exception ex)
         {
-            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
         }
         return false;
     }
@@ -836,11 +836,11 @@ public sealed class WAMConnectionManager
             {
                 if ((ex as ObnevioRepositoryException)?.ErrorCode == 9013)
                 {
-                    throw ErrorHandler.Standardize(new NoConnectionException(), WAMLoggingOptions.LogLevel.Error);
+                    throw ErrorHandler.Standardize(new NoConnectionException(), WAMLoggingOptions.LogLevel.Critical);
                 }
                 else
                 {
-                    throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Error);
+                    throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Critical);
                 }
             }
         }
@@ -890,7 +890,7 @@ public sealed class WAMConnectionManager
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
                 }
 
 
@@ -924,11 +924,11 @@ public sealed class WAMConnectionManager
             {
                 if ((ex as ObnevioRepositoryException)?.ErrorCode == 9013)
                 {
-                    throw ErrorHandler.Standardize(new NoConnectionException(), WAMLoggingOptions.LogLevel.Error);
+                    throw ErrorHandler.Standardize(new NoConnectionException(), WAMLoggingOptions.LogLevel.Critical);
                 }
                 else
                 {
-                    throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Error);
+                    throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Critical);
                 }
             }
         }
@@ -982,7 +982,7 @@ public sealed class WAMConnectionManager
         }
         catch (Exception ex)
         {
-            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
         }
 
         if (serializableSessions.Count == 0)
@@ -996,7 +996,7 @@ public sealed class WAMConnectionManager
         }
         catch (Exception ex)
         {
-            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, "PersistentBase.Serialize");
+            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, "PersistentBase.Serialize");
         }
         return null;
     }
@@ -1020,14 +1020,14 @@ public sealed class WAMConnectionManager
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
                     // keep going: leaking a few database connections won't kill us
                 }
             }
         }
         catch (Exception ex)
         {
-            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, "LogoutSerializedSessions");
+            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, "LogoutSerializedSessions");
         }
     }
 
@@ -1052,7 +1052,7 @@ public sealed class WAMConnectionManager
         }
         catch (Exception ex)
         {
-            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, "LogoutSession");
+            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, "LogoutSession");
         }
     }
 
@@ -1307,11 +1307,11 @@ public sealed class WAMConnectionManager
         {
             if (ex.HResult == -2146233088)
             {
-                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("CLOUD_REPO_ACCESS_ERROR")), WAMLoggingOptions.LogLevel.Error);
+                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("CLOUD_REPO_ACCESS_ERROR")), WAMLoggingOptions.LogLevel.Critical);
             }
             else
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
                 return false;
             }
         }
@@ -1432,7 +1432,7 @@ public sealed class WAMConnectionManager
             }
             else
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
                 return string.Empty;
             }
         }
@@ -2047,7 +2047,7 @@ public sealed class WAMConnectionManager
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
             }
         }
 
@@ -2988,7 +2988,7 @@ public sealed class WAMConnectionManager
                 }
                 else
                 {
-                    AppServerLogger.LogException(lex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+                    AppServerLogger.LogException(lex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
                 }
             }
 
@@ -3468,7 +3468,7 @@ public sealed class WAMConnectionManager
                     {
                         throw;
                     }
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Authentication, null);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
                     // fall through
                 }
             }

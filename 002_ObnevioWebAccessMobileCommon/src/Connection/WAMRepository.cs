@@ -309,7 +309,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
 							}
 							catch (Exception ex)
 							{
-								AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Errors, AppServerLogger.ErrorType.Generic);
+								AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
 							}
 						}
 					}
@@ -331,7 +331,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
 			}
 			catch (Exception ex)
 			{
-				AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Errors, AppServerLogger.ErrorType.Entry, "ClearCache/OpenEntries.CloseAll");
+				AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Entry, "ClearCache/OpenEntries.CloseAll");
 			}
 		}
 
@@ -649,7 +649,7 @@ namespace Obnevio.WebAccessMobileCommon.Connection
 						{
 							// Audit count exceptions come from insuffucient privileges but we could also receive errors on connections which use OAuth, during which
 							// security privileges are checked. Therefore, we treat this exception as "Generic".
-							AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Errors, AppServerLogger.ErrorType.Generic);
+							AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
 						}
 
 						// This runs even after an exception, so a failed lookup is cached as the

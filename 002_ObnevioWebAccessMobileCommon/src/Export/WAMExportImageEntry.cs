@@ -124,7 +124,7 @@ namespace Obnevio.WebAccessMobileCommon.Export
                     // standardized message for the client report.
                     m_status.State = WAMExportState.FAILED;
                     //standardize the error message which will be displayed in the report on the client side
-                    m_status.FailMsg = ErrorHandler.Standardize(e, Configurations.WAMLoggingOptions.LogLevel.WARN).Message;
+                    m_status.FailMsg = ErrorHandler.Standardize(e, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Important).Message;
                     SaveState();
                 }
             }
@@ -622,7 +622,7 @@ namespace Obnevio.WebAccessMobileCommon.Export
                             }
                             catch (System.Exception pdfExportException)
                             {
-                                AppServerLogger.LogException(pdfExportException, Configurations.WAMLoggingOptions.LogLevel.ERROR, AppServerLogger.ErrorType.Entry, "ExportAsImage/ExportPdf");
+                                AppServerLogger.LogException(pdfExportException, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Entry, "ExportAsImage/ExportPdf");
                                 // Synergy's error message if document has no pages is "The document has no pages.", but they may change it without telling us, so catching and checking
                                 // with case-insensitivity prevents hardcoding.
                                 if ("The document has no pages.".Equals(pdfExportException.Message, StringComparison.InvariantCultureIgnoreCase))
@@ -787,7 +787,7 @@ namespace Obnevio.WebAccessMobileCommon.Export
                     {
                         // The stream is closed before the rethrow so the temp file is not left
                         // open. The bare throw keeps the original stack for the outer catch.
-                        AppServerLogger.LogException(e, Configurations.WAMLoggingOptions.LogLevel.ERROR, AppServerLogger.ErrorType.Entry, "ExportAsImage/ExportPdf");
+                        AppServerLogger.LogException(e, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Entry, "ExportAsImage/ExportPdf");
                         if (fs != null)
                         {
                             fs.Close();
@@ -815,14 +815,14 @@ namespace Obnevio.WebAccessMobileCommon.Export
             catch (DataException de)
             {
                 m_status.State = WAMExportState.FAILED;
-                m_status.FailMsg = ErrorHandler.Standardize(de, Configurations.WAMLoggingOptions.LogLevel.WARN).Message;
+                m_status.FailMsg = ErrorHandler.Standardize(de, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Important).Message;
                 SaveState();
             }
             catch (Exception e)
             {
                 m_status.State = WAMExportState.FAILED;
                 //standardize the error message which will be displayed in the report on the client side
-                m_status.FailMsg = ErrorHandler.Standardize(e, Configurations.WAMLoggingOptions.LogLevel.WARN).Message;
+                m_status.FailMsg = ErrorHandler.Standardize(e, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Important).Message;
                 SaveState();
             }
         }

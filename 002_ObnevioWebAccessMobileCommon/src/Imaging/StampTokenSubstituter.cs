@@ -93,7 +93,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
       }
       catch (Exception ex)
       {
-        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic);
+        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
         imageData = new byte[] { };
       }
       context.Response.Clear();
@@ -464,7 +464,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             }
             catch (Exception ex)
             {
-              AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic);
+              AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
             }
           }
         };
@@ -472,7 +472,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
       }
       catch (Exception ex)
       {
-        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic);
+        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
       }
 
       outString = outString.Replace("\u0380", "%");

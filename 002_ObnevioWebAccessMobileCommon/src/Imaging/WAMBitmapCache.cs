@@ -5,11 +5,9 @@ using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Imaging;
 using Obnevio.WebAccessMobileCommon.Util;
-using Obnevio.WebAccessMobileCommon.Util.WAMDocCompare;
 using Obnevio.WebAccessMobileConfig;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileConfig.Configurations;
-using Obnevio.WebAccessMobileConfig.Configurations.Audit;
 using Obnevio.WebAccessMobileResources;
 using System;
 using System.Collections.Concurrent;
@@ -335,7 +333,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             }
             catch(Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
             }
 			return null;
         }
@@ -498,7 +496,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 }
 
                 string watermarkText;
-                if (OperationMode.Mode == WAConfigurationSection.ModeOption.Cloud && WebStorageUtil.GetWebStorageMode() == WebStorageMode.Mixed)
+                if (OperationMode.Mode == Mode.Cloud && WebStorageUtil.GetWebStorageMode() == WebStorageMode.Mixed)
                 {
                     watermarkText = CloudConfigurationCache.Instance.GetBaseConfiguration().CloudGetWatermarkText();
                 }
@@ -515,7 +513,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 List<WatermarkSpecification> watList = new List<WatermarkSpecification>();
 
                 Boolean enabledInDocView = watermarkText != null;
-                if (OperationMode.Mode == WAConfigurationSection.ModeOption.Cloud && WebStorageUtil.GetWebStorageMode() == WebStorageMode.Mixed)
+                if (OperationMode.Mode == Mode.Cloud && WebStorageUtil.GetWebStorageMode() == WebStorageMode.Mixed)
                 {
                     enabledInDocView = CloudConfigurationCache.Instance.GetBaseConfiguration().GetConfiguration().CloudWatermarkSettings.EnabledInDocView == "1";
                 }
@@ -620,7 +618,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Generic);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                 return null;
             }
         }

@@ -76,7 +76,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             {
                 // Server mode with cloud storage takes the flag from the cloud base configuration.
                 // Every other mode uses the local configuration.
-                if (OperationMode.Mode == OperationMode.RUNNING_MODE.SERVER)
+                if (OperationMode.Mode == Mode.Cloud)
                 {
                     if (WebStorageUtil.GetWebStorageMode() == WebStorageMode.Cloud)
                     {
@@ -94,7 +94,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Service, "GetData/Force8BitTiles");
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, "GetData/Force8BitTiles");
             }
             // The 8-bit conversion wraps the current m_image and replaces it, so later calls
             // encode the reduced image.

@@ -197,7 +197,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.TRACE, AppServerLogger.ErrorType.Service, "RunCleanup:");
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Debug, AppServerLogger.ErrorType.Service, "RunCleanup:");
             }
             finally
             {

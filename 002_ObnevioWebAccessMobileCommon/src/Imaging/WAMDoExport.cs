@@ -4,7 +4,7 @@ using Obnevio.WebAccessMobileCommon.Connection;
 using System.Configuration;
 using System.IO;
 using Obnevio.WebAccessMobileConfig.Util;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 
 namespace Obnevio.WebAccessMobileCommon.Imaging
 {

@@ -43,7 +43,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 {
                     // Dispose errors are logged as warnings and not rethrown, so disposing this
                     // object never fails.
-                    AppServerLogger.LogException(exception, WAMLoggingOptions.LogLevel.Warning, AppServerLogger.ErrorType.Entry, "WAMImageInfo/Dispose");
+                    AppServerLogger.LogException(exception, WAMLoggingOptions.LogLevel.Important, AppServerLogger.ErrorType.Entry, "WAMImageInfo/Dispose");
                 }
                 finally
                 {

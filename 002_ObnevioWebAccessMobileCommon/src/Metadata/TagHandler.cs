@@ -300,7 +300,7 @@ namespace Obnevio.WebAccessMobileCommon.Metadata
                 }
                 catch (ObnevioRepositoryException err)
                 {
-                    AppServerLogger.LogException(err, WAMLoggingOptions.LogLevel.Error);
+                    AppServerLogger.LogException(err, WAMLoggingOptions.LogLevel.Critical);
                     // Error 9120 is wrapped in a new exception with the same message and the
                     // original as inner exception; every other repository error is rethrown
                     // unchanged.

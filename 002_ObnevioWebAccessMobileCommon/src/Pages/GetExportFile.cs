@@ -107,7 +107,7 @@ namespace Obnevio.WebAccessMobileCommon.Pages
         protected override void OnError(EventArgs e)
         {
             // Log error here since DocStream is in seperate thread
-            ErrorHandler.Standardize(Server.GetLastError(), WAMLoggingOptions.LogLevel.Error);
+            ErrorHandler.Standardize(Server.GetLastError(), WAMLoggingOptions.LogLevel.Critical);
         }
 
         protected virtual void MakeStream(string repository)
@@ -234,7 +234,7 @@ namespace Obnevio.WebAccessMobileCommon.Pages
             }
             catch (System.Runtime.InteropServices.COMException comex)
             {
-                WriteErrMsg(ErrorHandler.Standardize(comex, WAMLoggingOptions.LogLevel.Error));
+                WriteErrMsg(ErrorHandler.Standardize(comex, WAMLoggingOptions.LogLevel.Critical));
             }
             catch (Exception ex)
             {

@@ -60,7 +60,7 @@ namespace Obnevio.WebAccessMobileCommon.Pages
 		protected override void OnError(EventArgs e)
 		{
             // Keep the stack trace, it is logged before the response behavior takes place
-            ErrorHandler.Standardize(Server.GetLastError(), Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Error);
+            ErrorHandler.Standardize(Server.GetLastError(), Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical);
 		}
 
 		protected string makeUID(string repository, int id)
@@ -340,7 +340,7 @@ namespace Obnevio.WebAccessMobileCommon.Pages
 				Response.ContentType = "image/png";
 
                 // Log the Exception
-                Exception ex2 = ErrorHandler.Standardize( ex, Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Error );
+                Exception ex2 = ErrorHandler.Standardize( ex, Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical );
 
 				//  Return image with log text
 				Bitmap thumbnailBitmap = new Bitmap(THUMB_WIDTH, THUMB_HEIGHT);

@@ -12,11 +12,9 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccessMobileCommon.Authentication;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileConfig.Configurations;
-using Obnevio.WebAccessMobileConfig.IOC;
 using Obnevio.WebAccessMobileConfig.Util;
 
 #endregion
@@ -596,7 +594,7 @@ namespace Obnevio.WebAccessMobileCommon.UserSettings
             }
             catch (Exception ex)
             {
-                throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Warning);
+                throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Important);
             }
         }
 

@@ -3,12 +3,9 @@ using System.Web;
 using Obnevio.RepositoryAccess;
 using Obnevio.Util;
 using Obnevio.WebAccessMobileCommon.Connection;
-using Obnevio.WebAccessMobileCommon.Exception;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileResources;
 using Obnevio.WebAccessMobileConfig.Configurations;
-using ObnevioWebAccess.WebStorage;
-using LF.WebAccess.Mobile.Configurations;
 
 namespace Obnevio.WebAccessMobileCommon.Util
 {

@@ -50,7 +50,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         /// </summary>
         public static void LogCriticalException(Exception ex)
         {
-            LogException(ex, LogLevel.LOGLEVEL_CRIT, ErrorType.Generic);
+            LogException(ex, LogLevel.Critical, ErrorType.Generic);
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         /// </summary>
         public static void LogImportantException(Exception ex)
         {
-            LogException(ex, LogLevel.LOGLEVEL_IMPORTANT, ErrorType.Generic);
+            LogException(ex, LogLevel.Important, ErrorType.Generic);
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         /// </summary>
         public static void LogInformationalException(Exception ex)
         {
-            LogException(ex, LogLevel.LOGLEVEL_INFORMATIONAL, ErrorType.Generic);
+            LogException(ex, LogLevel.Informational, ErrorType.Generic);
         }
 
         /// <summary>
@@ -74,13 +74,13 @@ namespace Obnevio.WebAccessMobileCommon.Util
         /// </summary>
         public static void LogDebugException(Exception ex)
         {
-            LogException(ex, LogLevel.LOGLEVEL_DEBUG, ErrorType.Generic);
+            LogException(ex, LogLevel.Debug, ErrorType.Generic);
         }
 
         /// <summary>
         /// Report exceptions in the event tracing facility.
         /// </summary>
-        public static void LogException(Exception ex, LogLevel messageLogLevel = LogLevel.LOGLEVEL_IMPORTANT, ErrorType errorType = ErrorType.Generic, string msgPrefix = null)
+        public static void LogException(Exception ex, LogLevel messageLogLevel = LogLevel.Important, ErrorType errorType = ErrorType.Generic, string msgPrefix = null)
         {
             if (!IsLoggingEnabled(messageLogLevel))
             {
@@ -156,7 +156,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         /// <summary>
         /// Report a generic error that doesn't generate an exception.
         /// </summary>
-        public static void LogError(string message, ErrorType errorType, LogLevel messageLogLevel = LogLevel.LOGLEVEL_IMPORTANT)
+        public static void LogError(string message, ErrorType errorType, LogLevel messageLogLevel = LogLevel.Important)
         {
             // Empty messages are dropped before any context lookup. Unlike LogException, there is
             // no IsLoggingEnabled pre-check here, so each sink filters for itself.
@@ -180,7 +180,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         /// <summary>
         /// Report a warning that doesn't generate an exception.
         /// </summary>
-        public static void LogWarning(string message, LogLevel messageLogLevel = LogLevel.LOGLEVEL_IMPORTANT)
+        public static void LogWarning(string message, LogLevel messageLogLevel = LogLevel.Important)
         {
             if (String.IsNullOrEmpty(message))
             {
@@ -226,7 +226,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         {
             // Skipped entirely when trace logging is disabled; session tracing does not override
             // this.
-            if (String.IsNullOrEmpty(message) || (TraceLogLevel == LogLevel.LOGLEVEL_DISABLED))
+            if (String.IsNullOrEmpty(message) || (TraceLogLevel == LogLevel.None))
             {
                 return;
             }
@@ -276,7 +276,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             [CallerMemberName] string memberName = ""
         )
         {
-            if (TraceLogLevel == LogLevel.LOGLEVEL_DISABLED)
+            if (TraceLogLevel == LogLevel.None)
             {
                 return;
             }
@@ -364,7 +364,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             // The NLog text is read from the Event attribute so the file log shows exactly the
             // same message as the event log.
-            if (TraceLogLevel > LogLevel.LOGLEVEL_DISABLED)
+            if (TraceLogLevel > LogLevel.None)
             {
                 // Write event to NLog providers
                 var eventAttribute = (EventAttribute)typeof(AppServerLogger).GetMethod("Starting").GetCustomAttributes(typeof(EventAttribute), true)[0];
@@ -378,7 +378,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 WriteEvent(2);
             }
-            if (TraceLogLevel > LogLevel.LOGLEVEL_DISABLED)
+            if (TraceLogLevel > LogLevel.None)
             {
                 // Write event to NLog providers
                 var eventAttribute = (EventAttribute)typeof(AppServerLogger).GetMethod("Started").GetCustomAttributes(typeof(EventAttribute), true)[0];
@@ -392,7 +392,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 WriteEvent(3);
             }
-            if (TraceLogLevel > LogLevel.LOGLEVEL_DISABLED)
+            if (TraceLogLevel > LogLevel.None)
             {
                 // Write event to NLog providers
                 var eventAttribute = (EventAttribute)typeof(AppServerLogger).GetMethod("Stopping").GetCustomAttributes(typeof(EventAttribute), true)[0];
@@ -406,7 +406,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 WriteEvent(4);
             }
-            if (TraceLogLevel > LogLevel.LOGLEVEL_DISABLED)
+            if (TraceLogLevel > LogLevel.None)
             {
                 // Write event to NLog providers
                 var eventAttribute = (EventAttribute)typeof(AppServerLogger).GetMethod("Stopped").GetCustomAttributes(typeof(EventAttribute), true)[0];
@@ -423,7 +423,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 // The single payload fills the {0} placeholder in the attribute's Message.
                 WriteEvent(5, error);
             }
-            if (TraceLogLevel > LogLevel.LOGLEVEL_DISABLED)
+            if (TraceLogLevel > LogLevel.None)
             {
                 // Write event to NLog providers
                 var eventAttribute = (EventAttribute)typeof(AppServerLogger).GetMethod("SetupFailure").GetCustomAttributes(typeof(EventAttribute), true)[0];
@@ -594,7 +594,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 catch
                 {
                     // default.
-                    return LogLevel.LOGLEVEL_IMPORTANT;
+                    return LogLevel.Important;
                 }
             }
         }
@@ -613,7 +613,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 catch
                 {
                     // default.
-                    return LogLevel.LOGLEVEL_IMPORTANT;
+                    return LogLevel.Important;
                 }
             }
         }
@@ -744,13 +744,13 @@ namespace Obnevio.WebAccessMobileCommon.Util
         {
             switch (messageLogLevel)
             {
-                case LogLevel.LOGLEVEL_IMPORTANT:
+                case LogLevel.Important:
                     return "IMPORTANT";
-                case LogLevel.LOGLEVEL_CRIT:
+                case LogLevel.Critical:
                     return "CRITICAL ";
-                case LogLevel.LOGLEVEL_INFORMATIONAL:
+                case LogLevel.Informational:
                     return "INFO     ";
-                case LogLevel.LOGLEVEL_DEBUG:
+                case LogLevel.Debug:
                     return "DEBUG    ";
                 default:
                     return messageLogLevel.ToString();
@@ -764,7 +764,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         public static bool IsSessionTracingEnabled(string sessionId)
         {
             // A session with no entry, or whose entry was cleared, reads as disabled.
-            return GetSessionLogLevel(sessionId) > LogLevel.LOGLEVEL_DISABLED;
+            return GetSessionLogLevel(sessionId) > LogLevel.None;
         }
 
         /// <summary>
@@ -775,13 +775,13 @@ namespace Obnevio.WebAccessMobileCommon.Util
             // Skips the dictionary lookup while no session is traced. sessionId must not be null,
             // since the dictionary rejects null keys.
             if (!s_SessionTracingEnabled)
-                return LogLevel.LOGLEVEL_DISABLED;
+                return LogLevel.None;
 
             if (s_SessionTracing.TryGetValue(sessionId, out var traceInfo))
             {
                 return traceInfo.logLevel;
             }
-            return LogLevel.LOGLEVEL_DISABLED;
+            return LogLevel.None;
         }
 
         /// <summary>
@@ -811,7 +811,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         public static void EnableSessionTracing(string sessionId, LogLevel logLevel, WAMRepository repo)
         {
             // Disabled or lower levels route to DisableSessionTracing instead of storing an entry.
-            if (logLevel <= LogLevel.LOGLEVEL_DISABLED)
+            if (logLevel <= LogLevel.None)
             {
                 DisableSessionTracing(sessionId);
             }
@@ -843,12 +843,12 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 {
                     // The entry is kept but marked disabled, so its trace id stays available to
                     // GetSessionTraceID.
-                    traceInfo.logLevel = LogLevel.LOGLEVEL_DISABLED;   // For consistency, clear the session log level.
+                    traceInfo.logLevel = LogLevel.None;   // For consistency, clear the session log level.
                 }
 
                 // The global flag stays on only while at least one session still has an enabled
                 // level.
-                s_SessionTracingEnabled = s_SessionTracing.Values.Count(traceInfoVal => traceInfoVal.logLevel > LogLevel.LOGLEVEL_DISABLED) > 0;
+                s_SessionTracingEnabled = s_SessionTracing.Values.Count(traceInfoVal => traceInfoVal.logLevel > LogLevel.None) > 0;
             }
         }
         #endregion
@@ -892,9 +892,9 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 LogLevel consoleLogLevel = DebugConsoleLogLevel;
 
                 // Determine first if both are not logging before check for session-specific.
-                if ((traceLogLevel == LogLevel.LOGLEVEL_DISABLED || (messageLogLevel > traceLogLevel)) &&
-                     (eventLogLevel == LogLevel.LOGLEVEL_DISABLED || (messageLogLevel > eventLogLevel)) &&
-                        (consoleLogLevel == LogLevel.LOGLEVEL_DISABLED || (messageLogLevel > consoleLogLevel)))
+                if ((traceLogLevel == LogLevel.None || (messageLogLevel > traceLogLevel)) &&
+                     (eventLogLevel == LogLevel.None || (messageLogLevel > eventLogLevel)) &&
+                        (consoleLogLevel == LogLevel.None || (messageLogLevel > consoleLogLevel)))
                 {
                     return false;
                 }
@@ -1069,7 +1069,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 }
                 catch (Exception ex)
                 {
-                    LogException(ex, LogLevel.LOGLEVEL_IMPORTANT);
+                    LogException(ex, LogLevel.Important);
                 }
             }
         }
@@ -1081,7 +1081,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
 
             // Collect info to log
             //
-            if (!IsLoggingEnabled(LogLevel.LOGLEVEL_IMPORTANT))
+            if (!IsLoggingEnabled(LogLevel.Important))
             {
                 return;
             }
@@ -1173,7 +1173,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 }
                 catch (Exception ex)
                 {
-                    LogException(ex, LogLevel.LOGLEVEL_IMPORTANT);
+                    LogException(ex, LogLevel.Important);
                 }
             }
         }
@@ -1197,7 +1197,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             if ((messageLogLevel <= EventLogLevel) && UseSystemEventLog)
             {
                 // Critical messages always use the critical event, whatever the error type.
-                if (messageLogLevel == LogLevel.LOGLEVEL_CRIT)
+                if (messageLogLevel == LogLevel.Critical)
                 {
                     Log.GeneralCritical(eventId, sessionId, message);
                 }
@@ -1253,20 +1253,20 @@ namespace Obnevio.WebAccessMobileCommon.Util
 
             // Only the four named levels reach NLog. Any other value below IMPORTANT matches no
             // case and writes nothing.
-            if (messageLogLevel <= LogLevel.LOGLEVEL_IMPORTANT)
+            if (messageLogLevel <= LogLevel.Important)
             {
                 switch (messageLogLevel)
                 {
-                    case LogLevel.LOGLEVEL_CRIT:
+                    case LogLevel.Critical:
                         nLogger.Fatal(ex, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
-                    case LogLevel.LOGLEVEL_IMPORTANT:
+                    case LogLevel.Important:
                         nLogger.Error(ex, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
-                    case LogLevel.LOGLEVEL_INFORMATIONAL:
+                    case LogLevel.Informational:
                         nLogger.Info(ex, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
-                    case LogLevel.LOGLEVEL_DEBUG:
+                    case LogLevel.Debug:
                         nLogger.Debug(ex, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
                 }
@@ -1296,20 +1296,20 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 sessionId = "Global";
             }
 
-            if (messageLogLevel <= LogLevel.LOGLEVEL_IMPORTANT)
+            if (messageLogLevel <= LogLevel.Important)
             {
                 switch (messageLogLevel)
                 {
-                    case LogLevel.LOGLEVEL_CRIT:
+                    case LogLevel.Critical:
                         nLogger.Fatal(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
-                    case LogLevel.LOGLEVEL_IMPORTANT:
+                    case LogLevel.Important:
                         nLogger.Error(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
-                    case LogLevel.LOGLEVEL_INFORMATIONAL:
+                    case LogLevel.Informational:
                         nLogger.Info(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
-                    case LogLevel.LOGLEVEL_DEBUG:
+                    case LogLevel.Debug:
                         nLogger.Debug(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
                         break;
                 }
@@ -1332,7 +1332,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
 
             // Warnings reach the system event log only at IMPORTANT or more severe, even if
             // EventLogLevel is set lower.
-            if ((messageLogLevel <= EventLogLevel) && UseSystemEventLog && (messageLogLevel <= LogLevel.LOGLEVEL_IMPORTANT))
+            if ((messageLogLevel <= EventLogLevel) && UseSystemEventLog && (messageLogLevel <= LogLevel.Important))
             {
                 Log.GeneralWarning(eventId, sessionId, finalMessage);
             }

@@ -99,7 +99,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
             }
             
             // Each phase has its own try block so a failure in the work never skips the storage
@@ -117,7 +117,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 try
                 {
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                 }
                 catch (Exception)
                 {
@@ -134,7 +134,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
             }
         }
 
@@ -157,7 +157,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 {
                     try
                     {
-                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                     }
                     catch (Exception)
                     {
@@ -187,7 +187,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 catch (Exception e)
                 {
                     // this shouldn't happen
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                 }
                 finally
                 {
@@ -220,7 +220,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 try
                 {
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                 }
                 catch (Exception)
                 {
@@ -240,7 +240,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 {
                     try
                     {
-                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                     }
                     catch (Exception)
                     {
@@ -269,7 +269,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                     try
                     {
                         // this shouldn't happen
-                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                     }
                     catch (Exception)
                     {
@@ -311,7 +311,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 try
                 {
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                 }
                 catch (Exception)
                 {
@@ -347,7 +347,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 try
                 {
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                 }
                 catch (Exception)
                 {

@@ -5,12 +5,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Obnevio.WebAccessMobileCommon.Connection;
-using Obnevio.WebAccessMobileCommon.User.Connection;
 using System.Web;
 using Web.Util;
 using Obnevio.WebAccessMobileResources;
 using Obnevio.RepositoryAccess.Data;
-using WebStorage;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using WebAccessMobileCommon.Metadata;
 
@@ -172,7 +170,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.ERROR);
+                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
                     }
 
                     using (FieldInfoReader fieldInfoReader = Field.EnumAll(repo.Session))
@@ -247,7 +245,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.ERROR);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
             }
 
             bool bReset = false;
@@ -439,7 +437,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception e)
             {
-                ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.ERROR);
+                ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Critical);
             }
             return bRes;
         }
@@ -538,7 +536,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.ERROR);
+                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
                 }
                 if (ret != null)
                 {
@@ -581,7 +579,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.ERROR);
+                    AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
                 }
                 if (ret != null)
                 {
@@ -612,7 +610,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.ERROR);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
             }
             return 0;
         }
@@ -634,7 +632,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.ERROR);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
             }
             return "";
         }

@@ -1,5 +1,5 @@
 using Obnevio.WebAccessMobileConfig;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileResources;
 using System;
 using System.Collections.Generic;
@@ -1667,7 +1667,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             string helpLocation = "";
             // The help setting is read once, at type initialisation. Changing UseLocalHelp
             // afterwards does not alter the cached English JSON.
-            if (ConfigurationBase<WAConfiguration>.Instance.UseLocalHelp)
+            if (Configuration.Instance.UseLocalHelp)
             {
                 // With local help, the value is exactly the no-translate "_HELP_LOCATION" entry,
                 // because the string starts empty. If that entry is missing, GetString returns
@@ -1737,7 +1737,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 // It is not assembled from the local or online resource entries the English build
                 // uses. A change to the help settings must therefore be made in both places to
                 // keep English and other languages consistent.
-                dictionary.Add("_HELP_LOCATION", ConfigurationBase<WAConfiguration>.Instance.GetHelpUrl(""));
+                dictionary.Add("_HELP_LOCATION", Configuration.Instance.GetHelpUrl(""));
 
                 // Convert the dictionary to string (JSON Object)
                 JavaScriptSerializer serializer = new JavaScriptSerializer();

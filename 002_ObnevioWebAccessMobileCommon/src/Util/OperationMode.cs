@@ -9,7 +9,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
     /// </summary>
     public static class OperationMode
     {
-        public static readonly Mode Mode = StringUtil.GetBooleanValue(ConfigurationManager.AppSettings["CloudMode"], false) ? Mode.CLOUD_MODE : Mode.ONPREMISE_MODE;
+        public static readonly Mode Mode = StringUtil.GetBooleanValue(ConfigurationManager.AppSettings["CloudMode"], false) ? Mode.Cloud : Mode.OnPremises;
     }
 
 }

@@ -89,7 +89,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
             }
 
             // Exceptions from the work are caught and logged here so they never escape onto the
@@ -107,7 +107,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 try
                 {
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                 }
                 catch (Exception)
                 {
@@ -124,7 +124,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
             }
 
             

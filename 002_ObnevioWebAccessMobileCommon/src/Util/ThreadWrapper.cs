@@ -57,7 +57,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.RemoteError, AppServerLogger.ErrorType.Generic);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
             }
 
             // Exceptions from the work are logged rather than allowed to end the thread, so
@@ -80,7 +80,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 try
                 {
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.RemoteError, AppServerLogger.ErrorType.Generic);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                 }
                 catch (Exception) { }
             }
@@ -91,7 +91,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.RemoteError, AppServerLogger.ErrorType.Generic);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
             }
         }
 

@@ -118,17 +118,17 @@ namespace Obnevio.WebAccessMobileCommon.Util
 				TimerWrapperState tws = (TimerWrapperState)state;
 
 				// log the timer running/completing
-				Obnevio.WebAccess.Util.AppServerLogger.TraceMethod("Timer " + tws.timerName + " running (" + tws.timerGuid + ")",
-					Obnevio.WebAccess.Util.AppServerLogger.MethodProgress.Start);
+				AppServerLogger.TraceMethod("Timer " + tws.timerName + " running (" + tws.timerGuid + ")",
+					AppServerLogger.MethodProgress.Start);
 				// The user's state is passed on, not the wrapper state.
 				tws.timer.m_callback(tws.state);
-				Obnevio.WebAccess.Util.AppServerLogger.TraceMethod("Timer " + tws.timerName + " running (" + tws.timerGuid + ")",
-					Obnevio.WebAccess.Util.AppServerLogger.MethodProgress.End);
+				AppServerLogger.TraceMethod("Timer " + tws.timerName + " running (" + tws.timerGuid + ")",
+					AppServerLogger.MethodProgress.End);
 			}
 			catch (Exception e)
 			{
                 // Exceptions are logged here, not rethrown on the timer thread.
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
 			}
 		}
 		#endregion // Implementation
@@ -172,7 +172,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
 						}
 						catch (Exception e)
 						{
-                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
 						}
 
 					}
@@ -180,7 +180,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
 			}
 			catch (Exception e)
 			{
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.CriticalLevel);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
 			}
 		}
 

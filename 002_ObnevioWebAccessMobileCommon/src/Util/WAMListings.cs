@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Web;
 using Obnevio.DocumentServices;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccessMobileCommon.Configuration;
-using Obnevio.WebAccessMobileCommon.FeatureToggling;
-using static Obnevio.WebAccessMobileCommon.Configuration.WAMConfiguration;
 
 namespace Obnevio.WebAccessMobileCommon.Util
 {

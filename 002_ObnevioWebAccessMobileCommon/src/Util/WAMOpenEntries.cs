@@ -77,7 +77,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch(Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.RemoteError, AppServerLogger.ErrorType.Generic);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                 // Logged and rethrown, so the caller still learns that the persist failed.
                 throw;
             }
