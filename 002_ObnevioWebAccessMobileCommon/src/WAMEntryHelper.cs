@@ -58,11 +58,11 @@ namespace Obnevio.WebAccessMobileCommon
 
         /// <summary>
         /// Returns the folder for a location: documents and shortcuts map to their parent, folders
-        /// to themselves. Handle types other than BY_PATH and BY_ID give null.
+        /// to themselves. Handle types other than BY_NAME and BY_ID give null.
         /// </summary>
         public static FolderInfo GetFolderHandle(string tgtLoc, LFDocHandleType ht, Session session)
         {
-            if (ht == LFDocHandleType.BY_PATH)
+            if (ht == LFDocHandleType.BY_NAME)
             {
                 try
                 {

@@ -132,7 +132,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
 
         public void LoadBitmapRectFromPath(WAMRepository repo, string path, int documentID)
         {
-            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, System.IO.FileShare.Read))
             {
                 // Reads only the BMP headers: the 14-byte file header, then the info header size,
                 // then width and height. The whole image is then used as the crop rectangle, so

@@ -991,7 +991,7 @@ namespace Obnevio.WebAccessMobileCommon.UserSettings
         {
             get
             {
-                return this.TypeOfFuzzySearch != Client_Fuzzy_Type.None;
+                return this.TypeOfFuzzySearch != Client_Fuzzy_Type.FUZZY_TYPE_NONE_FUZZY;
             }
         }
 

@@ -38,6 +38,14 @@ namespace Obnevio.WebAccessMobileCommon.Util
     {
         public static readonly WAMScheduleManager Manager = new WAMScheduleManager();
 
+        /// <summary>
+        /// The kinds of scheduled export; the value is the job priority, a higher one runs first.
+        /// </summary>
+        public enum ScheduleType
+        {
+            Bitmap
+        }
+
         WAMPriorityQueue PQ = new WAMPriorityQueue();
         private int totalJobs = 0;
 
