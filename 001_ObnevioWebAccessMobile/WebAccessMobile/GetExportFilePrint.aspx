@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Async="true" Inherits="Obnevio.WebAccessMobile.WebAccessMobile.GetExportFilePrint" %>
