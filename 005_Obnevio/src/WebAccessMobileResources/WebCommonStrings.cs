@@ -8,6 +8,24 @@ namespace Obnevio.WebAccessMobileResources {
     // with the /str option, or rebuild your VS project.
     internal partial class WebCommonStrings {
         
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        /// <summary>
+        ///   Returns the cached ResourceManager instance used by this class.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Obnevio.WebAccessMobileResources.WebCommonStrings", typeof(WebCommonStrings).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
         /// <summary>
         /// Every property here does a fresh ResourceManager lookup on each read, passing
         /// resourceCulture. When that culture is null, ResourceManager uses the calling thread's
