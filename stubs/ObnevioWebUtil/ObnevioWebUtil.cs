@@ -29,3 +29,15 @@ namespace Obnevio.Web.Util.Cloud
         }
     }
 }
+
+namespace Obnevio.Web.Util
+{
+    // A "using Web.Util;" inside an Obnevio.* namespace (005 StringTable.cs) binds here.
+    public static class Utils
+    {
+        public static string ConvertBytesToString(double size, int decimals)
+        {
+            return global::Web.Util.Utils.ConvertBytesToString(size, decimals);
+        }
+    }
+}
