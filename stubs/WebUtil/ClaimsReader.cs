@@ -9,12 +9,8 @@ using System.Web;
 
 namespace Web.Util.Cloud
 {
-    public class ClaimsReader
+    public static class ClaimsReader
     {
-        protected ClaimsReader()
-        {
-        }
-
         public static CloudClaims GetCurrentClaims()
         {
             var principal = (HttpContext.Current?.User ?? Thread.CurrentPrincipal) as ClaimsPrincipal;

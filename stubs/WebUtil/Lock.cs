@@ -7,12 +7,8 @@ using System.Threading;
 
 namespace Web.Util
 {
-    public class Lock
+    public static class Lock
     {
-        protected Lock()
-        {
-        }
-
         public static IDisposable GetReaderLock(ReaderWriterLockSlim rwLock)
         {
             if (rwLock.IsReadLockHeld || rwLock.IsWriteLockHeld || rwLock.IsUpgradeableReadLockHeld)

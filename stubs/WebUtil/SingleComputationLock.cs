@@ -1,9 +1,9 @@
-// Stands in for Obnevio.Web.Util.SingleComputationLock of the shared web library (not shipped):
+// Stands in for Web.Util.SingleComputationLock of the shared web library (not shipped):
 // of the threads that ask at once, only the first runs the computation; the others wait for it and
 // then skip it, because the precondition (for example "logged in") then holds.
 using System;
 
-namespace Obnevio.Web.Util
+namespace Web.Util
 {
     public class SingleComputationLock
     {
