@@ -128,4 +128,32 @@ namespace Obnevio.RepositoryAccess
         SearchForObnevio = 1L << 34,
         All = (1L << 35) - 1,
     }
+
+    /// <summary>Repository-wide features a user may use.</summary>
+    [Flags]
+    public enum FeatureRights
+    {
+        None = 0,
+        CreateDocument = 1 << 0, DeleteEntry = 1 << 1, ExecuteProcess = 1 << 2, ExportBriefcases = 1 << 3, ExportDocument = 1 << 4,
+        LaunchableImport = 1 << 5, MigrateVersion = 1 << 6, MoveEntry = 1 << 7, PrintDocument = 1 << 8, SearchDatabase = 1 << 9,
+        SetDocumentText = 1 << 10, SetVoidMarkedForDeletion = 1 << 11, ValidateSignature = 1 << 12,
+        All = (1 << 13) - 1,
+    }
+
+    /// <summary>Sort order of a listing; Asc and Desc are the short names.</summary>
+    public enum SortDirection
+    {
+        None = 0, Ascending = 1, Descending = 2, Asc = Ascending, Desc = Descending,
+    }
+
+    /// <summary>Repository-wide privileges of a user; an administrator holds All.</summary>
+    [Flags]
+    public enum Privileges
+    {
+        None = 0,
+        Administrator = 1 << 0, AdvancedConfigurationPrivilege = 1 << 1, DeleteVersionInfo = 1 << 2, EditTagTemplateField = 1 << 3,
+        Power = 1 << 4, SecurityAdmin = 1 << 5, TemplateAndFieldDefManagement = 1 << 6, UserGroupManagerPrivilege = 1 << 7,
+        ViewRecycleBin = 1 << 8, WebAccess = 1 << 9,
+        All = (1 << 10) - 1,
+    }
 }

@@ -93,4 +93,160 @@ namespace Obnevio.RepositoryAccess
 
         public FolderInfo Folder { get; }
     }
+
+    /// <summary>A column of a listing: a system column or a template field by name.</summary>
+    public partial class ColumnSpecifier
+    {
+        public ColumnSpecifier(SystemColumn column) { Column = column; }
+        public ColumnSpecifier(string fieldName) { FieldName = fieldName; }
+        public SystemColumn? Column { get; }
+        public string FieldName { get; }
+        public object ColumnType => (object)Column ?? FieldName;
+    }
+
+    /// <summary>Columns and sort order of a listing.</summary>
+    public partial class EntryListingBaseSettings
+    {
+        internal readonly List<ColumnSpecifier> columns = new List<ColumnSpecifier>();
+        public IEnumerable<ColumnSpecifier> Columns => columns;
+        public ColumnSpecifier SortColumn { get; set; } = new ColumnSpecifier(SystemColumn.Name);
+        public SortDirection SortDirection { get; set; } = SortDirection.Ascending;
+        public bool GroupByEntryType { get; set; } = true;
+        public void AddColumn(SystemColumn column) => columns.Add(new ColumnSpecifier(column));
+        public void AddColumn(string fieldName) => columns.Add(new ColumnSpecifier(fieldName));
+        public void AddColumn(ColumnSpecifier column) => columns.Add(column);
+        public void SetSortColumn(SystemColumn column) => SortColumn = new ColumnSpecifier(column);
+    }
+
+    /// <summary>Settings of a folder listing: which entries (EntryFilter) and whether shortcuts are listed.</summary>
+    public partial class EntryListingSettings : EntryListingBaseSettings
+    {
+        public EntryTypeFilter EntryFilter { get; set; } = EntryTypeFilter.All;
+        public bool IncludeShortcuts { get; set; } = true;
+    }
+
+    /// <summary>Which kinds of entries a listing holds.</summary>
+    public enum EntryTypeFilter
+    {
+        All, Any = All, LFAllEntryTypes = All, Documents, Folders,
+    }
+
+    /// <summary>Builds listing rows from entries of the store: filter, sort (folders first when grouped), and column data.</summary>
+    internal static class ListingBuilder
+    {
+        internal static void Fill(EntryListingBase listing, Session session, IEnumerable<StoreEntry> entries, EntryListingBaseSettings settings)
+        {
+            var list = entries.ToList();
+            if (settings is EntryListingSettings els)
+            {
+                if (els.EntryFilter == EntryTypeFilter.Documents) list = list.Where(e => e.Type == EntryType.Document || e.Type == EntryType.Shortcut && Target(session, e)?.IsFolder == false).ToList();
+                if (els.EntryFilter == EntryTypeFilter.Folders) list = list.Where(e => e.IsFolder || e.Type == EntryType.Shortcut && Target(session, e)?.IsFolder == true).ToList();
+                if (!els.IncludeShortcuts) list = list.Where(e => e.Type != EntryType.Shortcut).ToList();
+            }
+            listing.Locale = session.GetSessionLocale();
+            Func<StoreEntry, object> key = e => settings.SortColumn?.Column != null ? Datum(session, e, settings.SortColumn.Column.Value) : FieldDatum(session, e, settings.SortColumn?.FieldName);
+            var comparer = Comparer<object>.Create(CompareData);
+            IOrderedEnumerable<StoreEntry> sorted = settings.GroupByEntryType ? list.OrderBy(e => e.IsFolder ? 0 : 1) : list.OrderBy(e => 0);
+            sorted = settings.SortDirection == SortDirection.Descending ? sorted.ThenByDescending(key, comparer) : sorted.ThenBy(key, comparer);
+            listing.Rows = sorted.ThenBy(e => e.Id).Select(e => Row(session, e)).ToList();
+        }
+
+        static int CompareData(object a, object b)
+        {
+            if (a is DBNull || a == null) return b is DBNull || b == null ? 0 : -1;
+            if (b is DBNull || b == null) return 1;
+            if (a is string sa && b is string sb) return string.Compare(sa, sb, StringComparison.CurrentCultureIgnoreCase);
+            if (a is IComparable ca && a.GetType() == b.GetType()) return ca.CompareTo(b);
+            return string.Compare(Convert.ToString(a), Convert.ToString(b), StringComparison.CurrentCultureIgnoreCase);
+        }
+
+        static StoreEntry Target(Session session, StoreEntry e) => session.Store.TryEntry(e.TargetId);
+
+        internal static EntryListingRow Row(Session session, StoreEntry e) =>
+            new EntryListingRow(e.Id, c => { lock (RepositoryStore.Sync) return Datum(session, e, c); }, f => { lock (RepositoryStore.Sync) return FieldDatum(session, e, f); });
+
+        internal static object FieldDatum(Session session, StoreEntry e, string field)
+        {
+            List<string> values;
+            if (field == null || !e.Fields.TryGetValue(field, out values) || values.Count == 0) return DBNull.Value;
+            return values.Count == 1 ? (object)values[0] : string.Join(", ", values);
+        }
+
+        /// <summary>The datum of a system column for an entry. Names that differ only in case are one column.</summary>
+        internal static object Datum(Session session, StoreEntry e, SystemColumn column)
+        {
+            var store = session.Store;
+            var target = e.Type == EntryType.Shortcut ? store.TryEntry(e.TargetId) : null;
+            switch (column.ToString().ToLowerInvariant())
+            {
+                case "entryid": case "id": case "rownumber": return e.Id;
+                case "name": case "entryname": case "title": return e.Name;
+                case "entrytype": case "type": return e.Type;
+                case "parentid": case "parent": return e.ParentId;
+                case "parenttype": return EntryType.Folder;
+                case "path": case "fullpath": case "realpath": return store.PathOf(e);
+                case "targettype": case "entrytargettype": return target?.Type ?? (object)DBNull.Value;
+                case "linktoid": case "entrytargetid": case "shortcutid": return e.Type == EntryType.Shortcut ? (object)e.TargetId : DBNull.Value;
+                case "creationtime": case "creationdate": case "creationtimeutc": return e.Created;
+                case "lastmodifiedtime": case "lastmodifieddate": case "lastmodifiedtimeutc": case "modificationtime": case "modifiedtime": case "datetimemodified": return e.Modified;
+                case "creator": case "creatorname": case "createdby": case "creatoralias": return e.Creator;
+                case "lastmodifier": case "lastmodifiername": case "modifier": case "modifiername": case "lastmodifieralias": return e.Modifier;
+                case "ownername": return e.Owner;
+                case "ownersid": case "ownerid": return store.User(e.Owner)?.Sid ?? (object)DBNull.Value;
+                case "description": return e.Comment;
+                case "template": case "templatename": return e.Template ?? (object)DBNull.Value;
+                case "templateid": case "entrytemplateid": return store.Template(e.Template ?? "")?.Id ?? (object)DBNull.Value;
+                case "templatecolor": return store.Template(e.Template ?? "")?.Color ?? (object)DBNull.Value;
+                case "volumename": return e.Volume ?? (object)DBNull.Value;
+                case "volumeid": return store.Volume(e.Volume ?? "")?.Id ?? (object)DBNull.Value;
+                case "pagecount": case "numberofpages": return e.Pages.Count;
+                case "hasimage": return e.Pages.Count > 0;
+                case "hastext": return e.Pages.Any(p => p.Text.Length > 0);
+                case "electronicdocument": return e.Edoc != null;
+                case "electronicsize": case "filesize": case "size": case "totaldocumentsize": case "diskspaceused": return e.EdocSize + e.Pages.Sum(p => (long)p.Text.Length);
+                case "extension": case "documenttypename": case "filetype": return e.Type == EntryType.Document ? e.Extension : (object)DBNull.Value;
+                case "mimetype": case "electronicdocumenttype": return e.Mime ?? (object)DBNull.Value;
+                case "documenttype": return e.Type == EntryType.Document ? (e.Edoc != null ? "Electronic Document" : "Document") : e.Type.ToString();
+                case "hassignatures": case "isfrozen": case "isclosed": case "iscutoff": case "isvital": case "isrecordseries": case "isdisposition": return false;
+                case "hasattachments": case "isnotindexable": case "cannotdelete": case "httplinks": case "posixuser": case "posixgroup": return false;
+                case "isindexed": case "islatestversion": case "iscurrent": return true;
+                case "hashchildfolders": case "haschildfolders": return e.IsFolder && store.Children(e.Id).Any(c => c.IsFolder);
+                case "iscontainer": case "isfolder": return e.IsFolder;
+                case "isdocument": return e.Type == EntryType.Document;
+                case "isshortcut": case "islink": return e.Type == EntryType.Shortcut;
+                case "isversioned": case "versioncontrolled": case "versioncontrolenabled": return e.UnderVersionControl;
+                case "versionnumber": case "majorversion": return e.Versions.Count == 0 ? (object)DBNull.Value : e.Versions.Max(v => v.Number);
+                case "checkedout": return e.CheckedOutBy != null;
+                case "checkedoutto": case "checkoutuser": return e.CheckedOutBy == null ? (object)DBNull.Value : store.User(e.CheckedOutBy)?.Sid;
+                case "islocked": return e.LockedBy != null;
+                case "lockowner": case "plockowner": return e.LockedBy ?? (object)DBNull.Value;
+                case "lock": case "entrytemplocktype": return e.LockedBy == null ? (object)DBNull.Value : e.Lock;
+                case "locktimeutc": return e.LockedBy == null ? (object)DBNull.Value : e.LockTime;
+                case "lockedreason": return e.LockedBy == null ? (object)DBNull.Value : e.LockComment;
+                case "tags": case "commadelimitedtags": return string.Join(", ", e.Tags.Keys.Select(id => store.Tags.FirstOrDefault(t => t.Id == id)?.Name).Where(n => n != null));
+                case "accesscontrol": case "effectiveuserrights": case "permissionsrawvalue": return session.RightsOn(e);
+                case "ocrstate": return e.Pages.Count == 0 ? OcrState.None : e.Pages.All(p => p.Text.Length > 0) ? OcrState.All : e.Pages.Any(p => p.Text.Length > 0) ? OcrState.Some : OcrState.None;
+                case "classificationlevel": return e.ClassificationLevel;
+                case "flags": case "entryflags": return 0;
+                case "uniqueid": return e.Uuid.ToString();
+                case "autoversionchildren": return e.AutoVersionChildren;
+                case "edoclastpage": case "edoccreationdate": case "elecdoclastmodifiedutc": return e.Edoc == null ? (object)DBNull.Value : e.Modified;
+                default: return DBNull.Value;
+            }
+        }
+    }
+}
+
+namespace Obnevio.RepositoryAccess
+{
+    /// <summary>Reads the objects of a repository-wide enumeration (volumes, accounts, ...).</summary>
+    public partial class ObnevioObjectReader<T> : IEnumerable<T>, IDisposable
+    {
+        readonly List<T> items;
+        internal ObnevioObjectReader(IEnumerable<T> items) { this.items = items.ToList(); }
+        public T[] ToArray() => items.ToArray();
+        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
+    }
 }

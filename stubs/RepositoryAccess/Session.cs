@@ -1,0 +1,226 @@
+// Stands in for the repository client library's connection types (Obnevio.RepositoryAccess.Session, Server,
+// RepositoryRegistration, Repository and their collections, and the exceptions a log-in throws). Any server
+// name leads to the in-process repositories of RepositoryStore; a repository is found by its name.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Principal;
+
+namespace Obnevio.RepositoryAccess
+{
+    /// <summary>Thrown when the user name or password is wrong, or the user lacks the right for a call.</summary>
+    public class AccessDeniedException : ObnevioRepositoryException
+    {
+        public AccessDeniedException() : base(9010, "Access denied.") { }
+        public AccessDeniedException(string message) : base(9010, message) { }
+    }
+
+    /// <summary>An error the repository reports, with its number.</summary>
+    public class ObnevioRepositoryException : Exception
+    {
+        public ObnevioRepositoryException(int errorCode) : this(errorCode, "Repository error " + errorCode + ".") { }
+        public ObnevioRepositoryException(int errorCode, string message) : base(message) { ErrorCode = errorCode; }
+        public ObnevioRepositoryException(string message, ObnevioRepositoryException inner) : base(message, inner) { ErrorCode = inner?.ErrorCode ?? 0; }
+        public int ErrorCode { get; }
+    }
+
+    public partial class Server
+    {
+        public Server(string serverName) : this(serverName, 80, false) { }
+
+        public Server(string serverName, int port, bool useSsl)
+        {
+            Name = serverName;
+            Port = port;
+            IsConnectionSecure = useSsl;
+        }
+
+        public string Name { get; set; }
+        public int Port { get; set; }
+        public bool IsConnectionSecure { get; set; }
+        public bool IsComplete => true;
+        public string Serial => "STANDIN-0001";
+        public string Version => "10.4.0.0";
+        public int VersionNumber => 1040;
+        public List<object> Features { get; } = new List<object>();
+
+        public static ServerCollection GetAllServers() => new ServerCollection(new[] { new Server(Environment.MachineName) });
+
+        public RepositoryRegistrationCollection GetRepositories() =>
+            new RepositoryRegistrationCollection(RepositoryStore.All.Select(r => new RepositoryRegistration(this, r.Name)));
+
+        public void Refresh() { }
+    }
+
+    public partial class ServerCollection : IEnumerable<Server>
+    {
+        readonly List<Server> servers;
+        internal ServerCollection(IEnumerable<Server> servers) { this.servers = servers.ToList(); }
+        public IEnumerator<Server> GetEnumerator() => servers.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class RepositoryRegistration
+    {
+        public RepositoryRegistration(string serverName, string repositoryName) : this(new Server(serverName), repositoryName) { }
+
+        public RepositoryRegistration(string serverName, string repositoryName, int port, int securePort)
+            : this(new Server(serverName, port, false), repositoryName)
+        {
+            Port = port;
+            SecurePort = securePort;
+        }
+
+        public RepositoryRegistration(Server server, string repositoryName)
+        {
+            this.server = server;
+            Name = repositoryName;
+            ServerName = server?.Name;
+        }
+
+        public RepositoryRegistration(Server server, object repositoryName) : this(server, Convert.ToString(repositoryName)) { }
+
+        readonly Server server;
+        public string Name { get; set; }
+        public string ServerName { get; set; }
+        public int Port { get; set; } = 80;
+        public int SecurePort { get; set; } = 443;
+        public bool UseTls { get; set; }
+        public Server GetServer() => server;
+
+        internal StoreRepository Store => RepositoryStore.Get(Name);
+
+        public override string ToString() => Name;
+    }
+
+    public partial class RepositoryRegistrationCollection : IEnumerable<RepositoryRegistration>
+    {
+        readonly List<RepositoryRegistration> items;
+        internal RepositoryRegistrationCollection(IEnumerable<RepositoryRegistration> items) { this.items = items.ToList(); }
+        public IEnumerator<RepositoryRegistration> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class Repository
+    {
+        readonly RepositoryRegistration registration;
+        public Repository(RepositoryRegistration registration) { this.registration = registration; }
+        public Repository(Session session) : this(session.Repository) { }
+        public object Uuid => registration.Store.Uuid;
+        public static IEnumerable<string> GetAllTimeZones(Session session) => TimeZoneInfo.GetSystemTimeZones().Select(z => z.Id).ToList();
+    }
+
+    /// <summary>A user's connection to one repository.</summary>
+    public partial class Session : ISession, IDisposable
+    {
+        public Session() { }
+
+        internal StoreRepository Store => Repository?.Store ?? throw new NoConnectionException();
+        internal StoreUser User { get; private set; }
+        SessionLocale locale = new SessionLocale();
+
+        public RepositoryRegistration Repository { get; set; }
+        public string ApplicationName { get; set; }
+        public bool AutoReconnect { get; set; }
+        public bool KeepAlive { get; set; }
+        public bool CanShareLicense { get; set; }
+        public bool IsReadOnly { get; set; }
+        public bool IsSecure { get; set; }
+        public Guid Guid { get; } = Guid.NewGuid();
+        public string HostName => Repository?.ServerName;
+        public bool IsAuthenticated => User != null;
+        public bool IsConnected => User != null;
+        public int ServerVersionNumber => 1040;
+        public int PasswordExpirationWarningDays { get; set; }
+        public bool PasswordHasExpired => false;
+        public string UserName => User?.Name;
+        public SecurityIdentifier UserIdentity => User == null ? null : new SecurityIdentifier(User.Sid);
+        public Privileges Privileges => User != null && User.IsAdmin ? Privileges.All : Privileges.None;
+        public FeatureRights FeatureRights => User == null ? FeatureRights.None : User.IsAdmin ? FeatureRights.All : FeatureRights.All & ~FeatureRights.MigrateVersion;
+        public AuditClasses SuccessAuditMask { get; set; } = (AuditClasses)(-1);
+        public AuditClasses FailureAuditMask { get; set; } = (AuditClasses)(-1);
+
+        internal void CheckConnected()
+        {
+            if (User == null) throw new NoConnectionException();
+        }
+
+        /// <summary>Logs in with the user name and password of one of the repository's users.</summary>
+        public void LogIn(string userName, string password, RepositoryRegistration registration)
+        {
+            var store = registration.Store;
+            StoreUser user;
+            lock (RepositoryStore.Sync) user = store.User(userName);
+            if (user == null || user.IsGroup || user.Password != password)
+                throw new AccessDeniedException("The user name or password is not valid.");
+            Repository = registration;
+            User = user;
+        }
+
+        /// <summary>Integrated (Windows) log-in: the stand-in knows no Windows accounts, so it refuses.</summary>
+        public void LogIn(RepositoryRegistration registration)
+        {
+            throw new AccessDeniedException("Windows authentication is not available.");
+        }
+
+        public object LogOut()
+        {
+            User = null;
+            return null;
+        }
+
+        public void Close() => LogOut();
+
+        public void Dispose() => LogOut();
+
+        public void Save() { }
+
+        public void ChangePassword(string oldPassword, string newPassword)
+        {
+            CheckConnected();
+            lock (RepositoryStore.Sync)
+            {
+                if (User.Password != oldPassword) throw new AccessDeniedException("The old password is not valid.");
+                User.Password = newPassword;
+            }
+        }
+
+        public SessionLocale GetSessionLocale() => locale;
+
+        public bool HasAllPrivileges(Privileges privileges) => (Privileges & privileges) == privileges;
+        public bool HasAnyPrivileges(Privileges privileges) => (Privileges & privileges) != 0;
+        public bool HasAllFeatureRights(FeatureRights rights) => (FeatureRights & rights) == rights;
+        public bool HasAnyFeatureRights(FeatureRights rights) => (FeatureRights & rights) != 0;
+
+        /// <summary>The groups the user belongs to, as security identifiers.</summary>
+        public IEnumerable<SecurityIdentifier> GetGroupIdentities()
+        {
+            CheckConnected();
+            lock (RepositoryStore.Sync)
+                return Store.Users.Where(g => g.IsGroup && g.Members.Contains(User.Name, StringComparer.OrdinalIgnoreCase)).Select(g => new SecurityIdentifier(g.Sid)).ToList();
+        }
+
+        /// <summary>The audit reasons of the repository, each with the event it is for.</summary>
+        public List<Tuple<int, Audit.AuditEventType>> GetAuditReasons()
+        {
+            CheckConnected();
+            lock (RepositoryStore.Sync)
+                return Store.AuditReasons.Select(r => Tuple.Create(r.Item1, Audit.AuditEventType.View)).ToList();
+        }
+
+        /// <summary>The rights the user holds on an entry: an administrator or the owner holds all, others all but security changes.</summary>
+        internal EntryRights RightsOn(StoreEntry e)
+        {
+            if (User == null) return EntryRights.None;
+            if (User.IsAdmin || string.Equals(e.Owner, User.Name, StringComparison.OrdinalIgnoreCase)) return EntryRights.All;
+            return EntryRights.All & ~(EntryRights.SetAccess | EntryRights.ChangeOwner | EntryRights.ManageAuditTrail);
+        }
+    }
+
+    /// <summary>Thrown when a call needs a logged-in session and there is none.</summary>
+    public partial class NoConnectionException : ObnevioRepositoryException
+    {
+        public NoConnectionException() : base(9002, "The session is not connected.") { }
+    }
+}

@@ -1,0 +1,1327 @@
+// Stands in for the plain types of the repository client library (Obnevio.RepositoryAccess) that the parts call:
+// info classes, option classes and enumerations, written from the members the callers use. A member whose
+// work the in-process repository does not do yet throws NotSupportedException.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Drawing;
+using System.IO;
+using System.Security.Principal;
+using System.Security.Cryptography.X509Certificates;
+using Obnevio.RepositoryAccess;
+using Obnevio.RepositoryAccess.Audit;
+using Obnevio.RepositoryAccess.Common;
+using Obnevio.RepositoryAccess.Spatial;
+using Obnevio.RepositoryAccess.Data;
+
+namespace Obnevio.RepositoryAccess
+{
+    public partial class Account
+    {
+        public static void Create(UserInfo repAccInfo, bool arg1, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static IEnumerable<object> EnumAll(Session session, object arg1, int arg2, int arg3, object none) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static AccountInfo GetInfo(string username, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static object GetInfo(SecurityIdentifier userIdentity, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static void Update(int id, UserInfo repAccInfo, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class AccountInfo
+    {
+        public object Id { get; set; }
+        public string Name { get; set; }
+        public bool ReadonlyAccess { get; set; }
+        public TrusteeType TrusteeType { get; set; }
+        public TrusteeInfo GetTrusteeInfo() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class AccountNameCache
+    {
+        public static string Lookup(object ownerSid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class AccountReference
+    {
+        public AccountReference(SecurityIdentifier sid, Session session) { }
+        public AccountReference(object sid, Session session) { }
+        public string AccountName { get; set; }
+        public bool IsUser { get; set; }
+        public TrusteeType TrusteeType { get; set; }
+        public object ToSecurityIdentifier() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class Annotation
+    {
+        public static IEnumerable<AnnotationReason> GetAnnotationReasons(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static object GetInfo(int m_docid, long m_pageId, int m_annotid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static object GetInfo(int m_docid, int m_pageNum, int m_annotid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class AnnotationReason
+    {
+        public int Id { get; set; }
+        public string Text { get; set; }
+    }
+
+    public enum AnnotationType
+    {
+        Highlight, Redaction, StickyNote, Underline,
+    }
+
+    public partial class AssignedTag
+    {
+        public bool IsSecure { get; set; }
+        public int TagId { get; set; }
+        public string TagName { get; set; }
+    }
+
+    public partial class AttachmentAnnotation
+    {
+        public string FileName { get; set; }
+        public string MimeType { get; set; }
+        public ObnevioReadStream GetAttachmentReader() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    [Flags]
+    public enum AuditClasses
+    {
+        None = 0,
+        AE_DELETEENTRY = 1 << 0,
+        AE_DELETEPAGES = 1 << 1,
+        Export = 1 << 2,
+        ExportDocument = 1 << 3,
+        ExportOrPrintEvent = 1 << 4,
+        View = 1 << 5,
+        ViewAuditReason = 1 << 6,
+    }
+
+    public partial class AuditEvent
+    {
+        public AuditEvent(AuditEventType exportDocument, Session lfsession) { }
+        public int AuditReasonId { get; set; }
+        public string Comment { get; set; }
+        public int EntryId { get; set; }
+        public string Format { get; set; }
+        public PageRange PageRange { get; set; }
+        public void ReportAuditEvent() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void ReportAuditEvent(DocumentInfo docInfo) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class AuditReason
+    {
+        public AuditReason(int item1, Session session) { }
+        public int Id { get; set; }
+        public string ReasonText { get; set; }
+        public void Refresh() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Refresh(bool isSynchronous) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class AuditReasonReader : IDisposable, IEnumerable<IAuditReason>
+    {
+        IEnumerator<IAuditReason> IEnumerable<IAuditReason>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        public void Dispose() { }
+    }
+
+    public partial class Auditing
+    {
+        public static AuditReasonReader GetAuditReasons(string userName, AuditEventType view, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum AuthorizationRuleType
+    {
+        Allow,
+    }
+
+    public partial class BadFieldValue
+    {
+
+    }
+
+    public partial class BasicFieldDefinition
+    {
+        public BasicFieldDefinition(FieldInfo fieldInfo) { }
+    }
+
+    public partial class BitmapAnnotation
+    {
+        public byte[] ImageData { get; set; }
+    }
+
+    public partial class BlockAnnotationInfo
+    {
+        public bool hasTextPos { get; set; }
+        public int textEndPos { get; set; }
+        public int textStartPos { get; set; }
+    }
+
+    public partial class CertificateInfo
+    {
+        public DateTime Expiry { get; set; }
+        public string Issuer { get; set; }
+        public int KeySize { get; set; }
+        public string ProtocolName { get; set; }
+        public string Subject { get; set; }
+        public string Thumbprint { get; set; }
+    }
+
+    public partial class CheckInOptions
+    {
+        public static object CheckInProceed { get; set; }
+        public static object KeepCheckedOut { get; set; }
+        public static object None { get; set; }
+    }
+
+    public partial class ClassificationLevel
+    {
+        public static ClassificationLevelInfoReader Enum(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class ClassificationLevelInfo
+    {
+        public int LevelNumber { get; set; }
+        public string Name { get; set; }
+    }
+
+    public partial class ClassificationLevelInfoReader : IDisposable, IEnumerable<ClassificationLevelInfo>
+    {
+        IEnumerator<ClassificationLevelInfo> IEnumerable<ClassificationLevelInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        public void Dispose() { }
+    }
+
+    public partial class ColumnSpecifier
+    {
+
+    }
+
+    public partial class ContextHit
+    {
+        public object AnnotationId { get; set; }
+        public object Context { get; set; }
+        public int EdocHitCount { get; set; }
+        public object Highlight1Length { get; set; }
+        public object Highlight1Offset { get; set; }
+        public object Highlight2Length { get; set; }
+        public object Highlight2Offset { get; set; }
+        public object HitType { get; set; }
+        public object PageNumber { get; set; }
+        public object PageOffset { get; set; }
+    }
+
+    public partial class ContextHitListing
+    {
+        public int ContextHitCount { get; set; }
+        public int RowCount { get; set; }
+        public void ClearCache() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Dispose() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public ContextHit GetContextHit(int i) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void GetContextHits(int startRow, int pageSize) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class DateTimeUtil
+    {
+        public static string GetShortDateLongTimeString(DateTime issuedOn, SessionLocale sessionLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static object GetShortDateTimeString(DateTime now, SessionLocale sessionLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static string GetShortDateTimeString(DateTime now, ISessionLocale arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static string GetShortDurationString(TimeSpan average) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public static partial class Document
+    {
+
+    }
+
+    public partial class DocumentDifferenceReport
+    {
+        public bool AlternateEdocsChanged { get; set; }
+        public int AnnotationAddedCount { get; set; }
+        public int AnnotationChangedCount { get; set; }
+        public int AnnotationDeletedCount { get; set; }
+        public bool EdocChanged { get; set; }
+        public int FieldAddedCount { get; set; }
+        public int FieldChangedCount { get; set; }
+        public int FieldDeletedCount { get; set; }
+        public int ImagePageChangedCount { get; set; }
+        public int PagesAdded { get; set; }
+        public int PagesDeleted { get; set; }
+        public bool TemplateChanged { get; set; }
+        public int TextPageChangedCount { get; set; }
+    }
+
+    public partial class DocumentInfo
+    {
+        public byte[] GetManifest() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public byte[] GetManifest(List<DocumentSignatureInfo> otherSignatures) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public byte[] GetManifest(DocumentSignatureInfoCollection selectedSignatures) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public DocumentSignatureInfoCollection GetSignatures() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public TagWatermarkCollection GetTagWatermarks() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public VersionGroup TryGetVersionGroup() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class DocumentSignature
+    {
+        public static byte[] GetManifest(int entryId, List<DocumentSignatureInfo> coSignatures, Session lfsession) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static byte[] GetManifest(string id, object arg1, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static byte[] GetManifest(int entryId, int currentVersion, List<DocumentSignatureInfo> coSignatures, Session lfsession) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class DocumentSignatureInfo
+    {
+        public DocumentSignatureInfo(string id, Session lfsession) { }
+        public DocumentSignatureInfo(string id, int version, Session lfsession) { }
+        public X509Certificate2 Certificate { get; set; }
+        public string Comments { get; set; }
+        public int EntryId { get; set; }
+        public int Id { get; set; }
+        public byte[] Image { get; set; }
+        public string ImageMimeType { get; set; }
+        public string Method { get; set; }
+        public Session Session { get; set; }
+        public string SigningCertificateThumbprint { get; set; }
+        public IEnumerable<DocumentSignatureInfo> TargetSignatures { get; set; }
+        public DateTime Timestamp { get; set; }
+        public byte[] Value { get; set; }
+        public int Version { get; set; }
+        public void Delete(bool arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public DocumentSignatureInfoCollection GetCounterSignatures() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public VerificationStatus Verify(SignatureVerificationOptions opts) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class DocumentSignatureInfoCollection : IEnumerable<DocumentSignatureInfo>
+    {
+        public int Count { get; set; }
+        public DocumentSignatureInfo this[int i] => throw new NotSupportedException("The repository stand-in does not do this.");
+        public void Add(DocumentSignatureInfo curSignature) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        IEnumerator<DocumentSignatureInfo> IEnumerable<DocumentSignatureInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+    }
+
+    public partial class DocumentVersion
+    {
+        public byte[] GetManifest() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public byte[] GetManifest(List<DocumentSignatureInfo> otherSignatures) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public IEnumerable<DocumentSignatureInfo> GetSignatures() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public static partial class Entry
+    {
+
+    }
+
+    public partial class EntryFilterData
+    {
+        public string EntryFullPath { get; set; }
+        public string EntryTemplateName { get; set; }
+        public string Extension { get; set; }
+        public string Mimetype { get; set; }
+        public int PageCount { get; set; }
+    }
+
+    public partial class EntryGeography
+    {
+
+    }
+
+    public partial class EntryInfo
+    {
+
+    }
+
+    public partial class EntryLink
+    {
+        public static EntryLinkInfo Create(EntryInfo arg0, EntryInfo arg1, int linkId, string empty, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static object GetProperties(int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static void SetProperties(int id,  Dictionary<string, string> toSet, List<string> toRemove, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class EntryLinkCollection
+    {
+
+    }
+
+    public partial class EntryLinkInfo
+    {
+
+    }
+
+    public partial class EntryLinkType
+    {
+        public static IEnumerable<IEntryLinkTypeInfo> EnumAll(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class EntryLinkTypeInfo
+    {
+        public string Description { get; set; }
+        public int Id { get; set; }
+        public string SourceLabel { get; set; }
+        public string TargetLabel { get; set; }
+    }
+
+    public partial class EntryListingBaseSettings
+    {
+
+    }
+
+    public partial class EntryListingSettings
+    {
+
+    }
+
+    public partial class EntryLockListing
+    {
+        public int RowCount { get; set; }
+        public static EntryLockListing GetListing(int arg0, EntryLockListingSettings settings, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public EntryLockListingRow GetRow(int i) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class EntryLockListingRow
+    {
+        public string EntryId { get; set; }
+        public object LockToken { get; set; }
+    }
+
+    public partial class EntryLockListingSettings
+    {
+        public object IdentityReference { get; set; }
+        public bool PersistentLocksOnly { get; set; }
+        public object SortColumn { get; set; }
+        public object SortDirection { get; set; }
+    }
+
+    public enum EntryNameOption
+    {
+        AllowAutoRenameForMSWord, AutoRename, CreateUniqueName, Default, Documents, EmailMessage, FailIfExists, Folders, Force, None, Picture, Rename,
+    }
+
+    public static partial class EntryPath
+    {
+
+    }
+
+    public partial class EntryTag
+    {
+
+    }
+
+    public partial class EntryTagCollection
+    {
+        public IEnumerable<object> Where( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public static partial class Field
+    {
+        public static IEnumerable<PropResponse> GetExtendedProperties(List<PropValue> requested, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class FieldFormat
+    {
+
+    }
+
+    public partial class FieldInfo
+    {
+        public object Format { get; set; }
+    }
+
+    public partial class FieldInfoReader
+    {
+
+    }
+
+    public partial class FieldItemList : List<string>
+    {
+        public int Count { get; set; }
+        public object Select( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    [Flags]
+    public enum FieldRights
+    {
+        None = 0,
+        EditInEntry = 1 << 0,
+        FillIn = 1 << 1,
+        InsertInEntry = 1 << 2,
+        Modify = 1 << 3,
+        ModifyValue = 1 << 4,
+        Read = 1 << 5,
+        ReadReal = 1 << 6,
+        SeeName = 1 << 7,
+        SeeValue = 1 << 8,
+        SetNewValueOnly = 1 << 9,
+        UseInSearches = 1 << 10,
+        ViewFormula = 1 << 11,
+    }
+
+    public enum FieldType
+    {
+        Blob, Date, DateTime, Datetime, Double, Integer, List, Long, LongInteger, Number, Short, String, Time, TimeOnly,
+    }
+
+    public partial class FieldValueCollection
+    {
+
+    }
+
+    public static partial class Folder
+    {
+
+    }
+
+    public enum FolderConflictStrategy
+    {
+        CreateNew, Merge,
+    }
+
+    public partial class FolderInfo
+    {
+
+    }
+
+    public partial class FormLogicRuleInfo
+    {
+        public int FieldId { get; set; }
+        public bool IsValueRequired { get; set; }
+        public string ParentFields { get; set; }
+        public LfDataReader GetDataReader(FieldValueCollection fieldData) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public IEnumerable<object> GetRelatedFields(object sameLevel) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum FormLogicRuleRelationship
+    {
+        SameLevel,
+    }
+
+    public enum FuzzyType
+    {
+        ByLetterNum, ByPercentage, None, NoneFuzzy, NumberOfLetters, Percentage,
+    }
+
+    public partial class GeoPoint
+    {
+
+    }
+
+    public enum HitType
+    {
+        Annotation, Callout, CalloutHit, EDocument, Field, FieldHit, FieldValueHit, NameHit, NoteHit, StickyNote, Text, TextBox, Textbox, TextboxHit,
+    }
+
+    public interface IAuditReason
+    {
+        int Id { get; set; }
+        string ReasonText { get; set; }
+    }
+
+    public interface IEntryLinkTypeInfo
+    {
+
+    }
+
+    public interface IFormLogicRuleInfo
+    {
+        int FieldId { get; set; }
+        bool IsSimple { get; set; }
+        Array ParentFields { get; set; }
+        ILfDataReader GetDataReader(FieldValueCollection m_fieldData);
+        ILfDataReader GetDataReader(FieldValueCollection m_fieldData, ref int numParamsRequired);
+    }
+
+    public interface ISession
+    {
+
+    }
+
+    public interface ISessionLocale
+    {
+        string CalendarType { get; set; }
+        string LocaleName { get; set; }
+        string TimeZoneId { get; set; }
+        DateTime ToLocalTime(DateTime now);
+    }
+
+    public interface ITokenSubstitutionContext
+    {
+
+    }
+
+    public enum LabelConflictStrategy
+    {
+        FailOnSessionConflict, KeepNew,
+    }
+
+    public partial class LfCertificateStore
+    {
+        public LfCertificateStore(Session lfsession) { }
+        public void AddCertificate(X509Certificate2 cert, SecurityIdentifier userIdentity, bool arg2) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public IEnumerable<LfX509Certificate> GetAllCertificates() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public object GetCertificate(string signingCertificateThumbprint) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class LfColor
+    {
+        public int B { get; set; }
+        public int G { get; set; }
+        public int R { get; set; }
+        public static LfColor FromRgb(int r, int g, int b) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public int ToBgr() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class LfCommand : IDisposable
+    {
+        public LfCommand(string arg0, LfConnection conn) { }
+        public LfDataReader ExecuteReader() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Dispose() { }
+    }
+
+    public partial class LfConnection : IDisposable
+    {
+        public LfConnection(Session session) { }
+        public void Open() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Dispose() { }
+    }
+
+    public partial class LfConnectionInfo
+    {
+        public string appname { get; set; }
+        public string database { get; set; }
+        public string domain { get; set; }
+        public string password { get; set; }
+        public bool secure { get; set; }
+        public string server { get; set; }
+        public bool shared { get; set; }
+        public string username { get; set; }
+        public bool winauth { get; set; }
+    }
+
+    public partial class LfConnectionSerializer
+    {
+        public Session GetLFSessionFromSerializedConnection(byte[] serialized) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public byte[] SerializeConnection(LfConnectionInfo serialConnInfo) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class LfDataReader : IDisposable
+    {
+        public long FieldCount { get; set; }
+        public bool HasRows { get; set; }
+        public string this[int arg0] => throw new NotSupportedException("The repository stand-in does not do this.");
+        public int GetInt32(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public string GetString(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public bool IsDBNull(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public bool Read() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Dispose() { }
+    }
+
+    public enum LfError
+    {
+        Userdb_InvalidPassword,
+    }
+
+    public enum LfErrorEnum
+    {
+        ENTRYID_NOT_FOUND, ENTRYNAME_ALREADY_EXISTS, ENTRY_ACCESS_DENIED, FAILED_ADD_DOCUMENT_TO_FLDR, NAME_TOO_LONG, VOLUME_LOCKED,
+    }
+
+    public partial class LfX509Certificate
+    {
+        public object Certificate { get; set; }
+    }
+
+    public partial class LfdsConnectionManager
+    {
+        public static LfdsConnectionManager Instance { get; set; }
+        public bool IsConnected { get; set; }
+        public void Disconnect() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public bool TryConnect(string url, bool useSsl) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum ListFilterType
+    {
+        Both,
+    }
+
+    public enum LocationDataFormat
+    {
+        Obnevio, tdLongs,
+    }
+
+    [Flags]
+    public enum LockExtent
+    {
+        None = 0,
+        All = 1 << 0,
+        Annotation = 1 << 1,
+        CheckOut = 1 << 2,
+        Document = 1 << 3,
+        ENTIRE = 1 << 4,
+        ElectronicFile = 1 << 5,
+        ExcludeSelf = 1 << 6,
+        FOLDER = 1 << 7,
+        IncludeLink = 1 << 8,
+        MetaData = 1 << 9,
+        Refresh = 1 << 10,
+        Text = 1 << 11,
+        UploadEntry = 1 << 12,
+    }
+
+    public enum LockType
+    {
+        COEDIT, Check, Exclusive, PersistentLock, Pessimistic, PessimisticOnline, Read, Shared, Temporary, Write,
+    }
+
+    public enum LogOptions
+    {
+        DEFAULT_LEVEL,
+    }
+
+    public partial class LongOperation
+    {
+
+    }
+
+    public partial class LongOperationError
+    {
+        public string Message { get; set; }
+    }
+
+    public partial class MethodNotFoundException : Exception
+    {
+
+    }
+
+    public partial class MethodTracer
+    {
+        public static void InitializeMethodTracer(string arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static void ShutdownMethodTracer() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class NoConnectionException
+    {
+
+    }
+
+    public partial class NoteAnnotation
+    {
+        public IList<NoteHistoryRecord> GetHistory() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class NoteHistoryRecord
+    {
+        public DateTime ModificationDate { get; set; }
+        public string Text { get; set; }
+        public object User { get; set; }
+    }
+
+    public partial class ObnevioObject
+    {
+
+    }
+
+    public partial class ObnevioObjectReader<T>
+    {
+
+    }
+
+    public partial class ObnevioReadStream
+    {
+        public void Close() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void CopyTo(FileStream fstream) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void CopyTo(MemoryStream memoryStream) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public int Read(byte[] buffer, int arg1, int length) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Dispose() { }
+    }
+
+    public partial class PageInfo
+    {
+        public object GetAnnotation(int _annid) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public List<object> GetAnnotations() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum PagePart
+    {
+        Image, ImageData, Location, tdThisPart,
+    }
+
+    public partial class PageRange
+    {
+
+    }
+
+    public enum PageRestoreOption
+    {
+        All,
+    }
+
+    public enum PageRotation
+    {
+        tdRotation0,
+    }
+
+    public partial class PageSet
+    {
+
+    }
+
+    public partial class PageTextWord
+    {
+
+    }
+
+    public partial class PersistentBase
+    {
+        public static byte[] Serialize(List<ISession> serializableSessions) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class PersistentLock
+    {
+
+    }
+
+    public enum PersistentLockColumn
+    {
+        LockId,
+    }
+
+    public partial class PointM : Geometry
+    {
+        public PointM(GeoPoint geoPoint) { }
+    }
+
+    public partial class PointZ : Geometry
+    {
+        public PointZ(GeoPoint geoPoint) { }
+    }
+
+    public partial class PointZM : Geometry
+    {
+        public PointZM(GeoPoint geoPoint) { }
+    }
+
+    public partial class PropResponse
+    {
+        public string Href { get; set; }
+        public IList<object> PropStat { get; set; }
+    }
+
+    public partial class PropValue
+    {
+        public string Name { get; set; }
+        public string Namespace { get; set; }
+        public string Value { get; set; }
+    }
+
+    public partial class RAHelper
+    {
+        public static Version GetVersion(Server server) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class RankedSearchHit
+    {
+        public object ContextHitCount { get; set; }
+        public int EntryId { get; set; }
+        public EntryType EntryType { get; set; }
+        public object Extension { get; set; }
+        public object HasText { get; set; }
+        public object LastModifiedTimeUtc { get; set; }
+        public object Name { get; set; }
+        public int PageCount { get; set; }
+        public object TemplateColor { get; set; }
+        public object TemplateId { get; set; }
+    }
+
+    public partial class RecycleBin
+    {
+        public static RecycleBinListing GetListing(RecycleBinColumn deletedTime, object descending, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static bool PurgeEntry(int entryId, Session sess) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static void RestoreEntry(int entryId, string target_path, Session sess) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class RecycleBinListing : IEnumerable<RecycleBinListingRow>
+    {
+        public int RowCount { get; set; }
+        public RecycleBinListingRow[] GetRowsData(int start, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        IEnumerator<RecycleBinListingRow> IEnumerable<RecycleBinListingRow>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+    }
+
+    public partial class RecycleBinListingRow
+    {
+        public DateTime CreatedTime { get; set; }
+        public DateTime DeletedTime { get; set; }
+        public DateTime DeletedTimeUtc { get; set; }
+        public int EntryId { get; set; }
+        public EntryType EntryType { get; set; }
+        public Guid EntryUuid { get; set; }
+        public string Extension { get; set; }
+        public long FileId { get; set; }
+        public string Name { get; set; }
+        public RecycleBinObjectType ObjectType { get; set; }
+        public int PageCount { get; set; }
+        public string ParentPath { get; set; }
+        public static RecycleBinListingRow ConstructRow(int entryId, long fileId, RecycleBinObjectType objectType, Session sess) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public bool Purge() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void RestorePage(string target_path, object all) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum RecycleBinObjectType
+    {
+        Page,
+    }
+
+    public partial class Repository
+    {
+        public static object GetIndexConfiguration(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static object GetOptions(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class RepositoryOptions
+    {
+        public RepositoryOptions(Session session) { }
+        public object SaveStickyNoteHistory { get; set; }
+        public object WatermarkFooter { get; set; }
+        public int WatermarkFooterPointSize { get; set; }
+        public object WatermarkHeader { get; set; }
+        public int WatermarkHeaderPointSize { get; set; }
+        public int WatermarkPointSize { get; set; }
+        public WatermarkPosition WatermarkPosition { get; set; }
+        public object WatermarkRotationAngle { get; set; }
+        public string GetOption(string arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class RepositoryRegistration
+    {
+
+    }
+
+    public partial class RepositoryRegistrationCollection
+    {
+
+    }
+
+    public partial class Search
+    {
+        public Search(Session session) { }
+        public string Command { get; set; }
+        public object ExecutionMode { get; set; }
+        public int FuzzyFactor { get; set; }
+        public FuzzyType FuzzyType { get; set; }
+        public bool IsSearchInRecycleBin { get; set; }
+        public Session Session { get; set; }
+        public bool WillIncludeShortcuts { get; set; }
+        public void BeginRun(bool arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public IList<object> GetAllFieldHits(int id) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public IEnumerable<object> GetContextHitListing(int entryId) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public ContextHitListing GetContextHitListing(string id, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public object GetHitHighlights(int docID, int pageNumber) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public int GetRankedSearchHits(List<RankedSearchHit> searchHits, int arg1, int arg2, int requestCount, object includeContextHits) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public IDisposable GetResultListing(SearchListingSettings listSettings) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public SearchResultListing GetResultListing(SearchListingSettings els, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum SearchExecutionMode
+    {
+        Conventional, Stream,
+    }
+
+    public partial class SearchListingSettings
+    {
+        public ColumnSpecifier SortColumn { get; set; }
+        public void AddColumn(SystemColumn arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class SearchResultListing
+    {
+        public int RowCount { get; set; }
+        public Session Session { get; set; }
+        public ContextHitListing GetContextHitListing(int i) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public object GetDatum(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public string GetDatumAsString(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum SearchStatus
+    {
+        Finished,
+    }
+
+    public partial class Server
+    {
+
+    }
+
+    public partial class ServerCollection
+    {
+
+    }
+
+    public partial class Session
+    {
+        public static object CreateFromSerializedLFConnection(object arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public object GetSerializedConnection(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public WatermarkCollection GetWatermarks() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class ShortcutInfo
+    {
+
+    }
+
+    public partial class SignatureTargetCacheObj
+    {
+        public IEnumerable<KeyValuePair<int, List<int>>> countersigned_Table { get; set; }
+        public IEnumerable<KeyValuePair<int, string>> idSubject_Table { get; set; }
+        public IEnumerable<KeyValuePair<int, List<int>>> whosigned_Table { get; set; }
+    }
+
+    public enum SignatureVerificationFlags
+    {
+        BasicVerification, CompareToLatestVersion, IgnoreCertificateValidation, IgnoreChainVerify, IgnoreValidity, LatestVersion, None, VerifyAsCaptured, VerifyAsSigned, VerifyCounterSignatures, VerifyDocumentState, VerifyManifest, VersionBinding,
+    }
+
+    public partial class SignatureVerificationOptions
+    {
+        public List<object> ExtraStore { get; set; }
+        public SignatureVerificationFlags VerificationFlags { get; set; }
+        public DateTime VerificationTime { get; set; }
+    }
+
+    public partial class SingleEntryListing : IDisposable
+    {
+        public SingleEntryListing(int iD, EntryListingSettings elparams, ISession session) { }
+        public SingleEntryListing(int docId, EntryListingSettings bSettings, Session session) { }
+        public object GetDatum(int arg0, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public object GetDatum(int arg0, string fieldName) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public string GetDatumAsString(int arg0, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public string GetDatumAsString(int arg0, string fieldName) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public bool IsColumnPresent(object columnType) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Dispose() { }
+    }
+
+    public partial class Stamp
+    {
+        public static IEnumerable<StampInfo> EnumPersonalStamps(ISession session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static IEnumerable<StampInfo> EnumPublicStamps(ISession session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static StampInfo GetInfo(int arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class StampAnnotation
+    {
+        public byte[] Bitmap { get; set; }
+    }
+
+    public partial class StampInfo
+    {
+        public string CustomData { get; set; }
+        public int Id { get; set; }
+        public byte[] ImageData { get; set; }
+        public bool IsPublic { get; set; }
+        public string Name { get; set; }
+    }
+
+    public partial class StickyNoteAnnotationInfo
+    {
+
+    }
+
+    public partial class SystemTokenReplacer
+    {
+        public static string ReplaceTokensInGroupWatermark(Session session, object watermarkFooter) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public static partial class Tag
+    {
+        public static IEnumerable<PropResponse> GetExtendedProperties(List<PropValue> requested, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class TagEntryAccessRule
+    {
+        public object AccessControlType { get; set; }
+        public object FeatureRights { get; set; }
+        public object IdentityReference { get; set; }
+    }
+
+    public partial class TagEntrySecurity
+    {
+        public void AddAccessRule(TagEntryAccessRule tagEntry) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public IEnumerable<TagEntryAccessRule> GetAccessRules() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class TagInfo
+    {
+        public TagEntrySecurity GetAccessControl() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void SetAccessControl(TagEntrySecurity security) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class TagInfoReader
+    {
+
+    }
+
+    public partial class TagWatermarkCollection
+    {
+        public int Count { get; set; }
+        public IEnumerable<int> Select( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public static partial class Template
+    {
+        public static IEnumerable<PropResponse> GetExtendedProperties(List<PropValue> requested, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class TemplateInfo
+    {
+
+    }
+
+    [Flags]
+    public enum TemplateRights
+    {
+        None = 0,
+        SeeName = 1 << 0,
+        SeeTemplateDefinition = 1 << 1,
+    }
+
+    public partial class TokenDefinition
+    {
+        public object Format { get; set; }
+        public object SourceLocation { get; set; }
+        public string SourceValue { get; set; }
+        public void AddName(string count_token) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public enum TokenFormat
+    {
+        EscapedForHtml, Raw,
+    }
+
+    public enum TokenSource
+    {
+        Dynamic,
+    }
+
+    public partial class TokenSubstituter
+    {
+        public TokenSubstituter(Session session) { }
+        public static ITokenSubstitutionContext GetDefaultContext(FolderInfo rootFolder) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static ITokenSubstitutionContext GetDefaultContext(EntryInfo entry) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static ITokenSubstitutionContext GetDefaultContext(DocumentInfo docInfo) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void RegisterSystemTokens() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void RegisterToken(TokenDefinition token) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public string SubstituteTokens(string tokenEN, ITokenSubstitutionContext tokenSubContext, SessionLocale sessLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public string SubstituteTokens(string tokenEN, ITokenSubstitutionContext stampTokenSubstitutionContext, ISessionLocale localSessionLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class Trustee
+    {
+        public static IEnumerable<KeyValuePair<string, string>> GetAttributes(SecurityIdentifier arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static IEnumerable<KeyValuePair<string, string>> GetAttributes(SecurityIdentifier userIdentity, string arg1, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static TrusteeInfo GetInfo(SecurityIdentifier arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static TrusteeInfo GetInfo(string username, Session db) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class TrusteeAttributeCollection : IEnumerable<object>
+    {
+        public bool IsModified { get; set; }
+        public string this[string name] => throw new NotSupportedException("The repository stand-in does not do this.");
+        public void Remove(string name) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        IEnumerator<object> IEnumerable<object>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+    }
+
+    public partial class TrusteeInfo
+    {
+        public bool IsConnected { get; set; }
+        public string LdapFriendlyName { get; set; }
+        public string LfdsName { get; set; }
+        public Privileges Privileges { get; set; }
+        public bool ReadOnlyAccess { get; set; }
+        public object Sid { get; set; }
+        public IEnumerable<object> Tags { get; set; }
+        public TrusteeType TrusteeType { get; set; }
+    }
+
+    public enum TrusteeType
+    {
+        Group, Ldap, Lfds, User, Windows, WindowsGroup, WindowsUser,
+    }
+
+    public partial class UploadProgressStage
+    {
+        public static int PreparingDocuments { get; set; }
+    }
+
+    public partial class UserArea
+    {
+        public static UserAreaInfo Create(UserAreaInfo arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static UserAreaEntryInfo CreateUserAreaEntryInfo(UserAreaInfo recentFoldersArea, int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static void Delete(int libraryID, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static UserAreaInfoReader EnumAll(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static UserAreaInfo GetInfo(string userAreaName, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static UserAreaInfo GetInfo(int libraryID, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static UserAreaEntryInfo GetUserAreaEntryInfo(UserAreaInfo recentFoldersArea, int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void RemoveEntry(int entryID) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class UserAreaEntryInfo
+    {
+        public void MoveToBottom() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class UserAreaEntryListing : EntryListingBase, IDisposable
+    {
+        public int RowCount { get; set; }
+        public UserArea UserArea { get; set; }
+        public object GetDatum(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public string GetDatumAsString(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Dispose() { }
+    }
+
+    public partial class UserAreaInfo
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public Session Session { get; set; }
+        public void AddEntry(EntryInfo entry) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public EntryListingBase GetEntryListing(EntryListingSettings settings) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public UserAreaEntryListing GetEntryListing(EntryListingSettings els, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void RemoveEntry(EntryInfo entry) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class UserAreaInfoReader : IEnumerable<UserAreaInfo>
+    {
+        IEnumerator<UserAreaInfo> IEnumerable<UserAreaInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+    }
+
+    public partial class UserInfo : AccountInfo
+    {
+        public string Description { get; set; }
+        public int Id { get; set; }
+        public bool IsDisabled { get; set; }
+        public string Name { get; set; }
+        public string Password { get; set; }
+        public Privileges Privileges { get; set; }
+    }
+
+    public enum VerificationStatus
+    {
+        CannotTrust, Invalid, SignatureModified, Success, Unknown, UntrustedCertificate, Valid, ValidAndTrusted, ValidButSelfSigned,
+    }
+
+    public partial class VersionGroup
+    {
+        public VersionGroup(Session session) { }
+        public VersionGroup(int linkGroupId, Session session) { }
+        public int Id { get; set; }
+        public int MaxVersion { get; set; }
+        public IEnumerable<VersionGroupEntry> Versions { get; set; }
+        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void SetDocumentVersion(int entryId, int arg1, string comment) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public void SetDocumentVersion(string id, int arg1, string linkComment) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class VersionGroupEntry
+    {
+        public int EntryId { get; set; }
+        public string Note { get; set; }
+        public int Version { get; set; }
+    }
+
+    public partial class VersionHistory
+    {
+        public IEnumerable<object> Where( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class Volume
+    {
+        public static ObnevioObjectReader<VolumeInfo> EnumAll(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static ObnevioObjectReader<VolumeInfo> EnumAll(object activeOnly, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static ObnevioObjectReader<VolumeInfo> EnumAll(bool isMounted, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static VolumeSecurity GetAccessControl(int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static VolumeInfo GetInfo(int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static VolumeInfo GetInfo(string name, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class VolumeInfo
+    {
+        public int Id { get; set; }
+        public bool IsLocked { get; set; }
+        public bool IsReadOnly { get; set; }
+        public string Name { get; set; }
+        public int SourceVolumeId { get; set; }
+        public VolumeType VolumeType { get; set; }
+        public VolumeRights GetEffectiveRights() { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class VolumeInfoReader : IDisposable, IEnumerable<VolumeInfo>
+    {
+        IEnumerator<VolumeInfo> IEnumerable<VolumeInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        public void Dispose() { }
+    }
+
+    public enum VolumeReaderOptions
+    {
+        ActiveOnly, IsMounted, WithoutSourceVolume,
+    }
+
+    public enum VolumeRights
+    {
+        Create, CreateEntry, CreateFolder, ENTRY_ACCESS_RIGHTS_ADD_OR_UPDATE_METADATA, ENTRY_ACCESS_RIGHTS_CREATE, None, ProcessCommand, Read, ReadAnnotations, Restore, WorkflowEdit, Write, WriteDocument,
+    }
+
+    public partial class VolumeSecurity
+    {
+        public VolumeRights EffectiveRights { get; set; }
+    }
+
+    [Flags]
+    public enum VolumeType
+    {
+        None = 0,
+        Logical = 1 << 0,
+    }
+
+    public partial class WatermarkCollection : IEnumerable<string>
+    {
+        public int Count { get; set; }
+        IEnumerator<string> IEnumerable<string>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+    }
+
+    public enum WatermarkPosition
+    {
+        Bottom, BottomLeft, BottomRight, Center, CenterLeft, CenterRight, Top, UpperLeft, UpperRight,
+    }
+
+    public partial class WatermarkSpecification
+    {
+        public object Angle { get; set; }
+        public object FooterScale { get; set; }
+        public string FooterText { get; set; }
+        public object HeaderScale { get; set; }
+        public string HeaderText { get; set; }
+        public object Position { get; set; }
+        public object Span { get; set; }
+        public string Text { get; set; }
+    }
+
+    public enum WkbGeoType
+    {
+        Point2d, PointM, PointZ, PointZm,
+    }
+
+    public partial class WordLocationsWriter
+    {
+
+    }
+
+    public partial class WordsReader
+    {
+
+    }
+}
