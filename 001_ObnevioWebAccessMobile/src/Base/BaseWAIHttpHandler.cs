@@ -643,7 +643,7 @@ namespace Obnevio.WebAccessMobile.Base
                 }
 
                 // Any LFMobile agent that is not iOS (CFNetwork) is counted as Android.
-                context.Items[kClientOSTypeKey] = userAgentHeader.Contains("CFNetwork") ? ClientOSType.iOS : ClientOSType.Android;
+                context.Items[kClientOSTypeKey] = userAgentHeader.Contains("CFNetwork") ? ClientOSType.iPhone : ClientOSType.Android;
             }
             else
             {

@@ -9,6 +9,7 @@ namespace Obnevio.WebAccessMobile.Base
         /// Default for clients that are not recognised.
         /// </summary>
         Unknown,
-        iPhone
+        iPhone,
+        Android
     }
 }

@@ -177,7 +177,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             get
             {
-                return WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) == MobileUtil.DeviceType.IPAD;
+                return WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) == (int)Obnevio.WebAccessMobile.Model.DeviceType.Pad;
             }
         }
 

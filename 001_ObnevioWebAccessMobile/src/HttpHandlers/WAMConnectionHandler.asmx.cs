@@ -410,7 +410,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
                 if (identity.IsAnonymous)
                 {
-                    throw new MobileException(ErrorSource.AddOn, ErrorCode.NoLoginToken);
+                    throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.IsAnonymous);
                 }
             }
 
@@ -482,7 +482,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             loadedConfig = Configuration.Instance.GetConfiguration();
             if (loadedConfig.IsBlocked(deviceID))
             {
-                throw new MobileException(ErrorSource.AddOn, ErrorCode.DeviceIsBlocked);
+                throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.DeviceBlocked);
             }
             return false;
         }
@@ -501,7 +501,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
                 if (identity.IsAnonymous)
                 {
-                    throw new MobileException(ErrorSource.AddOn, ErrorCode.NoLoginToken);
+                    throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.IsAnonymous);
                 }
             }
 
@@ -969,7 +969,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
                 if (identity.IsAnonymous)
                 {
-                    throw new MobileException(ErrorSource.AddOn, ErrorCode.NoLoginToken);
+                    throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.IsAnonymous);
                 }
             }
 
@@ -1090,7 +1090,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             {
                 if (ex.Data.Contains("Code") && ex.Data["Code"].ToString() == "USERNAME_PASSWORD_INCORRECT")
                 {
-                    throw new MobileException(ErrorSource.AddOn, Obnevio.WebAccessMobile.Exceptions.ErrorCode.IncorrectUserNameOrPassword, ex);
+                    throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.UsernamePasswordError, ex);
                 }
                 throw;
             }
@@ -1531,7 +1531,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 FormConfigurationMobile server = Configuration.Instance.GetConfiguration().GetFormServer(credentials.FormServer);
                 if (!server.UserAllowed(credentials.UserName))
                 {
-                    throw new MobileException(ErrorSource.AddOn, ErrorCode.UserDenied);
+                    throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.LoginBlocked);
                 }
             }
 
@@ -1600,7 +1600,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                         if ((adname != null) && (username.ToLower() == adname.ToLower()))
                         {
                             FormManager.Instance.DisassociateDeviceFromFormConnection(uniqueID, credentials.FormServer);
-                            throw new MobileException(ErrorSource.AddOn, ErrorCode.UserDenied);
+                            throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.LoginBlocked);
                         }
                     }
                 }
@@ -1719,7 +1719,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             if (repo.Session.PasswordHasExpired)
             {
-                throw new MobileException(ErrorSource.AddOn, ErrorCode.PasswordHasExpired);
+                throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.PasswordExpired);
             }
             if (repo.Session.PasswordExpirationWarningDays > 0)
             {
@@ -2483,7 +2483,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             {
                 AppServerLogger.TraceMessage("Remember me has been disabled for this repository on the Obnevio App Server Configuration page.");
                 //Do we disable auto login? Then Throw an exception for it.
-                throw new MobileException(ErrorSource.AddOn, ErrorCode.AutomaticLoginIsDisabled);
+                throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.RememberMeDisabled);
             }
         }
 

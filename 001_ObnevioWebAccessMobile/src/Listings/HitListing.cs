@@ -77,7 +77,7 @@ namespace Obnevio.WebAccessMobile.Listings
             {
                 #region ipad
                 int pageSize = PAGE_SIZE;
-                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != WAMConnectionManager.DeviceType.Computer)
+                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
                 {
                     pageSize = PAGE_SIZE_IPAD;
                 }

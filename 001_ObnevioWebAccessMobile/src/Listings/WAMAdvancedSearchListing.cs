@@ -179,7 +179,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 int pageSize = PAGE_SIZE;
                 // Non-web devices get pages of 20 rows, and web clients get PAGE_SIZE. The same
                 // split is used when the context-hit listing is built.
-                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != DeviceType.Web)
+                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
                 {
                     pageSize = 20;
                 }

@@ -288,7 +288,7 @@ namespace Obnevio.WebAccessMobile.Listings
             int pageSize = PAGE_SIZE;
             // Non-desktop devices use pages of 20 rows. This must match the page size the client
             // used when it chose the page indexes, otherwise the ids come from the wrong rows.
-            if (WAMConnectionManager.GetDeviceType(System.Web.HttpContext.Current.Request) != DeviceType.Desktop)
+            if (WAMConnectionManager.GetDeviceType(System.Web.HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
                 pageSize = 20;
 
             // The internal listing is created lazily, using the sort order stored for this

@@ -100,7 +100,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 int pageSize = PAGE_SIZE;
 
                 #region ipad
-                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != WAMConnectionManager.DeviceType.Computer)
+                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
                 {
                     pageSize = PAGE_SIZE_IPAD;
                 }
@@ -214,7 +214,7 @@ namespace Obnevio.WebAccessMobile.Listings
 			lock( HttpContext.Current.Session)
 			{
 				int pageSize = PAGE_SIZE;
-				if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != WAMConnectionManager.DeviceType.Computer)
+				if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
 				{
 					pageSize = PAGE_SIZE_IPAD;
 				}

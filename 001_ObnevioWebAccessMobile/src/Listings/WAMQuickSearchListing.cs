@@ -64,7 +64,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 int pageSize = PAGE_SIZE;
 
                 #region ipad
-                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != WAMConnectionManager.DeviceType.Computer)
+                if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
                 {
                     pageSize = PAGE_SIZE_IPAD;
                 }

@@ -127,7 +127,7 @@ namespace Obnevio.WebAccessMobile.Listings
             int requestCount = PAGE_SIZE;
             // Non-desktop devices ask for 20 rows per page instead of PAGE_SIZE. The same value is
             // also the stride of the start offset, so page 2 on a phone starts at hit 40.
-            if (WAMConnectionManager.GetDeviceType(System.Web.HttpContext.Current.Request) != DeviceType.Desktop)
+            if (WAMConnectionManager.GetDeviceType(System.Web.HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
                 requestCount = 20;
             // The list is pre-filled with nulls so it already holds requestCount slots for
             // GetRankedSearchHits to fill. Only the first count slots are read afterward.

@@ -8,6 +8,10 @@ namespace Obnevio.WebAccessMobile.Model
     public enum DeviceType
     {
         Phone,
-        Pad
+        Pad,
+        /// <summary>
+        /// A desktop or web client: listings give it full-size pages.
+        /// </summary>
+        Computer
     }
 }

@@ -63,7 +63,7 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
         {
             get
             {
-                return (WAMConnectionManager.GetDeviceType(Context.Request) == DeviceType.Ipad);
+                return (WAMConnectionManager.GetDeviceType(Context.Request) == (int)Obnevio.WebAccessMobile.Model.DeviceType.Pad);
             }
         }
 
