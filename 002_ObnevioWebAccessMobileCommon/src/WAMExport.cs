@@ -6,14 +6,12 @@ using System.Collections.Generic;
 using WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileCommon.Util;
 using System.Web;
-using static Obnevio.WebAccessMobileCommon.Util.WAMWatermark;
 using Web.Util;
 using System.Collections.Concurrent;
 using ICSharpCode.SharpZipLib.Zip;
 using static Obnevio.WebAccessMobileCommon.Util.AppServerLogger;
 using System.Drawing.Imaging;
 using Obnevio.WebAccessMobileConfig.Util;
-using static Obnevio.WebAccessMobileCommon.Util.WAMEntryUtil;
 using Obnevio.WebAccessMobileCommon.Connection;
 
 namespace Obnevio.WebAccessMobileCommon
