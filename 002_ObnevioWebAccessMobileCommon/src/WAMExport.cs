@@ -51,7 +51,7 @@ namespace Obnevio.WebAccessMobileCommon
         /// One page list for each id in Ids, matched by index.
         /// </summary>
         public List<int>[] Pages { get; set; }
-        public Search SearchObj { get; set; }
+        public Obnevio.RepositoryAccess.Search SearchObj { get; set; }
         public bool ForceRMData { get; set; }
         public List<Dictionary<string, object>> OptionsList { get; set; }
         public Dictionary<string, object> Options { get; set; }

@@ -9,6 +9,8 @@ using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobileCommon.Imaging;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileConfig.Configurations;
+using Trustee = Obnevio.RepositoryAccess.Trustee;
+using TrusteeType = Obnevio.RepositoryAccess.TrusteeType;
 using LfPortable.Security.Principal;
 using Web.Util;
 using WebAccessMobileCommon.Metadata;

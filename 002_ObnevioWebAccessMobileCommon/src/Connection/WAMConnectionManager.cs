@@ -8,6 +8,7 @@ using Obnevio.SecurityTokenService;
 using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobileConfig;
 using Obnevio.WebAccessMobileConfig.Configurations;
+using TrusteeType = Obnevio.WebAccessMobileConfig.Configurations.TrusteeType;
 using Obnevio.WebAccessMobileConfig.Util;
 using Obnevio.WebAccessMobileCommon.Interfaces;
 using Obnevio.WebAccessMobileCommon.Metadata;
@@ -645,7 +646,7 @@ public sealed class WAMConnectionManager
                 cloudRepoConfig.ITrusteeList = repoList[0].TrusteeList?.Select(item => new Obnevio.WebAccessMobileConfig.Configurations.ITrustee()
                 {
                     TrusteeName = item.TrusteeName,
-                    TrusteeType = item.TrusteeType == "ObnevioTrustee" ? TrusteeType.Obnevio : TrusteeType.Windows,
+                    TrusteeType = item.TrusteeType == "ObnevioTrustee" ? TrusteeType.ObnevioTrustee : TrusteeType.WindowsTrustee,
                 });
                 return cloudRepoConfig;
             }
@@ -674,7 +675,7 @@ public sealed class WAMConnectionManager
                         cloudRepoConfig.ITrusteeList = c.TrusteeList?.Select(item => new Obnevio.WebAccessMobileConfig.Configurations.ITrustee()
                         {
                             TrusteeName = item.TrusteeName,
-                            TrusteeType = item.TrusteeType == "ObnevioTrustee" ? TrusteeType.Obnevio : TrusteeType.Windows,
+                            TrusteeType = item.TrusteeType == "ObnevioTrustee" ? TrusteeType.ObnevioTrustee : TrusteeType.WindowsTrustee,
                         });
                         return cloudRepoConfig;
                     }

@@ -35,7 +35,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             public Int32 Scale;
             public Int32 Rotation;
             public DateTime CacheTime;
-            public Search SearchGuid;
+            public Obnevio.RepositoryAccess.Search SearchGuid;
             public Int64 TimeStamp;
             public String SessionID;
             public String UserSID;
@@ -45,7 +45,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
 
             public Boolean usingipad;
 
-            public WAMCacheKey(String reposName, Int64 pageGuid, Int32 version, Int32 scale, Int32 rotation, DateTime lastModified, Search search, Int64 ticks, String userSID,
+            public WAMCacheKey(String reposName, Int64 pageGuid, Int32 version, Int32 scale, Int32 rotation, DateTime lastModified, Obnevio.RepositoryAccess.Search search, Int64 ticks, String userSID,
                 Boolean anno, AnnotationType[] exanno, Boolean usingipad)
             {
                 ReposName = reposName;
@@ -721,7 +721,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
         }
 
         public Token GetBitmapCacheEntryPath(WAMRepository repo, Int64 pageId, Int32 rotation, Int32 scale,
-           Int32 documentId, Int32 pageNum, Search search, Int64 ticks, Boolean anno, AnnotationType[] exanno, Boolean usingipad, Int32 versionNum = 0)
+           Int32 documentId, Int32 pageNum, Obnevio.RepositoryAccess.Search search, Int64 ticks, Boolean anno, AnnotationType[] exanno, Boolean usingipad, Int32 versionNum = 0)
         {
 
             WAMPage page = new WAMPage(repo, documentId, versionNum, pageNum); // would have already loaded everything required for this operation

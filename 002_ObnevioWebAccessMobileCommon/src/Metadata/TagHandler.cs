@@ -1,5 +1,7 @@
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobileConfig.Configurations;
+using Trustee = Obnevio.RepositoryAccess.Trustee;
+using TrusteeType = Obnevio.RepositoryAccess.TrusteeType;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Interfaces;
 using Obnevio.WebAccessMobileCommon.Util;

@@ -81,7 +81,7 @@ namespace Obnevio.WebAccessMobileCommon.UserSettings
 
         public abstract bool IsObnevioAccount { get; }
 
-        public abstract TrusteeType TrusteeType { get; }
+        public abstract Obnevio.RepositoryAccess.TrusteeType TrusteeType { get; }
 
         public abstract Obnevio.RepositoryAccess.Session Session { get; }
 
@@ -557,7 +557,7 @@ namespace Obnevio.WebAccessMobileCommon.UserSettings
                 m_repo.SettingsCache.GetUserSettings(m_repo, true);
 
                 // An empty prefix asks for all of the user's attributes.
-                foreach (var nvp in Trustee.GetAttributes(m_repo.Session.UserIdentity, "", m_repo.Session))
+                foreach (var nvp in Obnevio.RepositoryAccess.Trustee.GetAttributes(m_repo.Session.UserIdentity, "", m_repo.Session))
                 {
                     setOfRawTrusteeAttributes.Add((string)nvp.Key);
                 }

@@ -27,6 +27,14 @@ namespace Obnevio.WebAccessMobileCommon.Util
         }
 
         /// <summary>
+        /// Logs the error at the default (important) level and returns it in its standard form.
+        /// </summary>
+        public static Exception Standardize(Exception e, LogOptions options)
+        {
+            return Standardize(e);
+        }
+
+        /// <summary>
         /// Logs the error at the given level and returns it in its standard form.
         /// </summary>
         public static Exception Standardize(Exception e, LogLevel level)

@@ -18,9 +18,9 @@ namespace WebAccessMobileCommon.Util
         private readonly string m_eTag;
         private readonly DateTime m_dateLoaded;
 
-        public DocumentPageCache(IEnumerable<PageInfo> pages, int docId, int version, string eTag)
+        public DocumentPageCache(IEnumerable<IPageInfo> pages, int docId, int version, string eTag)
         {
-            m_pages = pages.ToList();
+            m_pages = pages.Cast<PageInfo>().ToList();
             m_docId = docId;
             m_version = version;
             m_eTag = eTag;
