@@ -200,7 +200,7 @@ namespace Obnevio.RepositoryAccess
         public long EdocSize => Edoc == null ? 0 : Edoc.LongLength;
     }
 
-    internal class StoreRepository
+    internal partial class StoreRepository
     {
         public string Name;
         public Guid Uuid = Guid.NewGuid();

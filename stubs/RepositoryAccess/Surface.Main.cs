@@ -17,37 +17,24 @@ using Obnevio.RepositoryAccess.Data;
 
 namespace Obnevio.RepositoryAccess
 {
-    public partial class Account
+    public static partial class Account
     {
-        public static void Create(UserInfo repAccInfo, bool arg1, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static IEnumerable<object> EnumAll(Session session, object arg1, int arg2, int arg3, object none) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static AccountInfo GetInfo(string username, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static object GetInfo(SecurityIdentifier userIdentity, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static void Update(int id, UserInfo repAccInfo, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class AccountInfo
     {
-        public object Id { get; set; }
-        public string Name { get; set; }
-        public bool ReadonlyAccess { get; set; }
-        public TrusteeType TrusteeType { get; set; }
-        public TrusteeInfo GetTrusteeInfo() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
-    public partial class AccountNameCache
+    public static partial class AccountNameCache
     {
-        public static string Lookup(object ownerSid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class AccountReference
     {
-        public AccountReference(SecurityIdentifier sid, Session session) { }
-        public AccountReference(object sid, Session session) { }
-        public string AccountName { get; set; }
-        public bool IsUser { get; set; }
-        public TrusteeType TrusteeType { get; set; }
-        public object ToSecurityIdentifier() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class Annotation
@@ -109,23 +96,17 @@ namespace Obnevio.RepositoryAccess
 
     public partial class AuditReason
     {
-        public AuditReason(int item1, Session session) { }
-        public int Id { get; set; }
-        public string ReasonText { get; set; }
-        public void Refresh() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Refresh(bool isSynchronous) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
-    public partial class AuditReasonReader : IDisposable, IEnumerable<IAuditReason>
+    public partial class AuditReasonReader
     {
-        IEnumerator<IAuditReason> IEnumerable<IAuditReason>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        public void Dispose() { }
+
     }
 
-    public partial class Auditing
+    public static partial class Auditing
     {
-        public static AuditReasonReader GetAuditReasons(string userName, AuditEventType view, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public enum AuthorizationRuleType
@@ -197,26 +178,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class ContextHit
     {
-        public object AnnotationId { get; set; }
-        public object Context { get; set; }
-        public int EdocHitCount { get; set; }
-        public object Highlight1Length { get; set; }
-        public object Highlight1Offset { get; set; }
-        public object Highlight2Length { get; set; }
-        public object Highlight2Offset { get; set; }
-        public object HitType { get; set; }
-        public object PageNumber { get; set; }
-        public object PageOffset { get; set; }
+
     }
 
     public partial class ContextHitListing
     {
-        public int ContextHitCount { get; set; }
-        public int RowCount { get; set; }
-        public void ClearCache() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Dispose() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public ContextHit GetContextHit(int i) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void GetContextHits(int startRow, int pageSize) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class DateTimeUtil
@@ -503,17 +470,6 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public enum HitType
-    {
-        Annotation, Callout, CalloutHit, EDocument, Field, FieldHit, FieldValueHit, NameHit, NoteHit, StickyNote, Text, TextBox, Textbox, TextboxHit,
-    }
-
-    public interface IAuditReason
-    {
-        int Id { get; set; }
-        string ReasonText { get; set; }
-    }
-
     public interface IEntryLinkTypeInfo
     {
 
@@ -690,10 +646,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class MethodTracer
+    public static partial class MethodTracer
     {
-        public static void InitializeMethodTracer(string arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static void ShutdownMethodTracer() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class NoConnectionException
@@ -746,11 +701,6 @@ namespace Obnevio.RepositoryAccess
     public partial class PageRange
     {
 
-    }
-
-    public enum PageRestoreOption
-    {
-        All,
     }
 
     public enum PageRotation
@@ -818,55 +768,22 @@ namespace Obnevio.RepositoryAccess
 
     public partial class RankedSearchHit
     {
-        public object ContextHitCount { get; set; }
-        public int EntryId { get; set; }
-        public EntryType EntryType { get; set; }
-        public object Extension { get; set; }
-        public object HasText { get; set; }
-        public object LastModifiedTimeUtc { get; set; }
-        public object Name { get; set; }
-        public int PageCount { get; set; }
-        public object TemplateColor { get; set; }
-        public object TemplateId { get; set; }
+
     }
 
-    public partial class RecycleBin
+    public static partial class RecycleBin
     {
-        public static RecycleBinListing GetListing(RecycleBinColumn deletedTime, object descending, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static bool PurgeEntry(int entryId, Session sess) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static void RestoreEntry(int entryId, string target_path, Session sess) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
-    public partial class RecycleBinListing : IEnumerable<RecycleBinListingRow>
+    public partial class RecycleBinListing
     {
-        public int RowCount { get; set; }
-        public RecycleBinListingRow[] GetRowsData(int start, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        IEnumerator<RecycleBinListingRow> IEnumerable<RecycleBinListingRow>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+
     }
 
     public partial class RecycleBinListingRow
     {
-        public DateTime CreatedTime { get; set; }
-        public DateTime DeletedTime { get; set; }
-        public DateTime DeletedTimeUtc { get; set; }
-        public int EntryId { get; set; }
-        public EntryType EntryType { get; set; }
-        public Guid EntryUuid { get; set; }
-        public string Extension { get; set; }
-        public long FileId { get; set; }
-        public string Name { get; set; }
-        public RecycleBinObjectType ObjectType { get; set; }
-        public int PageCount { get; set; }
-        public string ParentPath { get; set; }
-        public static RecycleBinListingRow ConstructRow(int entryId, long fileId, RecycleBinObjectType objectType, Session sess) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public bool Purge() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void RestorePage(string target_path, object all) { throw new NotSupportedException("The repository stand-in does not do this."); }
-    }
 
-    public enum RecycleBinObjectType
-    {
-        Page,
     }
 
     public partial class Repository
@@ -901,27 +818,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class Search
     {
-        public Search(Session session) { }
-        public string Command { get; set; }
-        public object ExecutionMode { get; set; }
-        public int FuzzyFactor { get; set; }
-        public FuzzyType FuzzyType { get; set; }
-        public bool IsSearchInRecycleBin { get; set; }
-        public Session Session { get; set; }
-        public bool WillIncludeShortcuts { get; set; }
-        public void BeginRun(bool arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public IList<object> GetAllFieldHits(int id) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public IEnumerable<object> GetContextHitListing(int entryId) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public ContextHitListing GetContextHitListing(string id, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public object GetHitHighlights(int docID, int pageNumber) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public int GetRankedSearchHits(List<RankedSearchHit> searchHits, int arg1, int arg2, int requestCount, object includeContextHits) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public IDisposable GetResultListing(SearchListingSettings listSettings) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public SearchResultListing GetResultListing(SearchListingSettings els, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-    }
 
-    public enum SearchExecutionMode
-    {
-        Conventional, Stream,
     }
 
     public partial class SearchListingSettings
@@ -933,15 +830,8 @@ namespace Obnevio.RepositoryAccess
     public partial class SearchResultListing
     {
         public int RowCount { get; set; }
-        public Session Session { get; set; }
-        public ContextHitListing GetContextHitListing(int i) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public object GetDatum(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public string GetDatumAsString(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-    }
-
-    public enum SearchStatus
-    {
-        Finished,
     }
 
     public partial class Server
@@ -1111,12 +1001,9 @@ namespace Obnevio.RepositoryAccess
         public string SubstituteTokens(string tokenEN, ITokenSubstitutionContext stampTokenSubstitutionContext, ISessionLocale localSessionLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
-    public partial class Trustee
+    public static partial class Trustee
     {
-        public static IEnumerable<KeyValuePair<string, string>> GetAttributes(SecurityIdentifier arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static IEnumerable<KeyValuePair<string, string>> GetAttributes(SecurityIdentifier userIdentity, string arg1, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static TrusteeInfo GetInfo(SecurityIdentifier arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static TrusteeInfo GetInfo(string username, Session db) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class TrusteeAttributeCollection : IEnumerable<object>
@@ -1131,14 +1018,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class TrusteeInfo
     {
-        public bool IsConnected { get; set; }
-        public string LdapFriendlyName { get; set; }
-        public string LfdsName { get; set; }
-        public Privileges Privileges { get; set; }
-        public bool ReadOnlyAccess { get; set; }
-        public object Sid { get; set; }
-        public IEnumerable<object> Tags { get; set; }
-        public TrusteeType TrusteeType { get; set; }
+
     }
 
     public enum TrusteeType
@@ -1153,13 +1033,6 @@ namespace Obnevio.RepositoryAccess
 
     public partial class UserArea
     {
-        public static UserAreaInfo Create(UserAreaInfo arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static UserAreaEntryInfo CreateUserAreaEntryInfo(UserAreaInfo recentFoldersArea, int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static void Delete(int libraryID, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static UserAreaInfoReader EnumAll(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static UserAreaInfo GetInfo(string userAreaName, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static UserAreaInfo GetInfo(int libraryID, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static UserAreaEntryInfo GetUserAreaEntryInfo(UserAreaInfo recentFoldersArea, int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public void RemoveEntry(int entryID) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
@@ -1167,10 +1040,9 @@ namespace Obnevio.RepositoryAccess
     public partial class UserAreaEntryInfo
     {
         public void MoveToBottom() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
-    public partial class UserAreaEntryListing : EntryListingBase, IDisposable
+    public partial class UserAreaEntryListing
     {
         public int RowCount { get; set; }
         public UserArea UserArea { get; set; }
@@ -1181,30 +1053,17 @@ namespace Obnevio.RepositoryAccess
 
     public partial class UserAreaInfo
     {
-        public int Id { get; set; }
-        public string Name { get; set; }
-        public Session Session { get; set; }
-        public void AddEntry(EntryInfo entry) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public EntryListingBase GetEntryListing(EntryListingSettings settings) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public UserAreaEntryListing GetEntryListing(EntryListingSettings els, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void RemoveEntry(EntryInfo entry) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
-    public partial class UserAreaInfoReader : IEnumerable<UserAreaInfo>
+    public partial class UserAreaInfoReader
     {
-        IEnumerator<UserAreaInfo> IEnumerable<UserAreaInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+
     }
 
-    public partial class UserInfo : AccountInfo
+    public partial class UserInfo
     {
-        public string Description { get; set; }
-        public int Id { get; set; }
-        public bool IsDisabled { get; set; }
-        public string Name { get; set; }
-        public string Password { get; set; }
-        public Privileges Privileges { get; set; }
+
     }
 
     public enum VerificationStatus
@@ -1236,32 +1095,19 @@ namespace Obnevio.RepositoryAccess
         public IEnumerable<object> Where( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
-    public partial class Volume
+    public static partial class Volume
     {
-        public static ObnevioObjectReader<VolumeInfo> EnumAll(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static ObnevioObjectReader<VolumeInfo> EnumAll(object activeOnly, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static ObnevioObjectReader<VolumeInfo> EnumAll(bool isMounted, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public static VolumeSecurity GetAccessControl(int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static VolumeInfo GetInfo(int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static VolumeInfo GetInfo(string name, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     public partial class VolumeInfo
     {
-        public int Id { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsReadOnly { get; set; }
-        public string Name { get; set; }
-        public int SourceVolumeId { get; set; }
-        public VolumeType VolumeType { get; set; }
-        public VolumeRights GetEffectiveRights() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
-    public partial class VolumeInfoReader : IDisposable, IEnumerable<VolumeInfo>
+    public partial class VolumeInfoReader
     {
-        IEnumerator<VolumeInfo> IEnumerable<VolumeInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        public void Dispose() { }
+
     }
 
     public enum VolumeReaderOptions
