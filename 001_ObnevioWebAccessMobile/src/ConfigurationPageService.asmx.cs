@@ -91,7 +91,7 @@ namespace Obnevio.WebAccessMobile
             }
             catch (Exception ex)
             {
-                throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Error);
+                throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Critical);
             }
         }
 
@@ -115,7 +115,7 @@ namespace Obnevio.WebAccessMobile
             }
             catch (Exception ex)
             {
-                throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Error);
+                throw ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Critical);
             }
         }
 
@@ -350,7 +350,7 @@ namespace Obnevio.WebAccessMobile
             }
             catch (Exception e)
             {
-                err += ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Error).Message;
+                err += ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Critical).Message;
 
                 session = null; //for security
             }
@@ -419,7 +419,7 @@ namespace Obnevio.WebAccessMobile
             }
             catch (Exception e)
             {
-                err += ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Error).Message;
+                err += ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Critical).Message;
 
                 session = null; //for security
             }
@@ -2037,7 +2037,7 @@ namespace Obnevio.WebAccessMobile
                 wamLogging.NLogPath = ""; //There is no reason to actually have this setting if wam tracing is disabled 
             }
 
-            if (TraceLogLevel != WAMLoggingOptions.LogLevel.Off)
+            if (TraceLogLevel != WAMLoggingOptions.LogLevel.None)
             {
                 wamLogging.NLogPath = RepositoryAccessTracePath.TrimEnd('\\') + "\\logfile.txt";
             }
@@ -2194,7 +2194,7 @@ namespace Obnevio.WebAccessMobile
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Info);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Informational);
             }
         }
 
@@ -2216,7 +2216,7 @@ namespace Obnevio.WebAccessMobile
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Info);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Informational);
                 return false.ToString().ToLower();
             }
         }
@@ -2691,13 +2691,13 @@ namespace Obnevio.WebAccessMobile
                 }
                 else
                 {
-                    result = ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Error).Message;
+                    result = ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Critical).Message;
                 }
                 return result;
             }
             catch (Exception ex)
             {
-                result = ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Error).Message;
+                result = ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Critical).Message;
                 return result;
             }
             return result;
@@ -2725,7 +2725,7 @@ namespace Obnevio.WebAccessMobile
             }
             catch (Exception e)
             {
-                return ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Error).Message;
+                return ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Critical).Message;
             }
         }
 

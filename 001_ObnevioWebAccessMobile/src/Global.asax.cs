@@ -361,10 +361,10 @@ namespace Obnevio.WebAccessMobile
 
             try
             {
-                // The repository cache keeps entries 60 minutes by default, or 20 in server mode;
+                // The repository cache keeps entries 60 minutes by default, or 20 in cloud mode;
                 // a configured value cannot go below 10 minutes.
                 int repoCacheMaxAgeInt = 60;
-                if (OperationMode.Mode == Mode.Server)
+                if (OperationMode.Mode == Mode.Cloud)
                 {
                     repoCacheMaxAgeInt = 20;
                 }

@@ -39,13 +39,12 @@ namespace Obnevio.WebAccessMobile.App_Services
                     // we need to get the session so that we can get the audit reasons
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     // Every call looks up the repository already connected in the ASP.NET session.
-                    // tryResume is false and the credentials are empty, so no new login is
+                    // forceNew is false and the user name is empty, so no new login is
                     // attempted here.
                     WAMRepository repo = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "");
+                        forceNew: false,
+                        username: "");
 
                     debug.Result = new OPDataResult<OPAuditReason[]>(OPAuditReason.CreateExportReasons(repo).ToArray());
                 }
@@ -69,9 +68,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     debug.Result = new OPDataResult<OPTemplate[]>(OPTemplate.RetrieveAllTemplates(session));
                 }
@@ -93,9 +91,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     debug.Result = new OPDataResult<OPField[]>(OPField.RetrieveAllFields(session));
                 }
@@ -117,9 +114,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     WAMRepository repo = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "");
+                        forceNew: false,
+                        username: "");
 
                     debug.Result = new OPDataResult<OPTag[]>(OPTag.RetrieveAllTags(repo));
                 }
@@ -141,9 +137,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     WAMRepository repo = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "");
+                        forceNew: false,
+                        username: "");
 
                     // User settings come from the repository's settings cache; the email field map
                     // is built from these settings and the requested field names.
@@ -175,9 +170,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     // just clear the document out of the cache always.
                     // this ensures that when the document is refreshed, we will always get the latest
@@ -233,9 +227,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     // just clear the document out of the cache always.
                     // this ensures that when the document is refreshed, we will always get the latest
@@ -296,9 +289,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     // just clear the document out of the cache always.
                     // this ensures that when the document is refreshed, we will always get the latest
@@ -362,9 +354,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     WAMRepository repo = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "");
+                        forceNew: false,
+                        username: "");
 
                     // The new tag is created through the repository session and its returned info
                     // is what is sent back to the client.
@@ -396,9 +387,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     WAMRepository repo = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "");
+                        forceNew: false,
+                        username: "");
                     Session session = repo.Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
@@ -458,9 +448,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
                     debug.Result = new OPDataResult<OPEntryLink[]>(OPEntryLink.GetEntryLinks(doc).ToArray());
@@ -486,9 +475,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     // note, we always need to return an array even if there are no version histories
                     debug.Result = new OPDataResult<OPVersionGroup[]>(OPVersionGroup.GetVersionList(session, entryId).ToArray());
@@ -514,9 +502,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     VersionGroup newVersionGroup = new VersionGroup(session);
                     // The entry becomes version 1 of a new version group; options must not be
@@ -550,9 +537,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
                     // Checking out is skipped when the document is already checked out, so calling
@@ -591,9 +577,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                        repositoryName,
-                       tryResume: false,
-                       userName: "",
-                       password: "").Session;
+                       forceNew: false,
+                       username: "").Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
                     doc.UndoCheckOut();
@@ -624,9 +609,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     WAMRepository repo = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "");
+                        forceNew: false,
+                        username: "");
                     Session session = repo.Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
@@ -666,9 +650,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
                     // An empty or null comment leaves the existing comment unchanged; the document
@@ -737,9 +720,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     WAMRepository repo = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "");
+                        forceNew: false,
+                        username: "");
                     Session session = repo.Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
@@ -803,9 +785,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
                     // A null or empty comment keeps the current one, but the document is saved in
@@ -841,9 +822,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                     WAMConnectionManager connectionMngr = WAMConnectionManager.GetConnectionManager(Session);
                     Session session = connectionMngr.GetRepositoryByName(
                         repositoryName,
-                        tryResume: false,
-                        userName: "",
-                        password: "").Session;
+                        forceNew: false,
+                        username: "").Session;
 
                     DocumentInfo doc = documentManager.GetDocument(session, entryId);
                     // If no version matches, docVer is null and the first use of it throws; the

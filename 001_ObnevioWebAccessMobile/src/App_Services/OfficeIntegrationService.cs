@@ -331,7 +331,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                     catch (Exception e)
                     {
                         // Logging this exception and trying to continue.
-                        AppServerLogger.LogException(e, AppServerLogger.ERROR_LEVEL, AppServerLogger.ErrorType.Unspecified);
+                        AppServerLogger.LogException(e, Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                     }
                 }
 
@@ -426,7 +426,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                     catch (Exception e)
                     {
                         // Logging this exception and trying to continue.
-                        AppServerLogger.LogException(e, AppServerLogger.ERROR_LEVEL, AppServerLogger.ErrorType.Unspecified);
+                        AppServerLogger.LogException(e, Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                     }
                 }
 

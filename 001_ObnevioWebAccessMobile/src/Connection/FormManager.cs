@@ -343,13 +343,13 @@ namespace Obnevio.WebAccessMobile.Connection
                     catch (Exception e)
                     {
                         // we are silently failing
-                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.ERROR);
+                        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
                     }
                 }
             }
             catch (WebException we)
             {
-                AppServerLogger.LogException(we, WAMLoggingOptions.LogLevel.WARNING);
+                AppServerLogger.LogException(we, WAMLoggingOptions.LogLevel.Important);
 
                 // When the server returned an error body, it is read as FormsErrors JSON. Anything
                 // else rethrows the original WebException.
@@ -407,7 +407,7 @@ namespace Obnevio.WebAccessMobile.Connection
             }
             catch (Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.WARNING, AppServerLogger.ErrorType.General, StringTable.GetString("EXCEPTION_FORM_SERVER_CONNECTION_ERROR"));
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Important, AppServerLogger.ErrorType.Generic, StringTable.GetString("EXCEPTION_FORM_SERVER_CONNECTION_ERROR"));
                 return new ConnectionUsageManager.DeviceFormConnectionResponse();
             }
         }
@@ -660,13 +660,13 @@ namespace Obnevio.WebAccessMobile.Connection
                 string message = response.Headers["Location"];
                 if (message != null && message.ToLower().StartsWith("/forms/home/error404"))
                 {
-                    throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_VERSION_LOW")), WAMLoggingOptions.LogLevel.ERROR);
+                    throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_VERSION_LOW")), WAMLoggingOptions.LogLevel.Critical);
                 }
                 // This redirect means the user's group is not allowed to sign in. It is logged at
                 // INFO because it is a user condition.
                 if (message != null && message.ToLower().StartsWith("/forms/home/error/lf5013"))
                 {
-                    throw ErrorHandler.Standardize(new Exception("The user does not belong to a group that is authorized to sign in to Obnevio Forms."), WAMLoggingOptions.LogLevel.INFO);
+                    throw ErrorHandler.Standardize(new Exception("The user does not belong to a group that is authorized to sign in to Obnevio Forms."), WAMLoggingOptions.LogLevel.Informational);
                 }
             }
             Cookie authCookie = response.Cookies[".LFFORMSAUTH"];
@@ -755,7 +755,7 @@ namespace Obnevio.WebAccessMobile.Connection
             string formsVersion = WebHelper.ParseVersion(credentials.FormServer, CloudMode);
             if (formsVersion == "")
             {
-                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_CONNECTION_ERROR")), WAMLoggingOptions.LogLevel.WARNING);
+                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_CONNECTION_ERROR")), WAMLoggingOptions.LogLevel.Important);
             }
             Version ver = new Version(formsVersion);
 
@@ -763,7 +763,7 @@ namespace Obnevio.WebAccessMobile.Connection
             Version minVer = new Version("9.2");
             if (ver < minVer)
             {
-                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_VERSION_LOW")), WAMLoggingOptions.LogLevel.WARNING);
+                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_VERSION_LOW")), WAMLoggingOptions.LogLevel.Important);
             }
 
             // Cloud always starts with SAML. On-premises uses it only from 10.0 and only when a
@@ -873,9 +873,9 @@ namespace Obnevio.WebAccessMobile.Connection
                     // This specific HResult is reported as wrong user name or password.
                     if (e.HResult == -2146233079)
                     {
-                        throw ErrorHandler.Standardize(new Exception(StringTable.GetString("USERNAME_PASSWORD_INCORRECT_MSG")), WAMLoggingOptions.LogLevel.WARNING);
+                        throw ErrorHandler.Standardize(new Exception(StringTable.GetString("USERNAME_PASSWORD_INCORRECT_MSG")), WAMLoggingOptions.LogLevel.Important);
                     }
-                    throw ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.ERROR);
+                    throw ErrorHandler.Standardize(e, WAMLoggingOptions.LogLevel.Critical);
                 }
             }
 
@@ -921,9 +921,9 @@ namespace Obnevio.WebAccessMobile.Connection
             // method never returns null.
             if (CloudMode && responses == null)
             {
-                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_CONNECTION_ERROR")), WAMLoggingOptions.LogLevel.WARNING);
+                throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_CONNECTION_ERROR")), WAMLoggingOptions.LogLevel.Important);
             }
-            throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_UNEXPECTED_ERROR")), WAMLoggingOptions.LogLevel.WARNING);
+            throw ErrorHandler.Standardize(new Exception(StringTable.GetString("EXCEPTION_FORM_SERVER_UNEXPECTED_ERROR")), WAMLoggingOptions.LogLevel.Important);
         }
 
     }

@@ -291,7 +291,7 @@ namespace Obnevio.WebAccessMobile.Dialogs
                     WebAccessMobileSession sessionobj = WebAccessMobileSession.GetSessionObject(System.Web.HttpContext.Current.Session);
                     Obnevio.WebAccessMobileCommon.Connection.WAMRepository repo =
                         sessionobj.ConnectionManager.GetRepositoryByName(Request.QueryString["r"], false, "", "");
-                    Obnevio.RepositoryAccess.EntryInfo entry = repo.OpenEntries.GetEntry(entryId, OpenOption.Regular, ShortcutOption.ResolveShortcut);
+                    Obnevio.RepositoryAccess.EntryInfo entry = repo.OpenEntries.GetEntry(entryId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                     DESCRIPTION.InnerHtml = Server.HtmlEncode(string.Format(Request.QueryString["fm"], entry.Name));
                 }
             }

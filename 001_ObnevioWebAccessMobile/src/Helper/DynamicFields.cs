@@ -76,7 +76,7 @@ namespace Obnevio.WebAccessMobile.Helper
       // the rules.
       if (entryId > 0)
       {
-        EntryInfo entry = repo.OpenEntries.GetEntry(entryId, OpenOption.Current, ShortcutOption.Target);
+        EntryInfo entry = repo.OpenEntries.GetEntry(entryId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
         m_template = Template.GetInfo(templateId, repo.Session);
 
         FormLogicRuleInfo[] rules = (FormLogicRuleInfo[])m_template.GetFormLogicRules();

@@ -83,7 +83,7 @@ namespace Obnevio.WebAccessMobile.Helper
       }
       catch (Exception e)
       {
-        throw ErrorHandler.Standardize(e, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.ErrorLevel);
+        throw ErrorHandler.Standardize(e, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical);
       }
 
       string version = "";
@@ -147,7 +147,7 @@ namespace Obnevio.WebAccessMobile.Helper
               match = regex.Match(data);
               if (match.Success)
               {
-                throw ErrorHandler.Standardize(new Exception(text), WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.ErrorLevel);
+                throw ErrorHandler.Standardize(new Exception(text), WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical);
               }
 
               text = "Object moved";
@@ -155,7 +155,7 @@ namespace Obnevio.WebAccessMobile.Helper
               match = regex.Match(data);
               if (match.Success)
               {
-                throw ErrorHandler.Standardize(new Exception("Obnevio Forms might be temporarily down or it may have moved permanently to a new web address."), WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.ErrorLevel);
+                throw ErrorHandler.Standardize(new Exception("Obnevio Forms might be temporarily down or it may have moved permanently to a new web address."), WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical);
               }
             }
             else
@@ -165,7 +165,7 @@ namespace Obnevio.WebAccessMobile.Helper
           }
           else
           {
-            throw ErrorHandler.Standardize(new Exception("Obnevio Forms might be temporarily down or it may have moved permanently to a new web address."), WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.ErrorLevel);
+            throw ErrorHandler.Standardize(new Exception("Obnevio Forms might be temporarily down or it may have moved permanently to a new web address."), WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical);
           }
         }
 

@@ -71,7 +71,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
       catch (FileNotFoundException e)
       {
         xmlFileExist = false;
-        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.ServerError, null);
+        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, null);
       }
 
       Dictionary<string, object> result = new Dictionary<string, object>();

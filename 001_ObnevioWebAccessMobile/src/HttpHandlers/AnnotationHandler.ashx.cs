@@ -62,7 +62,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public AllAnnotationList GetAnnotations(string repository, int documentId, int versionNum, int pageNum)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "GetAnnotations");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetAnnotations");
             AllAnnotationList toReturn = new AllAnnotationList();
             // The versionNum argument is not passed through; the helper always receives 0. A
             // pageId of 0 makes the lookup go by page number.
@@ -82,7 +82,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 Action openAction = () =>
                 {
-                    doc = (DocumentInfo)repo.OpenEntries.GetEntry(documentId, OpenOption.Reference, ShortcutOption.FollowToTarget);
+                    doc = (DocumentInfo)repo.OpenEntries.GetEntry(documentId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                     int numPages = 0;
                     // A positive version takes its page count from that version's statistics. Zero
@@ -103,7 +103,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     }
 
 
-                    lfpages = repo.PageCache.GetPages(repo, documentId, versionNum, OpenOption.Reference);
+                    lfpages = repo.PageCache.GetPages(repo, documentId, versionNum, OpenOption.UseCached);
 
                     if (pageNums == null && pageIds == null)
                     {
@@ -151,7 +151,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Error, AppServerLogger.ErrorType.General, null);
+                AppServerLogger.LogException(ex, LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 throw;
             }
         }
@@ -204,7 +204,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public WebAnnotationReason[] GetAllAnnotationReasons(string repository)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "GetAllAnnotationReasons");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetAllAnnotationReasons");
             List<WebAnnotationReason> reasons = new List<WebAnnotationReason>();
 
             Action annReasonAction = () =>
@@ -238,7 +238,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public AllAnnotationList GetAllAnnotations(string repository, int documentId, int versionNum = 0)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "GetAllAnnotations");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetAllAnnotations");
             var toReturn = new AllAnnotationList();
             WAMRepository repo = GetRepositoryByName(repository);
             DocumentInfo doc = null;
@@ -246,7 +246,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             Action openAction = () =>
             {
-                doc = repo.OpenEntries.GetEntry(documentId, OpenOption.Reference, ShortcutOption.FollowToTarget) as DocumentInfo;
+                doc = repo.OpenEntries.GetEntry(documentId, OpenOption.UseCached, ShortcutOption.FollowShortcut) as DocumentInfo;
                 // If the entry is not a document, pages stays null and an empty list is returned,
                 // with Annotations null.
                 if (doc == null)
@@ -254,7 +254,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     return;
                 }
 
-                var documentCache = repo.PageCache.GetPages(repo, documentId, versionNum, OpenOption.Reference);
+                var documentCache = repo.PageCache.GetPages(repo, documentId, versionNum, OpenOption.UseCached);
                 var pagesInDoc = documentCache.GetPageCount();
                 pages = new int[pagesInDoc];
                 for (int i = 0; i < pagesInDoc; i++)
@@ -274,7 +274,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool RegisterChanges(string repository, int documentId, string pageId, AnnotationChangeInfo[] changes)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "RegisterChanges");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "RegisterChanges");
             try
             {
                 AnnotationUtil.RegisterAnnotationChanges(WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session), repository, changes, documentId, long.Parse(pageId), true);
@@ -282,7 +282,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Error, AppServerLogger.ErrorType.General, null);
+                AppServerLogger.LogException(ex, LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 throw;
             }
         }
@@ -300,13 +300,13 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             EntryInfo entry = null;
             Action openAction = () =>
             {
-                entry = repo.OpenEntries.OpenEntry(documentId, OpenOption.Reference);
+                entry = repo.OpenEntries.OpenEntry(documentId, OpenOption.UseCached);
 
                 // convert shortcut to target
                 if (entry is EntryInfo && entry.EntryType == EntryType.Shortcut)
                 {
                     EntryInfo sc = Entry.GetShortcutTarget(entry.Id, repo.Session);
-                    entry = repo.OpenEntries.OpenEntry(sc.Id, OpenOption.Reference);
+                    entry = repo.OpenEntries.OpenEntry(sc.Id, OpenOption.UseCached);
                 }
             };
 
@@ -439,7 +439,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public StampListing GetStampListing(string repository)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "GetStampListing");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetStampListing");
             try
             {
                 Action stampListingAction = () =>
@@ -455,7 +455,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Error, AppServerLogger.ErrorType.General, null);
+                AppServerLogger.LogException(ex, LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 throw;
             }
         }
@@ -490,7 +490,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool UpdateRecentStamps(string repoName, string id, int color)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "UpdateRecentStamps");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "UpdateRecentStamps");
             try
             {
                 // Color.FromArgb reads the int as 0xAARRGGBB, so R comes from bits 16 to 23 and B
@@ -582,7 +582,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Error, AppServerLogger.ErrorType.General, null);
+                AppServerLogger.LogException(ex, LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 throw;
             }
         }
@@ -631,7 +631,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, LogLevel.Error, AppServerLogger.ErrorType.General, null);
+                        AppServerLogger.LogException(ex, LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                     }
                 }
             }
@@ -644,14 +644,14 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         /// </summary>
         public bool DeleteAttachmentFileByToken(string token)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "DeleteAttachmentFileByToken");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "DeleteAttachmentFileByToken");
             try
             {
                 return WAMUploadManager.RemoveFile(Obnevio.WebAccessMobileCommon.Util.Token.Parse(token));
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Error, AppServerLogger.ErrorType.General, null);
+                AppServerLogger.LogException(ex, LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 throw;
             }
         }
@@ -659,7 +659,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public Dictionary<string, object> GetAttachmentFileToken(string repository, int documentId, string strPageId, int annotationId)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Enter, "GetAttachmentFileToken");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetAttachmentFileToken");
             try
             {
                 Dictionary<string, object> toReturn = new Dictionary<string, object>();
@@ -707,7 +707,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Error, AppServerLogger.ErrorType.General, null);
+                AppServerLogger.LogException(ex, LogLevel.Critical, AppServerLogger.ErrorType.Generic, null);
                 throw;
             }
 

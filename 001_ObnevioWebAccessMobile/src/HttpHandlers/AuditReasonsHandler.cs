@@ -21,7 +21,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> GetAuditReasons(string repository, int auditEventType)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Entering, "GetAuditReasons");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetAuditReasons");
 
             // Integers that are not defined members of AuditEventType are rejected as a bad
             // request before any repository access.

@@ -182,7 +182,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                     // Shortcuts resolve to their target here, so the rights and
                                     // filter checks below apply to the target entry rather than to
                                     // the shortcut.
-                                    entry = repo.OpenEntries.GetEntry(entryId, OpenOption.ReadOnly, ShortcutOption.OpenTarget);
+                                    entry = repo.OpenEntries.GetEntry(entryId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                                 }
                                 catch (Exception ex)
                                 {
@@ -426,7 +426,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 string repoId = string.Empty;
 
                 //get repoId
-                if (OperationMode.Mode == Mode.DotNetClient && Obnevio.WebAccess.WebStorage.WebStorageUtil.GetWebStorageMode() == Obnevio.WebAccess.WebStorage.WebStorageMode.IntegratedServer)
+                if (OperationMode.Mode == Mode.OnPremises && Obnevio.WebAccess.WebStorage.WebStorageUtil.GetWebStorageMode() == Obnevio.WebAccess.WebStorage.WebStorageMode.IntegratedServer)
                 {
                     //NET Client + IWS
                     RepositoryAccess.Repository repo3 = new Obnevio.RepositoryAccess.Repository(session.Repository);
@@ -454,7 +454,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 {
                     // The entry is fetched outside the try below, so a missing entry aborts the
                     // whole batch instead of being collected as a per-entry error.
-                    EntryInfo myEntry = repo.OpenEntries.GetEntry(entryID, OpenOption.ReadOnly, ShortcutOption.OpenTarget);
+                    EntryInfo myEntry = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                     string fullPath = null;
                     try
                     {
@@ -634,7 +634,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 List<BpEntity> result = new List<BpEntity>();
                 WAMRepository repo = WASession.ConnectionManager.GetRepositoryByName(repoName, false);
                 //because odd things can happen if we use the id if our shortcut listing
-                entryId = repo.OpenEntries.GetEntry(entryId, OpenOption.ReadOnly, ShortcutOption.OpenTarget).Id;
+                entryId = repo.OpenEntries.GetEntry(entryId, OpenOption.UseCached, ShortcutOption.FollowShortcut).Id;
                 Session session = repo.Session;
                 string trusteeName = session.UserIdentity.ToString();
                 BusinessProcessCache cache = BusinessProcessCache.GetCache(System.Web.HttpContext.Current.Application, session, repoName);

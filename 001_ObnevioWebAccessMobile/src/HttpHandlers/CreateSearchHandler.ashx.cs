@@ -144,7 +144,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.ERROR);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
                 return new List<string>();
             }
 

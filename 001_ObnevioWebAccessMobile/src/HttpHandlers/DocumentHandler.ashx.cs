@@ -107,7 +107,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Debug, AppServerLogger.ErrorType.DevWarning);
+                AppServerLogger.LogException(ex, LogLevel.Debug, AppServerLogger.ErrorType.Generic);
             }
 
             return string.Empty;
@@ -199,12 +199,12 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, LogLevel.Debug, AppServerLogger.ErrorType.DevWarning);
+                        AppServerLogger.LogException(ex, LogLevel.Debug, AppServerLogger.ErrorType.Generic);
                     }
                 }
                 catch (Exception ex)
                 {
-                    AppServerLogger.LogException(ex, LogLevel.Debug, AppServerLogger.ErrorType.DevWarning);
+                    AppServerLogger.LogException(ex, LogLevel.Debug, AppServerLogger.ErrorType.Generic);
                 }
             }
 
@@ -319,7 +319,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     throw new Exception(StringTable.GetString("LFCR_E_VOL_NOT_FOUND"));
                 }
 
-                parentFolder = repo.OpenEntries.GetEntry(parentId, OpenOption.Force, ShortcutOption.NoResolve) as FolderInfo;
+                parentFolder = repo.OpenEntries.GetEntry(parentId, OpenOption.DiscardCached, ShortcutOption.ReturnShortcut) as FolderInfo;
                 if (parentFolder == null)
                 {
                     throw new Exception(StringTable.GetString("LFCR_E_ENTRY_NOT_FOUND"));
@@ -354,7 +354,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 // returned, meaning nothing usable.
                 if (doc != null)
                 {
-                    doc = repo.OpenEntries.OpenEntry(doc.Id, OpenOption.Force) as DocumentInfo;
+                    doc = repo.OpenEntries.OpenEntry(doc.Id, OpenOption.DiscardCached) as DocumentInfo;
                     // we may not have sufficient rights to open the doc
                     if (doc == null)
                     {
@@ -434,7 +434,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Information, AppServerLogger.ErrorType.General);
+                AppServerLogger.LogException(ex, LogLevel.Informational, AppServerLogger.ErrorType.Generic);
                 throw;
             }
 
@@ -463,7 +463,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             Action proceed = () =>
             {
-                doc = cache.GetEntry(docID, OpenOption.Force, ShortcutOption.NoResolve) as DocumentInfo;
+                doc = cache.GetEntry(docID, OpenOption.DiscardCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
                 if (doc != null)
                 {
                     docVersioned = doc.IsUnderVersionControl;
@@ -534,7 +534,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 Action proceed = () =>
                 {
-                    doc = repo.OpenEntries.GetEntry(docID, OpenOption.Force, ShortcutOption.NoResolve) as DocumentInfo;
+                    doc = repo.OpenEntries.GetEntry(docID, OpenOption.DiscardCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
                     if (doc != null)
                     {
                         retVal["name"] = doc.Name;
@@ -1011,7 +1011,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             Action proceed = () =>
             {
                 // When the entry is not a document, only size 0 is returned, with no name.
-                DocumentInfo doc = repo.OpenEntries.GetEntry(entryId, OpenOption.Force, ShortcutOption.NoResolve) as DocumentInfo;
+                DocumentInfo doc = repo.OpenEntries.GetEntry(entryId, OpenOption.DiscardCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
                 if (doc != null)
                 {
                     retVal["Name"] = doc.Name;
@@ -1478,7 +1478,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 bool wasOpen = repo.OpenEntries.IsEntryOpen(docId);
                 Action proceed = () =>
                 {
-                    DocumentInfo doc = (DocumentInfo)repo.OpenEntries.OpenEntry(docId, OpenOption.Force);
+                    DocumentInfo doc = (DocumentInfo)repo.OpenEntries.OpenEntry(docId, OpenOption.DiscardCached);
                     // The comment is set and saved before the move.
                     doc.Comment = comment ?? "";
                     doc.Save();
@@ -1515,7 +1515,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, LogLevel.Information, AppServerLogger.ErrorType.General);
+                AppServerLogger.LogException(ex, LogLevel.Informational, AppServerLogger.ErrorType.Generic);
 
             }
 
@@ -1577,7 +1577,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             {
                 Action proceed = () =>
                 {
-                    doc = repo.OpenEntries.OpenEntry(docId, OpenOption.Normal) as DocumentInfo;
+                    doc = repo.OpenEntries.OpenEntry(docId, OpenOption.UseCached) as DocumentInfo;
                     if (doc != null)
                     {
                         startedLocked = doc.IsLocked;
@@ -1680,7 +1680,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 // 90 + (-180) gives -90, which becomes 270.
                 Action proceed = () =>
                 {
-                    doc = repo.OpenEntries.OpenEntry(docId, OpenOption.Normal) as DocumentInfo;
+                    doc = repo.OpenEntries.OpenEntry(docId, OpenOption.UseCached) as DocumentInfo;
 
                     if (doc != null)
                     {
@@ -2204,7 +2204,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             bool ret = false;
             Action proceed = () =>
             {
-                doc = repo.OpenEntries.GetEntry(docId, OpenOption.Force, ShortcutOption.NoResolve) as DocumentInfo;
+                doc = repo.OpenEntries.GetEntry(docId, OpenOption.DiscardCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
                 // An export is audited only for electronic documents and only when export success
                 // auditing is on. Otherwise nothing is reported and the result is false.
                 if (doc != null && doc.IsElectronicDocument && repo.Session.SuccessAuditMask.HasFlag(AuditClasses.ExportDocument))

@@ -41,7 +41,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
             m_context = context;
             HttpResponse response = context.Response;
 
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Entering, "ProcessRequest");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "ProcessRequest");
 
             // Only a pending CreateDocumentOperation can take the file. Anything else gets a 500
             // status.

@@ -56,7 +56,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             // The entry is fetched without following shortcuts, so a shortcut's own parents are
             // listed, not its target's parents.
-            EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.AsRequest, ShortcutOption.NoFollow);
+            EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
             try
             {
@@ -138,7 +138,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                     Session sess = repo.Session;
 
-                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest);
+                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached);
                     if (entry.EntryType == EntryType.Document)
                     {
                         DocumentInfo document = (DocumentInfo)entry;
@@ -208,7 +208,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                     Session sess = repo.Session;
 
-                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest);
+                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached);
                     if (entry == null)
                     {
                         return;
@@ -290,7 +290,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                     Session sess = repo.Session;
 
-                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest);
+                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached);
                     if (entry == null)
                     {
                         return;
@@ -388,7 +388,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                     Session sess = repo.Session;
 
-                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest);
+                    EntryInfo entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached);
                     if (entry == null)
                     {
                         return;
@@ -477,7 +477,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                     // ForceRefresh and Follow mean a shortcut is judged by its target's current
                     // type. The folder branch, however, reopens the id without following.
-                    EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+                    EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                     if (entry == null)
                     {
                         return;
@@ -488,11 +488,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     {
                         // For folders, only the auto-version setting and, per the flags, child
                         // documents and subfolders change. The method returns false in this case.
-                        VersionChildrenRecursive((FolderInfo)repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest), applytosubFolder, trackallDoc, isStop);
+                        VersionChildrenRecursive((FolderInfo)repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached), applytosubFolder, trackallDoc, isStop);
                         return;
                     }
 
-                    DocumentInfo doc = (DocumentInfo)repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest);
+                    DocumentInfo doc = (DocumentInfo)repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached);
 
                     if (doc != null)
                     {
@@ -603,7 +603,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     foreach (var entry_ID in entryID)
                     {
 
-                        EntryInfo entry = repo.OpenEntries.GetEntry(entry_ID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+                        EntryInfo entry = repo.OpenEntries.GetEntry(entry_ID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                         if (entry == null)
                         {
                             // A return inside this loop ends the whole action, so the remaining
@@ -744,7 +744,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                     Session sess = repo.Session;
 
-                    EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+                    EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                     if (entry == null)
                     {
                         return;
@@ -820,7 +820,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                     Session sess = repo.Session;
 
-                    EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+                    EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                     if (entry == null)
                     {
                         return;
@@ -925,7 +925,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                 Session sess = repo.Session;
 
-                var entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest);
+                var entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached);
                 try
                 {
                     // The comment is saved while the lock is still held, because the entry cannot
@@ -988,7 +988,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
                 Session sess = repo.Session;
 
-                var entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.AsRequest);
+                var entry = repo.OpenEntries.OpenEntry(entryID, OpenOption.UseCached);
                 try
                 {
                     if (entry.IsLocked)
@@ -1071,7 +1071,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
 
-            EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.AsRequest, ShortcutOption.NoFollow);
+            EntryInfo entry = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
             return entry.Path;
         }
@@ -1105,7 +1105,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             Action action = () =>
             {
-                EntryInfo en = repo.OpenEntries.GetEntry(entryID, OpenOption.AsRequest, ShortcutOption.NoFollow);
+                EntryInfo en = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                 string oldPath = en.Path;
 
                 GeneralRenameEntryHelper(repo, en, newName, autoRename);
@@ -1169,7 +1169,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> RenameEntryReturnRow(string repository, int entryID, string newName, bool autoRename, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: AppServerLogger.MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: AppServerLogger.MethodProgress.Start);
             EntryInfo en = null;
 
             Action action = () =>
@@ -1199,7 +1199,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> GetDeleteReasons(string repository)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             WAMRepository repo = GetRepositoryByName(repository);
             Session sess = repo.Session;
 
@@ -1249,7 +1249,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool DeleteEntry(string repository, int entryID, int auditReasonID, string auditComment)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             // The reason is checked before the operation is built, so an invalid reason stops the
             // call without touching entries.
@@ -1278,7 +1278,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string DeleteEntryAsync(string repository, int entryID, int auditReasonID, string auditComment)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             CheckDeleteReason(repository, auditReasonID);
 
@@ -1306,7 +1306,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool DeleteMultiEntries(string repository, int[] entryIDs, int[] entryPages, int isFolder, string listingID, int auditReasonID, string auditComment, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             CheckDeleteReason(repository, auditReasonID);
 
@@ -1352,7 +1352,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string DeleteMultiEntriesAsync(string repository, int[] entryIDs, int[] entryPages, int isFolder, string listingID, int auditReasonID, string auditComment, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             CheckDeleteReason(repository, auditReasonID);
 
@@ -1398,7 +1398,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> GetNewFolderNameSuggestion(string repository, int parentFolderID, string newFolderName, bool autoRename)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             // Only names containing a backslash are rejected here. Null or whitespace names pass
             // this check and are left to the repository.
@@ -1412,7 +1412,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             Session sess = repo.Session;
 
-            FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.AsRequest, ShortcutOption.Follow);
+            FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
             if (autoRename)
             {
@@ -1424,7 +1424,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 // version when it is a versioned document.
                 if (!nameSuggestion.Equals(newFolderName, StringComparison.OrdinalIgnoreCase))
                 {
-                    FolderInfo parentFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.ForceRefresh, ShortcutOption.NoFollow);
+                    FolderInfo parentFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.DiscardCached, ShortcutOption.ReturnShortcut);
                     try
                     {
                         var existingEntry = Entry.GetEntryInfo(parentFolder, newFolderName, parentFolder.Session);
@@ -1450,14 +1450,14 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             try
             {
-                AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+                AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
                 WebAccessMobileCommon.Connection.WAMRepository repo = GetRepositoryByName(repository);
 
                 Session sess = repo.Session;
 
                 SerializableDictionary<string, object> retVal = new SerializableDictionary<string, object>();
 
-                FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.AsRequest, ShortcutOption.Follow);
+                FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 //According to this article http://stackoverflow.com/questions/2075805/how-to-use-multiple-replacement-tokens
                 //it's best to replace ad-hoc. Unless we get lambda on .NET 5
@@ -1529,14 +1529,14 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (Exception ex)
             {
-                throw ErrorHandler.Standardize(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Error);
+                throw ErrorHandler.Standardize(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Critical);
             }
         }
 
         [WAMWebMethod]
         public SerializableDictionary<string, object> CreateNewFolderGetPosition(string repository, int parentFolderID, string newFolName, bool autoRename, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             var retVal = CreateNewFolder(repository, parentFolderID, newFolName, autoRename);
             WAMFolderListing.RemoveListingForBrowse(repository + "_" + parentFolderID + "_" + (int)lsort, Session);
@@ -1576,7 +1576,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public WAMListing<WAMEntryListing.Row>.Page CreateNewDocument(string repository, int parentFolderID, string newDocName, bool autoRename, int volumeId, bool willAddPages, bool newVersion = false, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             return CreateNewDocumentWithImageProcessingCheck(repository, parentFolderID, newDocName, autoRename, volumeId, willAddPages, true, newVersion, lsort);
         }
 
@@ -1596,7 +1596,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public WAMListing<WAMEntryListing.Row>.Page CreateNewDocumentWithImageProcessingCheck(string repository, int parentFolderID, string newDocName, bool autoRename, int volumeId, bool willAddPages, bool skipImageProcessingCheck, bool newVersion = false, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             // Check for any issues
             if (!string.IsNullOrWhiteSpace(newDocName) && newDocName.Contains("\\")) //if this is required, there is no util to check the folder name validity?
             {
@@ -1628,7 +1628,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 // Get the row number
                 if (newDocument == null)
                 {
-                    FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+                    FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                     try
                     {
                         var existingDoc = Entry.GetEntryInfo(pFolder, newDocName, pFolder.Session);
@@ -1667,7 +1667,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public WAMEntryMovementStatus MoveEntries(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             WAMEntryMovementOperation op = new WAMEntryMovementOperation();
             WAMEntryMovementParameters parameters = new WAMEntryMovementParameters()
             {
@@ -1688,7 +1688,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string MoveEntriesAsync(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             WAMEntryMovementOperation op = new WAMEntryMovementOperation();
             WAMEntryMovementParameters parameters = new WAMEntryMovementParameters()
             {
@@ -1710,7 +1710,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public WAMEntryMovementStatus MoveEntriesGetIndex(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename, int[] entryPages, int isFolder, string listingID, ListSortingType lsort = ListSortingType.Name_Asc) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             if (isFolder < 0 || isFolder > 9) //this should be a valid listingID, constants defined in WAMEntryListing.cs
             { //cannot delete the root, for example. If one really has to, we can add an option to indicate it's a pageNum set (Folder/SmartFolder/SancFolder/SearchFolder)
                 throw new Exception(StringTable.GetErrorString("LFCR_E_OUT_OF_RANGE"));
@@ -1748,7 +1748,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string MoveEntriesGetIndexAsync(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename, int[] entryPages, int isFolder, string listingID, ListSortingType lsort = ListSortingType.Name_Asc) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             if (isFolder < 0 || isFolder > 9) //this should be a valid listingID, constants defined in WAMEntryListing.cs
             { //cannot delete the root, for example. If one really has to, we can add an option to indicate it's a pageNum set (Folder/SmartFolder/SancFolder/SearchFolder)
                 throw new Exception(StringTable.GetErrorString("LFCR_E_OUT_OF_RANGE"));
@@ -1784,7 +1784,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public WAMEntryMovementStatus CopyEntries(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             WAMEntryMovementOperation op = new WAMEntryMovementOperation();
             WAMEntryMovementParameters parameters = new WAMEntryMovementParameters()
             {
@@ -1805,7 +1805,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string CopyEntriesAsync(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             WAMEntryMovementOperation op = new WAMEntryMovementOperation();
             WAMEntryMovementParameters parameters = new WAMEntryMovementParameters()
             {
@@ -1825,7 +1825,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public WAMEntryMovementStatus CopyEntriesGetIndex(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename, int[] entryPages, int isFolder, string listingID, ListSortingType lsort = ListSortingType.Name_Asc) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             if (isFolder < 0 || isFolder > 9) //this should be a valid listingID, constants defined in WAMEntryListing.cs
             { //cannot delete the root, for example. If one really has to, we can add an option to indicate it's a pageNum set (Folder/SmartFolder/SancFolder/SearchFolder)
                 throw new Exception(StringTable.GetErrorString("LFCR_E_OUT_OF_RANGE"));
@@ -1861,7 +1861,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string CopyEntriesGetIndexAsync(string repository, int[] entryIDs, int tgtFolderID, bool allowAutoRename, int[] entryPages, int isFolder, string listingID, ListSortingType lsort = ListSortingType.Name_Asc) //for asks interface, it will handle its own queuing
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             if (isFolder < 0 || isFolder > 9) //this should be a valid listingID, constants defined in WAMEntryListing.cs
             { //cannot delete the root, for example. If one really has to, we can add an option to indicate it's a pageNum set (Folder/SmartFolder/SancFolder/SearchFolder)
                 throw new Exception(StringTable.GetErrorString("LFCR_E_OUT_OF_RANGE"));
@@ -1899,13 +1899,13 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> CreateNewLibrary(string repository, string newLibraryName, int[] entryIDs, int[] entryPages, int isFolder, string listingID, bool autoRename)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             WAMRepository repo = GetRepositoryByName(repository);
             int uaId = 0;
             try
             {
-                AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+                AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
                 Action action = () =>
                 {
@@ -1931,7 +1931,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> RemoveLibrary(string repository, int libraryID)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             WAMRepository repo = GetRepositoryByName(repository);
 
@@ -1949,7 +1949,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> RenameLibrary(string repository, int libraryID, string newLibraryName)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             WAMRepository repo = GetRepositoryByName(repository);
 
@@ -2001,7 +2001,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             // in the library.
             foreach (var id in totalEntryIDs)
             {
-                var entry = repo.OpenEntries.GetEntry(id, OpenOption.AsRequest, ShortcutOption.NoFollow);
+                var entry = repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
                 ua.AddEntry(entry);
                 ua.Save();
@@ -2021,7 +2021,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> AddEntriesToStarred(string repository, int[] entryIDs, int[] entryPages, int isFolder, string listingID, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             WAMRepository repo = GetRepositoryByName(repository);
             Version version = new Version(repo.Server.VersionNumber / 100, repo.Server.VersionNumber % 100);
@@ -2059,7 +2059,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             foreach (var id in totalEntryIDs)
             {
-                var entry = repo.OpenEntries.GetEntry(id, OpenOption.AsRequest, ShortcutOption.NoFollow);
+                var entry = repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
                 ua.AddEntry(entry);
                 ua.Save();
@@ -2077,7 +2077,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> AddEntriesToRecent(string repository, int[] entryIDs, int[] entryPages, int isFolder, string listingID, ListSortingType lsort = ListSortingType.Name_Asc)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             WAMRepository repo = GetRepositoryByName(repository);
             // Same version split as the starred path: 903 becomes 9.3, which is below 10.0 and
             // throws the unsupported-server error before any listing or user area work starts.
@@ -2124,7 +2124,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             {
                 // Shortcuts are followed here, so a shortcut is recorded in the recent list for
                 // its target's type.
-                var entry = repo.OpenEntries.GetEntry(id, OpenOption.AsRequest, ShortcutOption.Follow);
+                var entry = repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                 UserAreaInfo userArea = entry.EntryType == EntryType.Document ? recentDocumentUserArea : recentFolderUserArea;
                 if (entry.EntryType == EntryType.Document)
                 {
@@ -2177,7 +2177,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> RemoveEntriesFromStarred(string repository, int[] entryIDs, int[] entryPages)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             WAMRepository repo = GetRepositoryByName(repository);
 
@@ -2206,7 +2206,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> RemoveEntriesFromRecent(string repository, int[] entryIDs, int[] entryPages)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
 
             WAMRepository repo = GetRepositoryByName(repository);
 
@@ -2273,7 +2273,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             foreach (var id in totalEntryIds)
             {
-                var entry = repo.OpenEntries.GetEntry(id, OpenOption.AsRequest, ShortcutOption.NoFollow);
+                var entry = repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
                 // Removals are saved once after the loop. A failure partway leaves none of the
                 // removals saved.
@@ -2345,7 +2345,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             if (entry.EntryType == EntryType.Document)
             {
-                var doc = repo.OpenEntries.GetEntry(entry.Id, OpenOption.AsRequest, ShortcutOption.NoFollow) as DocumentInfo;
+                var doc = repo.OpenEntries.GetEntry(entry.Id, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
                 try
                 {
                     var docStats = doc.GetStatistics();
@@ -2388,7 +2388,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             //would need to with the mobile link. In other words, it would be one more setting, that may or may not be the same as
             //emaillink options.
             string baseUrl = WebAccessMobileConfig.Configuration.Instance.GetConfiguration().EmailLinkOptions.WABaseURL;
-            if (OperationMode.Mode == Mode.CloudHostedSingleTenant && WebAccess.WebStorage.WebStorageUtil.GetWebStorageMode() == WebAccess.WebStorage.WebStorageMode.Sharepoint)
+            if (OperationMode.Mode == Mode.Cloud && WebAccess.WebStorage.WebStorageUtil.GetWebStorageMode() == WebAccess.WebStorage.WebStorageMode.Sharepoint)
             {
                 baseUrl = WebAccessMobileConfig.CloudConfigurationCache.Instance.GetConfiguration().EmailLinkOptions.WABaseURL;
             }
@@ -2499,7 +2499,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             WebAccessMobileSession session = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
             WebAccessMobileCommon.Connection.WAMRepository repo = session.ConnectionManager.GetRepositoryByName(repoName, false, "", "");
-            FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+            FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
 
             // Convert strings to VolumeInfo
             VolumeInfo volumeInfo = null;
@@ -2604,7 +2604,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 // reused as the import target.
                 if (newVersion)
                 {
-                    FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+                    FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                     try
                     {
                         var existingDoc = Entry.GetEntryInfo(pFolder, newDocName, pFolder.Session);
@@ -2691,7 +2691,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 // the path that adds pages.
                 if (newVersion)
                 {
-                    FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.ForceRefresh, ShortcutOption.Follow);
+                    FolderInfo pFolder = (FolderInfo)repo.OpenEntries.GetEntry(parentFolderID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                     try
                     {
                         var existingDoc = Entry.GetEntryInfo(pFolder, newDocName, pFolder.Session);
@@ -2813,9 +2813,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             AssertThatEntryNameIsValid(newName);
             WebAccessMobileSession session = WebAccessMobileSession.GetSessionObject(Context.Session);
-            WebAccessMobileCommon.Connection.WAMRepository repo = session.ConnectionManager.GetRepositoryByName(repository, false, password: "", userName: "");
+            WebAccessMobileCommon.Connection.WAMRepository repo = session.ConnectionManager.GetRepositoryByName(repository, false, username: "");
 
-            EntryInfo en = repo.OpenEntries.GetEntry(entryID, OpenOption.AsRequest, ShortcutOption.NoFollow);
+            EntryInfo en = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
             try
             {
                 // On any failure the cached entry is closed and reopened, and the rename is tried
@@ -2825,7 +2825,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             catch (Exception)
             {
                 repo.OpenEntries.Close(entryID);
-                en = repo.OpenEntries.GetEntry(entryID, OpenOption.AsRequest, ShortcutOption.NoFollow);
+                en = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                 return GeneralRenameEntryHelper(repo, en, newName, autoRename);
             }
         }
@@ -2913,7 +2913,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> GetExportBriefcaseReasons(string repository)
         {
-            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Enter);
+            AppServerLogger.TraceMethod(methodProgress: MethodProgress.Start);
             WAMRepository repo = GetRepositoryByName(repository);
             Session sess = repo.Session;
 

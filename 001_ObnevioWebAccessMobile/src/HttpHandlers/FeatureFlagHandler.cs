@@ -90,7 +90,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
       }
       catch (Exception e)
       {
-        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.ServerError, null);
+        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, null);
         throw;
       }
 

@@ -93,7 +93,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
       }
       catch (Exception e)
       {
-        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.ServerError, null);
+        AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, null);
         return false;
       }
       finally
@@ -202,7 +202,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
           else
           {
             string msg = string.Format("Retrieving PDF with id:{0} from repository '{1}' failed.", docId.ToString(), repoName);
-            AppServerLogger.LogError(msg, AppServerLogger.ErrorType.WebClient, WAMLoggingOptions.LogLevel.Critical);
+            AppServerLogger.LogError(msg, AppServerLogger.ErrorType.Service, WAMLoggingOptions.LogLevel.Critical);
           }
           break;
         }
@@ -241,7 +241,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             else
             {
-              AppServerLogger.LogException(exception, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.ServerError, null);
+              AppServerLogger.LogException(exception, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, null);
               throw;
             }
           }
@@ -315,7 +315,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
           }
           catch (Exception e)
           {
-            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.ServerError, null);
+            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, null);
             throw;
           }
           break;

@@ -94,7 +94,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         WebAccessMobileSession session = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
 
         WAMRepository repo = session.ConnectionManager.GetRepositoryByName(repoName, false);
-        var doc = repo.OpenEntries.GetEntry(docID, OpenOption.Any, ShortcutOption.Auto) as DocumentInfo;
+        var doc = repo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut) as DocumentInfo;
         var UID = makeUID(repoName, docID);
         IDocumentContents docCon;
         IDocumentContents contents;
@@ -117,7 +117,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
         Action RunGetPage = () =>
         {
-          var pages = repo.PageCache.GetPages(repo, docID, version, OpenOption.Any);
+          var pages = repo.PageCache.GetPages(repo, docID, version, OpenOption.UseCached);
           page = pages.GetPage(Convert.ToInt32(pageNum));
         };
         WAMConnectionManager.RunActionWithReconnect(repository, context, RunGetPage);
@@ -174,7 +174,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
         string watermarkText = null;
 
-        if (OperationMode.Mode == Mode.WAMGO && WebStorageUtil.GetWebStorageMode() == WebStorageMode.ConfigurationStorage)
+        if (OperationMode.Mode == Mode.Cloud && WebStorageUtil.GetWebStorageMode() == WebStorageMode.ConfigurationStorage)
         {
           watermarkText = CloudConfigurationCache.Instance.GetBaseConfiguration().CloudGetWatermarkText();
         }
@@ -186,7 +186,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         WAMBitmapCache.StaticProperties staticProperties = new WAMBitmapCache.StaticProperties(repo.Session);
         var watermarkSpecifications = new List<WatermarkSpecification>();
         bool enabledInDocView = watermarkText != null;
-        if (OperationMode.Mode == Mode.WAMGO && WebStorageUtil.GetWebStorageMode() == WebStorageMode.ConfigurationStorage)
+        if (OperationMode.Mode == Mode.Cloud && WebStorageUtil.GetWebStorageMode() == WebStorageMode.ConfigurationStorage)
         {
           enabledInDocView = CloudConfigurationCache.Instance.GetBaseConfiguration().GetConfiguration().CloudWatermarkSettings.EnabledInDocView == "1";
         }
@@ -301,7 +301,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         }
         catch (Exception ex)
         {
-          AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Detailed, AppServerLogger.ErrorType.Gateway);
+          AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Debug, AppServerLogger.ErrorType.Service);
           //By exporting the page, we don't need information about the image. But if we can't export it correctly, we will fall back to the code that adjusts for resolution
           useResolution = true;
         }
@@ -414,7 +414,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
           }
           catch (Exception ex)
           {
-            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Detailed, AppServerLogger.ErrorType.Gateway);
+            AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Debug, AppServerLogger.ErrorType.Service);
           }
           image = byteArr;
         }
@@ -422,8 +422,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
       }
       catch (Exception ex)
       {
-        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Normal, AppServerLogger.ErrorType.Session);
-        var pex = ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Detailed);
+        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Informational, AppServerLogger.ErrorType.Authentication);
+        var pex = ErrorHandler.Standardize(ex, WAMLoggingOptions.LogLevel.Debug);
         var newBmp = new System.Drawing.Bitmap(THUMB_WIDTH, THUMB_HEIGHT);
         var gfx = System.Drawing.Graphics.FromImage(newBmp);
         var errorFont = new Font("Arial", 8, FontStyle.Regular);
@@ -512,7 +512,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
       {
         renditionData = new byte[0];
 
-        AppServerLogger.LogException(renditionException, WAMLoggingOptions.LogLevel.Detailed, AppServerLogger.ErrorType.Gateway);
+        AppServerLogger.LogException(renditionException, WAMLoggingOptions.LogLevel.Debug, AppServerLogger.ErrorType.Service);
       }
 
       HttpResponse response = context == null ? null : context.Response;

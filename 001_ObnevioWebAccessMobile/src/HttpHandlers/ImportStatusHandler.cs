@@ -18,7 +18,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
     {
         public SerializableDictionary<string, object> GetImportStatus(string repository, int lfDocID)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.START, "GetImportStatus");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetImportStatus");
             // The job is keyed by calling device, repository and document ID, so another device
             // cannot see this device's import.
             ImportJobID importID = GetImportJobID(lfDocID, repository);
@@ -39,7 +39,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, SerializableDictionary<string, object>> GetImportJobStatuses(string repository)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.START, "GetImportJobStatuses");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetImportJobStatuses");
 
             string sid = WAMConnectionManager.GetDeviceId(HttpContext.Current.Request);
             ImportEntryCacheID cacheID = new ImportEntryCacheID(sid, repository);

@@ -228,7 +228,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             double ipadSizeFactor;
 
-            if (OperationMode.Mode == Mode.Client && WebStorageUtil.GetWebStorageMode() == WebStorageMode.CloudAndOnPremise)
+            if (OperationMode.Mode == Mode.Cloud && WebStorageUtil.GetWebStorageMode() == WebStorageMode.CloudAndOnPremise)
             {
                 ipadSizeFactor = CloudConfigurationCache.Instance.GetConfiguration().IPadTileSizeFactor;
             }

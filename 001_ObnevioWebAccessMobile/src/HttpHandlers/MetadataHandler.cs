@@ -83,7 +83,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             //close the entry to ensure the latest version is retrieved.
             repo.OpenEntries.Close(entryID);
-            EntryInfo en = repo.OpenEntries.GetEntry(entryID, OpenOption.ForQatReadOperation, ShortcutOption.ReturnLinkNode);
+            EntryInfo en = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
             // For a document version above 0, only field data is returned, and only when
             // FETCH_FIELDS is set. The other flags are ignored, and CanEdit reflects the current
             // entry.
@@ -233,7 +233,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             if (Settings.Default.EnableHacks && entryID == 0)
             {
                 ArgumentException ex = new ArgumentException("Given entryID is 0, but there are no entries with ID 0.  Returning true as if the call succeeded.");
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.QA);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Debug);
                 return false;
             }
 
@@ -324,7 +324,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     if(EI != null &&  EI.EntryType == EntryType.Shortcut)
                     {
                         db.OpenEntries.Close(entryID);
-                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.Edit);
+                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.DiscardCached);
                     }
                     else if(EI == null)
                     {
@@ -342,7 +342,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     if (EI != null && EI.EntryType == EntryType.Shortcut)
                     {
                         db.OpenEntries.Close(entryID);
-                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.Edit);
+                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.DiscardCached);
                     }
                     else if (EI == null)
                     {
@@ -358,7 +358,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     if (EI != null && EI.EntryType == EntryType.Shortcut)
                     {
                         db.OpenEntries.Close(entryID);
-                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.Edit);
+                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.DiscardCached);
                     }
                     else if (EI == null)
                     {
@@ -377,7 +377,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     if (EI != null && EI.EntryType == EntryType.Shortcut)
                     {
                         db.OpenEntries.Close(entryID);
-                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.Edit);
+                        EI = db.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, db.Session).Id, OpenOption.DiscardCached);
                     }
                     else if (EI == null)
                     {
@@ -800,7 +800,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 if (EI != null && EI.EntryType == EntryType.Shortcut)
                 {
                     repo.OpenEntries.Close(entryId);
-                    EI = repo.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, repo.Session).Id, OpenOption.Edit);
+                    EI = repo.OpenEntries.OpenEntry(Entry.GetShortcutTarget(EI.Id, repo.Session).Id, OpenOption.DiscardCached);
                 }
                 else if (EI == null)
                 {
@@ -1175,7 +1175,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             catch (KeyNotFoundException ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.QA);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Debug);
                 MultiValueFieldInfo multiValueFieldInfo = new MultiValueFieldInfo();
                 multiValueFieldChanges[fieldId] = multiValueFieldInfo;
                 return multiValueFieldInfo;
@@ -1384,7 +1384,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                         }
                         catch (Exception e)
                         {
-                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.QA);
+                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Debug);
                             // An empty string that fails to parse clears the field to null. Any
                             // other unparsable text fails the whole update with a localized
                             // message.
@@ -1553,7 +1553,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     //The remove response to Web Client is sending the targetId.  We will need to determine what is the correct linkid that needs to be removed.
                     if (curEntry.Id == curLinkChange.targetId)
                     {
-                        EntryInfo targetEntry = (EntryInfo)db.OpenEntries.GetEntry(curLinkChange.sourceId, OpenOption.View, ShortcutOption.ReturnLinkDestination);
+                        EntryInfo targetEntry = (EntryInfo)db.OpenEntries.GetEntry(curLinkChange.sourceId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                         targetEntry.RemoveLinkTo(curLinkChange.targetId, curLinkChange.linkTypeID);
                     }
                     else
@@ -1563,7 +1563,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 }
                 else if (curLinkChange.type == LinkChangeType.New)
                 {
-                    EntryInfo targetEntry = (EntryInfo)db.OpenEntries.GetEntry(curLinkChange.targetId, OpenOption.View, ShortcutOption.ReturnLinkDestination);
+                    EntryInfo targetEntry = (EntryInfo)db.OpenEntries.GetEntry(curLinkChange.targetId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                     // isSource decides the link's direction. When true, the current entry is the
                     // source and the looked-up entry is the target; when false, the roles are
                     // swapped.
@@ -2190,7 +2190,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 }
                 catch (Exception e)
                 {
-                    LogException(e, WAMLoggingOptions.LogLevel.QA);
+                    LogException(e, WAMLoggingOptions.LogLevel.Debug);
                 }
 
                 results["TemplateName"] = GetDisplayName(en.TemplateName, en.Session.Repository.Name, PropertyType.TEMPLATE);

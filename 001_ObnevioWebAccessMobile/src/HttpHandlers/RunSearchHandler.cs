@@ -23,7 +23,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
     [WAMWebMethod]
     public SerializableDictionary<string, object> RunSearch(string repository, string searchId)
     {
-      AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Begin, "RunSearch");
+      AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "RunSearch");
       var serializedDictionary = new SerializableDictionary<string, object>();
       var searchListing = WAMSearchListing.GetListingForSearch(searchId, Session);
       searchListing.Refresh();

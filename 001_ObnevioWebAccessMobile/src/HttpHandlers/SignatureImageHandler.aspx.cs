@@ -103,7 +103,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             if (!cached)
             {
                 var edoc = (DocumentInfo)wamRepository.OpenEntries.GetEntry(edocId,
-                    OpenOption.CheckedOutToView, ShortcutOption.IfShortcutTargetIsUserRoot);
+                    OpenOption.UseCached, ShortcutOption.FollowShortcut);
                 var signatures = edoc.GetSignatures();
 
                 // Every signature is scanned with no early exit; if no id matches the result stays

@@ -128,7 +128,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SigInfo GetSignatureInfo(string repository, int docID, int currentSigId)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "GetSignatureInfo");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetSignatureInfo");
             try
             {
                 SigInfo sigInfo = new SigInfo();
@@ -138,7 +138,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 Session session = repo.Session;
                 SessionLocale sessionLocale = session.GetSessionLocale();
 
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                 DocumentSignatureInfoCollection sigInfos = doc.GetSignatures();
 
                 // If no signature matches currentSigId, currentSignature stays null and the first
@@ -306,7 +306,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string GetManifestByIdVersion(string repository, int id, int version)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "GetManifestByIdVersion");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetManifestByIdVersion");
             try
             {
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
@@ -322,7 +322,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 }
                 else
                 {
-                    DocumentInfo doc = (DocumentInfo)wamRepo.OpenEntries.GetEntry(id, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                    DocumentInfo doc = (DocumentInfo)wamRepo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                     
                     if (doc.IsUnderVersionControl)
                     {
@@ -362,7 +362,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public string GetManifestByIdVersionWithAllSigs(string repository, int id, int version, bool removePreviousSigs, string curSigThumbprint)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "GetManifestByIdVersionWithAllSigs");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetManifestByIdVersionWithAllSigs");
             try
             {
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
@@ -370,7 +370,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 Session session = repo.Session;
                 
                 // Filter signatures/not verified, except for ones with thumbprint and signed by user
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 IEnumerable<DocumentSignatureInfo> signatureInfos = doc.GetSignatures();
 
@@ -493,7 +493,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                 string certThumbPrint,
                                                 string method)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "SignDocManifestByIdVersionEx");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "SignDocManifestByIdVersionEx");
             try
             {
                 return SignDocManifestByIdVersion(repository,
@@ -527,7 +527,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                 string certThumbPrint,
                                                 string method)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "SignDocManifestByIdVersion");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "SignDocManifestByIdVersion");
             try
             {
                 byte[] rawCertData = (String.IsNullOrEmpty(publicCertData) ? null : Convert.FromBase64String(publicCertData));
@@ -538,7 +538,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WAMRepository repo = webAccessMobileSession.ConnectionManager.GetRepositoryByName(repository, false, String.Empty, String.Empty);
                 Session session = repo.Session;
                 
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 // First remove all the prior signatures
                 if (removePrevSigs && !String.IsNullOrEmpty(certThumbPrint))
@@ -705,7 +705,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                         string certThumbPrint,
                                                         string method)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "SignDocManifestByIdVersionWithAllSigsEx");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "SignDocManifestByIdVersionWithAllSigsEx");
             try
             {
                 return SignDocManifestByIdVersionWithAllSigs(repository,
@@ -739,7 +739,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                                                 string certThumbPrint,
                                                                                 string method)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "SignDocManifestByIdVersionWithAllSigs");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "SignDocManifestByIdVersionWithAllSigs");
             try
             {
                 Dictionary<string, object> result = new Dictionary<string, object>();
@@ -751,7 +751,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
                 WAMRepository repo = webAccessMobileSession.ConnectionManager.GetRepositoryByName(repository, false, String.Empty, String.Empty);
                 Session session = repo.Session;
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 string session_current_user_identity = session.UserIdentity.ToString();
 
@@ -903,7 +903,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public HashSet<string> GetSignatureThumbprintSet(string repository, int[] docIDs)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "GetSignatureThumbprintSet");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetSignatureThumbprintSet");
             try
             {
                 HashSet<string> resultSet = new HashSet<string>();
@@ -913,7 +913,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 foreach (int docID in docIDs)
                 {
-                    DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                    DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                     DocumentSignatureInfoCollection docSigInfos = doc.GetSignatures();
                     
@@ -938,7 +938,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                 bool signExistingSigs,
                                                 bool removeExistingSigs)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "SetSigningDialogSettingsKeys");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "SetSigningDialogSettingsKeys");
             try
             {
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
@@ -962,7 +962,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public Dictionary<string, string> GetSigningDialogSettingsKeys(string repository)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "GetSigningDialogSettingsKeys");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetSigningDialogSettingsKeys");
             try
             {
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
@@ -987,7 +987,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public Dictionary<string, object>[] GetSignaturesById(string repository, int id)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "GetSignaturesById");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetSignaturesById");
             try
             {
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
@@ -996,7 +996,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 List<Dictionary<string, object>> retResults = new List<Dictionary<string, object>>();
 
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 DocumentSignatureInfoCollection sigInfos = doc.GetSignatures();
 
@@ -1073,14 +1073,14 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool DeleteSignatureById(string repository, int docID, int sigID)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "DeleteSignatureById");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "DeleteSignatureById");
             try
             {
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
                 WAMRepository wamRepo = webAccessMobileSession.ConnectionManager.GetRepositoryByName(repository, false, String.Empty, String.Empty);
                 WAMUserSettings settings = wamRepo.SettingsCache.GetUserSettings(wamRepo, true); // refresh the cache once
 
-                DocumentInfo doc = (DocumentInfo)wamRepo.OpenEntries.GetEntry(docID, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)wamRepo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 // Only signatures with positive ids are candidates. Countersignatures are kept
                 // (false), and the method returns true on the first match; false means no
@@ -1110,7 +1110,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         public Dictionary<string, object> DeleteSignaturesById(string repository, int docID, int[] sigIDs, bool invalidateCounterSigs)
         {
             bool hasDeleted = false;
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "DeleteSignaturesById");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "DeleteSignaturesById");
             try
             {
                 WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
@@ -1118,7 +1118,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WAMUserSettings settings = wamRepo.SettingsCache.GetUserSettings(wamRepo, true); // refresh the cache once
 
                 Dictionary<string, object> result = new Dictionary<string, object>();
-                DocumentInfo doc = (DocumentInfo)wamRepo.OpenEntries.GetEntry(docID, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)wamRepo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 bool exceptionOccured = false;
                 int exCode = 0;
@@ -1186,7 +1186,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public Dictionary<string, object> VerifySignaturesById(string repository, int docID)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "VerifySignaturesById");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "VerifySignaturesById");
             try
             {
                 Dictionary<string, object> results = new Dictionary<string, object>();
@@ -1195,7 +1195,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WAMRepository repo = webAccessMobileSession.ConnectionManager.GetRepositoryByName(repository, false, String.Empty, String.Empty);
                 WAMUserSettings settings = repo.SettingsCache.GetUserSettings(repo, true); // refresh the cache once
 
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 bool isVersioned = true;
                 if (!doc.IsUnderVersionControl)
@@ -1242,7 +1242,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                                     int[] sigList,
                                                                     bool compareToLatestVersion)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "VerifySignaturesBySigListByVersion");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "VerifySignaturesBySigListByVersion");
             try
             {
                 ValidationResult results = new ValidationResult();
@@ -1253,7 +1253,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WAMUserSettings settings = repo.SettingsCache.GetUserSettings(repo, true); // refresh the cache once
                 Session session = repo.Session;
 
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
 
                 DocumentSignatureInfoCollection sigInfos = doc.GetSignatures();
 
@@ -1301,7 +1301,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                                     int docID, 
                                                                     int[] sigList)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Starting, "VerifySignaturesBySigList");
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "VerifySignaturesBySigList");
             try
             {
                 Dictionary<string, object> results = new Dictionary<string, object>();
@@ -1313,7 +1313,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 Session session = repo.Session;
                 SessionLocale sessionLocale = session.GetSessionLocale();
 
-                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.OpenForRead, ShortcutOption.AllowShortcuts);
+                DocumentInfo doc = (DocumentInfo)repo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                 DocumentSignatureInfoCollection sigInfos = doc.GetSignatures();
 
                 SignatureVerificationFlags vflag = SignatureVerificationFlags.VerifyDocumentState;

@@ -203,7 +203,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 }
                 else if (string.IsNullOrEmpty(_otsToken))
                 {
-                    var pageCache = repo.PageCache.GetPages(repo, _docid, _version, OpenOption.ReturnsDocClosed);
+                    var pageCache = repo.PageCache.GetPages(repo, _docid, _version, OpenOption.UseCached);
                     StampAnnotation stamp = null;
                     if (_pageId > 0)//use pageId over pageNum for backwards compability for now.
                     {
@@ -286,7 +286,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 LogException(ex);
                 // The fallback reads the stamp from the cached page annotation. When _annid is not
                 // positive, bytes stays empty and the caller gets an empty BMP.
-                var pageCache = repo.PageCache.GetPages(repo, _docid, _version, OpenOption.ReturnsDocClosed);
+                var pageCache = repo.PageCache.GetPages(repo, _docid, _version, OpenOption.UseCached);
 
                 PageInfo pageInfo = null;
                 //use pageId over pageNum for backwards compability for now.

@@ -89,7 +89,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, LogLevel.VERBOSE);
+                        AppServerLogger.LogException(ex, LogLevel.Debug);
                     }
                 }
                 else
@@ -110,7 +110,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                 }
                 catch (Exception ex)
                 {
-                    throw ErrorHandler.Standardize(ex, LogLevel.VERBOSE);
+                    throw ErrorHandler.Standardize(ex, LogLevel.Debug);
                 }
             }
 

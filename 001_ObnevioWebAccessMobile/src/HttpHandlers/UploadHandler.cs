@@ -174,7 +174,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                         Action lockAction = delegate ()
                         {
                             WAMRepository repo = GetRepositoryByName(repository);
-                            EntryInfo entry = repo.OpenEntries.OpenEntry(Int32.Parse(id), Obnevio.WebAccessMobileCommon.Util.OpenOption.Checkout);
+                            EntryInfo entry = repo.OpenEntries.OpenEntry(Int32.Parse(id), Obnevio.WebAccessMobileCommon.Util.OpenOption.DiscardCached);
                             // An entry that is already locked is left as is, so its existing lock
                             // is not replaced.
                             if (!entry.IsLocked)

@@ -57,7 +57,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             try
             {
-                AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+                AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
                 WAMRepository repo = GetRepositoryByName(repository);
                 return repo.Session.IsConnected;
             }
@@ -73,7 +73,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             try
             {
-                AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+                AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
                 WebAccessMobileSession mobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
                 string sessionKey = mobileSession.ConnectionManager.MakeAvailableForSharing(repository);
                 return sessionKey;
@@ -140,7 +140,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         public SerializableDictionary<string, object> GetRepositoryList()
         {
             bool isCloudOperationMode = OperationMode.Mode == Mode.Cloud;
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             SerializableDictionary<string, object> results = new SerializableDictionary<string, object>();
             results["DefaultRepository"] = (string)string.Empty;
             results["PollPeriod"] = ConfigurationInstance.GetConfiguration().DocumentSyncSettings.PollPeriod;
@@ -205,7 +205,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 if (repoNameList.Count == 0 && formNameList.Count == 0)
                 {
                     throw ErrorHandler.Standardize(new Exception(isCloudOperationMode ? StringTable.GetString("EXCEPTION_NO_REPO_AND_FORM_RIGHTS") : StringTable.GetString("EXCEPTION_NO_REPO_AND_FORM")),
-                                                   WAMLoggingOptions.LogLevel.Error);
+                                                   WAMLoggingOptions.LogLevel.Critical);
                 }
 
                 results["WSVersion"] = GetVersionString();
@@ -258,7 +258,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 if (repoNameList.Count == 0 && formNameListInOrder.Count == 0)
                 {
                     throw ErrorHandler.Standardize(new Exception(isCloudOperationMode ? StringTable.GetString("EXCEPTION_NO_REPO_AND_FORM_RIGHTS") : StringTable.GetString("EXCEPTION_NO_REPO_AND_FORM")),
-                                                   WAMLoggingOptions.LogLevel.Error);
+                                                   WAMLoggingOptions.LogLevel.Critical);
                 }
 
                 results["FormServerObjects"] = config.GetFormServers().Where(fs => !string.IsNullOrWhiteSpace(fs.ServerURL)).Select(s =>
@@ -371,7 +371,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> GetServerInfo()
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             SerializableDictionary<string, object> results = new SerializableDictionary<string, object>();
 
             try
@@ -403,7 +403,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> LoginWithDeviceType(int deviceType, string repository, string username, string password, bool isAutoLogin, string uniqueID, string organization = "")
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
 
             if (String.IsNullOrEmpty(username) && String.IsNullOrEmpty(password))
             {
@@ -494,7 +494,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             string username, string password, bool isAutoLogin, string uniqueID,
             List<string> repositories, List<string> formServers, string organization = "")
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             SerializableDictionary<string, object> result = new SerializableDictionary<string, object>();
             if (String.IsNullOrEmpty(username) && String.IsNullOrEmpty(password))
             {
@@ -827,7 +827,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         public SerializableDictionary<String, Object> GetRepoAndFormsList(String sessionKey)
         {
             bool isCloudOperationMode = OperationMode.Mode == Mode.Cloud;
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             var result = new SerializableDictionary<string, object>();
             result["DefaultRepository"] = (string)string.Empty;
 
@@ -883,7 +883,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     if (repoList.Count == 0 && formsList.Count == 0)
                     {
                         throw ErrorHandler.Standardize(new Exception(isCloudOperationMode ? StringTable.GetString("EXCEPTION_NO_REPO_AND_FORM_RIGHTS") : StringTable.GetString("EXCEPTION_NO_REPO_AND_FORM")),
-                                                       WAMLoggingOptions.LogLevel.Error);
+                                                       WAMLoggingOptions.LogLevel.Critical);
                     }
 
                     result["TrusteeId"] = defaultTrustee;
@@ -906,7 +906,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> LoginWithProfile(int deviceType, string repository, string profile, string uniqueID)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             if (IsinBlockList(uniqueID))
             {
                 return null;
@@ -963,7 +963,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                                                         bool isAutoLogin, string uniqueID,
                                                                         string username, string password, string organization = "")
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             if (String.IsNullOrEmpty(username) && String.IsNullOrEmpty(password))
             {
                 WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
@@ -1050,7 +1050,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> SwitchRepository(int deviceType, string repository, string username, string password, bool isAutoLogin, string uniqueID, string organization = "")
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             if (IsinBlockList(uniqueID) || (!isAutoLogin && String.IsNullOrEmpty(repository)))
             {
                 return new SerializableDictionary<string, object>();
@@ -1101,7 +1101,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> SwitchForms(int deviceType, string formServer, string username, string password, bool isAutoLogin, string uniqueID, string organization = "")
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             if (IsinBlockList(uniqueID) || (!isAutoLogin && String.IsNullOrEmpty(formServer)))
             {
                 return new SerializableDictionary<string, object>();
@@ -1121,7 +1121,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public String SubscribeFormsNotification(String regtoken, String formServer, String deviceid, String sid)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             CookieContainer cookieContainer = FormManager.Instance.containerdictionary[deviceid];
             PlatformType platform = PlatformType.Android;
             switch (Context.Request.UserAgent)
@@ -1153,7 +1153,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool LogOut(string repository)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             TempFileManager.RemoveSessionTempPDF(HttpContext.Current.Session.SessionID);
             if (!String.IsNullOrEmpty(repository))
             {
@@ -1237,7 +1237,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool LogOutFromFormServer(string formServer)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             FormManager.Instance.DisassociateDeviceFromFormConnection(WAMConnectionManager.GetDeviceId(HttpContext.Current.Request), formServer);
             return true;
         }
@@ -1246,7 +1246,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public bool SendDeviceInfo(string name, string osVersion, string appVersion)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             WAMLogger.UpdateDeviceSqlite(WAMConnectionManager.GetDeviceId(HttpContext.Current.Request),
                 WAMConnectionManager.GetDeviceName(HttpContext.Current.Request),
                 WAMConnectionManager.GetDeviceType(HttpContext.Current.Request).ToString(),
@@ -1259,7 +1259,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public SerializableDictionary<string, object> Health(string status)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             SerializableDictionary<string, object> healthResult = new SerializableDictionary<string, object>();
             List<SerializableDictionary<string, object>> subchecks = new List<SerializableDictionary<string, object>>();
 
@@ -1350,7 +1350,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public void ChangePassword(string repository, string username, string oldpassword, string newpassword)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             WebAccessMobileSession mobileSession = WebAccessMobileSession.GetSessionObject(Session);
             WAMRepository repo = mobileSession.ConnectionManager.GetRepositoryByName(repository, false);
             RepositoryRegistration repoReg = repo.Session.Repository;
@@ -1362,7 +1362,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WAMConnectionManager.TestConnection(repoReg.ServerName, repository, username, oldpassword, repo.Session.IsSecure);
 
             AppServerLogger.TraceMethod(String.Format("Change password attempt. Repository: {0} User name: {1}", repoConfig, username),
-                AppServerLogger.MethodProgress.Intermediate);
+                AppServerLogger.MethodProgress.None);
             repo.Session.ChangePassword(oldpassword, newpassword);
             repo.Session.Save();
             AppServerLogger.TraceMethod(String.Format("Change password successful. Repository: {0} User name: {1}", repoConfig, username),
@@ -1374,7 +1374,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public String SubscribeRepoNotification(String regtoken, String repoName, String deviceid, String sid)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             PlatformType platform = PlatformType.Android;
             switch (Context.Request.UserAgent)
             {
@@ -1397,7 +1397,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         [WAMWebMethod]
         public String UnsubscribeRepoNotification(String deviceid)
         {
-            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Beggining);
+            AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             MobileNotificationManager.Instance.UnSubscribeFromRepo(deviceid);
             return "";
         }

@@ -74,7 +74,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             {
                 // Logged here for context and rethrown so the caller still sees the failure and
                 // reports the group as not uploaded.
-                AppServerLogger.LogException(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Warning, AppServerLogger.ErrorType.Technical, "ImportToLFS failed.");
+                AppServerLogger.LogException(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Important, AppServerLogger.ErrorType.Generic, "ImportToLFS failed.");
                 throw;
             }
         }
@@ -188,7 +188,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             }
             catch (System.Exception ex)
             {
-                AppServerLogger.LogException(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Warning, AppServerLogger.ErrorType.Technical, $"ImportTextAndLoc:Unable to delete text file {textPath}");
+                AppServerLogger.LogException(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Important, AppServerLogger.ErrorType.Generic, $"ImportTextAndLoc:Unable to delete text file {textPath}");
             }
             try
             {
@@ -196,7 +196,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             }
             catch (System.Exception ex)
             {
-                AppServerLogger.LogException(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Warning, AppServerLogger.ErrorType.Technical, $"ImportTextAndLoc:Unable to delete location file {locPath}");
+                AppServerLogger.LogException(ex, WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel.Important, AppServerLogger.ErrorType.Generic, $"ImportTextAndLoc:Unable to delete location file {locPath}");
             }
 
         }

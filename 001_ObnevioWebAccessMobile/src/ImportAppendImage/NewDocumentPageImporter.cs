@@ -149,7 +149,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             }
             catch (System.Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Local, "Exception thrown when doing local image processing.");
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic, "Exception thrown when doing local image processing.");
                 return null;
             }
 
@@ -196,7 +196,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             }
             catch (System.Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Local, "Exception thrown when doing local image processing.");
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic, "Exception thrown when doing local image processing.");
             }
 
             if (localImageProcessingSucceeded)
@@ -260,7 +260,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
 
             // Cloud servers in server storage mode read the languages from the cloud configuration
             // cache; every other setup reads the local configuration.
-            if (OperationMode.Mode == Mode.CloudServer && Obnevio.WebAccess.WebStorage.WebStorageUtil.GetWebStorageMode() == WebStorageMode.Server)
+            if (OperationMode.Mode == Mode.Cloud && Obnevio.WebAccess.WebStorage.WebStorageUtil.GetWebStorageMode() == WebStorageMode.Server)
             {
                 // Entries may be separated by comma, semicolon or pipe, and empty pieces are
                 // dropped: "eng,,deu|NONE" gives eng, deu, NONE.
@@ -375,7 +375,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
             }
         }
 

@@ -134,7 +134,7 @@ namespace Obnevio.WebAccessMobile.Listings
                         }
                         catch (Exception e)
                         {
-                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Error);
+                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                             // After a failed hit lookup, HitCount stays positive, but the first
                             // hit falls back to empty text on page 0 and the other hit keys stay
                             // unset.
@@ -159,7 +159,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 }
                 catch (Exception e)
                 {
-                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Error);
+                    AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                     this[keyHitCount] = 0;
                     this[keyAnnID] = 0;
                     // If the row cannot be built, the exception message becomes the displayed
@@ -227,7 +227,7 @@ namespace Obnevio.WebAccessMobile.Listings
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Error, AppServerLogger.ErrorType.Error);
+                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
                         // skip this row
                     }
                 }

@@ -74,7 +74,7 @@ namespace Obnevio.WebAccessMobile.Listings
             {
                 try
                 {
-                    EntryInfo entry = repo.OpenEntries.GetEntry(id, OpenOption.OpenSource, ShortcutOption.DoNotFollowShortcut);
+                    EntryInfo entry = repo.OpenEntries.GetEntry(id, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                     rows.Add(new WAMEntryListing.Row(repoName, entry));
                 }
                 catch (COMException ce)
@@ -109,7 +109,7 @@ namespace Obnevio.WebAccessMobile.Listings
                     // closure, so a successful call appends its row.
                     Action getSummary = () =>
                     {
-                        EntryInfo entry = repo.OpenEntries.GetEntry(entryId, OpenOption.OpenSource, ShortcutOption.DoNotFollowShortcut);
+                        EntryInfo entry = repo.OpenEntries.GetEntry(entryId, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                         rows.Add(new Row(repoName, entry));
                     };
                     WAMConnectionManager.RunActionWithReconnect(repoName, System.Web.HttpContext.Current, getSummary);
@@ -500,7 +500,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 {
                     this[keyIsShortcut] = true;
                     ShortcutInfo shortcut = entry as ShortcutInfo;
-                    entry = repo.OpenEntries.GetEntry(shortcut.TargetId, OpenOption.OpenSource, ShortcutOption.FollowShortcut);
+                    entry = repo.OpenEntries.GetEntry(shortcut.TargetId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                     this[keyShortcutTgtID] = entry.Id;
                 }
 

@@ -392,7 +392,7 @@ namespace Obnevio.WebAccessMobile.Listings
             Session session = repo.Session;
 
             // set the base smallest value
-            EntryInfo entry = repo.OpenEntries.GetEntry(entryIDs[0], OpenOption.Open, ShortcutOption.EntryId);
+            EntryInfo entry = repo.OpenEntries.GetEntry(entryIDs[0], OpenOption.UseCached, ShortcutOption.ReturnShortcut);
             // The first id is not filtered the way the loop filters the others, so it must refer
             // to an existing entry.
             smallest = GetRowNumberForName(entry.Name, 1);
@@ -411,7 +411,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 }
 
                 // get the info for this entry id using openOption and ShortcutOption
-                EntryInfo tmpEntry = repo.OpenEntries.GetEntry(entryID, OpenOption.Open, ShortcutOption.EntryId);
+                EntryInfo tmpEntry = repo.OpenEntries.GetEntry(entryID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                 int temp = GetRowNumberForName(tmpEntry.Name, 1);
 
                 if (smallest > temp)

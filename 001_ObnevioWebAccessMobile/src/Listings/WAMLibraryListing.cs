@@ -103,7 +103,7 @@ namespace Obnevio.WebAccessMobile.Listings
                     }
                     catch (Exception ex)
                     {
-                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Warning);
+                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Important);
                     }
                 }
                 else if (filter != mobileLibraryListing[session.SessionID + repoName + "_" + areaname + "_" + (int)lsort].curFilter)
@@ -492,7 +492,7 @@ namespace Obnevio.WebAccessMobile.Listings
                             }
                             catch (ObnevioRepositoryException uaEntryErr)
                             {
-                                AppServerLogger.LogException(uaEntryErr, WAMLoggingOptions.LogLevel.Warning);
+                                AppServerLogger.LogException(uaEntryErr, WAMLoggingOptions.LogLevel.Important);
                                 // cannot be found, which is expected to be the common case, create
                                 if (uaEntryErr.ErrorCode != EntryNotInUserAreaErrorCode)
                                 {

@@ -221,7 +221,7 @@ namespace Obnevio.WebAccessMobile.Listings
                     // those assignments overwrite any matching keys that Init set.
                     WebAccessMobileSession wamSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
                     WAMRepository wamRepo = wamSession.ConnectionManager.GetRepositoryByName(repoName, false);
-                    EntryInfo entry = wamRepo.OpenEntries.GetEntry(hit.EntryId, OpenOption.None, ShortcutOption.None);
+                    EntryInfo entry = wamRepo.OpenEntries.GetEntry(hit.EntryId, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                     Init(repoName, entry);
                 }
 

@@ -172,7 +172,7 @@ namespace Obnevio.WebAccessMobile.Operation
 
                 foreach (var entryId in entries)
                 {
-                    var entr = repo.OpenEntries.GetEntry(entryId, Obnevio.WebAccessMobileCommon.Util.OpenOption.Edit);
+                    var entr = repo.OpenEntries.GetEntry(entryId, Obnevio.WebAccessMobileCommon.Util.OpenOption.DiscardCached, Obnevio.WebAccessMobileCommon.Util.ShortcutOption.ReturnShortcut);
                     if (entr.EntryType == EntryType.Document)
                     {
                         m_briefcaseExporter.AddEntry(entr);

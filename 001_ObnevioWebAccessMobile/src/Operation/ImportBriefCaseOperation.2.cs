@@ -111,7 +111,7 @@ namespace Obnevio.WebAccessMobile.Operation
             }
             catch(Exception e)
             {
-                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.error);
+                AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
             }
         }
 
@@ -458,7 +458,7 @@ namespace Obnevio.WebAccessMobile.Operation
             catch (Exception ex)
             {
                 // If something blows chunks, make sure the exception is logged.
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.error);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
                 // Cancel the import
                 if (briefcaseImporter != null)
                 {

@@ -185,7 +185,7 @@ namespace Obnevio.WebAccessMobile.Operation
             {
                 // The entry stays open until UnlockDocument, DeleteDocument or the end of
                 // ImportEdoc closes it.
-                m_document = (DocumentInfo)m_repo.OpenEntries.OpenEntry(m_documentId, OpenOption.Default);
+                m_document = (DocumentInfo)m_repo.OpenEntries.OpenEntry(m_documentId, OpenOption.UseCached);
             }
             catch (Exception)
             {
@@ -469,7 +469,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     }
                     catch (Exception convEx)
                     {
-                        AppServerLogger.LogException(convEx, WAMLoggingOptions.LogLevel.Informative);
+                        AppServerLogger.LogException(convEx, WAMLoggingOptions.LogLevel.Informational);
                     }
                 }
                 else
@@ -578,7 +578,7 @@ namespace Obnevio.WebAccessMobile.Operation
             }
             catch (Exception ex)
             {
-                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Informative);
+                AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Informational);
                 // On failure the lock is released and the document checked in before
                 // DeleteDocument runs. Otherwise a checked-out, version-controlled document would
                 // stay checked out, since it is only closed and not deleted.

@@ -278,7 +278,7 @@ namespace Obnevio.WebAccessMobile.Operation
                 {
                     // Null when the target is not a folder. Only a delete has no target, because
                     // delete is chosen only when the target ID is -1.
-                    targetFolder = m_repo.OpenEntries.GetEntry(m_tgtFolderID, OpenOption.CheckedOut, ShortcutOption.NoFollow) as FolderInfo;
+                    targetFolder = m_repo.OpenEntries.GetEntry(m_tgtFolderID, OpenOption.DiscardCached, ShortcutOption.ReturnShortcut) as FolderInfo;
                 }
                 m_failedMessages = new List<ErrorMessage>();
                 foreach (int selectedID in m_entryIDs)

@@ -69,7 +69,7 @@ using System.Web.Script.Serialization;
       int version = int.Parse(Request["version"] ?? "0");
 
       // get document stream and size.
-      this._doc = repo.OpenEntries.GetEntry(docId, OpenOption.None, ShortcutOption.BaseAlways) as Obnevio.RepositoryAccess.DocumentInfo;
+      this._doc = repo.OpenEntries.GetEntry(docId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as Obnevio.RepositoryAccess.DocumentInfo;
       // The as cast gives null for entries that are not DocumentInfo, and ExportFile then returns
       // false.
       if (version > 0)

@@ -395,7 +395,7 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
             WebAccessMobileSession SessionObject = WebAccessMobileSession.GetSessionObject(Context.Session);
             WAMRepository wamRepo = SessionObject.ConnectionManager.GetRepositoryByName(repoName, false, "", "");
 
-            return wamRepo.OpenEntries.GetEntry(docId, OpenOption.Default) as DocumentInfo;
+            return wamRepo.OpenEntries.GetEntry(docId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
         }
 
         /// <summary>
