@@ -829,9 +829,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class SearchResultListing
     {
-        public int RowCount { get; set; }
-        public object GetDatum(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public string GetDatumAsString(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class Server
@@ -1044,11 +1042,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class UserAreaEntryListing
     {
-        public int RowCount { get; set; }
         public UserArea UserArea { get; set; }
-        public object GetDatum(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public string GetDatumAsString(int row, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Dispose() { }
     }
 
     public partial class UserAreaInfo
