@@ -304,17 +304,18 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync) return new TrusteeInfo(session, session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9020, "Trustee " + sid + " not found."));
         }
 
-        /// <summary>The attributes kept for a trustee (the stand-in keeps none beyond its names).</summary>
-        public static IDictionary<string, string> GetAttributes(SecurityIdentifier sid, Session session)
-        {
-            var info = GetInfo(sid, session);
-            return new Dictionary<string, string> { { "name", info.LfdsName }, { "fullName", info.LdapFriendlyName } };
-        }
+        /// <summary>The attributes kept for a trustee (name/value pairs a caller stored).</summary>
+        public static IDictionary<string, string> GetAttributes(SecurityIdentifier sid, Session session) => GetAttributes(sid, "", session);
 
-        public static IDictionary<string, string> GetAttributes(SecurityIdentifier sid, string name, Session session)
+        /// <summary>The attributes whose names start with the prefix.</summary>
+        public static IDictionary<string, string> GetAttributes(SecurityIdentifier sid, string prefix, Session session)
         {
-            var all = GetAttributes(sid, session);
-            return all.Where(a => a.Key == name).ToDictionary(a => a.Key, a => a.Value);
+            session.CheckConnected();
+            lock (RepositoryStore.Sync)
+            {
+                var user = session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9020, "Trustee " + sid + " not found.");
+                return user.Attributes.Where(a => a.Key.StartsWith(prefix ?? "", StringComparison.OrdinalIgnoreCase)).ToDictionary(a => a.Key, a => a.Value);
+            }
         }
     }
 

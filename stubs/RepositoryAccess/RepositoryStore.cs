@@ -55,7 +55,7 @@ namespace Obnevio.RepositoryAccess
         }
     }
 
-    internal class StoreUser
+    internal partial class StoreUser
     {
         public int Id;
         public string Name;

@@ -1,6 +1,7 @@
-// Stands in for the plain types of the repository client library (Obnevio.RepositoryAccess) that the parts call:
-// info classes, option classes and enumerations, written from the members the callers use. A member whose
-// work the in-process repository does not do yet throws NotSupportedException.
+// Stands in for the plain types of the repository client library (Obnevio.RepositoryAccess and its
+// .Audit, .Common, .Spatial and .Data namespaces) that the parts call: info classes, option classes and
+// enumerations, written from the members the callers use. A member whose work the in-process repository
+// does not do yet throws NotSupportedException.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -37,9 +38,8 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class Annotation
+    public static partial class Annotation
     {
-        public static IEnumerable<AnnotationReason> GetAnnotationReasons(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public static object GetInfo(int m_docid, long m_pageId, int m_annotid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public static object GetInfo(int m_docid, int m_pageNum, int m_annotid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
@@ -788,22 +788,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class Repository
     {
-        public static object GetIndexConfiguration(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static object GetOptions(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class RepositoryOptions
     {
-        public RepositoryOptions(Session session) { }
-        public object SaveStickyNoteHistory { get; set; }
-        public object WatermarkFooter { get; set; }
-        public int WatermarkFooterPointSize { get; set; }
-        public object WatermarkHeader { get; set; }
-        public int WatermarkHeaderPointSize { get; set; }
-        public int WatermarkPointSize { get; set; }
-        public WatermarkPosition WatermarkPosition { get; set; }
-        public object WatermarkRotationAngle { get; set; }
-        public string GetOption(string arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class RepositoryRegistration
@@ -846,7 +836,6 @@ namespace Obnevio.RepositoryAccess
     {
         public static object CreateFromSerializedLFConnection(object arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public object GetSerializedConnection(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public WatermarkCollection GetWatermarks() { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     public partial class ShortcutInfo
@@ -1126,11 +1115,9 @@ namespace Obnevio.RepositoryAccess
         Logical = 1 << 0,
     }
 
-    public partial class WatermarkCollection : IEnumerable<string>
+    public partial class WatermarkCollection
     {
-        public int Count { get; set; }
-        IEnumerator<string> IEnumerable<string>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+
     }
 
     public enum WatermarkPosition
@@ -1163,5 +1150,58 @@ namespace Obnevio.RepositoryAccess
     public partial class WordsReader
     {
 
+    }
+}
+
+namespace Obnevio.RepositoryAccess.Audit
+{
+    public enum AuditEventType
+    {
+        BriefcaseExport, Controlled_Printing, Delete, DeleteDocumentPages, DeleteEdoc, DeleteEntry, DeletePage, DeleteVersion, ExportDocument, ExportEntry, ExportNonRedactedPDF, FieldChanged, PrintEntry, Printing, SecureShareFile, View,
+    }
+}
+
+namespace Obnevio.RepositoryAccess.Common
+{
+    public partial class LfRectangle
+    {
+
+    }
+
+    public partial class TimeOfDay
+    {
+        public TimeOfDay(int hour, int minute, int second) { }
+        public static object Parse(string arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+}
+
+namespace Obnevio.RepositoryAccess.Spatial
+{
+    public partial class GeoConverter
+    {
+        public static Geometry DecodeWkb(string geoObject, ref int offset) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public static string WktToEwkb(string arg0, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+    }
+
+    public partial class Geometry
+    {
+
+    }
+
+    public partial class Point2D : Geometry
+    {
+        public Point2D(GeoPoint geoPoint) { }
+        public LfRectangle P { get; set; }
+    }
+}
+
+namespace Obnevio.RepositoryAccess.Data
+{
+    public interface ILfDataReader : IDisposable
+    {
+        bool HasRows { get; set; }
+        string GetString(int arg0);
+        bool IsDBNull(int arg0);
+        bool Read();
     }
 }
