@@ -5,6 +5,7 @@ namespace Obnevio.WebAccessMobile.App_Services
     /// </summary>
     public enum Entry_Flag
     {
+        ENTRY_FLAG_NO_FLAGS = 0,
         ENTRY_FLAG_INDEXED = 1,
         ENTRY_FLAG_USE_OWN_FILTER = 2,
         ENTRY_FLAG_EDOC = 16,

@@ -1398,7 +1398,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         public String UnsubscribeRepoNotification(String deviceid)
         {
             AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
-            MobileNotificationManager.Instance.UnSubscribeFromRepo(deviceid);
+            // No repository is named: the device is unsubscribed from every configured repository.
+            foreach (RepositoryConfiguration repoConfig in Configuration.Instance.GetConfiguration().GetRepositories())
+            {
+                MobileNotificationManager.Instance.UnSubscribeFromRepo(deviceid, repoConfig.GUID);
+            }
             return "";
         }
 
