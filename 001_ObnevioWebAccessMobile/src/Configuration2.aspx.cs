@@ -13,7 +13,6 @@ using Obnevio.WebAccessMobileCommon.Pages;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileConfig;
 using Obnevio.WebAccessMobileConfig.Configurations;
-using Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileResources;
 using System.IO;
 using System.Reflection;

@@ -3,7 +3,6 @@ using Obnevio.RepositoryAccess;
 using Obnevio.WebAccess.Common;
 using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobileCommon;
-using Obnevio.WebAccessMobileCommon.AuditReason;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.UserSettings;
 using System;

@@ -3,13 +3,9 @@ using Obnevio.RepositoryAccess;
 #if !NOACTIVEDIRECTORY
 using Obnevio.WebAccess.Impersonation;
 #endif
-using Obnevio.WebAccessMobile.App_Code;
 using Obnevio.WebAccessMobileCommon;
-using Obnevio.WebAccessMobileCommon.Audit.V9;
-using Obnevio.WebAccessMobileCommon.Compliance;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Util;
-using Obnevio.WebAccessMobileCommon.Util.Collaboration;
 using Obnevio.WebAccessMobileImaging;
 using Microsoft.Web.Services3;
 using Microsoft.Web.Services3.Design;

@@ -1,7 +1,6 @@
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Connection;
-using Obnevio.WebAccessMobileCommon.Lists;
 using Obnevio.WebAccessMobileCommon.UserSettings;
 using Obnevio.WebAccessMobileConfig.Util;
 using System;

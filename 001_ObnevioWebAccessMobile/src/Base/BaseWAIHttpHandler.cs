@@ -9,7 +9,6 @@ using System.Text;
 using System.Web;
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobile.Exceptions;
-using Obnevio.WebAccessMobileCommon.Configurations.Singletons;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileResources;

@@ -3,7 +3,7 @@ using System.Web;
 using Obnevio.WebAccessMobileConfig;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileConfig.Configurations;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using WAConfiguration = Obnevio.WebAccessMobileConfig.Configuration.WAConfiguration;
 
 namespace Obnevio.WebAccessMobile.Connection
 {

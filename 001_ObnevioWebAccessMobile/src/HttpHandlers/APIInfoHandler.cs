@@ -1,6 +1,6 @@
 using Obnevio.WebAccessMobile.Base;
 using Obnevio.WebAccessMobileCommon.Util;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using Newtonsoft.Json;
 using System;
@@ -18,7 +18,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
   {
     public bool IsReusable => true;
 
-    private string xmlPath = WAConfiguration.Instance.GetInstallPath() + "/WebAccessMobile.xml";
+    private string xmlPath = Configuration.Instance.GetInstallPath() + "/WebAccessMobile.xml";
 
     public void ProcessRequest(HttpContext context)
     {

@@ -14,7 +14,7 @@ using Obnevio.WebAccessMobile.Base;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Util;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using Obnevio.WebAccessMobileResources;
 
@@ -150,9 +150,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
           response.ContentType = "application/json";
           fileName = HttpContext.Current.Session.SessionID + "_" + repoName + "_" + docId;
-          origPath = WAConfiguration.Instance.GetTempDirectoryPath() + "\\" + fileName;
+          origPath = Configuration.Instance.GetTempDirectoryPath() + "\\" + fileName;
           OptimizedPath = fileName + "_optimized";
-          var path = WAConfiguration.Instance.GetTempDirectoryPath() + "\\" + OptimizedPath;
+          var path = Configuration.Instance.GetTempDirectoryPath() + "\\" + OptimizedPath;
           var output = new PDFStreamResponse();
 
           // Check If Converted Document is available to Cache, if not create by downloadng document
@@ -210,14 +210,14 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
           response.ContentType = "application/json";
           fileName = HttpContext.Current.Session.SessionID + "_" + repoName + "_" + docId;
-          origPath = WAConfiguration.Instance.GetTempDirectoryPath() + "\\" + fileName;
+          origPath = Configuration.Instance.GetTempDirectoryPath() + "\\" + fileName;
 
           // Decrypt Document using pdf password with Aspose
           PDFStreamResponse output;
           try
           {
             OptimizedPath = fileName + "_optimized";
-            var path = WAConfiguration.Instance.GetTempDirectoryPath() + "\\" + OptimizedPath;
+            var path = Configuration.Instance.GetTempDirectoryPath() + "\\" + OptimizedPath;
             var pdfDoc = new Document(origPath, pdfpassword);
             pdfDoc.Optimize();
             pdfDoc.Save(path);
@@ -260,7 +260,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
           string fileNamepath = "";
           fileNamepath = Path.GetFileName(request?["path"] ?? string.Empty);
-          var path = WAConfiguration.Instance.GetTempDirectoryPath() + "\\" + fileNamepath;
+          var path = Configuration.Instance.GetTempDirectoryPath() + "\\" + fileNamepath;
 
           try
           {

@@ -8,7 +8,6 @@ using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileResources;
 using Obnevio.WebAccessMobileCommon;
-using Obnevio.WebAccessMobileCommon.Authentication;
 using System.Web.Script.Serialization;
 
 namespace Obnevio.WebAccessMobile.HttpHandlers

@@ -11,7 +11,6 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Web.SessionState;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccessMobile.CSOM;
 using Obnevio.WebAccessMobile.Helper;
 using Obnevio.WebAccessMobile.Properties;
 using Obnevio.WebAccessMobile.Connection;

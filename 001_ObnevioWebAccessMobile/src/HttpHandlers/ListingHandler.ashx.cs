@@ -10,7 +10,6 @@ using Obnevio.WebAccessMobile.Listings;
 using Obnevio.WebAccessMobile.Connection;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccessMobile.Conversion;
 using Obnevio.WebAccessMobileCommon.Util;
 using System.Text;
 using Obnevio.WebAccessMobileCommon;

@@ -7,7 +7,7 @@ using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.FileShare;
 using Obnevio.WebAccessMobileCommon.FileShare.DataObjects;
 using Obnevio.WebAccessMobileCommon.Util;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileResources;
 using System;
 using System.Collections.Generic;

@@ -14,7 +14,6 @@ using Obnevio.WebAccessMobileCommon.Imaging;
 using WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileCommon.Util;
 using System.Windows.Media.Imaging;
-using Obnevio.WebAccessMobileCommon.Util.ApiError;
 using Obnevio.WebAccessMobileConfig;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using Utils = Web.Util.Utils;

@@ -34,7 +34,7 @@ using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Server = Obnevio.LicenseManager.LMO.Server;
 using System.Web.Script.Serialization;
 using Obnevio.WebAccess.WebStorage;
-using AnnotationHandler;
+using static Obnevio.WebAccessMobile.HttpHandlers.AnnotationHandler;
 
 namespace Obnevio.WebAccessMobile.HttpHandlers
 {

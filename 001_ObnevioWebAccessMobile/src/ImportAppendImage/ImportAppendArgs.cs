@@ -1,7 +1,6 @@
 using System;
 using Obnevio.WebAccessMobileImaging.Common;
 using Obnevio.WebAccessMobileConfig;
-using Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.RepositoryAccess;
 using System.Web.SessionState;
 

@@ -5,7 +5,6 @@ using ObnevioImaging;
 using LfOCRLibNET;
 using Newtonsoft.Json;
 using System;
-using WebAccessMobileImaging;
 
 namespace Obnevio.WebAccessMobile.ImportAppendImage
 {

@@ -1,4 +1,3 @@
-using Obnevio.WebAccessMobile.Settings;
 using Obnevio.WebAccessMobileCommon.Util;
 using System;
 using System.Collections.Generic;
@@ -7,10 +6,7 @@ using System.Text;
 using System.Web;
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobileCommon.Connection;
-using Obnevio.WebAccessMobileCommon.Authentication;
 using Obnevio.WebAccessMobileResources;
-using Obnevio.WebAccessMobile.Tasks;
-using Obnevio.WebAccessMobile.Miscellaneous;
 using System.Text.RegularExpressions;
 using System.Web.SessionState;
 

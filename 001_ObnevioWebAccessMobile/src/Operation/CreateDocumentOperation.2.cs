@@ -20,7 +20,6 @@ using Obnevio.WebAccessMobile;
 
 using Obnevio.WebAccessMobileConfig.Configurations;
 
-using Config = Obnevio.WebAccessMobileCommon.Util.Configuration;
 
 using Obnevio.DocumentServices;
 

@@ -14,7 +14,6 @@ using Obnevio.RepositoryAccess;
 
 using Obnevio.WebAccessMobileConfig.Configurations;
 
-using Config = Obnevio.WebAccessMobileCommon.Util.Configuration;
 using Obnevio.WebAccessMobile.Listings;
 
 using Newtonsoft.Json;

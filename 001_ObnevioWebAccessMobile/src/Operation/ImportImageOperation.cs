@@ -12,9 +12,8 @@ using Obnevio.WebAccessMobile.Helper;
 using Obnevio.WebAccessMobile.ImportAppendImage;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Util;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using Configuration = Obnevio.WebAccessMobileConfig.Configuration;
 using Obnevio.WebAccessMobileImaging.Common;
-using Config = Obnevio.WebAccessMobileConfig.Configuration.WAConfiguration;
 using Newtonsoft.Json;
 using System.Linq;
 using Prometheus;
@@ -326,7 +325,7 @@ namespace Obnevio.WebAccessMobile.Operation
 
                     OcrDisplayNameAndLanguagePair.Sort();
 
-                    var config = WAConfiguration.Instance.GetConfiguration();
+                    var config = Configuration.Instance.GetConfiguration();
                     string languages = config.OCRLanguages;
                     // Configured languages are 1-based through m_param.Text. For example, Text=2
                     // with "A,B,C" picks "B". When nothing is configured, the same index goes into
@@ -431,13 +430,13 @@ namespace Obnevio.WebAccessMobile.Operation
                         DocName = m_document.Name,
                         SessionID = m_repo.SessionID,
                         BRunOCR = brunOCR,
-                        TempPath = Config.Instance.GetTempDirectoryPath(),
+                        TempPath = Configuration.Instance.GetTempDirectoryPath(),
                         Retry = m_param.Retry,
                         UseLfOcrService = !License.GetLicense().IsCloudVersion && UseLfOcrService,
                         PageNum = j + 1
                     };
                     AppServerLogger.TraceMessage("brunOCR set to , " + brunOCR);
-                    TempDirectory.Instance.TempDirectoryPath = Config.Instance.GetTempDirectoryPath();
+                    TempDirectory.Instance.TempDirectoryPath = Configuration.Instance.GetTempDirectoryPath();
 
                     // Without the OCR service, the language has to be stored on the document
                     // itself before the page is processed.

@@ -1,5 +1,4 @@
 using Obnevio.WebAccessMobileConfig.Configurations;
-using Obnevio.WebAccessMobileConfig.Configuration;
 
 namespace Obnevio.WebAccessMobile.Operation
 {

@@ -4,7 +4,6 @@ using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobile.Listings;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Util;
-using Obnevio.WebAccessMobile.Attributes;
 using System.Web.Security;
 using Newtonsoft.Json;
 

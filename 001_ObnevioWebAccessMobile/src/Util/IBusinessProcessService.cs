@@ -1,4 +1,3 @@
-using Obnevio.WebAccessMobile.BusinessProcessServiceGateway;
 using System.Web.Security;
 
 namespace Obnevio.WebAccessMobile.Util

@@ -24,8 +24,7 @@ using Obnevio.WebAccessMobileCommon.Imaging;
 using System.Web.Script.Serialization;
 using Obnevio.WebAccessMobileConfig;
 using Obnevio.WebAccess.Web.Util;
-using Obnevio.WebAccessMobileConfig.Configuration;
-using WAMConfiguration = Obnevio.WebAccessMobileConfig.Configuration.Configuration;
+using WAConfiguration = Obnevio.WebAccessMobileConfig.Configuration.WAConfiguration;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.SharedUtil.Threading;
 
@@ -516,7 +515,7 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
             }
             else
             {
-                tileSizeFactor = ((WAConfiguration)((WAConfiguration)MobilePortal.Instance.GetConfiguration())).IPadTileSizeFactor;
+                tileSizeFactor = ((WAConfiguration)((WAConfiguration)Configuration.Instance.GetConfiguration())).IPadTileSizeFactor;
             }
 
             if (IsCurrentUserUsingIpad && tileSizeFactor != 1.0)

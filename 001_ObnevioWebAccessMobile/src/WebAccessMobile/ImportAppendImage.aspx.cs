@@ -9,7 +9,7 @@ using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileConfig;
-using Obnevio.WebAccessMobileConfig.Configuration;
+using WAConfiguration = Obnevio.WebAccessMobileConfig.Configuration.WAConfiguration;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using Obnevio.WebAccessMobileImaging.Common;
 using System;
@@ -174,7 +174,7 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
                         Session = Session,
                         SessionID = Session.SessionID,
                         BRunOCR = bRunOcr,
-                        TempPath = MobilePortal.Instance.GetTempDirectoryPath(),
+                        TempPath = Configuration.Instance.GetTempDirectoryPath(),
                         Retry = retry,
                         UseLfOcrService = !Obnevio.WebAccessMobileCommon.License.GetLicense().IsCloudVersion,
                         PageNum = pageNumber
@@ -190,7 +190,7 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
 
 
                     AppServerLogger.TraceMessage("brunOCR set to , " + bRunOcr.ToString());
-                    TempDirectory.Instance.TempDirectoryPath = MobilePortal.Instance.GetTempDirectoryPath();
+                    TempDirectory.Instance.TempDirectoryPath = Configuration.Instance.GetTempDirectoryPath();
 
                     // When the OCR service is not used, the requested language is saved on the
                     // document before the page is imported.
@@ -363,7 +363,7 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
                 // ENGLISH.
                 int textIndex = int.Parse(Request["text"]);
 
-                WAConfiguration config = MobilePortal.Instance.GetConfiguration();
+                WAConfiguration config = Configuration.Instance.GetConfiguration();
                 string CachedFedServLangs = config.OCRLanguages;
                 string[] CachedFedServLangsArray = CachedFedServLangs.Split(new char[] { ',', ';', '|' });
                 if (textIndex > 0)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Obnevio.WebAccessMobile.Helper;
-using Obnevio.WebAccessMobile.ImportAppendImage.ServiceClients;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileConfig;
 using Obnevio.WebAccessMobileImaging.Common;
