@@ -307,8 +307,8 @@ namespace Obnevio.WebAccessMobileCommon.Export
                                     // The group watermark header and footer go through token
                                     // replacement for this session before the watermark is added.
                                     WatermarkSpecification groupWatermark = WAMWatermarkSpecHelper.CreateGroupWatermark(watermark, session);
-                                    groupWatermark.FooterText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.FooterText);
-                                    groupWatermark.HeaderText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.HeaderText);
+                                    groupWatermark.FooterText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.FooterText);
+                                    groupWatermark.HeaderText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.HeaderText);
                                     exporter.Watermarks.Add(groupWatermark);
                                 }
                                 bool watermarksAdded = false;
@@ -548,8 +548,8 @@ namespace Obnevio.WebAccessMobileCommon.Export
                             if (!string.IsNullOrEmpty(watermark))
                             {
                                 WatermarkSpecification groupWatermark = WAMWatermarkSpecHelper.CreateGroupWatermark(watermark, session);
-                                groupWatermark.FooterText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.FooterText);
-                                groupWatermark.HeaderText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.HeaderText);
+                                groupWatermark.FooterText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.FooterText);
+                                groupWatermark.HeaderText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.HeaderText);
                                 exporter.Watermarks.Add(groupWatermark);
                             }
                             bool watermarksAdded = false;
@@ -649,8 +649,8 @@ namespace Obnevio.WebAccessMobileCommon.Export
                             if (!string.IsNullOrEmpty(watermark))
                             {
                                 WatermarkSpecification groupWatermark = WAMWatermarkSpecHelper.CreateGroupWatermark(watermark, session);
-                                groupWatermark.FooterText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.FooterText);
-                                groupWatermark.HeaderText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.HeaderText);
+                                groupWatermark.FooterText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.FooterText);
+                                groupWatermark.HeaderText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(session, groupWatermark.HeaderText);
                                 exporter.Watermarks.Add(groupWatermark);
                             }
                             bool watermarksAdded = false;

@@ -537,9 +537,9 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                     if (String.IsNullOrWhiteSpace(wat.Text))
                         wat.Text = "\u0001";
                     wat.Span = repoOpts.WatermarkPointSize;
-                    wat.FooterText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(doc.Session, repoOpts.WatermarkFooter);
+                    wat.FooterText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(doc.Session, repoOpts.WatermarkFooter);
                     wat.FooterScale = repoOpts.WatermarkFooterPointSize;
-                    wat.HeaderText = SystemTokenReplacer.ReplaceTokensInGroupWatermark(doc.Session, repoOpts.WatermarkHeader);
+                    wat.HeaderText = WAMSystemTokenReplacer.ReplaceTokensInGroupWatermark(doc.Session, repoOpts.WatermarkHeader);
                     wat.HeaderScale = repoOpts.WatermarkHeaderPointSize;
                     wat.Position = repoOpts.WatermarkPosition;
                     wat.Angle = repoOpts.WatermarkRotationAngle;
