@@ -48,7 +48,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
     protected void GetDocumentContent(HttpContext context, int docId, WAMRepository repo)
     {
       int verNum = Int32.Parse(context.Request["version"] ?? "0");
-      _doc = repo.OpenEntries.GetEntry(docId) as DocumentInfo;
+      _doc = repo.OpenEntries.GetEntry(docId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
       if (verNum > 0)
       {
         var version = repo.VersionHistoryCache.GetVersion(_doc as DocumentInfo, verNum);

@@ -83,7 +83,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             Action toDo = delegate ()
             {
-                folder = repo.OpenEntries.GetEntry(folderID) as FolderInfo;
+                folder = repo.OpenEntries.GetEntry(folderID, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
             };
 
             bool success = WAMConnectionManager.RunActionWithReconnect(repository, HttpContext.Current, toDo);
@@ -138,7 +138,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 List<int> ancestorIDs = new List<int>();
 
-                EntryInfo thisFolder = repo.OpenEntries.GetEntry(folderID);
+                EntryInfo thisFolder = repo.OpenEntries.GetEntry(folderID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                 try
                 {
                     FolderInfo parent = thisFolder.GetParentFolder();
@@ -270,7 +270,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             Action toDo = delegate ()
             {
-                folder = repo.OpenEntries.GetEntry(folderId) as FolderInfo;
+                folder = repo.OpenEntries.GetEntry(folderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
             };
 
             bool success2 = WAMConnectionManager.RunActionWithReconnect(repository, HttpContext.Current, toDo);
@@ -334,7 +334,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 List<int> ancestorIDs = new List<int>();
 
-                EntryInfo thisFolder = repo.OpenEntries.GetEntry(folderId);
+                EntryInfo thisFolder = repo.OpenEntries.GetEntry(folderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                 try
                 {
                     FolderInfo parent = thisFolder.GetParentFolder();
@@ -531,7 +531,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WAMRepository repo = GetRepositoryByName(repository);
             var listing = WAMSearchListing.GetListingForSearch(searchHandle, Session);
             // A null lsort means relevance order.
-            var sorting = (ListSortingType)Enum.ToObject(typeof(ListSortingType), lsort ?? (int)ListSortingType.Relevance);
+            var sorting = (ListSortingType)Enum.ToObject(typeof(ListSortingType), lsort ?? (int)ListSortingType.RelevanceRanking_Desc_HitCount_Desc);
 
             if (listing.GetType() == typeof(WAMStreamedSearchListing))
             {
@@ -559,7 +559,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             WAMRepository repo = GetRepositoryByName(repository);
             var listing = WAMSearchListing.GetListingForSearch(searchHandle, Session);
-            var sorting = (ListSortingType)Enum.ToObject(typeof(ListSortingType), lsort ?? (int)ListSortingType.Relevance);
+            var sorting = (ListSortingType)Enum.ToObject(typeof(ListSortingType), lsort ?? (int)ListSortingType.RelevanceRanking_Desc_HitCount_Desc);
 
             // The listing is refreshed when page 0 is requested again for an initialized listing,
             // unless preventRefresh is set, and whenever the requested sort differs from the
@@ -1067,7 +1067,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             WebAccessMobileSession sessionObj = WebAccessMobileSession.GetSessionObject(Context.Session);
             WAMRepository repo = sessionObj.ConnectionManager.GetRepositoryByName(repoName, false, "", "");
-            EntryInfo folderEntry = repo.OpenEntries.GetEntry(folID);
+            EntryInfo folderEntry = repo.OpenEntries.GetEntry(folID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
             // Only folders give suggestions; any other entry type returns an empty string.
             if (folderEntry.EntryType == EntryType.Folder)
@@ -1118,7 +1118,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             WAMConnectionManager manager = WAMConnectionManager.GetConnectionManager(session);
             WAMRepository repo = manager.GetRepositoryByName(dbname);
-            DocumentInfo doc = repo.OpenEntries.GetEntry(DocId) as DocumentInfo;
+            DocumentInfo doc = repo.OpenEntries.GetEntry(DocId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
             global::WebAccessMobileCommon.Util.DocumentPageCache dpc = repo.PageCache.GetPages(repo, DocId);
             NoteAnnotation noteAnno = (NoteAnnotation)dpc.GetPageById(PageId).GetAnnotation(SNoteId);
             SNHistoryListingDatum function = new SNHistoryListingDatum();

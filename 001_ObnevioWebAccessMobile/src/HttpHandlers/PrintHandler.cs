@@ -36,7 +36,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             var doclove = new Action(() =>
             {
-                DocumentInfo doc = repo.OpenEntries.GetEntry(entryId) as DocumentInfo;
+                DocumentInfo doc = repo.OpenEntries.GetEntry(entryId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
 
                 if (doc != null)
                 {

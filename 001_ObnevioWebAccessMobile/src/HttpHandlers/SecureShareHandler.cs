@@ -163,7 +163,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                     string tempFilePath = Configuration.Instance.GetTempDirectoryPath() +
                                    "\\" + HttpContext.Current.Session.SessionID + "_" + repository + "_" + docId.ToString() + "_share";
 
-                    DocumentInfo doc = entries.OpenEntries.GetEntry(docId) as DocumentInfo;
+                    DocumentInfo doc = entries.OpenEntries.GetEntry(docId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
                     if (doc == null)
                     {
                         throw new Exception(string.Format(StringTable.GetString("EXCEPTION_FILESHARE_DOWNLOAD_FAIL"), docId));

@@ -254,7 +254,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 this.repo = wamSession.ConnectionManager.GetRepositoryByName(repoName, false);
             }
             // A null here means the id is not a folder, and the next call on it then fails.
-            FolderInfo folder = this.repo.OpenEntries.GetEntry(m_folderId) as FolderInfo;
+            FolderInfo folder = this.repo.OpenEntries.GetEntry(m_folderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
 
             EntryListingSettings entryListingSettings = new EntryListingSettings();
             this.AddBaseParameters(entryListingSettings, lsort);
@@ -272,7 +272,7 @@ namespace Obnevio.WebAccessMobile.Listings
             Obnevio.WebAccessMobileCommon.Util.WebAccessMobileSession wamSession = Obnevio.WebAccessMobileCommon.Util.WebAccessMobileSession.GetSessionObject(System.Web.HttpContext.Current.Session);
             this.repo = wamSession.ConnectionManager.GetRepositoryByName(repoName, false);
 
-            FolderInfo folder = repo.OpenEntries.GetEntry(m_folderId) as FolderInfo;
+            FolderInfo folder = repo.OpenEntries.GetEntry(m_folderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
             EntryListingSettings entryListingSettings = new EntryListingSettings();
             switch (filter)
             {
@@ -325,7 +325,7 @@ namespace Obnevio.WebAccessMobile.Listings
             WAMRepository repo = wamSession.ConnectionManager.GetRepositoryByName(repoName, false);
             Session session = repo.Session;
 
-            return repo.OpenEntries.GetEntry(this.m_folderId) as FolderInfo;
+            return repo.OpenEntries.GetEntry(this.m_folderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
         }
 
         public int getRowCnt()
@@ -363,7 +363,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 Obnevio.WebAccessMobileCommon.Util.WebAccessMobileSession wamSession = Obnevio.WebAccessMobileCommon.Util.WebAccessMobileSession.GetSessionObject(System.Web.HttpContext.Current.Session);
                 this.repo = wamSession.ConnectionManager.GetRepositoryByName(repoName, false);
             }
-            FolderInfo folder = this.repo.OpenEntries.GetEntry(folderID) as FolderInfo;
+            FolderInfo folder = this.repo.OpenEntries.GetEntry(folderID, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
             string folderName = folder.Name;
 
             //good ol' fasioned search to find a entry list number

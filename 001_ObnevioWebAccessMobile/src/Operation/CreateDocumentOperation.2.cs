@@ -400,7 +400,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     throw new Exception(Obnevio.WebAccessMobileResources.StringTable.GetString("LFCR_E_VOL_NOT_FOUND"));
                 }
 
-                var folder = repo.OpenEntries.GetEntry(m_parentFolderId) as FolderInfo;
+                var folder = repo.OpenEntries.GetEntry(m_parentFolderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
                 if (folder == null)
                 {
                     throw new Exception(Obnevio.WebAccessMobileResources.StringTable.GetString("LFCR_E_ENTRY_NOT_FOUND"));

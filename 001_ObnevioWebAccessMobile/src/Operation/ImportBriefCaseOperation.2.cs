@@ -248,7 +248,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     return;
                 }
 
-                FolderInfo destinationFolder = repo.OpenEntries.GetEntry(m_parentFolderId) as FolderInfo;
+                FolderInfo destinationFolder = repo.OpenEntries.GetEntry(m_parentFolderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
                 VolumeInfo destinationVolume = repo.VolumeCache.GetVolumeInfo(m_volume, repo.Session);
              
 
@@ -771,7 +771,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     return;
                 }
 
-                FolderInfo destinationFolder = repo.OpenEntries.GetEntry(m_parentFolderId) as FolderInfo;
+                FolderInfo destinationFolder = repo.OpenEntries.GetEntry(m_parentFolderId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as FolderInfo;
             
                 if (cToken.IsCancellationRequested)
                 {

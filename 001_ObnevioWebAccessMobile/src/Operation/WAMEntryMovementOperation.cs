@@ -291,7 +291,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     switch (behavior)
                     {
                         case 0: // MOVE
-                            tmpEntry = m_repo.OpenEntries.GetEntry(selectedID);
+                            tmpEntry = m_repo.OpenEntries.GetEntry(selectedID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
                             try
                             {
@@ -305,7 +305,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                 // new location, which the recent-entry update and the result list
                                 // need.
                                 m_repo.OpenEntries.Close(selectedID);
-                                tmpEntry = m_repo.OpenEntries.GetEntry(selectedID);
+                                tmpEntry = m_repo.OpenEntries.GetEntry(selectedID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
 
                                 returnedIDs.Add(selectedID);
                                 names.Add(tmpEntry.Name);
@@ -340,7 +340,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                     // An audit failure stops the whole operation, not just this
                                     // entry. The entries already processed are still reported, and
                                     // m_success is left false.
-                                    tmpEntry = m_repo.OpenEntries.GetEntry(selectedID);
+                                    tmpEntry = m_repo.OpenEntries.GetEntry(selectedID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                                     m_failedMessages.Add(new ErrorMessage
                                     {
                                         EntryId = selectedID,
@@ -387,7 +387,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                 }
                                 else if (!ex.Message.Contains("9001"))
                                 {
-                                    tmpEntry = m_repo.OpenEntries.GetEntry(selectedID);
+                                    tmpEntry = m_repo.OpenEntries.GetEntry(selectedID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                                     m_failedMessages.Add(new ErrorMessage
                                     {
                                         EntryId = selectedID,
@@ -400,7 +400,7 @@ namespace Obnevio.WebAccessMobile.Operation
                         case 2: // COPY
                             try
                             {
-                                tmpEntry = m_repo.OpenEntries.GetEntry(selectedID);
+                                tmpEntry = m_repo.OpenEntries.GetEntry(selectedID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                                 switch (tmpEntry.EntryType)
                                 {
                                     case EntryType.Document:
@@ -418,7 +418,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                             newDocID = originalDoc.CopyTo(targetFolder.Path + "\\" + originalDoc.Name, m_allowAutoRename ? EntryNameOption.AutoRename : EntryNameOption.FailIfExists);
                                         }
 
-                                        var copiedDoc = m_repo.OpenEntries.GetEntry(newDocID) as DocumentInfo;
+                                        var copiedDoc = m_repo.OpenEntries.GetEntry(newDocID, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
                                         // For documents the parent folder ID is recorded rather
                                         // than the copy's own ID, unlike shortcuts and folders.
                                         returnedIDs.Add(copiedDoc.ParentId);
@@ -437,7 +437,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                             newShortcutID = originalShortcut.CopyTo(targetFolder.Path + "\\" + originalShortcut.Name, m_allowAutoRename ? EntryNameOption.AutoRename : EntryNameOption.FailIfExists);
                                         }
 
-                                        var copiedShortcut = m_repo.OpenEntries.GetEntry(newShortcutID) as ShortcutInfo;
+                                        var copiedShortcut = m_repo.OpenEntries.GetEntry(newShortcutID, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as ShortcutInfo;
                                         returnedIDs.Add(copiedShortcut.Id);
                                         names.Add(copiedShortcut.Name);
                                         copiedShortcut.Dispose();
@@ -454,7 +454,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                             newID = tmpEntry.CopyTo(targetFolder.Path + "\\" + tmpEntry.Name, m_allowAutoRename ? EntryNameOption.AutoRename : EntryNameOption.FailIfExists);
                                         }
 
-                                        var copiedEntry = m_repo.OpenEntries.GetEntry(newID);
+                                        var copiedEntry = m_repo.OpenEntries.GetEntry(newID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                                         returnedIDs.Add(copiedEntry.Id);
                                         names.Add(copiedEntry.Name);
                                         copiedEntry.Dispose();
@@ -477,7 +477,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                 }
                                 else
                                 {
-                                    tmpEntry = m_repo.OpenEntries.GetEntry(selectedID);
+                                    tmpEntry = m_repo.OpenEntries.GetEntry(selectedID, OpenOption.UseCached, ShortcutOption.ReturnShortcut);
                                     m_failedMessages.Add(new ErrorMessage
                                     {
                                         EntryId = selectedID,
