@@ -79,8 +79,8 @@ namespace Obnevio.DocumentServices
         }
 
         /// <summary>
-        /// Writes the pages in PageFormat: text pages separated by form feeds, a multi-page TIFF, a PDF,
-        /// or one image with the pages one below the other.
+        /// Writes the pages in PageFormat: text pages separated by form feeds, a multi-page TIFF (TIFF,
+        /// TIFFJPEG, Native), a PDF, or one image with the pages one below the other.
         /// </summary>
         public void ExportPages(IDocumentContents contents, PageSet pages, Stream output)
         {
@@ -251,7 +251,7 @@ namespace Obnevio.DocumentServices
             }
         }
 
-        /// <summary>TIFF (several pages: one file), else the pages stitched one below the other.</summary>
+        /// <summary>TIFF or Native (several pages: one TIFF file), else the pages stitched one below the other.</summary>
         private void WriteImages(List<Bitmap> bitmaps, Stream output)
         {
             if (PageFormat == DocumentPageFormat.TIFFJPEG)
@@ -261,7 +261,7 @@ namespace Obnevio.DocumentServices
                     bitmaps[i] = Replace(bitmaps[i], PdfCompressionEngine.ThroughJpeg(bitmaps[i], CompressionQuality));
                 }
             }
-            if ((PageFormat == DocumentPageFormat.TIFF || PageFormat == DocumentPageFormat.TIFFJPEG) && bitmaps.Count > 1)
+            if ((PageFormat == DocumentPageFormat.TIFF || PageFormat == DocumentPageFormat.TIFFJPEG || PageFormat == DocumentPageFormat.Native) && bitmaps.Count > 1)
             {
                 TiffWriter.Write(bitmaps, output);
                 return;

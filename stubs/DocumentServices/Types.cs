@@ -5,7 +5,7 @@ using System;
 namespace Obnevio.DocumentServices
 {
     /// <summary>
-    /// Native: the stored page image as it is; PageImage: the page image as PNG with highlights and
+    /// Native: the stored page image as it is (several pages: one multi-page TIFF); PageImage: the page image as PNG with highlights and
     /// watermarks; BMP, JPEG, PNG, TIFF, TIFFJPEG: converted images; Text, PlainText: the page text
     /// (UTF-8); Pdf: a PDF of the page images. XPS is not written.
     /// </summary>
