@@ -226,7 +226,7 @@ namespace Obnevio.RepositoryAccess
         public void RemoveLinkTo(int targetId, int linkTypeId) =>
             Change(() => Store.Links.RemoveAll(l => l.SourceId == E.Id && l.TargetId == targetId && l.TypeId == linkTypeId));
 
-        public void SetGeographyData(EntryGeography geography) => Change(() => E.Geo = geography?.Coordinates);
+        public void SetGeographyData(EntryGeography geography) => Change(() => { E.GeoObject = geography?.GeoObject; E.GeoText = geography?.Text; });
 
         public override string ToString() => Name;
     }
@@ -341,11 +341,11 @@ namespace Obnevio.RepositoryAccess
 
         public static EntryGeography GetGeographyData(int id, Session session)
         {
-            var e = GetEntryInfo(id, session);
-            return new EntryGeography(e.E.Geo);
+            var e = GetEntryInfo(id, session).E;
+            return new EntryGeography { GeoObject = e.GeoObject, Text = e.GeoText };
         }
 
-        public static EntryGeography GetGeographyData(string path, Session session) => new EntryGeography(GetEntryInfo(path, session).E.Geo);
+        public static EntryGeography GetGeographyData(string path, Session session) => GetGeographyData(GetEntryInfo(path, session).Id, session);
     }
 
     public static partial class Folder

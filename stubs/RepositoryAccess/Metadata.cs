@@ -184,7 +184,15 @@ namespace Obnevio.RepositoryAccess
         public string Name => T.Name;
         public string Description => T.Description;
         public bool IsConnected => Session.IsConnected;
-        public int? Color => string.IsNullOrEmpty(T.Color) ? (int?)null : int.Parse(T.Color.TrimStart('#'), NumberStyles.HexNumber);
+        public LfColor? Color
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(T.Color)) return null;
+                int rgb = int.Parse(T.Color.TrimStart('#'), NumberStyles.HexNumber);
+                return LfColor.FromRgb((rgb >> 16) & 0xFF, (rgb >> 8) & 0xFF, rgb & 0xFF);
+            }
+        }
         public int FieldCount => T.Fields.Count;
         public IEnumerable<FieldInfo> Fields { get { lock (RepositoryStore.Sync) return T.Fields.Select(f => new FieldInfo(Session, Session.Store.Field(f))).ToList(); } }
         public bool ContainsField(string name) => T.Fields.Contains(name, StringComparer.OrdinalIgnoreCase);
@@ -362,16 +370,11 @@ namespace Obnevio.RepositoryAccess
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>The geographic position of an entry (x, y, and z and m when given).</summary>
+    /// <summary>The geographic shape of an entry (extended well-known binary as hex text) and its description.</summary>
     public partial class EntryGeography
     {
-        internal readonly double[] Coordinates;
-        internal EntryGeography(double[] coordinates) { Coordinates = coordinates; }
-
-        public EntryGeography(GeoPoint point) : this(point == null ? null : new[] { point.X, point.Y, point.Z ?? double.NaN, point.M ?? double.NaN }) { }
-
-        public string Text => Coordinates == null ? "" : string.Format(CultureInfo.InvariantCulture, "POINT({0} {1})", Coordinates[0], Coordinates[1]);
-        public string GeoObject => Text;
+        public string GeoObject { get; set; }
+        public string Text { get; set; }
     }
 
     public partial class GeoPoint

@@ -62,7 +62,7 @@ namespace Obnevio.RepositoryAccess
         }
     }
 
-    public static partial class Annotation
+    public partial class Annotation
     {
         public static IEnumerable<AnnotationReason> GetAnnotationReasons(Session session)
         {

@@ -111,7 +111,7 @@ namespace Obnevio.RepositoryAccess
         public string Description;
     }
 
-    internal class StoreLink
+    internal partial class StoreLink
     {
         public int Id;
         public int SourceId;
@@ -133,7 +133,7 @@ namespace Obnevio.RepositoryAccess
         public StorePage Clone(long id) => new StorePage { Id = id, Text = Text, Image = Image, Locations = Locations, Rotation = Rotation };
     }
 
-    internal class StoreAnnotation
+    internal partial class StoreAnnotation
     {
         public int Id;
         public AnnotationType Type;
@@ -192,7 +192,8 @@ namespace Obnevio.RepositoryAccess
         public DateTime DeletedTime;
         public string DeletedBy;
         public string DeletedPath;
-        public double[] Geo;
+        public string GeoObject;
+        public string GeoText;
         public int ClassificationLevel;
         public bool AutoVersionChildren;
 
@@ -320,7 +321,7 @@ namespace Obnevio.RepositoryAccess
             {
                 Name = name, ParentId = targetFolderId, Type = source.Type, Creator = source.Creator, Owner = source.Owner,
                 Comment = source.Comment, Template = source.Template, Volume = source.Volume, Edoc = source.Edoc, Mime = source.Mime,
-                Extension = source.Extension, TargetId = source.TargetId, Geo = source.Geo, ClassificationLevel = source.ClassificationLevel,
+                Extension = source.Extension, TargetId = source.TargetId, GeoObject = source.GeoObject, GeoText = source.GeoText, ClassificationLevel = source.ClassificationLevel,
             };
             foreach (var f in source.Fields) copy.Fields[f.Key] = new List<string>(f.Value);
             foreach (var t in source.Tags) copy.Tags[t.Key] = t.Value;
@@ -358,6 +359,9 @@ namespace Obnevio.RepositoryAccess
                 repo.AuditReasons.Add(Tuple.Create((int)a.Attribute("id"), (string)a.Attribute("text")));
             foreach (var a in r.Elements("annotationReason"))
                 repo.AnnotationReasons.Add(Tuple.Create((int)a.Attribute("id"), (string)a.Attribute("text")));
+            foreach (var st in r.Elements("stamp"))
+                repo.Stamps.Add(new StoreStamp { Id = (int)st.Attribute("id"), Name = (string)st.Attribute("name"), IsPublic = (bool?)st.Attribute("public") ?? false, Owner = (string)st.Attribute("owner") });
+            foreach (var o in r.Elements("option")) repo.Options[(string)o.Attribute("name")] = (string)o.Attribute("value");
             foreach (var e in r.Elements("folder")) repo.SeedEntry(e, RootId);
             return repo;
         }
@@ -381,6 +385,12 @@ namespace Obnevio.RepositoryAccess
                 e.Tags[t.Id] = "";
             }
             foreach (var p in x.Elements("page")) e.Pages.Add(NewPage(p.Value.Replace("\r", "")));
+            foreach (var n in x.Elements("note"))
+                e.Pages[(int)n.Attribute("page") - 1].Annotations.Add(new StoreAnnotation
+                {
+                    Id = (int)n.Attribute("id"), Kind = "note", Type = AnnotationType.StickyNote, Text = (string)n.Attribute("text"), Owner = e.Owner,
+                    Created = DateTime.UtcNow, Bounds = new Rectangle((int)n.Attribute("x"), (int)n.Attribute("y"), 200, 100),
+                });
             Add(e);
             foreach (var child in x.Elements().Where(c => c.Name == "folder" || c.Name == "document" || c.Name == "shortcut"))
                 SeedEntry(child, e.Id);

@@ -5,7 +5,15 @@ using System.Globalization;
 
 namespace Obnevio.RepositoryAccess
 {
-    public class SessionLocale
+    public interface ISessionLocale
+    {
+        string CalendarType { get; }
+        string LocaleName { get; }
+        string TimeZoneId { get; }
+        DateTime ToLocalTime(DateTime time);
+    }
+
+    public class SessionLocale : ISessionLocale
     {
         public SessionLocale() : this(CultureInfo.CurrentCulture, TimeZoneInfo.Local) { }
 
@@ -17,6 +25,10 @@ namespace Obnevio.RepositoryAccess
 
         public CultureInfo Culture { get; set; }
         public TimeZoneInfo TimeZone { get; set; }
+
+        public string CalendarType => Culture.Calendar.GetType().Name.Replace("Calendar", "");
+        public string LocaleName => Culture.Name;
+        public string TimeZoneId => TimeZone.Id;
 
         public string ShortDatePattern => Culture.DateTimeFormat.ShortDatePattern;
         public string ShortTimePattern => Culture.DateTimeFormat.ShortTimePattern;

@@ -38,10 +38,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public static partial class Annotation
+    public partial class Annotation
     {
-        public static object GetInfo(int m_docid, long m_pageId, int m_annotid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static object GetInfo(int m_docid, int m_pageNum, int m_annotid, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class AnnotationReason
@@ -64,9 +63,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class AttachmentAnnotation
     {
-        public string FileName { get; set; }
-        public string MimeType { get; set; }
-        public ObnevioReadStream GetAttachmentReader() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     [Flags]
@@ -84,14 +81,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class AuditEvent
     {
-        public AuditEvent(AuditEventType exportDocument, Session lfsession) { }
-        public int AuditReasonId { get; set; }
-        public string Comment { get; set; }
-        public int EntryId { get; set; }
-        public string Format { get; set; }
-        public PageRange PageRange { get; set; }
-        public void ReportAuditEvent() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void ReportAuditEvent(DocumentInfo docInfo) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class AuditReason
@@ -126,7 +116,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class BitmapAnnotation
     {
-        public byte[] ImageData { get; set; }
+
     }
 
     public partial class BlockAnnotationInfo
@@ -153,22 +143,19 @@ namespace Obnevio.RepositoryAccess
         public static object None { get; set; }
     }
 
-    public partial class ClassificationLevel
+    public static partial class ClassificationLevel
     {
-        public static ClassificationLevelInfoReader Enum(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class ClassificationLevelInfo
     {
-        public int LevelNumber { get; set; }
-        public string Name { get; set; }
+
     }
 
-    public partial class ClassificationLevelInfoReader : IDisposable, IEnumerable<ClassificationLevelInfo>
+    public partial class ClassificationLevelInfoReader
     {
-        IEnumerator<ClassificationLevelInfo> IEnumerable<ClassificationLevelInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        public void Dispose() { }
+
     }
 
     public partial class ColumnSpecifier
@@ -186,12 +173,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class DateTimeUtil
+    public static partial class DateTimeUtil
     {
-        public static string GetShortDateLongTimeString(DateTime issuedOn, SessionLocale sessionLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static object GetShortDateTimeString(DateTime now, SessionLocale sessionLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static string GetShortDateTimeString(DateTime now, ISessionLocale arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static string GetShortDurationString(TimeSpan average) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public static partial class Document
@@ -296,11 +280,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class EntryLink
+    public static partial class EntryLink
     {
-        public static EntryLinkInfo Create(EntryInfo arg0, EntryInfo arg1, int linkId, string empty, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static object GetProperties(int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static void SetProperties(int id,  Dictionary<string, string> toSet, List<string> toRemove, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class EntryLinkCollection
@@ -313,17 +295,14 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class EntryLinkType
+    public static partial class EntryLinkType
     {
-        public static IEnumerable<IEntryLinkTypeInfo> EnumAll(Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class EntryLinkTypeInfo
     {
-        public string Description { get; set; }
-        public int Id { get; set; }
-        public string SourceLabel { get; set; }
-        public string TargetLabel { get; set; }
+
     }
 
     public partial class EntryListingBaseSettings
@@ -338,23 +317,17 @@ namespace Obnevio.RepositoryAccess
 
     public partial class EntryLockListing
     {
-        public int RowCount { get; set; }
-        public static EntryLockListing GetListing(int arg0, EntryLockListingSettings settings, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public EntryLockListingRow GetRow(int i) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class EntryLockListingRow
     {
-        public string EntryId { get; set; }
-        public object LockToken { get; set; }
+
     }
 
     public partial class EntryLockListingSettings
     {
-        public object IdentityReference { get; set; }
-        public bool PersistentLocksOnly { get; set; }
-        public object SortColumn { get; set; }
-        public object SortDirection { get; set; }
+
     }
 
     public enum EntryNameOption
@@ -374,12 +347,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class EntryTagCollection
     {
-        public IEnumerable<object> Where( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public static partial class Field
     {
-        public static IEnumerable<PropResponse> GetExtendedProperties(List<PropValue> requested, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class FieldFormat
@@ -400,7 +373,6 @@ namespace Obnevio.RepositoryAccess
     public partial class FieldItemList : List<string>
     {
         public int Count { get; set; }
-        public object Select( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     [Flags]
@@ -470,11 +442,6 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public interface IEntryLinkTypeInfo
-    {
-
-    }
-
     public interface IFormLogicRuleInfo
     {
         int FieldId { get; set; }
@@ -485,19 +452,6 @@ namespace Obnevio.RepositoryAccess
     }
 
     public interface ISession
-    {
-
-    }
-
-    public interface ISessionLocale
-    {
-        string CalendarType { get; set; }
-        string LocaleName { get; set; }
-        string TimeZoneId { get; set; }
-        DateTime ToLocalTime(DateTime now);
-    }
-
-    public interface ITokenSubstitutionContext
     {
 
     }
@@ -515,13 +469,9 @@ namespace Obnevio.RepositoryAccess
         public object GetCertificate(string signingCertificateThumbprint) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
-    public partial class LfColor
+    public partial struct LfColor
     {
-        public int B { get; set; }
-        public int G { get; set; }
-        public int R { get; set; }
-        public static LfColor FromRgb(int r, int g, int b) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public int ToBgr() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class LfCommand : IDisposable
@@ -658,14 +608,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class NoteAnnotation
     {
-        public IList<NoteHistoryRecord> GetHistory() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class NoteHistoryRecord
     {
-        public DateTime ModificationDate { get; set; }
-        public string Text { get; set; }
-        public object User { get; set; }
+
     }
 
     public partial class ObnevioObject
@@ -680,17 +628,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class ObnevioReadStream
     {
-        public void Close() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void CopyTo(FileStream fstream) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void CopyTo(MemoryStream memoryStream) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public int Read(byte[] buffer, int arg1, int length) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public void Dispose() { }
     }
 
     public partial class PageInfo
     {
-        public object GetAnnotation(int _annid) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public List<object> GetAnnotations() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public enum PagePart
@@ -728,30 +671,24 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public enum PersistentLockColumn
+    public partial class PointM
     {
-        LockId,
+
     }
 
-    public partial class PointM : Geometry
+    public partial class PointZ
     {
-        public PointM(GeoPoint geoPoint) { }
+
     }
 
-    public partial class PointZ : Geometry
+    public partial class PointZM
     {
-        public PointZ(GeoPoint geoPoint) { }
-    }
 
-    public partial class PointZM : Geometry
-    {
-        public PointZM(GeoPoint geoPoint) { }
     }
 
     public partial class PropResponse
     {
-        public string Href { get; set; }
-        public IList<object> PropStat { get; set; }
+
     }
 
     public partial class PropValue
@@ -761,9 +698,9 @@ namespace Obnevio.RepositoryAccess
         public string Value { get; set; }
     }
 
-    public partial class RAHelper
+    public static partial class RAHelper
     {
-        public static Version GetVersion(Server server) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class RankedSearchHit
@@ -813,8 +750,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class SearchListingSettings
     {
-        public ColumnSpecifier SortColumn { get; set; }
-        public void AddColumn(SystemColumn arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class SearchResultListing
@@ -862,37 +798,24 @@ namespace Obnevio.RepositoryAccess
         public DateTime VerificationTime { get; set; }
     }
 
-    public partial class SingleEntryListing : IDisposable
+    public partial class SingleEntryListing
     {
-        public SingleEntryListing(int iD, EntryListingSettings elparams, ISession session) { }
-        public SingleEntryListing(int docId, EntryListingSettings bSettings, Session session) { }
-        public object GetDatum(int arg0, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public object GetDatum(int arg0, string fieldName) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public string GetDatumAsString(int arg0, SystemColumn arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public string GetDatumAsString(int arg0, string fieldName) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public bool IsColumnPresent(object columnType) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Dispose() { }
+
     }
 
-    public partial class Stamp
+    public static partial class Stamp
     {
-        public static IEnumerable<StampInfo> EnumPersonalStamps(ISession session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static IEnumerable<StampInfo> EnumPublicStamps(ISession session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static StampInfo GetInfo(int arg0, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class StampAnnotation
     {
-        public byte[] Bitmap { get; set; }
+
     }
 
     public partial class StampInfo
     {
-        public string CustomData { get; set; }
-        public int Id { get; set; }
-        public byte[] ImageData { get; set; }
-        public bool IsPublic { get; set; }
-        public string Name { get; set; }
+
     }
 
     public partial class StickyNoteAnnotationInfo
@@ -907,7 +830,7 @@ namespace Obnevio.RepositoryAccess
 
     public static partial class Tag
     {
-        public static IEnumerable<PropResponse> GetExtendedProperties(List<PropValue> requested, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class TagEntryAccessRule
@@ -937,12 +860,11 @@ namespace Obnevio.RepositoryAccess
     public partial class TagWatermarkCollection
     {
         public int Count { get; set; }
-        public IEnumerable<int> Select( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     public static partial class Template
     {
-        public static IEnumerable<PropResponse> GetExtendedProperties(List<PropValue> requested, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class TemplateInfo
@@ -960,10 +882,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class TokenDefinition
     {
-        public object Format { get; set; }
-        public object SourceLocation { get; set; }
-        public string SourceValue { get; set; }
-        public void AddName(string count_token) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public enum TokenFormat
@@ -978,14 +897,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class TokenSubstituter
     {
-        public TokenSubstituter(Session session) { }
-        public static ITokenSubstitutionContext GetDefaultContext(FolderInfo rootFolder) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static ITokenSubstitutionContext GetDefaultContext(EntryInfo entry) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static ITokenSubstitutionContext GetDefaultContext(DocumentInfo docInfo) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void RegisterSystemTokens() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void RegisterToken(TokenDefinition token) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public string SubstituteTokens(string tokenEN, ITokenSubstitutionContext tokenSubContext, SessionLocale sessLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public string SubstituteTokens(string tokenEN, ITokenSubstitutionContext stampTokenSubstitutionContext, ISessionLocale localSessionLocale) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public static partial class Trustee
@@ -1075,7 +987,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class VersionHistory
     {
-        public IEnumerable<object> Where( Func<object, object> arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public static partial class Volume
@@ -1170,17 +1082,15 @@ namespace Obnevio.RepositoryAccess.Common
 
     public partial class TimeOfDay
     {
-        public TimeOfDay(int hour, int minute, int second) { }
-        public static object Parse(string arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 }
 
 namespace Obnevio.RepositoryAccess.Spatial
 {
-    public partial class GeoConverter
+    public static partial class GeoConverter
     {
-        public static Geometry DecodeWkb(string geoObject, ref int offset) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static string WktToEwkb(string arg0, int arg1) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class Geometry
@@ -1188,10 +1098,9 @@ namespace Obnevio.RepositoryAccess.Spatial
 
     }
 
-    public partial class Point2D : Geometry
+    public partial class Point2D
     {
-        public Point2D(GeoPoint geoPoint) { }
-        public LfRectangle P { get; set; }
+
     }
 }
 
