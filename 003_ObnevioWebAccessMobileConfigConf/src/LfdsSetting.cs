@@ -1,4 +1,3 @@
-using Obnevio.WebAccessMobileCommon.Config.cloud;
 using System.Xml.XPath;
 
 namespace Obnevio.WebAccessMobileConfig.Configurations

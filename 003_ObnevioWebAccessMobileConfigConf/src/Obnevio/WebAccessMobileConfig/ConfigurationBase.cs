@@ -26,6 +26,8 @@ using Web.Util;
 using ConfigurationStorage;
 using ConfigurationStorage.ConfigurationModel;
 using Web.Util.Cloud;
+using Repository = ConfigurationStorage.ConfigurationModel.Repository;
+using TrusteeType = Obnevio.WebAccessMobileConfig.Configurations.TrusteeType;
 
 namespace Obnevio.WebAccessMobileConfig
 {
