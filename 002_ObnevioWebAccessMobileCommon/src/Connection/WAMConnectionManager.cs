@@ -461,13 +461,13 @@ public sealed class WAMConnectionManager
 
         if (responseCookie != null)
         {
-            if (responseCookie.Value == SecurityMode.full.ToString("G") || responseCookie.Value == SecurityMode.auto.ToString("G"))
+            if (responseCookie.Value == SecurityMode.Private.ToString("G") || responseCookie.Value == SecurityMode.None.ToString("G"))
             {
                 return responseCookie.Value;
             }
         }
 
-        return SecurityMode.auto.ToString("G");
+        return SecurityMode.None.ToString("G");
     }
 
     public static SecurityMode GetAuthenticationSecurityMode(HttpRequest request, HttpResponse response)
@@ -479,7 +479,7 @@ public sealed class WAMConnectionManager
 #pragma warning disable CS0618 // nativeOnly and dualCookie values are deprecated. Not removing for backwards compatibility.
         switch (cookiemode)
         {
-            case CookieAuthenticationMode.combined:
+            case CookieAuthenticationMode.AnyProfile:
                 {
                     HttpCookie requestCookie = response.Cookies.Get("AuthProfile");
                     if (requestCookie == null || string.IsNullOrEmpty(requestCookie.Value))
@@ -491,23 +491,23 @@ public sealed class WAMConnectionManager
                     {
                         return result;
                     }
-                    return SecurityMode.auto;
+                    return SecurityMode.None;
                 }
-            case CookieAuthenticationMode.nativeOnly:
+            case CookieAuthenticationMode.PublicOnly:
                 {
-                    return SecurityMode.public_only;
+                    return SecurityMode.Public;
                 }
-            case CookieAuthenticationMode.accessControl:
+            case CookieAuthenticationMode.PrivateOnly:
                 {
-                    return SecurityMode.full;
+                    return SecurityMode.Private;
                 }
-            case CookieAuthenticationMode.dualCookie:
+            case CookieAuthenticationMode.Disabled:
                 {
-                    return SecurityMode.auto;
+                    return SecurityMode.None;
                 }
             default:
                 {
-                    return SecurityMode.public_only;
+                    return SecurityMode.Public;
                 }
         }
 #pragma warning restore CS0618
@@ -2279,11 +2279,11 @@ public sealed class WAMConnectionManager
     {
         switch (mode)
         {
-            case SecurityMode.auto: // Short-Lived Cookies
+            case SecurityMode.None: // Short-Lived Cookies
                 return DateTime.Now.AddHours(1);
-            case SecurityMode.public_only: // Session Cookies
+            case SecurityMode.Public: // Session Cookies
                 return DateTime.Now;
-            case SecurityMode.full: // Long-Lived Cookies
+            case SecurityMode.Private: // Long-Lived Cookies
                 return DateTime.Now.AddHours(10);
             default:
                 return DateTime.Now;
@@ -3386,7 +3386,7 @@ public sealed class WAMConnectionManager
         AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.None, "ForceDisconnect");
 
 #pragma warning disable CS0618 // nativeOnly is deprecated. Not removing for backwards compatibility.
-        if ((Configuration.Instance.GetConfiguration().CookieAuthenticationMode != CookieAuthenticationMode.nativeOnly) &&
+        if ((Configuration.Instance.GetConfiguration().CookieAuthenticationMode != CookieAuthenticationMode.PublicOnly) &&
             (HttpContext.Current != null) && (HttpContext.Current.Request != null))
 #pragma warning restore CS0618
         {
