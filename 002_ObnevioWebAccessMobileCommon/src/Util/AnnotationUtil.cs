@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Web;
 using Obnevio.RepositoryAccess;
+using Obnevio.RepositoryAccess.Common;
 using Obnevio.Util;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon;
@@ -69,5 +71,49 @@ namespace Obnevio.WebAccessMobileCommon.Util
     /// This class has no members.
     /// </summary>
     public class MoreAnnotationInfo { };
+
+    /// <summary>
+    /// Helpers for the annotations of document pages.
+    /// </summary>
+    public static class AnnotationUtil
+    {
+        /// <summary>
+        /// Every annotation type, in the order annotations of different types are listed.
+        /// </summary>
+        public static IEnumerable<AnnotationType> AnnTypeOrder
+        {
+            get { return (AnnotationType[])Enum.GetValues(typeof(AnnotationType)); }
+        }
+
+        /// <summary>
+        /// A rectangle of page image coordinates on the page as displayed: a page scanned with a
+        /// different horizontal and vertical resolution is shown with both at the higher one, so
+        /// the coordinates along the lower one are stretched by the ratio (as for the page size).
+        /// </summary>
+        public static RectangleInfo ConvertDisplayDPI(PageInfo page, LfRectangle rect)
+        {
+            double xScale = 1.0, yScale = 1.0;
+            int xres = page.ImageXResolution;
+            int yres = page.ImageYResolution;
+            if (xres > 0 && yres > 0 && xres != yres)
+            {
+                if (xres > yres)
+                {
+                    yScale = (double)xres / yres;
+                }
+                else
+                {
+                    xScale = (double)yres / xres;
+                }
+            }
+            return new RectangleInfo
+            {
+                Left = (int)(rect.Left * xScale),
+                Right = (int)(rect.Right * xScale),
+                Top = (int)(rect.Top * yScale),
+                Bottom = (int)(rect.Bottom * yScale),
+            };
+        }
+    }
 
 }
