@@ -1,6 +1,6 @@
 // Stands in for Obnevio.DocumentServices.DocumentExporter (not shipped): writes pages of a document
-// of the repository stand-in as images (System.Drawing), text, or PDF (served PDFsharp package).
-// Annotations are not drawn: the repository stand-in keeps none on its pages.
+// of the repository stand-in as images (System.Drawing), text, or PDF (served PDFsharp package),
+// with the page's annotations drawn on the images (redactions blacked out when asked).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -136,6 +136,20 @@ namespace Obnevio.DocumentServices
             {
                 throw new InvalidOperationException("The document has no pages.");
             }
+            bool blackout = BlackoutRedactions;
+            BlackoutRedactions |= (options & PdfExportOptions.ExcludeRedacted) != 0;
+            try
+            {
+                WritePdf(contents, infos, options, output);
+            }
+            finally
+            {
+                BlackoutRedactions = blackout;
+            }
+        }
+
+        private void WritePdf(IDocumentContents contents, List<PageInfo> infos, PdfExportOptions options, Stream output)
+        {
             using (var pdf = new PdfDocument())
             {
                 pdf.Info.Title = contents.GetLocalName();
@@ -205,6 +219,7 @@ namespace Obnevio.DocumentServices
                         }
                     }
                 }
+                DrawAnnotations(g, page);
                 DrawWatermarks(g, drawn.Size);
             }
             InterpolationMode mode = AllowInterpolation ? InterpolationMode.HighQualityBicubic : InterpolationMode.NearestNeighbor;
@@ -225,6 +240,43 @@ namespace Obnevio.DocumentServices
         {
             old.Dispose();
             return result;
+        }
+
+        /// <summary>
+        /// Redactions become black boxes when BlackoutRedactions is set; the other annotations are
+        /// drawn when IncludeAnnotations is set. Types in ExcludedAnnotationTypes are left out.
+        /// </summary>
+        private void DrawAnnotations(Graphics g, PageInfo page)
+        {
+            foreach (Annotation annotation in page.GetAnnotations())
+            {
+                AnnotationType type = annotation.AnnotationType;
+                Rectangle bounds = annotation.A.Bounds;
+                if ((ExcludedAnnotationTypes != null && ExcludedAnnotationTypes.Contains(type)) || (type == AnnotationType.Redaction ? !BlackoutRedactions : !IncludeAnnotations))
+                {
+                    continue;
+                }
+                switch (type)
+                {
+                    case AnnotationType.Redaction:
+                        g.FillRectangle(Brushes.Black, bounds);
+                        break;
+                    case AnnotationType.Highlight:
+                        using (var brush = new SolidBrush(Color.FromArgb(110, Color.Yellow))) g.FillRectangle(brush, bounds);
+                        break;
+                    case AnnotationType.Underline:
+                        g.DrawLine(Pens.Blue, bounds.Left, bounds.Bottom, bounds.Right, bounds.Bottom);
+                        break;
+                    default:
+                        g.FillRectangle(Brushes.LightYellow, bounds);
+                        g.DrawRectangle(Pens.Goldenrod, bounds);
+                        using (var font = new Font(FontFamily.GenericSansSerif, 12, GraphicsUnit.Pixel))
+                        {
+                            g.DrawString(annotation.Text ?? "", font, Brushes.Black, bounds);
+                        }
+                        break;
+                }
+            }
         }
 
         private void DrawWatermarks(Graphics g, Size size)

@@ -14,7 +14,7 @@ namespace Obnevio.DocumentServices
     /// <summary>What the print and export pages ask for.</summary>
     public enum ExportType { TIFF, TEXT, PDF }
 
-    /// <summary>Options of DocumentExporter.ExportPdf. PdfA and PdfA1b mark the file as PDF/A; the others are kept and change nothing, as the pages carry no annotations here.</summary>
+    /// <summary>Options of DocumentExporter.ExportPdf. ExcludeRedacted blacks out redactions; PdfA and PdfA1b mark the file as PDF/A; the others change nothing here (annotations are drawn into the page images).</summary>
     [Flags]
     public enum PdfExportOptions
     {
