@@ -1412,7 +1412,7 @@ namespace Obnevio.WebAccessMobile
             return errStr;
         }
 
-        [WebMethod(EnableSession = true)]
+        [WebMethod(EnableSession = true, MessageName = "testNewFormServer")]
         public string testFormServer(string name, string serverurl)
         {
             serverurl = serverurl.Trim();

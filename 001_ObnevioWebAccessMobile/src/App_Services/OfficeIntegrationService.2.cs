@@ -76,13 +76,13 @@ namespace Obnevio.WebAccessMobile.App_Services {
                 try {
                     EntryInfo entry = Entry.GetEntryInfo(createPath, session);
                     switch (entry.EntryType) {
-                        case EntryType.LFFolder:
-                        case EntryType.RecordSeries:
+                        case Obnevio.RepositoryAccess.EntryType.LFFolder:
+                        case Obnevio.RepositoryAccess.EntryType.RecordSeries:
                             return (FolderInfo)entry;
-                        case EntryType.LFShortcut:
+                        case Obnevio.RepositoryAccess.EntryType.LFShortcut:
                             ShortcutInfo shortcut = (ShortcutInfo)entry;
-                            if (shortcut.TargetType == EntryType.LFFolder ||
-                                shortcut.TargetType == EntryType.RecordSeries) {
+                            if (shortcut.TargetType == Obnevio.RepositoryAccess.EntryType.LFFolder ||
+                                shortcut.TargetType == Obnevio.RepositoryAccess.EntryType.RecordSeries) {
                                 return Folder.GetFolderInfo(shortcut.TargetId, session);
                             }
                             break;
@@ -218,7 +218,7 @@ namespace Obnevio.WebAccessMobile.App_Services {
             static public OPEntry Create(EntryInfo lfEntry) {
                 Session session = lfEntry.Session;
                 OPEntry entry = new OPEntry();
-                if (lfEntry.EntryType == EntryType.LFDocument) {
+                if (lfEntry.EntryType == Obnevio.RepositoryAccess.EntryType.LFDocument) {
                     DocumentInfo docInfo = (DocumentInfo)lfEntry;
                     entry.EntryType = OPEntryType.Document;
                     entry.ClassificationLevel = lfEntry.ClassificationLevel;
@@ -245,7 +245,7 @@ namespace Obnevio.WebAccessMobile.App_Services {
                     }
                     entry.Path = lfEntry.Path;
                     entry.Volume = OPVolume.CreateVolume(docInfo.VolumeName, session);
-                } else if (lfEntry.EntryType == EntryType.LFFolder || lfEntry.EntryType == EntryType.RecordSeries) {
+                } else if (lfEntry.EntryType == Obnevio.RepositoryAccess.EntryType.LFFolder || lfEntry.EntryType == Obnevio.RepositoryAccess.EntryType.RecordSeries) {
                     FolderInfo folderInfo = (FolderInfo)lfEntry;
                     entry.EntryType = OPEntryType.Folder;
                     entry.ClassificationLevel = lfEntry.ClassificationLevel;
@@ -256,7 +256,7 @@ namespace Obnevio.WebAccessMobile.App_Services {
                     entry.Path = lfEntry.Path;
                     entry.Volume = OPVolume.CreateVolume(folderInfo.VolumeName, session);
                 }
-                else if (lfEntry.EntryType == EntryType.LFShortcut) {
+                else if (lfEntry.EntryType == Obnevio.RepositoryAccess.EntryType.LFShortcut) {
                     ShortcutInfo shortcutEntry = (ShortcutInfo)lfEntry;
                     return Create(Entry.GetEntryInfo(shortcutEntry.TargetId, session));
                 }
@@ -278,7 +278,7 @@ namespace Obnevio.WebAccessMobile.App_Services {
             /// <summary> Copies an entry </summary>
             static public OPEntry CopyEntry(Session session, string origPath, string destPath, string newName, EntryNameOption options) {
                 EntryInfo origEntry = Entry.GetEntryInfo(origPath, session);
-                if (origEntry.EntryType == EntryType.RecordSeries) {
+                if (origEntry.EntryType == Obnevio.RepositoryAccess.EntryType.RecordSeries) {
                     throw new System.Exception("Could not copy or move a record series.");
                 }
                 int copyId = origEntry.CopyTo(EntryPath.Make(destPath, newName), options);

@@ -69,7 +69,7 @@ namespace Obnevio.WebAccessMobile.App_Services
             }
             else
             {
-                UserSettings.WAMUserSettings userSettings = repo.SettingsCache.GetUserSettings(repo, true);
+                Obnevio.WebAccessMobileCommon.UserSettings.WAMUserSettings userSettings = repo.SettingsCache.GetUserSettings(repo, true);
                 bool includeAnnotations = userSettings.ExportImageIncludeAnnotations;
                 bool convertPdfAnnotations = userSettings.ExportImageConvertPdfAnnotations;
                 bool pdfa = userSettings.ExportImagePdfA;

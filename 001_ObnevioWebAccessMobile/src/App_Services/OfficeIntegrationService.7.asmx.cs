@@ -1162,6 +1162,10 @@ namespace Obnevio.WebAccessMobile.App_Services
         {
             //
             // Summary:
+            //     The version changes nothing.
+            None = 0,
+            //
+            // Summary:
             //     The version changes template, field, and tags.
             Fields = 1,
             //
