@@ -34,7 +34,7 @@ namespace Obnevio.DocumentServices
             using (var ms = new MemoryStream(data))
             using (var image = new Bitmap(ms))
             {
-                int frames = image.GetFrameCount(FrameDimension.Page);
+                int frames = image.FrameDimensionsList.Contains(FrameDimension.Page.Guid) ? image.GetFrameCount(FrameDimension.Page) : 1;
                 if (frames <= 1)
                 {
                     yield return data;
