@@ -9,6 +9,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -104,6 +105,39 @@ namespace Obnevio.RepositoryAccess
         public int ErrorCode => ErrorStrings.Count == 0 ? 0 : 1;
 
         public List<string> ErrorStrings { get; } = new List<string>();
+    }
+
+    /// <summary>
+    /// A signature over briefcase content: RSA with SHA-256 by the first certificate's key. Trust in
+    /// the certificate is not judged here, only that the content is what was signed.
+    /// </summary>
+    public class BriefcaseSignature
+    {
+        private readonly byte[] m_content;
+        private readonly byte[] m_signature;
+
+        public BriefcaseSignature(X509Certificate2Collection certificates, byte[] content, byte[] signature)
+        {
+            Certificates = certificates;
+            m_content = content;
+            m_signature = signature;
+        }
+
+        public X509Certificate2Collection Certificates { get; }
+
+        /// <summary>Valid when the signature matches the content, SignatureModified when not, Invalid without a certificate key.</summary>
+        public VerificationStatus Verify(SignatureVerificationFlags flags)
+        {
+            using (RSA key = Certificates != null && Certificates.Count > 0 ? Certificates[0].GetRSAPublicKey() : null)
+            {
+                if (key == null || m_signature == null)
+                {
+                    return VerificationStatus.Invalid;
+                }
+                return key.VerifyData(m_content, m_signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                    ? VerificationStatus.Valid : VerificationStatus.SignatureModified;
+            }
+        }
     }
 
     internal static class BriefcaseFile
