@@ -47,7 +47,7 @@ namespace Obnevio.DocumentServices
         public bool AllowInterpolation { get; set; }
 
         /// <summary>Texts drawn over every exported page image.</summary>
-        public List<WatermarkSpecification> Watermarks { get; } = new List<WatermarkSpecification>();
+        public List<WatermarkSpecification> Watermarks { get; set; } = new List<WatermarkSpecification>();
 
         public event EventHandler<PageExportedEventArgs> PageExported;
 
@@ -281,7 +281,7 @@ namespace Obnevio.DocumentServices
 
         private void DrawWatermarks(Graphics g, Size size)
         {
-            foreach (WatermarkSpecification mark in Watermarks.Where(w => w != null))
+            foreach (WatermarkSpecification mark in (Watermarks ?? new List<WatermarkSpecification>()).Where(w => w != null))
             {
                 using (var font = new Font(FontFamily.GenericSansSerif, Math.Max(8, size.Height / 40f), GraphicsUnit.Pixel))
                 using (var brush = new SolidBrush(Color.FromArgb(90, Color.Gray)))
