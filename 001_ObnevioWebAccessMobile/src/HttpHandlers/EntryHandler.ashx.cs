@@ -1182,10 +1182,10 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             // underscores, for example "R_42_0". The cached listing is dropped and rebuilt so the
             // renamed row lands in its new sort position.
             WAMFolderListing.RemoveListingForBrowse(repository + "_" + en.GetParentFolder().Id + "_" + (int)lsort, Session);
-            var listing = WAMFolderListing.AddListingForBrowse(repository, en.GetParentFolder().Id, Session, lsort: lsort); //will cache the listing
+            var listing = WAMFolderListing.AddListingForBrowse(repository, en.GetParentFolder().Id, Session, 0, lsort); //will cache the listing
 
             //we get the page number and row number
-            var rowNum = listing.GetRowNumberForName(newName);
+            var rowNum = listing.GetRowNumberForName(newName, 1);
 
             var retVal = WAMEntryListing.SummarizeEntries(repository, new[] { en.Id });
             retVal["rowNum"] = rowNum;
@@ -1540,7 +1540,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             var retVal = CreateNewFolder(repository, parentFolderID, newFolName, autoRename);
             WAMFolderListing.RemoveListingForBrowse(repository + "_" + parentFolderID + "_" + (int)lsort, Session);
-            var listing = WAMFolderListing.AddListingForBrowse(repository, parentFolderID, Session, lsort: lsort); //after folder created, we'll recache the folder listing
+            var listing = WAMFolderListing.AddListingForBrowse(repository, parentFolderID, Session, 0, lsort); //after folder created, we'll recache the folder listing
 
             // pageNum is always 0 here; the row position is given by rowNum.
             int pageNum = 0;
@@ -1549,7 +1549,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             // The row is looked up by the final stored name, which may differ from the requested
             // one after token replacement or auto-rename.
             newFolName = retVal["Name"] as string;
-            var rowNum = listing.GetRowNumberForName(newFolName);
+            var rowNum = listing.GetRowNumberForName(newFolName, 1);
 
             retVal["rowNum"] = rowNum;
             listing.Dispose();
@@ -1648,8 +1648,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 // The browse listing for the parent and sort order is rebuilt so rowNum reflects
                 // the newly added document.
                 WAMFolderListing.RemoveListingForBrowse(repository + "_" + parentFolderID + "_" + (int)lsort, Session);
-                var listing = WAMFolderListing.AddListingForBrowse(repository, parentFolderID, Session, lsort: lsort); //after folder created, we'll recache the folder listing
-                var rowNum = listing.GetRowNumberForName(response["Name"].ToString());
+                var listing = WAMFolderListing.AddListingForBrowse(repository, parentFolderID, Session, 0, lsort); //after folder created, we'll recache the folder listing
+                var rowNum = listing.GetRowNumberForName(response["Name"].ToString(), 1);
                 response["rowNum"] = rowNum;
 
                 listing.Dispose();
@@ -2011,9 +2011,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             // The cached listing is refreshed before it is rebuilt, so NumberOfEntries counts the
             // new contents.
-            WAMLibraryListing.RefreshLibraryListing(repository, libraryID, Session, sortingType: lsort); //delete listing first
+            WAMLibraryListing.RefreshLibraryListing(repository, libraryID, Session, lsort); //delete listing first
 
-            retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, libraryID, Session, WAMLibraryListing.AdvancedParameters.LibraryMode.LibraryContent, sortingType: lsort, isRecent: false, isStarred: true).RowCount; //cache
+            retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, libraryID, Session, 0, lsort, isRecent: false).RowCount; //cache
 
             return retVal;
         }
@@ -2067,9 +2067,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             ua.Save();
 
-            WAMLibraryListing.RefreshLibraryListing(repository, ua.Id, Session, sortingType: lsort); //delete listing first
+            WAMLibraryListing.RefreshLibraryListing(repository, ua.Id, Session, lsort); //delete listing first
 
-            retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, ua.Id, Session, WAMLibraryListing.AdvancedParameters.LibraryMode.LibraryContent, sortingType: lsort, isRecent: false, isStarred: true).RowCount; //cache
+            retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, ua.Id, Session, 0, lsort, isRecent: false).RowCount; //cache
 
             return retVal;
         }
@@ -2158,13 +2158,13 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             // Refresh Recent Doc/Recent Folder if we recently document/folder to it
             if (containsDoc)
             {
-                WAMLibraryListing.RefreshLibraryListing(repository, recentDocumentUserArea.Id, Session, sortingType: lsort);
-                retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, recentDocumentUserArea.Id, Session, WAMLibraryListing.AdvancedParameters.LibraryMode.LibraryContent, sortingType: lsort, isRecent: true, isStarred: true).RowCount; //cache
+                WAMLibraryListing.RefreshLibraryListing(repository, recentDocumentUserArea.Id, Session, lsort);
+                retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, recentDocumentUserArea.Id, Session, 0, lsort, isRecent: true).RowCount; //cache
             }
             if (containsFolder)
             {
-                WAMLibraryListing.RefreshLibraryListing(repository, recentFolderUserArea.Id, Session, sortingType: lsort);
-                retVal["NumberOfFolderEntries"] = WAMLibraryListing.AddListingForBrowse(repository, recentFolderUserArea.Id, Session, WAMLibraryListing.AdvancedParameters.LibraryMode.LibraryContent, sortingType: lsort, isRecent: true, isStarred: true).RowCount; //cache
+                WAMLibraryListing.RefreshLibraryListing(repository, recentFolderUserArea.Id, Session, lsort);
+                retVal["NumberOfFolderEntries"] = WAMLibraryListing.AddListingForBrowse(repository, recentFolderUserArea.Id, Session, 0, lsort, isRecent: true).RowCount; //cache
             }
 
             return retVal;
@@ -2283,9 +2283,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             ua.Save();
 
-            WAMLibraryListing.RefreshLibraryListing(repository, libraryID, Session, sortingType: lsort);
+            WAMLibraryListing.RefreshLibraryListing(repository, libraryID, Session, lsort);
 
-            retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, libraryID, Session, WAMLibraryListing.AdvancedParameters.LibraryMode.LibraryContent, sortingType: lsort, isRecent: false, isStarred: true).RowCount; //cache
+            retVal["NumberOfEntries"] = WAMLibraryListing.AddListingForBrowse(repository, libraryID, Session, 0, lsort, isRecent: false).RowCount; //cache
 
             return retVal;
         }

@@ -145,7 +145,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 WAMBitmapCache cache = repo.WAMBitmapCache;
                 exanno = exanno ?? new AnnotationType[0];
                 Search search = LocalCacheManager.Instance.GetSearch(searchID, context.Session);
-                Token tok = cache.GetBitmapCacheEntryPath(repo, pageInfo.PageId, rotation, calculatedScale * (currentVersion > newCachedVersion ? 100 : 1), id, pagenum, search, annotation: annotation == 1, excludeAnno: exanno, ipadVersion: IsCurrentUserUsingIpad, versionNum: version);
+                Token tok = cache.GetBitmapCacheEntryPath(repo, pageInfo.PageId, rotation, calculatedScale * (currentVersion > newCachedVersion ? 100 : 1), id, pagenum, search, ticks: 1, anno: annotation == 1, exanno: exanno, usingipad: IsCurrentUserUsingIpad, versionNum: version);
 
                 // We at least need to write lock while obtaining the cached file. The writelock will be released, but will
                 // stay locked until the files are deleted.

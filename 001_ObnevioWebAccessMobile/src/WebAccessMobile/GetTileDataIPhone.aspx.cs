@@ -288,9 +288,9 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
                 proxyScale * (assemblyVersion > version901 ? 100 : 1),
                 docID, pageNum,
                 fullSearch,
-                msInterval: 1,
-                showAnnotation: showAnnotation == 1,
-                exAnnos: exAnnos, isIpad: IsCurrentUserUsingIpad, skip: 0);
+                ticks: 1,
+                anno: showAnnotation == 1,
+                exanno: exAnnos, usingipad: IsCurrentUserUsingIpad, versionNum: 0);
 
             string cachePath = null;
 
