@@ -446,7 +446,7 @@ namespace Obnevio.WebAccessMobileCommon
         public static string GetIconPathFromEntry(WAMRepository repo, int entryid, HttpServerUtility Server, bool large, bool enforced, bool useLFIcon, SingleEntryListing listing)
         {
             string pathPrefix = large ? "Assets/images/icons/thumbnails/" : "Assets/images/icons/";
-            WAMUserSettings userSettingsObj = repo.SettingsCache.GetUserSettings(repo, retrieveNew: true);
+            WAMUserSettings userSettingsObj = repo.SettingsCache.GetUserSettings(repo, checkExpired: true);
             if (entryid == 1)
             {
                 return pathPrefix + "repository.gif";
@@ -487,7 +487,7 @@ namespace Obnevio.WebAccessMobileCommon
         public static string GetIconPathForEntry(WAMRepository repo, int flags, string ext, object templateColorObj, int templateId, HttpServerUtility Server, bool large, bool useLFIcon)
         {
             string text = large ? "Assets/images/icons/thumbnails/" : "Assets/images/icons/";
-            WAMUserSettings wAMUserSettings = repo.SettingsCache.GetUserSettings(repo, retrieveNew: true);
+            WAMUserSettings wAMUserSettings = repo.SettingsCache.GetUserSettings(repo, checkExpired: true);
             bool flag = false;
             string text2 = string.Empty;
             if (!wAMUserSettings.UseDocIconsForEdocs && !string.IsNullOrEmpty(ext) && !useLFIcon)

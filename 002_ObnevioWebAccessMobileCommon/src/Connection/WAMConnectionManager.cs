@@ -127,7 +127,7 @@ public sealed class WAMConnectionManager
             {
                 return false;
             }
-            return autoLoggedOn.GetBooleanValue(false);
+            return StringUtil.GetBooleanValue(autoLoggedOn, false);
         }
         internal set => m_webStorage.GetStorage<string>("AutoLoggedOn").Write(value ? "Yes" : "No");
     }

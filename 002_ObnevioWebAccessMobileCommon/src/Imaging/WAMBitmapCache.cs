@@ -446,7 +446,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
 
                 if (key.SearchGuid != null)
                 {
-                    Search srch = null;
+                    Obnevio.RepositoryAccess.Search srch = null;
                     try
                     {
                         string settings = repo.SettingsCache.GetUserSettings(repo, true).ImageSearchHitColor;

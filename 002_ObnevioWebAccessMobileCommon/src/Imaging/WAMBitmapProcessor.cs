@@ -157,7 +157,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             bool cacheHit = false;
 
             // check for cached versions first               
-            imageToCrop = repo.DocumentImageCache.GetLfiBitmapSource(filepath, documentID, out cacheHit);
+            imageToCrop = repo.DocumentImageCache.GetLfiBitmapSource(filepath, documentID, ref cacheHit);
 
             m_imgwidth = imageToCrop.PixelWidth;
             m_imgheight = imageToCrop.PixelHeight;

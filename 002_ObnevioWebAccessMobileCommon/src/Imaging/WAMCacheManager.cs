@@ -262,9 +262,9 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             {
                 // Deferred query: each cache is sorted only when the result is enumerated during
                 // cleanup, not when this method returns.
-                result = result.Concat(from cacheEntry in cache.Values
+                result = result.Concat((from cacheEntry in cache.Values
                                        orderby cacheEntry.LastAccess descending
-                                       select cacheEntry).Skip(UserLimit).Select((WAMBitmapCache.CacheEntry entry) => new Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, entry));
+                                       select cacheEntry).Skip(UserLimit).Select((WAMBitmapCache.CacheEntry entry) => new Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, entry)));
             }
             return result;
         }

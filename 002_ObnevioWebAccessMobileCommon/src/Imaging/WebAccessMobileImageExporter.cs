@@ -90,7 +90,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
           return false;
         }
 
-        IList<AnnotationInfo> annotations = m_Page.GetAnnotations();
+        var annotations = m_Page.GetAnnotations();
         if (annotations.Count > 0)
         {
           return false;

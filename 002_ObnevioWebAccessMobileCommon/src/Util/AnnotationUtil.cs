@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Common;
-using Obnevio.Util;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileResources;

@@ -14,7 +14,6 @@ using System.Text;
 using System.Web;
 using System.Web.SessionState;
 using Web.Util;
-using Web.Util.Security;
 using static Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions;
 using LogLevel = Obnevio.WebAccessMobileConfig.Configurations.WAMLoggingOptions.LogLevel;
 

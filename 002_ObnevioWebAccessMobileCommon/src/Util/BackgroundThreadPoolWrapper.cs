@@ -3,7 +3,6 @@ using System.Web.Hosting;
 using System.Threading;
 using System.Globalization;
 using Obnevio.WebAccess.WebStorage;
-using Obnevio.WebAccess.Util;
 using Obnevio.WebAccessMobileConfig.Configurations;
 
 namespace Obnevio.WebAccessMobileCommon.Util

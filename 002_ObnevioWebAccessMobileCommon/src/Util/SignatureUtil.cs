@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using Obnevio.RepositoryAccess;
-using Obnevio.Util;
 using NLog.Fluent;
 using Obnevio.WebAccessMobileCommon.Connection;
 using WebAccessMobileCommon.Util;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Obnevio.WebAccess.WebStorage;
 using System.Globalization;
-using Obnevio.WebAccess.Util;
 using Obnevio.WebAccessMobileConfig.Configurations;
 
 namespace Obnevio.WebAccessMobileCommon.Util

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Obnevio.WebAccess.Util;
 using Web.Util;
 using Obnevio.WebAccessMobileConfig.Configurations;
 

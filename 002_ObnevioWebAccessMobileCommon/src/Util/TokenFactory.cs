@@ -1,4 +1,3 @@
-using Obnevio.WebAccess.Util;
 namespace Obnevio.WebAccessMobileCommon.Util
 {
     /// <summary>

@@ -291,7 +291,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
 
             // Status is recorded before the early return, so callers see the special-case
             // SignatureModified even after an exception.
-            result.Status = vs;
+            result.Status = (SignatureValidity)vs;
 
             if (isObnevioException)
             {
@@ -454,7 +454,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 result.IsCertificateVerified = false;
             }
 
-            result.Status = vs;
+            result.Status = (SignatureValidity)vs;
 
             if (isObnevioException)
             {

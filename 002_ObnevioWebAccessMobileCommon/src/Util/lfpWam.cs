@@ -80,6 +80,10 @@ namespace Obnevio.WebAccessMobileCommon.Util
         /// The signature of the document is malformed.
         /// </summary>
         Malformed = 3,
+        /// <summary>
+        /// The signature of the document is valid, but its certificate is self-signed.
+        /// </summary>
+        ValidButSelfSigned = 4,
     }
 
     /// <summary> Defines LDSA Setting. </summary> 
