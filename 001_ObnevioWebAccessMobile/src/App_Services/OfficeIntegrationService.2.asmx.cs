@@ -1,6 +1,5 @@
 using Obnevio.DocumentServices;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccess.Common;
 using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Connection;

@@ -1,8 +1,4 @@
-using Aspose.Pdf.Annotations;
 using Obnevio.RepositoryAccess;
-#if !NOACTIVEDIRECTORY
-using Obnevio.WebAccess.Impersonation;
-#endif
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.Util;

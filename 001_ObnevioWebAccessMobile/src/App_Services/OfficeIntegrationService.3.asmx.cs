@@ -20,7 +20,6 @@ using Obnevio.WebAccessMobileCommon.Util;
 using LFSecurity.RASecurityProvider;
 using Newtonsoft.Json;
 using System.IO;
-using ObnevioImaging.DotNetConversions;
 using Prometheus;
 namespace Obnevio.WebAccessMobile.App_Services
 {

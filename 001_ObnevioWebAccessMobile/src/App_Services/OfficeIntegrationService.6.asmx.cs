@@ -8,12 +8,10 @@ using Microsoft.Web.Services3.Messaging;
 using System.Linq;
 using Obnevio.Imaging;
 using Obnevio.DocumentServices;
-using ObnevioOcr = Obnevio.Ocr.Api;
 using Obnevio.WebAccessMobileCommon;
 using Newtonsoft.Json;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileImaging;
-using Obnevio.Ocr.Api.Types;
 using Prometheus.NetFramework.AspNet;
 
 namespace Obnevio.WebAccessMobile.App_Services

@@ -31,7 +31,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                     var result = new ConnectionSettingsResult();
                     result.UseElectronicIcon = !settings.UseDocIconsForEdocs;
                     result.ColumnGroupedByFoldersAndDocuments = settings.GroupListingsByEntryType;
-                    result.AutonameImportFiles = GetUserSettingAsBoolean(settings, "[Settings]AutonameImportFiles", false);
+                    result.AutonameImportFiles = StringUtil.GetBooleanValue(settings["[Settings]AutonameImportFiles"], false);
                     result.CopyAcl = settings.CopyAccessRightsAlongWithEntry;
                     result.VersionTracking = !Repository.GetOptions(session).VersionTrackingDisabled;
                     result.KeepExtension = settings.RetainEdocFileExtensions;
@@ -145,10 +145,10 @@ namespace Obnevio.WebAccessMobile.App_Services
                     // Autonaming of emails is always reported as off here, whatever the user
                     // settings hold.
                     result.AutonameEmails = false;
-                    result.RecentImportFolder = GetUserSettingAsString(settings, "[Settings]SendToOutlookFolder");
-                    result.DefaultImportFolder = GetUserSettingAsString(settings, "[Settings]DefaultEmailImportFolder");
+                    result.RecentImportFolder = settings["[Settings]SendToOutlookFolder"];
+                    result.DefaultImportFolder = settings["[Settings]DefaultEmailImportFolder"];
                     string imp;
-                    imp = GetUserSettingAsString(settings, "[Settings]MImportFlags");
+                    imp = settings["[Settings]MImportFlags"];
                     bool pdfContainsSearchableText = false;
                     if (int.TryParse(imp, NumberStyles.Integer, CultureInfo.InvariantCulture, out val) && (val != 0))
                     {
@@ -216,7 +216,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                     var mgr = WAMConnectionManager.GetConnectionManager(this.Session);
                     var repo = mgr.GetRepositoryByName(repositoryName, false, "", "");
                     var settings = repo.SettingsCache.GetUserSettings(repo, true);
-                    dbg.Result = new OPDataResult<string>(this.GetUserSettingAsString(settings, key));
+                    dbg.Result = new OPDataResult<string>(settings[key]);
                 }
                 catch (Exception ex)
                 {
