@@ -136,6 +136,8 @@ namespace Obnevio.RepositoryAccess
     {
         public static VolumeInfoReader EnumAll(Session session) => EnumAll(true, session);
 
+        public static VolumeInfoReader EnumAll(VolumeReaderOptions options, Session session) => EnumAll(options == VolumeReaderOptions.IsMounted, session);
+
         public static VolumeInfoReader EnumAll(bool mountedOnly, Session session)
         {
             session.CheckConnected();
@@ -336,7 +338,7 @@ namespace Obnevio.RepositoryAccess
         public int Id { get; }
         public string ReasonText { get; }
         public void Refresh() { }
-        public void Refresh(bool synchronous) { }
+        public void Refresh(bool isSynchronous) { }
     }
 
     public partial class AuditReasonReader : IDisposable, IEnumerable<IAuditReason>
@@ -351,6 +353,8 @@ namespace Obnevio.RepositoryAccess
     public static partial class Auditing
     {
         /// <summary>The audit reasons a user may give for an event (the stand-in offers every reason for every event).</summary>
+        public static AuditReasonReader GetAuditReasons(LfPortable.Security.Principal.LFSecurityIdentifier user, AuditEventType eventType, Session session) => GetAuditReasons(session.UserName, eventType, session);
+
         public static AuditReasonReader GetAuditReasons(string userName, AuditEventType eventType, Session session)
         {
             session.CheckConnected();

@@ -137,7 +137,7 @@ namespace Obnevio.RepositoryAccess
         public long ElecDocumentSize => E.EdocSize;
         public DateTime ElecDocumentLastModifiedUtc => E.Modified;
         public string Extension { get => E.Extension; set => E.Extension = value ?? ""; }
-        public string MimeType => E.Mime ?? "";
+        public string MimeType { get => E.Mime ?? ""; set => E.Mime = value; }
         public string Language { get; set; } = "en";
 
         public ObnevioReadStream ReadEdoc(out string mimeType)

@@ -112,9 +112,9 @@ namespace Obnevio.RepositoryAccess
         public ColumnSpecifier SortColumn { get; set; } = new ColumnSpecifier(SystemColumn.Name);
         public SortDirection SortDirection { get; set; } = SortDirection.Ascending;
         public bool GroupByEntryType { get; set; } = true;
-        public void AddColumn(SystemColumn column) => columns.Add(new ColumnSpecifier(column));
-        public void AddColumn(string fieldName) => columns.Add(new ColumnSpecifier(fieldName));
-        public void AddColumn(ColumnSpecifier column) => columns.Add(column);
+        public EntryListingBaseSettings AddColumn(SystemColumn column) => AddColumn(new ColumnSpecifier(column));
+        public EntryListingBaseSettings AddColumn(string fieldName) => AddColumn(new ColumnSpecifier(fieldName));
+        public EntryListingBaseSettings AddColumn(ColumnSpecifier column) { columns.Add(column); return this; }
         public void SetSortColumn(SystemColumn column) => SortColumn = new ColumnSpecifier(column);
     }
 

@@ -133,7 +133,7 @@ namespace Obnevio.RepositoryAccess
         public string Currency => "";
         public string FormatPattern => "";
         public FieldRights GetEffectiveRights() => (FieldRights)(-1);
-        public List<string> GetItemList() => F.Items.ToList();
+        public FieldItemList GetItemList() => new FieldItemList(F.Items);
     }
 
     public partial class FieldInfoReader : IDisposable, IEnumerable<FieldInfo>
@@ -268,6 +268,7 @@ namespace Obnevio.RepositoryAccess
 
         /// <summary>A new tag, for Tag.Create.</summary>
         public TagInfo(Session session) : this(session, new StoreTag()) { }
+        public TagInfo() : this(null, new StoreTag()) { }
 
         public Session Session { get; }
         public int Id => T.Id;
@@ -361,13 +362,9 @@ namespace Obnevio.RepositoryAccess
         public string Comment { get; }
     }
 
-    public partial class EntryLinkCollection : IEnumerable<IEntryLinkInfo>
+    public partial class EntryLinkCollection : System.Collections.ObjectModel.ReadOnlyCollection<IEntryLinkInfo>
     {
-        readonly List<EntryLinkInfo> links;
-        internal EntryLinkCollection(Session session, List<StoreLink> links) { this.links = links.Select(l => new EntryLinkInfo(session, l)).ToList(); }
-        public int Count => links.Count;
-        public IEnumerator<IEntryLinkInfo> GetEnumerator() => links.Cast<IEntryLinkInfo>().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal EntryLinkCollection(Session session, List<StoreLink> links) : base(links.Select(l => (IEntryLinkInfo)new EntryLinkInfo(session, l)).ToList()) { }
     }
 
     /// <summary>The geographic shape of an entry (extended well-known binary as hex text) and its description.</summary>

@@ -43,7 +43,7 @@ namespace Obnevio.RepositoryAccess
         public string Serial => "STANDIN-0001";
         public string Version => "10.4.0.0";
         public int VersionNumber => 1040;
-        public List<object> Features { get; } = new List<object>();
+        public List<string> Features { get; } = new List<string>();
 
         public static ServerCollection GetAllServers() => new ServerCollection(new[] { new Server(Environment.MachineName) });
 
@@ -136,6 +136,7 @@ namespace Obnevio.RepositoryAccess
         public bool PasswordHasExpired => false;
         public string UserName => User?.Name;
         public SecurityIdentifier UserIdentity => User == null ? null : new SecurityIdentifier(User.Sid);
+        public LfPortable.Security.Principal.LFSecurityIdentifier LFUserIdentity => User == null ? null : new LfPortable.Security.Principal.LFSecurityIdentifier(User.Sid);
         public Privileges Privileges => User != null && User.IsAdmin ? Privileges.All : Privileges.None;
         public FeatureRights FeatureRights => User == null ? FeatureRights.None : User.IsAdmin ? FeatureRights.All : FeatureRights.All & ~FeatureRights.MigrateVersion;
         public AuditClasses SuccessAuditMask { get; set; } = (AuditClasses)(-1);

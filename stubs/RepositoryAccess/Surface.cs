@@ -219,8 +219,8 @@ namespace Obnevio.RepositoryAccess
 
     public partial class DocumentSignatureInfo
     {
-        public DocumentSignatureInfo(string id, Session lfsession) { }
-        public DocumentSignatureInfo(string id, int version, Session lfsession) { }
+        public DocumentSignatureInfo(int entryId, Session lfsession) { }
+        public DocumentSignatureInfo(int entryId, int version, Session lfsession) { }
         public X509Certificate2 Certificate { get; set; }
         public string Comments { get; set; }
         public int EntryId { get; set; }
@@ -230,6 +230,7 @@ namespace Obnevio.RepositoryAccess
         public string Method { get; set; }
         public Session Session { get; set; }
         public string SigningCertificateThumbprint { get; set; }
+        public LfPortable.Security.Principal.LFSecurityIdentifier Signer { get; set; }
         public IEnumerable<DocumentSignatureInfo> TargetSignatures { get; set; }
         public DateTime Timestamp { get; set; }
         public byte[] Value { get; set; }
@@ -355,14 +356,14 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class FieldFormat
+    public enum FieldFormat
     {
-
+        None, Custom, ShortDate, LongDate, ShortDateTime, LongDateTime, ShortTime, LongTime, GeneralNumeric, Currency, Percent, Scientific,
     }
 
     public partial class FieldInfo
     {
-        public object Format { get; set; }
+        public FieldFormat Format { get; set; }
     }
 
     public partial class FieldInfoReader
@@ -372,7 +373,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class FieldItemList : List<string>
     {
-        public int Count { get; set; }
+        public FieldItemList(IEnumerable<string> items) : base(items) { }
     }
 
     [Flags]
@@ -422,9 +423,9 @@ namespace Obnevio.RepositoryAccess
     {
         public int FieldId { get; set; }
         public bool IsValueRequired { get; set; }
-        public string ParentFields { get; set; }
+        public int[] ParentFields { get; set; }
         public LfDataReader GetDataReader(FieldValueCollection fieldData) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public IEnumerable<object> GetRelatedFields(object sameLevel) { throw new NotSupportedException("The repository stand-in does not do this."); }
+        public int[] GetRelatedFields(FormLogicRuleRelationship relationship) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     public enum FormLogicRuleRelationship
