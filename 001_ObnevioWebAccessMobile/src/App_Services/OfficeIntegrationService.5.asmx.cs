@@ -905,10 +905,6 @@ namespace Obnevio.WebAccessMobile.App_Services
             }
         }
 
-        // Largest signing image kept: the 192 x 96 pixels the signing handler shows signatures at.
-        private const int MAX_WIDTH = 192;
-        private const int MAX_HEIGHT = 96;
-
         /// <summary>
         /// Returns the bytes of a signing image for storage. The image is converted to PNG and
         /// shrunk when it is TIFF, when it is over the pixel limits, or when the file is over 128
@@ -1023,45 +1019,6 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 return null;
             }
-        }
-
-        /// <summary>
-        /// The web-service type of a repository field type; a type with no counterpart is Unknown.
-        /// </summary>
-        private static OPFieldType From(FieldType fieldType)
-        {
-            switch (fieldType)
-            {
-                case FieldType.String: return OPFieldType.String;
-                case FieldType.Date: return OPFieldType.Date;
-                case FieldType.Time: case FieldType.TimeOnly: return OPFieldType.Time;
-                case FieldType.DateTime: case FieldType.Datetime: return OPFieldType.DateTime;
-                case FieldType.List: return OPFieldType.List;
-                case FieldType.Number: case FieldType.Double: return OPFieldType.Numeric;
-                case FieldType.Blob: return OPFieldType.Binary;
-                case FieldType.Short: return OPFieldType.Short;
-                case FieldType.Long: case FieldType.Integer: case FieldType.LongInteger: return OPFieldType.Long;
-                default: return OPFieldType.Unknown;
-            }
-        }
-
-        /// <summary>
-        /// The web-service format of a repository field format (the two enumerations name the same
-        /// formats); an unknown one is None.
-        /// </summary>
-        private static OPFieldFormat From(FieldFormat format)
-        {
-            OPFieldFormat opFormat;
-            return Enum.TryParse(format.ToString(), out opFormat) ? opFormat : OPFieldFormat.None;
-        }
-
-        /// <summary>
-        /// The values of a list field as sent to the add-in: in their order, without null or empty
-        /// items.
-        /// </summary>
-        private static string[] NormalizeFieldListValue(IEnumerable<string> values)
-        {
-            return values.Where(v => !string.IsNullOrEmpty(v)).ToArray();
         }
 
         #endregion

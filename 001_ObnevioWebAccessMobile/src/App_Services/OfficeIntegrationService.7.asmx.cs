@@ -1160,7 +1160,6 @@ namespace Obnevio.WebAccessMobile.App_Services
         [Flags]
         public enum OPVersionChanges
         {
-            None = 0,
             //
             // Summary:
             //     The version changes nothing.

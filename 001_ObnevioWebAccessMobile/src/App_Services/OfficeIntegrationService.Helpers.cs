@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Services;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccessMobileCommon.UserSettings;
-using Obnevio.WebAccessMobileConfig.Util;
 
 namespace Obnevio.WebAccessMobile.App_Services
 {
@@ -20,23 +18,6 @@ namespace Obnevio.WebAccessMobile.App_Services
         private const int MAX_HEIGHT = 200;
 
         /// <summary>
-        /// The user's setting under the given key, as stored (null when it is not set).
-        /// </summary>
-        private string GetUserSettingAsString(WAMUserSettings settings, string key)
-        {
-            return settings[key];
-        }
-
-        /// <summary>
-        /// The user's setting under the given key as a flag; defaultValue when it is not set or is
-        /// not a yes/no value.
-        /// </summary>
-        private bool GetUserSettingAsBoolean(WAMUserSettings settings, string key, bool defaultValue)
-        {
-            return StringUtil.GetBooleanValue(settings[key], defaultValue);
-        }
-
-        /// <summary>
         /// The choices of a list field: each value once, in the order given, empty values left out.
         /// </summary>
         private static string[] NormalizeFieldListValue(IEnumerable<string> values)
@@ -45,13 +26,24 @@ namespace Obnevio.WebAccessMobile.App_Services
         }
 
         /// <summary>
-        /// The service's name for a repository field type (the names are the same); Unknown for a
-        /// type the service does not name.
+        /// The service's name for a repository field type; Unknown for a type the service does not
+        /// name.
         /// </summary>
         private static OPFieldType From(FieldType fieldType)
         {
-            OPFieldType result;
-            return Enum.TryParse(fieldType.ToString(), out result) ? result : OPFieldType.Unknown;
+            switch (fieldType)
+            {
+                case FieldType.String: return OPFieldType.String;
+                case FieldType.Date: return OPFieldType.Date;
+                case FieldType.Time: case FieldType.TimeOnly: return OPFieldType.Time;
+                case FieldType.DateTime: case FieldType.Datetime: return OPFieldType.DateTime;
+                case FieldType.List: return OPFieldType.List;
+                case FieldType.Number: case FieldType.Double: return OPFieldType.Numeric;
+                case FieldType.Blob: return OPFieldType.Binary;
+                case FieldType.Short: return OPFieldType.Short;
+                case FieldType.Long: case FieldType.Integer: case FieldType.LongInteger: return OPFieldType.Long;
+                default: return OPFieldType.Unknown;
+            }
         }
 
         /// <summary>
