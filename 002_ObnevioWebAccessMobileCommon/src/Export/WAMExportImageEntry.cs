@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using Obnevio.DocumentServices;
-using Obnevio.DocumentServices.Interfaces;
 using Obnevio.PdfServices;
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobileCommon.Connection;
