@@ -1007,7 +1007,7 @@ namespace Obnevio.WebAccessMobile
                         XmlNodeList dbtrustee = list[i].SelectNodes("TrusteeList/Trustee");
                         for (int j = 0; j < dbtrustee.Count; j++)
                         {
-                            TrusteeType type = (XmlConvert.DecodeName(dbtrustee[j].Attributes["TrusteeType"].InnerText) == "WindowsTrustee") ? TrusteeType.Windows : TrusteeType.Obnevio;
+                            TrusteeType type = (XmlConvert.DecodeName(dbtrustee[j].Attributes["TrusteeType"].InnerText) == "WindowsTrustee") ? TrusteeType.WindowsTrustee : TrusteeType.ObnevioTrustee;
                             config.TrusteeList.AddTrustee(XmlConvert.DecodeName(dbtrustee[j].Attributes["TrusteeName"].InnerText), type);
                         }
                     }
@@ -1133,7 +1133,7 @@ namespace Obnevio.WebAccessMobile
                     {
                         var trim = trustee.Trim();
                         var split = trim.Split('\\');
-                        var type = split.Length >= 2 ? TrusteeType.Windows : TrusteeType.Obnevio;
+                        var type = split.Length >= 2 ? TrusteeType.WindowsTrustee : TrusteeType.ObnevioTrustee;
                         if (!r.TrusteeList.IsTrusteeInTheList(trim, type))
                         {
                             r.TrusteeList.AddTrustee(trim, type);
@@ -2466,7 +2466,7 @@ namespace Obnevio.WebAccessMobile
 
             switch (type)
             {
-                case TrusteeType.Obnevio:
+                case TrusteeType.ObnevioTrustee:
                     try
                     {
                         TrusteeInfo info = Obnevio.RepositoryAccess.Trustee.GetInfo(username, db);
@@ -2480,7 +2480,7 @@ namespace Obnevio.WebAccessMobile
                         AppServerLogger.LogException(e);
                     }
                     break;
-                case TrusteeType.Windows:
+                case TrusteeType.WindowsTrustee:
                     try
                     {
                         TrusteeInfo info = Obnevio.RepositoryAccess.Trustee.GetInfo(username, db);
@@ -2578,7 +2578,7 @@ namespace Obnevio.WebAccessMobile
                 //Split String at '\' and compare
                 var trustee = differtrustees.Trim();
                 var split = trustee.Split('\\');
-                var type = split.Length >= 2 ? TrusteeType.Windows : TrusteeType.Obnevio;
+                var type = split.Length >= 2 ? TrusteeType.WindowsTrustee : TrusteeType.ObnevioTrustee;
 
 
                 if (!repo.TrusteeList.IsTrusteeInTheList(trustee, type))

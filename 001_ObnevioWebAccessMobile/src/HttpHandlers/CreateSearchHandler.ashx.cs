@@ -313,9 +313,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             Guid searchGuid = (string.IsNullOrEmpty(searchGuidString) ? Guid.NewGuid() : new Guid(searchGuidString));
 
             ObjectOwnerType? ownerType = null;
-            // Only values in the Global..Group range become an owner type. Anything else passes
+            // Only values in the EVERYONE..GROUP range become an owner type. Anything else passes
             // null, leaving the owner type unspecified for the lookup.
-            if (type >= (int)ObjectOwnerType.Global && type <= (int)ObjectOwnerType.Group)
+            if (type >= (int)ObjectOwnerType.EVERYONE && type <= (int)ObjectOwnerType.GROUP)
             {
                 ownerType = (ObjectOwnerType)type;
             }

@@ -642,7 +642,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             ArrayList dimList = new ArrayList();
 
             // Fetch the info from the server
-            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version);
+            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version, OpenOption.UseCached);
             int mx = pages.GetPageCount();
 
             for (int i = 1; i <= mx; i++)
@@ -755,7 +755,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WAMRepository repo = GetRepositoryByName(repository);
 
             // Fetch the latest info from the server
-            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version);
+            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version, OpenOption.UseCached);
             PageInfo1 result = new PageInfo1(pages.GetPage(pagenum));
 
             return result;
@@ -768,7 +768,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             WAMRepository repo = GetRepositoryByName(repository);
 
-            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version);
+            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version, OpenOption.UseCached);
 
             List<PageInfo1> pageInfoList = new List<PageInfo1>();
             for (int i = 1; i <= pages.GetPageCount(); i++)
@@ -787,7 +787,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WAMRepository repo = GetRepositoryByName(repository);
 
             // Fetch the latest info from the server
-            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version);
+            DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, version, OpenOption.UseCached);
             string result = "";
             for (int i = 1; i <= pages.GetPageCount(); i++)
             {
@@ -820,7 +820,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             // Fetch the latest info from the server
             PageInfo page = repo.PageCache
-            .GetPages(repo, docID, version)
+            .GetPages(repo, docID, version, OpenOption.UseCached)
             .GetPage(pagenum);
 
             if (page.TextDataSize > 0)
@@ -1078,7 +1078,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             {
                 try
                 {
-                    DocumentPageCache pages = repo.PageCache.GetPages(repo, docID);
+                    DocumentPageCache pages = repo.PageCache.GetPages(repo, docID, OpenOption.UseCached);
 
                     PageInfo page = pages.GetPage(pagenum);
 
@@ -1133,7 +1133,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     {
                         BlockAnnotationInfo blockAnnInfo = new BlockAnnotationInfo();
 
-                        DocumentPageCache pages = repo.PageCache.GetPages(repo, areq.docID);
+                        DocumentPageCache pages = repo.PageCache.GetPages(repo, areq.docID, OpenOption.UseCached);
 
                         PageInfo page = pages.GetPage(areq.pagenum);
 
@@ -1682,7 +1682,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     {
                         // First, retrieve rotation amount + coordinates of image in viewer
                         rotation = repo.PageCache
-                        .GetPages(repo, doc.Id)
+                        .GetPages(repo, doc.Id, OpenOption.UseCached)
                         .GetPage(pageNum).ImageRotationAngle;
 
                         rotation = (rotation + amount) % 360;
@@ -2370,7 +2370,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
         private int[] GetEntryIDFromPages(string repository, int[] entryPages, int isFolder, string listingID, ListSortingType lsort)
         {
-            return WAMEntryListing.GetEntryIDFromPages(repository, entryPages, isFolder, listingID, this.Session, lsort);
+            return WAMEntryListing.GetEntryIDFromPages(repository, entryPages, isFolder, listingID, Session, lsort);
         }
         #endregion
     }

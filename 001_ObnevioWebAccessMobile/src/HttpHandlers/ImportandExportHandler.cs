@@ -97,7 +97,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 var getPageInfo = new Action(() =>
                 {
-                    var pageCache = repo.PageCache.GetPages(repo, id, version);
+                    var pageCache = repo.PageCache.GetPages(repo, id, version, OpenOption.UseCached);
                     pageInfo = pageCache != null ? pageCache.GetPage(pagenum) : null;
                 });
                 WAMConnectionManager.RunActionWithReconnect(repository, context, getPageInfo);

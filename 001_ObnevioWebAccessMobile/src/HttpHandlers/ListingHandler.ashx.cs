@@ -216,7 +216,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         private List<WAMEntryListing.Row> GetAllRows(string repository, int folderId, bool recursive, ListSortingType lsort)
         {
             // Filter code 0 lists both folders and documents.
-            var listing = WAMFolderListing.AddListingForBrowse(repository, folderId, base.Session, 0, lsort);
+            var listing = WAMFolderListing.AddListingForBrowse(repository, folderId, Session, 0, lsort);
 
             var rows = listing.GetAllRows();
 
@@ -306,7 +306,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             lock (Session)
             {
                 WAMFolderListing listing = WAMFolderListing.AddListingForBrowse(
-                    repository, folderId, base.Session, selectedFilterType, lsort);
+                    repository, folderId, Session, selectedFilterType, lsort);
                 SerializableDictionary<string, object> retVal;
                 try
                 {
@@ -315,9 +315,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 catch
                 {
                     // Exception with getting the page, removing the page and refresh again
-                    WAMFolderListing.RemoveListingForBrowse(repository + "_" + folderId + "_" + (int)lsort, base.Session);
+                    WAMFolderListing.RemoveListingForBrowse(repository + "_" + folderId + "_" + (int)lsort, Session);
                     listing = WAMFolderListing.AddListingForBrowse(
-                    repository, folderId, base.Session, selectedFilterType, lsort);
+                    repository, folderId, Session, selectedFilterType, lsort);
                     retVal = listing.GetPage(pageIndex);
                 }
                 retVal[keyRowCount] = listing.RowCount;
@@ -842,7 +842,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
 
                 WAMLibraryListing listing = WAMLibraryListing.AddListingForBrowse(
-                    repository, libraryID, base.Session, 2 * Convert.ToInt32(!showFolder) + Convert.ToInt32(!showDocument), lsort, isRecent, isRecentDocument);
+                    repository, libraryID, Session, 2 * Convert.ToInt32(!showFolder) + Convert.ToInt32(!showDocument), lsort, isRecent, isRecentDocument);
 
                 SerializableDictionary<string, object> page = listing.GetPage(pageIndex, libraryID);
                 page["IsLibraryRoot"] = true;
@@ -1119,7 +1119,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WAMConnectionManager manager = WAMConnectionManager.GetConnectionManager(session);
             WAMRepository repo = manager.GetRepositoryByName(dbname);
             DocumentInfo doc = repo.OpenEntries.GetEntry(DocId, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
-            global::WebAccessMobileCommon.Util.DocumentPageCache dpc = repo.PageCache.GetPages(repo, DocId);
+            global::WebAccessMobileCommon.Util.DocumentPageCache dpc = repo.PageCache.GetPages(repo, DocId, OpenOption.UseCached);
             NoteAnnotation noteAnno = (NoteAnnotation)dpc.GetPageById(PageId).GetAnnotation(SNoteId);
             SNHistoryListingDatum function = new SNHistoryListingDatum();
             IList<NoteHistoryRecord> records = noteAnno.GetHistory();
@@ -1204,7 +1204,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 switch (type)
                 {
                     case 0:
-                        listing = WAMSearchListing.GetListingForSearch(listingId, base.Session);
+                        listing = WAMSearchListing.GetListingForSearch(listingId, Session);
                         return listing.GetListingRowNumberByName(entryName, rowHint);
                     case 1:
                         // The folder listing is dropped and rebuilt with no filter so the row
@@ -1215,7 +1215,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     case 2:
                         // Filter code 3 hides both flags, and the library listing is always built
                         // as a recent documents listing.
-                        listing = WAMLibraryListing.AddListingForBrowse(repository, folderId, base.Session, 3, lsort, true, true);
+                        listing = WAMLibraryListing.AddListingForBrowse(repository, folderId, Session, 3, lsort, true, true);
                         return listing.GetListingRowNumberByName(entryName, rowHint);
                     default:
                         return 0;

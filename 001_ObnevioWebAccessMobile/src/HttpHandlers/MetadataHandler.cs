@@ -1561,7 +1561,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                         curEntry.RemoveLinkTo(curLinkChange.targetId, curLinkChange.linkTypeID);
                     }
                 }
-                else if (curLinkChange.type == LinkChangeType.New)
+                else if (curLinkChange.type == LinkChangeType.Add)
                 {
                     EntryInfo targetEntry = (EntryInfo)db.OpenEntries.GetEntry(curLinkChange.targetId, OpenOption.UseCached, ShortcutOption.FollowShortcut);
                     // isSource decides the link's direction. When true, the current entry is the
@@ -1629,7 +1629,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     }
                     curVersion.Save();
                 }
-                else if (curVersionChange.type == VersionUpdateType.Delete)
+                else if (curVersionChange.type == VersionUpdateType.Remove)
                 {
                     if (db.Session.HasAnyPrivileges(Privileges.DeleteVersionInfo))
                     {

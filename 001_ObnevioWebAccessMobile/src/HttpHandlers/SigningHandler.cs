@@ -27,7 +27,6 @@ using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobileCommon.UserSettings;
 using Obnevio.WebAccessMobileCommon.Search;
 using Obnevio.WebAccess.WebStorage;
-using Obnevio.Web.Util;
 
 namespace Obnevio.WebAccessMobile.HttpHandlers
 {
@@ -458,9 +457,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             public string ValidationMessage { get; set; }
             public SignatureValidityClass()
             {
-                // The defaults are ValidButSelfSigned and -1 for StatusIgnoreKeyValidity; the
+                // The defaults are Untrusted and -1 for StatusIgnoreKeyValidity; the
                 // verify methods overwrite Status and ValidationMessage.
-                Status = SignatureValidity.ValidButSelfSigned;
+                Status = SignatureValidity.Untrusted;
                 StatusIgnoreKeyValidity = -1;
                 CounterSignaturesPreview = "";
                 CounterSignatureCount = 0;

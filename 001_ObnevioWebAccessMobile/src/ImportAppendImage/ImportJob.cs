@@ -1,7 +1,5 @@
 using Obnevio.DocumentServices;
 using Obnevio.RepositoryAccess;
-using Obnevio.Util;
-using ObnevioImaging;
 using LfOCRLibNET;
 using Newtonsoft.Json;
 using System;

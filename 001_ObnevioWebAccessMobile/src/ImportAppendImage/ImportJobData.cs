@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Obnevio.RepositoryAccess;
-using Obnevio.Util;
 using System.Web.SessionState;
 using System.Timers;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.SessionState;
 using Obnevio.RepositoryAccess;
-using Obnevio.Util;
 
 namespace Obnevio.WebAccessMobile.ImportAppendImage
 {

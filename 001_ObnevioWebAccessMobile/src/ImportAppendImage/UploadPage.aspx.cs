@@ -1,4 +1,3 @@
-using Obnevio.WebAccess.ImportAppend;
 
 namespace Obnevio.WebAccessMobile.ImportAppendImage
 {

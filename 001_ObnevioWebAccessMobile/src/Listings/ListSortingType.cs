@@ -1,5 +1,4 @@
 using Obnevio.WebAccessMobile.Model;
-using Obnevio.Util;
 
 namespace Obnevio.WebAccessMobile.Listings
 {

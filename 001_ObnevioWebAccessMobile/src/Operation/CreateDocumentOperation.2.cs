@@ -214,7 +214,7 @@ namespace Obnevio.WebAccessMobile.Operation
         /// </summary>
         public void AddEdoc(byte[] edocData, String fileExtension)
         {
-            var token = WAMUploadManager.Put(edocData, "", HttpContext.Current.Session.SessionID);
+            var token = WAMUploadManager.Put(edocData, "", HttpContext.Current.Session.SessionID, "");
             AddEdoc(token);
             if (fileExtension != null)
             {

@@ -219,7 +219,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     m_briefcaseExporter.EndExport(status);
                     // Only after EndExport succeeds is the archive handed to the upload manager.
                     // The local temp file is then deleted in finally.
-                    filetoken = WAMUploadManager.Put(outputFile, "", cm.SessionID);
+                    filetoken = WAMUploadManager.Put(outputFile, "", cm.SessionID, "");
 
                 }
                 catch (Exception e)

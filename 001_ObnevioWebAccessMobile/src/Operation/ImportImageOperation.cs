@@ -314,13 +314,13 @@ namespace Obnevio.WebAccessMobile.Operation
 
                 try
                 {
-                    if (OperationMode.Mode != Mode.Standalone)
+                    if (OperationMode.Mode != Mode.Cloud)
                     {
                         LfOCRFacade.OCRProxyAddress = Properties.Settings.Default.LFOCRServiceAddress;
                         LfOCRFacade.OCRProxyBinding = new System.ServiceModel.NetTcpBinding("netTcpBinding.LfOCRLib.ILfOCRService");
                     }
                     List<string> OcrDisplayNameAndLanguagePair;
-                    bool ExceptionCaught = ImageProcessing.LocalImageProcessing.GetOcrLanguagesFromImageProcessingService(
+                    bool ExceptionCaught = Obnevio.WebAccessMobile.ImportAppendImage.ImageProcessing.LocalImageProcessing.GetOcrLanguagesFromImageProcessingService(
                                                                     out OcrDisplayNameAndLanguagePair);
 
                     OcrDisplayNameAndLanguagePair.Sort();
@@ -420,7 +420,7 @@ namespace Obnevio.WebAccessMobile.Operation
                         Color = m_param.Color,
                         CropType = m_param.CropType,
                         Language = textPageLanguage,
-                        Orientation = m_param.Orientation.Count == 0 ? ImageOrientation.Best: (ImageOrientation)Enum.Parse(typeof(ImageOrientation), m_param.Orientation[j], true),
+                        Orientation = m_param.Orientation.Count == 0 ? ImageOrientation.UP: (ImageOrientation)Enum.Parse(typeof(ImageOrientation), m_param.Orientation[j], true),
                         OrigImBuf = m_origImBuf,
                         TextBuffer = null,
                         TextLocationBuffer = null,

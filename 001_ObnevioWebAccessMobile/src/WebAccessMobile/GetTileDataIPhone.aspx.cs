@@ -19,14 +19,11 @@ using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobile.Base;
 using Obnevio.WebAccessMobile.Connection;
-using Profile = Obnevio.WebAccess.Profile;
 using Obnevio.WebAccessMobileCommon.Imaging;
 using System.Web.Script.Serialization;
 using Obnevio.WebAccessMobileConfig;
-using Obnevio.WebAccess.Web.Util;
 using WAConfiguration = Obnevio.WebAccessMobileConfig.Configuration.WAConfiguration;
 using Obnevio.WebAccessMobileCommon;
-using Obnevio.SharedUtil.Threading;
 
 namespace Obnevio.WebAccessMobile.WebAccessMobile
 {

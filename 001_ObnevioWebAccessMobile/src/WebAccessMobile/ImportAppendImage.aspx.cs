@@ -1,6 +1,5 @@
 using System.ServiceModel;
 using Obnevio.RepositoryAccess;
-using Obnevio.WebAccess.Profile;
 using Obnevio.WebAccessMobile.Base;
 using Obnevio.WebAccessMobile.Helper;
 using Obnevio.WebAccessMobile.ImportAppendImage;
@@ -389,11 +388,11 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
                 language = "ENGLISH";
             }
 
-            //Let the default orientation be Vertical.
-            orientation = ImageOrientation.Vertical;
+            //Let the default orientation be upright (UP).
+            orientation = ImageOrientation.UP;
             try
             {
-                // Parsed case-insensitively. A missing or unknown value keeps Vertical and is
+                // Parsed case-insensitively. A missing or unknown value keeps UP and is
                 // logged.
                 orientation = (ImageOrientation)Enum.Parse(typeof(ImageOrientation), Request.QueryString["imOrientation"], true);
             }

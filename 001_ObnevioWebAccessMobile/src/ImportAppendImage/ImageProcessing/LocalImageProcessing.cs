@@ -24,7 +24,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage.ImageProcessing
                 DeleteIntermediateFiles(importEntries, tempEntries);
                 importEntries = tempEntries;
             }
-            if (args.Orientation != ImageOrientation.Portrait)
+            if (args.Orientation != ImageOrientation.UP)
             {
                 var tempEntries = RotateImages(importEntries, args.Orientation, args.Doc, args.TempPath, ref hadImageProcessingErrors);
                 DeleteIntermediateFiles(importEntries, tempEntries);
