@@ -207,7 +207,6 @@ namespace Obnevio.RepositoryAccess
         public byte[] GetManifest(DocumentSignatureInfoCollection selectedSignatures) { throw new NotSupportedException("The repository stand-in does not do this."); }
         public DocumentSignatureInfoCollection GetSignatures() { throw new NotSupportedException("The repository stand-in does not do this."); }
         public TagWatermarkCollection GetTagWatermarks() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public VersionGroup TryGetVersionGroup() { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     public partial class DocumentSignature
@@ -969,14 +968,6 @@ namespace Obnevio.RepositoryAccess
 
     public partial class VersionGroup
     {
-        public VersionGroup(Session session) { }
-        public VersionGroup(int linkGroupId, Session session) { }
-        public int Id { get; set; }
-        public int MaxVersion { get; set; }
-        public IEnumerable<VersionGroupEntry> Versions { get; set; }
-        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void SetDocumentVersion(int entryId, int arg1, string comment) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void SetDocumentVersion(string id, int arg1, string linkComment) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     public partial class VersionGroupEntry
