@@ -171,13 +171,13 @@ namespace Obnevio.WebAccessMobile.Base
                         functionName = request.Url.Segments.LastOrDefault();
                         if (String.IsNullOrEmpty(functionName))
                         {
-                            throw new MethodNotFoundException();
+                            throw new Obnevio.PdfServices.PdfProcessor.Common.MethodNotFoundException();
                         }
 
                         MethodInfo method = this.GetType().GetMethod(functionName);
                         if (method == null)
                         {
-                            throw new MethodNotFoundException();
+                            throw new Obnevio.PdfServices.PdfProcessor.Common.MethodNotFoundException();
                         }
 
                         listArgs = BuildFuncArgList(jss, curMethodInfo, postParams, out repoName);

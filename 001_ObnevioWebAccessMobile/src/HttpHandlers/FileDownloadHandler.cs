@@ -177,7 +177,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
               if (!pdfInfo.IsEncrypted)
               {
-                var pdfDoc = new Document(origPath);
+                var pdfDoc = new Aspose.Pdf.Document(origPath);
                 pdfDoc.Optimize();
                 pdfDoc.Save(path);
                 TempFileManager.AddTempPDFPath(path, HttpContext.Current.Session.SessionID);
@@ -218,7 +218,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
           {
             OptimizedPath = fileName + "_optimized";
             var path = Configuration.Instance.GetTempDirectoryPath() + "\\" + OptimizedPath;
-            var pdfDoc = new Document(origPath, pdfpassword);
+            var pdfDoc = new Aspose.Pdf.Document(origPath, pdfpassword);
             pdfDoc.Optimize();
             pdfDoc.Save(path);
             TempFileManager.AddTempPDFPath(path, HttpContext.Current.Session.SessionID);

@@ -1750,14 +1750,14 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 if (string.IsNullOrEmpty(repoGuid))
                 {
-                    Repository r = null;
+                    Obnevio.RepositoryAccess.Repository r = null;
                     if (loginSuccess)
                     {
-                        r = new Repository(repo.Session);
+                        r = new Obnevio.RepositoryAccess.Repository(repo.Session);
                     }
                     else if (repo.RepoReg != null)
                     {
-                        r = new Repository(repo.RepoReg);
+                        r = new Obnevio.RepositoryAccess.Repository(repo.RepoReg);
                     }
                     if (r != null)
                     {
@@ -1851,7 +1851,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
 
             // WA restricts version tracking privilege for repository privilege check. Legacy PDM will only restrict by version tracking setting.
-            results["VersionTracking"] = !Repository.GetOptions(repo.Session).VersionTrackingDisabled;
+            results["VersionTracking"] = !Obnevio.RepositoryAccess.Repository.GetOptions(repo.Session).VersionTrackingDisabled;
 
             String defaultVolumeID_us = us["[SETTINGS]ImportVolume"];
             string defaultVolumeID_Config;

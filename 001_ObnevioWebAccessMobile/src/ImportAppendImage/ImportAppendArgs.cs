@@ -1,6 +1,7 @@
 using System;
 using Obnevio.WebAccessMobileImaging.Common;
 using Obnevio.WebAccessMobileConfig;
+using Obnevio.WebAccessMobileConfig.Configurations;
 using Obnevio.RepositoryAccess;
 using System.Web.SessionState;
 
