@@ -161,7 +161,7 @@ namespace Obnevio.WebAccessMobile.Operation
             this.m_generateTexts = p.GenerateTexts ?? this.m_generateTexts;
             m_documentId = p.DocumentId;
             var tokenParts = p.TempFileToken.Split('_');
-            m_edocFileToken = Token.Parse(tokenParts[0]);
+            m_edocFileToken = Obnevio.WebAccessMobileCommon.Util.Token.Parse(tokenParts[0]);
             var file = WAMUploadManager.GetFileInfo(m_edocFileToken);
             var fileName = file?.fileName ?? tokenParts[1];
             var extension = file?.Extension?.Trim('.') ?? Path.GetExtension(fileName)?.Trim('.');
