@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using Obnevio.RepositoryAccess.Audit;
+using LfPortable.Security.Principal;
 
 namespace Obnevio.RepositoryAccess
 {
@@ -134,14 +135,19 @@ namespace Obnevio.RepositoryAccess
 
     public static partial class Volume
     {
-        public static VolumeInfoReader EnumAll(Session session) => EnumAll(true, session);
+        public static VolumeInfoReader EnumAll(Session session) => EnumAll(VolumeReaderOptions.ActiveOnly, session);
 
-        public static VolumeInfoReader EnumAll(VolumeReaderOptions options, Session session) => EnumAll(options == VolumeReaderOptions.IsMounted, session);
-
-        public static VolumeInfoReader EnumAll(bool mountedOnly, Session session)
+        public static VolumeInfoReader EnumAll(VolumeReaderOptions options, Session session)
         {
             session.CheckConnected();
             lock (RepositoryStore.Sync) return new VolumeInfoReader(session.Store.Volumes.Select(v => new VolumeInfo(session, v)));
+        }
+
+        /// <summary>The rights the user holds on a volume: an administrator all, others all but administration.</summary>
+        public static VolumeSecurity GetAccessControl(int id, Session session)
+        {
+            var info = GetInfo(id, session);
+            return new VolumeSecurity { EffectiveRights = info.GetEffectiveRights() };
         }
 
         public static VolumeInfo GetInfo(int id, Session session)
@@ -165,10 +171,11 @@ namespace Obnevio.RepositoryAccess
         public string Name { get; }
         public bool IsLogical { get; }
         public bool IsLocked => false;
+        internal Session Session => session;
         public bool IsReadOnly => false;
         public int SourceVolumeId => Id;
         public VolumeType VolumeType => IsLogical ? VolumeType.Logical : VolumeType.None;
-        public VolumeRights GetEffectiveRights() => (VolumeRights)(-1);
+        public VolumeRights GetEffectiveRights() => session.Privileges.HasFlag(Privileges.Administrator) ? VolumeRights.All : VolumeRights.All & ~VolumeRights.Restore;
     }
 
     /// <summary>The volumes of a repository (also usable as ObnevioObjectReader&lt;VolumeInfo&gt;).</summary>
@@ -188,9 +195,9 @@ namespace Obnevio.RepositoryAccess
         public int Id => U.Id;
         public string Name { get => U.Name; set => U.Name = value; }
         public bool ReadonlyAccess { get; set; }
-        public TrusteeType TrusteeType => U.IsGroup ? TrusteeType.Group : TrusteeType.User;
+        public TrusteeType TrusteeType => U.Kind;
         public SecurityIdentifier Sid => new SecurityIdentifier(U.Sid);
-        public IEnumerable<string> Groups { get { lock (RepositoryStore.Sync) return Session.Store.Users.Where(g => g.IsGroup && g.Members.Contains(U.Name, StringComparer.OrdinalIgnoreCase)).Select(g => g.Name).ToList(); } }
+        public string[] Groups { get { lock (RepositoryStore.Sync) return Session.Store.GroupsOf(U).Select(g => g.Name).ToArray(); } }
         public TrusteeInfo GetTrusteeInfo() => new TrusteeInfo(Session, U);
     }
 
@@ -218,10 +225,15 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync) return new UserInfo(session, session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9020, "Account " + sid + " not found."));
         }
 
-        public static IEnumerable<AccountInfo> EnumAll(Session session, object filter, int start, int count, object sort)
+        public static AccountInfo GetInfo(LFSecurityIdentifier sid, Session session) => GetInfo(new SecurityIdentifier(sid.Value), session);
+
+        /// <summary>The repository's users and groups, from start, count of them (all when count is not positive).</summary>
+        public static ObnevioObjectReader<AccountInfo> EnumAll(Session session, object filter, int start, int count, object sort)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return session.Store.Users.Skip(Math.Max(0, start)).Take(count <= 0 ? int.MaxValue : count).Select(u => (AccountInfo)new UserInfo(session, u)).ToList();
+            lock (RepositoryStore.Sync)
+                return new ObnevioObjectReader<AccountInfo>(session.Store.Users.Where(u => u.Kind == TrusteeType.User || u.Kind == TrusteeType.Group).OrderBy(u => u.Name)
+                    .Skip(Math.Max(0, start)).Take(count <= 0 ? int.MaxValue : count).Select(u => (AccountInfo)new UserInfo(session, u)));
         }
 
         public static void Create(UserInfo info, bool isGroup, Session session)
@@ -273,8 +285,11 @@ namespace Obnevio.RepositoryAccess
 
         public string AccountName => user?.Name ?? sid;
         public bool IsUser => user != null && !user.IsGroup;
-        public TrusteeType TrusteeType => user != null && user.IsGroup ? TrusteeType.Group : TrusteeType.User;
+        public TrusteeType TrusteeType => user?.Kind ?? TrusteeType.Windows;
         public SecurityIdentifier ToSecurityIdentifier() => new SecurityIdentifier(sid);
+
+        /// <summary>Whether the identifier is of an account the repository keeps (not Windows or a directory).</summary>
+        public static bool IsAccountSid(LFSecurityIdentifier sid) => sid != null && sid.Value.StartsWith(StoreUser.SidPrefix, StringComparison.OrdinalIgnoreCase);
     }
 
     public partial class TrusteeInfo
@@ -283,13 +298,16 @@ namespace Obnevio.RepositoryAccess
         readonly Session session;
         internal TrusteeInfo(Session session, StoreUser user) { this.session = session; this.user = user; }
         public SecurityIdentifier Sid => new SecurityIdentifier(user.Sid);
-        public TrusteeType TrusteeType => user.IsGroup ? TrusteeType.Group : TrusteeType.User;
+        public TrusteeType TrusteeType => user.Kind;
+        public bool IsLdapUser => user.Kind == TrusteeType.Ldap;
+        public bool IsLfdsUser => user.Kind == TrusteeType.Lfds;
         public Privileges Privileges => user.IsAdmin ? Privileges.All : Privileges.None;
         public bool IsConnected => session.IsConnected;
         public bool ReadOnlyAccess => false;
         public string LdapFriendlyName => user.FullName ?? user.Name;
         public string LfdsName => user.Name;
-        public IEnumerable<string> Tags { get { lock (RepositoryStore.Sync) return session.Store.Tags.Select(t => t.Name).ToList(); } }
+        /// <summary>The security tags the trustee is granted.</summary>
+        public IEnumerable<AssignedTag> Tags { get { lock (RepositoryStore.Sync) return user.TagIds.Select(id => session.Store.Tags.FirstOrDefault(t => t.Id == id)).Where(t => t != null).Select(t => new AssignedTag(t)).ToList(); } }
     }
 
     public static partial class Trustee
@@ -306,19 +324,121 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync) return new TrusteeInfo(session, session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9020, "Trustee " + sid + " not found."));
         }
 
-        /// <summary>The attributes kept for a trustee (name/value pairs a caller stored).</summary>
-        public static IDictionary<string, string> GetAttributes(SecurityIdentifier sid, Session session) => GetAttributes(sid, "", session);
+        /// <summary>The attributes kept for a trustee (any security identifier, also Everyone or a group).</summary>
+        public static TrusteeAttributeCollection GetAttributes(SecurityIdentifier sid, Session session) => GetAttributes(sid, "", session);
 
         /// <summary>The attributes whose names start with the prefix.</summary>
-        public static IDictionary<string, string> GetAttributes(SecurityIdentifier sid, string prefix, Session session)
+        public static TrusteeAttributeCollection GetAttributes(SecurityIdentifier sid, string prefix, Session session)
+        {
+            session.CheckConnected();
+            return new TrusteeAttributeCollection(session, sid.Value, prefix ?? "");
+        }
+
+        /// <summary>The identifiers the user acts with: the user's own and those of the user's groups.</summary>
+        public static EffectiveAccessTokenInfo GetEffectiveAccessTokenInfo(SecurityIdentifier sid, Session session)
         {
             session.CheckConnected();
             lock (RepositoryStore.Sync)
             {
-                var user = session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9020, "Trustee " + sid + " not found.");
-                return user.Attributes.Where(a => a.Key.StartsWith(prefix ?? "", StringComparison.OrdinalIgnoreCase)).ToDictionary(a => a.Key, a => a.Value);
+                var user = session.Store.Users.FirstOrDefault(u => u.Sid == sid.Value) ?? throw new ObnevioRepositoryException(9020, "Trustee " + sid + " not found.");
+                return new EffectiveAccessTokenInfo(new LFIdentityReference(user.Sid), session.Store.GroupsOf(user).Select(g => (LFSecurityIdentifier)new LFIdentityReference(g.Sid)).ToList());
             }
         }
+
+        /// <summary>The repository accounts linked to an identity: the account itself and its groups.</summary>
+        public static IEnumerable<AccountReference> GetLinkedAccounts(LFIdentityReference identity, Session session)
+        {
+            session.CheckConnected();
+            List<StoreUser> linked;
+            lock (RepositoryStore.Sync)
+            {
+                var user = session.Store.Users.FirstOrDefault(u => u.Sid == identity.Value);
+                linked = user == null ? new List<StoreUser>() : new[] { user }.Concat(session.Store.GroupsOf(user)).ToList();
+            }
+            return linked.Select(u => new AccountReference(new SecurityIdentifier(u.Sid), session)).ToList();
+        }
+
+        /// <summary>The groups the user belongs to.</summary>
+        public static AccountReferenceCollection EnumInheritedGroups(LFSecurityIdentifier identity, Session session)
+        {
+            session.CheckConnected();
+            List<StoreUser> groups;
+            lock (RepositoryStore.Sync)
+            {
+                var user = session.Store.Users.FirstOrDefault(u => u.Sid == identity.Value);
+                groups = user == null ? new List<StoreUser>() : session.Store.GroupsOf(user).ToList();
+            }
+            return new AccountReferenceCollection(groups.Select(g => new AccountReference(new SecurityIdentifier(g.Sid), session)));
+        }
+
+        /// <summary>Windows, directory (LDAP) and directory-server accounts known to the repository: the stand-in keeps none.</summary>
+        public static ObnevioObjectReader<TrusteeInfo> EnumAllWindowsAccounts(Session session, int start, int count) => External(session, TrusteeType.Windows);
+        public static ObnevioObjectReader<TrusteeInfo> EnumSecuredLdapAccounts(Session session, int start, int count) => External(session, TrusteeType.Ldap);
+        public static ObnevioObjectReader<TrusteeInfo> EnumSecuredLfdsAccounts(Session session, int start, int count) => External(session, TrusteeType.Lfds);
+
+        static ObnevioObjectReader<TrusteeInfo> External(Session session, TrusteeType type)
+        {
+            session.CheckConnected();
+            lock (RepositoryStore.Sync)
+                return new ObnevioObjectReader<TrusteeInfo>(session.Store.Users.Where(u => u.Kind == type).Select(u => new TrusteeInfo(session, u)));
+        }
+    }
+
+    public partial class AccountReferenceCollection : ObnevioObjectReader<AccountReference>
+    {
+        internal AccountReferenceCollection(IEnumerable<AccountReference> items) : base(items) { }
+    }
+
+    /// <summary>The attributes of a trustee as name/value pairs; changes are kept until Save.</summary>
+    public partial class TrusteeAttributeCollection : IEnumerable<KeyValuePair<string, string>>
+    {
+        readonly Session session;
+        readonly string sid;
+        readonly Dictionary<string, string> values;
+        readonly HashSet<string> removed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        internal TrusteeAttributeCollection(Session session, string sid, string prefix)
+        {
+            this.session = session;
+            this.sid = sid;
+            lock (RepositoryStore.Sync)
+            {
+                Dictionary<string, string> all;
+                session.Store.TrusteeAttributes.TryGetValue(sid, out all);
+                values = (all ?? new Dictionary<string, string>()).Where(a => a.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    .ToDictionary(a => a.Key, a => a.Value, StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
+        public bool IsModified { get; private set; }
+
+        public string this[string name]
+        {
+            get { string v; return values.TryGetValue(name, out v) ? v : null; }
+            set { values[name] = value; removed.Remove(name); IsModified = true; }
+        }
+
+        public void Remove(string name)
+        {
+            if (values.Remove(name)) { removed.Add(name); IsModified = true; }
+        }
+
+        public void Save()
+        {
+            lock (RepositoryStore.Sync)
+            {
+                Dictionary<string, string> all;
+                if (!session.Store.TrusteeAttributes.TryGetValue(sid, out all))
+                    session.Store.TrusteeAttributes[sid] = all = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (string name in removed) all.Remove(name);
+                foreach (var v in values) all[v.Key] = v.Value;
+            }
+            removed.Clear();
+            IsModified = false;
+        }
+
+        public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => values.ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public interface IAuditReason
@@ -353,7 +473,8 @@ namespace Obnevio.RepositoryAccess
     public static partial class Auditing
     {
         /// <summary>The audit reasons a user may give for an event (the stand-in offers every reason for every event).</summary>
-        public static AuditReasonReader GetAuditReasons(LfPortable.Security.Principal.LFSecurityIdentifier user, AuditEventType eventType, Session session) => GetAuditReasons(session.UserName, eventType, session);
+        public static AuditReasonReader GetAuditReasons(LFSecurityIdentifier user, AuditEventType eventType, Session session) =>
+            GetAuditReasons(AccountNameCache.Lookup(new SecurityIdentifier(user.Value), session), eventType, session);
 
         public static AuditReasonReader GetAuditReasons(string userName, AuditEventType eventType, Session session)
         {
@@ -450,8 +571,9 @@ namespace Obnevio.RepositoryAccess
         internal readonly StoreUserArea A;
         internal UserAreaInfo(Session session, StoreUserArea area) { Session = session; A = area; }
         public UserAreaInfo(Session session) : this(session, new StoreUserArea()) { }
+        public UserAreaInfo() : this(null, new StoreUserArea()) { }
 
-        public Session Session { get; }
+        public Session Session { get; set; }
         public int Id => A.Id;
         public string Name { get => A.Name; set => A.Name = value; }
         public void AddEntry(EntryInfo entry) { lock (RepositoryStore.Sync) if (!A.EntryIds.Contains(entry.Id)) A.EntryIds.Add(entry.Id); }
@@ -478,6 +600,16 @@ namespace Obnevio.RepositoryAccess
         public int EntryId { get; }
         public void Delete() => area.RemoveEntry(EntryId);
         public void Save() { }
+
+        /// <summary>Puts the entry last in the area's order (a list of recent entries keeps the newest last).</summary>
+        public void MoveToBottom()
+        {
+            lock (RepositoryStore.Sync)
+            {
+                area.A.EntryIds.Remove(EntryId);
+                area.A.EntryIds.Add(EntryId);
+            }
+        }
     }
 
     public partial class UserAreaEntryListing : EntryListingBase { }
@@ -498,6 +630,47 @@ namespace Obnevio.RepositoryAccess
     internal partial class StoreRepository
     {
         public List<StoreUserArea> UserAreas = new List<StoreUserArea>();
+        public Dictionary<string, Dictionary<string, string>> TrusteeAttributes = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+
+        public IEnumerable<StoreUser> GroupsOf(StoreUser user) =>
+            Users.Where(g => g.IsGroup && g.Members.Contains(user.Name, StringComparer.OrdinalIgnoreCase));
+    }
+
+    /// <summary>A security tag granted to a trustee.</summary>
+    public partial class AssignedTag
+    {
+        internal AssignedTag(StoreTag tag) { TagId = tag.Id; TagName = tag.Name; IsSecure = tag.IsSecure; }
+        public int TagId { get; }
+        public string TagName { get; }
+        public bool IsSecure { get; }
+    }
+
+    /// <summary>Kinds of trustee. The names the callers use for repository users and groups share a value.</summary>
+    public enum TrusteeType
+    {
+        User = 0, LFUser = User, LdapOrLocal = User,
+        Group = 1, LFGroup = Group,
+        Windows = 2, WindowsUser = Windows,
+        WindowsGroup = 3,
+        Ldap = 4,
+        Lfds = 5,
+    }
+
+    public enum VolumeReaderOptions { ActiveOnly, IsMounted, WithoutSourceVolume }
+
+    [Flags]
+    public enum VolumeRights
+    {
+        None = 0,
+        Read = 1 << 0, ReadAnnotations = 1 << 1, Write = 1 << 2, WriteDocument = 1 << 3, Create = 1 << 4, CreateEntry = 1 << 5,
+        CreateFolder = 1 << 6, ProcessCommand = 1 << 7, Restore = 1 << 8, WorkflowEdit = 1 << 9,
+        ENTRY_ACCESS_RIGHTS_ADD_OR_UPDATE_METADATA = 1 << 10, ENTRY_ACCESS_RIGHTS_CREATE = 1 << 11,
+        All = (1 << 12) - 1,
+    }
+
+    public partial class VolumeSecurity
+    {
+        public VolumeRights EffectiveRights { get; internal set; }
     }
 }
 

@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Security.Principal;
 using Obnevio.RepositoryAccess.Common;
 
 namespace Obnevio.RepositoryAccess
@@ -163,7 +164,14 @@ namespace Obnevio.RepositoryAccess
 
         // check-out, versions
         public bool IsCheckedOut => E.CheckedOutBy != null;
-        public string CheckedOutBy => E.CheckedOutBy;
+        public SecurityIdentifier CheckedOutBy => Read(() => E.CheckedOutBy == null ? null : new SecurityIdentifier(Store.User(E.CheckedOutBy).Sid));
+
+        /// <summary>The session lock on the document: who holds it (their session) and its kind; null when unlocked.</summary>
+        public EntryLock EntryLock => Read(() => E.LockedBy == null ? null : new EntryLock(E.LockSession, E.Lock));
+
+        /// <summary>The latest kept version, or the document as it is now when it has none.</summary>
+        public DocumentVersion GetLatestVersion() => Read(() =>
+            new DocumentVersion(this, E.Versions.LastOrDefault() ?? Snapshot(0, "")));
         public bool IsUnderVersionControl => E.UnderVersionControl;
         public int CurrentVersion => Read(() => E.Versions.Count == 0 ? 0 : E.Versions.Max(v => v.Number));
         public bool IsPersistentlyLocked => E.LockedBy != null && E.Lock == LockType.PersistentLock;
@@ -280,7 +288,7 @@ namespace Obnevio.RepositoryAccess
         public int ThumbnailDataSize => ImageDataSize;
         public int LocationsDataSize => PageRenderer.Layout(P.Text).Count * 8;
         public PageRotation ImageRotation => (PageRotation)P.Rotation;
-        public int ImageRotationAngle => P.Rotation;
+        public int ImageRotationAngle { get => P.Rotation; set => Document.Change(() => P.Rotation = ((value % 360) + 360) % 360); }
         public string ImageFilePath => null;
         public string TextFilePath => null;
         public string LocationFilePath => null;
@@ -469,10 +477,18 @@ namespace Obnevio.RepositoryAccess
         public string Comment { get => doc.E.LockComment; set => doc.E.LockComment = value; }
         public DateTime CreationTimestamp => doc.E.LockTime;
         public string LockToken => doc.Id + "-" + doc.E.LockTime.Ticks;
-        public string Owner => doc.E.LockedBy;
+        public SecurityIdentifier Owner => EntryInfo.Read(() => doc.E.LockedBy == null ? null : new SecurityIdentifier(doc.Store.User(doc.E.LockedBy).Sid));
         public void Delete() => doc.Unlock();
         public void Refresh(bool reload) { }
         public void Save() { }
+    }
+
+    /// <summary>A session lock on an entry.</summary>
+    public partial class EntryLock
+    {
+        internal EntryLock(Session session, LockType type) { Session = session; Type = type; }
+        public Session Session { get; }
+        public LockType Type { get; }
     }
 
     public partial class CheckInOptions

@@ -170,7 +170,7 @@ namespace Obnevio.RepositoryAccess
         // locks: a lock is held by the user until that user unlocks it
         public void Lock(LockType type)
         {
-            Change(() => { E.LockedBy = Session.UserName; E.Lock = type; });
+            Change(() => { E.LockedBy = Session.UserName; E.LockSession = Session; E.Lock = type; E.LockTime = DateTime.UtcNow; });
         }
 
         public void Lock(LockType type, object timeout, object comment, LockExtent extent) => Lock(type);
@@ -337,7 +337,15 @@ namespace Obnevio.RepositoryAccess
             return LongOperation.Done();
         }
 
-        public static void Unlock(string id, object lockToken, Session session) => GetEntryInfo(int.Parse(id), session).Unlock();
+        public static void Unlock(int id, object lockToken, Session session) => GetEntryInfo(id, session).Unlock();
+        public static void Unlock(string id, object lockToken, Session session) => Unlock(int.Parse(id), lockToken, session);
+
+        /// <summary>A token for editing the document in an online office suite: the stand-in has no such host (error 9001).</summary>
+        public static string GetWopiAccessToken(int documentId, int version, int access, Session session, out int daysLeft)
+        {
+            daysLeft = 0;
+            throw new ObnevioRepositoryException(9001, "No online editing host is available.");
+        }
 
         public static EntryGeography GetGeographyData(int id, Session session)
         {
@@ -380,5 +388,9 @@ namespace Obnevio.RepositoryAccess
     {
         /// <summary>The path of an entry named name in the folder at folderPath.</summary>
         public static string Make(string folderPath, string name) => (folderPath ?? "").TrimEnd('\\') + "\\" + name;
+
+        /// <summary>The path with one leading backslash, backslashes only, no doubled or trailing separators ("\\" for the root).</summary>
+        public static string Normalize(string path) =>
+            "\\" + string.Join("\\", (path ?? "").Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries));
     }
 }

@@ -289,7 +289,7 @@ namespace Obnevio.RepositoryAccess
     public partial class TokenDefinition
     {
         internal readonly List<string> Names = new List<string>();
-        public string SourceValue { get; set; }
+        public object SourceValue { get; set; }
         public TokenSource SourceLocation { get; set; }
         public TokenFormat Format { get; set; }
         public void AddName(string name) => Names.Add(name);
@@ -318,7 +318,7 @@ namespace Obnevio.RepositoryAccess
         public void RegisterToken(TokenDefinition token)
         {
             foreach (string name in token.Names)
-                tokens[name] = l => token.Format == TokenFormat.EscapedForHtml ? System.Web.HttpUtility.HtmlEncode(token.SourceValue) : token.SourceValue;
+                tokens[name] = l => token.Format == TokenFormat.EscapedForHtml ? System.Web.HttpUtility.HtmlEncode(Convert.ToString(token.SourceValue, l.Culture)) : Convert.ToString(token.SourceValue, l.Culture);
         }
 
         public static ITokenSubstitutionContext GetDefaultContext(EntryInfo entry) => new EntryTokenContext(entry);
@@ -374,6 +374,10 @@ namespace Obnevio.RepositoryAccess
         public int ToBgr() => (B << 16) | (G << 8) | R;
     }
 
+}
+
+namespace Obnevio.RepositoryAccess.Common
+{
     /// <summary>A time without a date, as a time field holds it.</summary>
     public partial class TimeOfDay
     {
@@ -387,6 +391,10 @@ namespace Obnevio.RepositoryAccess
         public override string ToString() => Time.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
     }
 
+}
+
+namespace Obnevio.RepositoryAccess
+{
     public static partial class DateTimeUtil
     {
         public static string GetShortDateTimeString(DateTime time, ISessionLocale locale)
@@ -483,5 +491,57 @@ namespace Obnevio.RepositoryAccess.Spatial
             if (m) return new PointM(p);
             return new Point2D(p);
         }
+    }
+}
+
+namespace Obnevio.RepositoryAccess
+{
+    /// <summary>Error numbers of the repository that callers test for.</summary>
+    public static partial class LfError
+    {
+        /// <summary>The user name or password is wrong (AccessDeniedException carries it).</summary>
+        public const int Userdb_InvalidPassword = 9010;
+    }
+
+    /// <summary>
+    /// The connection to a directory server that lists repositories. The stand-in has no directory server:
+    /// TryConnect fails and the list of its databases is empty.
+    /// </summary>
+    public partial class LfdsConnectionManager
+    {
+        public static LfdsConnectionManager Instance { get; } = new LfdsConnectionManager();
+        public bool IsConnected { get; private set; }
+        public bool TryConnect(string url, bool useSsl) => IsConnected = false;
+        public void Disconnect() => IsConnected = false;
+        public IEnumerable<Obnevio.LicenseManager.LMO.Database> GetAllDatabases() => new List<Obnevio.LicenseManager.LMO.Database>();
+    }
+
+    public interface IFormLogicRuleInfo
+    {
+        int FieldId { get; }
+        bool IsSimple { get; }
+        Array ParentFields { get; }
+        Data.ILfDataReader GetDataReader(FieldValueCollection fieldData);
+        Data.ILfDataReader GetDataReader(FieldValueCollection fieldData, ref int numParamsRequired);
+    }
+
+    /// <summary>
+    /// A form-logic rule of a template field (its choices depend on other fields). The templates of the
+    /// stand-in define no rules, so TemplateInfo.GetFormLogicRules returns none.
+    /// </summary>
+    public partial class FormLogicRuleInfo : IFormLogicRuleInfo
+    {
+        public int FieldId { get; internal set; }
+        public bool IsSimple => true;
+        public bool IsValueRequired { get; internal set; }
+        public int[] ParentFields { get; internal set; } = new int[0];
+        Array IFormLogicRuleInfo.ParentFields => ParentFields;
+        /// <summary>The choices the rule allows for the given values of the parent fields.</summary>
+        internal List<string> Choices = new List<string>();
+
+        public LfDataReader GetDataReader(FieldValueCollection fieldData) => new LfDataReader(Choices.Select(c => new object[] { c }).ToList());
+        Data.ILfDataReader IFormLogicRuleInfo.GetDataReader(FieldValueCollection fieldData) => GetDataReader(fieldData);
+        Data.ILfDataReader IFormLogicRuleInfo.GetDataReader(FieldValueCollection fieldData, ref int numParamsRequired) { numParamsRequired = ParentFields.Length; return GetDataReader(fieldData); }
+        public int[] GetRelatedFields(FormLogicRuleRelationship relationship) => ParentFields;
     }
 }

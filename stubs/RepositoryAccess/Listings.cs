@@ -245,6 +245,7 @@ namespace Obnevio.RepositoryAccess
         readonly List<T> items;
         internal ObnevioObjectReader(IEnumerable<T> items) { this.items = items.ToList(); }
         public T[] ToArray() => items.ToArray();
+        public void Close() { }
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }

@@ -6,6 +6,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Collections.ObjectModel;
+using System.Security.Principal;
 
 namespace Obnevio.RepositoryAccess
 {
@@ -132,8 +134,22 @@ namespace Obnevio.RepositoryAccess
         public string ConstraintError => "";
         public string Currency => "";
         public string FormatPattern => "";
+        public FieldFormat Format => F.Type == FieldType.Date ? FieldFormat.ShortDate : F.Type == FieldType.DateTime || F.Type == FieldType.Datetime ? FieldFormat.ShortDateTime
+            : F.Type == FieldType.Time || F.Type == FieldType.TimeOnly ? FieldFormat.ShortTime : F.Type == FieldType.Number || F.Type == FieldType.Double ? FieldFormat.GeneralNumeric : FieldFormat.None;
         public FieldRights GetEffectiveRights() => (FieldRights)(-1);
         public FieldItemList GetItemList() => new FieldItemList(F.Items);
+    }
+
+    /// <summary>How a field's value is shown.</summary>
+    public enum FieldFormat
+    {
+        None, Custom, ShortDate, LongDate, ShortDateTime, LongDateTime, ShortTime, LongTime, GeneralNumeric, Currency, Percent, Scientific,
+    }
+
+    /// <summary>The choices of a list field.</summary>
+    public partial class FieldItemList : List<string>
+    {
+        internal FieldItemList(IEnumerable<string> items) : base(items) { }
     }
 
     public partial class FieldInfoReader : IDisposable, IEnumerable<FieldInfo>
@@ -223,22 +239,40 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync) return new TagInfo(session, session.Store.Tags.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new ObnevioRepositoryException(9043, "Tag '" + name + "' not found."));
         }
 
-        public static IEnumerable<TagInfo> EnumAll(Session session)
+        public static ObnevioObjectReader<TagInfo> EnumAll(Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return session.Store.Tags.Select(t => new TagInfo(session, t)).ToList();
+            lock (RepositoryStore.Sync) return new ObnevioObjectReader<TagInfo>(session.Store.Tags.Select(t => new TagInfo(session, t)));
         }
 
-        public static IEnumerable<TagInfo> EnumAuthorized(Session session) => EnumAll(session);
-
-        public static TagInfo Create(TagInfo tag, bool isSecure, Session session)
+        /// <summary>The tags the user may assign: every tag that is not secure, and the secure ones granted to the user or the user's groups.</summary>
+        public static ObnevioObjectReader<TagInfo> EnumAuthorized(Session session)
         {
             session.CheckConnected();
             lock (RepositoryStore.Sync)
             {
                 var store = session.Store;
-                if (store.Tags.Any(t => string.Equals(t.Name, tag.Name, StringComparison.OrdinalIgnoreCase))) throw new ObnevioRepositoryException(9012, "Tag '" + tag.Name + "' exists already.");
-                var t2 = new StoreTag { Id = store.Tags.Select(t => t.Id).DefaultIfEmpty().Max() + 1, Name = tag.Name, Description = tag.Description, IsSecure = isSecure };
+                var granted = new HashSet<int>(new[] { session.User }.Concat(store.GroupsOf(session.User)).SelectMany(u => u.TagIds));
+                return new ObnevioObjectReader<TagInfo>(store.Tags.Where(t => !t.IsSecure || granted.Contains(t.Id) || session.User.IsAdmin).Select(t => new TagInfo(session, t)));
+            }
+        }
+
+        /// <summary>Creates a tag like the given one; with uniqueName a taken name gets a number ("Name (2)"), else it is refused.</summary>
+        public static TagInfo Create(TagInfo tag, bool uniqueName, Session session)
+        {
+            session.CheckConnected();
+            lock (RepositoryStore.Sync)
+            {
+                var store = session.Store;
+                string name = tag.Name;
+                for (int i = 2; store.Tags.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)); i++)
+                {
+                    if (!uniqueName) throw new ObnevioRepositoryException(9012, "Tag '" + tag.Name + "' exists already.");
+                    name = tag.Name + " (" + i + ")";
+                }
+                var t2 = tag.T.Copy();
+                t2.Id = store.Tags.Select(t => t.Id).DefaultIfEmpty().Max() + 1;
+                t2.Name = name;
                 store.Tags.Add(t2);
                 return new TagInfo(session, t2);
             }
@@ -266,27 +300,143 @@ namespace Obnevio.RepositoryAccess
         internal StoreTag T;
         internal TagInfo(Session session, StoreTag tag) { Session = session; T = tag; }
 
-        /// <summary>A new tag, for Tag.Create.</summary>
-        public TagInfo(Session session) : this(session, new StoreTag()) { }
+        /// <summary>A new tag; Save creates it in the session's repository.</summary>
         public TagInfo() : this(null, new StoreTag()) { }
+        public TagInfo(Session session) : this(session, new StoreTag()) { }
 
-        public Session Session { get; }
+        public Session Session { get; set; }
         public int Id => T.Id;
         public string Name { get => T.Name; set => T.Name = value; }
         public string Description { get => T.Description; set => T.Description = value; }
-        public bool IsSecure => T.IsSecure;
-        public string WatermarkText { get; set; } = "";
-        public int WatermarkIntensity { get; set; }
-        public int WatermarkRotationAngle { get; set; }
-        public int WatermarkTextSize { get; set; }
-        public WatermarkPosition WatermarkPosition { get; set; }
-        public void Save() { }
+        public bool IsSecure { get => T.IsSecure; set => T.IsSecure = value; }
+        public string WatermarkText { get => T.WatermarkText; set => T.WatermarkText = value; }
+        public int WatermarkIntensity { get => T.WatermarkIntensity; set => T.WatermarkIntensity = value; }
+        public int WatermarkRotationAngle { get => T.WatermarkRotationAngle; set => T.WatermarkRotationAngle = value; }
+        public int WatermarkTextSize { get => T.WatermarkTextSize; set => T.WatermarkTextSize = value; }
+        public WatermarkPosition WatermarkPosition { get => T.WatermarkPosition; set => T.WatermarkPosition = value; }
+
+        /// <summary>Creates the tag if it is new (the name must be free), else keeps the changes made to it.</summary>
+        public void Save()
+        {
+            Session.CheckConnected();
+            lock (RepositoryStore.Sync)
+            {
+                var store = Session.Store;
+                if (store.Tags.Any(t => t != T && string.Equals(t.Name, T.Name, StringComparison.OrdinalIgnoreCase)))
+                    throw new ObnevioRepositoryException(9012, "Tag '" + T.Name + "' exists already.");
+                if (!store.Tags.Contains(T))
+                {
+                    T.Id = store.Tags.Select(t => t.Id).DefaultIfEmpty().Max() + 1;
+                    store.Tags.Add(T);
+                }
+            }
+        }
+
+        public TagEntrySecurity GetAccessControl()
+        {
+            lock (RepositoryStore.Sync) return new TagEntrySecurity(T.Rules);
+        }
+
+        public void SetAccessControl(TagEntrySecurity security)
+        {
+            lock (RepositoryStore.Sync) T.Rules = security.Rules.ToList();
+        }
+    }
+
+    /// <summary>Who may see or assign a tag: allow and deny rules per trustee.</summary>
+    public partial class TagEntrySecurity
+    {
+        internal readonly List<TagEntryAccessRule> Rules;
+        public TagEntrySecurity() { Rules = new List<TagEntryAccessRule>(); }
+        internal TagEntrySecurity(IEnumerable<TagEntryAccessRule> rules) { Rules = rules.ToList(); }
+        public IEnumerable<TagEntryAccessRule> GetAccessRules() => Rules.ToList();
+        public void AddAccessRule(TagEntryAccessRule rule) => Rules.Add(rule);
+    }
+
+    public enum AuthorizationRuleType { Allow, Deny }
+
+    public partial class TagEntryAccessRule
+    {
+        public TagEntryAccessRule() { }
+        public TagEntryAccessRule(IdentityReference identity, int featureRights, AuthorizationRuleType type)
+        {
+            IdentityReference = identity; FeatureRights = featureRights; AccessControlType = type;
+        }
+
+        public IdentityReference IdentityReference { get; set; }
+        public int FeatureRights { get; set; }
+        public AuthorizationRuleType AccessControlType { get; set; }
+    }
+
+    /// <summary>The watermark of a tag assigned to a document.</summary>
+    public partial class TagWatermark
+    {
+        internal TagWatermark(StoreTag t)
+        {
+            TagId = t.Id; WatermarkText = t.WatermarkText; WatermarkRotation = t.WatermarkRotationAngle; WatermarkPosition = t.WatermarkPosition;
+            WatermarkTextSize = t.WatermarkTextSize; WatermarkIntensity = t.WatermarkIntensity;
+        }
+
+        public int TagId { get; }
+        public string WatermarkText { get; }
+        public int WatermarkRotation { get; }
+        public WatermarkPosition WatermarkPosition { get; }
+        public int WatermarkTextSize { get; }
+        public int WatermarkIntensity { get; }
+    }
+
+    public partial class TagWatermarkCollection : IEnumerable<TagWatermark>
+    {
+        readonly List<TagWatermark> items;
+        internal TagWatermarkCollection(IEnumerable<TagWatermark> items) { this.items = items.ToList(); }
+        public int Count => items.Count;
+        public IEnumerator<TagWatermark> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class DocumentInfo
+    {
+        /// <summary>The watermarks of the tags assigned to the document that have watermark text.</summary>
+        public TagWatermarkCollection GetTagWatermarks() => Read(() =>
+            new TagWatermarkCollection(E.Tags.Keys.Select(id => Store.Tags.FirstOrDefault(t => t.Id == id)).Where(t => t != null && !string.IsNullOrEmpty(t.WatermarkText)).Select(t => new TagWatermark(t))));
+    }
+
+    /// <summary>A watermark to draw on exported pages.</summary>
+    public partial class WatermarkSpecification
+    {
+        public string Text { get; set; }
+        public string HeaderText { get; set; }
+        public string FooterText { get; set; }
+        public int Angle { get; set; }
+        public WatermarkPosition Position { get; set; }
+        public int Span { get; set; }
+        public int HeaderScale { get; set; }
+        public int FooterScale { get; set; }
+    }
+
+    internal partial class StoreTag
+    {
+        public string WatermarkText = "";
+        public int WatermarkIntensity;
+        public int WatermarkRotationAngle;
+        public int WatermarkTextSize;
+        public WatermarkPosition WatermarkPosition;
+        public List<TagEntryAccessRule> Rules = new List<TagEntryAccessRule>();
+
+        public StoreTag Copy()
+        {
+            var c = (StoreTag)MemberwiseClone();
+            c.Rules = Rules.ToList();
+            return c;
+        }
     }
 
     public partial class TagInfoReader : IDisposable, IEnumerable<ITagInfo>, IEnumerable<TagInfo>
     {
         readonly List<TagInfo> items;
         internal TagInfoReader(IEnumerable<TagInfo> items) { this.items = items.ToList(); }
+        public IEnumerator<TagInfo> GetEnumerator() => items.GetEnumerator();
+        public void Close() { }
         IEnumerator<ITagInfo> IEnumerable<ITagInfo>.GetEnumerator() => items.Cast<ITagInfo>().GetEnumerator();
         IEnumerator<TagInfo> IEnumerable<TagInfo>.GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -362,7 +512,8 @@ namespace Obnevio.RepositoryAccess
         public string Comment { get; }
     }
 
-    public partial class EntryLinkCollection : System.Collections.ObjectModel.ReadOnlyCollection<IEntryLinkInfo>
+    /// <summary>The links of an entry.</summary>
+    public partial class EntryLinkCollection : ReadOnlyCollection<IEntryLinkInfo>
     {
         internal EntryLinkCollection(Session session, List<StoreLink> links) : base(links.Select(l => (IEntryLinkInfo)new EntryLinkInfo(session, l)).ToList()) { }
     }
@@ -390,7 +541,7 @@ namespace Obnevio.RepositoryAccess
         public int ErrorCode => 0;
         public bool IsCompleted => true;
         public bool IsOpen => false;
-        public double PercentComplete => 100;
+        public int PercentComplete => 100;
         public void Cancel() { }
         public void Close() { }
         public void Refresh() { }
@@ -402,6 +553,7 @@ namespace Obnevio.RepositoryAccess
         public static bool HasAll(this EntryRights rights, EntryRights wanted) => (rights & wanted) == wanted;
         public static bool HasAll(this FieldRights rights, FieldRights wanted) => (rights & wanted) == wanted;
         public static bool HasAll(this TemplateRights rights, TemplateRights wanted) => (rights & wanted) == wanted;
+        public static bool HasAll(this VolumeRights rights, VolumeRights wanted) => (rights & wanted) == wanted;
     }
 }
 

@@ -64,7 +64,11 @@ namespace Obnevio.RepositoryAccess
         public bool IsAdmin;
         public bool IsGroup;
         public List<string> Members = new List<string>();
-        public string Sid => "S-1-5-21-1000-" + Id;
+        /// <summary>The security tags the trustee is granted.</summary>
+        public List<int> TagIds = new List<int>();
+        public const string SidPrefix = "S-1-5-21-1000-";
+        public string Sid => SidPrefix + Id;
+        public TrusteeType Kind => IsGroup ? TrusteeType.Group : TrusteeType.User;
     }
 
     internal class StoreField
@@ -88,7 +92,7 @@ namespace Obnevio.RepositoryAccess
         public List<string> Fields = new List<string>();
     }
 
-    internal class StoreTag
+    internal partial class StoreTag
     {
         public int Id;
         public string Name;
@@ -159,7 +163,7 @@ namespace Obnevio.RepositoryAccess
         public Dictionary<string, List<string>> Fields;
     }
 
-    internal class StoreEntry
+    internal partial class StoreEntry
     {
         public int Id;
         public string Name;
@@ -184,6 +188,7 @@ namespace Obnevio.RepositoryAccess
         public string LockedBy;
         public LockType Lock;
         public string LockComment = "";
+        public Session LockSession;
         public DateTime LockTime;
         public string CheckedOutBy;
         public bool UnderVersionControl;
@@ -337,7 +342,8 @@ namespace Obnevio.RepositoryAccess
         {
             var repo = new StoreRepository { Name = (string)r.Attribute("name") };
             foreach (var u in r.Elements("user"))
-                repo.Users.Add(new StoreUser { Id = (int)u.Attribute("id"), Name = (string)u.Attribute("name"), Password = (string)u.Attribute("password"), IsAdmin = (bool?)u.Attribute("admin") ?? false, FullName = (string)u.Attribute("fullName") });
+                repo.Users.Add(new StoreUser { Id = (int)u.Attribute("id"), Name = (string)u.Attribute("name"), Password = (string)u.Attribute("password"), IsAdmin = (bool?)u.Attribute("admin") ?? false, FullName = (string)u.Attribute("fullName"),
+                    TagIds = ((string)u.Attribute("tags") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList() });
             foreach (var g in r.Elements("group"))
                 repo.Users.Add(new StoreUser { Id = (int)g.Attribute("id"), Name = (string)g.Attribute("name"), IsGroup = true, Members = ((string)g.Attribute("members") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList() });
             foreach (var v in r.Elements("volume"))

@@ -47,8 +47,10 @@ namespace Obnevio.RepositoryAccess
     }
 
     /// <summary>The hits of one entry, numbered from 1.</summary>
-    public partial class ContextHitListing : IDisposable
+    public partial class ContextHitListing : IDisposable, IEnumerable<ContextHit>
     {
+        public IEnumerator<ContextHit> GetEnumerator() => hits.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         readonly List<ContextHit> hits;
         internal ContextHitListing(List<ContextHit> hits) { this.hits = hits; }
         public int RowCount => hits.Count;
@@ -93,6 +95,7 @@ namespace Obnevio.RepositoryAccess
         public Search(Session session) { Session = session; }
 
         public Session Session { get; }
+        public string SearchUuid { get; } = Guid.NewGuid().ToString();
         public string Command { get; set; }
         public SearchExecutionMode ExecutionMode { get; set; }
         public FuzzyType FuzzyType { get; set; }
@@ -150,6 +153,7 @@ namespace Obnevio.RepositoryAccess
         public ContextHitListing GetContextHitListing(int entryId) => new ContextHitListing(HitsOf(entryId));
 
         public ContextHitListing GetContextHitListing(string entryId, int pageSize) => GetContextHitListing(int.Parse(entryId));
+        public ContextHitListing GetContextHitListing(int entryId, int pageSize) => GetContextHitListing(entryId);
 
         /// <summary>The field hits of an entry.</summary>
         public IList<ContextHit> GetAllFieldHits(int entryId) => HitsOf(entryId).Where(h => h.HitType == HitType.Field).ToList();

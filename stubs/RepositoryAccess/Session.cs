@@ -6,6 +6,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
+using LfPortable.Security.Principal;
+using Obnevio.SecurityTokenService;
 
 namespace Obnevio.RepositoryAccess
 {
@@ -43,7 +45,7 @@ namespace Obnevio.RepositoryAccess
         public string Serial => "STANDIN-0001";
         public string Version => "10.4.0.0";
         public int VersionNumber => 1040;
-        public List<string> Features { get; } = new List<string>();
+        public List<string> Features { get; } = new List<string> { "Watermark" };
 
         public static ServerCollection GetAllServers() => new ServerCollection(new[] { new Server(Environment.MachineName) });
 
@@ -136,7 +138,7 @@ namespace Obnevio.RepositoryAccess
         public bool PasswordHasExpired => false;
         public string UserName => User?.Name;
         public SecurityIdentifier UserIdentity => User == null ? null : new SecurityIdentifier(User.Sid);
-        public LfPortable.Security.Principal.LFSecurityIdentifier LFUserIdentity => User == null ? null : new LfPortable.Security.Principal.LFSecurityIdentifier(User.Sid);
+        public LFSecurityIdentifier LFUserIdentity => User == null ? null : new LFIdentityReference(User.Sid);
         public Privileges Privileges => User != null && User.IsAdmin ? Privileges.All : Privileges.None;
         public FeatureRights FeatureRights => User == null ? FeatureRights.None : User.IsAdmin ? FeatureRights.All : FeatureRights.All & ~FeatureRights.MigrateVersion;
         public AuditClasses SuccessAuditMask { get; set; } = (AuditClasses)(-1);
@@ -157,6 +159,8 @@ namespace Obnevio.RepositoryAccess
                 throw new AccessDeniedException("The user name or password is not valid.");
             Repository = registration;
             User = user;
+            PersistentBase.Remember(this);
+            MethodTracer.Trace("LogIn " + registration.Name + " " + user.Name);
         }
 
         /// <summary>Integrated (Windows) log-in: the stand-in knows no Windows accounts, so it refuses.</summary>
@@ -165,8 +169,15 @@ namespace Obnevio.RepositoryAccess
             throw new AccessDeniedException("Windows authentication is not available.");
         }
 
+        /// <summary>Log-in with a token from a sign-in service: the stand-in has no such service, so it refuses.</summary>
+        public void LogIn(RepositoryRegistration registration, Ticket ticket)
+        {
+            throw new AccessDeniedException("Token log-in is not available.");
+        }
+
         public object LogOut()
         {
+            if (User != null) PersistentBase.Forget(this);
             User = null;
             return null;
         }
@@ -216,6 +227,30 @@ namespace Obnevio.RepositoryAccess
             if (User == null) return EntryRights.None;
             if (User.IsAdmin || string.Equals(e.Owner, User.Name, StringComparison.OrdinalIgnoreCase)) return EntryRights.All;
             return EntryRights.All & ~(EntryRights.SetAccess | EntryRights.ChangeOwner | EntryRights.ManageAuditTrail);
+        }
+    }
+
+    /// <summary>Saves logged-in sessions as bytes and finds them again from those bytes (within this process).</summary>
+    public static partial class PersistentBase
+    {
+        static readonly Dictionary<Guid, Session> live = new Dictionary<Guid, Session>();
+
+        internal static void Remember(Session session) { lock (live) live[session.Guid] = session; }
+        internal static void Forget(Session session) { lock (live) live.Remove(session.Guid); }
+
+        public static byte[] Serialize(List<ISession> sessions) =>
+            System.Text.Encoding.UTF8.GetBytes(string.Join(",", sessions.OfType<Session>().Select(s => s.Guid.ToString())));
+
+        /// <summary>The sessions the bytes name that are still logged in.</summary>
+        public static TM Deserialize<TM>(byte[] serialized) where TM : ICollection<Session>, new()
+        {
+            var result = new TM();
+            foreach (string id in System.Text.Encoding.UTF8.GetString(serialized ?? new byte[0]).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                Session s;
+                lock (live) if (live.TryGetValue(Guid.Parse(id), out s)) result.Add(s);
+            }
+            return result;
         }
     }
 

@@ -56,9 +56,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class AssignedTag
     {
-        public bool IsSecure { get; set; }
-        public int TagId { get; set; }
-        public string TagName { get; set; }
+
     }
 
     public partial class AttachmentAnnotation
@@ -97,11 +95,6 @@ namespace Obnevio.RepositoryAccess
     public static partial class Auditing
     {
 
-    }
-
-    public enum AuthorizationRuleType
-    {
-        Allow,
     }
 
     public partial class BadFieldValue
@@ -202,58 +195,27 @@ namespace Obnevio.RepositoryAccess
 
     public partial class DocumentInfo
     {
-        public byte[] GetManifest() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public byte[] GetManifest(List<DocumentSignatureInfo> otherSignatures) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public byte[] GetManifest(DocumentSignatureInfoCollection selectedSignatures) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public DocumentSignatureInfoCollection GetSignatures() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public TagWatermarkCollection GetTagWatermarks() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
-    public partial class DocumentSignature
+    public static partial class DocumentSignature
     {
-        public static byte[] GetManifest(int entryId, List<DocumentSignatureInfo> coSignatures, Session lfsession) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static byte[] GetManifest(string id, object arg1, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public static byte[] GetManifest(int entryId, int currentVersion, List<DocumentSignatureInfo> coSignatures, Session lfsession) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class DocumentSignatureInfo
     {
-        public DocumentSignatureInfo(int entryId, Session lfsession) { }
-        public DocumentSignatureInfo(int entryId, int version, Session lfsession) { }
-        public X509Certificate2 Certificate { get; set; }
-        public string Comments { get; set; }
-        public int EntryId { get; set; }
-        public int Id { get; set; }
-        public byte[] Image { get; set; }
-        public string ImageMimeType { get; set; }
-        public string Method { get; set; }
-        public Session Session { get; set; }
-        public string SigningCertificateThumbprint { get; set; }
-        public LfPortable.Security.Principal.LFSecurityIdentifier Signer { get; set; }
-        public IEnumerable<DocumentSignatureInfo> TargetSignatures { get; set; }
-        public DateTime Timestamp { get; set; }
-        public byte[] Value { get; set; }
-        public int Version { get; set; }
-        public void Delete(bool arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public DocumentSignatureInfoCollection GetCounterSignatures() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public VerificationStatus Verify(SignatureVerificationOptions opts) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
-    public partial class DocumentSignatureInfoCollection : IEnumerable<DocumentSignatureInfo>
+    public partial class DocumentSignatureInfoCollection
     {
-        public int Count { get; set; }
-        public DocumentSignatureInfo this[int i] => throw new NotSupportedException("The repository stand-in does not do this.");
-        public void Add(DocumentSignatureInfo curSignature) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        IEnumerator<DocumentSignatureInfo> IEnumerable<DocumentSignatureInfo>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+
     }
 
     public partial class DocumentVersion
     {
-        public byte[] GetManifest() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public byte[] GetManifest(List<DocumentSignatureInfo> otherSignatures) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public IEnumerable<DocumentSignatureInfo> GetSignatures() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public static partial class Entry
@@ -355,14 +317,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public enum FieldFormat
-    {
-        None, Custom, ShortDate, LongDate, ShortDateTime, LongDateTime, ShortTime, LongTime, GeneralNumeric, Currency, Percent, Scientific,
-    }
-
     public partial class FieldInfo
     {
-        public FieldFormat Format { get; set; }
+
     }
 
     public partial class FieldInfoReader
@@ -370,9 +327,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class FieldItemList : List<string>
+    public partial class FieldItemList
     {
-        public FieldItemList(IEnumerable<string> items) : base(items) { }
+
     }
 
     [Flags]
@@ -420,11 +377,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class FormLogicRuleInfo
     {
-        public int FieldId { get; set; }
-        public bool IsValueRequired { get; set; }
-        public int[] ParentFields { get; set; }
-        public LfDataReader GetDataReader(FieldValueCollection fieldData) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public int[] GetRelatedFields(FormLogicRuleRelationship relationship) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public enum FormLogicRuleRelationship
@@ -442,15 +395,6 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public interface IFormLogicRuleInfo
-    {
-        int FieldId { get; set; }
-        bool IsSimple { get; set; }
-        Array ParentFields { get; set; }
-        ILfDataReader GetDataReader(FieldValueCollection m_fieldData);
-        ILfDataReader GetDataReader(FieldValueCollection m_fieldData, ref int numParamsRequired);
-    }
-
     public interface ISession
     {
 
@@ -463,10 +407,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class LfCertificateStore
     {
-        public LfCertificateStore(Session lfsession) { }
-        public void AddCertificate(X509Certificate2 cert, SecurityIdentifier userIdentity, bool arg2) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public IEnumerable<LfX509Certificate> GetAllCertificates() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public object GetCertificate(string signingCertificateThumbprint) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial struct LfColor
@@ -474,18 +415,14 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class LfCommand : IDisposable
+    public partial class LfCommand
     {
-        public LfCommand(string arg0, LfConnection conn) { }
-        public LfDataReader ExecuteReader() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Dispose() { }
+
     }
 
-    public partial class LfConnection : IDisposable
+    public partial class LfConnection
     {
-        public LfConnection(Session session) { }
-        public void Open() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Dispose() { }
+
     }
 
     public partial class LfConnectionInfo
@@ -507,21 +444,14 @@ namespace Obnevio.RepositoryAccess
         public byte[] SerializeConnection(LfConnectionInfo serialConnInfo) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
-    public partial class LfDataReader : IDisposable
+    public partial class LfDataReader
     {
         public long FieldCount { get; set; }
-        public bool HasRows { get; set; }
-        public string this[int arg0] => throw new NotSupportedException("The repository stand-in does not do this.");
-        public int GetInt32(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public string GetString(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public bool IsDBNull(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public bool Read() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Dispose() { }
     }
 
-    public enum LfError
+    public static partial class LfError
     {
-        Userdb_InvalidPassword,
+
     }
 
     public enum LfErrorEnum
@@ -531,15 +461,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class LfX509Certificate
     {
-        public object Certificate { get; set; }
+
     }
 
     public partial class LfdsConnectionManager
     {
-        public static LfdsConnectionManager Instance { get; set; }
-        public bool IsConnected { get; set; }
-        public void Disconnect() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public bool TryConnect(string url, bool useSsl) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public enum ListFilterType
@@ -591,11 +518,6 @@ namespace Obnevio.RepositoryAccess
         public string Message { get; set; }
     }
 
-    public partial class MethodNotFoundException : Exception
-    {
-
-    }
-
     public static partial class MethodTracer
     {
 
@@ -628,7 +550,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class ObnevioReadStream
     {
-        public void Dispose() { }
+
     }
 
     public partial class PageInfo
@@ -661,27 +583,12 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class PersistentBase
+    public static partial class PersistentBase
     {
-        public static byte[] Serialize(List<ISession> serializableSessions) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class PersistentLock
-    {
-
-    }
-
-    public partial class PointM
-    {
-
-    }
-
-    public partial class PointZ
-    {
-
-    }
-
-    public partial class PointZM
     {
 
     }
@@ -779,23 +686,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class SignatureTargetCacheObj
-    {
-        public IEnumerable<KeyValuePair<int, List<int>>> countersigned_Table { get; set; }
-        public IEnumerable<KeyValuePair<int, string>> idSubject_Table { get; set; }
-        public IEnumerable<KeyValuePair<int, List<int>>> whosigned_Table { get; set; }
-    }
-
-    public enum SignatureVerificationFlags
-    {
-        BasicVerification, CompareToLatestVersion, IgnoreCertificateValidation, IgnoreChainVerify, IgnoreValidity, LatestVersion, None, VerifyAsCaptured, VerifyAsSigned, VerifyCounterSignatures, VerifyDocumentState, VerifyManifest, VersionBinding,
-    }
-
     public partial class SignatureVerificationOptions
     {
-        public List<object> ExtraStore { get; set; }
-        public SignatureVerificationFlags VerificationFlags { get; set; }
-        public DateTime VerificationTime { get; set; }
+
     }
 
     public partial class SingleEntryListing
@@ -835,21 +728,17 @@ namespace Obnevio.RepositoryAccess
 
     public partial class TagEntryAccessRule
     {
-        public object AccessControlType { get; set; }
-        public object FeatureRights { get; set; }
-        public object IdentityReference { get; set; }
+
     }
 
     public partial class TagEntrySecurity
     {
-        public void AddAccessRule(TagEntryAccessRule tagEntry) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public IEnumerable<TagEntryAccessRule> GetAccessRules() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class TagInfo
     {
-        public TagEntrySecurity GetAccessControl() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void SetAccessControl(TagEntrySecurity security) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class TagInfoReader
@@ -859,7 +748,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class TagWatermarkCollection
     {
-        public int Count { get; set; }
+
     }
 
     public static partial class Template
@@ -905,24 +794,14 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class TrusteeAttributeCollection : IEnumerable<object>
+    public partial class TrusteeAttributeCollection
     {
-        public bool IsModified { get; set; }
-        public string this[string name] => throw new NotSupportedException("The repository stand-in does not do this.");
-        public void Remove(string name) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
-        IEnumerator<object> IEnumerable<object>.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotSupportedException("The repository stand-in does not do this.");
+
     }
 
     public partial class TrusteeInfo
     {
 
-    }
-
-    public enum TrusteeType
-    {
-        Group, Ldap, Lfds, User, Windows, WindowsGroup, WindowsUser,
     }
 
     public partial class UploadProgressStage
@@ -932,13 +811,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class UserArea
     {
-        public void RemoveEntry(int entryID) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public void Save() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class UserAreaEntryInfo
     {
-        public void MoveToBottom() { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class UserAreaEntryListing
@@ -961,13 +839,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public enum VerificationStatus
-    {
-        CannotTrust, Invalid, SignatureModified, Success, Unknown, UntrustedCertificate, Valid, ValidAndTrusted, ValidButSelfSigned,
-    }
-
     public partial class VersionGroup
     {
+
     }
 
     public partial class VersionGroupEntry
@@ -984,7 +858,7 @@ namespace Obnevio.RepositoryAccess
 
     public static partial class Volume
     {
-        public static VolumeSecurity GetAccessControl(int id, Session session) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class VolumeInfo
@@ -997,19 +871,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public enum VolumeReaderOptions
-    {
-        ActiveOnly, IsMounted, WithoutSourceVolume,
-    }
-
-    public enum VolumeRights
-    {
-        Create, CreateEntry, CreateFolder, ENTRY_ACCESS_RIGHTS_ADD_OR_UPDATE_METADATA, ENTRY_ACCESS_RIGHTS_CREATE, None, ProcessCommand, Read, ReadAnnotations, Restore, WorkflowEdit, Write, WriteDocument,
-    }
-
     public partial class VolumeSecurity
     {
-        public VolumeRights EffectiveRights { get; set; }
+
     }
 
     [Flags]
@@ -1031,14 +895,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class WatermarkSpecification
     {
-        public object Angle { get; set; }
-        public object FooterScale { get; set; }
-        public string FooterText { get; set; }
-        public object HeaderScale { get; set; }
-        public string HeaderText { get; set; }
-        public object Position { get; set; }
-        public object Span { get; set; }
-        public string Text { get; set; }
+
     }
 
     public enum WkbGeoType
@@ -1093,16 +950,5 @@ namespace Obnevio.RepositoryAccess.Spatial
     public partial class Point2D
     {
 
-    }
-}
-
-namespace Obnevio.RepositoryAccess.Data
-{
-    public interface ILfDataReader : IDisposable
-    {
-        bool HasRows { get; set; }
-        string GetString(int arg0);
-        bool IsDBNull(int arg0);
-        bool Read();
     }
 }
