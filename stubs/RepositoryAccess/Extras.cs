@@ -421,6 +421,17 @@ namespace Obnevio.RepositoryAccess
             GetShortDateTimeString(time, new SessionLocale());
     }
 
+    /// <summary>Replaces the system tokens (user name, date, time ...) in a watermark's header or footer text.</summary>
+    public static partial class SystemTokenReplacer
+    {
+        public static string ReplaceTokensInGroupWatermark(Session session, object text)
+        {
+            var substituter = new TokenSubstituter(session);
+            substituter.RegisterSystemTokens();
+            return substituter.SubstituteTokens(Convert.ToString(text), TokenSubstituter.GetDefaultContext(Folder.GetRootFolder(session)), (ISessionLocale)session.GetSessionLocale());
+        }
+    }
+
     public static partial class RAHelper
     {
         public static Version GetVersion(Server server) => new Version(server.Version);

@@ -260,3 +260,66 @@ namespace Obnevio.RepositoryAccess
         public NoConnectionException() : base(9002, "The session is not connected.") { }
     }
 }
+
+namespace Obnevio.RepositoryAccess
+{
+    public partial class Session
+    {
+        /// <summary>The connection as bytes, from which CreateFromSerializedLFConnection opens another session of the same user.</summary>
+        public byte[] GetSerializedConnection(int version)
+        {
+            CheckConnected();
+            return System.Text.Encoding.UTF8.GetBytes(Guid.ToString());
+        }
+
+        /// <summary>A new session of the same user on the same repository as the (still logged-in) session the bytes name; null when it is gone.</summary>
+        public static object CreateFromSerializedLFConnection(object serialized)
+        {
+            var source = PersistentBase.Deserialize<List<Session>>(serialized as byte[]).FirstOrDefault();
+            if (source == null) return null;
+            var clone = new Session { ApplicationName = source.ApplicationName, IsSecure = source.IsSecure, AutoReconnect = source.AutoReconnect, Repository = source.Repository };
+            clone.User = source.User;
+            PersistentBase.Remember(clone);
+            return clone;
+        }
+    }
+
+    /// <summary>The details a session is opened with (as the authentication service keeps them).</summary>
+    public partial class LfConnectionInfo
+    {
+        public string appname { get; set; }
+        public string database { get; set; }
+        public string domain { get; set; }
+        public string password { get; set; }
+        public bool secure { get; set; }
+        public string server { get; set; }
+        public bool shared { get; set; }
+        public string username { get; set; }
+        public bool winauth { get; set; }
+    }
+
+    /// <summary>Turns connection details into bytes and opens a session from such bytes (logging in with them).</summary>
+    public partial class LfConnectionSerializer
+    {
+        public byte[] SerializeConnection(LfConnectionInfo info)
+        {
+            var x = new System.Xml.Linq.XElement("connection",
+                new System.Xml.Linq.XAttribute("appname", info.appname ?? ""), new System.Xml.Linq.XAttribute("database", info.database ?? ""),
+                new System.Xml.Linq.XAttribute("domain", info.domain ?? ""), new System.Xml.Linq.XAttribute("password", info.password ?? ""),
+                new System.Xml.Linq.XAttribute("secure", info.secure), new System.Xml.Linq.XAttribute("server", info.server ?? ""),
+                new System.Xml.Linq.XAttribute("shared", info.shared), new System.Xml.Linq.XAttribute("username", info.username ?? ""),
+                new System.Xml.Linq.XAttribute("winauth", info.winauth));
+            return System.Text.Encoding.UTF8.GetBytes(x.ToString());
+        }
+
+        public Session GetLFSessionFromSerializedConnection(byte[] serialized)
+        {
+            var x = System.Xml.Linq.XElement.Parse(System.Text.Encoding.UTF8.GetString(serialized));
+            var registration = new RepositoryRegistration((string)x.Attribute("server"), (string)x.Attribute("database")) { UseTls = (bool)x.Attribute("secure") };
+            var session = new Session { ApplicationName = (string)x.Attribute("appname"), IsSecure = (bool)x.Attribute("secure"), CanShareLicense = (bool)x.Attribute("shared") };
+            if ((bool)x.Attribute("winauth")) session.LogIn(registration);
+            else session.LogIn((string)x.Attribute("username"), (string)x.Attribute("password"), registration);
+            return session;
+        }
+    }
+}

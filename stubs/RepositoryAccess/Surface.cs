@@ -1,7 +1,7 @@
 // Stands in for the plain types of the repository client library (Obnevio.RepositoryAccess and its
 // .Audit, .Common, .Spatial and .Data namespaces) that the parts call: info classes, option classes and
-// enumerations, written from the members the callers use. A member whose work the in-process repository
-// does not do yet throws NotSupportedException.
+// enumerations, written from the members the callers use. (Generated from the gap inventory; the types
+// that do work against the in-process repository are in the other files of this folder.)
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -110,13 +110,6 @@ namespace Obnevio.RepositoryAccess
     public partial class BitmapAnnotation
     {
 
-    }
-
-    public partial class BlockAnnotationInfo
-    {
-        public bool hasTextPos { get; set; }
-        public int textEndPos { get; set; }
-        public int textStartPos { get; set; }
     }
 
     public partial class CertificateInfo
@@ -427,21 +420,12 @@ namespace Obnevio.RepositoryAccess
 
     public partial class LfConnectionInfo
     {
-        public string appname { get; set; }
-        public string database { get; set; }
-        public string domain { get; set; }
-        public string password { get; set; }
-        public bool secure { get; set; }
-        public string server { get; set; }
-        public bool shared { get; set; }
-        public string username { get; set; }
-        public bool winauth { get; set; }
+
     }
 
     public partial class LfConnectionSerializer
     {
-        public Session GetLFSessionFromSerializedConnection(byte[] serialized) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public byte[] SerializeConnection(LfConnectionInfo serialConnInfo) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class LfDataReader
@@ -677,8 +661,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class Session
     {
-        public static object CreateFromSerializedLFConnection(object arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
-        public object GetSerializedConnection(int arg0) { throw new NotSupportedException("The repository stand-in does not do this."); }
+
     }
 
     public partial class ShortcutInfo
@@ -711,14 +694,9 @@ namespace Obnevio.RepositoryAccess
 
     }
 
-    public partial class StickyNoteAnnotationInfo
+    public static partial class SystemTokenReplacer
     {
 
-    }
-
-    public partial class SystemTokenReplacer
-    {
-        public static string ReplaceTokensInGroupWatermark(Session session, object watermarkFooter) { throw new NotSupportedException("The repository stand-in does not do this."); }
     }
 
     public static partial class Tag
