@@ -586,7 +586,7 @@ namespace Obnevio.RepositoryAccess
         /// <summary>The entries of the area that still exist, as a listing.</summary>
         public UserAreaEntryListing GetEntryListing(EntryListingSettings settings, int pageSize)
         {
-            var listing = new UserAreaEntryListing();
+            var listing = new UserAreaEntryListing { UserArea = this };
             lock (RepositoryStore.Sync)
                 ListingBuilder.Fill(listing, Session, A.EntryIds.Select(id => Session.Store.TryEntry(id)).Where(e => e != null), settings ?? new EntryListingSettings());
             return listing;
@@ -612,7 +612,11 @@ namespace Obnevio.RepositoryAccess
         }
     }
 
-    public partial class UserAreaEntryListing : EntryListingBase { }
+    /// <summary>The listing of a user area's entries; UserArea is the area it lists.</summary>
+    public partial class UserAreaEntryListing : EntryListingBase
+    {
+        public UserAreaInfo UserArea { get; internal set; }
+    }
 
     public partial class UserAreaInfoReader : ObnevioObjectReader<UserAreaInfo>
     {

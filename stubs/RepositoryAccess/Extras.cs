@@ -508,10 +508,10 @@ namespace Obnevio.RepositoryAccess.Spatial
 namespace Obnevio.RepositoryAccess
 {
     /// <summary>Error numbers of the repository that callers test for.</summary>
-    public static partial class LfError
+    public enum LfError
     {
         /// <summary>The user name or password is wrong (AccessDeniedException carries it).</summary>
-        public const int Userdb_InvalidPassword = 9010;
+        Userdb_InvalidPassword = 9010,
     }
 
     /// <summary>

@@ -577,5 +577,8 @@ namespace Obnevio.RepositoryAccess.Common
         public int Height { get => Bottom - Top; set => Bottom = Top + value; }
 
         public bool IntersectsWith(LfRectangle r) => r.Left < Right && Left < r.Right && r.Top < Bottom && Top < r.Bottom;
+
+        /// <summary>Whether the other rectangle lies wholly inside this one.</summary>
+        public bool Contains(LfRectangle r) => Left <= r.Left && r.Right <= Right && Top <= r.Top && r.Bottom <= Bottom;
     }
 }

@@ -433,11 +433,6 @@ namespace Obnevio.RepositoryAccess
         public long FieldCount { get; set; }
     }
 
-    public static partial class LfError
-    {
-
-    }
-
     public enum LfErrorEnum
     {
         ENTRYID_NOT_FOUND, ENTRYNAME_ALREADY_EXISTS, ENTRY_ACCESS_DENIED, FAILED_ADD_DOCUMENT_TO_FLDR, NAME_TOO_LONG, VOLUME_LOCKED,
@@ -799,7 +794,7 @@ namespace Obnevio.RepositoryAccess
 
     public partial class UserAreaEntryListing
     {
-        public UserArea UserArea { get; set; }
+
     }
 
     public partial class UserAreaInfo
