@@ -187,7 +187,7 @@ namespace Obnevio.RepositoryAccess
         internal StoreVersion Snapshot(int number, string comment) => new StoreVersion
         {
             Number = number, Comment = comment ?? "", Creator = Session.UserName, Created = DateTime.UtcNow,
-            Pages = E.Pages.ToList(), Edoc = E.Edoc, Mime = E.Mime, Extension = E.Extension, Template = E.Template,
+            Pages = E.Pages.Select(p => p.Clone(p.Id)).ToList(), Edoc = E.Edoc, Mime = E.Mime, Extension = E.Extension, Template = E.Template,
             Fields = E.Fields.ToDictionary(f => f.Key, f => new List<string>(f.Value), StringComparer.OrdinalIgnoreCase),
         };
 
@@ -212,7 +212,7 @@ namespace Obnevio.RepositoryAccess
         public void UndoCheckOut() => Change(() =>
         {
             var last = E.Versions.LastOrDefault();
-            if (last != null) { E.Pages = last.Pages.ToList(); E.Edoc = last.Edoc; E.Mime = last.Mime; }
+            if (last != null) { E.Pages = last.Pages.Select(p => p.Clone(p.Id)).ToList(); E.Edoc = last.Edoc; E.Mime = last.Mime; }
             E.CheckedOutBy = null;
         });
 
@@ -220,7 +220,7 @@ namespace Obnevio.RepositoryAccess
         public void Revert(int version) => Change(() =>
         {
             var v = E.Versions.FirstOrDefault(x => x.Number == version) ?? throw new ObnevioRepositoryException(9062, "Version " + version + " does not exist.");
-            E.Pages = v.Pages.ToList(); E.Edoc = v.Edoc; E.Mime = v.Mime; E.Extension = v.Extension; E.Template = v.Template;
+            E.Pages = v.Pages.Select(p => p.Clone(p.Id)).ToList(); E.Edoc = v.Edoc; E.Mime = v.Mime; E.Extension = v.Extension; E.Template = v.Template;
             E.Fields = v.Fields.ToDictionary(f => f.Key, f => new List<string>(f.Value), StringComparer.OrdinalIgnoreCase);
             E.Versions.Add(Snapshot(E.Versions.Max(x => x.Number) + 1, "Reverted to version " + version));
         });
@@ -576,8 +576,12 @@ namespace Obnevio.RepositoryAccess
         {
             var r = new DocumentDifferenceReport
             {
-                PagesAdded = b.Pages.Count(p => !a.Pages.Contains(p)),
-                PagesDeleted = a.Pages.Count(p => !b.Pages.Contains(p)),
+                PagesAdded = b.Pages.Count(p => a.Pages.All(x => x.Id != p.Id)),
+                PagesDeleted = a.Pages.Count(p => b.Pages.All(x => x.Id != p.Id)),
+                TextPageChangedCount = b.Pages.Count(p => a.Pages.Any(x => x.Id == p.Id && x.Text != p.Text)),
+                ImagePageChangedCount = b.Pages.Count(p => a.Pages.Any(x => x.Id == p.Id && !ReferenceEquals(x.Image, p.Image))),
+                AnnotationAddedCount = b.Pages.Sum(p => p.Annotations.Count(n => a.Pages.Where(x => x.Id == p.Id).SelectMany(x => x.Annotations).All(o => o.Id != n.Id))),
+                AnnotationDeletedCount = a.Pages.Sum(p => p.Annotations.Count(o => b.Pages.Where(x => x.Id == p.Id).SelectMany(x => x.Annotations).All(n => n.Id != o.Id))),
                 EdocChanged = !ReferenceEquals(a.Edoc, b.Edoc),
                 TemplateChanged = a.Template != b.Template,
                 FieldAddedCount = b.Fields.Keys.Count(k => !a.Fields.ContainsKey(k)),

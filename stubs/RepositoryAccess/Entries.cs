@@ -66,7 +66,13 @@ namespace Obnevio.RepositoryAccess
         }
 
         public int Id => E.Id;
-        public string Name { get => E.Name; set => E.Name = value; }
+        /// <summary>The name; a new name for an existing entry takes effect on Save (it must be free in the folder).</summary>
+        public string Name
+        {
+            get => pendingName ?? E.Name;
+            set { if (IsNew) E.Name = value; else pendingName = value; }
+        }
+        string pendingName;
         public string Path => Read(() => Store.PathOf(E));
         public EntryType EntryType => E.Type;
         public DateTime CreationTime => E.Created;
@@ -95,7 +101,9 @@ namespace Obnevio.RepositoryAccess
         public override void Save()
         {
             if (IsNew) throw new InvalidOperationException("The entry has not been created.");
-            Change(() => { });
+            if (pendingName != null && pendingName != E.Name) Rename(pendingName, EntryNameOption.None);
+            else Change(() => { });
+            pendingName = null;
         }
 
         /// <summary>Copies the entry into the folder at that path; returns the copy's id.</summary>

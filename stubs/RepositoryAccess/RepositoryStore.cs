@@ -134,7 +134,7 @@ namespace Obnevio.RepositoryAccess
         public int Rotation;
         public List<StoreAnnotation> Annotations = new List<StoreAnnotation>();
 
-        public StorePage Clone(long id) => new StorePage { Id = id, Text = Text, Image = Image, Locations = Locations, Rotation = Rotation };
+        public StorePage Clone(long id) => new StorePage { Id = id, Text = Text, Image = Image, Locations = Locations, Rotation = Rotation, Annotations = Annotations.ToList() };
     }
 
     internal partial class StoreAnnotation
