@@ -130,7 +130,7 @@ namespace Obnevio.WebAccessMobile.Dialogs
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
-                switch (ErrorHandler.ConvertToLfError(ex.ErrorCode))
+                switch ((LfError)ErrorHandler.ConvertToLfError(ex.ErrorCode))
                 {
                     case LfError.Userdb_InvalidPassword:
                         AuthErrorLabel.Text = StringTable.GetString("USERNAME_PASSWORD_INCORRECT_MSG");

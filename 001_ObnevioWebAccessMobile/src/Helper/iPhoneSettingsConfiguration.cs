@@ -88,7 +88,7 @@ namespace Obnevio.WebAccessMobile.Helper
           if (null != m_doc)
           {
             XPathNavigator nav = m_doc.CreateNavigator();
-            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.GetRootName() + "/iPhoneSettings");
+            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.WAConfiguration.GetRootName() + "/iPhoneSettings");
             if (it.MoveNext())
             {
               XPathNavigator nav2 = it.Current;
@@ -121,7 +121,7 @@ namespace Obnevio.WebAccessMobile.Helper
           if (null != m_doc)
           {
             XPathNavigator nav = m_doc.CreateNavigator();
-            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.GetRootName() + "/iPhoneSettings");
+            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.WAConfiguration.GetRootName() + "/iPhoneSettings");
             if (it.MoveNext())
             {
               XPathNavigator nav2 = it.Current;
@@ -155,7 +155,7 @@ namespace Obnevio.WebAccessMobile.Helper
           if (null != m_doc)
           {
             XPathNavigator nav = m_doc.CreateNavigator();
-            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.GetRootName() + "/iPhoneSettings");
+            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.WAConfiguration.GetRootName() + "/iPhoneSettings");
             if (it.MoveNext())
             {
               XPathNavigator nav2 = it.Current;
@@ -188,7 +188,7 @@ namespace Obnevio.WebAccessMobile.Helper
           if (null != m_doc)
           {
             XPathNavigator nav = m_doc.CreateNavigator();
-            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.GetRootName() + "/iPhoneSettings");
+            XPathNodeIterator it = nav.Select("/" + WebAccessMobileConfig.Configuration.WAConfiguration.GetRootName() + "/iPhoneSettings");
             if (it.MoveNext())
             {
               XPathNavigator nav2 = it.Current;
