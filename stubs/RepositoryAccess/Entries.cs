@@ -203,7 +203,7 @@ namespace Obnevio.RepositoryAccess
 
         public void RemoveTemplate() => Change(() => E.Template = null);
 
-        public FieldValueCollection GetFieldValues() => Read(() => new FieldValueCollection(E.Fields));
+        public FieldValueCollection GetFieldValues() => Read(() => new FieldValueCollection(E.Fields, Store));
 
         public void SetFieldValues(FieldValueCollection values)
         {

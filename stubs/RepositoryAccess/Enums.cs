@@ -156,4 +156,10 @@ namespace Obnevio.RepositoryAccess
         ViewRecycleBin = 1 << 8, WebAccess = 1 << 9,
         All = (1 << 10) - 1,
     }
+
+    /// <summary>Kinds of lock on an entry; None when it is not locked.</summary>
+    public enum LockType
+    {
+        None, Read, Shared, Write, Exclusive, Check, COEDIT, Pessimistic, PessimisticOnline, Temporary, PersistentLock,
+    }
 }

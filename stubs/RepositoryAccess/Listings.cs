@@ -22,8 +22,10 @@ namespace Obnevio.RepositoryAccess
 
         internal int EntryId { get; }
 
-        public object this[SystemColumn type] => column(type) ?? DBNull.Value;
+        /// <summary>The datum of a system column; null when the entry has none.</summary>
+        public object this[SystemColumn type] => column(type);
 
+        /// <summary>The value of a template field, typed by the field's type; DBNull when the entry has none.</summary>
         public object this[string fieldName] => field(fieldName) ?? DBNull.Value;
     }
 
@@ -169,7 +171,8 @@ namespace Obnevio.RepositoryAccess
         {
             List<string> values;
             if (field == null || !e.Fields.TryGetValue(field, out values) || values.Count == 0) return DBNull.Value;
-            return values.Count == 1 ? (object)values[0] : string.Join(", ", values);
+            var def = session.Store.Field(field);
+            return values.Count == 1 ? FieldValueCollection.Typed(def, values[0]) : string.Join(", ", values);
         }
 
         /// <summary>The datum of a system column for an entry. Names that differ only in case are one column.</summary>
@@ -185,27 +188,27 @@ namespace Obnevio.RepositoryAccess
                 case "parentid": case "parent": return e.ParentId;
                 case "parenttype": return EntryType.Folder;
                 case "path": case "fullpath": case "realpath": return store.PathOf(e);
-                case "targettype": case "entrytargettype": return target?.Type ?? (object)DBNull.Value;
+                case "targettype": case "entrytargettype": return target?.Type;
                 case "linktoid": case "entrytargetid": case "shortcutid": return e.Type == EntryType.Shortcut ? (object)e.TargetId : DBNull.Value;
                 case "creationtime": case "creationdate": case "creationtimeutc": return e.Created;
                 case "lastmodifiedtime": case "lastmodifieddate": case "lastmodifiedtimeutc": case "modificationtime": case "modifiedtime": case "datetimemodified": return e.Modified;
                 case "creator": case "creatorname": case "createdby": case "creatoralias": return e.Creator;
                 case "lastmodifier": case "lastmodifiername": case "modifier": case "modifiername": case "lastmodifieralias": return e.Modifier;
                 case "ownername": return e.Owner;
-                case "ownersid": case "ownerid": return store.User(e.Owner)?.Sid ?? (object)DBNull.Value;
+                case "ownersid": case "ownerid": return store.User(e.Owner)?.Sid;
                 case "description": return e.Comment;
-                case "template": case "templatename": return e.Template ?? (object)DBNull.Value;
-                case "templateid": case "entrytemplateid": return store.Template(e.Template ?? "")?.Id ?? (object)DBNull.Value;
-                case "templatecolor": return store.Template(e.Template ?? "")?.Color ?? (object)DBNull.Value;
-                case "volumename": return e.Volume ?? (object)DBNull.Value;
-                case "volumeid": return store.Volume(e.Volume ?? "")?.Id ?? (object)DBNull.Value;
+                case "template": case "templatename": return e.Template;
+                case "templateid": case "entrytemplateid": return store.Template(e.Template ?? "")?.Id ?? 0;
+                case "templatecolor": return e.Template == null ? null : (object)new TemplateInfo(session, store.Template(e.Template)).Color;
+                case "volumename": return e.Volume;
+                case "volumeid": return store.Volume(e.Volume ?? "")?.Id;
                 case "pagecount": case "numberofpages": return e.Pages.Count;
                 case "hasimage": return e.Pages.Count > 0;
                 case "hastext": return e.Pages.Any(p => p.Text.Length > 0);
                 case "electronicdocument": return e.Edoc != null;
                 case "electronicsize": case "filesize": case "size": case "totaldocumentsize": case "diskspaceused": return e.EdocSize + e.Pages.Sum(p => (long)p.Text.Length);
-                case "extension": case "documenttypename": case "filetype": return e.Type == EntryType.Document ? e.Extension : (object)DBNull.Value;
-                case "mimetype": case "electronicdocumenttype": return e.Mime ?? (object)DBNull.Value;
+                case "extension": case "documenttypename": case "filetype": return e.Type == EntryType.Document ? e.Extension : null;
+                case "mimetype": case "electronicdocumenttype": return e.Mime;
                 case "documenttype": return e.Type == EntryType.Document ? (e.Edoc != null ? "Electronic Document" : "Document") : e.Type.ToString();
                 case "hassignatures": case "isfrozen": case "isclosed": case "iscutoff": case "isvital": case "isrecordseries": case "isdisposition": return false;
                 case "hasattachments": case "isnotindexable": case "cannotdelete": case "httplinks": case "posixuser": case "posixgroup": return false;
@@ -215,14 +218,16 @@ namespace Obnevio.RepositoryAccess
                 case "isdocument": return e.Type == EntryType.Document;
                 case "isshortcut": case "islink": return e.Type == EntryType.Shortcut;
                 case "isversioned": case "versioncontrolled": case "versioncontrolenabled": return e.UnderVersionControl;
-                case "versionnumber": case "majorversion": return e.Versions.Count == 0 ? (object)DBNull.Value : e.Versions.Max(v => v.Number);
+                case "versionnumber": case "majorversion": return e.Versions.Count == 0 ? null : (object)e.Versions.Max(v => v.Number);
                 case "checkedout": return e.CheckedOutBy != null;
-                case "checkedoutto": case "checkoutuser": return e.CheckedOutBy == null ? (object)DBNull.Value : store.User(e.CheckedOutBy)?.Sid;
+                case "checkedoutto": case "checkoutuser": return e.CheckedOutBy == null ? null : store.User(e.CheckedOutBy)?.Sid;
+                case "trusteename": return e.CheckedOutBy;
+                case "extensionofname": return e.Type == EntryType.Document ? e.Extension : null;
                 case "islocked": return e.LockedBy != null;
-                case "lockowner": case "plockowner": return e.LockedBy ?? (object)DBNull.Value;
-                case "lock": case "entrytemplocktype": return e.LockedBy == null ? (object)DBNull.Value : e.Lock;
-                case "locktimeutc": return e.LockedBy == null ? (object)DBNull.Value : e.LockTime;
-                case "lockedreason": return e.LockedBy == null ? (object)DBNull.Value : e.LockComment;
+                case "lockowner": case "plockowner": return e.LockedBy;
+                case "lock": case "entrytemplocktype": return e.LockedBy == null ? LockType.None : e.Lock;
+                case "locktimeutc": return e.LockedBy == null ? null : e.LockTime;
+                case "lockedreason": return e.LockedBy == null ? null : e.LockComment;
                 case "tags": case "commadelimitedtags": return string.Join(", ", e.Tags.Keys.Select(id => store.Tags.FirstOrDefault(t => t.Id == id)?.Name).Where(n => n != null));
                 case "accesscontrol": case "effectiveuserrights": case "permissionsrawvalue": return session.RightsOn(e);
                 case "ocrstate": return e.Pages.Count == 0 ? OcrState.None : e.Pages.All(p => p.Text.Length > 0) ? OcrState.All : e.Pages.Any(p => p.Text.Length > 0) ? OcrState.Some : OcrState.None;
@@ -230,8 +235,8 @@ namespace Obnevio.RepositoryAccess
                 case "flags": case "entryflags": return 0;
                 case "uniqueid": return e.Uuid.ToString();
                 case "autoversionchildren": return e.AutoVersionChildren;
-                case "edoclastpage": case "edoccreationdate": case "elecdoclastmodifiedutc": return e.Edoc == null ? (object)DBNull.Value : e.Modified;
-                default: return DBNull.Value;
+                case "edoclastpage": case "edoccreationdate": case "elecdoclastmodifiedutc": return e.Edoc == null ? null : e.Modified;
+                default: return null;
             }
         }
     }

@@ -19,10 +19,31 @@ namespace Obnevio.RepositoryAccess
 
         public FieldValueCollection() { }
 
-        internal FieldValueCollection(Dictionary<string, List<string>> stored)
+        /// <summary>The stored values typed by their fields (see Typed); a field with several values holds an object[].</summary>
+        internal FieldValueCollection(Dictionary<string, List<string>> stored, StoreRepository store)
         {
             foreach (var f in stored)
-                values[f.Key] = f.Value.Count == 1 ? (object)f.Value[0] : f.Value.Cast<object>().ToArray();
+            {
+                var def = store.Field(f.Key);
+                values[f.Key] = f.Value.Count == 1 && !(def?.IsMultiValue ?? false) ? Typed(def, f.Value[0]) : f.Value.Select(v => Typed(def, v)).ToArray();
+            }
+        }
+
+        /// <summary>A stored value as the field's type: decimal (Number, Double), long, int, ushort (Short), DateTime, TimeOfDay, else text.</summary>
+        internal static object Typed(StoreField field, string value)
+        {
+            var c = CultureInfo.InvariantCulture;
+            if (field == null || value == null) return value;
+            switch (field.Type)
+            {
+                case FieldType.Number: case FieldType.Double: return decimal.TryParse(value, NumberStyles.Float, c, out decimal d) ? (object)d : value;
+                case FieldType.Long: case FieldType.LongInteger: return long.TryParse(value, NumberStyles.Integer, c, out long l) ? (object)l : value;
+                case FieldType.Integer: return int.TryParse(value, NumberStyles.Integer, c, out int i) ? (object)i : value;
+                case FieldType.Short: return ushort.TryParse(value, NumberStyles.Integer, c, out ushort u) ? (object)u : value;
+                case FieldType.Date: case FieldType.DateTime: case FieldType.Datetime: return DateTime.TryParse(value, c, DateTimeStyles.None, out DateTime t) ? (object)t : value;
+                case FieldType.Time: case FieldType.TimeOnly: return TimeSpan.TryParse(value, c, out TimeSpan ts) ? (object)new Common.TimeOfDay(ts.Hours, ts.Minutes, ts.Seconds) : value;
+                default: return value;
+            }
         }
 
         /// <summary>The values as the store keeps them: one string per value.</summary>
@@ -37,7 +58,8 @@ namespace Obnevio.RepositoryAccess
             return new List<string> { ToText(value) };
         }
 
-        static string ToText(object o) => o is DateTime d ? d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) : Convert.ToString(o, CultureInfo.InvariantCulture);
+        static string ToText(object o) => o is DateTime d ? d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)
+            : o is Common.TimeOfDay t ? t.ToString() : Convert.ToString(o, CultureInfo.InvariantCulture);
 
         /// <summary>Whether a text value fits the field's type.</summary>
         internal static bool Fits(StoreField field, string value)

@@ -477,11 +477,6 @@ namespace Obnevio.RepositoryAccess
         UploadEntry = 1 << 12,
     }
 
-    public enum LockType
-    {
-        COEDIT, Check, Exclusive, PersistentLock, Pessimistic, PessimisticOnline, Read, Shared, Temporary, Write,
-    }
-
     public enum LogOptions
     {
         DEFAULT_LEVEL,
