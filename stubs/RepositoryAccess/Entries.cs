@@ -48,8 +48,9 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync) return read();
         }
 
-        internal void Change(Action change)
+        internal void Change(Action change, [System.Runtime.CompilerServices.CallerMemberName] string call = null)
         {
+            MethodTracer.Trace(call + " entry " + E.Id + " by " + Session.UserName);
             lock (RepositoryStore.Sync)
             {
                 CheckNotLockedByOther();

@@ -115,7 +115,7 @@ namespace Obnevio.RepositoryAccess
             session.CheckConnected();
             lock (RepositoryStore.Sync)
             {
-                var locked = session.Store.Entries.Values.Where(e => !e.Deleted && e.LockedBy != null && (!settings.PersistentLocksOnly || e.Lock == LockType.PersistentLock));
+                var locked = session.Store.Entries.Values.Where(e => session.Store.IsAlive(e) && e.LockedBy != null && (!settings.PersistentLocksOnly || e.Lock == LockType.PersistentLock));
                 if (settings.IdentityReference != null)
                 {
                     string who = AccountNameCache.Lookup(settings.IdentityReference, session);

@@ -229,18 +229,20 @@ namespace Obnevio.RepositoryAccess
 
         public const int RootId = 1;
 
-        public StoreEntry Entry(int id)
-        {
-            StoreEntry e;
-            if (!Entries.TryGetValue(id, out e) || e.Deleted)
-                throw new ObnevioRepositoryException(9013, "Entry " + id + " not found.");
-            return e;
-        }
+        public StoreEntry Entry(int id) => TryEntry(id) ?? throw new ObnevioRepositoryException(9013, "Entry " + id + " not found.");
 
         public StoreEntry TryEntry(int id)
         {
             StoreEntry e;
-            return Entries.TryGetValue(id, out e) && !e.Deleted ? e : null;
+            return Entries.TryGetValue(id, out e) && IsAlive(e) ? e : null;
+        }
+
+        /// <summary>Whether the entry is neither in the recycle bin nor inside a folder that is.</summary>
+        public bool IsAlive(StoreEntry e)
+        {
+            for (var cur = e; cur != null; cur = cur.Id == RootId ? null : Entries.TryGetValue(cur.ParentId, out var parent) ? parent : null)
+                if (cur.Deleted) return false;
+            return true;
         }
 
         public IEnumerable<StoreEntry> Children(int folderId) =>
