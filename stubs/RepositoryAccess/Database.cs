@@ -88,6 +88,7 @@ namespace Obnevio.RepositoryAccess
         internal LfDataReader(List<object[]> rows) { this.rows = rows; }
 
         public bool HasRows => rows.Count > 0;
+        public long FieldCount => rows.Count == 0 ? 0 : rows[0].Length;
         public bool Read() => ++position < rows.Count;
         public object this[int column] => rows[position][column];
         public bool IsDBNull(int column) => this[column] == null || this[column] is DBNull;

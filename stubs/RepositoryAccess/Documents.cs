@@ -198,15 +198,18 @@ namespace Obnevio.RepositoryAccess
             E.CheckedOutBy = Session.UserName;
         });
 
-        public void CheckIn() => CheckIn(null);
+        public void CheckIn() => CheckIn(CheckInOptions.None);
 
-        /// <summary>Ends the check-out and keeps the document as it is now as a new version.</summary>
-        public void CheckIn(object options) => Change(() =>
+        /// <summary>
+        /// Keeps the document as it is now as a new version (its comment is the document's comment) and ends the
+        /// check-out, unless KeepCheckedOut.
+        /// </summary>
+        public void CheckIn(CheckInOptions options) => Change(() =>
         {
             if (!string.Equals(E.CheckedOutBy, Session.UserName, StringComparison.OrdinalIgnoreCase))
                 throw new ObnevioRepositoryException(9032, "The document is not checked out to you.");
-            E.Versions.Add(Snapshot(E.Versions.Count == 0 ? 1 : E.Versions.Max(v => v.Number) + 1, (options as CheckInOptions)?.Comment));
-            E.CheckedOutBy = null;
+            E.Versions.Add(Snapshot(E.Versions.Count == 0 ? 1 : E.Versions.Max(v => v.Number) + 1, E.Comment));
+            if (!options.HasFlag(CheckInOptions.KeepCheckedOut)) E.CheckedOutBy = null;
         });
 
         public void UndoCheckOut() => Change(() =>
@@ -491,9 +494,10 @@ namespace Obnevio.RepositoryAccess
         public LockType Type { get; }
     }
 
-    public partial class CheckInOptions
+    [Flags]
+    public enum CheckInOptions
     {
-        public string Comment { get; set; }
+        None = 0, CheckInProceed = 1, KeepCheckedOut = 2,
     }
 
     /// <summary>The versions of a document, oldest first.</summary>

@@ -174,6 +174,15 @@ namespace Obnevio.RepositoryAccess
         internal FieldItemList(IEnumerable<string> items) : base(items) { }
     }
 
+    /// <summary>The id, name and type of a field definition.</summary>
+    public partial class BasicFieldDefinition
+    {
+        public BasicFieldDefinition(FieldInfo field) { Id = field.Id; Name = field.Name; FieldType = field.FieldType; }
+        public int Id { get; }
+        public string Name { get; }
+        public FieldType FieldType { get; }
+    }
+
     public partial class FieldInfoReader : IDisposable, IEnumerable<FieldInfo>
     {
         readonly List<FieldInfo> items;

@@ -18,31 +18,6 @@ using Obnevio.RepositoryAccess.Data;
 
 namespace Obnevio.RepositoryAccess
 {
-    public static partial class Account
-    {
-
-    }
-
-    public partial class AccountInfo
-    {
-
-    }
-
-    public static partial class AccountNameCache
-    {
-
-    }
-
-    public partial class AccountReference
-    {
-
-    }
-
-    public partial class Annotation
-    {
-
-    }
-
     public partial class AnnotationReason
     {
         public int Id { get; set; }
@@ -52,16 +27,6 @@ namespace Obnevio.RepositoryAccess
     public enum AnnotationType
     {
         Highlight, Redaction, StickyNote, Underline,
-    }
-
-    public partial class AssignedTag
-    {
-
-    }
-
-    public partial class AttachmentAnnotation
-    {
-
     }
 
     [Flags]
@@ -77,41 +42,6 @@ namespace Obnevio.RepositoryAccess
         ViewAuditReason = 1 << 6,
     }
 
-    public partial class AuditEvent
-    {
-
-    }
-
-    public partial class AuditReason
-    {
-
-    }
-
-    public partial class AuditReasonReader
-    {
-
-    }
-
-    public static partial class Auditing
-    {
-
-    }
-
-    public partial class BadFieldValue
-    {
-
-    }
-
-    public partial class BasicFieldDefinition
-    {
-        public BasicFieldDefinition(FieldInfo fieldInfo) { }
-    }
-
-    public partial class BitmapAnnotation
-    {
-
-    }
-
     public partial class CertificateInfo
     {
         public DateTime Expiry { get; set; }
@@ -120,53 +50,6 @@ namespace Obnevio.RepositoryAccess
         public string ProtocolName { get; set; }
         public string Subject { get; set; }
         public string Thumbprint { get; set; }
-    }
-
-    public partial class CheckInOptions
-    {
-        public static object CheckInProceed { get; set; }
-        public static object KeepCheckedOut { get; set; }
-        public static object None { get; set; }
-    }
-
-    public static partial class ClassificationLevel
-    {
-
-    }
-
-    public partial class ClassificationLevelInfo
-    {
-
-    }
-
-    public partial class ClassificationLevelInfoReader
-    {
-
-    }
-
-    public partial class ColumnSpecifier
-    {
-
-    }
-
-    public partial class ContextHit
-    {
-
-    }
-
-    public partial class ContextHitListing
-    {
-
-    }
-
-    public static partial class DateTimeUtil
-    {
-
-    }
-
-    public static partial class Document
-    {
-
     }
 
     public partial class DocumentDifferenceReport
@@ -186,36 +69,6 @@ namespace Obnevio.RepositoryAccess
         public int TextPageChangedCount { get; set; }
     }
 
-    public partial class DocumentInfo
-    {
-
-    }
-
-    public static partial class DocumentSignature
-    {
-
-    }
-
-    public partial class DocumentSignatureInfo
-    {
-
-    }
-
-    public partial class DocumentSignatureInfoCollection
-    {
-
-    }
-
-    public partial class DocumentVersion
-    {
-
-    }
-
-    public static partial class Entry
-    {
-
-    }
-
     public partial class EntryFilterData
     {
         public string EntryFullPath { get; set; }
@@ -225,104 +78,9 @@ namespace Obnevio.RepositoryAccess
         public int PageCount { get; set; }
     }
 
-    public partial class EntryGeography
-    {
-
-    }
-
-    public partial class EntryInfo
-    {
-
-    }
-
-    public static partial class EntryLink
-    {
-
-    }
-
-    public partial class EntryLinkCollection
-    {
-
-    }
-
-    public partial class EntryLinkInfo
-    {
-
-    }
-
-    public static partial class EntryLinkType
-    {
-
-    }
-
-    public partial class EntryLinkTypeInfo
-    {
-
-    }
-
-    public partial class EntryListingBaseSettings
-    {
-
-    }
-
-    public partial class EntryListingSettings
-    {
-
-    }
-
-    public partial class EntryLockListing
-    {
-
-    }
-
-    public partial class EntryLockListingRow
-    {
-
-    }
-
-    public partial class EntryLockListingSettings
-    {
-
-    }
-
     public enum EntryNameOption
     {
         AllowAutoRenameForMSWord, AutoRename, CreateUniqueName, Default, Documents, EmailMessage, FailIfExists, Folders, Force, None, Picture, Rename,
-    }
-
-    public static partial class EntryPath
-    {
-
-    }
-
-    public partial class EntryTag
-    {
-
-    }
-
-    public partial class EntryTagCollection
-    {
-
-    }
-
-    public static partial class Field
-    {
-
-    }
-
-    public partial class FieldInfo
-    {
-
-    }
-
-    public partial class FieldInfoReader
-    {
-
-    }
-
-    public partial class FieldItemList
-    {
-
     }
 
     [Flags]
@@ -348,29 +106,9 @@ namespace Obnevio.RepositoryAccess
         Blob, Date, DateTime, Datetime, Double, Integer, List, Long, LongInteger, Number, Short, String, Time, TimeOnly,
     }
 
-    public partial class FieldValueCollection
-    {
-
-    }
-
-    public static partial class Folder
-    {
-
-    }
-
     public enum FolderConflictStrategy
     {
         CreateNew, Merge,
-    }
-
-    public partial class FolderInfo
-    {
-
-    }
-
-    public partial class FormLogicRuleInfo
-    {
-
     }
 
     public enum FormLogicRuleRelationship
@@ -383,11 +121,6 @@ namespace Obnevio.RepositoryAccess
         ByLetterNum, ByPercentage, None, NoneFuzzy, NumberOfLetters, Percentage,
     }
 
-    public partial class GeoPoint
-    {
-
-    }
-
     public interface ISession
     {
 
@@ -398,54 +131,9 @@ namespace Obnevio.RepositoryAccess
         FailOnSessionConflict, KeepNew,
     }
 
-    public partial class LfCertificateStore
-    {
-
-    }
-
-    public partial struct LfColor
-    {
-
-    }
-
-    public partial class LfCommand
-    {
-
-    }
-
-    public partial class LfConnection
-    {
-
-    }
-
-    public partial class LfConnectionInfo
-    {
-
-    }
-
-    public partial class LfConnectionSerializer
-    {
-
-    }
-
-    public partial class LfDataReader
-    {
-        public long FieldCount { get; set; }
-    }
-
     public enum LfErrorEnum
     {
         ENTRYID_NOT_FOUND, ENTRYNAME_ALREADY_EXISTS, ENTRY_ACCESS_DENIED, FAILED_ADD_DOCUMENT_TO_FLDR, NAME_TOO_LONG, VOLUME_LOCKED,
-    }
-
-    public partial class LfX509Certificate
-    {
-
-    }
-
-    public partial class LfdsConnectionManager
-    {
-
     }
 
     public enum ListFilterType
@@ -482,54 +170,9 @@ namespace Obnevio.RepositoryAccess
         DEFAULT_LEVEL,
     }
 
-    public partial class LongOperation
-    {
-
-    }
-
     public partial class LongOperationError
     {
         public string Message { get; set; }
-    }
-
-    public static partial class MethodTracer
-    {
-
-    }
-
-    public partial class NoConnectionException
-    {
-
-    }
-
-    public partial class NoteAnnotation
-    {
-
-    }
-
-    public partial class NoteHistoryRecord
-    {
-
-    }
-
-    public partial class ObnevioObject
-    {
-
-    }
-
-    public partial class ObnevioObjectReader<T>
-    {
-
-    }
-
-    public partial class ObnevioReadStream
-    {
-
-    }
-
-    public partial class PageInfo
-    {
-
     }
 
     public enum PagePart
@@ -537,39 +180,9 @@ namespace Obnevio.RepositoryAccess
         Image, ImageData, Location, tdThisPart,
     }
 
-    public partial class PageRange
-    {
-
-    }
-
     public enum PageRotation
     {
         tdRotation0,
-    }
-
-    public partial class PageSet
-    {
-
-    }
-
-    public partial class PageTextWord
-    {
-
-    }
-
-    public static partial class PersistentBase
-    {
-
-    }
-
-    public partial class PersistentLock
-    {
-
-    }
-
-    public partial class PropResponse
-    {
-
     }
 
     public partial class PropValue
@@ -579,167 +192,12 @@ namespace Obnevio.RepositoryAccess
         public string Value { get; set; }
     }
 
-    public static partial class RAHelper
-    {
-
-    }
-
-    public partial class RankedSearchHit
-    {
-
-    }
-
-    public static partial class RecycleBin
-    {
-
-    }
-
-    public partial class RecycleBinListing
-    {
-
-    }
-
-    public partial class RecycleBinListingRow
-    {
-
-    }
-
-    public partial class Repository
-    {
-
-    }
-
-    public partial class RepositoryOptions
-    {
-
-    }
-
-    public partial class RepositoryRegistration
-    {
-
-    }
-
-    public partial class RepositoryRegistrationCollection
-    {
-
-    }
-
-    public partial class Search
-    {
-
-    }
-
-    public partial class SearchListingSettings
-    {
-
-    }
-
-    public partial class SearchResultListing
-    {
-
-    }
-
-    public partial class Server
-    {
-
-    }
-
-    public partial class ServerCollection
-    {
-
-    }
-
-    public partial class Session
-    {
-
-    }
-
-    public partial class ShortcutInfo
-    {
-
-    }
-
-    public partial class SignatureVerificationOptions
-    {
-
-    }
-
-    public partial class SingleEntryListing
-    {
-
-    }
-
-    public static partial class Stamp
-    {
-
-    }
-
-    public partial class StampAnnotation
-    {
-
-    }
-
-    public partial class StampInfo
-    {
-
-    }
-
-    public static partial class SystemTokenReplacer
-    {
-
-    }
-
-    public static partial class Tag
-    {
-
-    }
-
-    public partial class TagEntryAccessRule
-    {
-
-    }
-
-    public partial class TagEntrySecurity
-    {
-
-    }
-
-    public partial class TagInfo
-    {
-
-    }
-
-    public partial class TagInfoReader
-    {
-
-    }
-
-    public partial class TagWatermarkCollection
-    {
-
-    }
-
-    public static partial class Template
-    {
-
-    }
-
-    public partial class TemplateInfo
-    {
-
-    }
-
     [Flags]
     public enum TemplateRights
     {
         None = 0,
         SeeName = 1 << 0,
         SeeTemplateDefinition = 1 << 1,
-    }
-
-    public partial class TokenDefinition
-    {
-
     }
 
     public enum TokenFormat
@@ -752,64 +210,9 @@ namespace Obnevio.RepositoryAccess
         Dynamic,
     }
 
-    public partial class TokenSubstituter
-    {
-
-    }
-
-    public static partial class Trustee
-    {
-
-    }
-
-    public partial class TrusteeAttributeCollection
-    {
-
-    }
-
-    public partial class TrusteeInfo
-    {
-
-    }
-
     public partial class UploadProgressStage
     {
         public static int PreparingDocuments { get; set; }
-    }
-
-    public partial class UserArea
-    {
-
-    }
-
-    public partial class UserAreaEntryInfo
-    {
-
-    }
-
-    public partial class UserAreaEntryListing
-    {
-
-    }
-
-    public partial class UserAreaInfo
-    {
-
-    }
-
-    public partial class UserAreaInfoReader
-    {
-
-    }
-
-    public partial class UserInfo
-    {
-
-    }
-
-    public partial class VersionGroup
-    {
-
     }
 
     public partial class VersionGroupEntry
@@ -819,31 +222,6 @@ namespace Obnevio.RepositoryAccess
         public int Version { get; set; }
     }
 
-    public partial class VersionHistory
-    {
-
-    }
-
-    public static partial class Volume
-    {
-
-    }
-
-    public partial class VolumeInfo
-    {
-
-    }
-
-    public partial class VolumeInfoReader
-    {
-
-    }
-
-    public partial class VolumeSecurity
-    {
-
-    }
-
     [Flags]
     public enum VolumeType
     {
@@ -851,34 +229,14 @@ namespace Obnevio.RepositoryAccess
         Logical = 1 << 0,
     }
 
-    public partial class WatermarkCollection
-    {
-
-    }
-
     public enum WatermarkPosition
     {
         Bottom, BottomLeft, BottomRight, Center, CenterLeft, CenterRight, Top, UpperLeft, UpperRight,
     }
 
-    public partial class WatermarkSpecification
-    {
-
-    }
-
     public enum WkbGeoType
     {
         Point2d, PointM, PointZ, PointZm,
-    }
-
-    public partial class WordLocationsWriter
-    {
-
-    }
-
-    public partial class WordsReader
-    {
-
     }
 }
 
@@ -887,36 +245,5 @@ namespace Obnevio.RepositoryAccess.Audit
     public enum AuditEventType
     {
         BriefcaseExport, Controlled_Printing, Delete, DeleteDocumentPages, DeleteEdoc, DeleteEntry, DeletePage, DeleteVersion, ExportDocument, ExportEntry, ExportNonRedactedPDF, FieldChanged, PrintEntry, Printing, SecureShareFile, View,
-    }
-}
-
-namespace Obnevio.RepositoryAccess.Common
-{
-    public partial class LfRectangle
-    {
-
-    }
-
-    public partial class TimeOfDay
-    {
-
-    }
-}
-
-namespace Obnevio.RepositoryAccess.Spatial
-{
-    public static partial class GeoConverter
-    {
-
-    }
-
-    public partial class Geometry
-    {
-
-    }
-
-    public partial class Point2D
-    {
-
     }
 }
