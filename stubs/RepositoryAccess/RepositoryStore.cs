@@ -67,7 +67,8 @@ namespace Obnevio.RepositoryAccess
         /// <summary>The security tags the trustee is granted.</summary>
         public List<int> TagIds = new List<int>();
         public const string SidPrefix = "S-1-5-21-1000-";
-        public string Sid => SidPrefix + Id;
+        /// <summary>The group Everyone has the well-known SID (S-1-1-0) that callers ask for it by.</summary>
+        public string Sid => IsGroup && Name == "Everyone" ? "S-1-1-0" : SidPrefix + Id;
         public TrusteeType Kind => IsGroup ? TrusteeType.Group : TrusteeType.User;
     }
 
