@@ -49,7 +49,20 @@ namespace Obnevio.RepositoryAccess
 
         public object GetDatum(int row, string fieldName) => Row(row)[fieldName];
 
-        public string GetDatumAsString(int row, SystemColumn type) => DatumToString(GetDatum(row, type));
+        public string GetDatumAsString(int row, SystemColumn type) =>
+            type == SystemColumn.EntryType && GetDatum(row, type) is EntryType kind ? EntryTypeText(kind, Row(row)) : DatumToString(GetDatum(row, type));
+
+        /// <summary>The display name of an entry kind as listings report it ("Electronic Document" for a document that is only an electronic file).</summary>
+        static string EntryTypeText(EntryType kind, EntryListingRow row)
+        {
+            switch (kind)
+            {
+                case EntryType.Folder: return "Folder";
+                case EntryType.Shortcut: return "Shortcut";
+                case EntryType.RecordSeries: return "Record Series";
+                default: return row[SystemColumn.DocumentType] as string ?? "Document";
+            }
+        }
 
         public string GetDatumAsString(int row, string fieldName) => DatumToString(GetDatum(row, fieldName));
 
@@ -209,7 +222,7 @@ namespace Obnevio.RepositoryAccess
                 case "electronicsize": case "filesize": case "size": case "totaldocumentsize": case "diskspaceused": return e.EdocSize + e.Pages.Sum(p => (long)p.Text.Length);
                 case "extension": case "documenttypename": case "filetype": return e.Type == EntryType.Document ? e.Extension : null;
                 case "mimetype": case "electronicdocumenttype": return e.Mime;
-                case "documenttype": return e.Type == EntryType.Document ? (e.Edoc != null ? "Electronic Document" : "Document") : e.Type.ToString();
+                case "documenttype": return e.Type != EntryType.Document ? null : e.Edoc != null && e.Pages.Count == 0 ? "Electronic Document" : "Document";
                 case "hassignatures": case "isfrozen": case "isclosed": case "iscutoff": case "isvital": case "isrecordseries": case "isdisposition": return false;
                 case "hasattachments": case "isnotindexable": case "cannotdelete": case "httplinks": case "posixuser": case "posixgroup": return false;
                 case "isindexed": case "islatestversion": case "iscurrent": return true;
