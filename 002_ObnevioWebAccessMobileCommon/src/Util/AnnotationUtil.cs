@@ -7,6 +7,7 @@ using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileResources;
 using Obnevio.WebAccessMobileConfig.Configurations;
+using Web.Util;
 
 namespace Obnevio.WebAccessMobileCommon.Util
 {
@@ -72,6 +73,26 @@ namespace Obnevio.WebAccessMobileCommon.Util
     public class MoreAnnotationInfo { };
 
     /// <summary>
+    /// A block of page text chosen for a text annotation: the rectangles it covers on the page as
+    /// displayed and, when known, its character range in the page text.
+    /// </summary>
+    public class BlockAnnotationInfo : MoreAnnotationInfo
+    {
+        public RectangleInfo[] Rectangles;
+        public bool hasTextPos;
+        public int textStartPos;
+        public int textEndPos;
+    }
+
+    /// <summary>
+    /// Where a sticky note sits on its page.
+    /// </summary>
+    public class StickyNoteAnnotationInfo : MoreAnnotationInfo
+    {
+        public PointInfo Position;
+    }
+
+    /// <summary>
     /// Helpers for the annotations of document pages.
     /// </summary>
     public static class AnnotationUtil
@@ -112,6 +133,35 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 Top = (int)(rect.Top * yScale),
                 Bottom = (int)(rect.Bottom * yScale),
             };
+        }
+
+        /// <summary>
+        /// The character range (start, end) in the page text of the word with the given index in
+        /// the page's words, found by reading the words in order through the text.
+        /// </summary>
+        public static Pair<int, int> GetCharPositionOfWordIndex(PageInfo page, int wordIndex)
+        {
+            string text = page.ReadTextPagePart().ReadToEnd();
+            int position = 0;
+            int index = 0;
+            using (WordsReader words = page.ReadTextPagePartAsWords())
+            {
+                while (!words.EndOfStream)
+                {
+                    string word = words.Read().Text;
+                    int start = text.IndexOf(word, position, StringComparison.Ordinal);
+                    if (start < 0)
+                    {
+                        break;
+                    }
+                    position = start + word.Length;
+                    if (index++ == wordIndex)
+                    {
+                        return new Pair<int, int>(start, position);
+                    }
+                }
+            }
+            throw new ArgumentOutOfRangeException(nameof(wordIndex), wordIndex, "The page text has no word with this index.");
         }
     }
 

@@ -18,7 +18,7 @@ namespace WebAccessMobileCommon.Metadata
         public bool multiValue;
         public bool required;
         public object defaultValue;
-        public object format;
+        public FieldFormat format;
         public string pattern;
         public string regex;
         public string regexErrorMsg;
