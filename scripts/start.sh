@@ -19,11 +19,12 @@ sed -e "s|@USER@|$user|" -e "s|@RUN@|$RUN|g" -e "s|@WEBROOT@|$WEBROOT|g" \
     -e "s|@HTTP_PORT@|$WAM_HTTP_PORT|g" -e "s|@FASTCGI_PORT@|$WAM_FASTCGI_PORT|g" \
     scripts/nginx.conf.in > "$RUN/nginx.conf"
 nginx -c "$RUN/nginx.conf" -p "$RUN"
+# nginx answers 502 until fastcgi-mono-server4 listens; any other answer comes from the application.
 for i in $(seq 1 60); do
-    if curl -s -o /dev/null "http://127.0.0.1:$WAM_HTTP_PORT/"; then
-        echo "serving http://127.0.0.1:$WAM_HTTP_PORT/"; exit 0
-    fi
-    sleep 1
+    case $(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$WAM_HTTP_PORT/") in
+        000|502|504) sleep 1 ;;
+        *) echo "serving http://127.0.0.1:$WAM_HTTP_PORT/"; exit 0 ;;
+    esac
 done
 echo "the server did not answer; see $RUN/fastcgi.out and $RUN/nginx-error.log" >&2
 exit 1
