@@ -44,9 +44,9 @@ namespace Obnevio.RepositoryAccess
             {
                 var store = session.Store;
                 StoreEntry e;
-                if (!store.Entries.TryGetValue(entryId, out e) || !e.Deleted) throw new ObnevioRepositoryException(9013, "Entry " + entryId + " is not in the recycle bin.");
+                if (!store.Entries.TryGetValue(entryId, out e) || !e.Deleted) throw new ObnevioRepositoryException(9001, "Entry " + entryId + " is not in the recycle bin.");
                 var folder = string.IsNullOrEmpty(targetPath) ? store.TryEntry(e.ParentId) : store.ByPath(targetPath);
-                if (folder == null || !folder.IsFolder) throw new ObnevioRepositoryException(9013, "The folder to restore to does not exist.");
+                if (folder == null || !folder.IsFolder) throw new ObnevioRepositoryException(9001, "The folder to restore to does not exist.");
                 e.Name = store.UniqueName(folder.Id, e.Name, e.Id);
                 e.ParentId = folder.Id;
                 e.Deleted = false;
@@ -153,13 +153,13 @@ namespace Obnevio.RepositoryAccess
         public static VolumeInfo GetInfo(int id, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new VolumeInfo(session, session.Store.Volumes.FirstOrDefault(v => v.Id == id) ?? throw new ObnevioRepositoryException(9050, "Volume " + id + " not found."));
+            lock (RepositoryStore.Sync) return new VolumeInfo(session, session.Store.Volumes.FirstOrDefault(v => v.Id == id) ?? throw new ObnevioRepositoryException(9001, "Volume " + id + " not found."));
         }
 
         public static VolumeInfo GetInfo(string name, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new VolumeInfo(session, session.Store.Volume(name) ?? throw new ObnevioRepositoryException(9050, "Volume '" + name + "' not found."));
+            lock (RepositoryStore.Sync) return new VolumeInfo(session, session.Store.Volume(name) ?? throw new ObnevioRepositoryException(9001, "Volume '" + name + "' not found."));
         }
     }
 
@@ -216,13 +216,13 @@ namespace Obnevio.RepositoryAccess
         public static AccountInfo GetInfo(string name, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new UserInfo(session, session.Store.User(name) ?? throw new ObnevioRepositoryException(9020, "Account '" + name + "' not found."));
+            lock (RepositoryStore.Sync) return new UserInfo(session, session.Store.User(name) ?? throw new ObnevioRepositoryException(9001, "Account '" + name + "' not found."));
         }
 
         public static AccountInfo GetInfo(SecurityIdentifier sid, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new UserInfo(session, session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9020, "Account " + sid + " not found."));
+            lock (RepositoryStore.Sync) return new UserInfo(session, session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9001, "Account " + sid + " not found."));
         }
 
         public static AccountInfo GetInfo(LFSecurityIdentifier sid, Session session) => GetInfo(new SecurityIdentifier(sid.Value), session);
@@ -242,7 +242,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var store = session.Store;
-                if (store.User(info.Name) != null) throw new ObnevioRepositoryException(9012, "Account '" + info.Name + "' exists already.");
+                if (store.User(info.Name) != null) throw new ObnevioRepositoryException(9002, "Account '" + info.Name + "' exists already.");
                 info.U.Id = store.Users.Max(u => u.Id) + 1;
                 info.U.IsGroup = isGroup;
                 store.Users.Add(info.U);
@@ -254,7 +254,7 @@ namespace Obnevio.RepositoryAccess
             session.CheckConnected();
             lock (RepositoryStore.Sync)
             {
-                var u = session.Store.Users.FirstOrDefault(x => x.Id == id) ?? throw new ObnevioRepositoryException(9020, "Account " + id + " not found.");
+                var u = session.Store.Users.FirstOrDefault(x => x.Id == id) ?? throw new ObnevioRepositoryException(9001, "Account " + id + " not found.");
                 u.Name = info.U.Name ?? u.Name; u.FullName = info.U.FullName ?? u.FullName; u.IsAdmin = info.U.IsAdmin;
                 if (info.U.Password != null) u.Password = info.U.Password;
             }
@@ -315,13 +315,13 @@ namespace Obnevio.RepositoryAccess
         public static TrusteeInfo GetInfo(string name, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new TrusteeInfo(session, session.Store.User(name) ?? throw new ObnevioRepositoryException(9020, "Trustee '" + name + "' not found."));
+            lock (RepositoryStore.Sync) return new TrusteeInfo(session, session.Store.User(name) ?? throw new ObnevioRepositoryException(9001, "Trustee '" + name + "' not found."));
         }
 
         public static TrusteeInfo GetInfo(SecurityIdentifier sid, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new TrusteeInfo(session, session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9020, "Trustee " + sid + " not found."));
+            lock (RepositoryStore.Sync) return new TrusteeInfo(session, session.Store.Users.FirstOrDefault(u => u.Sid == sid?.Value) ?? throw new ObnevioRepositoryException(9001, "Trustee " + sid + " not found."));
         }
 
         /// <summary>The attributes kept for a trustee (any security identifier, also Everyone or a group).</summary>
@@ -340,7 +340,7 @@ namespace Obnevio.RepositoryAccess
             session.CheckConnected();
             lock (RepositoryStore.Sync)
             {
-                var user = session.Store.Users.FirstOrDefault(u => u.Sid == sid.Value) ?? throw new ObnevioRepositoryException(9020, "Trustee " + sid + " not found.");
+                var user = session.Store.Users.FirstOrDefault(u => u.Sid == sid.Value) ?? throw new ObnevioRepositoryException(9001, "Trustee " + sid + " not found.");
                 return new EffectiveAccessTokenInfo(new LFIdentityReference(user.Sid), session.Store.GroupsOf(user).Select(g => (LFSecurityIdentifier)new LFIdentityReference(g.Sid)).ToList());
             }
         }
@@ -452,7 +452,7 @@ namespace Obnevio.RepositoryAccess
         public AuditReason(int id, Session session)
         {
             Id = id;
-            lock (RepositoryStore.Sync) ReasonText = session.Store.AuditReasons.FirstOrDefault(r => r.Item1 == id)?.Item2 ?? throw new ObnevioRepositoryException(9080, "Audit reason " + id + " not found.");
+            lock (RepositoryStore.Sync) ReasonText = session.Store.AuditReasons.FirstOrDefault(r => r.Item1 == id)?.Item2 ?? throw new ObnevioRepositoryException(9001, "Audit reason " + id + " not found.");
         }
 
         public int Id { get; }
@@ -525,7 +525,7 @@ namespace Obnevio.RepositoryAccess
             {
                 var areas = session.Store.UserAreas;
                 if (areas.Any(a => a.Owner == session.UserName && string.Equals(a.Name, info.Name, StringComparison.OrdinalIgnoreCase)))
-                    throw new ObnevioRepositoryException(9012, "User area '" + info.Name + "' exists already.");
+                    throw new ObnevioRepositoryException(9002, "User area '" + info.Name + "' exists already.");
                 info.A.Id = areas.Select(a => a.Id).DefaultIfEmpty().Max() + 1;
                 info.A.Owner = session.UserName;
                 areas.Add(info.A);
@@ -537,7 +537,7 @@ namespace Obnevio.RepositoryAccess
         {
             session.CheckConnected();
             lock (RepositoryStore.Sync)
-                return session.Store.UserAreas.FirstOrDefault(a => a.Owner == session.UserName && match(a)) ?? throw new ObnevioRepositoryException(9090, "User area " + what + " not found.");
+                return session.Store.UserAreas.FirstOrDefault(a => a.Owner == session.UserName && match(a)) ?? throw new ObnevioRepositoryException(9001, "User area " + what + " not found.");
         }
 
         public static UserAreaInfo GetInfo(string name, Session session) => new UserAreaInfo(session, Find(session, a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase), "'" + name + "'"));
@@ -557,7 +557,7 @@ namespace Obnevio.RepositoryAccess
         }
 
         public static UserAreaEntryInfo GetUserAreaEntryInfo(UserAreaInfo area, int entryId, Session session) =>
-            area.A.EntryIds.Contains(entryId) ? new UserAreaEntryInfo(area, entryId) : throw new ObnevioRepositoryException(9090, "Entry " + entryId + " is not in the user area.");
+            area.A.EntryIds.Contains(entryId) ? new UserAreaEntryInfo(area, entryId) : throw new ObnevioRepositoryException(9001, "Entry " + entryId + " is not in the user area.");
 
         public static UserAreaEntryInfo CreateUserAreaEntryInfo(UserAreaInfo area, int entryId, Session session)
         {
@@ -588,7 +588,7 @@ namespace Obnevio.RepositoryAccess
         {
             var listing = new UserAreaEntryListing { UserArea = this };
             lock (RepositoryStore.Sync)
-                ListingBuilder.Fill(listing, Session, A.EntryIds.Select(id => Session.Store.TryEntry(id)).Where(e => e != null), settings ?? new EntryListingSettings());
+                ListingBuilder.Fill(listing, Session, A.EntryIds.Select(id => Session.Store.TryEntry(id)).Where(e => e != null && Session.CanSee(e)), settings ?? new EntryListingSettings());
             return listing;
         }
     }

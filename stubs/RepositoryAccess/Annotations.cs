@@ -40,7 +40,7 @@ namespace Obnevio.RepositoryAccess
             session.CheckConnected();
             lock (RepositoryStore.Sync)
             {
-                var page = session.Store.Entry(documentId).Pages.FirstOrDefault(p => p.Id == pageId) ?? throw new ObnevioRepositoryException(9060, "Page " + pageId + " does not exist.");
+                var page = session.Store.Entry(documentId).Pages.FirstOrDefault(p => p.Id == pageId) ?? throw new ObnevioRepositoryException(9001, "Page " + pageId + " does not exist.");
                 return Find(session, page, annotationId);
             }
         }
@@ -51,13 +51,13 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var pages = session.Store.Entry(documentId).Pages;
-                if (pageNumber < 1 || pageNumber > pages.Count) throw new ObnevioRepositoryException(9060, "Page " + pageNumber + " does not exist.");
+                if (pageNumber < 1 || pageNumber > pages.Count) throw new ObnevioRepositoryException(9001, "Page " + pageNumber + " does not exist.");
                 return Find(session, pages[pageNumber - 1], annotationId);
             }
         }
 
         internal static Annotation Find(Session session, StorePage page, int annotationId) =>
-            Wrap(session, page.Annotations.FirstOrDefault(a => a.Id == annotationId) ?? throw new ObnevioRepositoryException(9063, "Annotation " + annotationId + " does not exist."));
+            Wrap(session, page.Annotations.FirstOrDefault(a => a.Id == annotationId) ?? throw new ObnevioRepositoryException(9001, "Annotation " + annotationId + " does not exist."));
     }
 
     /// <summary>A sticky note; each change of its text is kept in its history.</summary>
@@ -128,7 +128,7 @@ namespace Obnevio.RepositoryAccess
         public static StampInfo GetInfo(int id, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new StampInfo(session.Store.Stamps.FirstOrDefault(s => s.Id == id) ?? throw new ObnevioRepositoryException(9064, "Stamp " + id + " does not exist."));
+            lock (RepositoryStore.Sync) return new StampInfo(session.Store.Stamps.FirstOrDefault(s => s.Id == id) ?? throw new ObnevioRepositoryException(9001, "Stamp " + id + " does not exist."));
         }
     }
 

@@ -63,7 +63,7 @@ namespace Obnevio.RepositoryAccess
             {
                 if (!IsNew) throw new InvalidOperationException("The document exists already.");
                 if (!string.IsNullOrEmpty(volumeName) && Store.Volume(volumeName) == null)
-                    throw new ObnevioRepositoryException(9050, "Volume '" + volumeName + "' not found.");
+                    throw new ObnevioRepositoryException(9001, "Volume '" + volumeName + "' not found.");
                 E.Name = Store.NameFor(folder.Id, name, option);
                 E.ParentId = folder.Id;
                 E.Volume = string.IsNullOrEmpty(volumeName) ? Store.Volumes.First().Name : Store.Volume(volumeName).Name;
@@ -83,7 +83,7 @@ namespace Obnevio.RepositoryAccess
 
         public PageInfo GetPageInfo(int pageNumber) => Read(() =>
         {
-            if (pageNumber < 1 || pageNumber > E.Pages.Count) throw new ObnevioRepositoryException(9060, "Page " + pageNumber + " does not exist.");
+            if (pageNumber < 1 || pageNumber > E.Pages.Count) throw new ObnevioRepositoryException(9001, "Page " + pageNumber + " does not exist.");
             return new PageInfo(this, E.Pages[pageNumber - 1]);
         });
 
@@ -222,7 +222,7 @@ namespace Obnevio.RepositoryAccess
         /// <summary>Makes the given version the current content (as a new version).</summary>
         public void Revert(int version) => Change(() =>
         {
-            var v = E.Versions.FirstOrDefault(x => x.Number == version) ?? throw new ObnevioRepositoryException(9062, "Version " + version + " does not exist.");
+            var v = E.Versions.FirstOrDefault(x => x.Number == version) ?? throw new ObnevioRepositoryException(9001, "Version " + version + " does not exist.");
             E.Pages = v.Pages.Select(p => p.Clone(p.Id)).ToList(); E.Edoc = v.Edoc; E.Mime = v.Mime; E.Extension = v.Extension; E.Template = v.Template;
             E.Fields = v.Fields.ToDictionary(f => f.Key, f => new List<string>(f.Value), StringComparer.OrdinalIgnoreCase);
             E.Versions.Add(Snapshot(E.Versions.Max(x => x.Number) + 1, "Reverted to version " + version));

@@ -113,7 +113,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var target = Store.ByPath(folderPath);
-                if (target == null || !target.IsFolder) throw new ObnevioRepositoryException(9013, "Folder '" + folderPath + "' not found.");
+                if (target == null || !target.IsFolder) throw new ObnevioRepositoryException(9001, "Folder '" + folderPath + "' not found.");
                 return CopyInto(target, E.Name, option);
             }
         }
@@ -197,7 +197,7 @@ namespace Obnevio.RepositoryAccess
         {
             Change(() =>
             {
-                if (!string.IsNullOrEmpty(name) && Store.Template(name) == null) throw new ObnevioRepositoryException(9040, "Template '" + name + "' not found.");
+                if (!string.IsNullOrEmpty(name) && Store.Template(name) == null) throw new ObnevioRepositoryException(9001, "Template '" + name + "' not found.");
                 E.Template = string.IsNullOrEmpty(name) ? null : Store.Template(name).Name;
             });
         }
@@ -212,7 +212,7 @@ namespace Obnevio.RepositoryAccess
             {
                 foreach (var f in values.Values)
                 {
-                    if (Store.Field(f.Key) == null) throw new ObnevioRepositoryException(9041, "Field '" + f.Key + "' not found.");
+                    if (Store.Field(f.Key) == null) throw new ObnevioRepositoryException(9001, "Field '" + f.Key + "' not found.");
                     if (f.Value.Count == 0 || f.Value.All(string.IsNullOrEmpty)) E.Fields.Remove(f.Key);
                     else E.Fields[Store.Field(f.Key).Name] = new List<string>(f.Value);
                 }
@@ -274,7 +274,7 @@ namespace Obnevio.RepositoryAccess
         {
             var listing = new FolderListing(this);
             lock (RepositoryStore.Sync)
-                ListingBuilder.Fill(listing, Session, Store.Children(Id), settings ?? new EntryListingSettings());
+                ListingBuilder.Fill(listing, Session, Store.Children(Id).Where(Session.CanSee), settings ?? new EntryListingSettings());
             return listing;
         }
     }
@@ -299,14 +299,18 @@ namespace Obnevio.RepositoryAccess
         public static EntryInfo GetEntryInfo(int id, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return EntryInfo.Wrap(session, session.Store.Entry(id));
+            lock (RepositoryStore.Sync) return EntryInfo.Wrap(session, Visible(session, session.Store.Entry(id)));
         }
 
+        /// <summary>The entry if the user may see it; else access denied (9013).</summary>
+        internal static StoreEntry Visible(Session session, StoreEntry e) =>
+            session.CanSee(e) ? e : throw new AccessDeniedException("Access to entry " + e.Id + " is denied.");
+
         public static EntryInfo GetEntryInfo(string path, Session session) =>
-            TryGetEntryInfo(path, session) ?? throw new ObnevioRepositoryException(9013, "Entry '" + path + "' not found.");
+            TryGetEntryInfo(path, session) ?? throw new ObnevioRepositoryException(9001, "Entry '" + path + "' not found.");
 
         public static EntryInfo GetEntryInfo(FolderInfo folder, string name, Session session) =>
-            TryGetEntryInfo(folder, name, session) ?? throw new ObnevioRepositoryException(9013, "Entry '" + name + "' not found.");
+            TryGetEntryInfo(folder, name, session) ?? throw new ObnevioRepositoryException(9001, "Entry '" + name + "' not found.");
 
         public static EntryInfo TryGetEntryInfo(string path, Session session)
         {
@@ -314,7 +318,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var e = session.Store.ByPath(path);
-                return e == null ? null : EntryInfo.Wrap(session, e);
+                return e == null ? null : EntryInfo.Wrap(session, Visible(session, e));
             }
         }
 
@@ -324,7 +328,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var e = session.Store.Child(folder.Id, name);
-                return e == null ? null : EntryInfo.Wrap(session, e);
+                return e == null ? null : EntryInfo.Wrap(session, Visible(session, e));
             }
         }
 
@@ -334,7 +338,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var s = session.Store.Entry(shortcutId);
-                return EntryInfo.Wrap(session, s.Type == EntryType.Shortcut ? session.Store.Entry(s.TargetId) : s);
+                return EntryInfo.Wrap(session, Visible(session, s.Type == EntryType.Shortcut ? session.Store.Entry(s.TargetId) : s));
             }
         }
 

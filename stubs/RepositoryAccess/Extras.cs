@@ -22,7 +22,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var store = session.Store;
-                if (store.LinkTypes.All(t => t.Id != linkTypeId)) throw new ObnevioRepositoryException(9065, "Link type " + linkTypeId + " does not exist.");
+                if (store.LinkTypes.All(t => t.Id != linkTypeId)) throw new ObnevioRepositoryException(9001, "Link type " + linkTypeId + " does not exist.");
                 store.Entry(source.Id); store.Entry(target.Id);
                 var link = new StoreLink { Id = store.Links.Select(l => l.Id).DefaultIfEmpty().Max() + 1, SourceId = source.Id, TargetId = target.Id, TypeId = linkTypeId, Comment = comment ?? "" };
                 store.Links.Add(link);
@@ -31,7 +31,7 @@ namespace Obnevio.RepositoryAccess
         }
 
         static StoreLink Find(Session session, int id) =>
-            session.Store.Links.FirstOrDefault(l => l.Id == id) ?? throw new ObnevioRepositoryException(9066, "Link " + id + " does not exist.");
+            session.Store.Links.FirstOrDefault(l => l.Id == id) ?? throw new ObnevioRepositoryException(9001, "Link " + id + " does not exist.");
 
         /// <summary>The name/value properties kept on a link.</summary>
         public static Dictionary<string, string> GetProperties(int id, Session session)
@@ -80,7 +80,7 @@ namespace Obnevio.RepositoryAccess
         public static EntryLinkTypeInfo GetInfo(int id, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new EntryLinkTypeInfo(session.Store.LinkTypes.FirstOrDefault(t => t.Id == id) ?? throw new ObnevioRepositoryException(9065, "Link type " + id + " does not exist."));
+            lock (RepositoryStore.Sync) return new EntryLinkTypeInfo(session.Store.LinkTypes.FirstOrDefault(t => t.Id == id) ?? throw new ObnevioRepositoryException(9001, "Link type " + id + " does not exist."));
         }
     }
 

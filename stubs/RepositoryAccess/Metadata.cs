@@ -121,13 +121,13 @@ namespace Obnevio.RepositoryAccess
         public static FieldInfo GetInfo(int id, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new FieldInfo(session, session.Store.Fields.FirstOrDefault(f => f.Id == id) ?? throw new ObnevioRepositoryException(9041, "Field " + id + " not found."));
+            lock (RepositoryStore.Sync) return new FieldInfo(session, session.Store.Fields.FirstOrDefault(f => f.Id == id) ?? throw new ObnevioRepositoryException(9001, "Field " + id + " not found."));
         }
 
         public static FieldInfo GetInfo(string name, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new FieldInfo(session, session.Store.Field(name) ?? throw new ObnevioRepositoryException(9041, "Field '" + name + "' not found."));
+            lock (RepositoryStore.Sync) return new FieldInfo(session, session.Store.Field(name) ?? throw new ObnevioRepositoryException(9001, "Field '" + name + "' not found."));
         }
 
         public static FieldInfoReader EnumAll(Session session)
@@ -203,7 +203,7 @@ namespace Obnevio.RepositoryAccess
         public static TemplateInfo GetInfo(int id, bool includeHidden, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new TemplateInfo(session, session.Store.Templates.FirstOrDefault(t => t.Id == id) ?? throw new ObnevioRepositoryException(9040, "Template " + id + " not found."));
+            lock (RepositoryStore.Sync) return new TemplateInfo(session, session.Store.Templates.FirstOrDefault(t => t.Id == id) ?? throw new ObnevioRepositoryException(9001, "Template " + id + " not found."));
         }
 
         public static TemplateInfo GetInfo(string name, Session session) => GetInfo(name, false, session);
@@ -211,7 +211,7 @@ namespace Obnevio.RepositoryAccess
         public static TemplateInfo GetInfo(string name, bool includeHidden, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new TemplateInfo(session, session.Store.Template(name) ?? throw new ObnevioRepositoryException(9040, "Template '" + name + "' not found."));
+            lock (RepositoryStore.Sync) return new TemplateInfo(session, session.Store.Template(name) ?? throw new ObnevioRepositoryException(9001, "Template '" + name + "' not found."));
         }
 
         public static IEnumerable<TemplateInfo> EnumAll(bool includeHidden, Session session)
@@ -261,13 +261,13 @@ namespace Obnevio.RepositoryAccess
         public static TagInfo GetInfo(int id, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new TagInfo(session, session.Store.Tags.FirstOrDefault(t => t.Id == id) ?? throw new ObnevioRepositoryException(9043, "Tag " + id + " not found."));
+            lock (RepositoryStore.Sync) return new TagInfo(session, session.Store.Tags.FirstOrDefault(t => t.Id == id) ?? throw new ObnevioRepositoryException(9001, "Tag " + id + " not found."));
         }
 
         public static TagInfo GetInfo(string name, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new TagInfo(session, session.Store.Tags.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new ObnevioRepositoryException(9043, "Tag '" + name + "' not found."));
+            lock (RepositoryStore.Sync) return new TagInfo(session, session.Store.Tags.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new ObnevioRepositoryException(9001, "Tag '" + name + "' not found."));
         }
 
         public static ObnevioObjectReader<TagInfo> EnumAll(Session session)
@@ -298,7 +298,7 @@ namespace Obnevio.RepositoryAccess
                 string name = tag.Name;
                 for (int i = 2; store.Tags.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)); i++)
                 {
-                    if (!uniqueName) throw new ObnevioRepositoryException(9012, "Tag '" + tag.Name + "' exists already.");
+                    if (!uniqueName) throw new ObnevioRepositoryException(9002, "Tag '" + tag.Name + "' exists already.");
                     name = tag.Name + " (" + i + ")";
                 }
                 var t2 = tag.T.Copy();
@@ -354,7 +354,7 @@ namespace Obnevio.RepositoryAccess
             {
                 var store = Session.Store;
                 if (store.Tags.Any(t => t != T && string.Equals(t.Name, T.Name, StringComparison.OrdinalIgnoreCase)))
-                    throw new ObnevioRepositoryException(9012, "Tag '" + T.Name + "' exists already.");
+                    throw new ObnevioRepositoryException(9002, "Tag '" + T.Name + "' exists already.");
                 if (!store.Tags.Contains(T))
                 {
                     T.Id = store.Tags.Select(t => t.Id).DefaultIfEmpty().Max() + 1;

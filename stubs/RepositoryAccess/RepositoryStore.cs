@@ -230,7 +230,7 @@ namespace Obnevio.RepositoryAccess
 
         public const int RootId = 1;
 
-        public StoreEntry Entry(int id) => TryEntry(id) ?? throw new ObnevioRepositoryException(9013, "Entry " + id + " not found.");
+        public StoreEntry Entry(int id) => TryEntry(id) ?? throw new ObnevioRepositoryException(9001, "Entry " + id + " not found.");
 
         public StoreEntry TryEntry(int id)
         {
@@ -294,11 +294,12 @@ namespace Obnevio.RepositoryAccess
         {
             if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(new[] { '\\', '/', '*', '?', '"', '<', '>', '|', ':' }) >= 0)
                 throw new ObnevioRepositoryException(9017, "The entry name '" + name + "' is not valid.");
+            if (name.Length > 255) throw new ObnevioRepositoryException((int)LfErrorEnum.NAME_TOO_LONG, "The entry name is too long.");
             bool taken = Children(folderId).Any(c => c.Id != exceptId && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
             if (!taken) return name;
             if (option.ToString().IndexOf("Rename", StringComparison.OrdinalIgnoreCase) >= 0 || option.ToString().IndexOf("Unique", StringComparison.OrdinalIgnoreCase) >= 0)
                 return UniqueName(folderId, name, exceptId);
-            throw new ObnevioRepositoryException(9012, "An entry named '" + name + "' already exists in the folder.");
+            throw new ObnevioRepositoryException(9002, "An entry named '" + name + "' already exists in the folder.");
         }
 
         public StoreEntry Add(StoreEntry e)

@@ -116,7 +116,7 @@ namespace Obnevio.RepositoryAccess
             {
                 var store = Session.Store;
                 var query = new QueryParser(Command ?? "").Parse();
-                foreach (var e in store.Entries.Values.Where(x => store.IsAlive(x) != IsSearchInRecycleBin && x.Id != StoreRepository.RootId))
+                foreach (var e in store.Entries.Values.Where(x => store.IsAlive(x) != IsSearchInRecycleBin && x.Id != StoreRepository.RootId && Session.CanSee(x)))
                 {
                     if (e.Type == EntryType.Shortcut && !WillIncludeShortcuts) continue;
                     var hits = new List<ContextHit>();

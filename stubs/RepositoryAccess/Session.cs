@@ -14,11 +14,23 @@ namespace Obnevio.RepositoryAccess
     /// <summary>Thrown when the user name or password is wrong, or the user lacks the right for a call.</summary>
     public class AccessDeniedException : ObnevioRepositoryException
     {
-        public AccessDeniedException() : base(9010, "Access denied.") { }
-        public AccessDeniedException(string message) : base(9010, message) { }
+        public AccessDeniedException() : base(9013, "Access denied.") { }
+        public AccessDeniedException(string message) : base(9013, message) { }
+        internal AccessDeniedException(int errorCode, string message) : base(errorCode, message) { }
     }
 
-    /// <summary>An error the repository reports, with its number.</summary>
+    /// <summary>Error numbers the repository reports, as the callers test for them.</summary>
+    public enum LfErrorEnum
+    {
+        ENTRYID_NOT_FOUND = 9001,
+        ENTRYNAME_ALREADY_EXISTS = 9002,
+        ENTRY_ACCESS_DENIED = 9013,
+        NAME_TOO_LONG = 9016,
+        FAILED_ADD_DOCUMENT_TO_FLDR = 9018,
+        VOLUME_LOCKED = 9051,
+    }
+
+    /// <summary>An error the repository reports, with its number (9001 not found, 9002 name taken, 9013 access denied, 9067 not connected).</summary>
     public class ObnevioRepositoryException : Exception
     {
         public ObnevioRepositoryException(int errorCode) : this(errorCode, "Repository error " + errorCode + ".") { }
@@ -156,7 +168,7 @@ namespace Obnevio.RepositoryAccess
             StoreUser user;
             lock (RepositoryStore.Sync) user = store.User(userName);
             if (user == null || user.IsGroup || user.Password != password)
-                throw new AccessDeniedException("The user name or password is not valid.");
+                throw new AccessDeniedException((int)LfError.Userdb_InvalidPassword, "The user name or password is not valid.");
             Repository = registration;
             User = user;
             PersistentBase.Remember(this);
@@ -221,6 +233,21 @@ namespace Obnevio.RepositoryAccess
                 return Store.AuditReasons.Select(r => Tuple.Create(r.Item1, Audit.AuditEventType.View)).ToList();
         }
 
+        /// <summary>
+        /// Whether the user may see the entry: an entry with security tags is visible only to an administrator
+        /// and to users granted each of those tags (themselves or through a group).
+        /// </summary>
+        internal bool CanSee(StoreEntry e)
+        {
+            if (User == null) return false;
+            if (User.IsAdmin) return true;
+            var store = Store;
+            var secure = e.Tags.Keys.Where(id => store.Tags.Any(t => t.Id == id && t.IsSecure)).ToList();
+            if (secure.Count == 0) return true;
+            var granted = new HashSet<int>(new[] { User }.Concat(store.GroupsOf(User)).SelectMany(u => u.TagIds));
+            return secure.All(granted.Contains);
+        }
+
         /// <summary>The rights the user holds on an entry: an administrator or the owner holds all, others all but security changes.</summary>
         internal EntryRights RightsOn(StoreEntry e)
         {
@@ -257,7 +284,7 @@ namespace Obnevio.RepositoryAccess
     /// <summary>Thrown when a call needs a logged-in session and there is none.</summary>
     public partial class NoConnectionException : ObnevioRepositoryException
     {
-        public NoConnectionException() : base(9002, "The session is not connected.") { }
+        public NoConnectionException() : base(9067, "The session is not connected.") { }
     }
 }
 

@@ -111,7 +111,7 @@ namespace Obnevio.RepositoryAccess
                 var doc = Doc();
                 if (S.Id == 0)
                 {
-                    if (S.Version > 0 && doc.Versions.All(v => v.Number != S.Version)) throw new ObnevioRepositoryException(9062, "Version " + S.Version + " does not exist.");
+                    if (S.Version > 0 && doc.Versions.All(v => v.Number != S.Version)) throw new ObnevioRepositoryException(9001, "Version " + S.Version + " does not exist.");
                     S.Id = doc.Signatures.Select(x => x.Id).DefaultIfEmpty().Max() + 1;
                     S.Timestamp = DateTime.UtcNow;
                     S.Signer = Session.UserName;
@@ -190,7 +190,7 @@ namespace Obnevio.RepositoryAccess
             List<StorePage> pages = doc.Pages; byte[] edoc = doc.Edoc; string template = doc.Template; var fields = doc.Fields;
             if (version > 0)
             {
-                var v = doc.Versions.FirstOrDefault(x => x.Number == version) ?? throw new ObnevioRepositoryException(9062, "Version " + version + " does not exist.");
+                var v = doc.Versions.FirstOrDefault(x => x.Number == version) ?? throw new ObnevioRepositoryException(9001, "Version " + version + " does not exist.");
                 pages = v.Pages; edoc = v.Edoc; template = v.Template; fields = v.Fields;
             }
             var text = new StringBuilder();
@@ -288,7 +288,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 Tuple<byte[], string> c;
-                if (thumbprint == null || !session.Store.Certificates.TryGetValue(thumbprint, out c)) throw new ObnevioRepositoryException(9111, "Certificate " + thumbprint + " is not in the repository's store.");
+                if (thumbprint == null || !session.Store.Certificates.TryGetValue(thumbprint, out c)) throw new ObnevioRepositoryException(9001, "Certificate " + thumbprint + " is not in the repository's store.");
                 return new LfX509Certificate(c.Item1, c.Item2);
             }
         }

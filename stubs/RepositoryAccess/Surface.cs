@@ -131,11 +131,6 @@ namespace Obnevio.RepositoryAccess
         FailOnSessionConflict, KeepNew,
     }
 
-    public enum LfErrorEnum
-    {
-        ENTRYID_NOT_FOUND, ENTRYNAME_ALREADY_EXISTS, ENTRY_ACCESS_DENIED, FAILED_ADD_DOCUMENT_TO_FLDR, NAME_TOO_LONG, VOLUME_LOCKED,
-    }
-
     public enum ListFilterType
     {
         Both,

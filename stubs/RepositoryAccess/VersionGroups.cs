@@ -32,7 +32,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var group = session.Store.VersionGroups.FirstOrDefault(g => g.Id == linkGroupId)
-                    ?? throw new ObnevioRepositoryException(9090, "Version group " + linkGroupId + " not found.");
+                    ?? throw new ObnevioRepositoryException(9001, "Version group " + linkGroupId + " not found.");
                 Id = group.Id;
                 entries.AddRange(group.Entries.Select(Copy));
             }
