@@ -248,6 +248,7 @@ namespace Obnevio.RepositoryAccess
                 case "flags": case "entryflags": return 0;
                 case "uniqueid": return e.Uuid.ToString();
                 case "autoversionchildren": return e.AutoVersionChildren;
+                case "entryrecyclestatus": return e.Deleted ? 2 : 0; // 2: in the recycle bin, as listing rows read it
                 case "edoclastpage": case "edoccreationdate": case "elecdoclastmodifiedutc": return e.Edoc == null ? null : e.Modified;
                 default: return null;
             }
