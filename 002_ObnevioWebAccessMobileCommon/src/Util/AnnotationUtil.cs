@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Security.Principal;
 using System.Web;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Common;
@@ -8,6 +12,7 @@ using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileResources;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using Web.Util;
+using WebAccessMobileCommon.Util;
 
 namespace Obnevio.WebAccessMobileCommon.Util
 {
@@ -133,6 +138,145 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 Top = (int)(rect.Top * yScale),
                 Bottom = (int)(rect.Bottom * yScale),
             };
+        }
+
+        // Annotation changes the client registered and has not saved yet, by session, repository
+        // and document.
+        private static readonly ConcurrentDictionary<string, List<PendingAnnotationChange>> s_pendingChanges =
+            new ConcurrentDictionary<string, List<PendingAnnotationChange>>();
+
+        private sealed class PendingAnnotationChange
+        {
+            public long PageId;
+            public AnnotationChangeInfo Change;
+        }
+
+        /// <summary>
+        /// The annotations of one page, or of every page of the page cache when page is null. The
+        /// user may change an annotation he created, or any when he may modify the document's
+        /// annotations.
+        /// </summary>
+        public static List<AnnotationInfo> LoadAnnotations(IDocumentContents docOrVersion, PageInfo page, DocumentPageCache pageCache, SecurityIdentifier userIdentity,
+            bool hasAnnotationModifiedRight, Session session)
+        {
+            List<PageInfo> pages = new List<PageInfo>();
+            if (page != null)
+            {
+                pages.Add(page);
+            }
+            else
+            {
+                for (int number = 1; number <= pageCache.GetPageCount(); number++)
+                {
+                    pages.Add(pageCache.GetPage(number));
+                }
+            }
+
+            List<AnnotationInfo> result = new List<AnnotationInfo>();
+            foreach (PageInfo pageInfo in pages)
+            {
+                int zOrder = 0;
+                foreach (Annotation annotation in pageInfo.GetAnnotations())
+                {
+                    DateTime modified = annotation.CreationTime;
+                    NoteAnnotation note = annotation as NoteAnnotation;
+                    if (note != null)
+                    {
+                        foreach (var record in note.GetHistory())
+                        {
+                            if (record.ModificationDate > modified)
+                            {
+                                modified = record.ModificationDate;
+                            }
+                        }
+                    }
+                    bool isCreator = string.Equals(annotation.Owner, session.UserName, StringComparison.OrdinalIgnoreCase);
+                    result.Add(new AnnotationInfo
+                    {
+                        ID = annotation.Id,
+                        Page = pageInfo.PageNumber,
+                        PageID = pageInfo.PageId.ToString(CultureInfo.InvariantCulture),
+                        Type = (int)annotation.AnnotationType,
+                        Comment = annotation.Text,
+                        CreatorName = annotation.Owner,
+                        IsCreator = isCreator,
+                        Created = annotation.CreationTime,
+                        LastModifiedDateTime = modified,
+                        LastModified = modified.ToString(CultureInfo.InvariantCulture),
+                        LastModifiedTicks = modified.Ticks.ToString(CultureInfo.InvariantCulture),
+                        UserCanChange = isCreator || hasAnnotationModifiedRight,
+                        ZOrder = zOrder++,
+                        MoreInfo = annotation.AnnotationType == AnnotationType.StickyNote
+                            ? new StickyNoteAnnotationInfo { Position = new PointInfo { X = annotation.Bounds.X, Y = annotation.Bounds.Y } }
+                            : new MoreAnnotationInfo(),
+                    });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Keeps changes the client made to annotations of a page until SaveAnnotationChanges.
+        /// </summary>
+        public static void RegisterAnnotationChanges(WebAccessMobileSession wamSession, string repository, AnnotationChangeInfo[] changes, int documentId, long pageId,
+            bool changedCountEachPage)
+        {
+            if (changes == null)
+            {
+                return;
+            }
+            List<PendingAnnotationChange> pending = s_pendingChanges.GetOrAdd(ChangesKey(wamSession.SessionID, repository, documentId), key => new List<PendingAnnotationChange>());
+            lock (pending)
+            {
+                pending.AddRange(changes.Select(change => new PendingAnnotationChange { PageId = pageId, Change = change }));
+            }
+        }
+
+        /// <summary>
+        /// Saves the registered changes of the document to its annotations, and lists the types of
+        /// the annotations changed. A comment is the only property the client changes here.
+        /// </summary>
+        public static void SaveAnnotationChanges(string repository, int documentId, WebAccessMobileSession wamSession, HttpContext current, ref List<AnnotationType> updatedAnnTypes)
+        {
+            List<PendingAnnotationChange> pending;
+            if (!s_pendingChanges.TryGetValue(ChangesKey(wamSession.SessionID, repository, documentId), out pending))
+            {
+                return;
+            }
+            Session session = wamSession.ConnectionManager.GetRepositoryByName(repository).Session;
+            List<PendingAnnotationChange> changes;
+            lock (pending)
+            {
+                changes = pending.ToList();
+            }
+            foreach (PendingAnnotationChange pendingChange in changes)
+            {
+                AnnotationChangeInfo change = pendingChange.Change;
+                Annotation annotation = Annotation.GetInfo(documentId, pendingChange.PageId, int.Parse(change.AnnID, CultureInfo.InvariantCulture), session);
+                if (!string.Equals(change.AnnProperty, "Comment", StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new NotSupportedException("The annotation property " + change.AnnProperty + " cannot be changed.");
+                }
+                annotation.ChangeText(Convert.ToString(change.AnnValue, CultureInfo.InvariantCulture));
+                if (!updatedAnnTypes.Contains(annotation.AnnotationType))
+                {
+                    updatedAnnTypes.Add(annotation.AnnotationType);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Forgets the registered changes of the document.
+        /// </summary>
+        public static void ClearDocumentChanges(string sessionID, string repository, int documentId)
+        {
+            List<PendingAnnotationChange> removed;
+            s_pendingChanges.TryRemove(ChangesKey(sessionID, repository, documentId), out removed);
+        }
+
+        private static string ChangesKey(string sessionId, string repository, int documentId)
+        {
+            return sessionId + "/" + repository + "/" + documentId.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
