@@ -472,14 +472,14 @@ namespace Obnevio.RepositoryAccess
 
     public static partial class Auditing
     {
-        /// <summary>The audit reasons a user may give for an event (the stand-in offers every reason for every event).</summary>
+        /// <summary>The audit reasons a user may give for an event (a reason kept for no particular event is offered for all).</summary>
         public static AuditReasonReader GetAuditReasons(LFSecurityIdentifier user, AuditEventType eventType, Session session) =>
             GetAuditReasons(AccountNameCache.Lookup(new SecurityIdentifier(user.Value), session), eventType, session);
 
         public static AuditReasonReader GetAuditReasons(string userName, AuditEventType eventType, Session session)
         {
             session.CheckConnected();
-            lock (RepositoryStore.Sync) return new AuditReasonReader(session.Store.AuditReasons.Select(r => (IAuditReason)new AuditReason(r.Item1, session)));
+            lock (RepositoryStore.Sync) return new AuditReasonReader(session.Store.AuditReasonsFor(eventType).Select(r => (IAuditReason)new AuditReason(r.Item1, session)).ToList());
         }
     }
 

@@ -162,4 +162,10 @@ namespace Obnevio.RepositoryAccess
     {
         None, Read, Shared, Write, Exclusive, Check, COEDIT, Pessimistic, PessimisticOnline, Temporary, PersistentLock,
     }
+
+    /// <summary>The rotation of a page image, in degrees.</summary>
+    public enum PageRotation
+    {
+        tdRotation0 = 0, tdRotation90 = 90, tdRotation180 = 180, tdRotation270 = 270,
+    }
 }

@@ -220,6 +220,11 @@ namespace Obnevio.RepositoryAccess
         public List<StoreLinkType> LinkTypes = new List<StoreLinkType>();
         public List<StoreLink> Links = new List<StoreLink>();
         public List<Tuple<int, string>> AuditReasons = new List<Tuple<int, string>>();
+        /// <summary>The events each audit reason is offered for (every event when the list is empty).</summary>
+        public Dictionary<int, List<Audit.AuditEventType>> AuditReasonEvents = new Dictionary<int, List<Audit.AuditEventType>>();
+
+        public IEnumerable<Tuple<int, string>> AuditReasonsFor(Audit.AuditEventType ev) =>
+            AuditReasons.Where(r => !AuditReasonEvents.TryGetValue(r.Item1, out var evs) || evs.Count == 0 || evs.Contains(ev));
         public List<Tuple<int, string>> AnnotationReasons = new List<Tuple<int, string>>();
         public List<string> AuditLog = new List<string>();
         int nextId = 1;
@@ -366,7 +371,11 @@ namespace Obnevio.RepositoryAccess
             foreach (var l in r.Elements("linkType"))
                 repo.LinkTypes.Add(new StoreLinkType { Id = (int)l.Attribute("id"), SourceLabel = (string)l.Attribute("source"), TargetLabel = (string)l.Attribute("target"), Description = (string)l.Attribute("description") });
             foreach (var a in r.Elements("auditReason"))
+            {
                 repo.AuditReasons.Add(Tuple.Create((int)a.Attribute("id"), (string)a.Attribute("text")));
+                repo.AuditReasonEvents[(int)a.Attribute("id")] = ((string)a.Attribute("events") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Select(ev => (Audit.AuditEventType)Enum.Parse(typeof(Audit.AuditEventType), ev.Trim())).ToList();
+            }
             foreach (var a in r.Elements("annotationReason"))
                 repo.AnnotationReasons.Add(Tuple.Create((int)a.Attribute("id"), (string)a.Attribute("text")));
             foreach (var st in r.Elements("stamp"))

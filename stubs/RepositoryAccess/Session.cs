@@ -230,7 +230,8 @@ namespace Obnevio.RepositoryAccess
         {
             CheckConnected();
             lock (RepositoryStore.Sync)
-                return Store.AuditReasons.Select(r => Tuple.Create(r.Item1, Audit.AuditEventType.View)).ToList();
+                return Enum.GetValues(typeof(Audit.AuditEventType)).Cast<Audit.AuditEventType>()
+                    .SelectMany(ev => Store.AuditReasonsFor(ev).Select(r => Tuple.Create(r.Item1, ev))).ToList();
         }
 
         /// <summary>

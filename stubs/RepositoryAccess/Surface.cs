@@ -175,11 +175,6 @@ namespace Obnevio.RepositoryAccess
         Image, ImageData, Location, tdThisPart,
     }
 
-    public enum PageRotation
-    {
-        tdRotation0,
-    }
-
     public partial class PropValue
     {
         public string Name { get; set; }
