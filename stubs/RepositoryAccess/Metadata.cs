@@ -243,7 +243,8 @@ namespace Obnevio.RepositoryAccess
         public int FieldCount => T.Fields.Count;
         public IEnumerable<FieldInfo> Fields { get { lock (RepositoryStore.Sync) return T.Fields.Select(f => new FieldInfo(Session, Session.Store.Field(f))).ToList(); } }
         public bool ContainsField(string name) => T.Fields.Contains(name, StringComparer.OrdinalIgnoreCase);
-        public int PositionOfField(string name) => T.Fields.FindIndex(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase));
+        /// <summary>The 1-based position of the field in the template; 0 when the template lacks it (callers take "above 0" as "in the template").</summary>
+        public int PositionOfField(string name) => T.Fields.FindIndex(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase)) + 1;
         public int GetFieldGroupId(int index) => 0;
         public int GetFieldGroupId(string name) => 0;
         public bool IsFieldRequiredForTemplate(int index) => false;
