@@ -350,6 +350,7 @@ namespace Obnevio.RepositoryAccess
         internal static StoreRepository FromSeed(XElement r)
         {
             var repo = new StoreRepository { Name = (string)r.Attribute("name") };
+            if (r.Attribute("uuid") != null) repo.Uuid = Guid.Parse((string)r.Attribute("uuid"));
             foreach (var u in r.Elements("user"))
                 repo.Users.Add(new StoreUser { Id = (int)u.Attribute("id"), Name = (string)u.Attribute("name"), Password = (string)u.Attribute("password"), IsAdmin = (bool?)u.Attribute("admin") ?? false, FullName = (string)u.Attribute("fullName"),
                     TagIds = ((string)u.Attribute("tags") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList() });
