@@ -163,6 +163,14 @@ namespace Obnevio.RepositoryAccess
         None, Read, Shared, Write, Exclusive, Check, COEDIT, Pessimistic, PessimisticOnline, Temporary, PersistentLock,
     }
 
+    /// <summary>How far a fuzzy search may stray from a word: not at all, by a number of letters, or by a percentage of its length.</summary>
+    public enum FuzzyType
+    {
+        None = 0, NoneFuzzy = None,
+        NumberOfLetters = 1, ByLetterNum = NumberOfLetters,
+        Percentage = 2, ByPercentage = Percentage,
+    }
+
     /// <summary>The rotation of a page image, in degrees.</summary>
     public enum PageRotation
     {

@@ -115,7 +115,7 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var store = Session.Store;
-                var query = new QueryParser(Command ?? "").Parse();
+                var query = new QueryParser(Command ?? "", FuzzyType, FuzzyFactor).Parse();
                 foreach (var e in store.Entries.Values.Where(x => store.IsAlive(x) != IsSearchInRecycleBin && x.Id != StoreRepository.RootId && Session.CanSee(x)))
                 {
                     if (e.Type == EntryType.Shortcut && !WillIncludeShortcuts) continue;
@@ -226,7 +226,23 @@ namespace Obnevio.RepositoryAccess
         {
             readonly string q;
             int pos;
-            public QueryParser(string query) { q = query; }
+            readonly FuzzyType fuzzy;
+            readonly int factor;
+            public QueryParser(string query, FuzzyType fuzzy, int factor) { q = query; this.fuzzy = fuzzy; this.factor = factor; }
+
+            /// <summary>The letters a word of that length may differ by under the search's fuzzy setting.</summary>
+            int Allowed(int length) => fuzzy == FuzzyType.NumberOfLetters ? factor : fuzzy == FuzzyType.Percentage ? length * factor / 100 : 0;
+
+            static int Distance(string a, string b)
+            {
+                var d = new int[a.Length + 1, b.Length + 1];
+                for (int i = 0; i <= a.Length; i++) d[i, 0] = i;
+                for (int j = 0; j <= b.Length; j++) d[0, j] = j;
+                for (int i = 1; i <= a.Length; i++)
+                    for (int j = 1; j <= b.Length; j++)
+                        d[i, j] = Math.Min(Math.Min(d[i - 1, j] + 1, d[i, j - 1] + 1), d[i - 1, j - 1] + (char.ToLowerInvariant(a[i - 1]) == char.ToLowerInvariant(b[j - 1]) ? 0 : 1));
+                return d[a.Length, b.Length];
+            }
 
             public Func<Candidate, bool> Parse()
             {
@@ -288,7 +304,7 @@ namespace Obnevio.RepositoryAccess
                 if (ch == '"' || ch == '\'')
                 {
                     string text = ReadQuoted();
-                    return c => TextHits(c, text, false);
+                    return c => TextHits(c, text, false, Allowed);
                 }
                 if (ch == '{')
                 {
@@ -300,7 +316,7 @@ namespace Obnevio.RepositoryAccess
                 int start = pos;
                 while (pos < q.Length && !char.IsWhiteSpace(q[pos]) && "()&|".IndexOf(q[pos]) < 0) pos++;
                 string word = q.Substring(start, pos - start);
-                return c => TextHits(c, word, false);
+                return c => TextHits(c, word, false, Allowed);
             }
 
             string ReadQuoted()
@@ -359,7 +375,7 @@ namespace Obnevio.RepositoryAccess
                                 bool any = false;
                                 if (options.Contains("N")) any |= NameHit(c, pattern);
                                 if (options.Contains("F")) any |= FieldHits(c, "", "=", pattern);
-                                if (options.Contains("D")) any |= TextHits(c, val, partial);
+                                if (options.Contains("D")) any |= TextHits(c, val, partial, Allowed);
                                 if (options.Contains("A")) any |= AnnotationHits(c, pattern);
                                 return any;
                             };
@@ -448,7 +464,7 @@ namespace Obnevio.RepositoryAccess
             }
 
             /// <summary>Each line of page text that holds the words (all of them, in any case) is a hit.</summary>
-            static bool TextHits(Candidate c, string text, bool partial)
+            static bool TextHits(Candidate c, string text, bool partial, Func<int, int> allowed)
             {
                 var words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim('*')).Where(w => w.Length > 0).ToList();
                 if (words.Count == 0) return false;
@@ -459,8 +475,8 @@ namespace Obnevio.RepositoryAccess
                     int offset = 0;
                     foreach (string line in lines)
                     {
-                        int at = WordAt(line, words[0], partial);
-                        if (at >= 0 && words.All(w => WordAt(line, w, partial) >= 0))
+                        int at = WordAt(line, words[0], partial, allowed);
+                        if (at >= 0 && words.All(w => WordAt(line, w, partial, allowed) >= 0))
                         {
                             any = true;
                             c.Hits.Add(new ContextHit { HitType = HitType.Text, PageNumber = p + 1, PageOffset = offset + at, Context = line, Highlight1Offset = at, Highlight1Length = words[0].Length });
@@ -471,8 +487,12 @@ namespace Obnevio.RepositoryAccess
                 return any;
             }
 
-            static int WordAt(string line, string word, bool partial)
+            static int WordAt(string line, string word, bool partial, Func<int, int> allowed)
             {
+                int slack = allowed(word.Length);
+                if (slack > 0)
+                    foreach (Match m in Regex.Matches(line, @"[\p{L}\p{N}]+"))
+                        if (Distance(m.Value, word) <= slack) return m.Index;
                 for (int at = line.IndexOf(word, StringComparison.OrdinalIgnoreCase); at >= 0; at = line.IndexOf(word, at + 1, StringComparison.OrdinalIgnoreCase))
                 {
                     bool startOk = at == 0 || !char.IsLetterOrDigit(line[at - 1]);

@@ -116,11 +116,6 @@ namespace Obnevio.RepositoryAccess
         SameLevel,
     }
 
-    public enum FuzzyType
-    {
-        ByLetterNum, ByPercentage, None, NoneFuzzy, NumberOfLetters, Percentage,
-    }
-
     public interface ISession
     {
 
