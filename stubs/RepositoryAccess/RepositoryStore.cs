@@ -134,6 +134,9 @@ namespace Obnevio.RepositoryAccess
         public byte[] Locations;
         public int Rotation;
         public List<StoreAnnotation> Annotations = new List<StoreAnnotation>();
+        /// <summary>The image drawn from Text (kept until the text changes).</summary>
+        public byte[] DrawnPng;
+        public string DrawnFor;
 
         public StorePage Clone(long id) => new StorePage { Id = id, Text = Text, Image = Image, Locations = Locations, Rotation = Rotation, Annotations = Annotations.ToList() };
     }
@@ -445,13 +448,24 @@ namespace Obnevio.RepositoryAccess
         internal static byte[] Png(StorePage page)
         {
             if (page.Image != null) return page.Image;
+            lock (page)
+            {
+                if (page.DrawnPng != null && page.DrawnFor == page.Text) return page.DrawnPng;
+                page.DrawnPng = Draw(page.Text);
+                page.DrawnFor = page.Text;
+                return page.DrawnPng;
+            }
+        }
+
+        static byte[] Draw(string text)
+        {
             using (var bmp = new Bitmap(Width, Height))
             using (var g = Graphics.FromImage(bmp))
             using (var font = new Font(FontFamily.GenericMonospace, 13f, GraphicsUnit.Pixel))
             {
                 bmp.SetResolution(Dpi, Dpi);
                 g.Clear(Color.White);
-                foreach (var w in Layout(page.Text))
+                foreach (var w in Layout(text))
                     g.DrawString(w.Item1, font, Brushes.Black, w.Item2.Location);
                 using (var ms = new MemoryStream())
                 {
