@@ -155,8 +155,12 @@ namespace Obnevio.RepositoryAccess
         public ContextHitListing GetContextHitListing(string entryId, int pageSize) => GetContextHitListing(int.Parse(entryId));
         public ContextHitListing GetContextHitListing(int entryId, int pageSize) => GetContextHitListing(entryId);
 
-        /// <summary>The field hits of an entry.</summary>
-        public IList<ContextHit> GetAllFieldHits(int entryId) => HitsOf(entryId).Where(h => h.HitType == HitType.Field).ToList();
+        /// <summary>The ids of the fields whose values matched, for an entry (each once, in the order found).</summary>
+        public IList<int> GetAllFieldHits(int entryId)
+        {
+            var names = HitsOf(entryId).Where(h => h.HitType == HitType.Field).Select(h => h.FieldName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            lock (RepositoryStore.Sync) return names.Select(n => Session.Store.Field(n)?.Id ?? 0).Where(id => id != 0).ToList();
+        }
 
         /// <summary>The rectangles of the words that matched on a page.</summary>
         public IList<LfRectangle> GetHitHighlights(int documentId, int pageNumber)
