@@ -45,9 +45,11 @@ namespace Obnevio.RepositoryAccess
                 var store = session.Store;
                 StoreEntry e;
                 if (!store.Entries.TryGetValue(entryId, out e) || !e.Deleted) throw new ObnevioRepositoryException(9001, "Entry " + entryId + " is not in the recycle bin.");
-                var folder = string.IsNullOrEmpty(targetPath) ? store.TryEntry(e.ParentId) : store.ByPath(targetPath);
+                // targetPath is the path the entry is to have: its folder's path, a backslash and its name.
+                int cut = (targetPath ?? "").LastIndexOf('\\');
+                var folder = string.IsNullOrEmpty(targetPath) ? store.TryEntry(e.ParentId) : store.ByPath(targetPath.Substring(0, Math.Max(0, cut)));
                 if (folder == null || !folder.IsFolder) throw new ObnevioRepositoryException(9001, "The folder to restore to does not exist.");
-                e.Name = store.UniqueName(folder.Id, e.Name, e.Id);
+                e.Name = store.UniqueName(folder.Id, string.IsNullOrEmpty(targetPath) ? e.Name : targetPath.Substring(cut + 1), e.Id);
                 e.ParentId = folder.Id;
                 e.Deleted = false;
             }
