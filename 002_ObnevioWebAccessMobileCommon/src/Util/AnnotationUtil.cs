@@ -280,6 +280,18 @@ namespace Obnevio.WebAccessMobileCommon.Util
         }
 
         /// <summary>
+        /// The rectangles of the words of a page that overlap the character range [startPos,
+        /// endPos) of the page text.
+        /// </summary>
+        public static List<LfRectangle> GetRectsFromStartEnd(List<WordLocationInfo> words, int startPos, int endPos)
+        {
+            return words
+                .Where(w => w.offset >= 0 && w.offset < endPos && w.offset + w.word.Text.Length > startPos)
+                .Select(w => w.rect)
+                .ToList();
+        }
+
+        /// <summary>
         /// The character range (start, end) in the page text of the word with the given index in
         /// the page's words, found by reading the words in order through the text.
         /// </summary>

@@ -18,6 +18,11 @@ namespace WebAccessMobileCommon.Util
         public PageTextWord word;
         public Obnevio.RepositoryAccess.Common.LfRectangle rect;
 
+        /// <summary>
+        /// Where the word starts in the page text; -1 when it was not found there.
+        /// </summary>
+        public int offset = -1;
+
         public WordLocationInfo(PageTextWord _word, Obnevio.RepositoryAccess.Common.LfRectangle _rect)
         {
             word = _word;
@@ -99,6 +104,12 @@ namespace WebAccessMobileCommon.Util
             }
             pageWordLocations = new WordLocationCacheItem();
             pageWordLocations.wordLocations = new List<WordLocationInfo>();
+            string text;
+            using (var textReader = pageInfo.ReadTextPagePart())
+            {
+                text = textReader.ReadToEnd();
+            }
+            int position = 0;
             using (WordsReader wordReader = pageInfo.ReadTextPagePartAsWords())
             using (WordLocationsReader wordLocReader = pageInfo.ReadLocationsPagePart())
             {
@@ -108,7 +119,16 @@ namespace WebAccessMobileCommon.Util
                 {
                     var word = wordReader.Read();
                     var rect = wordLocReader.Read();
-                    pageWordLocations.wordLocations.Add(new WordLocationInfo(word, rect));
+                    var location = new WordLocationInfo(word, rect);
+                    // Each word is looked for after the one before it, so its offset is its own
+                    // place in the page text.
+                    int start = text.IndexOf(word.Text, position, StringComparison.Ordinal);
+                    if (start >= 0)
+                    {
+                        location.offset = start;
+                        position = start + word.Text.Length;
+                    }
+                    pageWordLocations.wordLocations.Add(location);
                 }
             }
             pageWordLocations.lastUsed = DateTime.Now;
