@@ -1,0 +1,200 @@
+using System.Collections.Generic;
+using System.Linq;
+using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.HTTPHandlers;
+using Obnevio.WebAccessMobile.Helper;
+using Obnevio.WebAccessMobile.Listings;
+using Xunit;
+
+namespace Obnevio.Tests.Jobs
+{
+    // The handler methods of the jobs behind a log-in (shared/jobs.md section 2), called directly
+    // as the handler base calls them, with the logged-in session of LoggedInSession.
+    [Collection("Repository")]
+    public class HandlerJobTests
+    {
+        private const string Repo = LoggedInSession.RepositoryName;
+
+        private static List<string> Names(IDictionary<string, object> page) =>
+            ((System.Collections.IEnumerable)page["rows"]).Cast<IDictionary<string, object>>().Select(r => (string)r["Name"]).ToList();
+
+        [Fact]
+        public void Browse_FolderListingPageListsWhatTheFolderHolds()
+        {
+            using (new LoggedInSession())
+            {
+                var page = new ListingHandler().GetFolderListingPage(Repo, 2, 0, true, true, ListSortingType.Name_Asc);
+
+                Assert.Equal(Seed.Children(2).OrderBy(n => n), Names(page));
+                Assert.Equal((string)Seed.Entry(2).Attribute("name"), page["FolderName"]);
+            }
+        }
+
+        [Fact]
+        public void QuickSearch_FindsTheDocumentsWhoseTextHoldsTheWord()
+        {
+            using (new LoggedInSession())
+            {
+                string searchId = new CreateSearchHandler().CreateQuickSearch(Repo, "Northwind", true, true, true, false, false, "", "");
+                var run = new RunSearchHandler().RunSearch(Repo, searchId);
+                var page = new ListingHandler().GetSearchListingPage(Repo, searchId, 0, null);
+
+                Assert.Equal("SEARCH_STATUS_FINISHED", run["Status"]);
+                Assert.Equal(Seed.DocumentsHolding("Northwind"), Names(page));
+            }
+        }
+
+        [Fact]
+        public void ViewDocument_InfoPagesAndPageTextAreTheDocuments()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                string[] pages = Seed.Pages(5);
+
+                var info = handler.GetDocumentInfo(Repo, 5);
+                Assert.Equal((string)Seed.Entry(5).Attribute("name"), info["name"]);
+                Assert.Equal(pages.Length, info["numPages"]);
+                Assert.Equal(pages.Length, handler.GetAllPagesInfo(Repo, 5).Count);
+                Assert.Equal(pages[1], handler.GetPageText(Repo, 5, 2));
+            }
+        }
+
+        [Fact]
+        public void Metadata_AFieldValueSavedIsReadBack()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new MetadataHandler();
+                string value = "INV-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+                var change = new Dictionary<string, object> { { "fieldId", Seed.FieldId("Invoice Number") }, { "value", value } };
+                var changes = new SerializableDictionary<string, object> { { "fieldChanges", new object[] { change } } };
+
+                Assert.True(handler.UpdateMetadata(Repo, 6, changes, true));
+                var fields = (IDictionary<string, object>)handler.GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_FIELDS, false)["Fields"];
+                var field = ((IEnumerable<IDictionary<string, object>>)fields["TemplateFields"]).Single(f => (string)f["FieldName"] == "Invoice Number");
+                Assert.Equal(new[] { value }, (string[])field["Value"]);
+            }
+        }
+
+        private static IDictionary<string, object> Row(int entryId) =>
+            ((System.Collections.IEnumerable)new ListingHandler().GetEntryInfo(Repo, new[] { entryId })["rows"]).Cast<IDictionary<string, object>>().Single();
+
+        [Fact]
+        public void Lock_TheEntryStaysLockedUntilUnlocked()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                Assert.False(Row(6).ContainsKey("Locked"));
+
+                Assert.True(handler.LockEntry(Repo, 6, true));
+                Assert.True((bool)Row(6)["Locked"]);
+
+                Assert.True(handler.UnlockEntry(Repo, 6));
+                Assert.False(Row(6).ContainsKey("Locked"));
+            }
+        }
+
+        // Folder 4 is empty in the seed; the tests that change entries do it there.
+        private const int WorkFolder = 4;
+
+        private static string NewName(string prefix) => prefix + " " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+
+        private static List<string> WorkFolderNames() => Names(new ListingHandler().GetFolderListingPage(Repo, WorkFolder, 0, true, true, ListSortingType.Name_Asc));
+
+        [Fact]
+        public void CreateFolder_TwiceUnderOneNameGivesTheSecondAFreeName()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                string name = NewName("Reports");
+
+                var first = handler.CreateNewFolder(Repo, WorkFolder, name, true);
+                var second = handler.CreateNewFolder(Repo, WorkFolder, name, true);
+
+                Assert.Equal(name, first["Name"]);
+                Assert.NotEqual(name, second["Name"]);
+                Assert.NotEqual(first["ID"], second["ID"]);
+                Assert.Contains(name, WorkFolderNames());
+                Assert.Contains((string)second["Name"], WorkFolderNames());
+            }
+        }
+
+        [Fact]
+        public void Rename_IsSeenByTheNextListing()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                string name = NewName("Draft"), newName = NewName("Final");
+                int id = (int)handler.CreateNewFolder(Repo, WorkFolder, name, false)["ID"];
+
+                Assert.Equal(newName, handler.RenameEntry(Repo, id, newName, false));
+                Assert.Contains(newName, WorkFolderNames());
+                Assert.DoesNotContain(name, WorkFolderNames());
+            }
+        }
+
+        [Fact]
+        public void Delete_MovesTheEntryToTheRecycleBin_AndRestoreBringsItBack()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                string name = NewName("Old");
+                int id = (int)handler.CreateNewFolder(Repo, WorkFolder, name, false)["ID"];
+
+                Assert.True(handler.DeleteEntry(Repo, id, 0, ""));
+                Assert.DoesNotContain(name, WorkFolderNames());
+                var bin = (IEnumerable<ListingHandler.RecycleBinEntry>)new ListingHandler().GetRecycleBinFolderListing(Repo, 0, 50)["Data"];
+                var deleted = bin.Single(e => e.EntryId == id);
+                Assert.Equal(name, deleted.Name);
+
+                var item = new EntryHandler.ItemToRestore { EntryId = id, ObjectType = deleted.objectType, TargetParentPath = deleted.OldParentPath, TargetName = name };
+                handler.RestoreEntriesFromRecycleBin(Repo, new List<EntryHandler.ItemToRestore> { item }, true);
+                Assert.Contains(name, WorkFolderNames());
+            }
+        }
+
+        [Fact]
+        public void Tasks_AnAsyncDeleteIsPolledToItsEnd()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                string name = NewName("Temp");
+                int id = (int)handler.CreateNewFolder(Repo, WorkFolder, name, false)["ID"];
+
+                string token = handler.DeleteEntryAsync(Repo, id, 0, "");
+                TaskHandler.WAMAsyncOpStatusForClient status = null;
+                for (int i = 0; i < 100 && (status == null || status.Progress < 100); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    status = new TaskHandler().GetProgresses(Repo, new[] { token }).Single();
+                }
+
+                Assert.Equal(token, status.Token);
+                Assert.Equal(100, status.Progress);
+                Assert.True(string.IsNullOrEmpty(status.Error), status.Error);
+                Assert.DoesNotContain(name, WorkFolderNames());
+            }
+        }
+
+        [Fact]
+        public void Annotations_EachPageListsItsOwnNotes()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new AnnotationHandler();
+                int[] notesByPage = Seed.NotesByPage(5);
+
+                for (int page = 1; page <= notesByPage.Length; page++)
+                {
+                    Assert.Equal(notesByPage[page - 1], handler.GetAnnotations(Repo, 5, 0, page).Annotations.Length);
+                }
+            }
+        }
+    }
+}
