@@ -101,6 +101,9 @@ namespace Obnevio.Tests.Jobs
 
         private static string NewName(string prefix) => prefix + " " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
 
+        /// <summary>A new folder in the work folder, made by the handler.</summary>
+        private static int NewFolder(EntryHandler handler, string name) => (int)handler.CreateNewFolder(Repo, WorkFolder, name, false)["ID"];
+
         private static List<string> WorkFolderNames() => Names(new ListingHandler().GetFolderListingPage(Repo, WorkFolder, 0, true, true, ListSortingType.Name_Asc));
 
         [Fact]
@@ -129,7 +132,7 @@ namespace Obnevio.Tests.Jobs
             {
                 var handler = new EntryHandler();
                 string name = NewName("Draft"), newName = NewName("Final");
-                int id = (int)handler.CreateNewFolder(Repo, WorkFolder, name, false)["ID"];
+                int id = NewFolder(handler, name);
 
                 Assert.Equal(newName, handler.RenameEntry(Repo, id, newName, false));
                 Assert.Contains(newName, WorkFolderNames());
@@ -144,8 +147,7 @@ namespace Obnevio.Tests.Jobs
             {
                 var handler = new EntryHandler();
                 string name = NewName("Old");
-                int id = (int)handler.CreateNewFolder(Repo, WorkFolder, name, false)["ID"];
-
+                int id = NewFolder(handler, name);
                 Assert.True(handler.DeleteEntry(Repo, id, 0, ""));
                 Assert.DoesNotContain(name, WorkFolderNames());
                 var bin = (IEnumerable<ListingHandler.RecycleBinEntry>)new ListingHandler().GetRecycleBinFolderListing(Repo, 0, 50)["Data"];
@@ -165,9 +167,7 @@ namespace Obnevio.Tests.Jobs
             {
                 var handler = new EntryHandler();
                 string name = NewName("Temp");
-                int id = (int)handler.CreateNewFolder(Repo, WorkFolder, name, false)["ID"];
-
-                string token = handler.DeleteEntryAsync(Repo, id, 0, "");
+                string token = handler.DeleteEntryAsync(Repo, NewFolder(handler, name), 0, "");
                 TaskHandler.WAMAsyncOpStatusForClient status = null;
                 for (int i = 0; i < 100 && (status == null || status.Progress < 100); i++)
                 {
