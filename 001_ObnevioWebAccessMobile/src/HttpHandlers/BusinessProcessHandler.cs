@@ -21,7 +21,6 @@ using Obnevio.WebAccessMobileCommon.UserSettings;
 using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileResources;
 using Obnevio.WebAccessMobileConfig;
-using Web.Util.Collections;
 
 
 namespace Obnevio.WebAccessMobile.HttpHandlers

@@ -42,6 +42,14 @@ namespace Obnevio.WebAccessMobile.Listings
         }
 
         /// <summary>
+        /// The repository search whose results this listing holds.
+        /// </summary>
+        public Search Search
+        {
+            get { return m_search; }
+        }
+
+        /// <summary>
         /// A streamed listing reads its results page by page as ranked hits and has no row count.
         /// </summary>
         public bool IsStreamed
@@ -172,9 +180,30 @@ namespace Obnevio.WebAccessMobile.Listings
             }
         }
 
+        /// <summary>
+        /// Takes every search listing out of the session with this id and closes it.
+        /// </summary>
+        public static void RemoveAllListingsForSearch(string sessionId)
+        {
+            IDictionary<string, WAMSearchListing> listings = Listings(sessionId);
+            foreach (string searchId in new List<string>(listings.Keys))
+            {
+                WAMSearchListing listing;
+                if (listings.TryGetValue(searchId, out listing) && listings.Remove(searchId))
+                {
+                    listing.Dispose();
+                }
+            }
+        }
+
         private static IDictionary<string, WAMSearchListing> Listings(HttpSessionState session)
         {
-            return WebStorageUtil.GetWebStorage(session.SessionID).GetDictionary<WAMSearchListing>(keySearchListings);
+            return Listings(session.SessionID);
+        }
+
+        private static IDictionary<string, WAMSearchListing> Listings(string sessionId)
+        {
+            return WebStorageUtil.GetWebStorage(sessionId).GetDictionary<WAMSearchListing>(keySearchListings);
         }
     }
 }

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Web;
-using Obnevio.DocumentServices.Management.PreProcessing;
-using Obnevio.Laseretch;
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccess.WebStorage;
 using Obnevio.WebAccessMobile.Helper;
