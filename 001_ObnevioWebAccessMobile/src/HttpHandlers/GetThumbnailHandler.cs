@@ -296,7 +296,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
           {
             var memoryStreamScaled = new MemoryStream();
             exporter.ExportPage(docCon, Convert.ToInt32(pageNum), memoryStreamScaled);
-            var memoryArr = memoryStreamScaled.ToArray();
+            image = memoryStreamScaled.ToArray();
           }
         }
         catch (Exception ex)
