@@ -1,0 +1,55 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using Obnevio.RepositoryAccess;
+using Obnevio.WebAccessMobile.HttpHandlers;
+using Xunit;
+using OpenOption = Obnevio.WebAccessMobileCommon.Util.OpenOption;
+
+namespace Obnevio.Tests.Jobs
+{
+    // Job 12: page thumbnails, through GetThumbnailHandler's rendering as its ProcessRequest calls it.
+    [Collection("Repository")]
+    public class ThumbnailTests
+    {
+        private const string Repo = LoggedInSession.RepositoryName;
+
+        private static PageInfo Page(LoggedInSession login, int documentId, int pageNumber) =>
+            login.Repository.PageCache.GetPages(login.Repository, documentId, OpenOption.UseCached).GetPage(pageNumber);
+
+        [Fact]
+        public void Thumbnail_IsThePageAsPngScaledIntoTheAskedBox()
+        {
+            using (var login = new LoggedInSession())
+            {
+                PageInfo page = Page(login, 5, 1);
+
+                byte[] png = new GetThumbnailHandler().WriteThumbnailData(login.Context, Repo, "1", 5, 0, 120, 120);
+
+                using (var image = new Bitmap(new MemoryStream(png)))
+                {
+                    Assert.Equal(ImageFormat.Png, image.RawFormat);
+                    Assert.Equal(120, Math.Max(image.Width, image.Height));
+                    Assert.InRange(image.Width * page.ImageHeight - image.Height * page.ImageWidth, -page.ImageHeight, page.ImageHeight);
+                }
+            }
+        }
+
+        [Fact]
+        public void Thumbnail_WithoutASizeIsThePageImageItself()
+        {
+            using (var login = new LoggedInSession())
+            {
+                PageInfo page = Page(login, 5, 1);
+
+                byte[] png = new GetThumbnailHandler().WriteThumbnailData(login.Context, Repo, "1", 5, 0);
+
+                using (var image = new Bitmap(new MemoryStream(png)))
+                {
+                    Assert.Equal(new Size(page.ImageWidth, page.ImageHeight), image.Size);
+                }
+            }
+        }
+    }
+}
