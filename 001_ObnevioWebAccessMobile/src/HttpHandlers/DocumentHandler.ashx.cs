@@ -1751,9 +1751,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     {
                         // Release the write lock that we made
                         doc.Unlock();
+                        //We opened this earlier too...
+                        repo.OpenEntries.Close(docId);
                     }
-                    //We opened this earlier too...
-                    repo.OpenEntries.Close(docId);
                 }
             }
 
