@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Obnevio.Tests.Server
+{
+    // Jobs through HTTP against the served application (Web.config, Global.asax, the handler
+    // mappings and Application_Start as ASP.NET runs them under Mono).
+    [Collection("Server")]
+    public class ServerTests
+    {
+        private const string Connection = "/HttpHandlers/WAMConnectionHandler.asmx/";
+        private readonly ServedApplication m_server;
+
+        public ServerTests(ServedApplication server)
+        {
+            m_server = server;
+        }
+
+        private JObject Call(string method, string args, string cookies = null)
+        {
+            HttpResponseMessage response = m_server.Send(HttpMethod.Post, Connection + method, "{\"args\":" + args + "}", cookies);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static string Cookie(HttpResponseMessage response, string name)
+        {
+            IEnumerable<string> headers;
+            string header = response.Headers.TryGetValues("Set-Cookie", out headers) ? headers.FirstOrDefault(c => c.StartsWith(name + "=")) : null;
+            return header == null ? null : header.Split(';')[0];
+        }
+
+        [Fact]
+        public void Health_AnswersOk()
+        {
+            JObject health = Call("Health", "{}");
+
+            Assert.Equal(0, (int)health["status"]);
+            Assert.Equal("OK", (string)health["output"]);
+        }
+
+        [Fact]
+        public void GetServerInfo_AnswersTheServiceVersion()
+        {
+            JObject info = Call("GetServerInfo", "{}");
+
+            Assert.False(string.IsNullOrEmpty((string)info["d"]["WSVersion"]));
+        }
+
+        [Fact]
+        public void LoginWithDeviceType_IsRefusedForWantOfALicence()
+        {
+            JObject reply = Call("LoginWithDeviceType", "{\"deviceType\":0,\"repository\":\"Repo1\",\"username\":\"admin\",\"password\":\"adminpass\",\"isAutoLogin\":false,\"uniqueID\":\"dev1\"}");
+
+            Assert.Null(reply["d"]);
+            Assert.Equal("LicenseException", (string)reply["Errors"][0]["Type"]);
+        }
+
+        [Fact]
+        public void Metrics_AnswersInThePrometheusTextFormat()
+        {
+            HttpResponseMessage response = m_server.Send(HttpMethod.Get, "/metrics");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("process_start_time_seconds", response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void SessionStartedByAReadOnlyHandler_KeepsWhatTheNextCallWritesForTheCallAfter()
+        {
+            // A read-only handler starts the session; SetLanguage (the configuration service) writes
+            // the language into it; the next call, carrying only the session cookie, reads it back
+            // (Global hands it on as the Language cookie).
+            string session = Cookie(m_server.Send(HttpMethod.Post, Connection + "GetServerInfo", "{\"args\":{}}"), "ASP.NET_SessionId");
+            HttpResponseMessage set = m_server.Send(HttpMethod.Post, "/ConfigurationPageService.asmx/SetLanguage", "{\"language\":\"fr-FR\"}", session);
+            Assert.Equal(HttpStatusCode.OK, set.StatusCode);
+
+            HttpResponseMessage next = m_server.Send(HttpMethod.Post, Connection + "GetServerInfo", "{\"args\":{}}", session);
+
+            Assert.Equal("Language=fr-FR", Cookie(next, "Language"));
+        }
+    }
+}
