@@ -539,7 +539,7 @@ namespace Obnevio.RepositoryAccess
         {
             session.CheckConnected();
             lock (RepositoryStore.Sync)
-                return session.Store.UserAreas.FirstOrDefault(a => a.Owner == session.UserName && match(a)) ?? throw new ObnevioRepositoryException(9001, "User area " + what + " not found.");
+                return session.Store.UserAreas.FirstOrDefault(a => a.Owner == session.UserName && match(a)) ?? throw new ObnevioRepositoryException(9218, "User area " + what + " not found.");
         }
 
         public static UserAreaInfo GetInfo(string name, Session session) => new UserAreaInfo(session, Find(session, a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase), "'" + name + "'"));
