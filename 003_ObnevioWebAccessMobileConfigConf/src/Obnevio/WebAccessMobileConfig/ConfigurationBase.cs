@@ -478,6 +478,8 @@ namespace Obnevio.WebAccessMobileConfig
 
             public void AddBlockDeviceConfiguration(string deviceID)
             {
+                // The list and the set are loaded before the new device joins them.
+                List<BlockDeviceConfigurationMobile> blockList = BlockList;
                 using (new LockWrapper(BlockDeviceLock))
                 {
                     XPathNavigator navigator = Doc.CreateNavigator();
@@ -498,11 +500,9 @@ namespace Obnevio.WebAccessMobileConfig
                             BlockDeviceConfigurationMobile newDevice = new BlockDeviceConfigurationMobile(nodeIterator.Current);
                             newDevice.DeviceID = deviceID;
                             // The set and the list must stay in step. IsBlocked reads only the
-                            // set, and RemoveBlockDevice removes from both. The set is only
-                            // non-null after BlockList has been read, so BlockList must be read
-                            // before this is called.
+                            // set, and RemoveBlockDevice removes from both.
                             _blockSet.Add(deviceID);
-                            _blockList.Add(newDevice);
+                            blockList.Add(newDevice);
                             // Every add is saved at once, which also resets the shared
                             // configuration instance.
                             Save();
