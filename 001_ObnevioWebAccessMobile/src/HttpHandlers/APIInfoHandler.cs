@@ -68,7 +68,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
 
         }
       }
-      catch (FileNotFoundException e)
+      catch (IOException e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
       {
         xmlFileExist = false;
         AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Service, null);
