@@ -1,0 +1,25 @@
+using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobileCommon;
+using Xunit;
+
+namespace Obnevio.Tests.Jobs
+{
+    // Job 1: what a client asks before it logs in. The repository list ends where the licence is
+    // read: no licence can be verified here, so the licence's refusal is the answer.
+    [Collection("Repository")]
+    public class PreLoginDiscoveryTests
+    {
+        [Fact]
+        public void GetRepositoryList_IsRefusedByTheLicence_AndAFormsAccountIsCheckedWithoutIt()
+        {
+            PostedRequest.Start(null, "HttpHandlers/WAMConnectionHandler.asmx/GetRepositoryList", verb: "POST");
+            var handler = new WAMConnectionHandler();
+
+            Assert.Throws<LicenseException>(() => handler.GetRepositoryList());
+
+            // No forms server is configured, so none restricts its accounts; a name is needed.
+            Assert.True(handler.IsFormAccountAllowed("admin", "https://forms.example/Forms/"));
+            Assert.False(handler.IsFormAccountAllowed("", "https://forms.example/Forms/"));
+        }
+    }
+}
