@@ -155,16 +155,25 @@ namespace Obnevio.RepositoryAccess
             if (rsa == null) return VerificationStatus.Invalid;
             var hash = (S.Method ?? "").IndexOf("SHA256", StringComparison.OrdinalIgnoreCase) >= 0 ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA1;
             if (!rsa.VerifyData(manifest, S.Value, hash, RSASignaturePadding.Pkcs1)) return VerificationStatus.SignatureModified;
-            if (options.VerificationFlags.HasFlag(SignatureVerificationFlags.IgnoreCertificateValidation)) return VerificationStatus.Valid;
+            // A certificate in the extra store (the callers pass the repository's certificates) is trusted.
+            bool selfSigned = cert.SubjectName.RawData.SequenceEqual(cert.IssuerName.RawData);
+            bool trusted = options.ExtraStore.Any(c => c.Thumbprint == cert.Thumbprint) || (!selfSigned && ChainBuilds(cert, options));
+            // Without certificate validation the trust is only reported (the signing handler's first check).
+            if (options.VerificationFlags.HasFlag(SignatureVerificationFlags.IgnoreCertificateValidation))
+                return trusted ? VerificationStatus.ValidAndTrusted : selfSigned ? VerificationStatus.ValidButSelfSigned : VerificationStatus.Valid;
             if (!options.VerificationFlags.HasFlag(SignatureVerificationFlags.IgnoreValidity) && (S.Timestamp < cert.NotBefore.ToUniversalTime() || S.Timestamp > cert.NotAfter.ToUniversalTime()))
                 return VerificationStatus.Invalid;
             if (options.VerificationFlags.HasFlag(SignatureVerificationFlags.IgnoreChainVerify)) return VerificationStatus.Valid;
-            if (cert.SubjectName.RawData.SequenceEqual(cert.IssuerName.RawData)) return VerificationStatus.ValidButSelfSigned;
+            return trusted ? VerificationStatus.Valid : VerificationStatus.UntrustedCertificate;
+        }
+
+        static bool ChainBuilds(X509Certificate2 cert, SignatureVerificationOptions options)
+        {
             using (var chain = new X509Chain())
             {
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 foreach (var extra in options.ExtraStore) chain.ChainPolicy.ExtraStore.Add(extra);
-                return chain.Build(cert) ? VerificationStatus.ValidAndTrusted : VerificationStatus.UntrustedCertificate;
+                return chain.Build(cert);
             }
         }
     }
