@@ -70,6 +70,20 @@ namespace Obnevio.Tests.Server
         }
 
         [Fact]
+        public void RegisteredOperation_IsReportedToTheNextCall()
+        {
+            // Job 21 before log-in: the operation runs on ASP.NET's background queue, which Mono
+            // serves only once Application_Start has given the hosting environment a host.
+            HttpResponseMessage registered = m_server.Send(HttpMethod.Post, "/HttpHandlers/TaskHandler.ashx/RegisterPseudoOperation", "{\"args\":{\"repository\":\"Repo1\"}}");
+            string token = (string)JObject.Parse(registered.Content.ReadAsStringAsync().Result)["d"]["Token"];
+
+            HttpResponseMessage progress = m_server.Send(HttpMethod.Post, "/HttpHandlers/TaskHandler.ashx/GetProgresses",
+                "{\"args\":{\"repository\":\"Repo1\",\"tokenList\":[\"" + token + "\"]}}", Cookie(registered, "ASP.NET_SessionId"));
+
+            Assert.Equal(token, (string)JObject.Parse(progress.Content.ReadAsStringAsync().Result)["d"][0]["Token"]);
+        }
+
+        [Fact]
         public void SessionStartedByAReadOnlyHandler_KeepsWhatTheNextCallWritesForTheCallAfter()
         {
             // A read-only handler starts the session; SetLanguage (the configuration service) writes
