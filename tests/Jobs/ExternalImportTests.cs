@@ -1,0 +1,59 @@
+using System;
+using System.Linq;
+using System.Text;
+using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.HTTPHandlers;
+using Xunit;
+
+namespace Obnevio.Tests.Jobs
+{
+    // Job 27: the app begins an external import into a folder; the import service posts the
+    // files with the import token; the app reads the progress and the files it got.
+    [Collection("Repository")]
+    public class ExternalImportTests
+    {
+        private const string Repo = LoggedInSession.RepositoryName;
+
+        private static void Post(LoggedInSession login, string importToken, string fileName, byte[] data)
+        {
+            string contentType;
+            byte[] body = PostedRequest.Multipart(fileName, data, out contentType);
+            new UploadHandler().ProcessRequest(PostedRequest.Start(login, "HttpHandlers/UploadHandler.ashx", "importToken=" + importToken, "POST", contentType, body));
+            System.Web.HttpContext.Current = login.Context;
+        }
+
+        [Fact]
+        public void ExternalImport_FilesPostedWithTheTokenAreTheImportsFiles()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                string importToken = handler.BeginExternalImport(Repo, 3).ImportToken;
+                Post(login, importToken, "scan.pdf", Encoding.ASCII.GetBytes("%PDF-1.4 " + Guid.NewGuid()));
+
+                var progress = handler.GetExternalImportProgress(Repo, importToken);
+                Assert.True(progress.Complete);
+                Assert.Equal(100, progress.TotalPercentage);
+                Assert.Equal(1, progress.FileCount);
+                var file = handler.RetriveExternalImportedFiles(Repo, importToken).Single();
+                Assert.Equal("scan.pdf", file.FileName);
+
+                Assert.True(handler.FinishExternalImport(Repo, importToken));
+            }
+        }
+
+        [Fact]
+        public void ExternalImport_FilesPostedWithAnUnknownTokenAreRefused()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                string importToken = handler.BeginExternalImport(Repo, 3).ImportToken;
+                Assert.True(handler.CancelExternalImport(Repo, importToken));
+
+                Assert.Throws<InvalidOperationException>(() => Post(login, importToken, "late.pdf", new byte[] { 1, 2, 3 }));
+                Assert.Throws<InvalidOperationException>(() => handler.RetriveExternalImportedFiles(Repo, importToken));
+            }
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.HTTPHandlers;
+using Obnevio.WebAccessMobile.Operation;
+using Xunit;
+
+namespace Obnevio.Tests.Jobs
+{
+    // Job 26: a file is uploaded (a token for it comes back), then saved into a document as its
+    // electronic file by a task whose progress the client polls.
+    [Collection("Repository")]
+    public class UploadAndImportTests
+    {
+        private const string Repo = LoggedInSession.RepositoryName;
+
+        /// <summary>Uploads the file as the client does; gives the token the handler answers with.</summary>
+        internal static string Upload(LoggedInSession login, string fileName, byte[] data)
+        {
+            string contentType;
+            byte[] body = PostedRequest.Multipart(fileName, data, out contentType);
+            var context = PostedRequest.Start(login, "HttpHandlers/UploadHandler.ashx", "repository=" + Repo, "POST", contentType, body);
+            new UploadHandler().ProcessRequest(context);
+            JToken file = JObject.Parse(PostedRequest.Output(context))["d"].Single();
+            Assert.Equal(fileName, (string)file["FileName"]);
+            HttpContextOf(login);
+            return (string)file["Token"];
+        }
+
+        private static void HttpContextOf(LoggedInSession login) => System.Web.HttpContext.Current = login.Context;
+
+        internal static TaskHandler.WAMAsyncOpStatusForClient WaitFor(string token)
+        {
+            TaskHandler.WAMAsyncOpStatusForClient status = null;
+            for (int i = 0; i < 100 && (status == null || status.Progress < 100) && string.IsNullOrEmpty(status?.Error); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                status = new TaskHandler().GetProgresses(Repo, new[] { token }).Single();
+            }
+            return status;
+        }
+
+        [Fact]
+        public void UploadedFile_IsSavedIntoADocumentByATask()
+        {
+            using (var login = new LoggedInSession())
+            {
+                byte[] data = Encoding.UTF8.GetBytes(@"{\rtf1 Memo uploaded " + Guid.NewGuid() + "}");
+                string token = Upload(login, "memo.rtf", data);
+
+                var handler = new DocumentHandler();
+                int docId = handler.CreateEmptyDocument(Repo, "Upload " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
+                string task = handler.SaveDocumentAsync(Repo, new ImportEdocParameters { DocumentId = docId, TempFileToken = token, GenerateTexts = false });
+                var status = WaitFor(task);
+
+                Assert.True(string.IsNullOrEmpty(status.Error), status.Error);
+                Assert.Equal(100, status.Progress);
+                Assert.Equal((long)data.Length, Convert.ToInt64(handler.GetEdocInfo(Repo, docId)["size"]));
+            }
+        }
+    }
+}
