@@ -191,10 +191,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                                 {
                                     throw new Exception("Entry not found. [9001]");
                                 }
-                                // rightsToken is dereferenced directly here, so this line depends
-                                // on HasStartRights returning a token whenever it grants start
-                                // rights; the null fallback above covers only the ToClientBP call.
-                                resBP.CanStart &= WAMEntryListing.HasNecessaryEntryRights(entry, rightsToken.EntryRightsString);
+                                // The entry must grant every right the process requires (its rights
+                                // token's codes, as ToClientBP converted them).
+                                resBP.CanStart &= ((long)entry.GetEffectiveRights() & (uint)resBP.RequiredAccessRights) == (uint)resBP.RequiredAccessRights;
                                 // The loop stops at the first entry that fails, because CanStart
                                 // can only go from true to false.
                                 if (!resBP.CanStart)
