@@ -126,9 +126,11 @@ namespace Obnevio.RepositoryAccess
         FailOnSessionConflict, KeepNew,
     }
 
+    // The library listing's filters are 1 (documents) and 2 (folders), 0 is no filter; Both (the
+    // two together) keeps the filter the listing has.
     public enum ListFilterType
     {
-        Both,
+        Both = 3,
     }
 
     public enum LocationDataFormat
