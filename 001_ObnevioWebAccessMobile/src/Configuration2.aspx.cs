@@ -242,9 +242,10 @@ namespace Obnevio.WebAccessMobile
                 SideClass = "west";
             }
 
-            WindowsIdentity iden = (WindowsIdentity)HttpContext.Current.User.Identity;
-            // Anonymous callers get a bare 401 with no body, and the page work stops here.
-            if (iden.IsAnonymous)
+            WindowsIdentity iden = HttpContext.Current.User.Identity as WindowsIdentity;
+            // Anonymous callers (and, on Mono, callers with no Windows identity) get a bare 401
+            // with no body, and the page work stops here.
+            if (iden == null || iden.IsAnonymous)
             {
                 // getting anonymous windows identity should only be happening from cross-site
                 // scripting.  A simple 401 response is all we need as a response.
