@@ -43,7 +43,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             catch (Exception ex)
             {
                 WebAccessMobileCommon.Util.AppServerLogger.LogException(ex);
-                // The copy is removed on failure as well; a null return reaches BinaryWrite in
+                // The copy is removed on failure as well; a null return fails at the write in
                 // ProcessRequest.
                 DeleteEdocLocalCopy(token);
                 return null;
@@ -113,7 +113,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             response.ContentType = "application/octet-stream";
             response.Expires = 0;
             response.Buffer = false;
-            response.BinaryWrite(data);
+            // Mono's response stream refuses an empty write (ASP.NET writes nothing).
+            if (data.Length > 0)
+            {
+                response.BinaryWrite(data);
+            }
         }
     }
 }
