@@ -10,7 +10,16 @@ WEBROOT=$TOP/001_ObnevioWebAccessMobile
 RUN=$TOP/.run
 mkdir -p "$RUN/tmp"
 dotnet build "$WEBROOT/WebAccessMobile.csproj" -nologo -v q
-export MONO_IOMAP=all
+# No MONO_IOMAP: Mono 6.8 maps "\" in paths for some calls and not for others (File.Move,
+# Path.GetFullPath), which breaks uploads and app logs; without it, a path the code builds with "\"
+# is a plain file name, as in the tests.
+# The install path (HKLM Software\Obnevio\Mobile\<version>\InstallPath) is the web root: Mono keeps
+# HKLM under MONO_REGISTRY_PATH, the key names in lower case. Without it the path is the relative
+# Obnevio/Mobile/ (%ProgramFiles% is empty on Mono).
+export MONO_REGISTRY_PATH=$RUN/registry
+mkdir -p "$RUN/registry/LocalMachine/software/obnevio/mobile/10.2.0"
+echo "<values><value name=\"InstallPath\" type=\"string\">$WEBROOT/</value></values>" \
+    > "$RUN/registry/LocalMachine/software/obnevio/mobile/10.2.0/values.xml"
 nohup fastcgi-mono-server4 /applications=/:"$WEBROOT" /socket=tcp:127.0.0.1:"$WAM_FASTCGI_PORT" \
     /logfile="$RUN/fastcgi.log" /loglevels=Standard > "$RUN/fastcgi.out" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
