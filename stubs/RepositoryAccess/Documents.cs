@@ -322,10 +322,10 @@ namespace Obnevio.RepositoryAccess
             {
                 var list = new List<LfRectangle>();
                 for (int i = 0; i + 8 <= P.Locations.Length; i += 8)
-                    list.Add(new LfRectangle(BitConverter.ToInt16(P.Locations, i), BitConverter.ToInt16(P.Locations, i + 2), BitConverter.ToInt16(P.Locations, i + 4), BitConverter.ToInt16(P.Locations, i + 6)));
+                    list.Add(LfRectangle.FromLTRB(BitConverter.ToInt16(P.Locations, i), BitConverter.ToInt16(P.Locations, i + 2), BitConverter.ToInt16(P.Locations, i + 4), BitConverter.ToInt16(P.Locations, i + 6)));
                 return list;
             }
-            return PageRenderer.Layout(P.Text).Select(w => new LfRectangle(w.Item2.Left, w.Item2.Top, w.Item2.Right, w.Item2.Bottom)).ToList();
+            return PageRenderer.Layout(P.Text).Select(w => LfRectangle.FromLTRB(w.Item2.Left, w.Item2.Top, w.Item2.Right, w.Item2.Bottom)).ToList();
         }
 
         byte[] LocationBytes()

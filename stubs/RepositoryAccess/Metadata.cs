@@ -595,9 +595,10 @@ namespace Obnevio.RepositoryAccess.Common
     public partial class LfRectangle
     {
         public LfRectangle() { }
-        public LfRectangle(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+        /// <summary>The rectangle at (x, y) of the given size; <see cref="FromLTRB"/> takes its edges.</summary>
+        public LfRectangle(int x, int y, int width, int height) { Left = x; Top = y; Right = x + width; Bottom = y + height; }
 
-        public static LfRectangle FromLTRB(int left, int top, int right, int bottom) => new LfRectangle(left, top, right, bottom);
+        public static LfRectangle FromLTRB(int left, int top, int right, int bottom) => new LfRectangle { Left = left, Top = top, Right = right, Bottom = bottom };
 
         public int Left { get; set; }
         public int Top { get; set; }
@@ -612,5 +613,9 @@ namespace Obnevio.RepositoryAccess.Common
 
         /// <summary>Whether the other rectangle lies wholly inside this one.</summary>
         public bool Contains(LfRectangle r) => Left <= r.Left && r.Right <= Right && Top <= r.Top && r.Bottom <= Bottom;
+
+        /// <summary>Rectangles with the same edges are equal.</summary>
+        public override bool Equals(object obj) => obj is LfRectangle r && r.Left == Left && r.Top == Top && r.Right == Right && r.Bottom == Bottom;
+        public override int GetHashCode() => ((Left * 31 + Top) * 31 + Right) * 31 + Bottom;
     }
 }

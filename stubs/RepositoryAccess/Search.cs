@@ -174,7 +174,7 @@ namespace Obnevio.RepositoryAccess
                     .Select(h => h.Context.Substring(h.Highlight1Offset, h.Highlight1Length)).ToList();
                 foreach (var w in PageRenderer.Layout(e.Pages[pageNumber - 1].Text))
                     if (words.Any(m => w.Item1.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0 || m.IndexOf(w.Item1, StringComparison.OrdinalIgnoreCase) >= 0))
-                        rects.Add(new LfRectangle(w.Item2.Left, w.Item2.Top, w.Item2.Right, w.Item2.Bottom));
+                        rects.Add(LfRectangle.FromLTRB(w.Item2.Left, w.Item2.Top, w.Item2.Right, w.Item2.Bottom));
             }
             return rects;
         }
