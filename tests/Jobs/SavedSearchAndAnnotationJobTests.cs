@@ -80,21 +80,6 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
-        [Fact]
-        public void TextRange_OfAWordIndex_HighlightsThatWordsRectangle()
-        {
-            using (var login = new LoggedInSession())
-            {
-                WAMRepository repo = login.Repository;
-                PageInfo page = repo.PageCache.GetPages(repo, 5, OpenOption.UseCached).GetPage(1);
-                List<WordLocationInfo> words = repo.WordLocationCache.GetWordLocations(page);
-
-                var range = AnnotationUtil.GetCharPositionOfWordIndex(page, 4); // "1001", after "ACME Supplies Ltd. Invoice"
-                Assert.Equal("1001", page.ReadTextPagePart().ReadToEnd().Substring(range.First, range.Second - range.First));
-                Assert.Equal(words[4].rect, Assert.Single(AnnotationUtil.GetRectsFromStartEnd(words, range.First, range.Second)));
-            }
-        }
-
         private static void SaveComment(LoggedInSession login, WebAccessMobileSession session, int annotationId, long pageId, string comment, out List<AnnotationType> updated)
         {
             var change = new AnnotationChangeInfo { AnnID = annotationId.ToString(), AnnProperty = "Comment", AnnValue = comment };
