@@ -223,8 +223,11 @@ namespace Obnevio.RepositoryAccess
                 case "extension": case "documenttypename": case "filetype": return e.Type == EntryType.Document ? e.Extension : null;
                 case "mimetype": case "electronicdocumenttype": return e.Mime;
                 case "documenttype": return e.Type != EntryType.Document ? null : e.Edoc != null && e.Pages.Count == 0 ? "Electronic Document" : "Document";
-                case "hassignatures": case "isfrozen": case "isclosed": case "iscutoff": case "isvital": case "isrecordseries": case "isdisposition": return false;
-                case "hasattachments": case "isnotindexable": case "cannotdelete": case "httplinks": case "posixuser": case "posixgroup": return false;
+                case "hassignatures": return e.Signatures.Count > 0;
+                case "hasattachments": return e.Pages.Any(p => p.Annotations.Any(a => a.Kind == "attachment"));
+                case "isfrozen": case "isclosed": case "iscutoff": case "isvital": case "isdisposition": return false;
+                case "isrecordseries": return e.Type == EntryType.RecordSeries;
+                case "isnotindexable": case "cannotdelete": case "httplinks": case "posixuser": case "posixgroup": return false;
                 case "isindexed": case "islatestversion": case "iscurrent": return true;
                 case "hashchildfolders": case "haschildfolders": return e.IsFolder && store.Children(e.Id).Any(c => c.IsFolder);
                 case "iscontainer": case "isfolder": return e.IsFolder;
