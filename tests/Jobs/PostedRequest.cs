@@ -80,6 +80,9 @@ namespace Obnevio.Tests.Jobs
             _sent.Write(copy, 0, length);
         }
 
+        public override string MapPath(string path) =>
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, (path ?? "").TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
+
         public override string GetHttpVerbName() => _verb;
         public override string GetPathInfo() => _pathInfo;
         public override byte[] GetPreloadedEntityBody() => _body;
