@@ -73,6 +73,10 @@ namespace Obnevio.Tests.Jobs
                     .Cast<IDictionary<string, object>>().ToList();
                 var document = rows.Single(r => (string)r["Name"] == (string)Seed.Entry(5).Attribute("name"));
                 Assert.Equal(Seed.Pages(5).Length, new DocumentHandler().GetAllPagesInfo(Repo, Convert.ToInt32(document["ID"])).Count);
+
+                // The copy goes, so that the other tests find the seed's documents only.
+                Assert.True(new EntryHandler().DeleteEntry(Repo, folder, 0, ""));
+                new EntryHandler().PurgeEntriesFromRecycleBin(Repo, new List<int> { folder });
             }
         }
     }
