@@ -62,15 +62,6 @@ namespace Obnevio.WebAccessMobile
             // default Prometheus AspNet endpoint is at /metrics
             AspNetMetricServer.RegisterRoutes(GlobalConfiguration.Configuration);
 
-            // Mono's HostingEnvironment queues background work (QueueBackgroundWorkItem, which every
-            // asynchronous operation uses) only when it has a host, and fastcgi-mono-server4 sets
-            // none: give it one. The field does not exist on .NET Framework.
-            System.Reflection.FieldInfo hostField = typeof(System.Web.Hosting.HostingEnvironment).GetField("Host", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-            if (hostField != null && hostField.GetValue(null) == null)
-            {
-                hostField.SetValue(null, Activator.CreateInstance(hostField.FieldType, true));
-            }
-
             // set security protocol for .NET 4.0
             System.Net.ServicePointManager.SecurityProtocol |=
                 SecurityProtocolType.Tls11 |

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Web;
-using System.Web.Hosting;
 using System.Web.SessionState;
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccess.WebStorage;
@@ -39,10 +38,6 @@ namespace Obnevio.Tests.Jobs
                 .Single(f => f.FieldType == typeof(IInternalConfigSystem));
             configSystem.SetValue(null, Activator.CreateInstance(
                 typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
-            // Work handed to ASP.NET's background queue (HostingEnvironment.QueueBackgroundWorkItem)
-            // needs a host: the plain one ASP.NET keeps for an application.
-            typeof(HostingEnvironment).GetField("Host", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null,
-                Activator.CreateInstance(typeof(HostingEnvironment).Assembly.GetType("System.Web.Hosting.BareApplicationHost"), true));
         }
 
         public LoggedInSession(string user = "admin", string password = "adminpass")

@@ -175,7 +175,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         public void Start()
         {
             // queue the background task in App domain aware pool
-            HostingEnvironment.QueueBackgroundWorkItem(_ =>
+            QueueWork(_ =>
             {
                 try
                 {
@@ -202,6 +202,23 @@ namespace Obnevio.WebAccessMobileCommon.Util
                     }
                 }
             });
+        }
+
+        /// <summary>
+        /// queues the work in ASP.NET's App domain aware pool; where the host has none (Mono's
+        /// System.Web under fastcgi-mono-server4 refuses with InvalidOperationException), in the
+        /// thread pool
+        /// </summary>
+        static void QueueWork(Action<CancellationToken> work)
+        {
+            try
+            {
+                HostingEnvironment.QueueBackgroundWorkItem(work);
+            }
+            catch (InvalidOperationException)
+            {
+                ThreadPool.QueueUserWorkItem(_ => work(CancellationToken.None));
+            }
         }
 
         /// <summary>
@@ -255,7 +272,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
         public void StartAsync()
         {
             // queue the background task in App domain aware pool
-            HostingEnvironment.QueueBackgroundWorkItem(_ =>
+            QueueWork(_ =>
             {
                 try
                 {
