@@ -1,0 +1,45 @@
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+
+namespace Obnevio.Tests.Server
+{
+    // Pre-login jobs through HTTP, where Mono's hosting differs from the in-process job tests.
+    [Collection("Server")]
+    public class PreLoginServerTests
+    {
+        private readonly ServedApplication m_server;
+
+        public PreLoginServerTests(ServedApplication server)
+        {
+            m_server = server;
+        }
+
+        [Fact]
+        public void Configuration2_AnswersAnAnonymousCaller401()
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, m_server.Send(HttpMethod.Get, "/Configuration2.aspx").StatusCode);
+        }
+
+        [Fact]
+        public void UploadAppLogs_SavesASignedLog()
+        {
+            string hash = string.Concat(System.Array.ConvertAll(SHA512.Create().ComputeHash(Encoding.UTF8.GetBytes("5server-testsSHARED_SECRET_PLACEHOLDER")), b => b.ToString("X2")));
+            HttpResponseMessage reply = m_server.Send(HttpMethod.Post, "/HttpHandlers/AppLogHandler.ashx/UploadAppLogs",
+                "{\"args\":{\"appLogs\":[{\"Id\":5,\"DeviceId\":\"server-tests\",\"LogContent\":\"x\",\"LogDateTime\":\"\\/Date(0)\\/\"}],\"hash\":\"" + hash + "\"}}");
+
+            Assert.Equal("{\"d\":[5]}", reply.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void GetBriefcaseHandler_AnswersAnUnknownTokenWithAnEmptyBody()
+        {
+            HttpResponseMessage reply = m_server.Send(HttpMethod.Post, "/HttpHandlers/GetBriefcaseHandler.ashx", "{\"args\":{\"repository\":\"Repo1\",\"filetoken\":\"none\"}}");
+
+            Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+            Assert.Empty(reply.Content.ReadAsByteArrayAsync().Result);
+        }
+    }
+}
