@@ -145,9 +145,9 @@ namespace Obnevio.RepositoryAccess
         {
             byte[] data; string mime;
             lock (RepositoryStore.Sync) { data = E.Edoc; mime = E.Mime; }
-            if (data == null) throw new ObnevioRepositoryException(9061, "The document has no electronic file.");
+            // Without an electronic file the stream is empty (callers read it before they ask IsElectronicDocument).
             mimeType = mime;
-            return new ObnevioReadStream(data);
+            return new ObnevioReadStream(data ?? new byte[0]);
         }
 
         /// <summary>A stream that becomes the document's electronic file when it is closed.</summary>
@@ -560,9 +560,8 @@ namespace Obnevio.RepositoryAccess
 
         public ObnevioReadStream ReadEdoc(out string mimeType)
         {
-            if (V.Edoc == null) throw new ObnevioRepositoryException(9061, "The version has no electronic file.");
             mimeType = V.Mime;
-            return new ObnevioReadStream(V.Edoc);
+            return new ObnevioReadStream(V.Edoc ?? new byte[0]);
         }
 
         public void AddLabel(string label, object failOnConflict) { lock (RepositoryStore.Sync) if (!V.Labels.Contains(label)) V.Labels.Add(label); }
