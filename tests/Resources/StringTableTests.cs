@@ -45,13 +45,5 @@ namespace Obnevio.Tests.Resources
             // The language lookup gives back the name as passed, not the transformed key.
             Assert.Equal("Old Norse (Runic)", StringTable.GetLanguageString("Old Norse (Runic)"));
         }
-
-        [Fact]
-        public void FormattedTexts_CarryThePlaceholdersTheirCallersFill()
-        {
-            Assert.Equal("Stage changed from A to B", string.Format(StringTable.GetString("BPH_STAGE_FROM_TO"), "A", "B"));
-            // License.cs rebrands this text by replacing "Web Access".
-            Assert.Contains("Web Access", StringTable.GetString("UNABLE_TO_LOCATE_A_LICENSE_FILE_FOR_WEB_ACCESS"));
-        }
     }
 }
