@@ -104,7 +104,12 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             response.Headers["Content-Disposition"] = "filename=\"" + GetHeaderFileName(m_filename) + "\"";
             response.Expires = 0;
             response.Buffer = false;
-            response.BinaryWrite(bytesToReturn);
+            // An unknown token gives no bytes (null), as does any failure; Mono's response stream
+            // refuses an empty write (ASP.NET writes nothing).
+            if (bytesToReturn != null && bytesToReturn.Length > 0)
+            {
+                response.BinaryWrite(bytesToReturn);
+            }
         }
 
         private static string GetHeaderFileName(string name)
