@@ -18,7 +18,7 @@ namespace Obnevio.Tests.Jobs
 
         // A self-signed signing certificate (CN=Signing Tester, RSA, valid for 100 years) with its
         // key, as PKCS#12 with the password "test" (Mono cannot make one at run time).
-        private const string SignerPfx =
+        internal const string SignerPfx =
             "MIIGCQIBAzCCBc8GCSqGSIb3DQEHAaCCBcAEggW8MIIFuDCCArcGCSqGSIb3DQEHBqCCAqgwggKkAgEAMIICnQYJKoZIhvcNAQcB"
             + "MBwGCiqGSIb3DQEMAQMwDgQIfGTWHiVwLKACAggAgIICcAYA1nmJ1/bHAHmBghxXxukWd+u25skzFkbv58BLgRf1QjKFCdqT4kOD"
             + "rJTCfL+Pq+f0Ht2UU6+AsbFyZ8V+tw8eCXdf6rSJcCE+BopCWI2SUsBMDIevtc6RoScI0KSU7LIXsydqrtRDz5Hnmx7dU7EWJGt4"
