@@ -38,6 +38,12 @@ namespace Obnevio.Tests.Jobs
                 var file = handler.RetriveExternalImportedFiles(Repo, importToken).Single();
                 Assert.Equal("scan.pdf", file.FileName);
 
+                // The import service sends the user back to the app, to the import's folder.
+                var back = PostedRequest.Start(login, "HttpHandlers/UploadHandler.ashx", "importToken=" + importToken + "&action=return");
+                new UploadHandler().ProcessRequest(back);
+                Assert.Equal("lfmobile://CISUpload/index?token=" + Uri.EscapeDataString(importToken) + "&folderId=3", back.Response.RedirectLocation);
+                System.Web.HttpContext.Current = login.Context;
+
                 Assert.True(handler.FinishExternalImport(Repo, importToken));
             }
         }

@@ -17,11 +17,11 @@ namespace Obnevio.Tests.Jobs
         private const string Repo = LoggedInSession.RepositoryName;
 
         /// <summary>Uploads the file as the client does; gives the token the handler answers with.</summary>
-        internal static string Upload(LoggedInSession login, string fileName, byte[] data)
+        private static string Upload(LoggedInSession login, string fileName, byte[] data, int docId)
         {
             string contentType;
             byte[] body = PostedRequest.Multipart(fileName, data, out contentType);
-            var context = PostedRequest.Start(login, "HttpHandlers/UploadHandler.ashx", "repository=" + Repo, "POST", contentType, body);
+            var context = PostedRequest.Start(login, "HttpHandlers/UploadHandler.ashx", "repository=" + Repo + "&docId=" + docId, "POST", contentType, body);
             new UploadHandler().ProcessRequest(context);
             JToken file = JObject.Parse(PostedRequest.Output(context))["d"].Single();
             Assert.Equal(fileName, (string)file["FileName"]);
@@ -31,7 +31,11 @@ namespace Obnevio.Tests.Jobs
 
         private static void HttpContextOf(LoggedInSession login) => System.Web.HttpContext.Current = login.Context;
 
-        internal static TaskHandler.WAMAsyncOpStatusForClient WaitFor(string token)
+        private static bool Locked(int entryId) =>
+            ((System.Collections.IEnumerable)new ListingHandler().GetEntryInfo(Repo, new[] { entryId })["rows"])
+                .Cast<System.Collections.Generic.IDictionary<string, object>>().Single().ContainsKey("Locked");
+
+        private static TaskHandler.WAMAsyncOpStatusForClient WaitFor(string token)
         {
             TaskHandler.WAMAsyncOpStatusForClient status = null;
             for (int i = 0; i < 100 && (status == null || status.Progress < 100) && string.IsNullOrEmpty(status?.Error); i++)
@@ -48,16 +52,19 @@ namespace Obnevio.Tests.Jobs
             using (var login = new LoggedInSession())
             {
                 byte[] data = Encoding.UTF8.GetBytes(@"{\rtf1 Memo uploaded " + Guid.NewGuid() + "}");
-                string token = Upload(login, "memo.rtf", data);
-
                 var handler = new DocumentHandler();
                 int docId = handler.CreateEmptyDocument(Repo, "Upload " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
+                // The upload for a document locks it until the save is done.
+                string token = Upload(login, "memo.rtf", data, docId);
+                Assert.True(Locked(docId));
+
                 string task = handler.SaveDocumentAsync(Repo, new ImportEdocParameters { DocumentId = docId, TempFileToken = token, GenerateTexts = false });
                 var status = WaitFor(task);
 
                 Assert.True(string.IsNullOrEmpty(status.Error), status.Error);
                 Assert.Equal(100, status.Progress);
                 Assert.Equal((long)data.Length, Convert.ToInt64(handler.GetEdocInfo(Repo, docId)["size"]));
+                Assert.False(Locked(docId));
             }
         }
     }
