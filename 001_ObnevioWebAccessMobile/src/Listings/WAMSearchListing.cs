@@ -113,14 +113,16 @@ namespace Obnevio.WebAccessMobile.Listings
         }
 
         /// <summary>
-        /// The hits of this search in one document.
+        /// The hits of this search in one document, read (callers take its rows by number).
         /// </summary>
         public WAMContextHitListing ContextHitsForDocument(string repository, int docID)
         {
             HttpSessionState session = HttpContext.Current.Session;
             WAMRepository wamRepo = WebAccessMobileSession.GetSessionObject(session).ConnectionManager.GetRepositoryByName(repository, false);
             DocumentInfo document = wamRepo.OpenEntries.GetEntry(docID, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
-            return new WAMContextHitListing(repository, m_search, document, session);
+            WAMContextHitListing hits = new WAMContextHitListing(repository, m_search, document, session);
+            hits.Refresh();
+            return hits;
         }
 
         public static WAMSearchListing AddListingForQuickSearch(string repoName, Search search, string searchString, bool searchNames, bool searchFields, bool searchAnnotations, HttpSessionState session, ListSortingType lsort)
