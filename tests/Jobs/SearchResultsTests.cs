@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Web;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.Listings;
 using Xunit;
@@ -38,6 +39,22 @@ namespace Obnevio.Tests.Jobs
 
                 Assert.True(new CreateSearchHandler().CancelSearch(Repo, searchId));
                 Assert.Null(WAMSearchListing.GetListingForSearch(searchId, login.Context.Session));
+            }
+        }
+
+        [Fact]
+        public void SearchSummary_HighlightsTheWordInTheLineItWasFoundIn()
+        {
+            using (new LoggedInSession())
+            {
+                const string word = "Laptop";
+                string line = Seed.Pages(6).SelectMany(page => page.Split('\n')).Single(l => l.Contains(word));
+                string searchId = new CreateSearchHandler().CreateQuickSearch(Repo, word, true, false, false, false, false, "", "");
+
+                var page0 = (WAMListing<WAMEntryListing.Row>.Page)new ListingHandler().GetSearchListingPageHTML(Repo, searchId, 0, false, null);
+
+                string summary = (string)Assert.Single(page0.Rows)["FirstHit"];
+                Assert.EndsWith("<div>" + HttpUtility.HtmlEncode(line).Replace(word, "<b>" + word + "</b>") + "</div></body></html>", summary);
             }
         }
     }
