@@ -57,7 +57,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                         iconData = new byte[0];
                         AppServerLogger.LogException(ex);
                     }
-                    response.BinaryWrite(iconData);
+                    // Mono's response stream refuses an empty write (ASP.NET writes nothing).
+                    if (iconData.Length > 0)
+                    {
+                        response.BinaryWrite(iconData);
+                    }
                 }
             }
         }
