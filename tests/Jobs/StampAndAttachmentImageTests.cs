@@ -3,9 +3,12 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Web;
+using System.Web.UI;
 using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.WebAccessMobile;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Imaging;
 using Xunit;
@@ -47,6 +50,48 @@ namespace Obnevio.Tests.Jobs
                     Assert.Equal(ImageFormat.Bmp, image.RawFormat);
                 }
                 Assert.Equal(written, withToken);
+            }
+        }
+
+        // The page's load step, as Page.ProcessRequest runs it with the request (the rest of the
+        // page life cycle needs a web host).
+        private sealed class BitmapAnnotationPage : BitmapAnnotation
+        {
+            public void Load(HttpContext context)
+            {
+                typeof(Page).GetMethod("SetContext", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { context });
+                OnLoad(EventArgs.Empty);
+            }
+        }
+
+        [Fact]
+        public void BitmapAnnotationByToken_IsTheStoredImageTurnedAsAsked()
+        {
+            using (var login = new LoggedInSession())
+            using (var drawn = new Bitmap(60, 20))
+            using (var png = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(drawn))
+                {
+                    g.Clear(Color.White);
+                    g.FillRectangle(Brushes.Black, 0, 0, 10, 20);
+                }
+                drawn.Save(png, ImageFormat.Png);
+                string token = WAMUploadManager.Put(png.ToArray(), "annotation_bitmap", login.SessionId, "image/png").ToString();
+                HttpContext.Current = login.Context;
+                var page = new BitmapAnnotationPage();
+                HttpContext context = PostedRequest.Start(login, "WebAccessMobile/BitmapAnnotation.aspx", "token=" + HttpUtility.UrlEncode(token) + "&ro=90");
+
+                page.Load(context);
+
+                Assert.Equal("image/png", context.Response.ContentType);
+                using (var turned = new Bitmap(new MemoryStream(PostedRequest.OutputBytes(context))))
+                {
+                    Assert.Equal(new Size(20, 60), turned.Size);
+                    // The black band on the left is at the top once turned a quarter clockwise.
+                    Assert.Equal(Color.Black.ToArgb(), turned.GetPixel(10, 5).ToArgb());
+                    Assert.Equal(Color.White.ToArgb(), turned.GetPixel(10, 55).ToArgb());
+                }
             }
         }
 

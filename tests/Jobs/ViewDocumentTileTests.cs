@@ -1,11 +1,17 @@
+using System;
+using System.Reflection;
 using System.Web;
+using System.Web.UI;
+using Newtonsoft.Json.Linq;
+using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.WebAccessMobile;
 using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
     // Job 10: page-image tiles, through ImportandExportHandler.ProcessRequest as the server hands it
-    // a posted request. A tile itself cannot be made on Mono: WAMBitmapProcessor.GetData names a
+    // a posted request, and GetTileDataIPhone.aspx's asynchronous step and reply. A tile itself cannot be made on Mono: WAMBitmapProcessor.GetData names a
     // WPF pixel format (PresentationCore), so it fails to compile for every tile (README).
     [Collection("Repository")]
     public class ViewDocumentTileTests
@@ -25,6 +31,36 @@ namespace Obnevio.Tests.Jobs
 
                 Assert.Equal("image/png", context.Response.ContentType);
                 Assert.Empty(PostedRequest.OutputBytes(context));
+            }
+        }
+        // The page's asynchronous step and its reply, as the page life cycle runs them with the
+        // request (the rest of it needs a web host).
+        private sealed class TilePage : GetTileDataIPhone
+        {
+            public void Serve(HttpContext context)
+            {
+                typeof(Page).GetMethod("SetContext", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { context });
+                typeof(GetTileDataIPhone).GetMethod("BeginAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { this, EventArgs.Empty, null, null });
+                OnPreRenderComplete(EventArgs.Empty);
+            }
+        }
+
+        [Fact]
+        public void QueryTile_OfAnEntryThatIsNotThereAnswersTheRepositorysError()
+        {
+            using (var login = new LoggedInSession())
+            {
+                const int missing = 999;
+                string expected = Assert.Throws<ObnevioRepositoryException>(() => Entry.GetEntryInfo(missing, login.Repository.Session)).Message;
+                HttpContext.Current = login.Context;
+                var page = new TilePage();
+                HttpContext context = PostedRequest.Start(login, "WebAccessMobile/GetTileDataIPhone.aspx",
+                    "repoName=" + LoggedInSession.RepositoryName + "&id=" + missing + "&pagenum=1&scale=100");
+
+                page.Serve(context);
+
+                Assert.Equal("text/plain", context.Response.ContentType);
+                Assert.Equal(expected, (string)JObject.Parse(PostedRequest.Output(context))["errMsg"]);
             }
         }
     }
