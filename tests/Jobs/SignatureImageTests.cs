@@ -45,17 +45,10 @@ namespace Obnevio.Tests.Jobs
         public void SignatureImage_IsTheImageSignedWith()
         {
             using (var login = new LoggedInSession())
-            using (var drawn = new Bitmap(60, 20))
-            using (var png = new MemoryStream())
             {
-                using (Graphics g = Graphics.FromImage(drawn))
-                {
-                    g.Clear(Color.White);
-                    g.DrawLine(Pens.Blue, 2, 15, 57, 4);
-                }
-                drawn.Save(png, ImageFormat.Png);
+                byte[] png = StampAndAttachmentImageTests.Png(60, 20, g => g.DrawLine(Pens.Blue, 2, 15, 57, 4));
 
-                Assert.Equal(png.ToArray(), SignatureImage(login, Sign(login, png.ToArray())));
+                Assert.Equal(png, SignatureImage(login, Sign(login, png)));
             }
         }
 

@@ -53,6 +53,22 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        /// <summary>A white PNG of the size with what the test draws on it.</summary>
+        internal static byte[] Png(int width, int height, Action<Graphics> draw)
+        {
+            using (var image = new Bitmap(width, height))
+            using (var png = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(image))
+                {
+                    g.Clear(Color.White);
+                    draw(g);
+                }
+                image.Save(png, ImageFormat.Png);
+                return png.ToArray();
+            }
+        }
+
         // The page's load step, as Page.ProcessRequest runs it with the request (the rest of the
         // page life cycle needs a web host).
         private sealed class BitmapAnnotationPage : BitmapAnnotation
@@ -68,16 +84,9 @@ namespace Obnevio.Tests.Jobs
         public void BitmapAnnotationByToken_IsTheStoredImageTurnedAsAsked()
         {
             using (var login = new LoggedInSession())
-            using (var drawn = new Bitmap(60, 20))
-            using (var png = new MemoryStream())
             {
-                using (Graphics g = Graphics.FromImage(drawn))
-                {
-                    g.Clear(Color.White);
-                    g.FillRectangle(Brushes.Black, 0, 0, 10, 20);
-                }
-                drawn.Save(png, ImageFormat.Png);
-                string token = WAMUploadManager.Put(png.ToArray(), "annotation_bitmap", login.SessionId, "image/png").ToString();
+                byte[] png = Png(60, 20, g => g.FillRectangle(Brushes.Black, 0, 0, 10, 20));
+                string token = WAMUploadManager.Put(png, "annotation_bitmap", login.SessionId, "image/png").ToString();
                 HttpContext.Current = login.Context;
                 var page = new BitmapAnnotationPage();
                 HttpContext context = PostedRequest.Start(login, "WebAccessMobile/BitmapAnnotation.aspx", "token=" + HttpUtility.UrlEncode(token) + "&ro=90");
