@@ -457,9 +457,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             public string ValidationMessage { get; set; }
             public SignatureValidityClass()
             {
-                // The defaults are Untrusted and -1 for StatusIgnoreKeyValidity; the
+                // The defaults are ValidButSelfSigned and -1 for StatusIgnoreKeyValidity; the
                 // verify methods overwrite Status and ValidationMessage.
-                Status = SignatureValidity.Untrusted;
+                Status = SignatureValidity.ValidButSelfSigned;
                 StatusIgnoreKeyValidity = -1;
                 CounterSignaturesPreview = "";
                 CounterSignatureCount = 0;
