@@ -4,11 +4,14 @@ using System;
 
 namespace Obnevio.RepositoryAccess
 {
-    /// <summary>Kind of a repository entry. The LF* names are the same kinds under their older names.</summary>
+    /// <summary>
+    /// Kind of a repository entry. The LF* names are the same kinds under their older names. A document is the
+    /// one kind below Folder: the callers take every type at or after Folder (non-negative) as no document.
+    /// </summary>
     public enum EntryType
     {
         Folder = 0,
-        Document = 1,
+        Document = -1,
         Shortcut = 2,
         RecordSeries = 3,
         LFFolder = Folder,
