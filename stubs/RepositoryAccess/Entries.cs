@@ -107,14 +107,15 @@ namespace Obnevio.RepositoryAccess
             pendingName = null;
         }
 
-        /// <summary>Copies the entry into the folder at that path; returns the copy's id.</summary>
-        public int CopyTo(string folderPath, EntryNameOption option)
+        /// <summary>Copies the entry to that path (its folder and the copy's name, as EntryPath.Make gives); returns the copy's id.</summary>
+        public int CopyTo(string path, EntryNameOption option)
         {
             lock (RepositoryStore.Sync)
             {
+                string folderPath = path.Substring(0, Math.Max(0, path.TrimEnd('\\').LastIndexOf('\\')));
                 var target = Store.ByPath(folderPath);
                 if (target == null || !target.IsFolder) throw new ObnevioRepositoryException(9001, "Folder '" + folderPath + "' not found.");
-                return CopyInto(target, E.Name, option);
+                return CopyInto(target, path.TrimEnd('\\').Substring(folderPath.Length).TrimStart('\\'), option);
             }
         }
 
