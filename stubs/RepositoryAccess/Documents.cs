@@ -181,7 +181,7 @@ namespace Obnevio.RepositoryAccess
         {
             if (E.UnderVersionControl) return;
             E.UnderVersionControl = true;
-            E.Versions.Add(Snapshot(1, "Initial version"));
+            E.Versions.Add(Snapshot(1, E.Comment));
         });
 
         internal StoreVersion Snapshot(int number, string comment) => new StoreVersion
