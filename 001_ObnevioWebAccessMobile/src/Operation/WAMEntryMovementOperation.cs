@@ -419,9 +419,7 @@ namespace Obnevio.WebAccessMobile.Operation
                                         }
 
                                         var copiedDoc = m_repo.OpenEntries.GetEntry(newDocID, OpenOption.UseCached, ShortcutOption.ReturnShortcut) as DocumentInfo;
-                                        // For documents the parent folder ID is recorded rather
-                                        // than the copy's own ID, unlike shortcuts and folders.
-                                        returnedIDs.Add(copiedDoc.ParentId);
+                                        returnedIDs.Add(copiedDoc.Id);
                                         names.Add(copiedDoc.Name);
                                         copiedDoc.Dispose();
                                         break;
