@@ -17,7 +17,7 @@ namespace Obnevio.Tests.Jobs
         private const string Repo = LoggedInSession.RepositoryName;
 
         /// <summary>Uploads the file as the client does; gives the token the handler answers with.</summary>
-        private static string Upload(LoggedInSession login, string fileName, byte[] data, int docId)
+        internal static string Upload(LoggedInSession login, string fileName, byte[] data, int docId)
         {
             string contentType;
             byte[] body = PostedRequest.Multipart(fileName, data, out contentType);
@@ -35,7 +35,7 @@ namespace Obnevio.Tests.Jobs
             ((System.Collections.IEnumerable)new ListingHandler().GetEntryInfo(Repo, new[] { entryId })["rows"])
                 .Cast<System.Collections.Generic.IDictionary<string, object>>().Single().ContainsKey("Locked");
 
-        private static TaskHandler.WAMAsyncOpStatusForClient WaitFor(string token)
+        internal static TaskHandler.WAMAsyncOpStatusForClient WaitFor(string token)
         {
             TaskHandler.WAMAsyncOpStatusForClient status = null;
             for (int i = 0; i < 100 && (status == null || status.Progress < 100) && string.IsNullOrEmpty(status?.Error); i++)
