@@ -49,7 +49,7 @@ namespace Obnevio.Tests.Jobs
                 Assert.NotNull(Owner(docId));
 
                 byte[] data = NewFile();
-                string token = UploadAndImportTests.Upload(login, "contract.txt", data);
+                string token = UploadAndImportTests.Upload(login, "contract.txt", data, docId);
                 Assert.True(handler.CheckinEntry(Repo, docId, "second draft", token));
 
                 var after = History(docId);
@@ -78,7 +78,7 @@ namespace Obnevio.Tests.Jobs
             }
             using (var other = new LoggedInSession("jdoe", "jdoepass"))
             {
-                string token = UploadAndImportTests.Upload(other, "other.txt", NewFile());
+                string token = UploadAndImportTests.Upload(other, "other.txt", NewFile(), docId);
                 Assert.False(new EntryHandler().CheckinEntry(Repo, docId, "theirs", token));
                 Assert.Equal(owner, Owner(docId));
                 Assert.Equal(versions, History(docId).Length);
@@ -117,7 +117,7 @@ namespace Obnevio.Tests.Jobs
                 Assert.True(handler.CheckoutEntry(Repo, docId, "replacing"));
 
                 byte[] data = NewFile();
-                string token = UploadAndImportTests.Upload(login, "notes.txt", data);
+                string token = UploadAndImportTests.Upload(login, "notes.txt", data, docId);
                 Assert.True(handler.CheckinEntryasNewVersion(Repo, docId, "replaced", token));
 
                 Assert.NotNull(History(docId));
