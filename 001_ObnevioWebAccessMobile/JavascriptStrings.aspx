@@ -1,1 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="true" Inherits="Obnevio.WebAccessMobile.JavascriptStrings" %>
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="Obnevio.WebAccessMobile.JavascriptStrings" ContentType="application/json" %><%= Obnevio.WebAccessMobileCommon.Util.JavaScriptString.GetStringCollection() %>
