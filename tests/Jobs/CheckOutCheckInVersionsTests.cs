@@ -125,5 +125,41 @@ namespace Obnevio.Tests.Jobs
                 Assert.Null(Owner(docId));
             }
         }
+
+        [Fact]
+        public void VersionControlOfAFolder_TrackingAllDocuments_VersionsThoseOfItsSubfoldersToo()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                int folder = (int)handler.CreateNewFolder(Repo, WorkFolder, NewName("Tracked"), false)["ID"];
+                int sub = (int)handler.CreateNewFolder(Repo, folder, NewName("Sub"), false)["ID"];
+                int[] docs = { MoveCopyDeleteTests.NewDocument(folder, NewName("Top")), MoveCopyDeleteTests.NewDocument(sub, NewName("Inner")) };
+
+                handler.PutUnderVersionControl(Repo, folder, "", true, true, false);
+
+                Assert.All(docs, d => Assert.NotNull(History(d)));
+            }
+        }
+
+        [Fact]
+        public void CheckOut_OfADocumentCheckedOutByAnotherUser_IsRefused()
+        {
+            int docId;
+            string owner;
+            using (new LoggedInSession())
+            {
+                docId = NewDocument();
+                new EntryHandler().PutUnderVersionControl(Repo, docId);
+                Assert.True(new EntryHandler().CheckoutEntry(Repo, docId, "mine"));
+                owner = Owner(docId);
+            }
+            using (new LoggedInSession("jdoe", "jdoepass"))
+            {
+                Assert.False(new EntryHandler().CheckoutEntry(Repo, docId, "theirs"));
+                Assert.Equal(owner, Owner(docId));
+                Assert.Equal("mine", new EntryHandler().GetCheckOutDetail(Repo, docId)["VersionComment"]);
+            }
+        }
     }
 }

@@ -126,6 +126,21 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void DeleteMulti_OfASelectedListingPage_DeletesEveryEntryOnIt()
+        {
+            using (new LoggedInSession())
+            {
+                int folder = NewFolder(WorkFolder, NewName("Paged"));
+                NewDocument(folder, NewName("One"));
+                NewFolder(folder, NewName("Two"));
+
+                Assert.True(new EntryHandler().DeleteMultiEntries(Repo, new int[0], new[] { 0 }, 1, folder.ToString(), 0, ""));
+
+                Assert.Empty(Names(folder));
+            }
+        }
+
+        [Fact]
         public void DeleteMulti_WithAReasonNotOffered_IsRefusedAndDeletesNothing()
         {
             using (new LoggedInSession())
