@@ -10,7 +10,7 @@ namespace Obnevio.Tests.Jobs
 {
     // Job 15 beyond lock and unlock: check out, check in (with a file uploaded as the client
     // uploads it), check in as a new version, version control, undo check-out, check-out details
-    // and the version history, through the entry and document handlers.
+    // and comment, and the version history, through the entry and document handlers.
     [Collection("Repository")]
     public class CheckOutCheckInVersionsTests
     {
@@ -159,6 +159,22 @@ namespace Obnevio.Tests.Jobs
                 Assert.False(new EntryHandler().CheckoutEntry(Repo, docId, "theirs"));
                 Assert.Equal(owner, Owner(docId));
                 Assert.Equal("mine", new EntryHandler().GetCheckOutDetail(Repo, docId)["VersionComment"]);
+            }
+        }
+
+        [Fact]
+        public void CheckOutComment_Changed_IsTheOneTheDetailsShow()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                int docId = NewDocument();
+                handler.PutUnderVersionControl(Repo, docId);
+                Assert.True(handler.CheckoutEntry(Repo, docId, "draft"));
+
+                Assert.True(handler.ChangeCheckOutComment(Repo, docId, "review"));
+
+                Assert.Equal("review", handler.GetCheckOutDetail(Repo, docId)["VersionComment"]);
             }
         }
     }
