@@ -414,6 +414,12 @@ namespace Obnevio.RepositoryAccess
                     Id = (int)n.Attribute("id"), Kind = "note", Type = AnnotationType.StickyNote, Text = (string)n.Attribute("text"), Owner = e.Owner,
                     Created = DateTime.UtcNow, Bounds = new Rectangle((int)n.Attribute("x"), (int)n.Attribute("y"), 200, 100),
                 });
+            foreach (var a in x.Elements("attachment"))
+                e.Pages[(int)a.Attribute("page") - 1].Annotations.Add(new StoreAnnotation
+                {
+                    Id = (int)a.Attribute("id"), Kind = "attachment", Text = (string)a.Attribute("name"), Mime = (string)a.Attribute("mime"), Owner = e.Owner,
+                    Created = DateTime.UtcNow, Data = System.Text.Encoding.UTF8.GetBytes(a.Value),
+                });
             Add(e);
             foreach (var child in x.Elements().Where(c => c.Name == "folder" || c.Name == "document" || c.Name == "shortcut"))
                 SeedEntry(child, e.Id);
