@@ -82,6 +82,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 else
                 {
                     // Getting file from attachment ID and doc ID
+                    m_dbname = repoName;
                     m_docid = int.Parse(args["documentId"] as string);
                     if (!long.TryParse(args["strPageId"] as string, out m_pageId))
                     {
