@@ -11,6 +11,7 @@ using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.WebAccessMobile;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Imaging;
+using Obnevio.WebAccessMobileCommon.Util;
 using Xunit;
 
 namespace Obnevio.Tests.Jobs
@@ -104,25 +105,48 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
-        private static HttpContext Attachment(string token)
+        // Document 7 holds a file attached to its first page.
+        private static readonly System.Xml.Linq.XElement Attached = Seed.Entry(7).Element("attachment");
+
+        private static HttpContext Attachment(string args, LoggedInSession login = null)
         {
-            HttpContext context = Post(null, "HttpHandlers/GetAttachmentFileHandler.ashx", "{\"args\":{\"repository\":\"" + Repo +
-                "\",\"filetoken\":\"" + token + "\",\"filename\":\"receipt.txt\",\"mime\":\"\",\"delete\":\"yes\"}}");
+            HttpContext context = Post(login, "HttpHandlers/GetAttachmentFileHandler.ashx", "{\"args\":{\"repository\":\"" + Repo + "\"," + args + "}}");
             new GetAttachmentFileHandler().ProcessRequest(context);
             return context;
         }
 
+        private static string PageId(LoggedInSession login) =>
+            login.Repository.PageCache.GetPages(login.Repository, 7, OpenOption.UseCached).GetPage((int)Attached.Attribute("page")).PageId.ToString();
+
         [Fact]
-        public void AttachmentByToken_IsTheStoredFileOnce_WithoutALogIn()
+        public void AttachmentByToken_IsTheAttachedFileOnce_WithoutALogIn()
         {
-            byte[] file = Encoding.UTF8.GetBytes("Receipt " + Guid.NewGuid());
-            string token = WAMUploadManager.Put(file, "attachment_receipt", "other-session", "text/plain").ToString();
+            string token;
+            using (var login = new LoggedInSession())
+            {
+                token = (string)new AnnotationHandler().GetAttachmentFileToken(Repo, 7, PageId(login), (int)Attached.Attribute("id"))["Token"];
+            }
+            string byToken = "\"filetoken\":\"" + token + "\",\"filename\":\"" + (string)Attached.Attribute("name") + "\",\"mime\":\"\",\"delete\":\"yes\"";
 
-            HttpContext first = Attachment(token);
-            Assert.Equal(file, PostedRequest.OutputBytes(first));
-            Assert.Equal("text/plain", first.Response.ContentType);
+            HttpContext first = Attachment(byToken);
+            Assert.Equal(Attached.Value, Encoding.UTF8.GetString(PostedRequest.OutputBytes(first)));
+            Assert.Equal((string)Attached.Attribute("mime"), first.Response.ContentType);
 
-            Assert.Empty(PostedRequest.OutputBytes(Attachment(token)));
+            Assert.Empty(PostedRequest.OutputBytes(Attachment(byToken)));
+        }
+
+        [Fact]
+        public void AttachmentById_IsTheAttachedFileWithItsName()
+        {
+            using (var login = new LoggedInSession())
+            {
+                HttpContext context = Attachment("\"filetoken\":\"\",\"documentId\":\"7\",\"strPageId\":\"" + PageId(login) +
+                    "\",\"annotationId\":\"" + (string)Attached.Attribute("id") + "\"", login);
+
+                Assert.Equal(Attached.Value, Encoding.UTF8.GetString(PostedRequest.OutputBytes(context)));
+                Assert.Equal((string)Attached.Attribute("mime"), context.Response.ContentType);
+                Assert.Equal("filename=\"" + (string)Attached.Attribute("name") + "\"", context.Response.Headers["Content-Disposition"]);
+            }
         }
     }
 }
