@@ -1248,7 +1248,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             WAMLogger.UpdateDeviceSqlite(WAMConnectionManager.GetDeviceId(HttpContext.Current.Request),
-                WAMConnectionManager.GetDeviceName(HttpContext.Current.Request),
+                name ?? WAMConnectionManager.GetDeviceName(HttpContext.Current.Request),
                 WAMConnectionManager.GetDeviceType(HttpContext.Current.Request).ToString(),
                 osVersion,
                 appVersion);
