@@ -16,7 +16,8 @@ namespace Obnevio.Tests.Jobs
 {
     // Job 2 behind the log-in itself (which the licence refuses): whether the session is logged
     // in, switching repository, logging out, a session with no logged-in repository, changing the
-    // password, and the connection a second session of the same device and user reuses.
+    // password, the connection a log-in of the same device and user reuses, the sharing key, and
+    // the device's details.
     [Collection("Repository")]
     public class LogInSessionTests
     {
@@ -32,6 +33,19 @@ namespace Obnevio.Tests.Jobs
             HttpContext.Current = session;
             return JObject.Parse(PostedRequest.Output(context))["Errors"][0];
         }
+
+        /// <summary>What a log-in leaves for the device's user (WAMConnectionManager.Login, once logged in): the device's and the session's user.</summary>
+        private static void RememberLogin(LoggedInSession login, string device, string user, string password)
+        {
+            IStateServer global = WebStorageUtil.GetWebStorage("<global>");
+            var id = new WAMUserID(device, user, WAMConnectionManager.GetAuthenticationProfile(null, null), Repo, password);
+            global.GetDictionary<WAMUserID>("DeviceToLoggedInUser", true)[device] = id;
+            global.GetDictionary<WAMUserID>("SessionToUser", true)[login.SessionId] = id;
+        }
+
+        /// <summary>The repository log-in of the handlers (after the licence check of GetCredentials), from the request's session.</summary>
+        private static bool Login(HttpContext context, string device, string password) =>
+            WAMConnectionManager.Login(new LoginCredentials { UserName = "admin", Password = password, Repository = Repo }, device, 0, context.Request, context.Response);
 
         /// <summary>A request with a new ASP.NET session that has logged in to nothing, made the current one.</summary>
         private static HttpContext NewSession()
@@ -122,6 +136,93 @@ namespace Obnevio.Tests.Jobs
                 finally
                 {
                     handler.ChangePassword(Repo, "jdoe", changed, "jdoepass");
+                }
+            }
+        }
+
+        [Fact]
+        public void Login_AgainInTheSameSession_KeepsTheSessionsConnection()
+        {
+            string device = "dev-" + Guid.NewGuid().ToString("N");
+            using (var login = new LoggedInSession())
+            {
+                RememberLogin(login, device, "admin", "adminpass");
+                Session session = login.Repository.Session;
+
+                Assert.True(Login(login.Context, device, "adminpass"));
+                Assert.Same(session, login.Repository.Session);
+            }
+        }
+
+        [Fact]
+        public void Login_OfTheSameDeviceAndUserInAnotherSession_ClonesTheConnection_AnotherPasswordGoesToTheLicence()
+        {
+            string device = "dev-" + Guid.NewGuid().ToString("N");
+            using (var first = new LoggedInSession())
+            {
+                RememberLogin(first, device, "admin", "adminpass");
+                HttpContext second = NewSession();
+                try
+                {
+                    Assert.Throws<LicenseException>(() => Login(second, device, "another"));
+
+                    Assert.True(Login(second, device, "adminpass"));
+                    WAMRepository cloned = WAMConnectionManager.GetConnectionManager(second.Session).GetLoggedInRepository();
+                    Assert.Equal("admin", cloned.Session.UserName);
+                    Assert.NotSame(first.Repository.Session, cloned.Session);
+                    Assert.True(first.Repository.Session.IsConnected);
+                    Assert.Equal(device + ",0", HttpUtility.UrlDecode(second.Response.Cookies["LastDevice"].Value));
+                }
+                finally
+                {
+                    WebAccessMobileSession.SessionEnded(second.Session.SessionID, false);
+                    HttpContext.Current = first.Context;
+                }
+            }
+        }
+
+        [Fact]
+        public void MakeAvailableForSharing_GivesTheKeyTheSessionKeepsForTheRepository()
+        {
+            string key, other;
+            using (var login = new LoggedInSession())
+            {
+                var handler = new WAMConnectionHandler();
+                key = handler.MakeAvailableForSharing(Repo);
+                Assert.False(string.IsNullOrEmpty(key));
+                Assert.Equal(key, handler.MakeAvailableForSharing(Repo));
+            }
+            using (new LoggedInSession())
+            {
+                other = new WAMConnectionHandler().MakeAvailableForSharing(Repo);
+            }
+            Assert.False(string.IsNullOrEmpty(other));
+            Assert.NotEqual(key, other);
+        }
+
+        [Fact]
+        public void SendDeviceInfo_RecordsTheDevice()
+        {
+            string device = "dev-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var login = new LoggedInSession())
+            {
+                // the device cookie as the log-in sets it
+                login.Context.Request.Cookies.Add(new HttpCookie("LastDevice", HttpUtility.UrlEncode(device + ",1")));
+
+                Assert.True(new WAMConnectionHandler().SendDeviceInfo("Field tablet", "14.2", "10.4.1"));
+
+                // the device log, where WAMLogger keeps it
+                string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Obnevio\Mobile\TraceLog.sqlite");
+                using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + path + ";"))
+                {
+                    db.Open();
+                    var query = new System.Data.SQLite.SQLiteCommand("select devicename, devicetype, osversion, appversion from Devices where deviceid=@id", db);
+                    query.Parameters.AddWithValue("@id", device);
+                    using (var row = query.ExecuteReader())
+                    {
+                        Assert.True(row.Read());
+                        Assert.Equal(new[] { "Field tablet", "1", "14.2", "10.4.1" }, new[] { row.GetString(0), row.GetString(1), row.GetString(2), row.GetString(3) });
+                    }
                 }
             }
         }
