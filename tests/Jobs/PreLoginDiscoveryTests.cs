@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using Obnevio.WebAccessMobile;
 using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobileConfig.Configurations;
 using Obnevio.WebAccessMobileCommon;
 using Xunit;
 
@@ -20,6 +23,27 @@ namespace Obnevio.Tests.Jobs
             // No forms server is configured, so none restricts its accounts; a name is needed.
             Assert.True(handler.IsFormAccountAllowed("admin", "https://forms.example/Forms/"));
             Assert.False(handler.IsFormAccountAllowed("", "https://forms.example/Forms/"));
+        }
+
+        [Fact]
+        public void IsFormAccountAllowed_RefusesTheAccountsOnTheFormsServersDenyList()
+        {
+            PostedRequest.Start(null, "HttpHandlers/WAMConnectionHandler.asmx/IsFormAccountAllowed", verb: "POST");
+            var configurationPage = new ConfigurationPageService();
+            string url = "https://forms" + System.Guid.NewGuid().ToString("N").Substring(0, 8) + ".example/Forms/";
+            // The administrator allows the repository's accounts but denies one of them.
+            Assert.Equal("", configurationPage.AddFormServer("", url, false, false, true, false, false, (int)ListType.Deny, new List<string> { "jdoe" }));
+            try
+            {
+                var handler = new WAMConnectionHandler();
+                Assert.False(handler.IsFormAccountAllowed("jdoe", url));
+                Assert.False(handler.IsFormAccountAllowed("JDoe", url));
+                Assert.True(handler.IsFormAccountAllowed("admin", url));
+            }
+            finally
+            {
+                configurationPage.changeformList("[]");
+            }
         }
     }
 }

@@ -67,5 +67,32 @@ namespace Obnevio.Tests.Jobs
                 Assert.False(Locked(docId));
             }
         }
+
+        [Fact]
+        public void UploadedImage_SavedAsPages_IsRefusedByTheLicenceOnTheTask()
+        {
+            using (var login = new LoggedInSession())
+            {
+                byte[] png;
+                using (var bitmap = new System.Drawing.Bitmap(40, 30))
+                using (var stream = new System.IO.MemoryStream())
+                {
+                    bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                    png = stream.ToArray();
+                }
+                var handler = new DocumentHandler();
+                int docId = handler.CreateEmptyDocument(Repo, "Scan " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
+                string token = Upload(login, "scan.png", png, docId);
+
+                string task = handler.SaveImageAsync(Repo, new ImportImageParameters { DocumentId = docId, TempFileTokens = { token } });
+                var status = WaitFor(task);
+
+                // The image import reads the licence on its task; no licence can be verified here.
+                var refusal = Assert.Throws<Obnevio.WebAccessMobileCommon.LicenseException>(() => Obnevio.WebAccessMobileCommon.License.GetLicense());
+                Assert.Equal(refusal.Message, status.Error);
+                Assert.Empty(handler.GetAllPagesInfo(Repo, docId));
+                Assert.False(Locked(docId));
+            }
+        }
     }
 }
