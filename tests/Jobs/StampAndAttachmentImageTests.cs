@@ -29,10 +29,10 @@ namespace Obnevio.Tests.Jobs
             return context;
         }
 
-        private static byte[] Preview(LoggedInSession login, string text)
+        private static byte[] Preview(LoggedInSession login, string text, string box = "")
         {
             HttpContext context = PostedRequest.Start(login, "HttpHandlers/CreateStampPreviewHandler.ashx",
-                "text=" + HttpUtility.UrlEncode(text) + "&font=DejaVu+Sans&fontSize=20&documentId=5&db=" + Repo);
+                "text=" + HttpUtility.UrlEncode(text) + "&font=DejaVu+Sans&fontSize=20&documentId=5&db=" + Repo + box);
             new CreateStampPreviewHandler().ProcessRequest(context);
             Assert.Equal("image/bmp", context.Response.ContentType);
             return PostedRequest.OutputBytes(context);
@@ -51,6 +51,18 @@ namespace Obnevio.Tests.Jobs
                     Assert.Equal(ImageFormat.Bmp, image.RawFormat);
                 }
                 Assert.Equal(written, withToken);
+            }
+        }
+
+        [Fact]
+        public void StampPreview_LargerThanItsBoxIsCutToTheBox()
+        {
+            using (var login = new LoggedInSession())
+            using (var whole = new Bitmap(new MemoryStream(Preview(login, "RECEIVED"))))
+            using (var cut = new Bitmap(new MemoryStream(Preview(login, "RECEIVED", "&previewWidth=40&previewHeight=10"))))
+            {
+                Assert.True(whole.Width > 40 && whole.Height > 10);
+                Assert.Equal(new Size(40, 10), cut.Size);
             }
         }
 
