@@ -332,9 +332,9 @@ namespace Obnevio.WebAccessMobile
                 }
                 else
                 {
-                    WindowsIdentity identity = (WindowsIdentity)System.Web.HttpContext.Current.User.Identity;
+                    WindowsIdentity identity = System.Web.HttpContext.Current.User.Identity as WindowsIdentity;
 
-                    if (identity.IsAnonymous)
+                    if (identity == null || identity.IsAnonymous)
                     {
                         HttpContext.Current.Items["Send401"] = true;
                         HttpContext.Current.Response.StatusCode = 401;
@@ -402,8 +402,8 @@ namespace Obnevio.WebAccessMobile
                 }
                 else
                 {
-                    WindowsIdentity identity = (WindowsIdentity)System.Web.HttpContext.Current.User.Identity;
-                    if (identity.IsAnonymous)
+                    WindowsIdentity identity = System.Web.HttpContext.Current.User.Identity as WindowsIdentity;
+                    if (identity == null || identity.IsAnonymous)
                     {
                         HttpContext.Current.Items["Send401"] = true;
                         HttpContext.Current.Response.StatusCode = 401;
@@ -486,8 +486,8 @@ namespace Obnevio.WebAccessMobile
                 }
                 else //logined into the prism page
                 {
-                    WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
-                    if (identity.IsAnonymous)
+                    WindowsIdentity identity = HttpContext.Current.User.Identity as WindowsIdentity;
+                    if (identity == null || identity.IsAnonymous)
                     {
                         return "Unauthorized";
                     }
@@ -559,8 +559,8 @@ namespace Obnevio.WebAccessMobile
                 }
                 else //logined into the prism page
                 {
-                    WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
-                    if (identity.IsAnonymous)
+                    WindowsIdentity identity = HttpContext.Current.User.Identity as WindowsIdentity;
+                    if (identity == null || identity.IsAnonymous)
                     {
                         return "Unauthorized";
                     }

@@ -57,12 +57,12 @@ namespace Obnevio.WebAccessMobile.Dialogs
                 else
                 {
                     // Retrieve the current identity, since it's WA mode and for easy configuration, they're authenticated
-                    //   using windows authentication (and the identity here should be the WindowsIdentity)
-                    WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
+                    //   using windows authentication (and the identity here should be the WindowsIdentity; none counts as anonymous)
+                    WindowsIdentity identity = HttpContext.Current.User.Identity as WindowsIdentity;
 
                     // Check to see if any credentials actually were passed in (to distinguish between purposely
                     //   accessing public volumes vs. forgot to pass in credentials
-                    if (identity.IsAnonymous)
+                    if (identity == null || identity.IsAnonymous)
                     {
                         Context.Items["Send401"] = true;
                         Response.StatusCode = 401;

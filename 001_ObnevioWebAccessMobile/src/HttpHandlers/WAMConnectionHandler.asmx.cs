@@ -407,8 +407,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             if (String.IsNullOrEmpty(username) && String.IsNullOrEmpty(password))
             {
-                WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
-                if (identity.IsAnonymous)
+                WindowsIdentity identity = HttpContext.Current.User.Identity as WindowsIdentity;
+                if (identity == null || identity.IsAnonymous)
                 {
                     throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.IsAnonymous);
                 }
@@ -498,8 +498,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             SerializableDictionary<string, object> result = new SerializableDictionary<string, object>();
             if (String.IsNullOrEmpty(username) && String.IsNullOrEmpty(password))
             {
-                WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
-                if (identity.IsAnonymous)
+                WindowsIdentity identity = HttpContext.Current.User.Identity as WindowsIdentity;
+                if (identity == null || identity.IsAnonymous)
                 {
                     throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.IsAnonymous);
                 }
@@ -966,8 +966,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             if (String.IsNullOrEmpty(username) && String.IsNullOrEmpty(password))
             {
-                WindowsIdentity identity = (WindowsIdentity)HttpContext.Current.User.Identity;
-                if (identity.IsAnonymous)
+                WindowsIdentity identity = HttpContext.Current.User.Identity as WindowsIdentity;
+                if (identity == null || identity.IsAnonymous)
                 {
                     throw new MobileException(ErrorSource.AddOn, (int)MobileErrorCode.IsAnonymous);
                 }
