@@ -61,6 +61,17 @@ namespace Obnevio.Tests.Server
         }
 
         [Fact]
+        public void LoginWithDeviceType_WithNoCredentials_RefusesTheAnonymousCaller()
+        {
+            // No user name and password: the caller's Windows identity logs in; Mono gives none,
+            // which is refused as anonymous (a bare 401), before the licence is read.
+            HttpResponseMessage reply = m_server.Send(HttpMethod.Post, Connection + "LoginWithDeviceType",
+                "{\"args\":{\"deviceType\":0,\"repository\":\"Repo1\",\"username\":\"\",\"password\":\"\",\"isAutoLogin\":false,\"uniqueID\":\"dev1\"}}");
+
+            Assert.Equal(HttpStatusCode.Unauthorized, reply.StatusCode);
+        }
+
+        [Fact]
         public void Metrics_AnswersInThePrometheusTextFormat()
         {
             HttpResponseMessage response = m_server.Send(HttpMethod.Get, "/metrics");
