@@ -94,6 +94,32 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void BitmapAnnotation_IsTheAnnotationsImageAsPng()
+        {
+            using (var login = new LoggedInSession())
+            using (var seeded = new Bitmap(new MemoryStream(Convert.FromBase64String(Seed.Entry(7).Element("bitmap").Value))))
+            {
+                HttpContext.Current = login.Context;
+                var page = new BitmapAnnotationPage();
+                HttpContext context = PostedRequest.Start(login, "WebAccessMobile/BitmapAnnotation.aspx",
+                    "r=" + Repo + "&d=7&p=" + (string)Seed.Entry(7).Element("bitmap").Attribute("page") + "&i=" + (string)Seed.Entry(7).Element("bitmap").Attribute("id"));
+
+                page.Load(context);
+
+                Assert.Equal("image/png", context.Response.ContentType);
+                using (var image = new Bitmap(new MemoryStream(PostedRequest.OutputBytes(context))))
+                {
+                    Assert.Equal(ImageFormat.Png, image.RawFormat);
+                    Assert.Equal(seeded.Size, image.Size);
+                    for (int x = 0; x < seeded.Width; x++)
+                    {
+                        Assert.Equal(seeded.GetPixel(x, 0).ToArgb(), image.GetPixel(x, 0).ToArgb());
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void BitmapAnnotationByToken_IsTheStoredImageTurnedAsAsked()
         {
             using (var login = new LoggedInSession())
