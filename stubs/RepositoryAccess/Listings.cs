@@ -208,7 +208,8 @@ namespace Obnevio.RepositoryAccess
                 case "creator": case "creatorname": case "createdby": case "creatoralias": return e.Creator;
                 case "lastmodifier": case "lastmodifiername": case "modifier": case "modifiername": case "lastmodifieralias": return e.Modifier;
                 case "ownername": return e.Owner;
-                case "ownersid": case "ownerid": return store.User(e.Owner)?.Sid;
+                case "ownersid": return store.User(e.Owner) == null ? null : new System.Security.Principal.SecurityIdentifier(store.User(e.Owner).Sid);
+                case "ownerid": return store.User(e.Owner)?.Sid;
                 case "description": return e.Comment;
                 case "template": case "templatename": return e.Template;
                 case "templateid": case "entrytemplateid": return store.Template(e.Template ?? "")?.Id ?? 0;
@@ -248,7 +249,7 @@ namespace Obnevio.RepositoryAccess
                 case "accesscontrol": case "effectiveuserrights": case "permissionsrawvalue": return session.RightsOn(e);
                 case "ocrstate": return e.Pages.Count == 0 ? OcrState.None : e.Pages.All(p => p.Text.Length > 0) ? OcrState.All : e.Pages.Any(p => p.Text.Length > 0) ? OcrState.Some : OcrState.None;
                 case "classificationlevel": return e.ClassificationLevel;
-                case "flags": case "entryflags": return 0;
+                case "flags": case "entryflags": return e.Edoc != null ? 0x10 : 0; // 0x10: has an electronic file
                 case "uniqueid": return e.Uuid.ToString();
                 case "autoversionchildren": return e.AutoVersionChildren;
                 case "entryrecyclestatus": return e.Deleted ? 2 : 0; // 2: in the recycle bin, as listing rows read it
