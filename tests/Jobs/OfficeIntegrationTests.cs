@@ -31,5 +31,27 @@ namespace Obnevio.Tests.Jobs
                 Assert.Equal(autoname, service.GetSettings(Repo).AutonameImportFiles);
             }
         }
+
+        [Fact]
+        public void OfficeService_MarksElectronicDocuments_InListingsAndSecurity()
+        {
+            using (new LoggedInSession())
+            {
+                var service = new OfficeIntegrationService();
+
+                var listing = service.RetrieveEntryListing(Repo, 3, new string[0]);
+                Assert.True(listing.Success, listing.Error?.Message);
+                foreach (var row in listing.Results)
+                {
+                    bool electronic = Seed.Entry(row.Id).Attribute("edoc") != null;
+                    Assert.Equal(electronic, row.Flags.HasFlag(OfficeIntegrationService.OPEntryFlags.IsElectDocument));
+                }
+                int edoc = listing.Results.Single(r => Seed.Entry(r.Id).Attribute("edoc") != null).Id;
+
+                var security = service.RetrieveEntrySecurity(Repo, edoc);
+                Assert.True(security.Success, security.Error?.Message);
+                Assert.True(security.Security.Flags.HasFlag(OfficeIntegrationService.OPEntrySecurityFlags.IsElectDocument));
+            }
+        }
     }
 }
