@@ -31,7 +31,7 @@ namespace Obnevio.Tests.Jobs
 
         private static void HttpContextOf(LoggedInSession login) => System.Web.HttpContext.Current = login.Context;
 
-        private static bool Locked(int entryId) =>
+        internal static bool Locked(int entryId) =>
             ((System.Collections.IEnumerable)new ListingHandler().GetEntryInfo(Repo, new[] { entryId })["rows"])
                 .Cast<System.Collections.Generic.IDictionary<string, object>>().Single().ContainsKey("Locked");
 

@@ -1,0 +1,97 @@
+using System;
+using System.Drawing;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using Newtonsoft.Json.Linq;
+using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.Operation;
+using Obnevio.WebAccessMobileCommon;
+using Obnevio.WebAccessMobileCommon.Util;
+using Obnevio.WebAccessMobileImaging.Common;
+using Xunit;
+
+namespace Obnevio.Tests.Jobs
+{
+    // Job 26, the image import: an uploaded scan is made a page of a document by a task
+    // (DocumentHandler.SaveImageAsync) or by the ImportAppendImage.aspx page. Both read the
+    // licence before the page is processed (ImportImageOperation :433, ImportAppendImage.aspx
+    // :178), and it refuses here: what runs before it is the document's lock and, for the task, the
+    // read of the upload.
+    [Collection("Repository")]
+    public class ImageImportTests
+    {
+        private const string Repo = LoggedInSession.RepositoryName;
+
+        private static byte[] Scan() => StampAndAttachmentImageTests.Png(400, 120, g =>
+        {
+            using (var font = new Font(FontFamily.GenericSansSerif, 32))
+            {
+                g.DrawString("INVOICE 42", font, Brushes.Black, 10, 30);
+            }
+        });
+
+        private static int NewDocument(DocumentHandler handler) =>
+            handler.CreateEmptyDocument(Repo, "Scan " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
+
+        private static string LicenceRefusal() => Assert.ThrowsAny<Exception>(() => License.GetLicense()).Message;
+
+        [Fact]
+        public void SavedImage_EndsInTheLicenceRefusal_WithTheDocumentUnlockedAndTheUploadKept()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                int docId = NewDocument(handler);
+                byte[] scan = Scan();
+                string upload = UploadAndImportTests.Upload(login, "scan.png", scan, docId);
+
+                string task = handler.SaveImageAsync(Repo, new ImportImageParameters
+                {
+                    DocumentId = docId, TempFileTokens = { upload }, Text = 1, Color = ColorConversion.Grayscale, CropType = CropType.FLAT
+                });
+                var status = UploadAndImportTests.WaitFor(task);
+
+                Assert.Equal(LicenceRefusal(), status.Error);
+                Assert.Equal(0, Convert.ToInt32(handler.GetDocumentInfo(Repo, docId)["numPages"]));
+                Assert.False(UploadAndImportTests.Locked(docId));
+                // The upload stays for ResumeSaveImageAsync, which starts the task again from it.
+                Assert.Equal(scan, System.IO.File.ReadAllBytes(WAMUploadManager.GetFilePath(Token.Parse(upload))));
+            }
+        }
+
+        // The page's load step, as its markup wires it (AutoEventWireup), with the control the
+        // markup declares (the rest of the page life cycle needs a web host).
+        private sealed class ImportAppendImagePage : WebAccessMobile.WebAccessMobile.ImportAppendImage
+        {
+            public string Load(HttpContext context)
+            {
+                myLiteralControl = new Literal();
+                typeof(Page).GetMethod("SetContext", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(this, new object[] { context });
+
+                Page_Load(this, EventArgs.Empty);
+                return myLiteralControl.Text;
+            }
+        }
+
+        [Fact]
+        public void AppendedImage_IsAnsweredWithTheLicenceRefusal_AfterTheDocumentIsLocked()
+        {
+            using (var login = new LoggedInSession())
+            {
+                int docId = NewDocument(new DocumentHandler());
+                string contentType;
+                byte[] body = PostedRequest.Multipart("scan.png", Scan(), out contentType);
+                HttpContext context = PostedRequest.Start(login, "WebAccessMobile/ImportAppendImage.aspx",
+                    "repository=" + Repo + "&docId=" + docId + "&color=2&crop=1&text=1&imOrientation=UP&pagenum=1", "POST", contentType, body);
+
+                JObject answer = JObject.Parse(new ImportAppendImagePage().Load(context));
+
+                Assert.Equal(LicenceRefusal(), (string)answer["Errors"][0]["Message"]);
+                HttpContext.Current = login.Context;
+                Assert.True(UploadAndImportTests.Locked(docId));
+                Assert.Equal(0, Convert.ToInt32(new DocumentHandler().GetDocumentInfo(Repo, docId)["numPages"]));
+            }
+        }
+    }
+}
