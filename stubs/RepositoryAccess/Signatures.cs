@@ -33,9 +33,10 @@ namespace Obnevio.RepositoryAccess
         VersionBinding = 1 << 10,
     }
 
+    /// <summary>Numbered as the status the callers cast it to for the client (0 valid, 1 modified, 2 untrusted, 4 self-signed).</summary>
     public enum VerificationStatus
     {
-        Unknown = 0, Valid, ValidAndTrusted, ValidButSelfSigned, UntrustedCertificate, CannotTrust, Invalid, SignatureModified, Success,
+        Unknown = -1, Valid = 0, SignatureModified = 1, UntrustedCertificate = 2, Invalid = 3, ValidButSelfSigned = 4, ValidAndTrusted, CannotTrust, Success,
     }
 
     public partial class SignatureVerificationOptions
@@ -147,7 +148,8 @@ namespace Obnevio.RepositoryAccess
             lock (RepositoryStore.Sync)
             {
                 var doc = Doc();
-                int version = options.VerificationFlags.HasFlag(SignatureVerificationFlags.LatestVersion) ? 0 : S.Version;
+                // LatestVersion: the document's latest version (the document as it is now when it has none).
+                int version = options.VerificationFlags.HasFlag(SignatureVerificationFlags.LatestVersion) ? doc.Versions.Select(v => v.Number).DefaultIfEmpty().Max() : S.Version;
                 manifest = captured?.Data ?? Manifest.Of(doc, version, doc.Signatures.Where(x => S.TargetIds.Contains(x.Id)));
             }
             var cert = Certificate;
