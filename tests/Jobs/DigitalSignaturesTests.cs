@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileResources;
 using Xunit;
 
@@ -41,6 +43,36 @@ namespace Obnevio.Tests.Jobs
             + "vhQSlCUtOPbqF0DgOlmLuZ93plF8xOGrfm5io8m1TrfUWTElMCMGCSqGSIb3DQEJFTEWBBQx5qTVlwfyZvliz6JkeTSxxbZq/TAx"
             + "MCEwCQYFKw4DAhoFAAQUp8Uvw6dOvBvOA9XGkTmA1vsthMwECISgTwSEsMv2AgIIAA==";
 
+        // A second one (CN=Second Signer), made the same way.
+        private const string SecondSignerPfx =
+            "MIIGCQIBAzCCBc8GCSqGSIb3DQEHAaCCBcAEggW8MIIFuDCCArcGCSqGSIb3DQEHBqCCAqgwggKkAgEAMIICnQYJKoZIhvcNAQcB"
+            + "MBwGCiqGSIb3DQEMAQMwDgQIPyhMkqxcG4kCAggAgIICcK/HG6EwxtPL/OXme/2x5f9cldvigdAjX2BJcBpZwOOPs0rzcNZn1rU8"
+            + "Uo/7d3n2e5cA+LxV4xJH9UxElFEx1bGEwx+8wAMl5BIz/54K6gJdIkjHUqvwyPdRtwYwDxpYiowabknC6+Eb6DzkT6tiecQGVHlu"
+            + "O6Pu7twai6oD1JHAN7Brxy6abWbGIjAEM1oSfBtdbcX7XWY7J7mKhCN0OvBvmyj4Kcdv31iQ9Ozv+Gv5ii37nGB9SmXOP1XPIs/k"
+            + "m9uRfSXnp7cG8/T8eaNv/YtqvzIkkK+FigFvK5i9O/ENYTUAdtvynGi5g6aFEGWRBodFEIrYklbNyl5KAqpnklDcsgW33b2MRKRz"
+            + "gDEfxutV3Sx3j9/Qv5hJK7VsuoPqSInlJrnfsbZF9hcOZeSj09frsq88fa3l7H8d/1gfjF82CCCNwX5nml5IvAByRtWs2b8vpqpd"
+            + "RrdUMdlqZwQ+y+gWw2+pXH3puRr596YUWlvVgrcGCdN/IiPsJztrX9X3lu1Dqcq+5uyGPP/dHgeHunq2+rdieU71QuOm+m3u5/tO"
+            + "lXxDPc0ew23OpA94qxfsgGceTolmFHL/Dhd5DC1fPESxVNYJSLMQovtNt+hEcE++37AadMqjfAN3Hqxoh7Gu9Sz3nSUIqlxftmOC"
+            + "ywFRewwum9wctOrPZS7EB3Taeucs/z5yt185spu5z6/xBsxaTRIrdwUypyjiUa8wvfQ6+sFS5z3euFSf7bA3Zu2x+k/W+ZPlLsh+"
+            + "TK6PD/eaVE4i4xmpNca0+PkQuEbChKF2R4ucvxiLvdR/8Qs/q2y/w+uUGBBg3y9vgG1U4Ge03jQALDCCAvkGCSqGSIb3DQEHAaCC"
+            + "AuoEggLmMIIC4jCCAt4GCyqGSIb3DQEMCgECoIICpjCCAqIwHAYKKoZIhvcNAQwBAzAOBAgY1PafSny1YgICCAAEggKA9hWm3VqH"
+            + "g8gm4hnAJEQJwmY+6RFobfq8DFuHfuokMuw1jETC/idiWZOgg4pByMcdrHVKvAqZ1bF+X3XXqasEAimUymkbAY2IR6UeLwnWwiX2"
+            + "IixyPP8r8jKKTvaQbx4ek34hIeVK8JoaOTyoVqRteB0RgzVzLnJMHd9hW/TWQP5fxpU1lRLxRG4udhxqXi7tKgOo78e8MWxYOgJX"
+            + "o3SV8sbANK/h+qC+neqciUNg7cZ5YuMp6h9Td3Cq+kcihc/ykZyT3Fq3avBYNI5FVTU9w0bEoB7V2mKnvMqYtvhRuAdrW1G6U3R7"
+            + "Y+bErRuEnlOiBYb6pj6HB/UZJXTHH9yOoGz01qXYr0KrO1neIrg/19uHvtfxmLipajesGVHfiC4jnuWIp7w124TUrf4o/d5JGDTY"
+            + "QkVQMugki0p+D41DdpJNw8S2S/GOUXIV3twuxyEA1WFPDMX0N7Nk1Eiuh4w/PEZSYCT76fFoFIIL8b0p/vz1RqhPjIyRIVSg0Zgq"
+            + "DN+LjPCuE49X+pD+P4ZHSRfT+lT2Ld2N9DOTpGLmZqLG+mcqtgK7G0AHCq1FOk+I+zp7aLoOCPyZ1A2GfrHKMqmN+88C3VWwSeXt"
+            + "6qNPOoMDw9M6/9Vhb0vEUb/F8Dh7P8RB+7MKX5D++sSpcxasGiP//ObXwhnlGN7z02lTlPszqbEvmKNIT2SZeDyJV7IcUFX3DLcR"
+            + "k/MdHRVGjeduccGlxpZJBygb6SVY91AwvXop+3TN46PdHI9uYgoUR2HlCiac7M0JdMsLRmBpwup81nrv4OgGOvomg8yLwydqyy51"
+            + "I0wdBCpHYhUROodprlYi46tvQxNXXf7plmc9Je87mw3QXjElMCMGCSqGSIb3DQEJFTEWBBT1qS28fUMrlo3b9hyWQCnhrKiw+TAx"
+            + "MCEwCQYFKw4DAhoFAAQUNpx5Of6T7aw7Ynoawe/vWUFvtI0ECFF73vsBKVZ4AgIIAA==";
+
+        private static X509Certificate2 Certificate(string pfx) => new X509Certificate2(Convert.FromBase64String(pfx), "test", X509KeyStorageFlags.Exportable);
+
+        /// <summary>What the client sends: the manifest the handler gave, signed with the certificate's key.</summary>
+        private static string Sign(X509Certificate2 certificate, string manifest) =>
+            Convert.ToBase64String(certificate.GetRSAPrivateKey().SignData(Convert.FromBase64String(manifest), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+
         [Fact]
         public void Signature_OfTheManifestIsListedValid_UntilTheDocumentChanges()
         {
@@ -48,13 +80,11 @@ namespace Obnevio.Tests.Jobs
             {
                 var handler = new SigningHandler();
                 int id = EditPagesTests.NewDocument(login, "Contract text");
-                var certificate = new X509Certificate2(Convert.FromBase64String(SignerPfx), "test", X509KeyStorageFlags.Exportable);
-                RSA key = certificate.GetRSAPrivateKey();
+                X509Certificate2 certificate = Certificate(SignerPfx);
                 string comment = "Approved " + Guid.NewGuid().ToString("N");
 
-                byte[] manifest = Convert.FromBase64String(handler.GetManifestByIdVersion(Repo, id, 0));
-                byte[] signature = key.SignData(manifest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                Assert.True(handler.SignDocManifestByIdVersion(Repo, id, 0, Convert.ToBase64String(certificate.RawData), Convert.ToBase64String(signature),
+                string manifest = handler.GetManifestByIdVersion(Repo, id, 0);
+                Assert.True(handler.SignDocManifestByIdVersion(Repo, id, 0, Convert.ToBase64String(certificate.RawData), Sign(certificate, manifest),
                     comment, null, null, false, null, "RSA-SHA256"));
 
                 Dictionary<string, object> listed = Assert.Single(handler.GetSignaturesById(Repo, id));
@@ -62,13 +92,42 @@ namespace Obnevio.Tests.Jobs
                 Assert.Equal("Signing Tester", listed["SignerName"]);
                 Assert.Equal(true, listed["IsSignatureValid"]);
                 string signatureId = listed["SignatureID"].ToString();
-                Assert.Equal("", ((SigningHandler.SignatureValidityClass)handler.VerifySignaturesById(Repo, id)[signatureId]).ValidationMessage);
+                var verified = (SigningHandler.SignatureValidityClass)handler.VerifySignaturesById(Repo, id)[signatureId];
+                Assert.Equal(SignatureValidity.Success, verified.Status);
+                Assert.Equal("", verified.ValidationMessage);
 
                 ((DocumentInfo)Entry.GetEntryInfo(id, login.Repository.Session)).GetPageInfo(1).WriteTextPagePart("Contract text, changed");
                 listed = Assert.Single(handler.GetSignaturesById(Repo, id));
                 Assert.Equal(false, listed["IsSignatureValid"]);
                 Assert.Equal(StringTable.GetString("DOCUMENT_MODIFIED_MSG"), listed["ValidationMessage"]);
-                Assert.Equal(listed["ValidationMessage"], ((SigningHandler.SignatureValidityClass)handler.VerifySignaturesById(Repo, id)[signatureId]).ValidationMessage);
+                verified = (SigningHandler.SignatureValidityClass)handler.VerifySignaturesById(Repo, id)[signatureId];
+                Assert.Equal(SignatureValidity.Invalid, verified.Status);
+                Assert.Equal(listed["ValidationMessage"], verified.ValidationMessage);
+            }
+        }
+
+        [Fact]
+        public void VersionedDocument_SignedAndCountersigned_BothValid()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new SigningHandler();
+                int id = EditPagesTests.NewDocument(login, "Versioned contract");
+                ((DocumentInfo)Entry.GetEntryInfo(id, login.Repository.Session)).PutUnderVersionControl();
+                X509Certificate2 first = Certificate(SignerPfx), second = Certificate(SecondSignerPfx);
+
+                handler.SignDocManifestByIdVersion(Repo, id, 0, Convert.ToBase64String(first.RawData), Sign(first, handler.GetManifestByIdVersion(Repo, id, 0)),
+                    "first", null, null, false, null, "RSA-SHA256");
+                string manifest = handler.GetManifestByIdVersionWithAllSigs(Repo, id, 0, false, second.Thumbprint);
+                var signed = handler.SignDocManifestByIdVersionWithAllSigs(Repo, id, 0, Convert.ToBase64String(second.RawData), Sign(second, manifest),
+                    "second", null, null, false, second.Thumbprint, "RSA-SHA256");
+
+                Assert.Equal(true, signed["Counter"]);
+                Assert.Equal(false, signed["Error"]);
+                Dictionary<string, object>[] listed = handler.GetSignaturesById(Repo, id);
+                Assert.Equal(new[] { true, true }, listed.Select(s => (bool)s["IsSignatureValid"]));
+                var info = handler.GetSignatureInfo(Repo, id, (int)listed.Single(s => (string)s["Comments"] == "first")["SignatureID"]);
+                Assert.Equal(new[] { "Second Signer" }, info.CountersignedBy.Values);
             }
         }
     }
