@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.XPath;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.Listings;
 using Xunit;
+using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
 namespace Obnevio.Tests.Jobs
 {
@@ -25,6 +27,34 @@ namespace Obnevio.Tests.Jobs
                     .Select(e => (string)e.Attribute("name")).Where(name => name.StartsWith("Inv", System.StringComparison.OrdinalIgnoreCase)).OrderBy(name => name));
                 Assert.Equal(expected, page.Rows.Select(row => (string)row["Name"]));
                 Assert.Equal(page.Rows.Count, page.TotalRows);
+            }
+        }
+
+        [Fact]
+        public void PreConfiguredSearch_IsTheOneSetForTheRepositoryAndType()
+        {
+            using (new LoggedInSession())
+            {
+                // The settings the administrator writes (only in memory: the file stays as it is).
+                var config = Settings.Instance.GetConfiguration();
+                bool hadLandingPage = config.GetChildNodeRelativeToRoot("AppLandingPageSettings", false) != null;
+                XPathNavigator landing = config.GetChildNodeRelativeToRoot("AppLandingPageSettings");
+                landing.AppendChild("<PreConfiguredSearch Repo=\"" + Repo + "\" Type=\"Finance\" Template=\"Invoice\" ShowMap=\"true\">" +
+                    "<Field Name=\"Department\" Value=\"Finance\" /></PreConfiguredSearch>");
+                try
+                {
+                    var handler = new CreateSearchHandler();
+                    var search = handler.GetPreConfiguredSearch(Repo, "Finance");
+                    Assert.Equal("Invoice", search.Template.TemplateName);
+                    var field = Assert.Single(search.Template.Fields);
+                    Assert.Equal(new[] { "Department", "Finance" }, new[] { field.FieldName, field.FieldValue });
+                    Assert.True(search.ShowMap);
+                    Assert.Null(handler.GetPreConfiguredSearch(Repo, "Sales").Template);
+                }
+                finally
+                {
+                    (hadLandingPage ? landing.SelectSingleNode("PreConfiguredSearch[@Type='Finance']") : landing).DeleteSelf();
+                }
             }
         }
     }
