@@ -32,30 +32,76 @@ namespace Obnevio.Tests.Jobs
             return status;
         }
 
+        private static int NewFolder() =>
+            (int)new EntryHandler().CreateNewFolder(Repo, 4, "Briefcase " + Guid.NewGuid().ToString("N").Substring(0, 6), false)["ID"];
+
+        /// <summary>Exports the briefcase, downloads it by its token and uploads it for import; gives the import task.</summary>
+        private static string ExportAndUpload(LoggedInSession login, ExportBriefCaseParameters export)
+        {
+            var exported = Poll(new DocumentHandler().ExportBriefCase(Repo, export));
+            Assert.True(string.IsNullOrEmpty(exported.Error), exported.Error);
+            string fileToken = (string)JObject.Parse(exported.ExtraInfo)["filetoken"];
+
+            var download = PostedRequest.Start(login, "HttpHandlers/GetBriefcaseHandler.ashx", verb: "POST", contentType: "application/json",
+                body: PostedRequest.Json("{\"args\":{\"repository\":\"" + Repo + "\",\"filetoken\":\"" + fileToken + "\"}}"));
+            new GetBriefcaseHandler().ProcessRequest(download);
+            byte[] briefcase = PostedRequest.OutputBytes(download);
+            Assert.NotEmpty(briefcase);
+
+            var upload = PostedRequest.Start(login, "HttpHandlers/DocumentHandler.ashx/ImportBriefCase", verb: "POST", contentType: "application/octet-stream", body: briefcase);
+            new DocumentHandler().ProcessRequest(upload);
+            string reply = PostedRequest.Output(upload);
+            string importTask = (string)JObject.Parse(reply)["d"];
+            Assert.True(importTask != null, reply);
+            System.Web.HttpContext.Current = login.Context;
+            return importTask;
+        }
+
+        private static List<string> Names(int folder) =>
+            ((System.Collections.IEnumerable)new ListingHandler().GetFolderListingPage(Repo, folder, 0, true, true, ListSortingType.Name_Asc)["rows"])
+                .Cast<IDictionary<string, object>>().Select(r => (string)r["Name"]).ToList();
+
+        [Fact]
+        public void Briefcase_WithAPassword_IsImportedOnlyWithThatPassword()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                string importTask = ExportAndUpload(login, new ExportBriefCaseParameters { Ids = new List<int> { 7 }, Name = "bc", ApplyPassword = true, PasswordString = "s3cret" });
+                int folder = NewFolder();
+                Func<string, bool> extra = key => (bool)JObject.Parse(new TaskHandler().GetProgresses(Repo, new[] { importTask }).Single().ExtraInfo)[key];
+                Func<Func<bool>, bool> eventually = condition => Enumerable.Range(0, 100).Any(i => { System.Threading.Thread.Sleep(50); return condition(); });
+
+                handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder });
+                Assert.True(eventually(() => extra("RequirePassword")));
+
+                handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder, Password = "wrong" });
+                Assert.True(eventually(() => extra("PasswordFailure")));
+                Assert.Empty(Names(folder));
+
+                handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder, Password = "s3cret" });
+                var imported = Poll(importTask, 50);
+                if (imported.Progress == 50)
+                {
+                    handler.SetMetadataProperty(Repo, importTask, JsonConvert.DeserializeObject<BriefcaseTemplateConfigureInfoList>(JObject.Parse(imported.ExtraInfo)["Metadata"].ToString()));
+                    imported = Poll(importTask);
+                }
+                Assert.True(string.IsNullOrEmpty(imported.Error), imported.Error);
+                Assert.Equal(new[] { (string)Seed.Entry(7).Attribute("name") }, Names(folder));
+
+                Assert.True(new EntryHandler().DeleteEntry(Repo, folder, 0, ""));
+                new EntryHandler().PurgeEntriesFromRecycleBin(Repo, new List<int> { folder });
+            }
+        }
+
         [Fact]
         public void Briefcase_ADocumentExportedIsImportedWithItsPages()
         {
             using (var login = new LoggedInSession())
             {
                 var handler = new DocumentHandler();
-                string exportTask = handler.ExportBriefCase(Repo, new ExportBriefCaseParameters { Ids = new List<int> { 5 }, Name = "bc" });
-                var exported = Poll(exportTask);
-                Assert.True(string.IsNullOrEmpty(exported.Error), exported.Error);
-                string fileToken = (string)JObject.Parse(exported.ExtraInfo)["filetoken"];
-
-                var download = PostedRequest.Start(login, "HttpHandlers/GetBriefcaseHandler.ashx", verb: "POST", contentType: "application/json",
-                    body: PostedRequest.Json("{\"args\":{\"repository\":\"" + Repo + "\",\"filetoken\":\"" + fileToken + "\"}}"));
-                new GetBriefcaseHandler().ProcessRequest(download);
-                byte[] briefcase = PostedRequest.OutputBytes(download);
-                Assert.NotEmpty(briefcase);
-
-                int folder = (int)new EntryHandler().CreateNewFolder(Repo, 4, "Briefcase " + Guid.NewGuid().ToString("N").Substring(0, 6), false)["ID"];
-                var upload = PostedRequest.Start(login, "HttpHandlers/DocumentHandler.ashx/ImportBriefCase", verb: "POST", contentType: "application/octet-stream", body: briefcase);
-                new DocumentHandler().ProcessRequest(upload);
-                string reply = PostedRequest.Output(upload);
-                string importTask = (string)JObject.Parse(reply)["d"];
-                Assert.True(importTask != null, reply);
-                System.Web.HttpContext.Current = login.Context;
+                string importTask = ExportAndUpload(login, new ExportBriefCaseParameters { Ids = new List<int> { 5 }, Name = "bc" });
+                int folder = NewFolder();
 
                 handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder });
                 var imported = Poll(importTask, 50);
