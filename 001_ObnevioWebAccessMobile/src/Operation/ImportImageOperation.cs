@@ -476,12 +476,14 @@ namespace Obnevio.WebAccessMobile.Operation
                         }
                     }
                 }
-                // Upload files and job records are cleared only after every page has been tried.
+                // Upload files and job records are cleared only after every page has been tried,
+                // and after the status has taken their errors (missing uploads, failed pages).
                 if (m_param.AutoUnlock)
                 {
                     UnlockDocument();
                 }
 
+                UpdateStatus();
                 DeleteEdocLocalCopy();
             }
             catch (Exception ex)
