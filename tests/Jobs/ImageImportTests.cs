@@ -60,6 +60,26 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void SavedImage_WhoseUploadIsGone_EndsWithTheTokenNamedAsMissing()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                int docId = NewDocument(handler);
+                string upload = UploadAndImportTests.Upload(login, "scan.png", Scan(), docId);
+                WAMUploadManager.RemoveFile(Token.Parse(upload)); // as when it expires
+
+                var status = UploadAndImportTests.WaitFor(handler.SaveImageAsync(Repo, new ImportImageParameters { DocumentId = docId, TempFileTokens = { upload } }));
+
+                // No page is tried, so the licence is not read.
+                Assert.Equal("Can not found token " + upload + "/n", status.Error);
+                Assert.Equal(100, status.Progress);
+                Assert.Equal(0, Convert.ToInt32(handler.GetDocumentInfo(Repo, docId)["numPages"]));
+                Assert.False(UploadAndImportTests.Locked(docId));
+            }
+        }
+
         // The page's load step, as its markup wires it (AutoEventWireup), with the control the
         // markup declares (the rest of the page life cycle needs a web host).
         private sealed class ImportAppendImagePage : WebAccessMobile.WebAccessMobile.ImportAppendImage
