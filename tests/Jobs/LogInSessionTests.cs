@@ -35,10 +35,10 @@ namespace Obnevio.Tests.Jobs
         }
 
         /// <summary>What a log-in leaves for the device's user (WAMConnectionManager.Login, once logged in): the device's and the session's user.</summary>
-        private static void RememberLogin(LoggedInSession login, string device, string user, string password)
+        private static void RememberLogin(LoggedInSession login, string device, string user, string password, string repository = Repo)
         {
             IStateServer global = WebStorageUtil.GetWebStorage("<global>");
-            var id = new WAMUserID(device, user, WAMConnectionManager.GetAuthenticationProfile(null, null), Repo, password);
+            var id = new WAMUserID(device, user, WAMConnectionManager.GetAuthenticationProfile(null, null), repository, password);
             global.GetDictionary<WAMUserID>("DeviceToLoggedInUser", true)[device] = id;
             global.GetDictionary<WAMUserID>("SessionToUser", true)[login.SessionId] = id;
         }
@@ -172,6 +172,29 @@ namespace Obnevio.Tests.Jobs
                     Assert.NotSame(first.Repository.Session, cloned.Session);
                     Assert.True(first.Repository.Session.IsConnected);
                     Assert.Equal(device + ",0", HttpUtility.UrlDecode(second.Response.Cookies["LastDevice"].Value));
+                }
+                finally
+                {
+                    WebAccessMobileSession.SessionEnded(second.Session.SessionID, false);
+                    HttpContext.Current = first.Context;
+                }
+            }
+        }
+
+        [Fact]
+        public void Login_OfTheDevicesUserToAnotherRepository_EndsTheDevicesEarlierSession_BeforeTheLicenceRefuses()
+        {
+            string device = "dev-" + Guid.NewGuid().ToString("N");
+            using (var first = new LoggedInSession())
+            {
+                RememberLogin(first, device, "admin", "adminpass", "Archive"); // the device's user, logged in to another repository
+                Session earlier = first.Repository.Session;
+                HttpContext second = NewSession();
+                try
+                {
+                    Assert.Throws<LicenseException>(() => Login(second, device, "adminpass"));
+
+                    Assert.False(earlier.IsConnected);
                 }
                 finally
                 {
