@@ -223,9 +223,11 @@ namespace Obnevio.DocumentServices
                 DrawWatermarks(g, drawn.Size);
             }
             InterpolationMode mode = AllowInterpolation ? InterpolationMode.HighQualityBicubic : InterpolationMode.NearestNeighbor;
-            if (RotationAngle % 36000 != 0)
+            // The page's own rotation first (callers ask for RotationAngle relative to it).
+            int turn = (page.ImageRotationAngle * 100 + RotationAngle) % 36000;
+            if (turn != 0)
             {
-                drawn = Replace(drawn, GdiImaging.Rotate(drawn, RotationAngle / 100.0, false, mode));
+                drawn = Replace(drawn, GdiImaging.Rotate(drawn, turn / 100.0, false, mode));
             }
             if (ScaleFactor > 0 && ScaleFactor != 10000)
             {
