@@ -74,6 +74,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
     /// <param name="exanno">A flag to specify which annotations are to be excluded. Default value is an empty array where all annotations will be included.</param>
     public byte[] WriteThumbnailData(HttpContext context, string repository, string pageNum, int docID, int version, int w = 0, int h = 0, int annotation = 0, AnnotationType[] exanno = null, string searchid = "")
     {
+      // The handler is reused: no size is kept from an earlier request.
+      this.ImgThumbWidth = this.ImgThumbHeight = IMGTHUMB_SIZE;
+      this.SizePassedIn = false;
 
       if (w != 0)
       {
