@@ -42,12 +42,37 @@ namespace Obnevio.Tests.Jobs
             using (var login = new LoggedInSession())
             {
                 PageInfo page = Page(login, 5, 1);
+                var handler = new GetThumbnailHandler();
+                handler.WriteThumbnailData(login.Context, Repo, "1", 5, 0, 120, 120); // the handler is reused (IsReusable)
 
-                byte[] png = new GetThumbnailHandler().WriteThumbnailData(login.Context, Repo, "1", 5, 0);
+                byte[] png = handler.WriteThumbnailData(login.Context, Repo, "1", 5, 0);
 
                 using (var image = new Bitmap(new MemoryStream(png)))
                 {
                     Assert.Equal(new Size(page.ImageWidth, page.ImageHeight), image.Size);
+                }
+            }
+        }
+
+        [Fact]
+        public void Thumbnail_OfATurnedPageIsTurned()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new GetThumbnailHandler();
+                int id = EditPagesTests.NewDocument(login, "A page to turn");
+                Size before;
+                using (var image = new Bitmap(new MemoryStream(handler.WriteThumbnailData(login.Context, Repo, "1", id, 0, 120, 120))))
+                {
+                    before = image.Size;
+                }
+
+                new DocumentHandler().RotatePage(Repo, id, 1, 90);
+
+                using (var image = new Bitmap(new MemoryStream(handler.WriteThumbnailData(login.Context, Repo, "1", id, 0, 120, 120))))
+                {
+                    Assert.NotEqual(before.Width, before.Height);
+                    Assert.Equal(new Size(before.Height, before.Width), image.Size);
                 }
             }
         }
