@@ -46,7 +46,9 @@ namespace Obnevio.Imaging
 
         public LfiWriteableBitmap(Stream stream) : base(new LfBitmapSource(GdiImaging.Decode(stream, 0))) { }
 
-        public LfiWriteableBitmap(Uri file) : this(File.ReadAllBytes(file.LocalPath)) { }
+        /// <summary>A file URL is read at its local path; a plain path as written (LocalPath turns a '\' in a file name into '/').</summary>
+        public LfiWriteableBitmap(Uri file)
+            : this(File.ReadAllBytes(file.OriginalString.StartsWith(Uri.UriSchemeFile + ":", StringComparison.OrdinalIgnoreCase) ? file.LocalPath : file.OriginalString)) { }
 
         /// <summary>Copies a WPF bitmap (needs PresentationCore).</summary>
         public LfiWriteableBitmap(System.Windows.Media.Imaging.FormatConvertedBitmap source) : base(new LfBitmapSource(MediaFormats.FromMedia(source))) { }
