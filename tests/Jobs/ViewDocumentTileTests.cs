@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Web;
 using System.Web.UI;
@@ -11,11 +14,38 @@ using Xunit;
 namespace Obnevio.Tests.Jobs
 {
     // Job 10: page-image tiles, through ImportandExportHandler.ProcessRequest as the server hands it
-    // a posted request, and GetTileDataIPhone.aspx's asynchronous step and reply. A tile itself cannot be made on Mono: WAMBitmapProcessor.GetData names a
-    // WPF pixel format (PresentationCore), so it fails to compile for every tile (README).
+    // a posted request, and GetTileDataIPhone.aspx's asynchronous step and reply.
     [Collection("Repository")]
     public class ViewDocumentTileTests
     {
+        private static byte[] Tile(LoggedInSession login, int pagenum)
+        {
+            string json = "{\"args\":{\"repository\":\"" + LoggedInSession.RepositoryName + "\",\"id\":5,\"pagenum\":" + pagenum + ",\"scale\":100,\"x\":0,\"y\":0," +
+                "\"rotation\":0,\"landscapeMode\":0,\"annotation\":0,\"width\":256,\"height\":256,\"searchID\":\"\",\"time\":0}}";
+            HttpContext context = PostedRequest.Start(login, "HttpHandlers/ImportandExportHandler.ashx", verb: "POST",
+                contentType: "application/json", body: PostedRequest.Json(json));
+            new ImportandExportHandler().ProcessRequest(context);
+            return PostedRequest.OutputBytes(context);
+        }
+
+        [Fact]
+        public void Tile_OfASeededPageIsAnImageOfTheRequestedSizeAndDiffersByPage()
+        {
+            using (var login = new LoggedInSession())
+            {
+                byte[] first = Tile(login, 1), second = Tile(login, 2);
+
+                foreach (byte[] tile in new[] { first, second })
+                {
+                    using (var image = Image.FromStream(new MemoryStream(tile)))
+                    {
+                        Assert.Equal(new Size(256, 256), image.Size);
+                    }
+                }
+                Assert.False(first.SequenceEqual(second));
+            }
+        }
+
         [Fact]
         public void Tile_WithAKeyMissingIsAnEmptyPng()
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Web;
 using System.Web.Script.Serialization;
@@ -165,6 +166,21 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         }
 
 
+        // On its own so that WriteStampData, which names no WPF type then, runs where WPF is missing (Mono).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] GetStampImageData(MemoryStream memoryStream)
+        {
+            var decoder = BitmapDecoder.Create(
+                memoryStream, 
+                BitmapCreateOptions.PreservePixelFormat, 
+                BitmapCacheOption.OnLoad);
+
+            // The bitmap is round-tripped through BMP so the WPF decoder can
+            // hand a frame to the converter. OnLoad decodes the frame before
+            // the stream is disposed.
+            return StampBitmapConverter.GetStampImageData(decoder.Frames[0]);
+        }
+
         //Writes the stamp data to the response
         public byte[] WriteStampData(out string contentType)
         {
@@ -261,15 +277,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                             using (var memoryStream = new MemoryStream())
                             {
                                 stampBitmap.Save(memoryStream, ImageFormat.Bmp);
-                                var decoder = BitmapDecoder.Create(
-                                    memoryStream, 
-                                    BitmapCreateOptions.PreservePixelFormat, 
-                                    BitmapCacheOption.OnLoad);
-
-                                // The bitmap is round-tripped through BMP so the WPF decoder can
-                                // hand a frame to the converter. OnLoad decodes the frame before
-                                // the stream is disposed.
-                                bytes = StampBitmapConverter.GetStampImageData(decoder.Frames[0]);
+                                bytes = GetStampImageData(memoryStream);
                             }
                         }
                     }

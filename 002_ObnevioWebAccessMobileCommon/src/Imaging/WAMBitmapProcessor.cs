@@ -2,6 +2,7 @@ using Obnevio.Imaging;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Globalization;
 using System.Windows.Media;
@@ -100,7 +101,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             // encode the reduced image.
             if (bForce8BitTiles)
             {
-                m_image = new LfiFormatConvertedBitmap(m_image, System.Windows.Media.PixelFormats.Indexed8);
+                ConvertTo8Bit();
             }
             LfiBitmapFrame image = new LfiBitmapFrame(m_image);
             // Tiles are always encoded as JPEG, whatever the pixel format.
@@ -110,6 +111,13 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             bitmapEncoder.Save(mstream);
             byte[] data = mstream.ToArray();
             return data;
+        }
+
+        // On its own so that GetData, which names no WPF type then, runs where WPF is missing (Mono).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ConvertTo8Bit()
+        {
+            m_image = new LfiFormatConvertedBitmap(m_image, System.Windows.Media.PixelFormats.Indexed8);
         }
 
         public void SetCropPadding(int padding)

@@ -92,7 +92,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
 
             //create a new LfiBitmapSource using the given file path
             WAMImageInfo imageInfo = new WAMImageInfo();
-            imageInfo.m_bitmap = new LfiWriteableBitmap(new Uri(filepath));
+            imageInfo.m_bitmap = new LfiWriteableBitmap(new Uri(System.IO.Path.GetFullPath(filepath)));
             imageInfo.m_documentID = documentID;
             imageInfo.m_filepath = filepath;
 
