@@ -384,7 +384,10 @@ namespace Obnevio.WebAccessMobile.Operation
                 }
                 else if (session.UserIdentity != m_document.EntryLock.Session.UserIdentity)
                 {
+                    // The document is closed and let go, so the error path neither unlocks the
+                    // other user's lock nor deletes the document.
                     m_repo.OpenEntries.Close(m_document.Id);
+                    m_document = null;
                     throw new Exception(StringTable.GetErrorString("LFCR_E_ENTRY_LOCKED"));
                 }
 
