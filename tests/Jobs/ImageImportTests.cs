@@ -80,6 +80,27 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void SavedImage_IntoADocumentAnotherUserLocked_IsRefusedAndLeavesTheDocumentAsItWas()
+        {
+            using (var owner = new LoggedInSession("jdoe", "jdoepass"))
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                int docId = NewDocument(handler);
+                HttpContext.Current = owner.Context;
+                Assert.True(new EntryHandler().LockEntry(Repo, docId, true));
+                HttpContext.Current = login.Context;
+                string upload = UploadAndImportTests.Upload(login, "scan.png", Scan(), 0);
+
+                var status = UploadAndImportTests.WaitFor(handler.SaveImageAsync(Repo, new ImportImageParameters { DocumentId = docId, TempFileTokens = { upload } }));
+
+                Assert.Equal(Obnevio.WebAccessMobileResources.StringTable.GetErrorString("LFCR_E_ENTRY_LOCKED"), status.Error);
+                Assert.True(UploadAndImportTests.Locked(docId));
+                Assert.Equal(0, Convert.ToInt32(handler.GetDocumentInfo(Repo, docId)["numPages"]));
+            }
+        }
+
         // The page's load step, as its markup wires it (AutoEventWireup), with the control the
         // markup declares (the rest of the page life cycle needs a web host).
         private sealed class ImportAppendImagePage : WebAccessMobile.WebAccessMobile.ImportAppendImage
