@@ -101,6 +101,15 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void ResumeOfAnImportNothingWasStoredFor_AnswersNoTask()
+        {
+            using (new LoggedInSession())
+            {
+                Assert.Null(new DocumentHandler().ResumeSaveImageAsync(Repo, Guid.NewGuid().ToString()));
+            }
+        }
+
         // The page's load step, as its markup wires it (AutoEventWireup), with the control the
         // markup declares (the rest of the page life cycle needs a web host).
         private sealed class ImportAppendImagePage : WebAccessMobile.WebAccessMobile.ImportAppendImage
