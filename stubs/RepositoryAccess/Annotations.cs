@@ -3,6 +3,9 @@
 // place (Stamp, StampInfo). They are kept on the pages of the in-process RepositoryStore.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 
 namespace Obnevio.RepositoryAccess
@@ -140,8 +143,19 @@ namespace Obnevio.RepositoryAccess
         public string Name => s.Name;
         public bool IsPublic => s.IsPublic;
         public string CustomData => s.CustomData;
-        /// <summary>The stamp image (PNG), drawn from its text like a page image.</summary>
-        public byte[] ImageData => PageRenderer.Png(new StorePage { Text = s.Name });
+        /// <summary>The stamp image as the repository keeps it, a device-independent bitmap (a BMP without its
+        /// 14-byte file header), drawn once from its text like a page image.</summary>
+        public byte[] ImageData => s.Image ?? (s.Image = Dib(PageRenderer.Png(new StorePage { Text = s.Name })));
+
+        static byte[] Dib(byte[] png)
+        {
+            using (var image = new Bitmap(new MemoryStream(png)))
+            using (var bmp = new MemoryStream())
+            {
+                image.Save(bmp, ImageFormat.Bmp);
+                return bmp.ToArray().Skip(14).ToArray();
+            }
+        }
     }
 
     internal class StoreStamp
@@ -151,6 +165,7 @@ namespace Obnevio.RepositoryAccess
         public bool IsPublic;
         public string Owner;
         public string CustomData = "";
+        public byte[] Image;
     }
 
     internal partial class StoreAnnotation
