@@ -66,6 +66,30 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void CommonStamp_IsItsImageDrawnInTheRequestedColour()
+        {
+            using (var login = new LoggedInSession())
+            {
+                HttpContext context = Post(login, "HttpHandlers/StampImageHandler.ashx", "{\"args\":{\"repository\":\"" + Repo +
+                    "\",\"Id\":\"1\",\"IsCommon\":true,\"Color\":16711680,\"Rotation\":\"\",\"DocumentId\":\"5\",\"AnnotationId\":\"\",\"Version\":\"\"}}");
+
+                new StampImageHandler().ProcessRequest(context);
+
+                Assert.Equal("image/png", context.Response.ContentType);
+                using (var stamp = new Bitmap(new MemoryStream(PostedRequest.OutputBytes(context))))
+                {
+                    var colours = new System.Collections.Generic.HashSet<int>();
+                    for (int y = 0; y < stamp.Height; y++)
+                        for (int x = 0; x < stamp.Width; x++)
+                            colours.Add(stamp.GetPixel(x, y).ToArgb());
+                    // The colour's low byte is its red: 0xFF0000 draws the black of the stamp in blue.
+                    Assert.Contains(Color.Blue.ToArgb(), colours);
+                    Assert.DoesNotContain(Color.Black.ToArgb(), colours);
+                }
+            }
+        }
+
         /// <summary>A white PNG of the size with what the test draws on it.</summary>
         internal static byte[] Png(int width, int height, Action<Graphics> draw)
         {
