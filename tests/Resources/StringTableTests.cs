@@ -1,4 +1,10 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
+using System.Text.RegularExpressions;
+using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileResources;
 using Xunit;
 
@@ -34,6 +40,41 @@ namespace Obnevio.Tests.Resources
         public void GetLanguageString_ReadsTheLanguageTable()
         {
             Assert.Equal("japanese", StringTable.GetLanguageString("JAPANESE"));
+        }
+
+        [Fact]
+        public void EveryKeyTheCodeNames_HasItsEntry()
+        {
+            // The script strings page's list: a "_" key is read from the no-translate table, the others
+            // from the translated one (a missing entry there is a null in the page's English texts).
+            var required = (string[])typeof(JavaScriptString).GetField("RequiredStrings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            ResourceSet translated = StringTable.GetEnglishResource(), noTranslate = StringTable.GetEnglishResourceNoTranslate();
+            Func<string, bool> lacks = key => (key.StartsWith("_") ? noTranslate : translated).GetString(key) == null;
+            var missing = required.Where(lacks).ToList();
+
+            // The generated classes' properties give null for a key their table lacks.
+            foreach (Type type in typeof(StringTable).Assembly.GetTypes().Where(t => t.GetProperty("ResourceManager", BindingFlags.NonPublic | BindingFlags.Static) != null))
+            {
+                missing.AddRange(type.GetProperties(BindingFlags.NonPublic | BindingFlags.Static)
+                    .Where(p => p.PropertyType == typeof(string) && p.GetValue(null) == null).Select(p => type.Name + "." + p.Name));
+            }
+
+            // Each literal key the parts give StringTable (its error table answers an unknown key with the key).
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "WebAccessMobile.sln")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+            var call = new Regex(@"(StringTable\.|[^.\w])Get(Error)?String\(([^()""]*\? )?""(\w+)""( : ""(\w+)"")?\s*[,)]");
+            var literal = (from dir in Directory.GetDirectories(root, "00*")
+                           from file in Directory.GetFiles(dir, "*.cs", SearchOption.AllDirectories)
+                           from Match m in call.Matches(File.ReadAllText(file))
+                           from Group key in new[] { m.Groups[4], m.Groups[6] }
+                           where key.Success
+                           select new { Key = key.Value, Error = m.Groups[2].Success }).Distinct().ToList();
+            Assert.Contains(literal, c => c.Key == "PUBLIC");
+            missing.AddRange(literal.Where(c => c.Error ? StringTable.GetErrorString(c.Key) == c.Key : lacks(c.Key)).Select(c => c.Key));
+            Assert.Empty(missing);
         }
 
         [Fact]
