@@ -194,7 +194,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
 
     public abstract class ListConfigNode<T, TListContract, TContract> : ListConfigNode<T>
         where T : ConfigNode<TContract>
-        where TListContract : BaseListDataContract<TContract>, new()
+        where TListContract : List<TContract>, new()
         where TContract : BaseDataContract
     {
         protected ListConfigNode(XPathNavigator node, string name)

@@ -63,7 +63,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
         }
     }
 
-    public class ListEsriMapSetting : ListConfigNode<EsriMapSetting, DataContract.BaseListDataContract<DataContract.EsriMapSettingDataContract>, DataContract.EsriMapSettingDataContract>
+    public class ListEsriMapSetting : ListConfigNode<EsriMapSetting, System.Collections.Generic.List<DataContract.EsriMapSettingDataContract>, DataContract.EsriMapSettingDataContract>
     {
         /// <summary>
         /// Each entry is read from and written to child elements named "Map" under the given node.

@@ -9,12 +9,6 @@ namespace Obnevio.WebAccessMobileConfig.DataContract
     {
     }
 
-    /// <summary>A list of section contracts, carried as a JSON array.</summary>
-    [CollectionDataContract]
-    public class BaseListDataContract<TContract> : List<TContract> where TContract : BaseDataContract
-    {
-    }
-
     [DataContract]
     public class MobileServiceKeySettingsDataContract : BaseDataContract
     {
@@ -47,7 +41,7 @@ namespace Obnevio.WebAccessMobileConfig.DataContract
         public EsriLicenseDataContract License { get; set; }
 
         [DataMember]
-        public BaseListDataContract<EsriMapSettingDataContract> Maps { get; set; }
+        public List<EsriMapSettingDataContract> Maps { get; set; }
     }
 
     [DataContract]
