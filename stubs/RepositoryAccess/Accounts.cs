@@ -175,7 +175,7 @@ namespace Obnevio.RepositoryAccess
         public bool IsLocked => false;
         internal Session Session => session;
         public bool IsReadOnly => false;
-        public int SourceVolumeId => Id;
+        public int SourceVolumeId => 0; // the volume this one copies: none here copies another
         public VolumeType VolumeType => IsLogical ? VolumeType.Logical : VolumeType.None;
         public VolumeRights GetEffectiveRights() => session.Privileges.HasFlag(Privileges.Administrator) ? VolumeRights.All : VolumeRights.All & ~VolumeRights.Restore;
     }
