@@ -119,7 +119,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
                 return "";
             }
 
-            string configPath = path + @"\ServiceConfig.xml";
+            string configPath = Path.Combine(path, "ServiceConfig.xml");
             if (!File.Exists(configPath))
             {
                 return "";
@@ -156,7 +156,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
                 return false;
             }
 
-            string configPath = InstallPath + @"\ServiceConfig.xml";
+            string configPath = Path.Combine(InstallPath, "ServiceConfig.xml");
             if (!File.Exists(configPath))
             {
                 return false;
