@@ -3,8 +3,10 @@
 <html>
 <head><title></title></head>
 <body style="text-align:<%= hDirection %>">
+    <%= WAWindowScript %>
     <div><%= RegisteredOrganization %></div>
     <div><%= Version %></div>
     <div><%= RAVersion %></div>
+    <%= InitializeScript %>
 </body>
 </html>

@@ -1,1 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="true" Inherits="Obnevio.WebAccessMobile.Dialogs.VerifyAccountsDialog" %>
+<%@ Page Language="C#" AutoEventWireup="true" ContentType="text/plain" Inherits="Obnevio.WebAccessMobile.Dialogs.VerifyAccountsDialog" %><%= Context.Items["ret"] %>
