@@ -1,7 +1,9 @@
 using System.Linq;
+using System.Web.Script.Serialization;
 using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile;
 using Obnevio.WebAccessMobileConfig.Configurations;
+using Obnevio.WebAccessMobileConfig.DataContract;
 using Xunit;
 using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
@@ -31,6 +33,38 @@ namespace Obnevio.Tests.Jobs
             {
                 service.SetEncryptEdoc(was);
             }
+        }
+
+        // Logging, map settings and volumes as the page sends and reads them: the logging options
+        // reload NLog's configuration, the maps come as the script service's serializer fills them.
+        [Fact]
+        public void ConfigurationService_SavesLoggingAndMaps_AndListsTheVolumes()
+        {
+            PostedRequest.Start(null, "ConfigurationPageService.asmx/SetLogging", verb: "POST"); // where NLog's configuration is found
+            var service = new ConfigurationPageService();
+            var logging = Settings.Instance.GetConfiguration().WAMLoggingOptions;
+            var traceLevel = logging.TraceLogLevel;
+            var maps = service.GetMapSetting();
+            try
+            {
+                service.SetLogging(false, false, false, logging.EventLogLevel, WAMLoggingOptions.LogLevel.None, "", false);
+                Assert.Equal(0, (int)JObject.Parse(service.GetLogging())["TraceLogLevel"]);
+
+                var serializer = new JavaScriptSerializer();
+                string json = serializer.Serialize(maps).Replace("\"Maps\":[]", "\"Maps\":[{\"Name\":\"Streets\",\"Url\":\"http://maps.example/streets\"}]");
+                service.SetMapSetting(serializer.Deserialize<MobileServiceKeySettingsDataContract>(json));
+                Assert.Equal("Streets", service.GetMapSetting().Esri.Maps.Single().Name);
+            }
+            finally
+            {
+                service.SetMapSetting(maps);
+                var configuration = Settings.Instance.GetConfiguration();
+                configuration.WAMLoggingOptions.TraceLogLevel = traceLevel;
+                configuration.Save();
+            }
+
+            var volumes = JArray.Parse(service.GetVolumes("localhost", LoggedInSession.RepositoryName, "0", "false", "admin", "adminpass"));
+            Assert.Equal(Seed.Volumes.OrderBy(v => v), volumes.Select(v => (string)v["Value"]));
         }
     }
 }

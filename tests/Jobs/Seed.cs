@@ -38,6 +38,9 @@ namespace Obnevio.Tests.Jobs
                 .Where(d => ((string)d.Attribute("name") + " " + string.Join(" ", d.Elements().Select(e => e.Value))).IndexOf(word, System.StringComparison.OrdinalIgnoreCase) >= 0)
                 .Select(d => (string)d.Attribute("name"));
 
+        /// <summary>The names of the repository's volumes.</summary>
+        public static IEnumerable<string> Volumes => s_repository.Elements("volume").Select(v => (string)v.Attribute("name"));
+
         /// <summary>The id of the field with the name.</summary>
         public static int FieldId(string name) => (int)s_repository.Elements("field").Single(f => (string)f.Attribute("name") == name).Attribute("id");
 

@@ -34,6 +34,24 @@ namespace Obnevio.Tests.Server
         }
 
         [Fact]
+        public void VerifyAccountsDialog_AnswersWhetherTheAccountIsAWindowsOne_OrWhyItFails()
+        {
+            const string page = "/Dialogs/VerifyAccountsDialog.aspx?auth=0&s=localhost&r=Repo1&ssl=false&username=admin&password=";
+
+            Assert.Equal("false", m_server.Send(HttpMethod.Get, page + "adminpass").Content.ReadAsStringAsync().Result);
+            Assert.DoesNotContain(m_server.Send(HttpMethod.Get, page + "wrong").Content.ReadAsStringAsync().Result, new[] { "", "false", "true" });
+        }
+
+        [Fact]
+        public void YesNoCancel_GivesTheDialogItsButtons()
+        {
+            string html = m_server.Send(HttpMethod.Get, "/Dialogs/YesNoCancel.aspx?dialog=myDialog4&c=CONFIRM_ANN_DELETE&r=Repo1&d=OK&t=OK").Content.ReadAsStringAsync().Result;
+
+            Assert.Contains("waWindow.myDialog4.onclickYes = YesClick;", html);
+            Assert.Contains("function YesClick()", html);
+        }
+
+        [Fact]
         public void GetBriefcaseHandler_AnswersAnUnknownTokenWithAnEmptyBody()
         {
             HttpResponseMessage reply = m_server.Send(HttpMethod.Post, "/HttpHandlers/GetBriefcaseHandler.ashx", "{\"args\":{\"repository\":\"Repo1\",\"filetoken\":\"none\"}}");
