@@ -260,7 +260,7 @@ namespace Obnevio.RepositoryAccess
                 if (!IsNew) throw new InvalidOperationException("The folder exists already.");
                 E.Name = Store.NameFor(parentFolder.Id, name, option);
                 E.ParentId = parentFolder.Id;
-                E.Volume = volumeName;
+                E.Volume = string.IsNullOrEmpty(volumeName) ? parentFolder.VolumeName : volumeName;
                 E.Creator = E.Owner = E.Modifier = Session.UserName;
                 Store.Add(E);
             }

@@ -395,7 +395,7 @@ namespace Obnevio.RepositoryAccess
             {
                 Id = (int)x.Attribute("id"), Name = (string)x.Attribute("name") ?? "", ParentId = parentId,
                 Owner = (string)x.Attribute("owner") ?? "admin", Template = (string)x.Attribute("template"),
-                Volume = (string)x.Attribute("volume"), Extension = (string)x.Attribute("extension") ?? "", Mime = (string)x.Attribute("mime"),
+                Volume = (string)x.Attribute("volume") ?? (x.Name == "folder" ? TryEntry(parentId)?.Volume : null), Extension = (string)x.Attribute("extension") ?? "", Mime = (string)x.Attribute("mime"),
                 TargetId = (int?)x.Attribute("target") ?? 0,
             };
             e.Creator = e.Modifier = e.Owner;

@@ -69,6 +69,31 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void ImportContext_MakesTheDocumentInTheVolumeItsFolderTakesFromItsParent()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                int folder = (int)new EntryHandler().CreateNewFolder(Repo, 4, "Context " + Guid.NewGuid().ToString("N").Substring(0, 6), false)["ID"];
+                string token = handler.CreateImportContext(Repo).Token;
+                handler.SetDocumentProperties(Repo, token, new CreateDocumentParameters { Name = "Ctx doc", ParentId = folder, Volume = "ignored" });
+                var attach = PostedRequest.Start(login, "HttpHandlers/DocumentHandler.ashx/AttachElectronicFile", "repository=" + Repo + "&o=" + token + "&e=txt",
+                    "POST", "application/octet-stream", Encoding.UTF8.GetBytes("Made through an import context"));
+                new DocumentHandler().ProcessRequest(attach);
+                HttpContextOf(login);
+
+                var saved = handler.SaveDocument(Repo, token);
+
+                Assert.False(saved.VolumeFailure);
+                Assert.Equal((string)Seed.Entry(1).Attribute("volume"), saved.Volume);
+                Assert.Equal(folder, saved.ParentFolderId);
+                var document = (Obnevio.RepositoryAccess.DocumentInfo)Obnevio.RepositoryAccess.Entry.GetEntryInfo(saved.DocumentId, login.Repository.Session);
+                Assert.Equal(1, document.PageCount);
+                Assert.Equal("Made through an import context", document.GetPageInfo(1).ReadTextPagePart().ReadToEnd().Trim());
+            }
+        }
+
+        [Fact]
         public void UploadedImage_SavedAsPages_IsRefusedByTheLicenceOnTheTask()
         {
             using (var login = new LoggedInSession())
