@@ -106,11 +106,6 @@ namespace Obnevio.DocumentServices
                     byte[] bytes = Encoding.UTF8.GetBytes(text.ToString());
                     output.Write(bytes, 0, bytes.Length);
                     return;
-                case DocumentPageFormat.Native when infos.Count == 1:
-                    byte[] stored = ReadImage(infos[0]);
-                    output.Write(stored, 0, stored.Length);
-                    Exported(1, 1);
-                    return;
             }
             var bitmaps = new List<Bitmap>();
             try
@@ -341,6 +336,7 @@ namespace Obnevio.DocumentServices
                 case DocumentPageFormat.BMP: return LfiContainerFormat.BMP;
                 case DocumentPageFormat.JPEG: return LfiContainerFormat.JPEG;
                 case DocumentPageFormat.TIFF:
+                case DocumentPageFormat.Native:
                 case DocumentPageFormat.TIFFJPEG: return LfiContainerFormat.TIFF;
                 default: return LfiContainerFormat.PNG;
             }

@@ -37,7 +37,7 @@ namespace Obnevio.Tests.Jobs
             {
                 var handler = new PrintHandler();
                 var document = (DocumentInfo)Entry.GetEntryInfo(5, login.Repository.Session);
-                string query = "docId=5&type=" + (int)ExportType.TIFF;
+                string query = "docId=5&type=" + (int)ExportType.TIFF + "&pageId=2"; // one page of two
 
                 var info = handler.GetPrintInfo(Repo, 5);
                 var pages = (object[])info["pages"];
@@ -51,6 +51,7 @@ namespace Obnevio.Tests.Jobs
                 handler.StartPrint(Repo, 5, new[] { "PRINTED COPY" });
                 byte[] watermarked = Serve<GetExportFilePrint>(login, query, out HttpContext context);
                 Assert.Equal("image/tiff", context.Response.ContentType);
+                Assert.Equal(new byte[] { 0x49, 0x49, 0x2A, 0 }, watermarked.Take(4)); // a TIFF, as declared
                 Assert.NotEqual(plain, watermarked);
 
                 Assert.Equal(true, handler.EndPrint(Repo, 5, int.Parse(printReasons.First().Attribute("id").Value), "")["success"]);
