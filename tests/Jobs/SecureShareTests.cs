@@ -1,58 +1,40 @@
-using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using Obnevio.WebAccessMobile.HTTPHandlers;
+using Obnevio.WebAccessMobileCommon.FileShare.DataObjects;
 using Xunit;
-using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 25: the shares the logged-in user sent, as the file-share service (at the endpoint in
-    // the settings; here a listener of the test on this machine) lists them for that user.
+    // Job 25: documents shared by link through the file-share service at the endpoint in the
+    // settings (its stand-in on this machine), listed for the user who sent them, then revoked
+    // for one recipient.
     [Collection("Repository")]
     public class SecureShareTests
     {
-        [Fact]
-        public void GetShareListing_GivesTheSharesTheServiceListsForTheUser()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var settings = Settings.Instance.GetConfiguration().FileShareSettings;
-            string was = settings.FileShareEndpoint;
-            using (var login = new LoggedInSession())
-            using (var service = new HttpListener())
-            {
-                service.Prefixes.Add("http://127.0.0.1:" + port + "/fileshare/");
-                service.Start();
-                string asked = null;
-                Task answering = Task.Run(() =>
-                {
-                    HttpListenerContext call = service.GetContext();
-                    asked = call.Request.RawUrl;
-                    byte[] reply = Encoding.UTF8.GetBytes("[{\"SenderEmail\":\"admin@example.com\",\"SenderUserName\":\"admin\",\"Recipients\":[]}]");
-                    call.Response.ContentType = "application/json";
-                    call.Response.OutputStream.Write(reply, 0, reply.Length);
-                    call.Response.Close();
-                });
-                try
-                {
-                    settings.FileShareEndpoint = "http://127.0.0.1:" + port + "/fileshare";
-                    var shares = new SecureShareHandler().GetShareListing(LoggedInSession.RepositoryName);
+        private const string Repo = LoggedInSession.RepositoryName;
 
-                    Assert.True(answering.Wait(5000));
-                    Assert.Equal("admin@example.com", shares.Single().SenderEmail);
-                    Assert.StartsWith("/fileshare/shares?", asked);
-                    Assert.Contains("senderSid=" + Uri.EscapeDataString(login.Repository.TrusteeInfo.Sid.Value), asked);
-                }
-                finally
-                {
-                    settings.FileShareEndpoint = was;
-                }
+        [Fact]
+        public void SharedDocuments_AreListedForTheSender_AndRevokedPerRecipient()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new SecureShareHandler();
+                string[] recipients = { "ann@example.com", "bob@example.com" };
+                string sender = "sender" + System.Guid.NewGuid().ToString("N") + "@example.com";
+                Assert.True(handler.ShareFiles(Repo, new[] { 5, 8 }, 7, sender, recipients, "s3cret", "Files", "See the files", 0, ""));
+
+                FileShareInfo[] mine = handler.GetShareListing(Repo).Where(s => s.SenderEmail == sender).ToArray();
+                Assert.Equal(new[] { (string)Seed.Entry(5).Attribute("name"), (string)Seed.Entry(8).Attribute("name") }, mine.Select(s => s.File.FileName));
+                Assert.Equal("application/pdf", mine[0].File.MimeType); // pages are shared as a PDF
+                Assert.All(mine, s => Assert.Equal(recipients, s.Recipients.Select(r => r.Email)));
+                Assert.All(mine.SelectMany(s => s.Recipients), r => Assert.Equal(ShareTokenStatus.ACTIVE, r.Status));
+
+                ShareRecipient revoked = mine[0].Recipients[1];
+                Assert.True(handler.RevokeShares(Repo, new[] { revoked }));
+
+                var after = handler.GetShareListing(Repo).Where(s => s.SenderEmail == sender).SelectMany(s => s.Recipients).ToArray();
+                Assert.Equal(ShareTokenStatus.REVOKED, after.Single(r => r.ShareToken == revoked.ShareToken).Status);
+                Assert.Equal(3, after.Count(r => r.Status == ShareTokenStatus.ACTIVE));
             }
         }
     }

@@ -1,26 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Http;
-using System.Text;
-using System.Threading.Tasks;
+using System.Linq;
 using System.Web.Script.Serialization;
 using Obnevio.WebAccessMobileCommon.Connection;
 using Obnevio.WebAccessMobileCommon.FileShare.DataObjects;
 using Obnevio.WebAccessMobileConfig;
+using Obnevio.Stubs.FileShare;
 
 namespace Obnevio.WebAccessMobileCommon.FileShare
 {
     /// <summary>
-    /// Client of the file-share service at the configured FileShareEndpoint, in JSON over HTTP:
-    /// POST shares (the share as the form field "share", then the files), GET shares?accountId=
-    /// (with senderSid= for the shares of one sender) and POST shares/revoke (the recipients).
-    /// The listings are made for the signed-in user of the repository the client is made for.
+    /// Client of the file-share server at the configured FileShareEndpoint. The listings are made
+    /// for the signed-in user of the repository the client is made for.
     /// </summary>
     public class FileShareClient : IFileShareClient
     {
         private readonly WAMRepository m_repo;
-        private readonly JavaScriptSerializer m_json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         public FileShareClient(WAMRepository repo)
         {
@@ -38,58 +34,43 @@ namespace Obnevio.WebAccessMobileCommon.FileShare
         public void ShareFiles(ShareFileProperties[] files, List<string> shareFilePaths, int expirationInDays, string senderEmail, string senderSid, string senderUserName,
             string[] recipientEmails, string password, string emailSubject, string emailBody, string accountId)
         {
-            var share = new Dictionary<string, object>
-            {
-                { "Files", files }, { "ExpirationInDays", expirationInDays }, { "SenderEmail", senderEmail }, { "SenderSid", senderSid },
-                { "SenderUserName", senderUserName }, { "RecipientEmails", recipientEmails }, { "Password", password },
-                { "EmailSubject", emailSubject }, { "EmailBody", emailBody }, { "AccountId", accountId },
-            };
-            using (MultipartFormDataContent content = new MultipartFormDataContent())
-            {
-                content.Add(new StringContent(m_json.Serialize(share), Encoding.UTF8, "application/json"), "share");
-                for (int i = 0; i < shareFilePaths.Count; i++)
-                {
-                    content.Add(new ByteArrayContent(File.ReadAllBytes(shareFilePaths[i])), "file" + i, files[i].FileName);
-                }
-                Send(HttpMethod.Post, "shares", content);
-            }
+            SharedFile[] shared = files.Select((f, i) => new SharedFile { FileName = f.FileName, MimeType = f.MimeType, ApplicationFileData = f.ApplicationFileData, Content = File.ReadAllBytes(shareFilePaths[i]) }).ToArray();
+            Server().ShareFiles(accountId, shared, expirationInDays, senderEmail, senderSid, senderUserName, recipientEmails, password);
         }
 
         public FileShareInfo[] GetShareListing(string accountId)
         {
-            return m_json.Deserialize<FileShareInfo[]>(Send(HttpMethod.Get, "shares?accountId=" + Uri.EscapeDataString(accountId ?? ""), null));
+            return Listing(Server().GetShares(accountId, null));
         }
 
         public FileShareInfo[] GetShareListingForUser(string accountId)
         {
-            string query = "shares?accountId=" + Uri.EscapeDataString(accountId ?? "") + "&senderSid=" + Uri.EscapeDataString(m_repo.TrusteeInfo.Sid.Value);
-            return m_json.Deserialize<FileShareInfo[]>(Send(HttpMethod.Get, query, null));
+            return Listing(Server().GetShares(accountId, m_repo.TrusteeInfo.Sid.Value));
         }
 
         public void RevokeShares(ShareRecipient[] recipients)
         {
-            Send(HttpMethod.Post, "shares/revoke", new StringContent(m_json.Serialize(recipients), Encoding.UTF8, "application/json"));
+            Server().Revoke(recipients.Select(r => r.ShareToken).ToArray());
         }
 
-        // The request runs off the request thread, so waiting for it cannot deadlock on the
-        // ASP.NET synchronization context. A failed request throws.
-        private static string Send(HttpMethod method, string path, HttpContent content)
+        private static FileShareInfo[] Listing(List<Share> shares)
+        {
+            return shares.Select(s => new FileShareInfo
+            {
+                File = new ShareFileProperties { FileName = s.File.FileName, MimeType = s.File.MimeType, FileSize = s.File.Content.LongLength, ApplicationFileData = s.File.ApplicationFileData },
+                SenderEmail = s.SenderEmail, SenderUserName = s.SenderUserName, Expiration = s.Expiration,
+                Recipients = s.Recipients.Select(r => new ShareRecipient { Email = r.Email, ShareToken = r.ShareToken, Status = (ShareTokenStatus)s.StatusOf(r) }).ToArray(),
+            }).ToArray();
+        }
+
+        private static FileShareServer Server()
         {
             string endpoint = Configuration.Instance.GetConfiguration().FileShareSettings.FileShareEndpoint;
             if (string.IsNullOrEmpty(endpoint))
             {
                 throw new InvalidOperationException("No file-share service is configured (FileShareSettings/FileShareEndpoint).");
             }
-            return Task.Run(async () =>
-            {
-                using (HttpClient client = new HttpClient())
-                using (HttpRequestMessage request = new HttpRequestMessage(method, endpoint.TrimEnd('/') + "/" + path) { Content = content })
-                using (HttpResponseMessage response = await client.SendAsync(request).ConfigureAwait(false))
-                {
-                    response.EnsureSuccessStatusCode();
-                    return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                }
-            }).GetAwaiter().GetResult();
+            return FileShareServer.At(endpoint);
         }
     }
 }
