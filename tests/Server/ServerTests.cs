@@ -35,12 +35,18 @@ namespace Obnevio.Tests.Server
         }
 
         [Fact]
-        public void Health_AnswersOk()
+        public void Health_AnswersItsRepositoryListSubcheck_HereAWarningCarryingTheLicenceRefusal()
         {
-            JObject health = Call("Health", "{}");
+            string refusal = (string)Call("GetRepositoryList", "{}")["Errors"][0]["Message"];
+            HttpResponseMessage response = m_server.Send(HttpMethod.Post, Connection + "Health", "{\"args\":{}}");
+            JObject health = JObject.Parse(response.Content.ReadAsStringAsync().Result);
 
-            Assert.Equal(0, (int)health["status"]);
-            Assert.Equal("OK", (string)health["output"]);
+            Assert.Equal(429, (int)response.StatusCode);
+            Assert.Equal("Warning", (string)health["output"]);
+            JToken subcheck = Assert.Single(health["subchecks"]);
+            Assert.Equal("GetRepositoryListSubcheck", (string)subcheck["name"]);
+            Assert.Equal(1, (int)subcheck["status"]);
+            Assert.Contains(refusal, (string)subcheck["output"]);
         }
 
         [Fact]

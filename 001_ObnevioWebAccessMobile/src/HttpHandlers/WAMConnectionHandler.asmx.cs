@@ -1262,6 +1262,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start);
             SerializableDictionary<string, object> healthResult = new SerializableDictionary<string, object>();
             List<SerializableDictionary<string, object>> subchecks = new List<SerializableDictionary<string, object>>();
+            subchecks.Add(GetRepositoryListSubcheck());
 
             var subcheckResults = new Dictionary<string, int>();
             foreach (var subcheck in subchecks)
