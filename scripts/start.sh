@@ -20,7 +20,9 @@ export MONO_REGISTRY_PATH=$RUN/registry
 mkdir -p "$RUN/registry/LocalMachine/software/obnevio/mobile/10.2.0"
 echo "<values><value name=\"InstallPath\" type=\"string\">$WEBROOT/</value></values>" \
     > "$RUN/registry/LocalMachine/software/obnevio/mobile/10.2.0/values.xml"
-nohup fastcgi-mono-server4 /applications=/:"$WEBROOT" /socket=tcp:127.0.0.1:"$WAM_FASTCGI_PORT" \
+# ASP.NET loads the assemblies from its shadow copy, without the native SQLite.Interop.dll of bin/
+# (the device and trace log): Mono then looks for it through LD_LIBRARY_PATH.
+LD_LIBRARY_PATH="$WEBROOT/bin" nohup fastcgi-mono-server4 /applications=/:"$WEBROOT" /socket=tcp:127.0.0.1:"$WAM_FASTCGI_PORT" \
     /logfile="$RUN/fastcgi.log" /loglevels=Standard > "$RUN/fastcgi.out" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
 user=""; [ "$(id -u)" = 0 ] && user="user root;"

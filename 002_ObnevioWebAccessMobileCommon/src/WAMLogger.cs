@@ -173,7 +173,9 @@ namespace Obnevio.WebAccessMobileCommon
                 Directory.CreateDirectory(path);
                 File.Create(dbPath).Dispose();
             }
-            return new SQLiteConnection(@"Data Source=" + dbPath + ";");
+            // Not enlisted: on Mono a thread that opened a WCF net.tcp host or client keeps an ambient
+            // transaction (transaction flow), which kept the file's write lock.
+            return new SQLiteConnection(@"Data Source=" + dbPath + ";Enlist=False;");
         }
 
         // get device infomation from sqlite file (stored in DeviceList)

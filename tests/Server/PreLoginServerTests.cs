@@ -34,6 +34,26 @@ namespace Obnevio.Tests.Server
         }
 
         [Fact]
+        public void SendDeviceInfo_RecordsTheDeviceInTheServedLog()
+        {
+            // The served application, loaded from ASP.NET's shadow copy, writes the device log that
+            // this process reads (the one file under CommonApplicationData).
+            string device = "srv-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+            HttpResponseMessage reply = m_server.Send(HttpMethod.Post, "/HttpHandlers/WAMConnectionHandler.asmx/SendDeviceInfo",
+                "{\"args\":{\"name\":\"Field tablet\",\"osVersion\":\"13.1\",\"appVersion\":\"11.0.2\"}}", "LastDevice=" + device + "%2C1");
+            Assert.Equal("{\"d\":true}", reply.Content.ReadAsStringAsync().Result);
+
+            string path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), @"Obnevio\Mobile\TraceLog.sqlite");
+            using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + path + ";"))
+            {
+                db.Open();
+                var query = new System.Data.SQLite.SQLiteCommand("select osversion from Devices where deviceid=@id", db);
+                query.Parameters.AddWithValue("@id", device);
+                Assert.Equal("13.1", query.ExecuteScalar());
+            }
+        }
+
+        [Fact]
         public void GetBriefcaseHandler_AnswersAnUnknownTokenWithAnEmptyBody()
         {
             HttpResponseMessage reply = m_server.Send(HttpMethod.Post, "/HttpHandlers/GetBriefcaseHandler.ashx", "{\"args\":{\"repository\":\"Repo1\",\"filetoken\":\"none\"}}");
