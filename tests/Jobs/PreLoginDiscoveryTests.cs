@@ -26,6 +26,23 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void GetRepoAndFormsList_ListsTheCloudAccountsResourcesAndTrusteeOfItsSessionKey()
+        {
+            // Cloud discovery: the ticket service's assertion for the session key (the stand-in's
+            // account, tests/App.config) names the repository, forms server and trustee; it is kept
+            // in the session's web storage, so the request has a session.
+            using (var login = new LoggedInSession())
+            {
+                PostedRequest.Start(login, "HttpHandlers/WAMConnectionHandler.asmx/GetRepoAndFormsList", "accountid=a1", verb: "POST");
+                var list = new WAMConnectionHandler().GetRepoAndFormsList("abc");
+
+                Assert.Equal(new[] { "r-repo0001" }, (string[])list["RepositoryList"]);
+                Assert.Equal(new[] { "f-form0001" }, (string[])list["FormServers"]);
+                Assert.Equal("1", list["TrusteeId"]);
+            }
+        }
+
+        [Fact]
         public void IsFormAccountAllowed_RefusesTheAccountsOnTheFormsServersDenyList()
         {
             PostedRequest.Start(null, "HttpHandlers/WAMConnectionHandler.asmx/IsFormAccountAllowed", verb: "POST");
