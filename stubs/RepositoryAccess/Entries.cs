@@ -94,7 +94,8 @@ namespace Obnevio.RepositoryAccess
 
         public EntryRights GetEffectiveRights() => Session.RightsOn(E);
 
-        public FolderInfo GetParentFolder() => Read(() => E.Id == StoreRepository.RootId ? null : new FolderInfo(Session, Store.Entry(E.ParentId)));
+        /// <summary>The folder that holds the entry; the root's parent is the root itself (its parent id is its own).</summary>
+        public FolderInfo GetParentFolder() => Read(() => new FolderInfo(Session, Store.Entry(E.ParentId)));
 
         public void Refresh(bool reload) { }
         public void Refresh() { }

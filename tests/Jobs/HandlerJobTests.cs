@@ -23,10 +23,19 @@ namespace Obnevio.Tests.Jobs
         {
             using (new LoggedInSession())
             {
-                var page = new ListingHandler().GetFolderListingPage(Repo, 2, 0, true, true, ListSortingType.Name_Asc);
+                var handler = new ListingHandler();
+                var page = handler.GetFolderListingPage(Repo, 2, 0, true, true, ListSortingType.Name_Asc);
 
                 Assert.Equal(Seed.Children(2).OrderBy(n => n), Names(page));
                 Assert.Equal((string)Seed.Entry(2).Attribute("name"), page["FolderName"]);
+
+                // The root (its parent is itself), and its folders or its other entries alone.
+                List<string> all = Names(handler.GetFolderListingPage(Repo, 1, 0, true, true, ListSortingType.Name_Asc));
+                List<string> folders = Names(handler.GetFolderListingPage(Repo, 1, 0, true, false, ListSortingType.Name_Asc));
+                List<string> others = Names(handler.GetFolderListingPage(Repo, 1, 0, false, true, ListSortingType.Name_Asc));
+                Assert.Subset(new HashSet<string>(folders), new HashSet<string>(Seed.Entry(1).Elements("folder").Select(f => (string)f.Attribute("name"))));
+                Assert.Contains((string)Seed.Entry(1).Element("shortcut").Attribute("name"), others);
+                Assert.Equal(all.OrderBy(n => n), folders.Concat(others).OrderBy(n => n));
             }
         }
 

@@ -283,10 +283,10 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WebAccessMobileSession sessionObj = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
             var settings = sessionObj.ConnectionManager.GetLoggedInUserSettings(sessionObj);
 
-            // Filter code packs the two flags into 0..3: both shown gives 0, folders hidden adds
-            // 2, documents hidden adds 1; so hiding only documents gives 1 and hiding both gives
-            // 3.
-            int selectedFilterType = 2 * Convert.ToInt32(!showFolder) + Convert.ToInt32(!showDocument);
+            // Filter code packs the two flags into 0..3: both shown gives 0, documents hidden adds
+            // 2, folders hidden adds 1; so hiding only folders gives 1 (documents only), hiding
+            // only documents 2 (folders only) and hiding both 3.
+            int selectedFilterType = 2 * Convert.ToInt32(!showDocument) + Convert.ToInt32(!showFolder);
 
             lock (Session)
             {
@@ -842,7 +842,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
 
                 WAMLibraryListing listing = WAMLibraryListing.AddListingForBrowse(
-                    repository, libraryID, Session, 2 * Convert.ToInt32(!showFolder) + Convert.ToInt32(!showDocument), lsort, isRecent, isRecentDocument);
+                    repository, libraryID, Session, 2 * Convert.ToInt32(!showDocument) + Convert.ToInt32(!showFolder), lsort, isRecent, isRecentDocument);
 
                 SerializableDictionary<string, object> page = listing.GetPage(pageIndex, libraryID);
                 page["IsLibraryRoot"] = true;
