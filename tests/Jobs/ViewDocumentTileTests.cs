@@ -37,9 +37,11 @@ namespace Obnevio.Tests.Jobs
 
                 foreach (byte[] tile in new[] { first, second })
                 {
-                    using (var image = Image.FromStream(new MemoryStream(tile)))
+                    using (var image = new Bitmap(new MemoryStream(tile)))
                     {
                         Assert.Equal(new Size(256, 256), image.Size);
+                        // The text is drawn black at the scale asked for (at 1/100 of it, a pale blur).
+                        Assert.Contains(Enumerable.Range(0, 256 * 256), i => image.GetPixel(i % 256, i / 256).GetBrightness() < 0.25f);
                     }
                 }
                 Assert.False(first.SequenceEqual(second));
