@@ -365,7 +365,8 @@ namespace Obnevio.RepositoryAccess
         public static EntryGeography GetGeographyData(int id, Session session)
         {
             var e = GetEntryInfo(id, session).E;
-            return new EntryGeography { GeoObject = e.GeoObject, Text = e.GeoText };
+            // The repository gives the shape after its SRID (4 bytes), which the callers skip; the stored EWKB holds it at byte 5.
+            return new EntryGeography { GeoObject = string.IsNullOrEmpty(e.GeoObject) ? e.GeoObject : e.GeoObject.Substring(10, 8) + e.GeoObject, Text = e.GeoText };
         }
 
         public static EntryGeography GetGeographyData(string path, Session session) => GetGeographyData(GetEntryInfo(path, session).Id, session);

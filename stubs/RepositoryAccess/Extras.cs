@@ -537,8 +537,8 @@ namespace Obnevio.RepositoryAccess
     }
 
     /// <summary>
-    /// A form-logic rule of a template field (its choices depend on other fields). The templates of the
-    /// stand-in define no rules, so TemplateInfo.GetFormLogicRules returns none.
+    /// A form-logic rule of a template field (its choices depend on other fields), kept by the template
+    /// (seeded from Seed.xml): a table whose rows hold the parent fields' values, then a choice.
     /// </summary>
     public partial class FormLogicRuleInfo : IFormLogicRuleInfo
     {
@@ -547,10 +547,13 @@ namespace Obnevio.RepositoryAccess
         public bool IsValueRequired { get; internal set; }
         public int[] ParentFields { get; internal set; } = new int[0];
         Array IFormLogicRuleInfo.ParentFields => ParentFields;
-        /// <summary>The choices the rule allows for the given values of the parent fields.</summary>
-        internal List<string> Choices = new List<string>();
+        internal string[] ParentNames = new string[0];
+        internal List<string[]> Rows = new List<string[]>();
 
-        public LfDataReader GetDataReader(FieldValueCollection fieldData) => new LfDataReader(Choices.Select(c => new object[] { c }).ToList());
+        /// <summary>The choices of the rows whose parent values are those the parent fields hold in fieldData.</summary>
+        public LfDataReader GetDataReader(FieldValueCollection fieldData) => new LfDataReader(Rows
+            .Where(row => ParentNames.Select((name, i) => FieldValueCollection.ToStrings(fieldData[name]).Contains(row[i], StringComparer.OrdinalIgnoreCase)).All(match => match))
+            .Select(row => new object[] { row[ParentNames.Length] }).ToList());
         Data.ILfDataReader IFormLogicRuleInfo.GetDataReader(FieldValueCollection fieldData) => GetDataReader(fieldData);
         Data.ILfDataReader IFormLogicRuleInfo.GetDataReader(FieldValueCollection fieldData, ref int numParamsRequired) { numParamsRequired = ParentFields.Length; return GetDataReader(fieldData); }
         public int[] GetRelatedFields(FormLogicRuleRelationship relationship) => ParentFields;

@@ -50,7 +50,7 @@ namespace Obnevio.RepositoryAccess
         internal IEnumerable<KeyValuePair<string, List<string>>> Values =>
             values.Select(v => new KeyValuePair<string, List<string>>(v.Key, ToStrings(v.Value)));
 
-        static List<string> ToStrings(object value)
+        internal static List<string> ToStrings(object value)
         {
             if (value == null) return new List<string>();
             if (value is string s) return new List<string> { s };
@@ -249,8 +249,9 @@ namespace Obnevio.RepositoryAccess
         public int GetFieldGroupId(string name) => 0;
         public bool IsFieldRequiredForTemplate(int index) => false;
         public bool IsFieldRequiredForTemplate(string name) => false;
-        public bool HasFormLogicRules() => false;
-        public IFormLogicRuleInfo[] GetFormLogicRules() => new IFormLogicRuleInfo[0];
+        public bool HasFormLogicRules() => T.Rules.Count > 0;
+        /// <summary>The template's rules, an array of FormLogicRuleInfo (as the callers cast it).</summary>
+        public IFormLogicRuleInfo[] GetFormLogicRules() => T.Rules.ToArray();
         public TemplateRights GetEffectiveRights() => (TemplateRights)(-1);
         public void RemoveField(string name) { lock (RepositoryStore.Sync) T.Fields.RemoveAll(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase)); }
         public void Save() { }

@@ -91,6 +91,7 @@ namespace Obnevio.RepositoryAccess
         public string Description;
         public string Color;
         public List<string> Fields = new List<string>();
+        public List<FormLogicRuleInfo> Rules = new List<FormLogicRuleInfo>();
     }
 
     internal partial class StoreTag
@@ -370,6 +371,15 @@ namespace Obnevio.RepositoryAccess
                 });
             foreach (var t in r.Elements("template"))
                 repo.Templates.Add(new StoreTemplate { Id = (int)t.Attribute("id"), Name = (string)t.Attribute("name"), Description = (string)t.Attribute("description"), Color = (string)t.Attribute("color"), Fields = ((string)t.Attribute("fields") ?? "").Split('|').ToList() });
+            foreach (var x in r.Elements("formLogic"))
+            {
+                string[] parents = ((string)x.Attribute("parents")).Split('|');
+                repo.Template((string)x.Attribute("template")).Rules.Add(new FormLogicRuleInfo
+                {
+                    FieldId = repo.Field((string)x.Attribute("field")).Id, IsValueRequired = (bool?)x.Attribute("required") ?? false,
+                    ParentNames = parents, ParentFields = parents.Select(p => repo.Field(p).Id).ToArray(), Rows = x.Elements("row").Select(row => row.Value.Split('|')).ToList(),
+                });
+            }
             foreach (var t in r.Elements("tag"))
                 repo.Tags.Add(new StoreTag { Id = (int)t.Attribute("id"), Name = (string)t.Attribute("name"), Description = (string)t.Attribute("description"), IsSecure = (bool?)t.Attribute("secure") ?? false });
             foreach (var l in r.Elements("linkType"))

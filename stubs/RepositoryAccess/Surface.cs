@@ -101,9 +101,11 @@ namespace Obnevio.RepositoryAccess
         ViewFormula = 1 << 11,
     }
 
+    /// <summary>Field types, numbered by the letters that name them to the client (MetadataHandler.Field_Type, WAMFieldDefinition); the other names apart.</summary>
     public enum FieldType
     {
-        Blob, Date, DateTime, Datetime, Double, Integer, List, Long, LongInteger, Number, Short, String, Time, TimeOnly,
+        Blob = 'B', Date = 'D', DateTime = 'A', Integer = 'H', List = 'L', LongInteger = 'I', Number = 'N', String = 'S', Time = 'T',
+        Datetime = 1, Double, Long, Short, TimeOnly,
     }
 
     public enum FolderConflictStrategy

@@ -72,17 +72,50 @@ namespace Obnevio.Tests.Jobs
         [Fact]
         public void Metadata_AFieldValueSavedIsReadBack()
         {
-            using (new LoggedInSession())
+            using (var login = new LoggedInSession())
             {
                 var handler = new MetadataHandler();
                 string value = "INV-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
-                var change = new Dictionary<string, object> { { "fieldId", Seed.FieldId("Invoice Number") }, { "value", value } };
-                var changes = new SerializableDictionary<string, object> { { "fieldChanges", new object[] { change } } };
+                int fieldId = Seed.FieldId("Invoice Number");
 
-                Assert.True(handler.UpdateMetadata(Repo, 6, changes, true));
-                var fields = (IDictionary<string, object>)handler.GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_FIELDS, false)["Fields"];
+                var reply = PostedRequest.Call(login, handler, "HttpHandlers/MetadataHandler.ashx/UpdateMetadata",
+                    "{\"entryID\":6,\"metadataChanges\":{\"fieldChanges\":[{\"fieldId\":" + fieldId + ",\"value\":\"" + value + "\"}]},\"autoUnlock\":true}");
+                Assert.True((bool)reply["d"], reply.ToString());
+                var fields = (IDictionary<string, object>)handler.GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_FIELDS, true)["Fields"];
                 var field = ((IEnumerable<IDictionary<string, object>>)fields["TemplateFields"]).Single(f => (string)f["FieldName"] == "Invoice Number");
                 Assert.Equal(new[] { value }, (string[])field["Value"]);
+                // The type as the field definitions name it.
+                Assert.Equal(handler.GetFieldDefinitions(Repo, new[] { fieldId }).Single()["Type"], field["FieldType"]);
+            }
+        }
+
+        [Fact]
+        public void Metadata_AGeoPointIsReadBackWithItsZAndM()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new MetadataHandler();
+                handler.SetEntryGeometryPropertyAsGeoPoint(Repo, 6, 1.5, 2.5, 3.5, 4.5, "here");
+
+                var properties = (IDictionary<string, object>)handler.GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_PROPERTIES, false)["Properties"];
+                var point = ((Obnevio.RepositoryAccess.Spatial.Geometry)properties["Geometry"]).P;
+                Assert.Equal(new double?[] { 1.5, 2.5, 3.5, 4.5 }, new[] { point.X, point.Y, point.Z, point.M });
+            }
+        }
+
+        [Fact]
+        public void FormLogic_TheChoicesFollowTheParentFieldsValue()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new MetadataHandler();
+                string department = Seed.FieldId("Department").ToString();
+                var byAuthor = new Dictionary<string, object> { { "name", "Author" }, { "value", "John Doe" } };
+
+                // The document's own Author, then the one the client changed it to.
+                Assert.Equal(Seed.FormLogicChoices("Memo", (string)Seed.Entry(7).Elements("field").Single(f => (string)f.Attribute("name") == "Author")),
+                    (string[])handler.GetFormLogicValues(Repo, 7, 2, new List<Dictionary<string, object>>())[department]);
+                Assert.Equal(Seed.FormLogicChoices("Memo", "John Doe"), (string[])handler.GetFormLogicValues(Repo, 7, 2, new List<Dictionary<string, object>> { byAuthor })[department]);
             }
         }
 

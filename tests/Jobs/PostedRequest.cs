@@ -4,6 +4,7 @@ using System.Text;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
+using Newtonsoft.Json.Linq;
 
 namespace Obnevio.Tests.Jobs
 {
@@ -41,6 +42,15 @@ namespace Obnevio.Tests.Jobs
             }
             HttpContext.Current = context;
             return context;
+        }
+
+        /// <summary>A handler method called as the client calls it (the arguments posted as JSON to page/method); the reply. The log-in's request is the current one again.</summary>
+        public static JObject Call(LoggedInSession login, IHttpHandler handler, string page, string args)
+        {
+            HttpContext context = Start(login, page, verb: "POST", contentType: "application/json", body: Json("{\"args\":" + args + "}"));
+            handler.ProcessRequest(context);
+            HttpContext.Current = login?.Context;
+            return JObject.Parse(Output(context));
         }
 
         /// <summary>A JSON body.</summary>

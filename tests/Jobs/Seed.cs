@@ -41,6 +41,11 @@ namespace Obnevio.Tests.Jobs
         /// <summary>The id of the field with the name.</summary>
         public static int FieldId(string name) => (int)s_repository.Elements("field").Single(f => (string)f.Attribute("name") == name).Attribute("id");
 
+        /// <summary>The choices the template's form-logic rule gives for the value of its (one) parent field.</summary>
+        public static string[] FormLogicChoices(string template, string parentValue) =>
+            s_repository.Elements("formLogic").Single(r => (string)r.Attribute("template") == template).Elements("row")
+                .Select(r => r.Value.Split('|')).Where(row => row[0] == parentValue).Select(row => row[1]).ToArray();
+
         /// <summary>The number of notes on each page of the document.</summary>
         public static int[] NotesByPage(int documentId)
         {

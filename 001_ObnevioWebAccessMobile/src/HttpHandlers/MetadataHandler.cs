@@ -266,22 +266,22 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 if (metadataChanges.ContainsKey("fieldChanges"))
                 {
-                    fieldChanges = (object[])metadataChanges["fieldChanges"];
+                    fieldChanges = ((IEnumerable)metadataChanges["fieldChanges"])?.Cast<object>().ToArray();
                 }
 
                 if (metadataChanges.ContainsKey("linkChanges"))
                 {
-                    linkChanges = (object[])metadataChanges["linkChanges"];
+                    linkChanges = ((IEnumerable)metadataChanges["linkChanges"])?.Cast<object>().ToArray();
                 }
 
                 if (metadataChanges.ContainsKey("versionChanges"))
                 {
-                    versionChanges = (object[])metadataChanges["versionChanges"];
+                    versionChanges = ((IEnumerable)metadataChanges["versionChanges"])?.Cast<object>().ToArray();
                 }
 
                 if (metadataChanges.ContainsKey("tagChanges"))
                 {
-                    tagChanges = (object[])metadataChanges["tagChanges"];
+                    tagChanges = ((IEnumerable)metadataChanges["tagChanges"])?.Cast<object>().ToArray();
                 }
 
                 if (metadataChanges.ContainsKey("propertyChanges"))
@@ -2467,7 +2467,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             if (curLinkChange.ContainsKey("toRemove") && curLinkChange["toRemove"] != null)
             {
-                toReturn.toRemove = ((object[])curLinkChange["toRemove"]).Select(x => x.ToString()).ToList();
+                toReturn.toRemove = ((IEnumerable)curLinkChange["toRemove"]).Cast<object>().Select(x => x.ToString()).ToList();
             }
             if (curLinkChange.ContainsKey("toSet") && curLinkChange["toSet"] != null)
             {
