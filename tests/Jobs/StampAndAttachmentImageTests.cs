@@ -66,15 +66,21 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        /// <summary>The common stamp's image as the client asks for it.</summary>
+        private static HttpContext CommonStamp(LoggedInSession login, string id, int colour)
+        {
+            HttpContext context = Post(login, "HttpHandlers/StampImageHandler.ashx", "{\"args\":{\"repository\":\"" + Repo + "\",\"Id\":\"" + id +
+                "\",\"IsCommon\":true,\"Color\":" + colour + ",\"Rotation\":\"\",\"DocumentId\":\"5\",\"AnnotationId\":\"\",\"Version\":\"\"}}");
+            new StampImageHandler().ProcessRequest(context);
+            return context;
+        }
+
         [Fact]
         public void CommonStamp_IsItsImageDrawnInTheRequestedColour()
         {
             using (var login = new LoggedInSession())
             {
-                HttpContext context = Post(login, "HttpHandlers/StampImageHandler.ashx", "{\"args\":{\"repository\":\"" + Repo +
-                    "\",\"Id\":\"1\",\"IsCommon\":true,\"Color\":16711680,\"Rotation\":\"\",\"DocumentId\":\"5\",\"AnnotationId\":\"\",\"Version\":\"\"}}");
-
-                new StampImageHandler().ProcessRequest(context);
+                HttpContext context = CommonStamp(login, "1", 16711680);
 
                 Assert.Equal("image/png", context.Response.ContentType);
                 using (var stamp = new Bitmap(new MemoryStream(PostedRequest.OutputBytes(context))))
@@ -87,6 +93,15 @@ namespace Obnevio.Tests.Jobs
                     Assert.Contains(Color.Blue.ToArgb(), colours);
                     Assert.DoesNotContain(Color.Black.ToArgb(), colours);
                 }
+            }
+        }
+
+        [Fact]
+        public void Stamp_ThatIsNotThereIsAnEmptyReply()
+        {
+            using (var login = new LoggedInSession())
+            {
+                Assert.Empty(PostedRequest.OutputBytes(CommonStamp(login, "999", 0)));
             }
         }
 

@@ -37,6 +37,22 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void Thumbnail_WithAKeyMissingIsAnEmptyPng()
+        {
+            using (var login = new LoggedInSession())
+            {
+                // Every key but pageNum.
+                System.Web.HttpContext context = PostedRequest.Start(login, "HttpHandlers/GetThumbnailHandler.ashx", verb: "POST", contentType: "application/json",
+                    body: PostedRequest.Json("{\"args\":{\"repository\":\"" + Repo + "\",\"docID\":5,\"w\":120,\"h\":120}}"));
+
+                new GetThumbnailHandler().ProcessRequest(context);
+
+                Assert.Equal("image/png", context.Response.ContentType);
+                Assert.Empty(PostedRequest.OutputBytes(context));
+            }
+        }
+
+        [Fact]
         public void Thumbnail_WithoutASizeIsThePageImageItself()
         {
             using (var login = new LoggedInSession())

@@ -522,8 +522,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
       response.ContentType = "image/png";
       response.Expires = 0;
       response.Buffer = false;
-
-      response.BinaryWrite(renditionData);
+      // Mono's response stream refuses an empty write (ASP.NET writes nothing).
+      if (renditionData.Length > 0)
+      {
+        response.BinaryWrite(renditionData);
+      }
     }
 
     #endregion IHttpHandler Members

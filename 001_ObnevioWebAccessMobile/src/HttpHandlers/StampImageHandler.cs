@@ -90,8 +90,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 response.ContentType = contentType;
                 response.Expires = 0;
                 response.Buffer = false;
-
-                response.BinaryWrite(data);
+                // Mono's response stream refuses an empty write (ASP.NET writes nothing).
+                if (data.Length > 0)
+                {
+                    response.BinaryWrite(data);
+                }
             }
         }
 
