@@ -87,6 +87,20 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void LogOutFromRepository_AsTheClientSendsIt_EndsTheRepositorySession()
+        {
+            using (var login = new LoggedInSession())
+            {
+                Session session = login.Repository.Session;
+
+                JObject reply = PostedRequest.Call(login, new WAMConnectionHandler(), "HttpHandlers/WAMConnectionHandler.asmx/LogOutFromRepository", "{\"repoName\":\"" + Repo + "\"}");
+
+                Assert.True((bool)reply["d"], reply.ToString());
+                Assert.False(session.IsConnected);
+            }
+        }
+
+        [Fact]
         public void SessionWithoutALoggedInRepository_TimesOut()
         {
             HttpContext session = NewSession();

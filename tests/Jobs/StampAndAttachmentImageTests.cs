@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.UI;
+using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.WebAccessMobile;
 using Obnevio.WebAccessMobileCommon;
@@ -102,6 +103,18 @@ namespace Obnevio.Tests.Jobs
             using (var login = new LoggedInSession())
             {
                 Assert.Empty(PostedRequest.OutputBytes(CommonStamp(login, "999", 0)));
+            }
+        }
+
+        [Fact]
+        public void RecentStamp_AsTheClientSendsItIsListedFirst()
+        {
+            using (var login = new LoggedInSession())
+            {
+                JObject reply = PostedRequest.Call(login, new AnnotationHandler(), "HttpHandlers/AnnotationHandler.ashx/UpdateRecentStamps", "{\"repoName\":\"" + Repo + "\",\"id\":\"C:2\",\"color\":255}");
+
+                Assert.True((bool)reply["d"], reply.ToString());
+                Assert.Equal(2, new AnnotationHandler().GetStampListing(Repo).RecentStamps.First().StampID);
             }
         }
 
@@ -210,6 +223,20 @@ namespace Obnevio.Tests.Jobs
             Assert.Equal((string)Attached.Attribute("mime"), first.Response.ContentType);
 
             Assert.Empty(PostedRequest.OutputBytes(Attachment(byToken)));
+        }
+
+        [Fact]
+        public void AttachmentToken_DeletedAsTheClientSendsIt_GivesTheFileNoMore()
+        {
+            using (var login = new LoggedInSession())
+            {
+                string token = (string)new AnnotationHandler().GetAttachmentFileToken(Repo, 7, PageId(login), (int)Attached.Attribute("id"))["Token"];
+
+                JObject reply = PostedRequest.Call(login, new AnnotationHandler(), "HttpHandlers/AnnotationHandler.ashx/DeleteAttachmentFileByToken", "{\"token\":\"" + token + "\"}");
+
+                Assert.True((bool)reply["d"], reply.ToString());
+                Assert.Empty(PostedRequest.OutputBytes(Attachment("\"filetoken\":\"" + token + "\",\"filename\":\"a.txt\",\"mime\":\"\",\"delete\":\"no\"")));
+            }
         }
 
         [Fact]

@@ -487,6 +487,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             };
         }
 
+        [NoRepositoryParam]
         [WAMWebMethod]
         public bool UpdateRecentStamps(string repoName, string id, int color)
         {
@@ -638,6 +639,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             return list;
         }
 
+        [NoRepositoryParam]
         [WAMWebMethod]
         /// <summary>
         /// Removes the file referenced by the token from the Upload Manager

@@ -1186,6 +1186,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             return true;
         }
 
+        [NoRepositoryParam]
         [WAMWebMethod]
         public bool LogOutFromRepository(string repoName)
         {
