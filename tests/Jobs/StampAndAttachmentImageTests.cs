@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.UI;
+using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.WebAccessMobile;
 using Obnevio.WebAccessMobileCommon;
@@ -66,15 +67,21 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        /// <summary>The common stamp's image as the client asks for it.</summary>
+        private static HttpContext CommonStamp(LoggedInSession login, string id, int colour)
+        {
+            HttpContext context = Post(login, "HttpHandlers/StampImageHandler.ashx", "{\"args\":{\"repository\":\"" + Repo + "\",\"Id\":\"" + id +
+                "\",\"IsCommon\":true,\"Color\":" + colour + ",\"Rotation\":\"\",\"DocumentId\":\"5\",\"AnnotationId\":\"\",\"Version\":\"\"}}");
+            new StampImageHandler().ProcessRequest(context);
+            return context;
+        }
+
         [Fact]
         public void CommonStamp_IsItsImageDrawnInTheRequestedColour()
         {
             using (var login = new LoggedInSession())
             {
-                HttpContext context = Post(login, "HttpHandlers/StampImageHandler.ashx", "{\"args\":{\"repository\":\"" + Repo +
-                    "\",\"Id\":\"1\",\"IsCommon\":true,\"Color\":16711680,\"Rotation\":\"\",\"DocumentId\":\"5\",\"AnnotationId\":\"\",\"Version\":\"\"}}");
-
-                new StampImageHandler().ProcessRequest(context);
+                HttpContext context = CommonStamp(login, "1", 16711680);
 
                 Assert.Equal("image/png", context.Response.ContentType);
                 using (var stamp = new Bitmap(new MemoryStream(PostedRequest.OutputBytes(context))))
@@ -87,6 +94,27 @@ namespace Obnevio.Tests.Jobs
                     Assert.Contains(Color.Blue.ToArgb(), colours);
                     Assert.DoesNotContain(Color.Black.ToArgb(), colours);
                 }
+            }
+        }
+
+        [Fact]
+        public void Stamp_ThatIsNotThereIsAnEmptyReply()
+        {
+            using (var login = new LoggedInSession())
+            {
+                Assert.Empty(PostedRequest.OutputBytes(CommonStamp(login, "999", 0)));
+            }
+        }
+
+        [Fact]
+        public void RecentStamp_AsTheClientSendsItIsListedFirst()
+        {
+            using (var login = new LoggedInSession())
+            {
+                JObject reply = PostedRequest.Call(login, new AnnotationHandler(), "HttpHandlers/AnnotationHandler.ashx/UpdateRecentStamps", "{\"repoName\":\"" + Repo + "\",\"id\":\"C:2\",\"color\":255}");
+
+                Assert.True((bool)reply["d"], reply.ToString());
+                Assert.Equal(2, new AnnotationHandler().GetStampListing(Repo).RecentStamps.First().StampID);
             }
         }
 
@@ -195,6 +223,20 @@ namespace Obnevio.Tests.Jobs
             Assert.Equal((string)Attached.Attribute("mime"), first.Response.ContentType);
 
             Assert.Empty(PostedRequest.OutputBytes(Attachment(byToken)));
+        }
+
+        [Fact]
+        public void AttachmentToken_DeletedAsTheClientSendsIt_GivesTheFileNoMore()
+        {
+            using (var login = new LoggedInSession())
+            {
+                string token = (string)new AnnotationHandler().GetAttachmentFileToken(Repo, 7, PageId(login), (int)Attached.Attribute("id"))["Token"];
+
+                JObject reply = PostedRequest.Call(login, new AnnotationHandler(), "HttpHandlers/AnnotationHandler.ashx/DeleteAttachmentFileByToken", "{\"token\":\"" + token + "\"}");
+
+                Assert.True((bool)reply["d"], reply.ToString());
+                Assert.Empty(PostedRequest.OutputBytes(Attachment("\"filetoken\":\"" + token + "\",\"filename\":\"a.txt\",\"mime\":\"\",\"delete\":\"no\"")));
+            }
         }
 
         [Fact]
