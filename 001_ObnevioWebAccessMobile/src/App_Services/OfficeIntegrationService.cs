@@ -558,7 +558,6 @@ namespace Obnevio.WebAccessMobile.App_Services
 
                 //Delete all the pages in the document before importing the PDF
                 int oldPageCount = doc.PageCount;
-                // filePath and options are built here but not used again within this method.
                 string filePath = WAMUploadManager.GetFilePath(pdfToken);
 
                 if (0 < oldPageCount)
@@ -566,6 +565,21 @@ namespace Obnevio.WebAccessMobile.App_Services
                     DateTime utcNow = DateTime.UtcNow;
                     doc.DeletePages(new PageRange(1, oldPageCount));
                     PurgePages(repo.Session, utcNow, doc.Uuid);
+                }
+
+                // The options go to the program's PDF import (pages, their text and images), and
+                // the PDF itself becomes the electronic document when ImportEdoc asks for it.
+                PdfExtractor pdf = new PdfExtractor("PDF-EXTRACTOR-LICENSE-KEY");
+                pdf.UserPassword = options.ContainsKey("UserPassword") ? options["UserPassword"] : null;
+                pdf.ImportPages = options["ImportPages"] == "Yes";
+                pdf.ImportImages = options["ImportImages"] == "Yes";
+                pdf.ImportText = options["ImportText"] == "Yes";
+                pdf.ImportPDFFile(filePath, doc);
+                if (options["ImportEdoc"] == "Yes")
+                {
+                    new DocumentImporter { Document = doc }.ImportEdoc("application/pdf", filePath);
+                    doc.Extension = "pdf";
+                    ((ObnevioObject)doc).Save();
                 }
             }
         }
