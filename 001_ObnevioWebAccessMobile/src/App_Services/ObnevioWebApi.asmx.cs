@@ -443,9 +443,66 @@ namespace Obnevio.WebAccessMobile.App_Services
                 return retVal;
             }
 
+            /// <summary>
+            /// The entry gets the template, field values and tags given, in the form Get gives them:
+            /// a field given only an empty text is cleared, and a tag left out is unassigned.
+            /// </summary>
             public static void Set(OfficeIntegrationDocumentManager documentManager, WAMRepository repo, int entryId, OPMetadataValue metadata)
             {
+                var session = repo.Session;
+                // A document is changed through the service's copy, the one its locks are on.
+                EntryInfo entryInfo = (EntryInfo)documentManager.GetDocument(session, entryId) ?? Obnevio.RepositoryAccess.Entry.GetEntryInfo(entryId, session);
+                string templateName = metadata.EmptyTemplate ? null : metadata.TemplateName;
+                if (templateName != entryInfo.TemplateName)
+                {
+                    entryInfo.RemoveTemplate();
+                    if (!string.IsNullOrEmpty(templateName))
+                        entryInfo.SetTemplate(templateName);
+                }
 
+                var fieldValues = new FieldValueCollection();
+                foreach (var opf in metadata.FieldValues)
+                {
+                    var field = Obnevio.RepositoryAccess.Field.GetInfo(opf.FieldName, session);
+                    object[] values = opf.FieldValue.Where(v => !string.IsNullOrEmpty(Convert.ToString(v))).Select(v => SetFieldValue(field.FieldType, v)).ToArray();
+                    fieldValues[field.Name] = values.Length == 0 ? null : field.IsMultiValue ? values : values[0];
+                    var rows = metadata.RowNumbers.FirstOrDefault(r => r.FieldName == opf.FieldName);
+                    if (rows != null && values.Length > 0)
+                        fieldValues.SetFieldRowNumbers(field.Name, rows.Rows.ToList());
+                }
+                entryInfo.SetFieldValues(fieldValues);
+
+                var tags = metadata.TagValues.ToDictionary(t => Obnevio.RepositoryAccess.Tag.GetInfo(t.TagName, session).Id, t => t.Comment ?? string.Empty);
+                var assigned = entryInfo.GetAssignedTags().ToDictionary(lfTag => lfTag.TagId, lfTag => lfTag.Comment);
+                foreach (int tagId in assigned.Keys.Where(id => !tags.ContainsKey(id)))
+                    entryInfo.UnassignTag(tagId);
+                foreach (var tag in tags.Where(t => !assigned.ContainsKey(t.Key) || assigned[t.Key] != t.Value))
+                    entryInfo.AssignTag(Obnevio.RepositoryAccess.Tag.GetInfo(tag.Key, session), tag.Value);
+                entryInfo.Save();
+            }
+
+            /// <summary>
+            /// A value as GetFieldValue gave it (a text, dates in the invariant culture) back in the
+            /// field's type; a type GetFieldValue does not name keeps the value as it came.
+            /// </summary>
+            private static object SetFieldValue(FieldType fieldType, object fieldValue)
+            {
+                string text = Convert.ToString(fieldValue, CultureInfo.InvariantCulture);
+                switch (fieldType)
+                {
+                    case FieldType.Date:
+                    case FieldType.DateTime:
+                        return DateTime.Parse(text, CultureInfo.InvariantCulture);
+                    case FieldType.Long:
+                        return long.Parse(text, CultureInfo.InvariantCulture);
+                    case FieldType.Short:
+                        return ushort.Parse(text, CultureInfo.InvariantCulture);
+                    case FieldType.TimeOnly:
+                        return Obnevio.RepositoryAccess.Common.TimeOfDay.Parse(text);
+                    case FieldType.Double:
+                        return decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+                }
+                return fieldValue;
             }
         }
 
