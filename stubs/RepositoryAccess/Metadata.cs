@@ -36,7 +36,7 @@ namespace Obnevio.RepositoryAccess
             if (field == null || value == null) return value;
             switch (field.Type)
             {
-                case FieldType.Number: case FieldType.Double: return decimal.TryParse(value, NumberStyles.Float, c, out decimal d) ? (object)d : value;
+                case FieldType.Number: return decimal.TryParse(value, NumberStyles.Float, c, out decimal d) ? (object)d : value;
                 case FieldType.Long: case FieldType.LongInteger: return long.TryParse(value, NumberStyles.Integer, c, out long l) ? (object)l : value;
                 case FieldType.Integer: return int.TryParse(value, NumberStyles.Integer, c, out int i) ? (object)i : value;
                 case FieldType.Short: return ushort.TryParse(value, NumberStyles.Integer, c, out ushort u) ? (object)u : value;
@@ -66,7 +66,7 @@ namespace Obnevio.RepositoryAccess
         {
             switch (field.Type)
             {
-                case FieldType.Number: case FieldType.Double: return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+                case FieldType.Number: return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
                 case FieldType.Integer: case FieldType.Short: return int.TryParse(value, out _);
                 case FieldType.Long: case FieldType.LongInteger: return long.TryParse(value, out _);
                 case FieldType.Date: case FieldType.DateTime: case FieldType.Datetime: return DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);

@@ -101,9 +101,10 @@ namespace Obnevio.RepositoryAccess
         ViewFormula = 1 << 11,
     }
 
+    // Double is the Office code's name of the number type, Number the other parts' name: one type.
     public enum FieldType
     {
-        Blob, Date, DateTime, Datetime, Double, Integer, List, Long, LongInteger, Number, Short, String, Time, TimeOnly,
+        Blob, Date, DateTime, Datetime, Integer, List, Long, LongInteger, Number, Short, String, Time, TimeOnly, Double = Number,
     }
 
     public enum FolderConflictStrategy

@@ -38,7 +38,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                 case FieldType.Time: case FieldType.TimeOnly: return OPFieldType.Time;
                 case FieldType.DateTime: case FieldType.Datetime: return OPFieldType.DateTime;
                 case FieldType.List: return OPFieldType.List;
-                case FieldType.Number: case FieldType.Double: return OPFieldType.Numeric;
+                case FieldType.Number: return OPFieldType.Numeric;
                 case FieldType.Blob: return OPFieldType.Binary;
                 case FieldType.Short: return OPFieldType.Short;
                 case FieldType.Long: case FieldType.Integer: case FieldType.LongInteger: return OPFieldType.Long;
