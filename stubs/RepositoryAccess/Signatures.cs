@@ -33,10 +33,12 @@ namespace Obnevio.RepositoryAccess
         VersionBinding = 1 << 10,
     }
 
-    /// <summary>Numbered as the status the callers cast it to for the client (0 valid, 1 modified, 2 untrusted, 4 self-signed).</summary>
+    /// <summary>Numbered as the status the callers cast it to for the client (0 valid, 1 modified, 2 untrusted, 4 self-signed);
+    /// Success, Invalid and CannotTrust are the Office code's names of the first three.</summary>
     public enum VerificationStatus
     {
-        Unknown = -1, Valid = 0, SignatureModified = 1, UntrustedCertificate = 2, Invalid = 3, ValidButSelfSigned = 4, ValidAndTrusted, CannotTrust, Success,
+        Unknown = -1, Valid = 0, SignatureModified = 1, UntrustedCertificate = 2, ValidButSelfSigned = 4, ValidAndTrusted,
+        Success = Valid, Invalid = SignatureModified, CannotTrust = UntrustedCertificate,
     }
 
     public partial class SignatureVerificationOptions
