@@ -198,9 +198,11 @@ namespace Obnevio.RepositoryAccess
                 case "entryid": case "id": case "rownumber": return e.Id;
                 case "name": case "entryname": case "title": return e.Name;
                 case "entrytype": case "type": return e.Type;
-                case "parentid": case "parent": return e.ParentId;
-                case "parenttype": return EntryType.Folder;
-                case "path": case "fullpath": case "realpath": return store.PathOf(e);
+                case "parentid": return e.ParentId;
+                // As the Office listings read them: the entry's own kind, and the path of its folder.
+                case "parenttype": return e.Type;
+                case "parent": case "fullpath": return store.PathOf(store.TryEntry(e.ParentId));
+                case "path": case "realpath": return store.PathOf(e);
                 case "targettype": case "entrytargettype": return target?.Type;
                 case "linktoid": case "entrytargetid": case "shortcutid": return e.Type == EntryType.Shortcut ? (object)e.TargetId : DBNull.Value;
                 case "creationtime": case "creationdate": case "creationtimeutc": return e.Created;
