@@ -67,7 +67,7 @@ namespace Obnevio.Tests.Jobs
             + "I0wdBCpHYhUROodprlYi46tvQxNXXf7plmc9Je87mw3QXjElMCMGCSqGSIb3DQEJFTEWBBT1qS28fUMrlo3b9hyWQCnhrKiw+TAx"
             + "MCEwCQYFKw4DAhoFAAQUNpx5Of6T7aw7Ynoawe/vWUFvtI0ECFF73vsBKVZ4AgIIAA==";
 
-        private static X509Certificate2 Certificate(string pfx) => new X509Certificate2(Convert.FromBase64String(pfx), "test", X509KeyStorageFlags.Exportable);
+        internal static X509Certificate2 Certificate(string pfx) => new X509Certificate2(Convert.FromBase64String(pfx), "test", X509KeyStorageFlags.Exportable);
 
         /// <summary>What the client sends: the manifest the handler gave, signed with the certificate's key.</summary>
         private static string Sign(X509Certificate2 certificate, string manifest) =>
