@@ -101,11 +101,12 @@ namespace Obnevio.RepositoryAccess
         ViewFormula = 1 << 11,
     }
 
-    /// <summary>Field types, numbered by the letters that name them to the client (MetadataHandler.Field_Type, WAMFieldDefinition); the other names apart.</summary>
+    /// <summary>Field types, numbered by the letters that name them to the client (MetadataHandler.Field_Type, WAMFieldDefinition); the other names apart,
+    /// but Double, the Office code's name of the number type: one type under two names.</summary>
     public enum FieldType
     {
         Blob = 'B', Date = 'D', DateTime = 'A', Integer = 'H', List = 'L', LongInteger = 'I', Number = 'N', String = 'S', Time = 'T',
-        Datetime = 1, Double, Long, Short, TimeOnly,
+        Datetime = 1, Long, Short, TimeOnly, Double = Number,
     }
 
     public enum FolderConflictStrategy
