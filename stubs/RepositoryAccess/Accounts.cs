@@ -531,7 +531,7 @@ namespace Obnevio.RepositoryAccess
                 info.A.Id = areas.Select(a => a.Id).DefaultIfEmpty().Max() + 1;
                 info.A.Owner = session.UserName;
                 areas.Add(info.A);
-                return info;
+                return new UserAreaInfo(session, info.A);
             }
         }
 

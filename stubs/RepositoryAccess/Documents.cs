@@ -556,7 +556,7 @@ namespace Obnevio.RepositoryAccess
         public IEnumerable<PageInfo> GetPageInfos(PageSet pages) => pages.Numbers.Where(n => n >= 1 && n <= V.Pages.Count).Select(n => new PageInfo(doc, V.Pages[n - 1])).ToList();
         public DocumentStatistics GetStatistics() => new DocumentStatistics(V.Pages);
         IDocumentStatistics IDocumentContents.GetStatistics() => GetStatistics();
-        public FieldValueCollection GetFieldValues() => EntryInfo.Read(() => new FieldValueCollection(V.Fields, doc.Store));
+        public FieldValueCollection GetFieldValues() => EntryInfo.Read(() => new FieldValueCollection(V.Fields, doc.Store) { TemplateName = V.Template });
 
         public ObnevioReadStream ReadEdoc(out string mimeType)
         {

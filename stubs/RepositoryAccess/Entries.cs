@@ -206,24 +206,28 @@ namespace Obnevio.RepositoryAccess
 
         public void RemoveTemplate() => Change(() => E.Template = null);
 
-        public FieldValueCollection GetFieldValues() => Read(() => new FieldValueCollection(E.Fields, Store));
+        public FieldValueCollection GetFieldValues() => Read(() => new FieldValueCollection(E.Fields, Store) { TemplateName = E.Template });
 
+        /// <summary>The entry's field values become these: a field left out of them is cleared. Values that do not fit their
+        /// fields are refused (nothing is stored) and kept for GetBadFieldValues.</summary>
         public void SetFieldValues(FieldValueCollection values)
         {
             Change(() =>
             {
                 foreach (var f in values.Values)
-                {
                     if (Store.Field(f.Key) == null) throw new ObnevioRepositoryException(9001, "Field '" + f.Key + "' not found.");
-                    if (f.Value.Count == 0 || f.Value.All(string.IsNullOrEmpty)) E.Fields.Remove(f.Key);
-                    else E.Fields[Store.Field(f.Key).Name] = new List<string>(f.Value);
-                }
+                refused = values.Values.Where(f => f.Value.Any(v => !string.IsNullOrEmpty(v) && !FieldValueCollection.Fits(Store.Field(f.Key), v))).ToList();
+                if (refused.Count > 0) throw new ObnevioRepositoryException(9042, "Field values do not fit their fields.");
+                E.Fields.Clear();
+                foreach (var f in values.Values.Where(f => f.Value.Any(v => !string.IsNullOrEmpty(v))))
+                    E.Fields[Store.Field(f.Key).Name] = new List<string>(f.Value);
             });
         }
+        List<KeyValuePair<string, List<string>>> refused = new List<KeyValuePair<string, List<string>>>();
 
-        /// <summary>Values that do not fit their field's type.</summary>
+        /// <summary>Values that do not fit their field's type: stored ones and those the last SetFieldValues refused.</summary>
         public ReadOnlyCollection<BadFieldValue> GetBadFieldValues() => Read(() =>
-            E.Fields.Where(f => Store.Field(f.Key) != null && f.Value.Any(v => !FieldValueCollection.Fits(Store.Field(f.Key), v)))
+            E.Fields.Concat(refused).Where(f => Store.Field(f.Key) != null && f.Value.Any(v => !FieldValueCollection.Fits(Store.Field(f.Key), v)))
                 .Select(f => new BadFieldValue { FieldName = f.Key }).ToList().AsReadOnly());
 
         public EntryTagCollection GetAssignedTags() => Read(() => new EntryTagCollection(E.Tags.Select(t => new EntryTag(Store.Tags.First(x => x.Id == t.Key), t.Value))));

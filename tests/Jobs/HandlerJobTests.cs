@@ -89,6 +89,43 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        private static Newtonsoft.Json.Linq.JObject UpdateMetadata(LoggedInSession login, int entryId, string changes) =>
+            PostedRequest.Call(login, new MetadataHandler(), "HttpHandlers/MetadataHandler.ashx/UpdateMetadata",
+                "{\"entryID\":" + entryId + ",\"metadataChanges\":{" + changes + "},\"autoUnlock\":true}");
+
+        private static IDictionary<string, object> Fields(int entryId) =>
+            (IDictionary<string, object>)new MetadataHandler().GetEntryMetadata(Repo, entryId, (int)MetadataHandler.MetadataFlags.FETCH_FIELDS, false)["Fields"];
+
+        [Fact]
+        public void Metadata_ATemplateRemovedIsGoneWithTheFieldsNotChanged()
+        {
+            using (var login = new LoggedInSession())
+            {
+                UpdateMetadata(login, 8, "\"templateID\":" + Seed.TemplateId("Memo") + ",\"fieldChanges\":[{\"fieldId\":" + Seed.FieldId("Author") + ",\"value\":\"Me\"}]");
+                Assert.Equal("Memo", Fields(8)["TemplateName"]);
+
+                var reply = UpdateMetadata(login, 8, "\"removeTemplate\":true,\"fieldChanges\":[]");
+                Assert.True((bool)reply["d"], reply.ToString());
+                var fields = Fields(8);
+                Assert.Equal("", fields["TemplateName"]);
+                Assert.Empty((System.Collections.IEnumerable)fields["TemplateFields"]);
+                Assert.Empty((System.Collections.IEnumerable)fields["SupplementalFields"]);
+            }
+        }
+
+        [Fact]
+        public void Metadata_AValueThatDoesNotFitItsFieldIsRefusedWithItsMessage()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var reply = UpdateMetadata(login, 6, "\"fieldChanges\":[{\"fieldId\":" + Seed.FieldId("Amount") + ",\"value\":\"abc\"}]");
+
+                Assert.Contains("'Amount'", (string)reply["Errors"][0]["Message"]);
+                var amount = ((IEnumerable<IDictionary<string, object>>)Fields(6)["TemplateFields"]).Single(f => (string)f["FieldName"] == "Amount");
+                Assert.NotEqual(new[] { "abc" }, (string[])amount["Value"]);
+            }
+        }
+
         [Fact]
         public void Metadata_AGeoPointIsReadBackWithItsZAndM()
         {

@@ -47,6 +47,18 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void Starred_TheFirstCallMakesTheAreaAndListsNothing()
+        {
+            using (new LoggedInSession("jdoe", "jdoepass"))
+            {
+                // No starred area yet, as on a fresh server.
+                if (Libraries().TryGetValue("Starred Entries", out int starred)) new EntryHandler().RemoveLibrary(Repo, starred);
+
+                Assert.Empty(new ListingHandler().GetStarredEntryIds(Repo));
+            }
+        }
+
+        [Fact]
         public void StarredAndRecent_ListWhatWasAddedUntilRemoved()
         {
             using (new LoggedInSession("jdoe", "jdoepass"))

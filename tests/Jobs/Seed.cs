@@ -44,6 +44,9 @@ namespace Obnevio.Tests.Jobs
         /// <summary>The id of the field with the name.</summary>
         public static int FieldId(string name) => (int)s_repository.Elements("field").Single(f => (string)f.Attribute("name") == name).Attribute("id");
 
+        /// <summary>The id of the template with the name.</summary>
+        public static int TemplateId(string name) => (int)s_repository.Elements("template").Single(t => (string)t.Attribute("name") == name).Attribute("id");
+
         /// <summary>The choices the template's form-logic rule gives for the value of its (one) parent field.</summary>
         public static string[] FormLogicChoices(string template, string parentValue) =>
             s_repository.Elements("formLogic").Single(r => (string)r.Attribute("template") == template).Elements("row")
