@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace Obnevio.RepositoryAccess
 {
-    /// <summary>An annotation on a page; GetInfo returns the kind it is (note, stamp, bitmap, attachment ...).</summary>
+    /// <summary>An annotation on a page; GetInfo returns the kind its type names (note, stamp, bitmap, attachment ...).</summary>
     public partial class Annotation
     {
         internal StoreAnnotation A;
@@ -19,12 +19,12 @@ namespace Obnevio.RepositoryAccess
         internal static Annotation Wrap(Session session, StoreAnnotation a)
         {
             Annotation result;
-            switch (a.Kind)
+            switch (a.Type)
             {
-                case "note": result = new NoteAnnotation(); break;
-                case "stamp": result = new StampAnnotation(); break;
-                case "bitmap": result = new BitmapAnnotation(); break;
-                case "attachment": result = new AttachmentAnnotation(); break;
+                case AnnotationType.StickyNote: result = new NoteAnnotation(); break;
+                case AnnotationType.Stamp: result = new StampAnnotation(); break;
+                case AnnotationType.Bitmap: result = new BitmapAnnotation(); break;
+                case AnnotationType.Attachment: result = new AttachmentAnnotation(); break;
                 default: result = new Annotation(); break;
             }
             result.A = a;
@@ -170,8 +170,6 @@ namespace Obnevio.RepositoryAccess
 
     internal partial class StoreAnnotation
     {
-        /// <summary>note, stamp, bitmap, attachment, or empty for highlights and other marks.</summary>
-        public string Kind = "";
         public byte[] Data;
         public string Mime;
         /// <summary>Earlier texts of a note: when, by whom, what.</summary>

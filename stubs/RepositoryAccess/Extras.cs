@@ -282,8 +282,9 @@ namespace Obnevio.RepositoryAccess
 
     public interface ITokenSubstitutionContext
     {
-        /// <summary>The value of a token this context knows (entry name, path ...), or null.</summary>
-        string Lookup(string token);
+        /// <summary>The value of a token this context knows (a field's; where system tokens are registered also
+        /// the entry's name, id, path, parent ...), or null.</summary>
+        string Lookup(string token, bool entryTokens);
     }
 
     public partial class TokenDefinition
@@ -300,11 +301,13 @@ namespace Obnevio.RepositoryAccess
     {
         readonly Session session;
         readonly Dictionary<string, Func<SessionLocale, string>> tokens = new Dictionary<string, Func<SessionLocale, string>>(StringComparer.OrdinalIgnoreCase);
+        bool systemTokens;
 
         public TokenSubstituter(Session session) { this.session = session; }
 
         public void RegisterSystemTokens()
         {
+            systemTokens = true;
             tokens["UserName"] = l => session.UserName;
             tokens["Date"] = l => l.ToLocalTime(DateTime.UtcNow).ToString(l.ShortDatePattern, l.Culture);
             tokens["Time"] = l => l.ToLocalTime(DateTime.UtcNow).ToString(l.ShortTimePattern, l.Culture);
@@ -337,7 +340,7 @@ namespace Obnevio.RepositoryAccess
                 string name = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
                 Func<SessionLocale, string> value;
                 if (tokens.TryGetValue(name, out value)) return value(l) ?? "";
-                return context?.Lookup(name) ?? m.Value;
+                return context?.Lookup(name, systemTokens) ?? m.Value;
             });
         }
 
@@ -348,18 +351,20 @@ namespace Obnevio.RepositoryAccess
             readonly EntryInfo entry;
             public EntryTokenContext(EntryInfo entry) { this.entry = entry; }
 
-            public string Lookup(string token)
+            public string Lookup(string token, bool entryTokens)
             {
-                switch (token.ToLowerInvariant())
-                {
-                    case "entryname": case "name": return entry.Name;
-                    case "entryid": case "id": return entry.Id.ToString(CultureInfo.InvariantCulture);
-                    case "path": case "fullpath": return entry.Path;
-                    case "templatename": return entry.TemplateName;
-                    default:
-                        var values = entry.GetFieldValues();
-                        return values.ContainsField(token) ? Convert.ToString(values[token], CultureInfo.InvariantCulture) : null;
-                }
+                if (entryTokens)
+                    switch (token.ToLowerInvariant())
+                    {
+                        case "entryname": case "name": return entry.Name;
+                        case "entryid": case "id": return entry.Id.ToString(CultureInfo.InvariantCulture);
+                        case "parentname": return entry.GetParentFolder().Name;
+                        case "parentid": return entry.ParentId.ToString(CultureInfo.InvariantCulture);
+                        case "path": case "fullpath": return entry.Path;
+                        case "templatename": return entry.TemplateName;
+                    }
+                var values = entry.GetFieldValues();
+                return values.ContainsField(token) ? Convert.ToString(values[token], CultureInfo.InvariantCulture) : null;
             }
         }
     }

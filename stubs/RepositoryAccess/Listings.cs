@@ -227,7 +227,7 @@ namespace Obnevio.RepositoryAccess
                 case "mimetype": case "electronicdocumenttype": return e.Mime;
                 case "documenttype": return e.Type != EntryType.Document ? null : e.Edoc != null && e.Pages.Count == 0 ? "Electronic Document" : "Document";
                 case "hassignatures": return e.Signatures.Count > 0;
-                case "hasattachments": return e.Pages.Any(p => p.Annotations.Any(a => a.Kind == "attachment"));
+                case "hasattachments": return e.Pages.Any(p => p.Annotations.Any(a => a.Type == AnnotationType.Attachment));
                 case "isfrozen": case "isclosed": case "iscutoff": case "isvital": case "isdisposition": return false;
                 case "isrecordseries": return e.Type == EntryType.RecordSeries;
                 case "isnotindexable": case "cannotdelete": case "httplinks": case "posixuser": case "posixgroup": return false;

@@ -421,14 +421,14 @@ namespace Obnevio.RepositoryAccess
             foreach (var n in x.Elements("note"))
                 e.Pages[(int)n.Attribute("page") - 1].Annotations.Add(new StoreAnnotation
                 {
-                    Id = (int)n.Attribute("id"), Kind = "note", Type = AnnotationType.StickyNote, Text = (string)n.Attribute("text"), Owner = e.Owner,
+                    Id = (int)n.Attribute("id"), Type = AnnotationType.StickyNote, Text = (string)n.Attribute("text"), Owner = e.Owner,
                     Created = DateTime.UtcNow, Bounds = new Rectangle((int)n.Attribute("x"), (int)n.Attribute("y"), 200, 100),
                 });
             // An attached file holds its text; a bitmap annotation its image (base64).
             foreach (var a in x.Elements().Where(c => c.Name == "attachment" || c.Name == "bitmap"))
                 e.Pages[(int)a.Attribute("page") - 1].Annotations.Add(new StoreAnnotation
                 {
-                    Id = (int)a.Attribute("id"), Kind = a.Name.LocalName, Text = (string)a.Attribute("name"), Mime = (string)a.Attribute("mime"), Owner = e.Owner,
+                    Id = (int)a.Attribute("id"), Type = a.Name == "bitmap" ? AnnotationType.Bitmap : AnnotationType.Attachment, Text = (string)a.Attribute("name"), Mime = (string)a.Attribute("mime"), Owner = e.Owner,
                     Created = DateTime.UtcNow, Data = a.Name == "bitmap" ? Convert.FromBase64String(a.Value) : System.Text.Encoding.UTF8.GetBytes(a.Value),
                 });
             Add(e);

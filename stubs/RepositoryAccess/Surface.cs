@@ -26,7 +26,7 @@ namespace Obnevio.RepositoryAccess
 
     public enum AnnotationType
     {
-        Highlight, Redaction, StickyNote, Underline,
+        Highlight, Redaction, StickyNote, Underline, Stamp, Bitmap, Attachment,
     }
 
     [Flags]

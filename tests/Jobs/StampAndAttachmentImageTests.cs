@@ -56,6 +56,18 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void StampPreview_DrawsTheEntryTokensOfTheDocument()
+        {
+            using (var login = new LoggedInSession())
+            {
+                System.Xml.Linq.XElement document = Seed.Entry(5);
+                string written = "Doc " + (string)document.Attribute("name") + " (5) in " + (string)document.Parent.Attribute("name") + " (" + (string)document.Parent.Attribute("id") + ")";
+
+                Assert.Equal(Preview(login, written), Preview(login, "Doc %(Name) (%(Id)) in %(ParentName) (%(ParentId))"));
+            }
+        }
+
+        [Fact]
         public void StampPreview_LargerThanItsBoxIsCutToTheBox()
         {
             using (var login = new LoggedInSession())
@@ -207,6 +219,18 @@ namespace Obnevio.Tests.Jobs
 
         private static string PageId(LoggedInSession login) =>
             login.Repository.PageCache.GetPages(login.Repository, 7, OpenOption.UseCached).GetPage((int)Attached.Attribute("page")).PageId.ToString();
+
+        [Fact]
+        public void Annotations_OfTheMemoAreListedAsTheirOwnKinds()
+        {
+            using (new LoggedInSession())
+            {
+                var listed = new AnnotationHandler().GetAnnotations(Repo, 7, 0, (int)Attached.Attribute("page")).Annotations.ToDictionary(a => a.ID, a => a.Type);
+
+                Assert.Equal((int)Obnevio.RepositoryAccess.AnnotationType.Attachment, listed[(int)Attached.Attribute("id")]);
+                Assert.Equal((int)Obnevio.RepositoryAccess.AnnotationType.Bitmap, listed[(int)Seed.Entry(7).Element("bitmap").Attribute("id")]);
+            }
+        }
 
         [Fact]
         public void AttachmentByToken_IsTheAttachedFileOnce_WithoutALogIn()
