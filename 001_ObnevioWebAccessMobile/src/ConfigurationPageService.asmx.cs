@@ -2018,7 +2018,7 @@ namespace Obnevio.WebAccessMobile
             {
                 wamLogging.RepositoryAccessTracingEnabled = true;
                 MethodTracer.ShutdownMethodTracer();
-                MethodTracer.InitializeMethodTracer(RepositoryAccessTracePath.TrimEnd('\\') + "\\MobileRA");
+                MethodTracer.InitializeMethodTracer(Path.Combine(RepositoryAccessTracePath, "MobileRA"));
             }
             else
             {
@@ -2039,7 +2039,7 @@ namespace Obnevio.WebAccessMobile
 
             if (TraceLogLevel != WAMLoggingOptions.LogLevel.None)
             {
-                wamLogging.NLogPath = RepositoryAccessTracePath.TrimEnd('\\') + "\\logfile.txt";
+                wamLogging.NLogPath = Path.Combine(RepositoryAccessTracePath, "logfile.txt");
             }
             else
             {

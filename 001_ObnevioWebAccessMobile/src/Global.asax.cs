@@ -76,10 +76,9 @@ namespace Obnevio.WebAccessMobile
                 if (loggingOptions.RepositoryAccessTracingEnabled && !string.IsNullOrEmpty(loggingOptions.RepositoryAccessTracePath))
                 {
                     // The tracer is shut down before it is initialized, so a restart never leaves
-                    // a second tracer open; the trace folder gets "\MobileRA" after any trailing
-                    // backslashes are trimmed.
+                    // a second tracer open; the tracer writes to "MobileRA" in the trace folder.
                     MethodTracer.ShutdownMethodTracer();
-                    MethodTracer.InitializeMethodTracer(loggingOptions.RepositoryAccessTracePath.TrimEnd('\\') + "\\MobileRA");
+                    MethodTracer.InitializeMethodTracer(Path.Combine(loggingOptions.RepositoryAccessTracePath, "MobileRA"));
                 }
                 else
                 {

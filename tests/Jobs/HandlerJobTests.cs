@@ -90,6 +90,22 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void Metadata_ATagsOnlySaveIsReadBack()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new MetadataHandler();
+                // No "fieldChanges": the tags alone are saved.
+                var reply = PostedRequest.Call(login, handler, "HttpHandlers/MetadataHandler.ashx/UpdateMetadata",
+                    "{\"entryID\":6,\"metadataChanges\":{\"tagChanges\":[{\"tagId\":1,\"notes\":\"checked\"}]},\"autoUnlock\":true}");
+                Assert.True((bool)reply["d"], reply.ToString());
+                var tag = ((IEnumerable<IDictionary<string, object>>)handler.GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_TAGS, false)["Tags"]).Single();
+                Assert.Equal(1, tag["ID"]);
+                Assert.Equal("checked", tag["Notes"]);
+            }
+        }
+
+        [Fact]
         public void Metadata_AGeoPointIsReadBackWithItsZAndM()
         {
             using (new LoggedInSession())

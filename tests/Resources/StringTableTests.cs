@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -60,21 +61,60 @@ namespace Obnevio.Tests.Resources
             }
 
             // Each literal key the parts give StringTable (its error table answers an unknown key with the key).
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "WebAccessMobile.sln")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
             var call = new Regex(@"(StringTable\.|[^.\w])Get(Error)?String\(([^()""]*\? )?""(\w+)""( : ""(\w+)"")?\s*[,)]");
-            var literal = (from dir in Directory.GetDirectories(root, "00*")
-                           from file in Directory.GetFiles(dir, "*.cs", SearchOption.AllDirectories)
-                           from Match m in call.Matches(File.ReadAllText(file))
+            var literal = (from text in SourceTexts()
+                           from Match m in call.Matches(text)
                            from Group key in new[] { m.Groups[4], m.Groups[6] }
                            where key.Success
                            select new { Key = key.Value, Error = m.Groups[2].Success }).Distinct().ToList();
             Assert.Contains(literal, c => c.Key == "PUBLIC");
             missing.AddRange(literal.Where(c => c.Error ? StringTable.GetErrorString(c.Key) == c.Key : lacks(c.Key)).Select(c => c.Key));
             Assert.Empty(missing);
+        }
+
+        [Fact]
+        public void TheTextsTheCodeFormats_CarryTheirPlaceholders()
+        {
+            // The script strings page's formatter texts are filled by the client with at least {0}.
+            var required = (string[])typeof(JavaScriptString).GetField("RequiredStrings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var wrong = required.Where(key => key.Contains("_FORMATTER") && !StringTable.GetString(key).Contains("{0}")).ToList();
+
+            // Each string.Format of a literal key's text: the text holds {0} to {n-1} for its n arguments, and no more.
+            var format = new Regex(@"[Ff]ormat\((?:[\w.]*StringTable\.)?Get(Error)?String\(""(\w+)""\)");
+            var keys = new List<string>();
+            foreach (string text in SourceTexts())
+            {
+                foreach (Match m in format.Matches(text))
+                {
+                    int depth = 0, arguments = 0;
+                    for (int i = m.Index + m.Length; depth >= 0; i++)
+                    {
+                        depth += text[i] == '(' ? 1 : text[i] == ')' ? -1 : 0;
+                        arguments += text[i] == ',' && depth == 0 ? 1 : 0;
+                    }
+                    keys.Add(m.Groups[2].Value);
+                    string formatted = m.Groups[1].Success ? StringTable.GetErrorString(m.Groups[2].Value) : StringTable.GetString(m.Groups[2].Value);
+                    if (!Enumerable.Range(0, arguments).All(n => formatted.Contains("{" + n)) || formatted.Contains("{" + arguments))
+                    {
+                        wrong.Add(m.Groups[2].Value);
+                    }
+                }
+            }
+            Assert.Contains("SERVER_INFORMATION_RETRIEVAL_ERROR", keys);
+            Assert.Empty(wrong);
+        }
+
+        // The text of each .cs file of the parts (the folders 00* beside the solution).
+        private static string[] SourceTexts()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "WebAccessMobile.sln")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+            return (from dir in Directory.GetDirectories(root, "00*")
+                    from file in Directory.GetFiles(dir, "*.cs", SearchOption.AllDirectories)
+                    select File.ReadAllText(file)).ToArray();
         }
 
         [Fact]

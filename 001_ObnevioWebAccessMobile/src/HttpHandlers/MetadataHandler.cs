@@ -826,9 +826,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         /// </summary>
         private void UpdateFields(WAMRepository db, EntryInfo curEntry, int templateID, bool removeTemplate, object[]? changes, object[]? Tagchanges, Dictionary<string, object?>? additionalTokens, object[]? linkChanges)
         {
-            // changes is converted without a null check. The caller reaches this path when only
-            // the template or tags change, so a request without "fieldChanges" passes null here.
-            Dictionary<string, object?>[] fieldChanges = Array.ConvertAll<object, Dictionary<string, object?>>(changes, ObjectToDictionary);
+            // A request that changes only the template or tags has no "fieldChanges": none are applied.
+            Dictionary<string, object?>[] fieldChanges = Array.ConvertAll<object, Dictionary<string, object?>>(changes ?? new object[0], ObjectToDictionary);
             Dictionary<int, object?>? singleValueFieldChanges;
             List<string>? singleValueFieldsToRemove;
             Dictionary<int, MultiValueFieldInfo>? multiValueFieldChanges;

@@ -16,9 +16,9 @@ namespace Obnevio.WebAccessMobileCommon.Util
         private static ConcurrentDictionary<string, PrometheusMetrics> PrometheusMetricInstance = new ConcurrentDictionary<string, PrometheusMetrics>();
         private static readonly List<PrometheusMetricsInfo> PrometheusMetricsTemplate = new List<PrometheusMetricsInfo>
         {
-            new PrometheusMetricsInfo("api_calls_total_count", "Api Call Length Average Duration", "gauge"),
+            new PrometheusMetricsInfo("api_calls_total_count", "Api Call Length Total Counts", "gauge"),
             new PrometheusMetricsInfo("live_sessions_total_count", "Live Sessions Total Counts", "gauge"),
-            new PrometheusMetricsInfo("avg_api_call_length", "Api Call Length Total Counts", "gauge")
+            new PrometheusMetricsInfo("avg_api_call_length", "Api Call Length Average Duration", "gauge")
         };
         /// <summary>
         /// The static constructor builds the singleton, so the mode check runs once at type load; a
