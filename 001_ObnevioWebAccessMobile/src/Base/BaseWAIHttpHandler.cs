@@ -321,10 +321,10 @@ namespace Obnevio.WebAccessMobile.Base
             context.Response.ContentType = "application/json";
             context.Response.Write(responseBodyText);
             sw.Stop();
-            // Total is increased by the Stopwatch ticks and Avg by one call, so the average time
-            // is Total divided by Avg in ticks, not milliseconds.
-            this.apiCallLength_mPerfCount_Total?.IncrementBy(sw.ElapsedTicks);
-            this.apiCallLength_mPerfCount_Avg?.Increment();
+            // Avg is increased by the Stopwatch ticks and Total by one call, so the average time
+            // is Avg divided by Total in ticks, not milliseconds.
+            this.apiCallLength_mPerfCount_Avg?.IncrementBy(sw.ElapsedTicks);
+            this.apiCallLength_mPerfCount_Total?.Increment();
         }
 
         /// <summary>
