@@ -20,6 +20,16 @@ export MONO_REGISTRY_PATH=$RUN/registry
 mkdir -p "$RUN/registry/LocalMachine/software/obnevio/mobile/10.2.0"
 echo "<values><value name=\"InstallPath\" type=\"string\">$WEBROOT/</value></values>" \
     > "$RUN/registry/LocalMachine/software/obnevio/mobile/10.2.0/values.xml"
+# The Cloud Import Services (an outside service, not here) get the stand-in install
+# stubs/CloudImportServices, copied once into .run/ (the configuration page saves their
+# ServiceConfig.xml there) and found through HKLM Software\Obnevio\CloudImportServices:
+# CurrentVersion, then that version's InstallPath.
+cp -rn stubs/CloudImportServices "$RUN/"
+mkdir -p "$RUN/registry/LocalMachine/software/obnevio/cloudimportservices/10.0"
+echo '<values><value name="CurrentVersion" type="string">10.0</value></values>' \
+    > "$RUN/registry/LocalMachine/software/obnevio/cloudimportservices/values.xml"
+echo "<values><value name=\"InstallPath\" type=\"string\">$RUN/CloudImportServices/</value></values>" \
+    > "$RUN/registry/LocalMachine/software/obnevio/cloudimportservices/10.0/values.xml"
 # ASP.NET loads the assemblies from its shadow copy, without the native SQLite.Interop.dll of bin/
 # (the device and trace log): Mono then looks for it through LD_LIBRARY_PATH.
 LD_LIBRARY_PATH="$WEBROOT/bin" nohup fastcgi-mono-server4 /applications=/:"$WEBROOT" /socket=tcp:127.0.0.1:"$WAM_FASTCGI_PORT" \

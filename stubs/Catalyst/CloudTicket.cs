@@ -2,9 +2,9 @@
 // reachable from here): it asks the ticket service at the given endpoint for a session, or for the
 // assertion of an existing session. The stand-in signs no one in: a new session (name and password)
 // fails as the client reports an unreachable service, CloudSessionException with
-// Data["StatusCode"] = 503. A session key is answered with a SAML 2.0 assertion of the account this
-// machine's application settings describe: CloudTicket.Roles (resource:right claims, separated by
-// spaces) and CloudTicket.TrusteeId.
+// Data["StatusCode"] = 503; an empty session key is no session, refused with status 401. A session
+// key is answered with a SAML 2.0 assertion of the account this machine's application settings
+// describe: CloudTicket.Roles (resource:right claims, separated by spaces) and CloudTicket.TrusteeId.
 using System;
 using System.Configuration;
 using System.Net;
@@ -46,6 +46,10 @@ namespace Obnevio.Catalyst.ServiceDiscoveryClient.LfcDns
 
         public string GetSamlToken()
         {
+            if (string.IsNullOrEmpty(SessionKey))
+            {
+                throw new CloudSessionException("The ticket service knows no session without a session key.", HttpStatusCode.Unauthorized);
+            }
             XNamespace saml = "urn:oasis:names:tc:SAML:2.0:assertion";
             string roles = ConfigurationManager.AppSettings["CloudTicket.Roles"] ?? "";
             return new XElement(saml + "Assertion", new XElement(saml + "AttributeStatement",

@@ -147,6 +147,9 @@ namespace Obnevio.DocumentServices
 
         public bool ImportText { get; set; }
 
+        /// <summary>Keep the PDF as the document's electronic document (application/pdf, extension pdf).</summary>
+        public bool ImportEdoc { get; set; } = true;
+
         public PDFContentType PDFContent { get; set; }
 
         public string UserPassword { get; set; }
@@ -167,6 +170,11 @@ namespace Obnevio.DocumentServices
         {
             using (PdfDocument pdf = SourceFiles.OpenPdf(File.ReadAllBytes(path), UserPassword))
             {
+                if (ImportEdoc)
+                {
+                    new DocumentImporter { Document = document }.ImportEdoc("application/pdf", path);
+                    document.Extension = "pdf";
+                }
                 m_total = pdf.NumberOfPages;
                 m_processed = 0;
                 var writer = new PageWriter(document, 0, false);

@@ -1,9 +1,12 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
 using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using Obnevio.WebAccessMobileConfig.DataContract;
+using Microsoft.Win32;
 using Xunit;
 using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
@@ -33,6 +36,33 @@ namespace Obnevio.Tests.Jobs
             {
                 service.SetEncryptEdoc(was);
             }
+        }
+
+        // The OneDrive and Google Drive settings go to the Cloud Import Services' own settings file,
+        // found through the registry (the tests' own, Tests.runsettings) at their install: the output
+        // folder's copy of their stand-in install.
+        [Fact]
+        public void ConfigurationService_SavesTheCloudImportSettingsInTheirServicesFile_AndReadsThemBack()
+        {
+            using (RegistryKey services = Registry.LocalMachine.CreateSubKey(@"Software\Obnevio\CloudImportServices"))
+            using (RegistryKey version = services.CreateSubKey("10.0"))
+            {
+                services.SetValue("CurrentVersion", "10.0");
+                version.SetValue("InstallPath", Path.GetFullPath("CloudImportServices"));
+            }
+            var service = new ConfigurationPageService();
+            string url = (string)JObject.Parse(service.GetImportSetting())["Url"];
+            string id = Guid.NewGuid().ToString("N");
+
+            service.SetImportSetting(url, "true", "od-" + id, "od-key", "https://cis.example/od", "false", "gd-" + id, "gd-key");
+
+            var read = JObject.Parse(service.GetImportSetting());
+            Assert.True((bool)read["OneDriveEnabled"]);
+            Assert.Equal("od-" + id, (string)read["OneDriveClientID"]);
+            Assert.Equal("https://cis.example/od", (string)read["OneDriveRedirectURI"]);
+            Assert.False((bool)read["GoogleDriveEnabled"]);
+            Assert.Equal("gd-" + id, (string)read["GoogleDriveClientID"]);
+            Assert.Equal("gd-key", (string)read["GoogleDriveAppKey"]);
         }
 
         // Logging, map settings and volumes as the page sends and reads them: the logging options

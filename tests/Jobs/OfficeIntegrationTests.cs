@@ -86,6 +86,9 @@ namespace Obnevio.Tests.Jobs
                 var builder = new PdfDocumentBuilder();
                 builder.AddPage(PageSize.A4).AddText("PDF text", 12, new PdfPoint(25, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
                 byte[] pdf = builder.Build();
+                // Pages as images without ImportPDFEdoc keep no electronic document.
+                Assert.True(service.ImportPDFDocument(Repo, id, new OPPDFImportData { PDFData = pdf, PDFLength = pdf.Length, ImportPDFPages = true }).Success);
+                Assert.False(Document.GetDocumentInfo(id, login.Repository.Session).IsElectronicDocument);
                 var import = service.ImportPDFDocument(Repo, id, new OPPDFImportData { PDFData = pdf, PDFLength = pdf.Length, ImportText = true, ImportPDFEdoc = true });
                 Assert.True(import.Success, import.Error?.Message);
                 Assert.Equal(new[] { "PDF text" }, Texts(login, id));

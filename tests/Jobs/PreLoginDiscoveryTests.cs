@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Obnevio.Catalyst.ServiceDiscoveryClient.LfcDns;
 using Obnevio.WebAccessMobile;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobileConfig.Configurations;
@@ -26,19 +27,21 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
-        public void GetRepoAndFormsList_ListsTheCloudAccountsResourcesAndTrusteeOfItsSessionKey()
+        public void GetRepoAndFormsList_ListsTheCloudAccountsResourcesAndTrusteeOfItsSessionKey_AndRefusesNoKey()
         {
             // Cloud discovery: the ticket service's assertion for the session key (the stand-in's
             // account, tests/App.config) names the repository, forms server and trustee; it is kept
-            // in the session's web storage, so the request has a session.
+            // in the session's web storage, so the request has a session. No key is no session.
             using (var login = new LoggedInSession())
             {
                 PostedRequest.Start(login, "HttpHandlers/WAMConnectionHandler.asmx/GetRepoAndFormsList", "accountid=a1", verb: "POST");
-                var list = new WAMConnectionHandler().GetRepoAndFormsList("abc");
+                var handler = new WAMConnectionHandler();
+                var list = handler.GetRepoAndFormsList("abc");
 
                 Assert.Equal(new[] { "r-repo0001" }, (string[])list["RepositoryList"]);
                 Assert.Equal(new[] { "f-form0001" }, (string[])list["FormServers"]);
                 Assert.Equal("1", list["TrusteeId"]);
+                Assert.Throws<CloudSessionException>(() => handler.GetRepoAndFormsList(""));
             }
         }
 

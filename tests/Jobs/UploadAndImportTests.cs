@@ -5,6 +5,10 @@ using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.HTTPHandlers;
 using Obnevio.WebAccessMobile.Operation;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace Obnevio.Tests.Jobs
@@ -68,21 +72,27 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        /// <summary>An import context as the client drives it: properties, the electronic file (raw body), save.</summary>
+        private static CreateDocumentStatus SaveThroughImportContext(LoggedInSession login, CreateDocumentParameters props, string extension, byte[] data)
+        {
+            var handler = new DocumentHandler();
+            string token = handler.CreateImportContext(Repo).Token;
+            handler.SetDocumentProperties(Repo, token, props);
+            var attach = PostedRequest.Start(login, "HttpHandlers/DocumentHandler.ashx/AttachElectronicFile", "repository=" + Repo + "&o=" + token + "&e=" + extension,
+                "POST", "application/octet-stream", data);
+            new DocumentHandler().ProcessRequest(attach);
+            HttpContextOf(login);
+            return handler.SaveDocument(Repo, token);
+        }
+
         [Fact]
         public void ImportContext_MakesTheDocumentInTheVolumeItsFolderTakesFromItsParent()
         {
             using (var login = new LoggedInSession())
             {
-                var handler = new DocumentHandler();
                 int folder = (int)new EntryHandler().CreateNewFolder(Repo, 4, "Context " + Guid.NewGuid().ToString("N").Substring(0, 6), false)["ID"];
-                string token = handler.CreateImportContext(Repo).Token;
-                handler.SetDocumentProperties(Repo, token, new CreateDocumentParameters { Name = "Ctx doc", ParentId = folder, Volume = "ignored" });
-                var attach = PostedRequest.Start(login, "HttpHandlers/DocumentHandler.ashx/AttachElectronicFile", "repository=" + Repo + "&o=" + token + "&e=txt",
-                    "POST", "application/octet-stream", Encoding.UTF8.GetBytes("Made through an import context"));
-                new DocumentHandler().ProcessRequest(attach);
-                HttpContextOf(login);
-
-                var saved = handler.SaveDocument(Repo, token);
+                var saved = SaveThroughImportContext(login, new CreateDocumentParameters { Name = "Ctx doc", ParentId = folder, Volume = "ignored" },
+                    "txt", Encoding.UTF8.GetBytes("Made through an import context"));
 
                 Assert.False(saved.VolumeFailure);
                 Assert.Equal((string)Seed.Entry(1).Attribute("volume"), saved.Volume);
@@ -90,6 +100,25 @@ namespace Obnevio.Tests.Jobs
                 var document = (Obnevio.RepositoryAccess.DocumentInfo)Obnevio.RepositoryAccess.Entry.GetEntryInfo(saved.DocumentId, login.Repository.Session);
                 Assert.Equal(1, document.PageCount);
                 Assert.Equal("Made through an import context", document.GetPageInfo(1).ReadTextPagePart().ReadToEnd().Trim());
+            }
+        }
+
+        // A PDF becomes pages with their text, and is kept as the electronic document.
+        [Fact]
+        public void ImportContext_KeepsAnImportedPdfAsTheElectronicDocument()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var builder = new PdfDocumentBuilder();
+                builder.AddPage(PageSize.A4).AddText("PDF page", 12, new PdfPoint(25, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
+                byte[] pdf = builder.Build();
+
+                int id = SaveThroughImportContext(login, new CreateDocumentParameters { Name = "Ctx pdf " + Guid.NewGuid().ToString("N").Substring(0, 6), ParentId = 4, Volume = "DEFAULT" }, "pdf", pdf).DocumentId;
+
+                var document = (Obnevio.RepositoryAccess.DocumentInfo)Obnevio.RepositoryAccess.Entry.GetEntryInfo(id, login.Repository.Session);
+                Assert.Equal("PDF page", document.GetPageInfo(1).ReadTextPagePart().ReadToEnd().Trim());
+                Assert.Equal("pdf", document.Extension);
+                Assert.Equal((long)pdf.Length, Convert.ToInt64(new DocumentHandler().GetEdocInfo(Repo, id)["size"]));
             }
         }
 

@@ -574,13 +574,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                 pdf.ImportPages = options["ImportPages"] == "Yes";
                 pdf.ImportImages = options["ImportImages"] == "Yes";
                 pdf.ImportText = options["ImportText"] == "Yes";
+                pdf.ImportEdoc = options["ImportEdoc"] == "Yes";
                 pdf.ImportPDFFile(filePath, doc);
-                if (options["ImportEdoc"] == "Yes")
-                {
-                    new DocumentImporter { Document = doc }.ImportEdoc("application/pdf", filePath);
-                    doc.Extension = "pdf";
-                    ((ObnevioObject)doc).Save();
-                }
             }
         }
 
