@@ -131,12 +131,10 @@ namespace Obnevio.Tests.Jobs
         {
             using (var login = new LoggedInSession())
             {
-                var handler = new MetadataHandler();
                 // No "fieldChanges": the tags alone are saved.
-                var reply = PostedRequest.Call(login, handler, "HttpHandlers/MetadataHandler.ashx/UpdateMetadata",
-                    "{\"entryID\":6,\"metadataChanges\":{\"tagChanges\":[{\"tagId\":1,\"notes\":\"checked\"}]},\"autoUnlock\":true}");
+                var reply = UpdateMetadata(login, 6, "\"tagChanges\":[{\"tagId\":1,\"notes\":\"checked\"}]");
                 Assert.True((bool)reply["d"], reply.ToString());
-                var tag = ((IEnumerable<IDictionary<string, object>>)handler.GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_TAGS, false)["Tags"]).Single();
+                var tag = ((IEnumerable<IDictionary<string, object>>)new MetadataHandler().GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_TAGS, false)["Tags"]).Single();
                 Assert.Equal(1, tag["ID"]);
                 Assert.Equal("checked", tag["Notes"]);
             }
