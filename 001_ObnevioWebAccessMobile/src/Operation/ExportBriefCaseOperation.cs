@@ -215,11 +215,12 @@ namespace Obnevio.WebAccessMobile.Operation
                         TempFileManager.PingPath(outputFile);
                         Thread.Sleep(2000);
                     }
-                    _status.Progress = 100;
                     m_briefcaseExporter.EndExport(status);
                     // Only after EndExport succeeds is the archive handed to the upload manager.
-                    // The local temp file is then deleted in finally.
+                    // The local temp file is then deleted in finally. The task shows 100 once the
+                    // file token it reports is there.
                     filetoken = WAMUploadManager.Put(outputFile, "", cm.SessionID, "");
+                    _status.Progress = 100;
 
                 }
                 catch (Exception e)
