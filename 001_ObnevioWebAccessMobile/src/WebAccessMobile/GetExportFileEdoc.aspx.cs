@@ -123,6 +123,7 @@ using System.Web.Script.Serialization;
       }
 
       AuditEvent auditEvent = new AuditEvent(AuditEventType.View, repo.Session);
+      auditEvent.EntryId = (this._doc as DocumentInfo).Id;
 
       // populates variables needed to pass into Audit DLL.
       byte[] payload = this.Request.BinaryRead(this.Request.ContentLength);
