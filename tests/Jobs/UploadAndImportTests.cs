@@ -5,6 +5,8 @@ using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.HTTPHandlers;
 using Obnevio.WebAccessMobile.Operation;
+using Obnevio.WebAccessMobileCommon;
+using Obnevio.WebAccessMobileCommon.Util;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -69,6 +71,24 @@ namespace Obnevio.Tests.Jobs
                 Assert.Equal(100, status.Progress);
                 Assert.Equal((long)data.Length, Convert.ToInt64(handler.GetEdocInfo(Repo, docId)["size"]));
                 Assert.False(Locked(docId));
+            }
+        }
+
+        [Fact]
+        public void Upload_OfTwoFilesUnderOneFieldName_StoresEach()
+        {
+            using (var login = new LoggedInSession())
+            {
+                string body = "--two\r\nContent-Disposition: form-data; name=\"file\"; filename=\"a.txt\"\r\n\r\nfirst\r\n" +
+                    "--two\r\nContent-Disposition: form-data; name=\"file\"; filename=\"b.txt\"\r\n\r\nsecond\r\n--two--\r\n";
+                var context = PostedRequest.Start(login, "HttpHandlers/UploadHandler.ashx", "repository=" + Repo, "POST", "multipart/form-data; boundary=two", Encoding.UTF8.GetBytes(body));
+                new UploadHandler().ProcessRequest(context);
+                JToken[] files = JObject.Parse(PostedRequest.Output(context))["d"].ToArray();
+                HttpContextOf(login);
+
+                Assert.Equal(new[] { "a.txt", "b.txt" }, files.Select(f => (string)f["FileName"]));
+                Assert.Equal(new[] { "first", "second" },
+                    files.Select(f => System.IO.File.ReadAllText(WAMUploadManager.GetFilePath(Token.Parse((string)f["Token"])))));
             }
         }
 

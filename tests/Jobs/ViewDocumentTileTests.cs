@@ -18,10 +18,10 @@ namespace Obnevio.Tests.Jobs
     [Collection("Repository")]
     public class ViewDocumentTileTests
     {
-        private static byte[] Tile(LoggedInSession login, int pagenum)
+        private static byte[] Tile(LoggedInSession login, int pagenum, string searchId = "")
         {
             string json = "{\"args\":{\"repository\":\"" + LoggedInSession.RepositoryName + "\",\"id\":5,\"pagenum\":" + pagenum + ",\"scale\":100,\"x\":0,\"y\":0," +
-                "\"rotation\":0,\"landscapeMode\":0,\"annotation\":0,\"width\":256,\"height\":256,\"searchID\":\"\",\"time\":0}}";
+                "\"rotation\":0,\"landscapeMode\":0,\"annotation\":0,\"width\":256,\"height\":256,\"searchID\":\"" + searchId + "\",\"time\":0}}";
             HttpContext context = PostedRequest.Start(login, "HttpHandlers/ImportandExportHandler.ashx", verb: "POST",
                 contentType: "application/json", body: PostedRequest.Json(json));
             new ImportandExportHandler().ProcessRequest(context);
@@ -45,6 +45,18 @@ namespace Obnevio.Tests.Jobs
                     }
                 }
                 Assert.False(first.SequenceEqual(second));
+            }
+        }
+
+        [Fact]
+        public void Tile_WithASearchsHitsDiffersFromThePlainTile()
+        {
+            using (var login = new LoggedInSession())
+            {
+                // Page 1 holds "Invoice"; whichever of the two tiles comes first, the other is not it.
+                string searchId = new CreateSearchHandler().CreateQuickSearch(LoggedInSession.RepositoryName, "invoice", true, true, true, false, false, "", "");
+
+                Assert.False(Tile(login, 1, searchId).SequenceEqual(Tile(login, 1)));
             }
         }
 

@@ -197,9 +197,9 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                 if (request.ContentType.StartsWith("multipart/form-data"))
                 {
                     HttpFileCollection files = request.Files;
-                    foreach (string file in files)
+                    for (int i = 0; i < files.Count; i++)
                     {
-                        HttpPostedFile f = files[file];
+                        HttpPostedFile f = files[i];
                         Token t = WAMUploadManager.Put(f.InputStream, f.FileName, HttpContext.Current.Session.SessionID, f.ContentType);
                         Dictionary<string, string> val = new Dictionary<string, string>() {
                             {"FileName", f.FileName},

@@ -83,7 +83,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             /// </summary>
             public override String ToString()
             {
-                return ReposName + "/" + PageId + "/" + Scale + "/" + Rotation + "/" + CacheTime + "/" + TimeStamp + "/" + UserSID + "/" + Version + "/" + annotation + "/" + this.usingipad + "/" + new JavaScriptSerializer().Serialize(excludeanno);
+                return ReposName + "/" + PageId + "/" + Scale + "/" + Rotation + "/" + CacheTime + "/" + TimeStamp + "/" + UserSID + "/" + Version + "/" + annotation + "/" + this.usingipad + "/" + new JavaScriptSerializer().Serialize(excludeanno) + "/" + (SearchGuid == null ? "" : SearchGuid.SearchUuid);
             }
 
             public override Boolean Equals(Object obj)
