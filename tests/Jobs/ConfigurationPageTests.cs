@@ -38,6 +38,26 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        // The served settings file has no Security element: the first SetRemoteAccess writes it whole.
+        [Fact]
+        public void ConfigurationService_SetRemoteAccess_IsReadBackAfterItsFirstCall()
+        {
+            var service = new ConfigurationPageService();
+            try
+            {
+                service.SetRemoteAccess(true, "MOBILE\\Admins");
+                var read = JObject.Parse(service.GetRemoteAccess());
+                Assert.True((bool)read["AllowRemoteAccess"]);
+                Assert.Equal("MOBILE\\Admins", (string)read["AdminGroup"]);
+            }
+            finally
+            {
+                var configuration = Settings.Instance.GetConfiguration();
+                configuration.SecuritySettings.Remove();
+                configuration.Save();
+            }
+        }
+
         // The OneDrive and Google Drive settings go to the Cloud Import Services' own settings file,
         // found through the registry (the tests' own, Tests.runsettings) at their install: the output
         // folder's copy of their stand-in install.

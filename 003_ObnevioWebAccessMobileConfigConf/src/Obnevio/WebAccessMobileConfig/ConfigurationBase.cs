@@ -1735,8 +1735,8 @@ namespace Obnevio.WebAccessMobileConfig
                     catch (Exception)
                     {
                         // When there is no request context, HttpContext.Current is null and this
-                        // throws, so the hosting environment maps the root instead.
-                        path = Path.Combine(HostingEnvironment.MapPath("~"), path);
+                        // throws, so the hosting environment names the root instead.
+                        path = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, path);
                     }
                 }
                 return path;
@@ -1975,8 +1975,7 @@ namespace Obnevio.WebAccessMobileConfig
                     {
                         // The new element is added only in memory; it reaches the file only on the
                         // next Save.
-                        var newNode = Doc.CreateNode(XmlNodeType.Element, "WOPISetting", "").CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        var newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "WOPISetting", "")).CreateNavigator();
                         return new WOPISetting(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
@@ -2003,8 +2002,7 @@ namespace Obnevio.WebAccessMobileConfig
                         nodeIterator = navigator.Select("/WebAccessConfiguration");
                         if (nodeIterator.MoveNext())
                         {
-                            XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "MailSettings", "").CreateNavigator();
-                            nodeIterator.Current.AppendChild(newNode);
+                            XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "MailSettings", "")).CreateNavigator();
                             mailSettings = new MailSettings(newNode);
                             return mailSettings;
                         }
@@ -2047,8 +2045,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "WatermarkSettings", "").CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "WatermarkSettings", "")).CreateNavigator();
                         return new WatermarkSettings(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
@@ -2185,8 +2182,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "Security", "").CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "Security", "")).CreateNavigator();
                         return new SecuritySettings(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
@@ -2214,8 +2210,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "DocViewerSettings", "").CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "DocViewerSettings", "")).CreateNavigator();
                         return new DocViewerSettings(newNode);
                     }
                     // When the root element is missing, this returns null instead of throwing,
@@ -2238,8 +2233,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "ExportSettings", "").CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "ExportSettings", "")).CreateNavigator();
                         return new ExportSettings(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
@@ -2268,8 +2262,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "ImageSizeSettings", string.Empty).CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "ImageSizeSettings", string.Empty)).CreateNavigator();
                         return new ImageSizeSettings(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
@@ -2290,8 +2283,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "FastMetadataSettings", string.Empty).CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "FastMetadataSettings", string.Empty)).CreateNavigator();
                         return new FastMetadataSettings(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
@@ -2312,8 +2304,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "DocViewerRefreshSettings", string.Empty).CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "DocViewerRefreshSettings", string.Empty)).CreateNavigator();
                         return new DocViewerRefreshSettings(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
@@ -2334,8 +2325,7 @@ namespace Obnevio.WebAccessMobileConfig
                     nodeIterator = navigator.Select("/WebAccessConfiguration");
                     if (nodeIterator.MoveNext())
                     {
-                        XPathNavigator newNode = Doc.CreateNode(XmlNodeType.Element, "FolderBrowserRefreshSettings", string.Empty).CreateNavigator();
-                        nodeIterator.Current.AppendChild(newNode);
+                        XPathNavigator newNode = Doc.DocumentElement.AppendChild(Doc.CreateNode(XmlNodeType.Element, "FolderBrowserRefreshSettings", string.Empty)).CreateNavigator();
                         return new FolderBrowserRefreshSettings(newNode);
                     }
                     throw new Exception(StringTable.GetString("INVALID_CONFIG_FILE"));
