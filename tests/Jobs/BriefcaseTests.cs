@@ -77,7 +77,7 @@ namespace Obnevio.Tests.Jobs
                 Assert.True(eventually(() => extra("RequirePassword")), new TaskHandler().GetProgresses(Repo, new[] { importTask }).Single().Error);
 
                 handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder, Password = "wrong" });
-                Assert.True(eventually(() => extra("PasswordFailure")));
+                Assert.True(eventually(() => extra("PasswordFailure")), new TaskHandler().GetProgresses(Repo, new[] { importTask }).Single().Error);
                 Assert.Empty(Names(folder));
 
                 handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder, Password = "s3cret" });
