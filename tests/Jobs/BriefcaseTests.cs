@@ -69,15 +69,16 @@ namespace Obnevio.Tests.Jobs
                 var handler = new DocumentHandler();
                 string importTask = ExportAndUpload(login, new ExportBriefCaseParameters { Ids = new List<int> { 7 }, Name = "bc", ApplyPassword = true, PasswordString = "s3cret" });
                 int folder = NewFolder();
-                Func<string, bool> extra = key => (bool)JObject.Parse(new TaskHandler().GetProgresses(Repo, new[] { importTask }).Single().ExtraInfo)[key];
+                Func<TaskHandler.WAMAsyncOpStatusForClient> status = () => new TaskHandler().GetProgresses(Repo, new[] { importTask }).Single();
+                Func<string, bool> extra = key => (bool)JObject.Parse(status().ExtraInfo)[key];
                 // As long as Poll waits (a first run on a cold, busy machine can take more than 5 s).
                 Func<Func<bool>, bool> eventually = condition => Enumerable.Range(0, 300).Any(i => { System.Threading.Thread.Sleep(50); return condition(); });
 
                 handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder });
-                Assert.True(eventually(() => extra("RequirePassword")), new TaskHandler().GetProgresses(Repo, new[] { importTask }).Single().Error);
+                Assert.True(eventually(() => extra("RequirePassword")), status().Error);
 
                 handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder, Password = "wrong" });
-                Assert.True(eventually(() => extra("PasswordFailure")), new TaskHandler().GetProgresses(Repo, new[] { importTask }).Single().Error);
+                Assert.True(eventually(() => extra("PasswordFailure")), status().Error);
                 Assert.Empty(Names(folder));
 
                 handler.SetBriefCaseProperty(Repo, importTask, new CreateBriefCaseParameters { Volume = "DEFAULT", ParentId = folder, Password = "s3cret" });
