@@ -210,7 +210,7 @@ namespace Obnevio.RepositoryAccess
                 case "creator": case "creatorname": case "createdby": case "creatoralias": return e.Creator;
                 case "lastmodifier": case "lastmodifiername": case "modifier": case "modifiername": case "lastmodifieralias": return e.Modifier;
                 case "ownername": return e.Owner;
-                case "ownersid": return store.User(e.Owner) == null ? null : new System.Security.Principal.SecurityIdentifier(store.User(e.Owner).Sid);
+                case "ownersid": return store.User(e.Owner) is var owner && owner != null ? new System.Security.Principal.SecurityIdentifier(owner.Sid) : null;
                 case "ownerid": return store.User(e.Owner)?.Sid;
                 case "description": return e.Comment;
                 case "template": case "templatename": return e.Template;
