@@ -7,6 +7,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using BitMiracle.LibTiff.Classic;
 
 namespace Obnevio.Imaging
 {
@@ -21,7 +22,7 @@ namespace Obnevio.Imaging
             using (var ms = new MemoryStream(data))
             using (var decoded = new Bitmap(ms))
             {
-                return Copy(decoded, decoded.PixelFormat);
+                return decoded.PixelFormat == PixelFormat.DontCare ? ReadTiff(ms, 0, decoded) : Copy(decoded, decoded.PixelFormat);
             }
         }
 
@@ -29,11 +30,36 @@ namespace Obnevio.Imaging
         {
             using (var decoded = new Bitmap(stream))
             {
+                if (decoded.PixelFormat == PixelFormat.DontCare)
+                {
+                    return ReadTiff(stream, frame, decoded);
+                }
                 if (frame > 0)
                 {
                     decoded.SelectActiveFrame(FrameDimension.Page, frame);
                 }
                 return Copy(decoded, decoded.PixelFormat);
+            }
+        }
+
+        /// <summary>
+        /// Reads one TIFF frame as 32-bit ARGB with LibTiff.NET: libgdiplus opens grey and black-and-white
+        /// TIFFs with no pixel format, and no later call can use such a bitmap.
+        /// </summary>
+        private static Bitmap ReadTiff(Stream stream, int frame, Bitmap decoded)
+        {
+            var data = new MemoryStream();
+            stream.Position = 0;
+            stream.CopyTo(data);
+            data.Position = 0;
+            using (Tiff tiff = Tiff.ClientOpen("page", "r", data, new TiffStream()))
+            {
+                tiff.SetDirectory((short)frame);
+                int width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt(), height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
+                var raster = new int[width * height];
+                tiff.ReadRGBAImageOriented(width, height, raster, Orientation.TOPLEFT);
+                int[] argb = raster.Select(p => Tiff.GetA(p) << 24 | Tiff.GetR(p) << 16 | Tiff.GetG(p) << 8 | Tiff.GetB(p)).ToArray();
+                return FromArgb(argb, width, height, decoded.HorizontalResolution, decoded.VerticalResolution);
             }
         }
 

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using Obnevio.RepositoryAccess;
 using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.Operation;
 using Xunit;
 using OpenOption = Obnevio.WebAccessMobileCommon.Util.OpenOption;
 
@@ -32,6 +33,30 @@ namespace Obnevio.Tests.Jobs
                     Assert.Equal(ImageFormat.Png, image.RawFormat);
                     Assert.Equal(120, Math.Max(image.Width, image.Height));
                     Assert.InRange(image.Width * page.ImageHeight - image.Height * page.ImageWidth, -page.ImageHeight, page.ImageHeight);
+                }
+            }
+        }
+
+        [Fact]
+        public void Thumbnail_OfAScannedBlackAndWhiteTiffPageIsThePage()
+        {
+            using (var login = new LoggedInSession())
+            {
+                // A 1-bit CCITT group 4 TIFF as scanners write it: 16 x 8 pixels, the left half black.
+                byte[] tiff = Convert.FromBase64String("SUkqABAAAAAmov///gAgAg0AAAEDAAEAAAAQAAAAAQEDAAEAAAAIAAAAAgEDAAEAAAABAAAAAwEDAAEAAAAEAAAABgEDAAEAAAAAAAAACgEDAAEAAAABAAAAEQEEAAEAAAAIAAAAEgEDAAEAAAABAAAAFQEDAAEAAAABAAAAFgEDAAEAAAAIAAAAFwEEAAEAAAAIAAAAHAEDAAEAAAABAAAAKQEDAAIAAAAAAAEAAAAAAA==");
+                var handler = new DocumentHandler();
+                int docId = handler.CreateEmptyDocument(Repo, "Scan " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
+                string token = UploadAndImportTests.Upload(login, "scan.tif", tiff, docId);
+                var status = UploadAndImportTests.WaitFor(handler.SaveDocumentAsync(Repo, new ImportEdocParameters { DocumentId = docId, TempFileToken = token, GenerateTexts = false }));
+                Assert.True(string.IsNullOrEmpty(status.Error), status.Error);
+
+                byte[] png = new GetThumbnailHandler().WriteThumbnailData(login.Context, Repo, "1", docId, 0, 8, 8);
+
+                using (var image = new Bitmap(new MemoryStream(png)))
+                {
+                    Assert.Equal(new Size(8, 4), image.Size);
+                    Assert.Equal(Color.Black.ToArgb(), image.GetPixel(1, 2).ToArgb());
+                    Assert.Equal(Color.White.ToArgb(), image.GetPixel(6, 2).ToArgb());
                 }
             }
         }
