@@ -527,7 +527,7 @@ namespace Obnevio.RepositoryAccess
                 SourcePath = store.TryEntry(link.SourceId) is StoreEntry s ? store.PathOf(s) : "";
                 TargetPath = store.TryEntry(link.TargetId) is StoreEntry t ? store.PathOf(t) : "";
                 var type = store.LinkTypes.FirstOrDefault(l => l.Id == link.TypeId);
-                Description = type?.Description ?? "";
+                Description = link.Comment;
                 SourceLabel = type?.SourceLabel ?? "";
                 TargetLabel = type?.TargetLabel ?? "";
             }

@@ -141,6 +141,20 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void Metadata_ALinkAddedWithADescriptionIsReadBackWithIt()
+        {
+            using (var login = new LoggedInSession())
+            {
+                string description = "order " + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+
+                var reply = UpdateMetadata(login, 6, "\"linkChanges\":[{\"type\":2,\"linkTypeID\":1,\"targetId\":5,\"isSource\":true,\"description\":\"" + description + "\"}]");
+                Assert.True((bool)reply["d"], reply.ToString());
+                var links = (IEnumerable<IDictionary<string, object>>)new MetadataHandler().GetEntryMetadata(Repo, 6, (int)MetadataHandler.MetadataFlags.FETCH_LINKS, false)["Links"];
+                Assert.Contains(description, links.Select(l => l["Description"]));
+            }
+        }
+
+        [Fact]
         public void Metadata_AGeoPointIsReadBackWithItsZAndM()
         {
             using (new LoggedInSession())
