@@ -11,6 +11,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using Obnevio.Imaging;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 
@@ -42,8 +43,8 @@ namespace Obnevio.DocumentServices
                 }
                 for (int i = 0; i < frames; i++)
                 {
-                    image.SelectActiveFrame(FrameDimension.Page, i);
-                    using (var frame = new Bitmap(image))
+                    using (var source = new MemoryStream(data))
+                    using (var frame = GdiImaging.Decode(source, i))
                     using (var png = new MemoryStream())
                     {
                         frame.Save(png, ImageFormat.Png);

@@ -42,13 +42,8 @@ namespace Obnevio.Tests.Jobs
         {
             using (var login = new LoggedInSession())
             {
-                // A 1-bit CCITT group 4 TIFF as scanners write it: 16 x 8 pixels, the left half black.
-                byte[] tiff = Convert.FromBase64String("SUkqABAAAAAmov///gAgAg0AAAEDAAEAAAAQAAAAAQEDAAEAAAAIAAAAAgEDAAEAAAABAAAAAwEDAAEAAAAEAAAABgEDAAEAAAAAAAAACgEDAAEAAAABAAAAEQEEAAEAAAAIAAAAEgEDAAEAAAABAAAAFQEDAAEAAAABAAAAFgEDAAEAAAAIAAAAFwEEAAEAAAAIAAAAHAEDAAEAAAABAAAAKQEDAAIAAAAAAAEAAAAAAA==");
-                var handler = new DocumentHandler();
-                int docId = handler.CreateEmptyDocument(Repo, "Scan " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
-                string token = UploadAndImportTests.Upload(login, "scan.tif", tiff, docId);
-                var status = UploadAndImportTests.WaitFor(handler.SaveDocumentAsync(Repo, new ImportEdocParameters { DocumentId = docId, TempFileToken = token, GenerateTexts = false }));
-                Assert.True(string.IsNullOrEmpty(status.Error), status.Error);
+                // A 1-bit CCITT group 4 TIFF as scanners write it, with no SamplesPerPixel tag: 16 x 8 pixels, the left half black.
+                int docId = ImportScan(login, "SUkqABAAAAAmov///gAgAgwAAAEDAAEAAAAQAAAAAQEDAAEAAAAIAAAAAgEDAAEAAAABAAAAAwEDAAEAAAAEAAAABgEDAAEAAAAAAAAACgEDAAEAAAABAAAAEQEEAAEAAAAIAAAAEgEDAAEAAAABAAAAFgEDAAEAAAAIAAAAFwEEAAEAAAAIAAAAHAEDAAEAAAABAAAAKQEDAAIAAAAAAAEAAAAAAA==");
 
                 byte[] png = new GetThumbnailHandler().WriteThumbnailData(login.Context, Repo, "1", docId, 0, 8, 8);
 
@@ -59,6 +54,33 @@ namespace Obnevio.Tests.Jobs
                     Assert.Equal(Color.White.ToArgb(), image.GetPixel(6, 2).ToArgb());
                 }
             }
+        }
+
+        [Fact]
+        public void Thumbnail_OfPageTwoOfATwoPageScanIsPageTwo()
+        {
+            using (var login = new LoggedInSession())
+            {
+                // Two 1-bit group 4 pages of 16 x 8 pixels without SamplesPerPixel: page 1 black on the left, page 2 on the right.
+                int docId = ImportScan(login, "SUkqABAAAAAzF//wAQAQAAkAAAEDAAEAAAAQAAAAAQEDAAEAAAAIAAAAAgEDAAEAAAABAAAAAwEDAAEAAAAEAAAABgEDAAEAAAABAAAAEQEEAAEAAAAIAAAAFgEDAAEAAAAIAAAAFwEEAAEAAAAHAAAAHAEDAAEAAAABAAAAoAAAAAAAAAAAAAAAAAAAAAAASUkqABAAAAAmov///gAgAgkAAAEDAAEAAAAQAAAAAQEDAAEAAAAIAAAAAgEDAAEAAAABAAAAAwEDAAEAAAAEAAAABgEDAAEAAAABAAAAEQEEAAEAAACYAAAAFgEDAAEAAAAIAAAAFwEEAAEAAAAIAAAAHAEDAAEAAAABAAAAAAAAAAAAAAAAAAAAAAAAAAAA");
+
+                Assert.Equal(2, new DocumentHandler().GetAllPagesInfo(Repo, docId).Count);
+                using (var image = new Bitmap(new MemoryStream(new GetThumbnailHandler().WriteThumbnailData(login.Context, Repo, "2", docId, 0, 8, 8))))
+                {
+                    Assert.Equal(Color.White.ToArgb(), image.GetPixel(1, 2).ToArgb());
+                    Assert.Equal(Color.Black.ToArgb(), image.GetPixel(6, 2).ToArgb());
+                }
+            }
+        }
+
+        private static int ImportScan(LoggedInSession login, string base64Tiff)
+        {
+            var handler = new DocumentHandler();
+            int docId = handler.CreateEmptyDocument(Repo, "Scan " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
+            string token = UploadAndImportTests.Upload(login, "scan.tif", Convert.FromBase64String(base64Tiff), docId);
+            var status = UploadAndImportTests.WaitFor(handler.SaveDocumentAsync(Repo, new ImportEdocParameters { DocumentId = docId, TempFileToken = token, GenerateTexts = false }));
+            Assert.True(string.IsNullOrEmpty(status.Error), status.Error);
+            return docId;
         }
 
         [Fact]
