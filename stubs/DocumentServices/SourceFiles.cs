@@ -43,8 +43,7 @@ namespace Obnevio.DocumentServices
                 }
                 for (int i = 0; i < frames; i++)
                 {
-                    using (var source = new MemoryStream(data))
-                    using (var frame = GdiImaging.Decode(source, i))
+                    using (var frame = GdiImaging.Frame(image, ms, i))
                     using (var png = new MemoryStream())
                     {
                         frame.Save(png, ImageFormat.Png);

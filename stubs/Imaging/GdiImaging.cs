@@ -30,16 +30,22 @@ namespace Obnevio.Imaging
         {
             using (var decoded = new Bitmap(stream))
             {
-                if (decoded.PixelFormat == PixelFormat.DontCare)
-                {
-                    return ReadTiff(stream, frame, decoded);
-                }
-                if (frame > 0)
-                {
-                    decoded.SelectActiveFrame(FrameDimension.Page, frame);
-                }
-                return Copy(decoded, decoded.PixelFormat);
+                return Frame(decoded, stream, frame);
             }
+        }
+
+        /// <summary>A copy of one frame of a bitmap already decoded from the stream.</summary>
+        internal static Bitmap Frame(Bitmap decoded, Stream stream, int frame)
+        {
+            if (decoded.PixelFormat == PixelFormat.DontCare)
+            {
+                return ReadTiff(stream, frame, decoded);
+            }
+            if (frame > 0)
+            {
+                decoded.SelectActiveFrame(FrameDimension.Page, frame);
+            }
+            return Copy(decoded, decoded.PixelFormat);
         }
 
         /// <summary>
