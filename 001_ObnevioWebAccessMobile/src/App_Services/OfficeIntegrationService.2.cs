@@ -93,7 +93,7 @@ namespace Obnevio.WebAccessMobile.App_Services {
                             FolderInfo parentFolder = RecursiveCreateFolder(parentPath, session);
                             FolderInfo childFolder = new FolderInfo(session);
                             childFolder.Create(parentFolder, childName, EntryNameOption.Default);
-                            childFolder.Dispose();
+                            parentFolder.Dispose();
                             return childFolder;
                         }
                         else {
@@ -102,7 +102,7 @@ namespace Obnevio.WebAccessMobile.App_Services {
                             FolderInfo parentFolder = RecursiveCreateFolder(parentPath, session);
                             FolderInfo childFolder = new FolderInfo(session);
                             childFolder.Create(parentFolder, childName, EntryNameOption.Default);
-                            childFolder.Dispose();
+                            parentFolder.Dispose();
                             return childFolder;
                         }
                     }
@@ -354,6 +354,7 @@ namespace Obnevio.WebAccessMobile.App_Services {
                 startListingSettings.AddColumn(SystemColumn.Parent);
                 startListingSettings.AddColumn(SystemColumn.Name);
                 startListingSettings.AddColumn(SystemColumn.Flags);
+                startListingSettings.AddColumn(SystemColumn.Type);
                 startListingSettings.AddColumn(SystemColumn.TargetType);
                 startListingSettings.AddColumn(SystemColumn.Template);
                 startListingSettings.AddColumn(SystemColumn.TemplateId);
