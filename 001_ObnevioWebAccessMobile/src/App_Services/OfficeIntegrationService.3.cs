@@ -550,7 +550,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                 var loadedEntries = new List<OPEntryListing>();
 
                 // Create a search
-                var search = new Search(session);
+                using (var search = new Search(session))
+                {
                 search.Command = term;
                 // The search is started before the listing settings are built. Results are read
                 // from it afterwards through GetResultListing.
@@ -581,7 +582,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                     }
                 }
 
-                SearchResultListing results = search.GetResultListing(els, 200);
+                using (SearchResultListing results = search.GetResultListing(els, 200))
                 for (int row = 1; row <= results.RowCount; row++)
                 {
                     OPEntryListing item = new OPEntryListing();
@@ -662,6 +663,12 @@ namespace Obnevio.WebAccessMobile.App_Services
                         clientFlags |= OPEntryFlags.IsVersioned;
                     }
 
+                    object oClassificationLevelValue = results.GetDatum(row, SystemColumn.ClassificationLevel);
+                    if (oClassificationLevelValue != null && oClassificationLevelValue is int)
+                    {
+                        item.ClassificationLevel = (int)oClassificationLevelValue;
+                    }
+
                     item.Extension = results.GetDatumAsString(row, SystemColumn.DocumentTypeName);
                     item.Template = results.GetDatumAsString(row, SystemColumn.Template);
                     if (results.GetDatum(row, SystemColumn.TemplateId) is int templateId)
@@ -700,6 +707,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                     item.Columns = colValues;
                     item.Flags = clientFlags;
                     loadedEntries.Add(item);
+                }
                 }
 
                 return loadedEntries;
