@@ -909,7 +909,7 @@ namespace Obnevio.WebAccessMobile.App_Services
         /// Returns the bytes of a signing image for storage. The image is converted to PNG and
         /// shrunk when it is TIFF, when it is over the pixel limits, or when the file is over 128
         /// KiB. Otherwise the file is returned unchanged. The Bitmap loaded from fileName stays
-        /// open for the rest of this method.
+        /// open until it has been examined or redrawn.
         /// </summary>
         private static byte[] GetResizedSigningImage(string fileName)
         {
@@ -944,6 +944,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                 g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
                 g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                 g.DrawImage(img, 0, 0, widthHeight.Key, widthHeight.Value);
+                img.Dispose();
                 MemoryStream ms = new MemoryStream();
                 // The output is always PNG, whatever the input format was. Only an image that
                 // needs neither resizing nor a format change is returned with its original file
@@ -954,6 +955,7 @@ namespace Obnevio.WebAccessMobile.App_Services
             else
             {
                 // the image is small enough, use the file as it is
+                img.Dispose();
                 return File.ReadAllBytes(fileName);
             }
         }
