@@ -200,9 +200,9 @@ namespace Obnevio.WebAccessMobile.App_Services
                 foreach (Tuple<int, Audit.AuditEventType> reason in auditReasons)
                 {
                     AuditReason auditReason = new AuditReason(reason.Item1, repo.Session);
-                    // The refresh is started without waiting, so ReasonText may be read before it
-                    // has been loaded.
-                    auditReason.Refresh(isSynchronous: false);
+                    // The refresh completes before returning, so ReasonText is loaded when it is
+                    // read.
+                    auditReason.Refresh(isSynchronous: true);
                     // Creates the group list on the first reason of each event type, so later
                     // reasons of the same type are appended to it.
                     if (!reasons.ContainsKey(reason.Item2))
