@@ -99,6 +99,21 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void OfficeService_ImportsAnUploadThatIsNoImageAsText()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var service = new OfficeIntegrationService();
+                int id = EditPagesTests.NewDocument(login);
+
+                byte[] data = Encoding.UTF8.GetBytes("plain text");
+                var import = service.ImportDocument(Repo, id, new OPDocImportData { Data = data, DataLength = data.Length, FileType = 0 });
+                Assert.True(import.Success, import.Error?.Message);
+                Assert.Equal(new[] { "plain text" }, Texts(login, id));
+            }
+        }
+
+        [Fact]
         public void OfficeService_MetadataSavedIsReadBack_SignedAndVerified_AndListedAsADocument()
         {
             using (var login = new LoggedInSession())

@@ -467,7 +467,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                         catch (Exception)
                         {
                             // If image decoding fails, the same stream is retried as text with no
-                            // encoding argument. The stream position is not reset first.
+                            // encoding argument, starting again from the beginning of the stream.
+                            fstrm.Position = 0;
                             importer.ImportText(fstrm);
                         }
                     }
