@@ -632,9 +632,9 @@ namespace Obnevio.WebAccessMobile.Base
             {
                 try
                 {
-                    // Takes the 5 characters after "LFMobile/", e.g. "LFMobile/10.2.1 ..." gives
-                    // 10.2.1. A shorter or malformed value falls back to version 0.0.
-                    context.Items[kClientVersionKey] = new Version(userAgentHeader.Substring(9, 5));
+                    // Takes the digits and dots after "LFMobile/", e.g. "LFMobile/10.2.1 ..." gives
+                    // 10.2.1. A malformed value falls back to version 0.0.
+                    context.Items[kClientVersionKey] = new Version(new string(userAgentHeader.Substring(9).TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()));
                 }
                 catch
                 {
