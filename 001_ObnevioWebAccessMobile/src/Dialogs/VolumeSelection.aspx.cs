@@ -206,7 +206,7 @@ namespace Obnevio.WebAccessMobile.Dialogs
                 }
 
                 radioButtonBuilder.AppendFormat("<label for=\"{0}\">{1}</label><br />", radioButtonId, Server.HtmlEncode(volume.Value));
-                radioButtonBuilder.AppendFormat("<input type=\"hidden\" id=\"{0}\" value=\"{1}\" />", hiddenInputId, volume.Value);
+                radioButtonBuilder.AppendFormat("<input type=\"hidden\" id=\"{0}\" value=\"{1}\" />", hiddenInputId, Server.HtmlEncode(volume.Value));
             }
             LiteralControl c = new LiteralControl(radioButtonBuilder.ToString());
             volumeSelection.Controls.Add(c);
