@@ -275,7 +275,7 @@ namespace Obnevio.WebAccessMobile.Dialogs
                 }
                 else
                 {
-                    DESCRIPTION.InnerHtml = Request.QueryString["dhtml"];
+                    DESCRIPTION.InnerHtml = Server.HtmlEncode(Request.QueryString["dhtml"]);
                 }
             }
             else
