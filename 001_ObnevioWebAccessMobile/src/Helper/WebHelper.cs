@@ -323,7 +323,7 @@ namespace Obnevio.WebAccessMobile.Helper
 
       if (async)
       {
-        Action getResponse = () => request.GetResponse();
+        Action getResponse = () => request.GetResponse().Close();
         getResponse.BeginInvoke(iar =>
         {
           try
@@ -378,7 +378,7 @@ namespace Obnevio.WebAccessMobile.Helper
 
       if (async)
       {
-        Action getResponse = () => request.GetResponse();
+        Action getResponse = () => request.GetResponse().Close();
         getResponse.BeginInvoke(iar =>
         {
           try
