@@ -53,9 +53,9 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
             lastslice = slices[slices.Length - 1];
             classandfunction = lastslice.Split('(');
 
-            if (slices != null && slices.Length >= 2 && classandfunction != null && classandfunction.Length >= 2)
+            if (slices != null && slices.Length >= 2 && classandfunction != null && classandfunction.Length >= 1)
             {
-              className = slices[slices.Length - 2] + "." + classandfunction[classandfunction.Length - 2];
+              className = slices[slices.Length - 2] + "." + classandfunction[0];
             }
             else
               continue;
@@ -64,7 +64,8 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
           {
             continue;
           }
-          xmlDic.Add(className, node["summary"].InnerText);
+          if (node["summary"] != null && !xmlDic.ContainsKey(className))
+            xmlDic.Add(className, node["summary"].InnerText);
 
         }
       }
