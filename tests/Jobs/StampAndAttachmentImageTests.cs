@@ -130,6 +130,19 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void RecentStamp_KeepsTheColourTheListingGaveTheClient()
+        {
+            using (var login = new LoggedInSession())
+            {
+                // 0x0080FF: red 255, green 128, blue 0, as the listing packs it.
+                JObject reply = PostedRequest.Call(login, new AnnotationHandler(), "HttpHandlers/AnnotationHandler.ashx/UpdateRecentStamps", "{\"repoName\":\"" + Repo + "\",\"id\":\"C:2\",\"color\":33023}");
+
+                Assert.True((bool)reply["d"], reply.ToString());
+                Assert.Equal(33023, new AnnotationHandler().GetStampListing(Repo).RecentStamps.First().Color);
+            }
+        }
+
         /// <summary>A white PNG of the size with what the test draws on it.</summary>
         internal static byte[] Png(int width, int height, Action<Graphics> draw)
         {

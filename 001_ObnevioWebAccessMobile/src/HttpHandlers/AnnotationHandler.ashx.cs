@@ -64,9 +64,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             AppServerLogger.TraceMethod(null, AppServerLogger.MethodProgress.Start, "GetAnnotations");
             AllAnnotationList toReturn = new AllAnnotationList();
-            // The versionNum argument is not passed through; the helper always receives 0. A
+            // The versionNum argument is passed through to the helper. A
             // pageId of 0 makes the lookup go by page number.
-            toReturn.Annotations = GetAnnotationsHelper(repository, documentId, 0, new[] { pageNum }, new long[] { 0 });
+            toReturn.Annotations = GetAnnotationsHelper(repository, documentId, versionNum, new[] { pageNum }, new long[] { 0 });
             return toReturn;
         }
 
@@ -500,7 +500,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 var rgb = Color.FromArgb(color);
                 // The stored string must keep the "RGB(r,g,b)" shape, because ColorStampGridItem
                 // parses it back with a regular expression when the recent list is read.
-                var c = string.Format("RGB({0},{1},{2})", rgb.R, rgb.G, rgb.B);
+                var c = string.Format("RGB({0},{1},{2})", rgb.B, rgb.G, rgb.R);
 
                 var repository = WAMConnectionManager.GetRepositoryHelper(HttpContext.Current.Session, repoName);
                 var userSettings = repository.SettingsCache.GetUserSettings(repository, true);
@@ -761,12 +761,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                
                 }
 
-                // These rules only decide order between annotations of the same type, but they
-                // check ai1 and ai2 asymmetrically. For example, two Highlights always compare as
-                // 1 and never reach the ZOrder check.
-                if (ai1.Type == (int)AnnotationType.Redaction || ai1.Type == (int)AnnotationType.Highlight || ai2.Type == (int)AnnotationType.Underline)
+                // These rules only decide order between annotations of different types.
+                // Annotations of the same type go on to the ZOrder check.
+                if (ai1.Type != ai2.Type && (ai1.Type == (int)AnnotationType.Redaction || ai1.Type == (int)AnnotationType.Highlight || ai2.Type == (int)AnnotationType.Underline))
                     return 1;
-                if (ai2.Type == (int)AnnotationType.Redaction || ai2.Type == (int)AnnotationType.Highlight || ai1.Type == (int)AnnotationType.Underline)
+                if (ai1.Type != ai2.Type && (ai2.Type == (int)AnnotationType.Redaction || ai2.Type == (int)AnnotationType.Highlight || ai1.Type == (int)AnnotationType.Underline))
                     return -1;
                 // Any remaining ties are broken by ZOrder ascending.
                 if (ai1.ZOrder < ai2.ZOrder)
