@@ -934,7 +934,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             // The colour string is placed into the style attribute lower-cased and as it stands,
             // for example "rgb(153,204,255)".
-            string searchHitColor = settingsobj["[SETTINGS]TextSearchHitColor"] ?? "RGB(153,204,255)";
+            string searchHitColor = (settingsobj != null ? settingsobj["[SETTINGS]TextSearchHitColor"] : null) ?? "RGB(153,204,255)";
 
             retVal = this.GetPlainText(repo, docID, pagenum, version);
 
@@ -1327,7 +1327,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                 // firstI indexes rectsOut, not rectinfo. It always points at the last run added,
                 // because a new run increments it at the same moment it appends.
-                int firstI = k;
+                int firstI = 0;
 
                 k++;
 
