@@ -30,7 +30,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
     {
       get
       {
-        return true;
+        return false;
       }
     }
 
