@@ -149,7 +149,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         case 1:
         {
           response.ContentType = "application/json";
-          fileName = HttpContext.Current.Session.SessionID + "_" + repoName + "_" + docId;
+          fileName = HttpContext.Current.Session.SessionID + "_" + Path.GetFileName(repoName) + "_" + docId;
           origPath = Configuration.Instance.GetTempDirectoryPath() + "\\" + fileName;
           OptimizedPath = fileName + "_optimized";
           var path = Configuration.Instance.GetTempDirectoryPath() + "\\" + OptimizedPath;
@@ -209,7 +209,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         case 2:
         {
           response.ContentType = "application/json";
-          fileName = HttpContext.Current.Session.SessionID + "_" + repoName + "_" + docId;
+          fileName = HttpContext.Current.Session.SessionID + "_" + Path.GetFileName(repoName) + "_" + docId;
           origPath = Configuration.Instance.GetTempDirectoryPath() + "\\" + fileName;
 
           // Decrypt Document using pdf password with Aspose
