@@ -28,7 +28,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         protected long m_pageId;
         protected int m_attachid;
 
-        public bool IsReusable{get{return true;}}
+        public bool IsReusable{get{return false;}}
 
         /// <summary>
         /// Deletes the local copy of the edoc contents from the temporary directory.
