@@ -97,6 +97,26 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void Briefcase_DownloadedAgainIsAnEmptyReply()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var exported = Poll(new DocumentHandler().ExportBriefCase(Repo, new ExportBriefCaseParameters { Ids = new List<int> { 5 }, Name = "bc" }));
+                Assert.True(string.IsNullOrEmpty(exported.Error), exported.Error);
+                string body = "{\"args\":{\"repository\":\"" + Repo + "\",\"filetoken\":\"" + (string)JObject.Parse(exported.ExtraInfo)["filetoken"] + "\"}}";
+
+                var first = PostedRequest.Start(login, "HttpHandlers/GetBriefcaseHandler.ashx", verb: "POST", contentType: "application/json", body: PostedRequest.Json(body));
+                new GetBriefcaseHandler().ProcessRequest(first);
+                Assert.NotEmpty(PostedRequest.OutputBytes(first));
+
+                // The first download took the file away.
+                var again = PostedRequest.Start(login, "HttpHandlers/GetBriefcaseHandler.ashx", verb: "POST", contentType: "application/json", body: PostedRequest.Json(body));
+                new GetBriefcaseHandler().ProcessRequest(again);
+                Assert.Empty(PostedRequest.OutputBytes(again));
+            }
+        }
+
+        [Fact]
         public void Briefcase_ADocumentExportedIsImportedWithItsPages()
         {
             using (var login = new LoggedInSession())

@@ -43,8 +43,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             catch (Exception ex)
             {
                 WebAccessMobileCommon.Util.AppServerLogger.LogException(ex);
-                // The copy is removed on failure as well; a null return fails at the write in
-                // ProcessRequest.
+                // The copy is removed on failure as well; a null return gives an empty reply.
                 DeleteEdocLocalCopy(token);
                 return null;
             }
@@ -114,7 +113,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             response.Expires = 0;
             response.Buffer = false;
             // Mono's response stream refuses an empty write (ASP.NET writes nothing).
-            if (data.Length > 0)
+            if (data != null && data.Length > 0)
             {
                 response.BinaryWrite(data);
             }
