@@ -35,7 +35,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
