@@ -107,6 +107,27 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void VersionedDocument_WithItsFirstVersionDeleted_IsSignedOnItsLatestVersion()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new SigningHandler();
+                int id = EditPagesTests.NewDocument(login, "Versioned contract");
+                var document = (DocumentInfo)Entry.GetEntryInfo(id, login.Repository.Session);
+                document.PutUnderVersionControl();
+                document.CheckOut();
+                document.CheckIn();
+                document.GetVersionHistory().First().Delete("");
+                X509Certificate2 certificate = Certificate(SignerPfx);
+
+                handler.SignDocManifestByIdVersion(Repo, id, 0, Convert.ToBase64String(certificate.RawData), Sign(certificate, handler.GetManifestByIdVersion(Repo, id, 0)),
+                    "latest", null, null, false, null, "RSA-SHA256");
+
+                Assert.Equal(2, Assert.Single(((DocumentInfo)Entry.GetEntryInfo(id, login.Repository.Session)).GetSignatures()).Version);
+            }
+        }
+
+        [Fact]
         public void VersionedDocument_SignedAndCountersigned_BothValid()
         {
             using (var login = new LoggedInSession())

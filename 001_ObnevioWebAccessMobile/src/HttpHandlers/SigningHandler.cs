@@ -151,9 +151,17 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     }
                 }
 
-                // Unlike the countersignature lookups below, a failure here is not caught, so it
-                // fails the whole request.
-                WAMCertificateInfo wamCert = WAMCertificateInfo.GetCerificateInfo(currentSignature, repo);
+                // As with the countersignature lookups below, a failed lookup leaves wamCert null
+                // and the certificate details are then left empty.
+                WAMCertificateInfo wamCert = null;
+                try
+                {
+                    wamCert = WAMCertificateInfo.GetCerificateInfo(currentSignature, repo);
+                }
+                catch
+                {
+                    // ignore. There will be an exception generated for ImageRenditions and deleted users
+                }
                 sigInfo.SignedByUser = repo.SignatureCache.GetCertificateSimpleName(currentSignature);
                 sigInfo.SignedDateTime = DateTimeUtil.GetShortDateLongTimeString(sessionLocale.ToLocalTime(currentSignature.Timestamp), sessionLocale);
                 sigInfo.Reason = currentSignature.Comments ?? "";
@@ -234,16 +242,16 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     sigInfo.HasImage = true;
                 }
 
-                sigInfo.IssuedToOrganization = wamCert.IssuedToName ?? "";
-                sigInfo.SubjectInformation = wamCert.IssuedToSubject ?? "";
-                sigInfo.IssuedByOrganization = wamCert.IssuedByName ?? "";
+                sigInfo.IssuedToOrganization = wamCert?.IssuedToName ?? "";
+                sigInfo.SubjectInformation = wamCert?.IssuedToSubject ?? "";
+                sigInfo.IssuedByOrganization = wamCert?.IssuedByName ?? "";
                 // The issue and expiry dates are formatted only when the certificate loaded. They
                 // are not converted with ToLocalTime, unlike the signature timestamps above.
-                sigInfo.IssuedOn = wamCert.IsLoaded ? DateTimeUtil.GetShortDateLongTimeString(wamCert.IssuedOn, sessionLocale) : "";
-                sigInfo.ExpiresOn = wamCert.IsLoaded ? DateTimeUtil.GetShortDateLongTimeString(wamCert.ExpiresOn, sessionLocale) : "";
-                sigInfo.ProtocolName = (!wamCert.IsLoaded || String.IsNullOrEmpty(wamCert.ProtocolName)) ? "" : wamCert.ProtocolName;
-                sigInfo.KeySize = (!wamCert.IsLoaded || wamCert.KeySize == 0) ? 0 : wamCert.KeySize;
-                sigInfo.Fingerprint = String.IsNullOrEmpty(wamCert.Thumbprint) ? "" : wamCert.Thumbprint;
+                sigInfo.IssuedOn = (wamCert != null && wamCert.IsLoaded) ? DateTimeUtil.GetShortDateLongTimeString(wamCert.IssuedOn, sessionLocale) : "";
+                sigInfo.ExpiresOn = (wamCert != null && wamCert.IsLoaded) ? DateTimeUtil.GetShortDateLongTimeString(wamCert.ExpiresOn, sessionLocale) : "";
+                sigInfo.ProtocolName = (wamCert == null || !wamCert.IsLoaded || String.IsNullOrEmpty(wamCert.ProtocolName)) ? "" : wamCert.ProtocolName;
+                sigInfo.KeySize = (wamCert == null || !wamCert.IsLoaded || wamCert.KeySize == 0) ? 0 : wamCert.KeySize;
+                sigInfo.Fingerprint = String.IsNullOrEmpty(wamCert?.Thumbprint) ? "" : wamCert.Thumbprint;
                 sigInfo.SignatureID = currentSignature.Id;
 
                 return sigInfo;
@@ -346,10 +354,10 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         {
             try
             {
-                // The latest version number is taken as the count of history entries. For example,
-                // three entries give version 3. If the history cannot be read, -1 is returned;
+                // The latest version number is taken as the highest version in the history, or 0
+                // when it is empty. If the history cannot be read, -1 is returned;
                 // because that is not above zero, the signature is then created without a version.
-                return doc.GetVersionHistory().Count;
+                return doc.GetVersionHistory().Select(v => v.Version).DefaultIfEmpty(0).Max();
             }
             catch(Exception ex)
             {
