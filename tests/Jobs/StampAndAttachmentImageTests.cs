@@ -110,6 +110,26 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void CommonStamp_InTheListOfAllStampsIsAThumbnail()
+        {
+            using (var login = new LoggedInSession())
+            {
+                HttpContext context = Post(login, "HttpHandlers/StampImageHandler.ashx", "{\"args\":{\"repository\":\"" + Repo +
+                    "\",\"Id\":\"1\",\"IsCommon\":true,\"Color\":0,\"Rotation\":\"\",\"DocumentId\":\"5\",\"AnnotationId\":\"\",\"Version\":\"\",\"lv\":\"1\",\"all\":\"1\"}}");
+                new StampImageHandler().ProcessRequest(context);
+
+                Assert.Equal("image/bmp", context.Response.ContentType);
+                using (var whole = new Bitmap(new MemoryStream(PostedRequest.OutputBytes(CommonStamp(login, "1", 0)))))
+                using (var stamp = new Bitmap(new MemoryStream(PostedRequest.OutputBytes(context))))
+                {
+                    // The stamp is larger than the list's cells; its longer side is cut to 30.
+                    Assert.True(whole.Width > 30 || whole.Height > 30);
+                    Assert.Equal(30, Math.Max(stamp.Width, stamp.Height));
+                }
+            }
+        }
+
+        [Fact]
         public void Stamp_ThatIsNotThereIsAnEmptyReply()
         {
             using (var login = new LoggedInSession())

@@ -25,8 +25,8 @@ using static Obnevio.WebAccessMobileCommon.Util.AppServerLogger;
 namespace Obnevio.WebAccessMobile.HttpHandlers
 {
     /// <summary>
-    /// The handler stores request state in instance fields, yet IsReusable returns true, so one
-    /// instance may serve several requests.
+    /// The handler stores request state in instance fields, so IsReusable returns false and each
+    /// request gets its own instance.
     /// </summary>
     public class StampImageHandler : IHttpHandler, IReadOnlySessionState, IRequiresSessionState
     {
@@ -48,7 +48,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
         public bool IsReusable
         {
-            get { return true; }
+            get { return false; }
         }
 
         public void ProcessRequest(HttpContext context)
@@ -500,9 +500,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     memoryStream.Dispose();
                     ms.Dispose();
                     contentType = "image/bmp";
-                    // ToArray still works after Dispose. The returned bytes are the unresized BMP
-                    // in memoryStream, not the encoded thumbnail in ms.
-                    return memoryStream.ToArray(); //This is the original code for stamps (pre-8.2SP2)
+                    // ToArray still works after Dispose. The returned bytes are the encoded
+                    // thumbnail in ms.
+                    return ms.ToArray();
                 }
             }
             else
