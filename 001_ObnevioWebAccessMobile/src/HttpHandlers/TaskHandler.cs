@@ -295,9 +295,9 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                 // ExtraInfo is always deserialized as entry-movement info, whatever OperationType
                 // says. A null result skips the block below, and the null check further down
                 // covers the same case.
-                EntryMovementStatusForStoragExtraInfo entryMovementExtraInfo = JsonConvert.DeserializeObject<EntryMovementStatusForStoragExtraInfo>(statusStorage.ExtraInfo);
+                EntryMovementStatusForStoragExtraInfo entryMovementExtraInfo = statusStorage.ExtraInfo == null ? null : JsonConvert.DeserializeObject<EntryMovementStatusForStoragExtraInfo>(statusStorage.ExtraInfo);
                 bool isCompleted = true;
-                if (statusStorage.LongOps != null && statusStorage.LongOps.Count > 0 && entryMovementExtraInfo.LongOpsNum != 0)
+                if (statusStorage.LongOps != null && statusStorage.LongOps.Count > 0 && entryMovementExtraInfo != null && entryMovementExtraInfo.LongOpsNum != 0)
                 {
                     // Progress is rebuilt from scratch on each poll rather than added to the
                     // stored value, so repeated polling never inflates it.
@@ -308,15 +308,17 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                     // never hits zero. Example: LongOpsNum 4 with UninitLongOp 1 gives 3 tracked,
                     // so each operation at 60 percent adds Convert.ToInt32(60 * 1/3) = 20.
                     int trackedLongOpsNum = Math.Max(1, entryMovementExtraInfo.LongOpsNum - entryMovementExtraInfo.UninitLongOp);
+                    bool anyRefreshed = false;
                     foreach (LongOpContainer lop in statusStorage.LongOps)
                     {
                         Obnevio.RepositoryAccess.LongOperation longOp = lop.LongOp;
                         if (longOp.IsOpen)
                         {
                             longOp.Refresh();
+                            anyRefreshed = true;
                             // Only operations refreshed on this call are checked for errors, so
                             // the failed lists below reflect the current poll alone and replace
-                            // whatever earlier polls stored.
+                            // whatever earlier polls stored, unless no operation was refreshed.
                             if (longOp.ErrorCode != 0)
                             {
                                 failedEntryMessages.Add(new ErrorMessage() { EntryId = ((LongOpEntryContainer)lop).EntryId, Message = ErrorHandler.GetErrorObjectMessage(ErrorHandler.GetLongOperationException(lop.LongOp)) });
@@ -331,8 +333,11 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
                     // Rounding each share separately can push the sum past 100, so the total is
                     // clamped here.
                     statusStorage.Progress = Math.Min(statusStorage.Progress, 100);
-                    entryMovementExtraInfo.FailedEntryIDs = failedEntryMessages.Select(m => m.EntryId).ToArray();
-                    entryMovementExtraInfo.FailedMessages = failedEntryMessages.Select(m => m.Message).ToArray();
+                    if (anyRefreshed)
+                    {
+                        entryMovementExtraInfo.FailedEntryIDs = failedEntryMessages.Select(m => m.EntryId).ToArray();
+                        entryMovementExtraInfo.FailedMessages = failedEntryMessages.Select(m => m.Message).ToArray();
+                    }
                     statusStorage.ExtraInfo = JsonConvert.SerializeObject(entryMovementExtraInfo);
                 }
 
