@@ -528,13 +528,13 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     username = PrependLfdsDomainIfNecessary(username);
                 }
 
-                bool needsSSO = repositories.Any(repoName => GetRepoConfigBooleanValue(repoName, "UseSSO"));
+                bool needsSSO = repositories != null && repositories.Any(repoName => GetRepoConfigBooleanValue(repoName, "UseSSO"));
                 if (!needsSSO && isCloudOperationMode)
                 {
                     needsSSO = true;
                 }
 
-                if (!needsSSO && repositories.Count == 0 && (isCloudOperationMode || isOnPremSsoEnabled || (isAutoLogin && !string.IsNullOrEmpty(password))))
+                if (!needsSSO && (repositories == null || repositories.Count == 0) && (isCloudOperationMode || isOnPremSsoEnabled || (isAutoLogin && !string.IsNullOrEmpty(password))))
                 {
                     // Get repository name and determines if repository uses SSO or not.
                     var reposName = GetDefaultRepository();
@@ -544,12 +544,12 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     }
                 }
 
-                if (!needsSSO && formServers.Any(formServer => DoesFormServerUseSSO(formServer)))
+                if (!needsSSO && formServers != null && formServers.Any(formServer => DoesFormServerUseSSO(formServer)))
                 {
                     needsSSO = true;
                 }
 
-                if (!isCloudOperationMode && !needsSSO && (formServers.Count == 0))
+                if (!isCloudOperationMode && !needsSSO && (formServers == null || formServers.Count == 0))
                 {
                     if (isCloudOperationMode || isOnPremSsoEnabled || (isAutoLogin && !string.IsNullOrEmpty(password)))
                     {
@@ -656,7 +656,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 //try to authenticate against forms
                 isSsoEnabledCloud = isCloudOperationMode;
                 needsSSO = isSsoEnabledCloud;
-                if (!needsSSO && (!isCloudOperationMode) && (formServers.Any(DoesFormServerUseSSO)))
+                if (!needsSSO && (!isCloudOperationMode) && (formServers != null && formServers.Any(DoesFormServerUseSSO)))
                 {
                     needsSSO = true;
                 }
@@ -793,9 +793,10 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 if (repoLoginSuccess && formLoginSuccess)
                 {
                     // This is a User Login information logging
+                    bool repoLoggedIn = result.ContainsKey("Repositories");
                     WebAccessMobileSession webAccessMobileSession = WebAccessMobileSession.GetSessionObject(HttpContext.Current.Session);
                     String currentRepoToLogIn = null;
-                    if (repositories.Count == 0)
+                    if (repositories == null || repositories.Count == 0)
                     {
                         String accountId = WAMConnectionManager.GetCloudAccountId();
                         currentRepoToLogIn = GetDefaultRepository(accountId);
@@ -804,12 +805,12 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     {
                         currentRepoToLogIn = repositories[0];
                     }
-                    WAMRepository repo = webAccessMobileSession.ConnectionManager.GetRepositoryByName(currentRepoToLogIn, false);
+                    WAMRepository repo = repoLoggedIn ? webAccessMobileSession.ConnectionManager.GetRepositoryByName(currentRepoToLogIn, false) : null;
                     WAMLogger.LogSqlite(Session.SessionID,
-                        repoLoginSuccess ? repo.Session.UserName.ToLower() : ((List<SerializableDictionary<string, object>>)result["FormServers"])[0]["FullName"] as string,
+                        repoLoggedIn ? repo.Session.UserName.ToLower() : ((List<SerializableDictionary<string, object>>)result["FormServers"])[0]["FullName"] as string,
                         uniqueID, "DEVICES_LOG_ACTION_LOGIN",
-                        repoLoginSuccess ? string.Join(",", repositories) : "",
-                        formLoginSuccess ? string.Join(",", formServers) : "");
+                        repoLoggedIn ? string.Join(",", repositories) : "",
+                        formLoginSuccess && formServers != null ? string.Join(",", formServers) : "");
                 }
 
                 ApplyAddonSettings(result);
@@ -1867,7 +1868,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
             if (!string.IsNullOrEmpty(defaultVolumeID_Config))
             {
-                results["DefaultVolumeID"] = Configuration.Instance.GetConfiguration().GetRepository(repo.Name).VolumeId;
+                results["DefaultVolumeID"] = defaultVolumeID_Config;
             }
             else
             {
