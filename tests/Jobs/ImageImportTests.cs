@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile.HttpHandlers;
+using Obnevio.WebAccessMobile.ImportAppendImage;
 using Obnevio.WebAccessMobile.Operation;
 using Obnevio.WebAccessMobileCommon;
 using Obnevio.WebAccessMobileCommon.Util;
@@ -141,6 +143,40 @@ namespace Obnevio.Tests.Jobs
                 HttpContext.Current = login.Context;
                 Assert.True(UploadAndImportTests.Locked(docId));
                 Assert.Equal(0, Convert.ToInt32(new DocumentHandler().GetDocumentInfo(Repo, docId)["numPages"]));
+            }
+        }
+
+        [Fact]
+        public void OcrResult_WhoseLocationFileEndsInAPartRecord_KeepsOnlyTheFilesRectangles()
+        {
+            // Past the licence, a processed page goes into its document through ImportHelper
+            // (PageUploader, ImportImageOperation): the image, the UTF-16 text and the word
+            // locations, copied eight bytes at a time.
+            using (var login = new LoggedInSession())
+            {
+                var document = (Obnevio.RepositoryAccess.DocumentInfo)Obnevio.RepositoryAccess.Entry.GetEntryInfo(EditPagesTests.NewDocument(login), login.Repository.Session);
+                string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                System.IO.Directory.CreateDirectory(dir);
+                string image = System.IO.Path.Combine(dir, "page.png"), text = System.IO.Path.Combine(dir, "page.txt"), locations = System.IO.Path.Combine(dir, "page.loc");
+                System.IO.File.WriteAllBytes(image, Scan());
+                System.IO.File.WriteAllText(text, "INVOICE", System.Text.Encoding.Unicode);
+                // One rectangle (10, 30, 150, 70) and four bytes more.
+                var bytes = new List<byte>();
+                foreach (short v in new short[] { 10, 30, 150, 70, 1, 2 }) bytes.AddRange(BitConverter.GetBytes(v));
+                System.IO.File.WriteAllBytes(locations, bytes.ToArray());
+
+                typeof(ImportEntry).Assembly.GetType("Obnevio.WebAccessMobile.ImportAppendImage.ImportHelper").GetMethod("ImportToLF")
+                    .Invoke(null, new object[] { new ImportEntry(image, text, locations), document });
+
+                var rectangles = new List<Obnevio.RepositoryAccess.Common.LfRectangle>();
+                using (var reader = document.GetPageInfo(1).ReadLocationsPagePart())
+                {
+                    while (!reader.EndOfStream) rectangles.Add(reader.Read());
+                }
+                Assert.Equal("INVOICE", document.GetPageInfo(1).ReadTextPagePart().ReadToEnd());
+                Assert.Single(rectangles);
+                Assert.Equal(150, rectangles[0].Right);
+                System.IO.Directory.Delete(dir, true);
             }
         }
     }

@@ -154,8 +154,8 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
                     // 0, 8 and 16.
                     for (long charPosition = 0; charPosition < locFileSizeInBytes; charPosition += TEXT_BYTE_IN_BYTES)
                     {
-                        locReader.Read(byteBuffer, 0, TEXT_BYTE_IN_BYTES);
-                        locWriter.Write(byteBuffer, 0, TEXT_BYTE_IN_BYTES);
+                        int locBytesRead = locReader.Read(byteBuffer, 0, TEXT_BYTE_IN_BYTES);
+                        locWriter.Write(byteBuffer, 0, locBytesRead);
                     }
 
 
