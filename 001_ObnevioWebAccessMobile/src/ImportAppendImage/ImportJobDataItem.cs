@@ -250,7 +250,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             {
                 return false;
             }
-            return true;
+            return this.ShouldRemoveImmediatelyOnCompletion || DateTime.Now - this.EndTime > timeRecordShouldBeKept;
         }
 
         bool allInputReveived;
