@@ -18,7 +18,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
         /// </summary>
         public void Add(ImportJobID importJobID, List<Tuple<int, List<ImportEntry>>> entryIdxAndGroups)
         {
-            if (!orderedEntryGroups.ContainsKey(importJobID))
+            if (!orderedEntryGroups.ContainsKey(importJobID) && entryIdxAndGroups.Count > 0)
             {
                 orderedEntryGroups.Add(importJobID, new Queue<Tuple<int, List<ImportEntry>>>());
             }
