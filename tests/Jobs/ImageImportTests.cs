@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -177,6 +178,34 @@ namespace Obnevio.Tests.Jobs
                 Assert.Single(rectangles);
                 Assert.Equal(150, rectangles[0].Right);
                 System.IO.Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void AllInputOfADocument_ScannedFromTwoDevices_CompletesBothImportJobs()
+        {
+            // The import jobs behind ImportAppendImage.aspx (NewDocumentPageImporter's job data):
+            // each device's pages of a document make one job, and the end of the input
+            // (EntryHandler: AllInputForJobRecieved) is set on every job of that document.
+            var assembly = typeof(ImportJobID).Assembly;
+            object data = Activator.CreateInstance(assembly.GetType("Obnevio.WebAccessMobile.ImportAppendImage.UImportJobData"), true);
+            Type type = data.GetType();
+            var jobs = new[] { "phone", "tablet" }.Select(device => new ImportJobID(new ImportEntryCacheID(device, Repo), 42, null)).ToArray();
+            foreach (var job in jobs)
+            {
+                type.GetMethod("AddEntryGroup").Invoke(data, new object[] { job, 42, new List<ImportEntry>(), null, null, 1, new ImportAppendArgs(), 0 });
+                type.GetMethod("UpdateEntryStatus", new[] { job.GetType(), typeof(int), typeof(ImportEntryGroupState.ImageProcessingState) })
+                    .Invoke(data, new object[] { job, 0, ImportEntryGroupState.ImageProcessingState.Done });
+                type.GetMethod("UpdateEntryStatus", new[] { job.GetType(), typeof(int), typeof(ImportEntryGroupState.UploadState) })
+                    .Invoke(data, new object[] { job, 0, ImportEntryGroupState.UploadState.Done });
+            }
+
+            type.GetMethod("SetAllInputRecieved").Invoke(data, new object[] { jobs[0].ImportEntryCacheID, 42 });
+
+            foreach (var job in jobs)
+            {
+                var status = (ImportJobStatus)type.GetMethod("GetImportJobStatus").Invoke(data, new object[] { job });
+                Assert.True(status.DocumentCreationComplete);
             }
         }
     }

@@ -105,9 +105,9 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
         /// </summary>
         public void SetAllInputRecieved(ImportEntryCacheID importEntryCacheID, int lfDocID)
         {
-            foreach (var job in dataItems.Values)
+            foreach (var job in dataItems.Values.ToList())
             {
-                // Only the first matching job that is already Done gets its done event; jobs still
+                // Every matching job that is already Done gets its done event; jobs still
                 // running are just flagged.
                 if (job.LFDocID == lfDocID)
                 {
@@ -116,7 +116,6 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
                     if (job.ImportJobState == ImportJobState.Done)
                     {
                         this.OnImportJobDone(job.ImportJobID);
-                        break;
                     }
                 }
             }
@@ -205,6 +204,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             }
             this.OnImportJobDone(importJobID);
             dataItems.Remove(importJobID);
+            jobsMarkedForDeletion.Add(importJobID);
         }
 
         /// <summary>
