@@ -115,8 +115,8 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
 
 
         /// <summary>
-        /// Drops every queued group of one job, and the cache ID too once no jobs remain; a group
-        /// already being uploaded still finishes.
+        /// Drops every queued group of one job, and the cache ID too once no jobs remain and it is not
+        /// locked (a locked one is dropped by UnlockGroup); a group already being uploaded still finishes.
         /// </summary>
         public void Remove(ImportJobID importJobID)
         {
@@ -126,7 +126,7 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
             ImportEntryCacheID importEntryCacheID = importJobID.ImportEntryCacheID;
 
             innerUploadQueues[importEntryCacheID].Remove(importJobID);
-            if (innerUploadQueues[importEntryCacheID].IsEmpty)
+            if (innerUploadQueues[importEntryCacheID].IsEmpty && !lockedImportEntryCacheIDs.Contains(importEntryCacheID))
             {
                 Remove(importEntryCacheID);
             }
