@@ -83,12 +83,18 @@ namespace Obnevio.WebAccessMobile.Listings
                 }
                 #endregion
 
-                // Unlike the entry listing, a listing that is still null after this call is not
-                // checked for.
+                // As in the entry listing, a listing that is still null after this call yields
+                // an empty page.
                 if (m_listing == null)
                 {
                     this.CreateInternalListing();
                 } 
+
+                if (m_listing == null)
+                {
+                    page.Rows = new List<T>();
+                    return page;
+                }
 
                 page.TotalRows = m_listing.RowCount;
                 // Rows are 1-based: page 1 of 20 starts at row 21.
