@@ -372,7 +372,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 }
 
                 var fieldValueHits = search.GetAllFieldHits(entryId);
-                var contextHits = search.GetContextHitListing(entryId);
+                using (var contextHits = search.GetContextHitListing(entryId))
                 foreach(var context in contextHits)
                 {
                     var ctx = context.FieldName;
