@@ -317,7 +317,7 @@ namespace Obnevio.WebAccessMobile.Listings
             {
                 // A page near the end contributes only its remaining rows. For example, with 45
                 // rows and pages {0, 2}, the count is 20 + 5 = 25.
-                length += Math.Min(pageSize, m_listing.RowCount - (page * pageSize));
+                length += Math.Max(0, Math.Min(pageSize, m_listing.RowCount - (page * pageSize)));
             }
 
             int[] entryIds = new int[length];
