@@ -293,7 +293,9 @@ namespace Obnevio.WebAccessMobile.Listings
 
             this.AddBaseParameters(entryListingSettings, lsort);
             // Rows are fetched from the repository in batches of 100.
-            m_listing = folder.OpenFolderListing(entryListingSettings, 100);
+            var newListing = folder.OpenFolderListing(entryListingSettings, 100);
+            this.Dispose();
+            m_listing = newListing;
         }
 
         public class Row : WAMEntryListing.Row
@@ -369,7 +371,7 @@ namespace Obnevio.WebAccessMobile.Listings
             //good ol' fasioned search to find a entry list number
             int rowNumber = GetRowNumberForName(folderName, 1);
 
-            return (int)(rowNumber / PAGE_SIZE);
+            return (int)((rowNumber - 1) / PAGE_SIZE);
         }
 
         /// <summary>
