@@ -93,12 +93,16 @@ namespace Obnevio.Tests.Jobs
         }
 
         /// <summary>An import context as the client drives it: properties, the electronic file (raw body), save.</summary>
-        private static CreateDocumentStatus SaveThroughImportContext(LoggedInSession login, CreateDocumentParameters props, string extension, byte[] data)
+        private static CreateDocumentStatus SaveThroughImportContext(LoggedInSession login, CreateDocumentParameters props, string extension, byte[] data, CreateEdocParameters edoc = null)
         {
             var handler = new DocumentHandler();
             string token = handler.CreateImportContext(Repo).Token;
             handler.SetDocumentProperties(Repo, token, props);
-            var attach = PostedRequest.Start(login, "HttpHandlers/DocumentHandler.ashx/AttachElectronicFile", "repository=" + Repo + "&o=" + token + "&e=" + extension,
+            if (edoc != null)
+            {
+                handler.SetEdocProperties(Repo, token, edoc);
+            }
+            var attach = PostedRequest.Start(login, "HttpHandlers/DocumentHandler.ashx/AttachElectronicFile", "repository=" + Repo + "&o=" + token + (extension == null ? "" : "&e=" + extension),
                 "POST", "application/octet-stream", data);
             new DocumentHandler().ProcessRequest(attach);
             HttpContextOf(login);
@@ -139,6 +143,50 @@ namespace Obnevio.Tests.Jobs
                 Assert.Equal("PDF page", document.GetPageInfo(1).ReadTextPagePart().ReadToEnd().Trim());
                 Assert.Equal("pdf", document.Extension);
                 Assert.Equal((long)pdf.Length, Convert.ToInt64(new DocumentHandler().GetEdocInfo(Repo, id)["size"]));
+            }
+        }
+
+        // A file sent without its extension is kept as the electronic document.
+        [Fact]
+        public void ImportContext_KeepsAFileSentWithoutAnExtension()
+        {
+            using (var login = new LoggedInSession())
+            {
+                byte[] data = Encoding.UTF8.GetBytes("Sent without an extension " + Guid.NewGuid());
+                var saved = SaveThroughImportContext(login, new CreateDocumentParameters { Name = "Ctx plain " + Guid.NewGuid().ToString("N").Substring(0, 6), ParentId = 4, Volume = "DEFAULT" },
+                    null, data, new CreateEdocParameters { GenerateImages = false, GenerateTexts = false });
+
+                Assert.NotEqual(0, saved.DocumentId);
+                Assert.Equal((long)data.Length, Convert.ToInt64(new DocumentHandler().GetEdocInfo(Repo, saved.DocumentId)["size"]));
+            }
+        }
+
+        // A new version that cannot be imported (a wrong PDF password) leaves the versioned document.
+        [Fact]
+        public void ImportContext_NewVersionWithAWrongPdfPassword_KeepsTheVersionedDocument()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var entries = new EntryHandler();
+                string name = MoveCopyDeleteTests.NewName("Contract");
+                int docId = (int)entries.CreateNewDocument(Repo, MoveCopyDeleteTests.WorkFolder, name, false, 1, false)["ID"];
+                Assert.True(entries.PutUnderVersionControl(Repo, docId));
+                byte[] pdf;
+                using (var document = new PdfSharp.Pdf.PdfDocument())
+                using (var stream = new System.IO.MemoryStream())
+                {
+                    document.AddPage();
+                    document.SecuritySettings.UserPassword = "right";
+                    document.Save(stream);
+                    pdf = stream.ToArray();
+                }
+
+                Assert.ThrowsAny<Exception>(() => SaveThroughImportContext(login, new CreateDocumentParameters { Name = name, ParentId = MoveCopyDeleteTests.WorkFolder, Volume = "DEFAULT", NewVersion = true },
+                    "pdf", pdf, new CreateEdocParameters { GenerateImages = true, GenerateTexts = true, PdfPassword = "wrong" }));
+                HttpContextOf(login);
+
+                Assert.Contains(name, MoveCopyDeleteTests.Names(MoveCopyDeleteTests.WorkFolder));
+                Assert.False(Locked(docId));
             }
         }
 

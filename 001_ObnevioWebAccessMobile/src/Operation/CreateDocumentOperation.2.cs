@@ -209,8 +209,7 @@ namespace Obnevio.WebAccessMobile.Operation
 
         /// <summary>
         /// The bytes are stored through the upload manager under the current session, and only the
-        /// returned token is kept. The extension must be set here or ImportEdoc fails, because it
-        /// calls ext.ToLower().
+        /// returned token is kept. Without an extension the file is imported as a generic edoc.
         /// </summary>
         public void AddEdoc(byte[] edocData, String fileExtension)
         {
@@ -485,8 +484,8 @@ namespace Obnevio.WebAccessMobile.Operation
         }
 
         /// <summary>
-        /// Any failure deletes the document, including a reused, version-controlled one, and
-        /// rethrows. Cancellation returns early and keeps the document.
+        /// Any failure deletes a newly created document and rethrows; a reused, version-controlled
+        /// one is kept and unlocked. Cancellation returns early and keeps the document.
         /// </summary>
         private void ImportEdoc(CancellationToken cToken)
         {
@@ -524,12 +523,13 @@ namespace Obnevio.WebAccessMobile.Operation
 
                 var pFile = WAMUploadManager.GetFilePath(filetoken);
                 TempFileManager.AddPath(pFile);
+                ext = ext ?? "";
 
                 // Image conversion applies to listed types only when this is not a new version.
                 // Text is excluded even when listed so it can use the text path. Matching is a
                 // substring test on the comma list, so a short extension such as "if" also matches
                 // "tif".
-                if (GetFileConversionList().ToLower().Contains(ext.ToLower()) && !m_newVersion && ext.ToLower() != "txt")
+                if (ext != "" && GetFileConversionList().ToLower().Contains(ext.ToLower()) && !m_newVersion && ext.ToLower() != "txt")
                 {
                     _importer.ImportImages(pFile);
                 }
@@ -604,7 +604,14 @@ namespace Obnevio.WebAccessMobile.Operation
             }
             catch 
             {
-                DeleteDocument();
+                if (!(m_newVersion && m_IsUnderVersionControl))
+                {
+                    DeleteDocument();
+                }
+                else
+                {
+                    UnlockDocument();
+                }
                 throw;
             }
         }
