@@ -108,8 +108,7 @@ namespace Obnevio.WebAccessMobile.Operation
 
         /// <summary>
         /// Applies the user's briefcase content settings. A null override takes folder structure
-        /// from the settings, which replaces the value set from the parameters in
-        /// ExportAsBriefcase.
+        /// from the settings; otherwise it comes from the override.
         /// </summary>
         private void configureBriefcaseExporter(WAMRepository repo, BriefcaseExporter briefcaseExporter, List<Int32> EntryIDArray, ExportBriefCaseParameters overrideOpts)
         {
@@ -149,7 +148,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     m_briefcaseExporter.AuditReasonId = setup.ExportReasonID;
                 }
                 m_briefcaseExporter.PreserveFolderStructure = setup.PreserveStructure;
-                this.configureBriefcaseExporter(repo, m_briefcaseExporter, EntryIDArray, null);
+                this.configureBriefcaseExporter(repo, m_briefcaseExporter, EntryIDArray, setup);
                 if (cToken.IsCancellationRequested)
                 {
                     return;
