@@ -212,8 +212,11 @@ namespace Obnevio.WebAccessMobile.Operation
         {
             // Stops the import in progress, then releases the importer before the uploaded file is
             // deleted.
-            briefcaseImporter.CancelImport();
-            briefcaseImporter.Close();
+            if (briefcaseImporter != null)
+            {
+                briefcaseImporter.CancelImport();
+                briefcaseImporter.Close();
+            }
             DeleteEdocLocalCopy();
             base.Cancel();
         }
@@ -534,44 +537,18 @@ namespace Obnevio.WebAccessMobile.Operation
                                         {
                                             fieldIds.Add(fieldID);
                                         }
-                                        int lower = 1;
                                         int count = fieldIds.Count;
-                                        int upper = count + 1;
                                         int middle = 1;
                                         int result = 1;
                                         FieldInfo me = null;
-                                        // Searches the briefcase field's valid matches for a field
-                                        // whose name equals it, comparing names ordinally and
-                                        // stepping by a halving amount. With 5 matches, upper
-                                        // starts at 6 and steps 3, 1 and then 0, so middle can go
-                                        // 1, 4, 5. The result is only correct if the field ids are
-                                        // ordered by name in the order the ordinal comparison
-                                        // expects.
-                                        while (upper >= 1 && result != 0)
+                                        // Searches the briefcase field's valid matches, in order,
+                                        // for a field whose name equals it, comparing names
+                                        // ordinally.
+                                        while (middle <= count && result != 0)
                                         {
-                                            upper /= 2;
                                             me = Field.GetInfo(fieldIds[middle - 1], briefcaseImporter.Session);
                                             result = string.Compare(me.Name, field.Name, StringComparison.Ordinal);
-                                            if (result < 0)
-                                            {
-                                                if (middle == count)
-                                                {
-                                                    break;
-                                                }
-                                                middle = middle + upper;
-                                            }
-                                            else if (result > 0)
-                                            {
-                                                if (middle == 1)
-                                                {
-                                                    break;
-                                                }
-                                                middle = middle - upper;
-                                            }
-                                            // Keeps middle within 1..count so that fieldIds[middle
-                                            // - 1] stays a valid index after a step goes past
-                                            // either end.
-                                            middle = Math.Min(count, Math.Max(middle, 1));
+                                            middle++;
                                         }
                                         // A result of 0 means a field with the same name was
                                         // found, so the briefcase field is mapped to it unless the
