@@ -412,6 +412,10 @@ namespace Obnevio.WebAccessMobile.Operation
                     if (string.IsNullOrEmpty(path))
                     {
                         errorFileToken.Add(m_edocFileToken[j]);
+                        if (m_Jobstatus.Count <= j)
+                            m_Jobstatus.Add(new JobStatus { imageprocessstate = ImportEntryGroupState.ImageProcessingState.HasErrors, uploadstate = ImportEntryGroupState.UploadState.NotReady });
+                        else
+                            m_Jobstatus[j] = new JobStatus { imageprocessstate = ImportEntryGroupState.ImageProcessingState.HasErrors, uploadstate = ImportEntryGroupState.UploadState.NotReady };
                         continue;
                     }
                     TempFileManager.AddPath(path);
