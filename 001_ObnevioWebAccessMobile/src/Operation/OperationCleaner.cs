@@ -22,7 +22,7 @@ namespace Obnevio.WebAccessMobile.Operation
 
         /// <summary>
         /// The interlocked flag makes a call return at once while another call is still running.
-        /// The flag is reset only if the body does not throw.
+        /// The flag is reset also when the body throws.
         /// </summary>
         public static void CleanupInprocCallback()
         {
@@ -30,26 +30,31 @@ namespace Obnevio.WebAccessMobile.Operation
             {
                 return;
             }
-            DateTime timeNow = DateTime.Now.ToUniversalTime();
-            IEnumerator<KeyValuePair<string, WAMAsynchronousOperation>> iterator = WAMAsynchronousOperation.GetInprocStartedOpEnumerator();
-            // Expired keys are collected first, so the dictionary is not changed while it is being
-            // enumerated.
-            List<string> expiredOps = new List<string>();
-            while (iterator.MoveNext())
+            try
             {
-                if (timeNow > iterator.Current.Value.StatusForStorage.ExpireTime)
+                DateTime timeNow = DateTime.Now.ToUniversalTime();
+                IEnumerator<KeyValuePair<string, WAMAsynchronousOperation>> iterator = WAMAsynchronousOperation.GetInprocStartedOpEnumerator();
+                // Expired keys are collected first, so the dictionary is not changed while it is being
+                // enumerated.
+                List<string> expiredOps = new List<string>();
+                while (iterator.MoveNext())
                 {
-                    expiredOps.Add(iterator.Current.Key);
+                    if (timeNow > iterator.Current.Value.StatusForStorage.ExpireTime)
+                    {
+                        expiredOps.Add(iterator.Current.Key);
+                    }
+                }
+
+                foreach (string opToken in expiredOps)
+                {
+                    WAMAsynchronousOperation op;
+                    WAMAsynchronousOperation.DeleteInprocStartedOperaton(opToken, out op);
                 }
             }
-
-            foreach (string opToken in expiredOps)
+            finally
             {
-                WAMAsynchronousOperation op;
-                WAMAsynchronousOperation.DeleteInprocStartedOperaton(opToken, out op);
+                Interlocked.Exchange(ref _inprocCleanupCallbackRunning, 0);
             }
-
-            Interlocked.Exchange(ref _inprocCleanupCallbackRunning, 0);
         }
 
         public static void CleanupOperationCallback()
@@ -58,38 +63,43 @@ namespace Obnevio.WebAccessMobile.Operation
             {
                 return;
             }
-            DateTime timeNow = DateTime.Now.ToUniversalTime();
-            // Operations live in the shared "<global>" storage, so expiry applies across all
-            // sessions.
-            IDictionary<string, WAMAsynchronousOperation> operations = WebStorageUtil.GetWebStorage("<global>").GetDictionary<WAMAsynchronousOperation>("WebOperation", true);
-            List<string> expiredOps = new List<string>();
-            foreach (WAMAsynchronousOperation operation in operations.Values)
+            try
             {
-                if (timeNow > operation.StatusForStorage.ExpireTime)
+                DateTime timeNow = DateTime.Now.ToUniversalTime();
+                // Operations live in the shared "<global>" storage, so expiry applies across all
+                // sessions.
+                IDictionary<string, WAMAsynchronousOperation> operations = WebStorageUtil.GetWebStorage("<global>").GetDictionary<WAMAsynchronousOperation>("WebOperation", true);
+                List<string> expiredOps = new List<string>();
+                foreach (WAMAsynchronousOperation operation in operations.Values)
                 {
-                    expiredOps.Add(operation.Token);
+                    if (timeNow > operation.StatusForStorage.ExpireTime)
+                    {
+                        expiredOps.Add(operation.Token);
+                    }
+                }
+
+                for (int i = 0; i < expiredOps.Count; i++)
+                {
+                    try
+                    {
+                        operations.Remove(expiredOps[i]);
+                    }
+                    catch (KeyNotFoundException)
+                    {
+                        //It is fine if it tries to remove an expired operation that is no longer in the queue.
+                    }
+
+                    // In persistent storage mode there is a short pause between removals.
+                    if (WebStorageUtil.PersistentStorageMode())
+                    {
+                        System.Threading.Thread.Sleep(50);
+                    }
                 }
             }
-
-            for (int i = 0; i < expiredOps.Count; i++)
+            finally
             {
-                try
-                {
-                    operations.Remove(expiredOps[i]);
-                }
-                catch (KeyNotFoundException)
-                {
-                    //It is fine if it tries to remove an expired operation that is no longer in the queue.
-                }
-
-                // In persistent storage mode there is a short pause between removals.
-                if (WebStorageUtil.PersistentStorageMode())
-                {
-                    System.Threading.Thread.Sleep(50);
-                }
+                Interlocked.Exchange(ref operationCleanupCallbackRunning, 0);
             }
-
-            Interlocked.Exchange(ref operationCleanupCallbackRunning, 0);
         }
     }
 }
