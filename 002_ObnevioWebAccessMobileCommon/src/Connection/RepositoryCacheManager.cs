@@ -299,14 +299,15 @@ namespace Obnevio.WebAccessMobileCommon.Connection
         {
             if (m_privilege == null)
             {
-                m_privilege = new ConcurrentDictionary<Privileges, bool>();
+                ConcurrentDictionary<Privileges, bool> privileges = new ConcurrentDictionary<Privileges, bool>();
                 foreach (string name in Enum.GetNames(typeof(Privileges)))
                 {
                     // Names are parsed back so every named member is queried; with aliased values
                     // the last name wins the same key.
                     Privileges privilege = (Privileges)Enum.Parse(typeof(Privileges), name);
-                    m_privilege[privilege] = session.HasAllPrivileges(privilege);
+                    privileges[privilege] = session.HasAllPrivileges(privilege);
                 }
+                m_privilege = privileges;
             }
             bool hasPrivilege = false;
             m_privilege.TryGetValue(p, out hasPrivilege);
@@ -408,16 +409,18 @@ namespace Obnevio.WebAccessMobileCommon.Connection
                 {
                     if (m_linkDefinitions == null)
                     {
-                        // Assigned before filling, so another thread passing the unlocked check
-                        // can see a list that is still being filled.
-                        m_linkDefinitions = new List<WAMLinkDefinition>();
-                        m_linkTypes = new List<EntryLinkTypeInfo>();
+                        // Filled locally and published only when complete; the link types are
+                        // assigned first because the unlocked check reads the definitions.
+                        List<WAMLinkDefinition> definitions = new List<WAMLinkDefinition>();
+                        List<EntryLinkTypeInfo> types = new List<EntryLinkTypeInfo>();
                         foreach (IEntryLinkTypeInfo linkTypeInfo in EntryLinkType.EnumAll(repo.Session))
                         {
                             EntryLinkTypeInfo linkType = (EntryLinkTypeInfo)linkTypeInfo;
-                            m_linkDefinitions.Add(new WAMLinkDefinition(linkType));
-                            m_linkTypes.Add(linkType);
+                            definitions.Add(new WAMLinkDefinition(linkType));
+                            types.Add(linkType);
                         }
+                        m_linkTypes = types;
+                        m_linkDefinitions = definitions;
                     }
                 }
             }
@@ -532,13 +535,17 @@ namespace Obnevio.WebAccessMobileCommon.Connection
             {
                 using (new LockWrapper(m_classificationLevelLock))
                 {
-                    // Each thread that saw null rebuilds the list inside the lock, replacing any
-                    // list built before it.
-                    m_classificationLevels = new List<ClassificationLevelInfo>();
-                    using (ClassificationLevelInfoReader reader = ClassificationLevel.Enum(repo.Session))
+                    // Checked again inside the lock; the list is filled locally and published
+                    // only when complete.
+                    if (m_classificationLevels == null)
                     {
-                        foreach (ClassificationLevelInfo level in reader)
-                            m_classificationLevels.Add(level);
+                        List<ClassificationLevelInfo> levels = new List<ClassificationLevelInfo>();
+                        using (ClassificationLevelInfoReader reader = ClassificationLevel.Enum(repo.Session))
+                        {
+                            foreach (ClassificationLevelInfo level in reader)
+                                levels.Add(level);
+                        }
+                        m_classificationLevels = levels;
                     }
                 }
             }
