@@ -211,6 +211,8 @@ namespace Obnevio.WebAccessMobileCommon.Export
                 {
                     string tempDirectoryPath = null;
                     bool entriesExported = false;
+                    FileStream fs = null;
+                    ZipOutputStream zos = null;
 
                     try
                     {
@@ -224,8 +226,8 @@ namespace Obnevio.WebAccessMobileCommon.Export
 
                         m_filePath = Path.Combine(tempDirectoryPath, m_name + ".zip");
                         TempFileManager.AddPath(m_filePath);
-                        FileStream fs = File.Create(m_filePath);
-                        ZipOutputStream zos = new ZipOutputStream(fs);
+                        fs = File.Create(m_filePath);
+                        zos = new ZipOutputStream(fs);
 
                         // SharpZipLib levels run from 0 to 9; 5 sits between speed and size.
                         zos.SetLevel(5);
@@ -462,6 +464,15 @@ namespace Obnevio.WebAccessMobileCommon.Export
                     }
                     finally
                     {
+                        try
+                        {
+                            zos?.Close();
+                        }
+                        finally
+                        {
+                            fs?.Close();
+                        }
+
                         // This check sits in a finally block, so it also runs after the cancel
                         // return and after any exception from the loop. If no entry was written
                         // yet, this exception replaces that outcome and reaches the outer catch,
