@@ -68,6 +68,22 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void StampPreview_WithoutAFontSize_IsDrawnInTheDefaultSize()
+        {
+            using (var login = new LoggedInSession())
+            {
+                HttpContext context = PostedRequest.Start(login, "HttpHandlers/CreateStampPreviewHandler.ashx", "text=RECEIVED&font=DejaVu+Sans&documentId=5&db=" + Repo);
+                new CreateStampPreviewHandler().ProcessRequest(context);
+                byte[] unsized = PostedRequest.OutputBytes(context);
+                context = PostedRequest.Start(login, "HttpHandlers/CreateStampPreviewHandler.ashx", "text=RECEIVED&font=DejaVu+Sans&fontSize=12&documentId=5&db=" + Repo);
+                new CreateStampPreviewHandler().ProcessRequest(context);
+
+                Assert.NotEmpty(unsized);
+                Assert.Equal(PostedRequest.OutputBytes(context), unsized);
+            }
+        }
+
+        [Fact]
         public void StampPreview_LargerThanItsBoxIsCutToTheBox()
         {
             using (var login = new LoggedInSession())

@@ -114,7 +114,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
       string stampText = context.Request["text"];
       string fontFamily = context.Request["font"];
       float fontSize = 12f;
-      float.TryParse(context.Request["fontSize"], out fontSize);
+      if (!float.TryParse(context.Request["fontSize"], out fontSize)) { fontSize = 12f; }
       bool fontBold = string.Equals(context.Request["bold"], "true", StringComparison.CurrentCultureIgnoreCase);
       bool fontItalic = string.Equals(context.Request["italic"], "true", StringComparison.CurrentCultureIgnoreCase);
       bool fontUnderline = string.Equals(context.Request["underline"], "true", StringComparison.CurrentCultureIgnoreCase);
@@ -130,7 +130,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
       int previewHeight = 0;
       int.TryParse(context.Request["previewHeight"], out previewHeight);
       int docId = 1; // default to the repository template
-      int.TryParse(context.Request["documentId"], out docId);
+      if (!int.TryParse(context.Request["documentId"], out docId)) { docId = 1; }
       string repoName = context.Request["db"];
       Bitmap stampBitmap = null;
       WebAccessMobileSession session = WebAccessMobileSession.GetSessionObject(context.Session);
