@@ -77,13 +77,14 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                                               ref bool retrievedFromCache)
     {
       retrievedFromCache = true;
-      // This first check runs outside the lock, so a hit costs no lock; a miss is checked again
-      // under the writer lock before loading.
+      // Every check and read below runs under the writer lock, so no other cache method can
+      // change the cache while this lookup is in progress.
+      using (Lock.GetWriterLock(m_lock))
+      {
       if (!m_cachedImages.ContainsKey(filepath))
       {
-        using (Lock.GetWriterLock(m_lock))
         {
-          //check one more time in case the thread waited on the writer lock
+          //check one more time; the entry is known to be missing while the lock is held
           if (!m_cachedImages.ContainsKey(filepath))
           {            
             // Only the thread that actually loads the file reports false; a thread that finds the
@@ -101,9 +102,10 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
         }
       }
 
-      // This read runs outside the lock, so a concurrent clear, removal or trim can drop the entry
-      // between the checks above and here.
+      // This read runs under the same writer lock as the checks above, so no clear, removal or
+      // trim can drop the entry in between.
       return m_cachedImages[filepath].m_bitmap;
+      }
     }
 
     /// <summary>
