@@ -110,35 +110,49 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
         throw new NotSupportedException("Export not allowed. This is likely due to annotations being present in the document.");
       }
 
-      LfiBitmapSource bmp = new LfiWriteableBitmap(GetRawPageImage());
-
-      //create rotation
-      if (m_Page.ImageRotation != PageRotation.tdRotation0)
+      List<LfiBitmapSource> bitmaps = new List<LfiBitmapSource>();
+      try
       {
-        double degrees = m_Page.ImageRotationAngle;
-        bmp = new LfiRotatedBitmap(bmp, degrees, LfiRotationOptions.LfiResizeOptionPreserveSize);
+        LfiBitmapSource bmp = new LfiWriteableBitmap(GetRawPageImage());
+        bitmaps.Add(bmp);
+
+        //create rotation
+        if (m_Page.ImageRotation != PageRotation.tdRotation0)
+        {
+          double degrees = m_Page.ImageRotationAngle;
+          bmp = new LfiRotatedBitmap(bmp, degrees, LfiRotationOptions.LfiResizeOptionPreserveSize);
+          bitmaps.Add(bmp);
+        }
+
+        // Set up output encoder & bitmap, realizing the source image
+        LfiBitmapEncoder enc = new LfiBitmapEncoder(GetLfiContainerFormat(m_Format));
+        if (m_Format == WAM_Doc_Img_Format.DOCUMENT_FORMAT_JPEG)
+        {
+          enc.Quality = quality;
+        }
+
+        if (m_Format == WAM_Doc_Img_Format.DOCUMENT_FORMAT_TWO_COLOR_PNG)
+        {
+          PixelFormat format = PixelFormats.BlackWhite;
+          bmp = new LfiFormatConvertedBitmap(bmp, format);
+          bitmaps.Add(bmp);
+        }
+
+        using (var stream = new MemoryStream())
+        {
+          LfiBitmapFrame frame = new LfiBitmapFrame(bmp, GetLfiBitmapcodec(m_Format));
+          enc.Frames = new List<LfiBitmapFrame> { frame };
+          
+          enc.Save(stream);
+          return stream.ToArray();
+        }
       }
-
-      // Set up output encoder & bitmap, realizing the source image
-      LfiBitmapEncoder enc = new LfiBitmapEncoder(GetLfiContainerFormat(m_Format));
-      if (m_Format == WAM_Doc_Img_Format.DOCUMENT_FORMAT_JPEG)
+      finally
       {
-        enc.Quality = quality;
-      }
-
-      if (m_Format == WAM_Doc_Img_Format.DOCUMENT_FORMAT_TWO_COLOR_PNG)
-      {
-        PixelFormat format = PixelFormats.BlackWhite;
-        bmp = new LfiFormatConvertedBitmap(bmp, format);
-      }
-
-      using (var stream = new MemoryStream())
-      {
-        LfiBitmapFrame frame = new LfiBitmapFrame(bmp, GetLfiBitmapcodec(m_Format));
-        enc.Frames = new List<LfiBitmapFrame> { frame };
-        
-        enc.Save(stream);
-        return stream.ToArray();
+        for (int i = bitmaps.Count - 1; i >= 0; i--)
+        {
+          bitmaps[i].Dispose();
+        }
       }
     }
 
