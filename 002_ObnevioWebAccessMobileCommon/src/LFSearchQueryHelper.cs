@@ -63,7 +63,7 @@ namespace Obnevio.WebAccessMobileCommon
                 if (query[i] == '"')
                 {
                     // skip over contents of quoted string
-                    i = 1 + QuotedStringEndIndex(query, i);
+                    i = System.Math.Min(query.Length, 1 + QuotedStringEndIndex(query, i));
                     continue;
                 }
                 if (query[i] == '}')
