@@ -287,7 +287,8 @@ namespace Obnevio.WebAccessMobileCommon.Pages
                  * Hack.  The base "path" can be entirely different based on theme and wa alt base.  Therefore, if we don't know where we are coming from,
                  * dont try to compute assuming that "this" file is in the right directory.  Just use the root directory of the current application.
                  */
-                if (string.IsNullOrEmpty(Request.QueryString["is"]) || this.Request.UrlReferrer == null)
+                if (string.IsNullOrEmpty(Request.QueryString["is"]) || this.Request.UrlReferrer == null
+                    || !string.Equals(this.Request.UrlReferrer.Host, this.Request.Url.Host, StringComparison.OrdinalIgnoreCase))
                 {
                     // Counts the directories between the application root and this page to build
                     // one ".." per level. For example, Dialogs\Sub gives "../..".
