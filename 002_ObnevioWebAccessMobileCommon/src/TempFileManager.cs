@@ -71,7 +71,10 @@ namespace Obnevio.WebAccessMobileCommon
         {
             // The same path is also registered for normal expiry, so it is deleted by whichever
             // cleanup reaches it first.
-            tempPDFPathtoSessionDict[ path ] = sessionID;
+            lock( tempPDFPathtoSessionDict )
+            {
+                tempPDFPathtoSessionDict[ path ] = sessionID;
+            }
             AddPath( path );
         }
 
@@ -94,12 +97,15 @@ namespace Obnevio.WebAccessMobileCommon
 
             // NOTE: If you are adding or changing what goes into this dictionary, please check the cleanup roles
             // for the new entry.
-            tempPaths[path.ToLower() ] = new TempFile()
+            lock( tempPaths )
             {
-                ApplicationGuid = WAMInstanceManager.GetApplicationInstanceGuid(),
-                Expires = DateTime.UtcNow.AddMinutes(expirationMinutes),
-                ExpiresLocal = DateTime.Now.AddMinutes(expirationMinutes)
-            };
+                tempPaths[path.ToLower() ] = new TempFile()
+                {
+                    ApplicationGuid = WAMInstanceManager.GetApplicationInstanceGuid(),
+                    Expires = DateTime.UtcNow.AddMinutes(expirationMinutes),
+                    ExpiresLocal = DateTime.Now.AddMinutes(expirationMinutes)
+                };
+            }
         }
 
         // Remove all linearized pdfs created by the given sessionId
@@ -107,6 +113,7 @@ namespace Obnevio.WebAccessMobileCommon
         {
             // The loop works on a snapshot, which allows entries to be removed during it. The
             // session ID match is ordinal and case-sensitive.
+            lock (tempPDFPathtoSessionDict)
             foreach (var kvp in tempPDFPathtoSessionDict.ToList())
             {
                 if (string.Equals(kvp.Value, sessionID))
@@ -134,7 +141,10 @@ namespace Obnevio.WebAccessMobileCommon
             {
                 path = path.Substring(0, path.Length - 1 );
             }
-            tempPaths.Remove( path.ToLower() );
+            lock( tempPaths )
+            {
+                tempPaths.Remove( path.ToLower() );
+            }
         }
         
         public static bool ContainsPath( string path )
@@ -143,7 +153,10 @@ namespace Obnevio.WebAccessMobileCommon
             {
                 path = path.Substring(0, path.Length - 1 );
             }
-            return tempPaths.ContainsKey( path.ToLower() );
+            lock( tempPaths )
+            {
+                return tempPaths.ContainsKey( path.ToLower() );
+            }
         }
 
         // Adding a path or pinging a path renews its expiration time
@@ -307,6 +320,7 @@ namespace Obnevio.WebAccessMobileCommon
                 // seconds since expiration of each expired path
                 Dictionary<string, int> times = new Dictionary<string, int>();
 
+                lock( tempPaths )
                 foreach( KeyValuePair<string, TempFile> pair in tempPaths )
                 {
                     if( pair.Value.Expires < DateTime.UtcNow )
@@ -349,7 +363,10 @@ namespace Obnevio.WebAccessMobileCommon
                         }
                         if( removeItem )
                         {
-                            tempPaths.Remove( expiredPath );
+                            lock( tempPaths )
+                            {
+                                tempPaths.Remove( expiredPath );
+                            }
                         }
                     }
                     catch( Exception e )
