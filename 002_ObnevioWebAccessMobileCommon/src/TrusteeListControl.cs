@@ -84,11 +84,12 @@ namespace Obnevio.WebAccessMobileCommon
         /// <param name="inIsDisabled">whether the trustee is disable if applicable</param>
         public TrusteeListItem(string inDisplayName, string inTrusteeID, TrusteeListItemType inTrusteeType, bool inIsUser, bool inIsDisabled)
         {
-            // IsDisabled is never assigned here, so it keeps the default value false.
+            // IsDisabled is assigned from the caller's value.
             this.DisplayName = inDisplayName;
-            this.TrusteeID = inDisplayName;
+            this.TrusteeID = inTrusteeID;
             this.TrusteeType = inTrusteeType;
             this.IsUser = inIsUser;
+            this.IsDisabled = inIsDisabled;
         }
 
         #region IComparable Members
