@@ -95,5 +95,16 @@ namespace Obnevio.Tests.Jobs
                 }
             }
         }
+
+        [Fact]
+        public void BackgroundWork_OnceFinished_StaysFinishedAndCanBeJoined()
+        {
+            var work = new BackgroundThreadPoolWrapper(token => { }, "HarnessWork", null, null);
+            work.Start();
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !work.IsAlive, 10000));
+
+            Assert.False(work.IsAlive);
+            Assert.True(System.Threading.Tasks.Task.Run(() => work.Join()).Wait(10000));
+        }
     }
 }

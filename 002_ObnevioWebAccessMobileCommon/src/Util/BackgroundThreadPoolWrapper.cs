@@ -150,7 +150,13 @@ namespace Obnevio.WebAccessMobileCommon.Util
                     // A zero timeout only polls the event. It reports finished once the work has
                     // signalled, or after Cancel. After Join or Cancel disposes the event, the
                     // wait throws and the catch reports false.
-                    return !arEvent.WaitOne(0);
+                    if (arEvent.WaitOne(0))
+                    {
+                        // the successful wait consumed the signal, so put it back for later callers
+                        arEvent.Set();
+                        return false;
+                    }
+                    return true;
                 }
                 catch (Exception e)
                 {
