@@ -65,9 +65,8 @@ namespace Obnevio.WebAccessMobileCommon.Util
             var found = "";
             if (groupWebServices.Behaviors.EndpointBehaviors.ContainsKey("AltServiceBehavior"))
             {
-                // The behavior is found by name but then read by position, first behavior and its
-                // first extension, so this only works while that behavior is the first one.
-                var element = groupWebServices.Behaviors.EndpointBehaviors[0]?[0] as ClientCredentialsElement;
+                // The behavior is read by name, and its client credentials extension by type.
+                var element = groupWebServices.Behaviors.EndpointBehaviors["AltServiceBehavior"]?[typeof(ClientCredentialsElement)] as ClientCredentialsElement;
                 found = element?.ClientCertificate.FindValue;
             }
             foreach (var x509Certificate2 in collection)
