@@ -1711,13 +1711,18 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 // This returns the string built in the static constructor without touching the
                 // resources again. English requests therefore never see later changes to the
                 // resources or the help configuration.
-                return m_stringCollection["en"];
+                lock (m_stringCollection)
+                {
+                    return m_stringCollection["en"];
+                }
             }
 
             // The cache key is the full culture name, so "fr-FR" and "fr-CA" are built and stored
             // separately, even if they resolve to the same texts. Once a language is stored it is
             // never rebuilt, so changed help settings or resources do not reach it until the
             // process restarts.
+            lock (m_stringCollection)
+            {
             if (!m_stringCollection.ContainsKey(language))
             {
                 // Store the strings into a dictionary that the js will be using
@@ -1749,6 +1754,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             // After the branch above, the key is always present, either from an earlier request or
             // from the store just made.
             return m_stringCollection[language];
+            }
         }
     }
 }
