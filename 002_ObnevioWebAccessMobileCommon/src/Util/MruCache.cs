@@ -181,23 +181,26 @@ namespace Obnevio.WebAccessMobileCommon.Util
         }
 
         /// <summary>
-        /// Removes and disposes every entry not accessed for longer than maxAge. It takes no lock
-        /// itself, so the caller must hold the writer lock.
+        /// Removes and disposes every entry not accessed for longer than maxAge. It takes the
+        /// writer lock itself.
         /// </summary>
         public void TrimCacheByAge(TimeSpan maxAge)
         {
-            foreach (var entry in m_entries
-                .Where(entry => DateTime.Now.Subtract(entry.Value.LastAccessTimestamp) > maxAge)
-                .ToArray())
+            using (Web.Util.Lock.GetWriterLock(m_lock))
             {
-                m_entries.Remove(entry.Key);
-                try
+                foreach (var entry in m_entries
+                    .Where(entry => DateTime.Now.Subtract(entry.Value.LastAccessTimestamp) > maxAge)
+                    .ToArray())
                 {
-                    entry.Value.Dispose();
-                }
-                catch (Exception e)
-                {
-                    AppServerLogger.LogInformationalException(e);
+                    m_entries.Remove(entry.Key);
+                    try
+                    {
+                        entry.Value.Dispose();
+                    }
+                    catch (Exception e)
+                    {
+                        AppServerLogger.LogInformationalException(e);
+                    }
                 }
             }
         }
@@ -296,9 +299,9 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 using (Web.Util.Lock.GetReaderLock(m_lock))
                 {
-                    // The live key collection is returned, not a copy, so reading it after the
-                    // lock is released is not covered by the lock.
-                    return m_entries.Keys;
+                    // The keys are copied into a list while the lock is held, so the caller gets
+                    // a snapshot rather than a live view.
+                    return m_entries.Keys.ToList();
                 }
             }
         }
