@@ -152,6 +152,8 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 return GetPages(repo, entry.Id, version, ooption);
             }
 
+            if (ooption != OpenOption.UseCached)
+                m_pagesCache.TryRemove(uid, out docPages);
             docPages = m_mruCache.QueryCache(uid.ToString(), k => ExportPagesFunc(repo, (DocumentInfo)entry, version));
             return docPages;
         }
