@@ -84,8 +84,8 @@ namespace Obnevio.WebAccessMobileCommon.Util
 			// construct the underlying timer.  m_callback must be set before invoking this.
 			m_timer = new Timer(timerCallbackWrapper, tws, dueTime, period);
 
-			// Registration happens only after construction succeeds; entries are never removed, so
-			// disposed wrappers stay in the list.
+			// Registration happens only after construction succeeds; Dispose removes the entry
+			// again.
 			using (new LockWrapper(s_timerLock))
 			{
 				// keep of track all time objects for debugging
@@ -147,6 +147,11 @@ namespace Obnevio.WebAccessMobileCommon.Util
 
 				m_timer.Dispose();
 				m_timer = null;
+
+				using (new LockWrapper(s_timerLock))
+				{
+					s_timers.Remove(this);
+				}
 			}
 		}
 
@@ -159,11 +164,15 @@ namespace Obnevio.WebAccessMobileCommon.Util
 			AppServerLogger.TraceMethod("Disposing all timers", AppServerLogger.MethodProgress.None);
 			try
 			{
-				// Held for the whole loop so constructors cannot add to the list while it is
-				// enumerated.
+				// The list is copied under the lock so constructors and Dispose cannot change
+				// what is enumerated.
+				TimerWrapper[] timers;
 				using (new LockWrapper(s_timerLock))
 				{
-					foreach (TimerWrapper timerWrapper in s_timers)
+					timers = s_timers.ToArray();
+				}
+				{
+					foreach (TimerWrapper timerWrapper in timers)
 					{
 						try
 						{
