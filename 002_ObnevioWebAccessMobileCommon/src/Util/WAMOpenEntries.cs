@@ -363,6 +363,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 // Clears the stored record; any exception in the steps above is ignored and the
                 // method still returns true.
                 obj.Value = null;
+                entry.Dispose();
             }
             catch (Exception)
             {
