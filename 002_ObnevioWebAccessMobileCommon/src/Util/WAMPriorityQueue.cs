@@ -48,6 +48,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
 
         WAMPriorityQueue PQ = new WAMPriorityQueue();
         private int totalJobs = 0;
+        private readonly object m_sync = new object();
 
         // The maximum number of multiple jobs that can be run at once
         private const int MaxRunningThreads = 8;
@@ -60,15 +61,22 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 // The count includes waiting jobs. The ninth concurrent caller queues, and each
                 // job that finishes releases at most one waiter.
-                if (System.Threading.Interlocked.Increment(ref totalJobs) <= MaxRunningThreads)
+                WAMExportJob job = null;
+                lock (m_sync)
+                {
+                    if (System.Threading.Interlocked.Increment(ref totalJobs) > MaxRunningThreads)
+                    {
+                        job = new WAMExportJob(priority, exp,
+                                                new EventWaitHandle(false, System.Threading.EventResetMode.ManualReset));
+                        PQ.Enqueue(job);
+                    }
+                }
+                if (job == null)
                 {
                     exp.DoExportJob();
                 }
                 else
                 {
-                    WAMExportJob job = new WAMExportJob(priority, exp,
-                                                new EventWaitHandle(false, System.Threading.EventResetMode.ManualReset));
-                    PQ.Enqueue(job);
                     job.EventWaitHandleObj.WaitOne();
                     exp.DoExportJob();
                 }
@@ -80,12 +88,15 @@ namespace Obnevio.WebAccessMobileCommon.Util
             {
                 // Wakes the highest-priority waiter. Decrementing afterwards keeps a new caller
                 // from taking the freed slot ahead of it.
-                WAMExportJob jobToRun = PQ.Dequeue();
-                if (jobToRun != null)
+                lock (m_sync)
                 {
-                    jobToRun.EventWaitHandleObj.Set();
+                    WAMExportJob jobToRun = PQ.Dequeue();
+                    if (jobToRun != null)
+                    {
+                        jobToRun.EventWaitHandleObj.Set();
+                    }
+                    Interlocked.Decrement(ref totalJobs);
                 }
-                Interlocked.Decrement(ref totalJobs);
             }
         }
     }
