@@ -107,11 +107,16 @@ namespace Obnevio.WebAccessMobileCommon
             string myPath = GetLocalPath(entry.Token);
             if (keepOrig)
             {
-                // Copy and Move both throw if the destination already exists.
-                File.Copy(path, myPath);
+                // An existing destination is replaced.
+                File.Copy(path, myPath, true);
             }
             else
             {
+                // The local file itself (an append) stays where it is.
+                if (path != myPath)
+                {
+                    File.Delete(myPath);
+                }
                 File.Move(path, myPath);
             }
             TempFileManager.AddPath(myPath);
@@ -221,9 +226,10 @@ namespace Obnevio.WebAccessMobileCommon
             using (var s3Client = ConnectToS3())
             {
                 var response = s3Client.PutObject(request);
-                // Recording the uploaded ETag lets the next GetLocalFile skip downloading if the
-                // local copy matches.
-                localFileEtags[entry.Token] = response.ETag;
+                // The local copy no longer matches the uploaded object, so its ETag is dropped and
+                // the next GetLocalFile downloads again.
+                string oldEtag;
+                localFileEtags.TryRemove(entry.Token, out oldEtag);
                 if (!keepOrig)
                 {
                     // Without keepOrig, the source file is handed to the temp manager for cleanup

@@ -92,6 +92,27 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        // Contents set again for a token replace its file; an append to the file keeps it.
+        [Fact]
+        public void StoredContents_SetAgainForAToken_ReplaceItsFile()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var content = new WAMUploadManager.UploadFileEntryInfo { Token = Token.NewToken(), mimeType = "text/plain" };
+                foreach (string text in new[] { "first", "second" })
+                {
+                    string path = TempFileManager.GetLocalTempFilePath();
+                    System.IO.File.WriteAllText(path, text);
+                    WAMUploadManager.SetFileContents(content, path);
+                }
+                Assert.Equal("second", System.IO.File.ReadAllText(WAMUploadManager.GetLocalFile(content)));
+
+                Token appended = WAMUploadManager.WriteFile(null, Encoding.ASCII.GetBytes("ab"));
+                WAMUploadManager.WriteFile(appended, Encoding.ASCII.GetBytes("cd"));
+                Assert.Equal("abcd", System.IO.File.ReadAllText(WAMUploadManager.GetFilePath(appended)));
+            }
+        }
+
         /// <summary>An import context as the client drives it: properties, the electronic file (raw body), save.</summary>
         private static CreateDocumentStatus SaveThroughImportContext(LoggedInSession login, CreateDocumentParameters props, string extension, byte[] data, CreateEdocParameters edoc = null)
         {
