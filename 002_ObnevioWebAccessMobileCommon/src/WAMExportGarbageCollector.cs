@@ -75,6 +75,7 @@ namespace Obnevio.WebAccessMobileCommon
                     {
                         // Should catch so that the rest of the resources will be cleaned up
                         // Since the error was somewhere in the callback, it was not able to properly remove the tracking KVP
+                        shouldRemove = false;
                     }
                 }
                 using (new LockWrapper(m_listLock))
