@@ -79,7 +79,7 @@ namespace Obnevio.WebAccessMobileCommon
         public static int LogSqliteIndexCount{
             get {
                 int count = 1;
-                String query = "SELECT COUNT(*) FROM " + dbLogTableName + " WHERE "+"[@whereClause]";
+                String query = "SELECT COUNT(*) FROM " + dbLogTableName + " WHERE " + _whereClause;
                 using (SQLiteConnection dbconnect = NewSqliteConnection())
                 { 
                     dbconnect.Open();
@@ -87,7 +87,6 @@ namespace Obnevio.WebAccessMobileCommon
                     {
                          try
                         {
-                            command.Parameters.AddWithValue("@whereClause",_whereClause);
                             using (SQLiteDataReader dataReader = command.ExecuteReader())
                             {
                                 if (dataReader.Read())
@@ -277,13 +276,13 @@ namespace Obnevio.WebAccessMobileCommon
                 {
                     dbconnect.Open();
                     List<LoggingRecord> recordResult = new List<LoggingRecord>();
-                    dbSearchQuery = "SELECT * FROM " + dbLogTableName + " WHERE " + "[@whereClause] " + "ORDER BY ACTIONTIME DESC" + " LIMIT [@myLimit]";
+                    dbSearchQuery = "SELECT * FROM " + dbLogTableName + " WHERE " + _whereClause + " ORDER BY ACTIONTIME DESC" + " LIMIT @myOffset, @myLimit";
                     using (SQLiteCommand command = new SQLiteCommand(dbSearchQuery, dbconnect))
                     {
+                        command.Parameters.AddWithValue("@myOffset", maxEntriesToShow * (index - 1));
+                        command.Parameters.AddWithValue("@myLimit", maxEntriesToShow);
                         using (SQLiteDataReader dataReader = command.ExecuteReader())
                         {
-                            command.Parameters.AddWithValue("@whereClause", _whereClause);
-                            command.Parameters.AddWithValue("@myLimit", ((maxEntriesToShow * (index - 1)) + "," + maxEntriesToShow));
                             while (dataReader.Read())
                             {
                                LoggingRecord record = new LoggingRecord();
@@ -322,13 +321,13 @@ namespace Obnevio.WebAccessMobileCommon
                 {
                     dbconnect.Open();
                     //search logs
-                    dbSearchQuery = "SELECT * FROM " + dbLogTableName + " WHERE " + "[@whereClause] " + "ORDER BY ACTIONTIME DESC" + " LIMIT [@myLimit]";
+                    dbSearchQuery = "SELECT * FROM " + dbLogTableName + " WHERE " + _whereClause + " ORDER BY ACTIONTIME DESC" + " LIMIT @myOffset, @myLimit";
                     using (SQLiteCommand command = new SQLiteCommand(dbSearchQuery, dbconnect))
                     {
+                        command.Parameters.AddWithValue("@myOffset", maxEntriesToShow * (index - 1));
+                        command.Parameters.AddWithValue("@myLimit", maxEntriesToShow);
                         using (SQLiteDataReader dataReader = command.ExecuteReader())
                         {
-                            command.Parameters.AddWithValue("@whereClause", _whereClause);
-                            command.Parameters.AddWithValue("@myLimit", ((maxEntriesToShow * (index - 1)) + "," + maxEntriesToShow));
                             while (dataReader.Read())
                             {
                                 TableRow row = new TableRow();
@@ -338,14 +337,14 @@ namespace Obnevio.WebAccessMobileCommon
 
                                 TableCell cellMajor1 = new TableCell();
                                 cellMajor1.CssClass = "dojoxGrid-cell";
-                                cellMajor1.Text = dataReader["username"].ToString();
+                                cellMajor1.Text = HttpUtility.HtmlEncode(dataReader["username"].ToString());
                                 row.Cells.Add(cellMajor1);
 
                                 TableCell cellMajor2 = new TableCell();
                                 cellMajor2.CssClass = "dojoxGrid-cell TraceLog_DeviceID";
-                                cellMajor2.Text = dataReader["deviceid"].ToString();
+                                cellMajor2.Text = HttpUtility.HtmlEncode(dataReader["deviceid"].ToString());
                                 try {
-                                    cellMajor2.Attributes["title"] = DeviceList[cellMajor2.Text].DeviceInfoString;
+                                    cellMajor2.Attributes["title"] = DeviceList[dataReader["deviceid"].ToString()].DeviceInfoString;
                                 }
                                 catch(Exception ) {
                                 }
@@ -358,12 +357,12 @@ namespace Obnevio.WebAccessMobileCommon
 
                                 TableCell cellMajor4 = new TableCell();
                                 cellMajor4.CssClass = "dojoxGrid-cell";
-                                cellMajor4.Text = dataReader["repository"].ToString();
+                                cellMajor4.Text = HttpUtility.HtmlEncode(dataReader["repository"].ToString());
                                 row.Cells.Add(cellMajor4);
 
                                 TableCell cellMajor5 = new TableCell();
                                 cellMajor5.CssClass = "dojoxGrid-cell";
-                                cellMajor5.Text = dataReader["formserver"].ToString();
+                                cellMajor5.Text = HttpUtility.HtmlEncode(dataReader["formserver"].ToString());
                                 row.Cells.Add(cellMajor5);
 
                                 TableCell cellMajor6 = new TableCell();
@@ -389,13 +388,13 @@ namespace Obnevio.WebAccessMobileCommon
         {
             StringBuilder searchQuery = new StringBuilder();
             if (!string.IsNullOrWhiteSpace(searchterm))
-                searchQuery.Append(String.Format(" (username like '%{0}%' or deviceid like '%{0}%' or action like '%{0}%' or repository like '%{0}%' or formserver like '%{0}%') and", searchterm));
+                searchQuery.Append(String.Format(" (username like '%{0}%' or deviceid like '%{0}%' or action like '%{0}%' or repository like '%{0}%' or formserver like '%{0}%') and", searchterm.Replace("'", "''")));
             if (!String.IsNullOrWhiteSpace(action))
-                searchQuery.Append(" action='" + action + "' and");
+                searchQuery.Append(" action='" + action.Replace("'", "''") + "' and");
             if (!String.IsNullOrWhiteSpace(repository))
-                searchQuery.Append(" repository='" + repository + "' and");
+                searchQuery.Append(" repository='" + repository.Replace("'", "''") + "' and");
             if (!String.IsNullOrWhiteSpace(formserver))
-                searchQuery.Append(" formserver='" + formserver + "' and");
+                searchQuery.Append(" formserver='" + formserver.Replace("'", "''") + "' and");
             //Handle dateTime queries
             if (timetype == timeQueryList[0]) // anytime no time queries
             {
@@ -422,8 +421,8 @@ namespace Obnevio.WebAccessMobileCommon
                 string timeEnd = null;
                 try
                 {
-                    timeBegin = LocalTimeToUtc(parts[0]);
-                    timeEnd = LocalTimeToUtc(parts[1]);
+                    timeBegin = LocalTimeToUtc(parts[0]).Replace("'", "''");
+                    timeEnd = LocalTimeToUtc(parts[1]).Replace("'", "''");
                 }
                 catch { }
                 if (!string.IsNullOrWhiteSpace(timeBegin) && !string.IsNullOrWhiteSpace(timeEnd))
@@ -442,7 +441,7 @@ namespace Obnevio.WebAccessMobileCommon
 
             if (searchQuery.Length == 0)
             {
-                _whereClause = "test";
+                _whereClause = "1=1";
                 return;
 
             }
@@ -477,9 +476,6 @@ namespace Obnevio.WebAccessMobileCommon
                     using (SQLiteConnection dbconnect = NewSqliteConnection())
                     {
                         dbconnect.Open();
-                        fileinfo = new WAMUploadManager.UploadFileEntryInfo();
-                        fileinfo.Token = new Token();
-                        fileinfo.sessionId = "test";
 
                         using (SQLiteCommand command = new SQLiteCommand("INSERT INTO " + dbUploadTableName + "(token,sessionid,savePath,mimeType,extension,fileName,uploadToken,expireTime)"+
                                                                                     " values(@token,@sessionId,@savePath,@mimeType,@extension,@fileName,@cloudImportToken,@expireTime)", dbconnect))

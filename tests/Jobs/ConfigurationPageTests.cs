@@ -85,6 +85,24 @@ namespace Obnevio.Tests.Jobs
             Assert.Equal("gd-key", (string)read["GoogleDriveAppKey"]);
         }
 
+        // The device log as the page searches it: a user name with an apostrophe, a search with no
+        // filter, and the count of pages that one search's entries fill.
+        [Fact]
+        public void ConfigurationService_SearchesTheDeviceLog()
+        {
+            var service = new ConfigurationPageService();
+            string user = "o'neill-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int shown = int.Parse(service.getEntryshownumber());
+            for (int i = 0; i <= shown; i++)
+                Obnevio.WebAccessMobileCommon.WAMLogger.LogSqlite("tests", user, "dev1", "DEVICES_LOG_ACTION_LOGIN", LoggedInSession.RepositoryName, "");
+
+            Assert.NotEmpty(JArray.Parse(service.GetSearchResult("", "", "", "", "DEVICES_SEARCH_TIME_ANYTIME", 1)));
+            var found = JArray.Parse(service.GetSearchResult(user, "", "", "", "DEVICES_SEARCH_TIME_ANYTIME", 1));
+            Assert.Equal(shown, found.Count);
+            Assert.All(found, r => Assert.Equal(user, (string)r["username"]));
+            Assert.Equal("2", service.GetIndexEX());
+        }
+
         // Logging, map settings and volumes as the page sends and reads them: the logging options
         // reload NLog's configuration, the maps come as the script service's serializer fills them.
         [Fact]

@@ -113,6 +113,19 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        // An upload is recorded in the log database, from which a restart loads it again.
+        [Fact]
+        public void Upload_IsRecordedForARestart()
+        {
+            using (var login = new LoggedInSession())
+            {
+                Token token = WAMUploadManager.Put(new System.IO.MemoryStream(Encoding.ASCII.GetBytes("kept")), "kept.txt", null, "text/plain");
+                var record = WAMLogger.GetUploadList().Single(f => token.Equals(f.Token));
+                Assert.Equal("kept.txt", record.fileName);
+                Assert.Equal(login.Context.Session.SessionID, record.sessionId);
+            }
+        }
+
         /// <summary>An import context as the client drives it: properties, the electronic file (raw body), save.</summary>
         private static CreateDocumentStatus SaveThroughImportContext(LoggedInSession login, CreateDocumentParameters props, string extension, byte[] data, CreateEdocParameters edoc = null)
         {
