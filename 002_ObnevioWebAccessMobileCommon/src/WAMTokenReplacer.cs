@@ -247,13 +247,13 @@ namespace Obnevio.WebAccessMobileCommon
             if (m != null)
             {
                 int length = int.Parse(m.Groups[1].ToString());
-                // This replaces from originalValue, so any result from the loop above is discarded
-                // when a width token is present.
-                updatedString = regex.Replace(originalValue, GetCount().PadLeft(length));
+                // This replaces within the result of the loop above, so other tokens stay
+                // substituted when a width token is present.
+                updatedString = regex.Replace(updatedString, GetCount().PadLeft(length));
             }
 
-            // The English-name width form is checked separately and, if found, likewise replaces
-            // the whole result.
+            // The English-name width form is checked separately and, if found, likewise replaced
+            // within the result.
             regex = new Regex(@"%\(\s*" + dynamic_count_token_en + @"\s*,\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
             Match m2 = null;
             if (regex.IsMatch(originalValue))
@@ -268,7 +268,7 @@ namespace Obnevio.WebAccessMobileCommon
             if (m2 != null)
             {
                 int length = int.Parse(m2.Groups[1].ToString());
-                updatedString = regex.Replace(originalValue, GetCount().PadLeft(length));
+                updatedString = regex.Replace(updatedString, GetCount().PadLeft(length));
             }
 
             return updatedString;
