@@ -274,7 +274,7 @@ namespace Obnevio.WebAccessMobileCommon
         // removes files whose timers have expired
         static void deleteUnusedCallbackFunc(object state)
         {
-            DateTime curTime = DateTime.Now;
+            DateTime curTime = DateTime.UtcNow;
             try
             {
                 // iterates through all UploadFilEntryInfo objects
@@ -307,7 +307,7 @@ namespace Obnevio.WebAccessMobileCommon
                 foreach (KeyValuePair<string, WAMUploadManager.UploadFileEntryInfo> entry in uploadedFiles)
                 {
                     // Only this session's entries that have already expired are removed.
-                    if (entry.Value.sessionId == sessionId && entry.Value.expireTime < DateTime.Now)
+                    if (entry.Value.sessionId == sessionId && entry.Value.expireTime < DateTime.UtcNow)
                         removeKeyList.Add(Util.Token.Parse(entry.Key));
                 }
 
@@ -342,7 +342,8 @@ namespace Obnevio.WebAccessMobileCommon
             string upload_period_setting = ConfigurationManager.AppSettings[ConfigurationKeys.UploadManagerDeletionPeriodMinutes];
             if (!String.IsNullOrEmpty(upload_period_setting))
             {
-                Int32.TryParse(upload_period_setting, out upload_period);
+                if (!Int32.TryParse(upload_period_setting, out upload_period) || upload_period <= 0)
+                    upload_period = DEFAULT_UPLOADMANAGER_DELETIONPERIOD_MINUTES;
             }
 
             //semi random to avoid resonance
@@ -657,9 +658,9 @@ namespace Obnevio.WebAccessMobileCommon
             if (fileInfo == null)
                 throw new InvalidOperationException(String.Format(WebAccessMobileResources.StringTable.GetString("COULD_NOT_RETRIEVE_FILE_INFORMATION_FOR_TOKEN_X_FORMATTER"), token));
 
-            DataStore.GetLocalFile(fileInfo);
+            String localPath = DataStore.GetLocalFile(fileInfo);
 
-            return new FileStream(fileInfo.savePath, FileMode.Open);
+            return new FileStream(localPath, FileMode.Open);
         }
 
         public static void ExtendFileTimer(Util.Token token, TimeSpan extendExpiredTimer)
@@ -698,7 +699,7 @@ namespace Obnevio.WebAccessMobileCommon
 
         public static IEnumerable<PublicFileInfo> RetrievePublicFileInfos(IEnumerable<Util.Token> tokens)
         {
-            return RetreiveFileInfos(tokens).Select((info) => new PublicFileInfo
+            return RetreiveFileInfos(tokens).Select((info) => info == null ? null : new PublicFileInfo
             {
                 FileName = info.fileName,
                 Extension = info.Extension,
@@ -805,8 +806,9 @@ namespace Obnevio.WebAccessMobileCommon
             newFile.savePath = savePath;
             newFile.fileName = fileName;
             newFile.Extension = Path.GetExtension(fileName);
-            newFile.expireTime = DateTime.Now + timeoutValue;
+            newFile.expireTime = DateTime.UtcNow + timeoutValue;
             newFile.mimeType = mimeType;
+            newFile.Token = token;
             WebStorageUtil.GetWebStorage("<global>").GetDictionary<UploadFileEntryInfo>(UPLOADED_FILES_KEY).Add(token.ToString(), newFile);
 
             return savePath;
@@ -979,7 +981,7 @@ namespace Obnevio.WebAccessMobileCommon
                 foreach (KeyValuePair<string, UploadFileEntryInfo> entry in uploadedFiles)
                 {
                     // Only this session's entries that have already expired are removed.
-                    if (entry.Value.sessionId == sessionId && entry.Value.expireTime < DateTime.Now)
+                    if (entry.Value.sessionId == sessionId && entry.Value.expireTime < DateTime.UtcNow)
                         removeKeyList.Add(Util.Token.Parse(entry.Key));
                 }
 

@@ -48,6 +48,25 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        // A file of the import whose upload is gone (its time ran out) leaves the others listed.
+        [Fact]
+        public void ExternalImport_AFileNoLongerUploaded_LeavesTheOthersListed()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                string importToken = handler.BeginExternalImport(Repo, 3).ImportToken;
+                Post(login, importToken, "first.pdf", Encoding.ASCII.GetBytes("%PDF-1.4 " + Guid.NewGuid()));
+                Post(login, importToken, "second.pdf", Encoding.ASCII.GetBytes("%PDF-1.4 " + Guid.NewGuid()));
+                var first = handler.RetriveExternalImportedFiles(Repo, importToken).Single(f => f.FileName == "first.pdf");
+                Assert.True(Obnevio.WebAccessMobileCommon.WAMUploadManager.RemoveFile(Obnevio.WebAccessMobileCommon.Util.Token.Parse(first.FileToken)));
+
+                var files = handler.RetriveExternalImportedFiles(Repo, importToken);
+                Assert.Equal(new[] { "second.pdf" }, files.Where(f => f != null).Select(f => f.FileName));
+                Assert.True(handler.CancelExternalImport(Repo, importToken));
+            }
+        }
+
         [Fact]
         public void ExternalImport_FilesPostedWithAnUnknownTokenAreRefused()
         {
