@@ -48,9 +48,8 @@ namespace WebAccessMobileCommon.Util
                 else
                     newInfo = GetInfo(name, session);
             }
-            // This dereferences newInfo before the null check below, so a fetch that returns null
-            // throws here.
-            VolumeSecurity newSecurity = GetAccessControl(newInfo.Id, session);
+            // Access rights are only fetched when the volume itself was found.
+            VolumeSecurity newSecurity = (null != newInfo) ? GetAccessControl(newInfo.Id, session) : null;
 
             // Add new values to the proper dictionaries
             if (null != newInfo)
