@@ -195,12 +195,13 @@ namespace WebAccessMobileCommon.Util
                 // don't think we need lock as this is read only part of code. Though it can be an extra read of settings,
                 // it is still better only have one thread sending query to SQL storage, that can result in exception of data locking.
 
-                val.Value = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
-                // Filled under the constant key everyonePersistedKey, with no per-user suffix.
+                var attributes = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+                // Stored under the constant key everyonePersistedKey, with no per-user suffix, only once fully filled.
                 foreach (KeyValuePair<string, string> kvp in Trustee.GetAttributes(new System.Security.Principal.SecurityIdentifier("S-1-1-0"), repo.Session))
                 {
-                    val.Value[kvp.Key] = kvp.Value;
+                    attributes[kvp.Key] = kvp.Value;
                 }
+                val.Value = attributes;
             }
 
             return val.Value;
