@@ -342,12 +342,14 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
 
       public void RemoveAllOrganizations()
       {
-        // Each iterator node is deleted as the loop runs over the same child set.
+        // The Organization nodes are collected first and then deleted one by one.
         XPathNodeIterator xpni = m_node.SelectChildren("Organization", "");
+        List<XPathNavigator> nodes = new List<XPathNavigator>();
         while (xpni.MoveNext())
         {
-          xpni.Current.DeleteSelf();
+          nodes.Add(xpni.Current.Clone());
         }
+        nodes.ForEach(n => n.DeleteSelf());
       }
 
       public IEnumerable<OrganizationNode> GetOrganizations()
