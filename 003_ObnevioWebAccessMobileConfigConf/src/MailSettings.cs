@@ -67,7 +67,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("User", value.ToString());
+                SetAttribute("User", value);
             }
         }
 
@@ -79,7 +79,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("Password", value.ToString());
+                SetAttribute("Password", value);
             }
         }
 
@@ -91,7 +91,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("EWSUrl", value.ToString());
+                SetAttribute("EWSUrl", value);
             }
         }
 
@@ -103,7 +103,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("EWSUser", value.ToString());
+                SetAttribute("EWSUser", value);
             }
         }
 
@@ -115,7 +115,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("EWSPassword", value.ToString());
+                SetAttribute("EWSPassword", value);
             }
         }
 
@@ -138,7 +138,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("ReplyEmail", value.ToString());
+                SetAttribute("ReplyEmail", value);
             }
         }
 
@@ -150,7 +150,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("ReplyDisplayName", value.ToString());
+                SetAttribute("ReplyDisplayName", value);
             }
         }
 
@@ -162,7 +162,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
             }
             set
             {
-                SetAttribute("PasswordRequired", value.ToString());
+                SetAttribute("PasswordRequired", value);
             }
         }
     }
