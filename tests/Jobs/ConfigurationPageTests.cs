@@ -38,6 +38,25 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        // Set where the file has no DefaultMessage yet: the element is made with the message's text.
+        [Fact]
+        public void ConfigurationService_SavesADefaultMessageWithAnAmpersandAndBrackets_AndReadsItBack()
+        {
+            var service = new ConfigurationPageService();
+            Settings.Instance.GetConfiguration().GetChildNodeRelativeToRoot("DefaultMessage", false)?.DeleteSelf();
+            try
+            {
+                service.SaveDefaultMessage_Click("Q&A <team>");
+                Assert.Equal("Q&A <team>", service.GetDefaultMessage());
+            }
+            finally
+            {
+                var configuration = Settings.Instance.GetConfiguration();
+                configuration.GetChildNodeRelativeToRoot("DefaultMessage", false)?.DeleteSelf();
+                configuration.Save();
+            }
+        }
+
         // The served settings file has no Security element: the first SetRemoteAccess writes it whole.
         [Fact]
         public void ConfigurationService_SetRemoteAccess_IsReadBackAfterItsFirstCall()

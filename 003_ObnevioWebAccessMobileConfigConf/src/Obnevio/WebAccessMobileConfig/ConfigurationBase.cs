@@ -725,7 +725,7 @@ namespace Obnevio.WebAccessMobileConfig
                 HttpWebResponse response;
                 Stream stream =
                     GetData(
-                        new Uri(ep_uri.AbsoluteUri + "/getresourcelist/" + HttpContext.Current.Server.UrlEncode(AcsAccountId) + "?sessionKey=" + HttpContext.Current.Server.UrlEncode(acsServer) + "&resourceTypes=3"),
+                        new Uri(ep_uri.AbsoluteUri + "/getresourcelist/" + HttpContext.Current.Server.UrlEncode(AcsAccountId) + "?sessionKey=" + HttpContext.Current.Server.UrlEncode(acsServer) + "&resourceTypes=" + (int)ResourceType.Forms),
                         true, loginTokenContainer, false, out response);
 
                 var resourcelist = new DataContractJsonSerializer(typeof(AcsResourceIdList)).ReadObject(stream) as AcsResourceIdList;
@@ -1315,10 +1315,12 @@ namespace Obnevio.WebAccessMobileConfig
                 if (!createIfNotExist)
                     return null;
 
-                // The default value is inserted as raw XML text, so a value containing markup
-                // characters such as '<' or '&' makes this append throw. Calling this with
+                // The default value is written as escaped text. Calling this with
                 // createIfNotExist set also changes Doc in memory, but nothing here saves it.
-                navigator.AppendChild(string.Format("<{0}>{1}</{0}>", name, defaultValue));
+                using (XmlWriter writer = navigator.AppendChild())
+                {
+                    writer.WriteElementString(name, defaultValue);
+                }
                 // element is still the clone positioned at the parent, so moving to the child
                 // again finds the node that was just appended.
                 if (element.MoveToChild(name, string.Empty))
@@ -1821,6 +1823,11 @@ namespace Obnevio.WebAccessMobileConfig
                     LastLoadTime = DateTime.Now;
                     SourceFile = configurationFile;
                 }
+                else if (CloudDoc != null)
+                {
+                    Valid = false;
+                    Doc.LoadXml(DefaultXml);
+                }
                 else
                 {
                     CloudDoc = new ConfigurationDataModel();
@@ -1936,11 +1943,11 @@ namespace Obnevio.WebAccessMobileConfig
             {
                 get
                 {
-                    XPathNodeIterator nodeIterator = Doc.CreateNavigator().Select("/WebAccessConfiguration/LoggingOptions");
+                    XPathNodeIterator nodeIterator = Doc.CreateNavigator().Select("/WebAccessConfiguration/LoggingOptions | /WebAccessConfiguration/WAMLoggingOptions");
                     if (nodeIterator.MoveNext())
                         return new WAMLoggingOptions(nodeIterator.Current);
-                    // The file read here is LoggingOptions, while DefaultXml writes
-                    // WAMLoggingOptions, so a document built from the default throws here.
+                    // Either LoggingOptions or the WAMLoggingOptions written by DefaultXml is
+                    // accepted; with neither present this throws.
                     throw new Exception();
                 }
             }
