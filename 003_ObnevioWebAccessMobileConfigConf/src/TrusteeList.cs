@@ -79,7 +79,7 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
                      && child.TrusteeType == type)
                  {
                      exists = true;
-                     exist = new Trustee(curr);
+                     exist = new Trustee(curr.Clone());
                  }
              } while (curr.MoveToNext());
 
