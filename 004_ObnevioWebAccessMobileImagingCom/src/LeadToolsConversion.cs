@@ -15,10 +15,11 @@ namespace Obnevio.WebAccessMobileImaging.Common
         #region Convert Other Image Types to PNG
 
         /// <summary>
-        /// Each backslash-separated path segment must match this pattern somewhere in it; IsMatch
-        /// is unanchored, so a segment passes if it contains at least one allowed character.
+        /// Each backslash-separated path segment must match this pattern in full; the pattern is
+        /// anchored, so every character must be allowed (a slash too, the separator on Mono) and a
+        /// parent-directory step is rejected.
         /// </summary>
-        private static Regex FILENAME = new Regex(@"[a-zA-Z0-9_\-:.()\s]+");
+        private static Regex FILENAME = new Regex(@"^(?!(?:.*/)?[.\s]*\.\.[.\s]*(?:/|\z))[a-zA-Z0-9_\-:.()\s/]+\z");
         public static void ConvertToPng(string inputFilePath, string outputFilePath)
         {
             // The check runs before the file is read, so a rejected path throws before any file

@@ -65,6 +65,24 @@ namespace Obnevio.Tests.Imaging
         }
 
         [Fact]
+        public void PathWithAParentDirectoryStepIsRefused_APlainOneIsConverted()
+        {
+            string input = SaveImage("page.png", "PAGE", ImageFormat.Png);
+            string output = Path.Combine(m_dir, "out.png");
+            string roundabout = Path.Combine(m_dir, "..", Path.GetFileName(m_dir), "page.png");
+
+            var e = Assert.Throws<Exception>(() => LeadToolsConversion.ConvertToPng(roundabout, output));
+            Assert.Equal("Invalid file path component", e.Message);
+            Assert.False(File.Exists(output));
+
+            LeadToolsConversion.ConvertToPng(input, output);
+            using (var png = new Bitmap(output))
+            {
+                Assert.Equal(ImageFormat.Png.Guid, png.RawFormat.Guid);
+            }
+        }
+
+        [Fact]
         public void OcrWritesTheTextOfTheImageAsUtf16()
         {
             string input = SaveImage("scan.jpg", "HELLO WORLD", ImageFormat.Jpeg);
