@@ -242,19 +242,19 @@ namespace Obnevio.WebAccessMobileImaging.Common
             }
 
             MemoryStream outImg = new MemoryStream(); // references internal byte[] that should be exposed
-            // The frame is built from the image before the format conversion on the next line, so
-            // the encoded output is not format-converted.
-            LfiBitmapFrame singleFrame = new LfiBitmapFrame(m_image);
-
             m_image = new LfiBitmapSource(new LfFormatConvertedBitmap(m_image.CoreBitmap, targetFormat));
+
+            // The frame is built from the image after the format conversion above, so
+            // the encoded output is format-converted.
+            LfiBitmapFrame singleFrame = new LfiBitmapFrame(m_image);
 
             LfiBitmapEncoder singleFrameEncoder = new LfiBitmapEncoder(format);
             singleFrameEncoder.Frames = new List<LfiBitmapFrame>() { singleFrame };
             singleFrameEncoder.Save(outImg);
 
-            // GetBuffer returns the whole internal buffer, which can be longer than the encoded
-            // data and end in unused zero bytes.
-            return outImg.GetBuffer();
+            // ToArray returns only the encoded data, without the unused tail of the internal
+            // buffer.
+            return outImg.ToArray();
         }
 
 
