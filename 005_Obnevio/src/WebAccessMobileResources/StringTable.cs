@@ -358,9 +358,8 @@ namespace Obnevio.WebAccessMobileResources {
                 }
                 if (type == SystemColumn.EntryId)
                 {
-                    // This casts the EntryId datum to EntryType, which throws if the datum is not
-                    // that enum's boxed type.
-                    return Localize((EntryType)o);
+                    // The EntryId datum is shown as its own value through the generic conversion.
+                    return StringTable.ColumnToString(o, type);
                 }
                 if (type == SystemColumn.EntryType)
                 {
@@ -462,7 +461,7 @@ namespace Obnevio.WebAccessMobileResources {
             switch (type)
             {
                 case SystemColumn.EntryId:
-                    return Localize((EntryType)datum);
+                    return StringTable.ColumnToString(datum, type);
                 case SystemColumn.CommaDelimitedTags:
                     // Tags fall back to the generic conversion only when the caller provides no
                     // string.
