@@ -27,8 +27,8 @@ namespace Obnevio.WebAccessMobile.Base
     /// <summary>
     /// Base for mobile API handlers: the last URL segment names a public method on the derived
     /// handler, which is invoked with JSON "args" from the body and answered as JSON under "d" or
-    /// "Errors". IsReusable is true, so one instance serves many requests and per-request state
-    /// sits in fields set at the start of each call.
+    /// "Errors". Per-request state sits in fields set at the start of each call, so IsReusable is
+    /// false and each request gets its own instance.
     /// </summary>
     public abstract class BaseWAIHttpHandler : IHttpHandler
     {
@@ -575,7 +575,7 @@ namespace Obnevio.WebAccessMobile.Base
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
