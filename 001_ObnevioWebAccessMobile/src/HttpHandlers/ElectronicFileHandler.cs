@@ -33,7 +33,7 @@ namespace Obnevio.WebAccessMobile.HTTPHandlers
 
         public bool IsReusable
         {
-            get { return true; }
+            get { return false; }
         }
 
         public void ProcessRequest(HttpContext context)
