@@ -57,7 +57,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
     public bool IsReusable
     {
-      get { return true; }
+      get { return false; }
     }
 
     /// <summary>
