@@ -150,7 +150,9 @@ namespace Obnevio.WebAccessMobile.Listings
                 {
                     // A count above zero means a text hit; otherwise the match came from a field,
                     // the name or a template.
-                    int hitCount = listing.GetContextHitListing(i).ContextHitCount;
+                    int hitCount;
+                    using (var contextHits = listing.GetContextHitListing(i))
+                        hitCount = contextHits.ContextHitCount;
                     this[keyHitCount] = hitCount;
 
                     this[keyAnnID] = 0;
