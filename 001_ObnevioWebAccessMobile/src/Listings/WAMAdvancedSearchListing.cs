@@ -109,7 +109,9 @@ namespace Obnevio.WebAccessMobile.Listings
                         {
                         }
                     }
-                    int hitCount = myListingSearchResult.GetContextHitListing(i).ContextHitCount;
+                    int hitCount;
+                    using (var contextHits = myListingSearchResult.GetContextHitListing(i))
+                        hitCount = contextHits.ContextHitCount;
                     this[keyHitCount] = hitCount;
                     this[keyAnnID] = 0;
                     if (hitCount > 0)
