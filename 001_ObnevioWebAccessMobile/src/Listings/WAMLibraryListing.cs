@@ -292,6 +292,7 @@ namespace Obnevio.WebAccessMobile.Listings
                     break;
             }
             this.AddBaseParameters(entryListingSettings, ListSortingType.Name_Asc);
+            this.Dispose();
             // Recent listings are read in full with no batch size, so they can be trimmed. Other
             // libraries are read 100 rows at a time.
             if (IsRecentListing)
