@@ -345,10 +345,12 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
                 return false;
             }
 
+            List<XPathNavigator> nodes = new List<XPathNavigator>();
             while (removedProfiles.MoveNext())
             {
-                removedProfiles.Current.DeleteSelf();
+                nodes.Add(removedProfiles.Current.Clone());
             }
+            nodes.ForEach(n => n.DeleteSelf());
 
             return true;
         }
@@ -591,10 +593,12 @@ namespace Obnevio.WebAccessMobileConfig.Configurations
         public void RemoveAutoLogon()
         {
             XPathNodeIterator profiles = m_node.Clone().Select(string.Format("AutoLogon[not(@ProfileName) or @ProfileName=\"{0}\"]", XmlConvert.EncodeName("WAAutoLogonProfile")));
+            List<XPathNavigator> nodes = new List<XPathNavigator>();
             while (profiles.MoveNext())
             {
-                profiles.Current.DeleteSelf();
+                nodes.Add(profiles.Current.Clone());
             }
+            nodes.ForEach(n => n.DeleteSelf());
         }
 
         /// <summary>
