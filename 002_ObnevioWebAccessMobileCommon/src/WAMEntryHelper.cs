@@ -87,12 +87,12 @@ namespace Obnevio.WebAccessMobileCommon
             {
                 if (ht == LFDocHandleType.BY_ID)
                 {
-                    EntryInfo entryInfo2 = Entry.GetEntryInfo(Convert.ToInt32(tgtLoc), session);
-                    if (entryInfo2.EntryType == EntryType.Document || entryInfo2.EntryType == EntryType.Shortcut)
+                    EntryInfo targetEntry = Entry.GetEntryInfo(Convert.ToInt32(tgtLoc), session);
+                    if (targetEntry.EntryType == EntryType.Document || targetEntry.EntryType == EntryType.Shortcut)
                     {
-                        return entryInfo2.GetParentFolder();
+                        return targetEntry.GetParentFolder();
                     }
-                    return (FolderInfo)entryInfo2;
+                    return (FolderInfo)targetEntry;
                 }
                 return null;
             }
@@ -124,37 +124,36 @@ namespace Obnevio.WebAccessMobileCommon
             {
                 return Folder.GetRootFolder(sess);
             }
-            string[] array = fullPath.Split('\\');
+            string[] pathParts = fullPath.Split('\\');
             FolderInfo folderInfo = Folder.GetRootFolder(sess);
-            FolderInfo folderInfo2 = null;
-            string[] array2 = array;
-            foreach (string name in array2)
+            FolderInfo childFolder = null;
+            foreach (string name in pathParts)
             {
                 try
                 {
-                    folderInfo2 = Folder.GetFolderInfo(folderInfo.Path + "\\" + name, sess);
+                    childFolder = Folder.GetFolderInfo(folderInfo.Path + "\\" + name, sess);
                 }
                 catch
                 {
                     // A lookup that throws is treated the same as a missing folder, so any lookup
                     // error leads to a create attempt.
-                    folderInfo2 = null;
+                    childFolder = null;
                 }
-                if (folderInfo2 == null)
+                if (childFolder == null)
                 {
-                    folderInfo2 = Folder.GetFolderInfo(Folder.Create(folderInfo, name, EntryNameOption.None, sess), sess);
+                    childFolder = Folder.GetFolderInfo(Folder.Create(folderInfo, name, EntryNameOption.None, sess), sess);
                     // A freshly created folder can come back locked; it is unlocked so it is not
                     // left held by this session.
-                    if (folderInfo2.IsLocked)
+                    if (childFolder.IsLocked)
                     {
-                        folderInfo2.Unlock();
+                        childFolder.Unlock();
                     }
                 }
                 // Each parent is disposed once the next level is in hand; only the final folder is
                 // returned, and the caller owns it.
                 folderInfo.Dispose();
-                folderInfo = folderInfo2;
-                folderInfo2 = null;
+                folderInfo = childFolder;
+                childFolder = null;
             }
             return folderInfo;
         }
@@ -175,31 +174,30 @@ namespace Obnevio.WebAccessMobileCommon
             {
                 return Folder.GetFolderInfo("\\", session);
             }
-            string[] array = fullPath.Split('\\');
+            string[] pathParts = fullPath.Split('\\');
             FolderInfo folderInfo = Folder.GetFolderInfo("\\", session);
-            FolderInfo folderInfo2 = null;
-            string[] array2 = array;
-            foreach (string name in array2)
+            FolderInfo childFolder = null;
+            foreach (string name in pathParts)
             {
                 try
                 {
-                    folderInfo2 = Folder.GetFolderInfo(folderInfo, name, session);
+                    childFolder = Folder.GetFolderInfo(folderInfo, name, session);
                 }
                 catch
                 {
-                    folderInfo2 = null;
+                    childFolder = null;
                 }
-                if (folderInfo2 == null)
+                if (childFolder == null)
                 {
-                    folderInfo2 = Folder.GetFolderInfo(Folder.Create(folderInfo, name, EntryNameOption.None, session), session);
-                    if (folderInfo2.IsLocked)
+                    childFolder = Folder.GetFolderInfo(Folder.Create(folderInfo, name, EntryNameOption.None, session), session);
+                    if (childFolder.IsLocked)
                     {
-                        folderInfo2.Unlock();
+                        childFolder.Unlock();
                     }
                 }
                 folderInfo.Dispose();
-                folderInfo = folderInfo2;
-                folderInfo2 = null;
+                folderInfo = childFolder;
+                childFolder = null;
             }
             return folderInfo;
         }
@@ -235,33 +233,33 @@ namespace Obnevio.WebAccessMobileCommon
                 {
                     return;
                 }
-                string text = isFolder ? "[RECENTITEMS]RecentFolder" : "[RECENTITEMS]RecentDocument";
+                string recentKeyPrefix = isFolder ? "[RECENTITEMS]RecentFolder" : "[RECENTITEMS]RecentDocument";
                 path = EntryPath.Normalize(path);
                 List<string> list = new List<string>();
                 list.Add(path);
                 for (int i = 1; i <= NUM_RECENT_ITEMS; i++)
                 {
-                    string text2 = userSettingsObj[text + i];
+                    string storedPath = userSettingsObj[recentKeyPrefix + i];
                     // If the path is already first, the list is left alone. LatestFolder may
                     // already be set and unsaved in that case.
-                    if (i == 1 && text2 == path)
+                    if (i == 1 && storedPath == path)
                     {
                         return;
                     }
                     // Copying stops at the first empty slot or at the existing copy of path, so a
                     // duplicate moves to the front and items after it keep their slots. The
                     // comparison is case-sensitive.
-                    if (string.IsNullOrEmpty(text2) || !(text2 != path))
+                    if (string.IsNullOrEmpty(storedPath) || !(storedPath != path))
                     {
                         break;
                     }
-                    list.Add(text2);
+                    list.Add(storedPath);
                 }
                 userSettingsObj.WaitToUpdate = true;
                 // The list can hold NUM_RECENT_ITEMS + 1 items, so the oldest one is cut here.
                 for (int j = 0; j < list.Count && j < NUM_RECENT_ITEMS; j++)
                 {
-                    userSettingsObj[text + (j + 1)] = list[j];
+                    userSettingsObj[recentKeyPrefix + (j + 1)] = list[j];
                 }
                 if (commit)
                 {
@@ -279,17 +277,17 @@ namespace Obnevio.WebAccessMobileCommon
         {
             // Non-negative entry types use the folder list and negative ones the document list,
             // the same split UnlockEntryHelper uses.
-            string text = (eType >= 0) ? "[RECENTITEMS]RecentFolder" : "[RECENTITEMS]RecentDocument";
+            string recentKeyPrefix = (eType >= 0) ? "[RECENTITEMS]RecentFolder" : "[RECENTITEMS]RecentDocument";
             oldPath = EntryPath.Normalize(oldPath);
             newPath = EntryPath.Normalize(newPath);
-            WAMUserSettings wAMUserSettings = repo.SettingsCache.GetUserSettings(repo, true);
+            WAMUserSettings userSettings = repo.SettingsCache.GetUserSettings(repo, true);
             for (int i = 1; i <= NUM_RECENT_ITEMS; i++)
             {
-                string text2 = wAMUserSettings[text + i];
-                if (!string.IsNullOrEmpty(text2) && text2.ToLower() == oldPath.ToLower())
+                string storedPath = userSettings[recentKeyPrefix + i];
+                if (!string.IsNullOrEmpty(storedPath) && storedPath.ToLower() == oldPath.ToLower())
                 {
-                    wAMUserSettings[text + i] = newPath;
-                    wAMUserSettings.Update();
+                    userSettings[recentKeyPrefix + i] = newPath;
+                    userSettings.Update();
                     return true;
                 }
             }
@@ -302,23 +300,20 @@ namespace Obnevio.WebAccessMobileCommon
         /// </summary>
         public static IconParams GetIconFromListingParams(HttpServerUtility Server, string strFlags, string ext, string strVolId, string strTempId, string strType, bool rbItem, bool disableEdocIcons, bool colorByVol, string Owner, string Self, string Writelocked, string shortcut, string strEntryColor, string dispDate, string isDisp)
         {
-            int.TryParse(strFlags, out int result);
-            int.TryParse(strVolId, out int result2);
-            int.TryParse(strTempId, out int result3);
+            int.TryParse(strFlags, out int flags);
             int value = -1;
             if (!string.IsNullOrEmpty(strEntryColor))
             {
                 int.TryParse(strEntryColor, out value);
             }
-            int result4 = 0;
-            int.TryParse(strType, out result4);
-            bool flag = false;
+            int.TryParse(strType, out int entryType);
+            bool iconChosen = false;
             IconParams iconParams = new IconParams();
             // An extension icon wins over the type flags unless disabled. If no matching image
             // file exists, the noimage icon is used.
             if (!disableEdocIcons && !string.IsNullOrEmpty(ext))
             {
-                flag = true;
+                iconChosen = true;
                 iconParams.Src = "edocs/" + ext + ".gif";
                 iconParams.Tooltip = StringTable.GetString("ELECTRONIC_FILE_PROMPT") + " " + ext;
                 if (Server != null && !File.Exists(Server.MapPath("~/Assets/images/icons/" + iconParams.Src)))
@@ -328,13 +323,13 @@ namespace Obnevio.WebAccessMobileCommon
             }
             else if (rbItem)
             {
-                flag = true;
-                if (result4 == 0)
+                iconChosen = true;
+                if (entryType == 0)
                 {
                     iconParams.Src = "Folder.gif";
                     iconParams.Tooltip = StringTable.GetString("FOLDER");
                 }
-                else if (result4 == 1)
+                else if (entryType == 1)
                 {
                     iconParams.Src = "RecordSeries.gif";
                     iconParams.Tooltip = StringTable.GetString("RECORD_SERIES");
@@ -345,17 +340,17 @@ namespace Obnevio.WebAccessMobileCommon
                     iconParams.Tooltip = StringTable.GetString("DOCUMENT");
                 }
             }
-            else if ((result & 0x40) > 0)
+            else if ((flags & 0x40) > 0)
             {
                 iconParams.Src = "RecordFolder.gif";
                 iconParams.Tooltip = StringTable.GetString("RECORD_FOLDER");
             }
-            else if ((result & 0x80) > 0)
+            else if ((flags & 0x80) > 0)
             {
                 iconParams.Src = "RecordSeries.gif";
                 iconParams.Tooltip = StringTable.GetString("RECORD_SERIES");
             }
-            else if ((result & 0x100) > 0)
+            else if ((flags & 0x100) > 0)
             {
                 iconParams.Src = "Folder.gif";
                 iconParams.Tooltip = StringTable.GetString("FOLDER");
@@ -367,12 +362,12 @@ namespace Obnevio.WebAccessMobileCommon
             }
             // Only type icons are tinted. The colour int packs R in the low byte, G next, then B,
             // so 0x0000FF gives R=255, G=0, B=0.
-            if (!flag && value != -1)
+            if (!iconChosen && value != -1)
             {
-                int colorIndex = value & 0xFF;
-                int colorIndex2 = (value & 0xFF00) >> 8;
-                int colorIndex3 = (value & 0xFF0000) >> 16;
-                int indexFromColor = WAMTemplateColorUtil.Instance.GetIndexFromColor(colorIndex, colorIndex2, colorIndex3);
+                int red = value & 0xFF;
+                int green = (value & 0xFF00) >> 8;
+                int blue = (value & 0xFF0000) >> 16;
+                int indexFromColor = WAMTemplateColorUtil.Instance.GetIndexFromColor(red, green, blue);
                 if (indexFromColor > 0)
                 {
                     iconParams.Src = string.Format("color/{0}/", indexFromColor) + iconParams.Src;
@@ -380,8 +375,8 @@ namespace Obnevio.WebAccessMobileCommon
             }
             // Record folders count as disposed when they have a disposition date; other entries
             // use the isDisp boolean.
-            bool flag2 = (result & 0x40) > 0;
-            if ((flag2 && !string.IsNullOrEmpty(dispDate)) || (!flag2 && StringUtil.GetBooleanValue(isDisp, defaultValue: false)))
+            bool isRecordFolder = (flags & 0x40) > 0;
+            if ((isRecordFolder && !string.IsNullOrEmpty(dispDate)) || (!isRecordFolder && StringUtil.GetBooleanValue(isDisp, defaultValue: false)))
             {
                 iconParams.RightOverlay = "~/Assets/images/icons/overlays/finalDisp16.gif";
                 iconParams.RightOverlayTooltip = StringTable.GetString("DISPOSED");
@@ -486,65 +481,65 @@ namespace Obnevio.WebAccessMobileCommon
         /// </summary>
         public static string GetIconPathForEntry(WAMRepository repo, int flags, string ext, object templateColorObj, int templateId, HttpServerUtility Server, bool large, bool useLFIcon)
         {
-            string text = large ? "Assets/images/icons/thumbnails/" : "Assets/images/icons/";
-            WAMUserSettings wAMUserSettings = repo.SettingsCache.GetUserSettings(repo, checkExpired: true);
-            bool flag = false;
-            string text2 = string.Empty;
-            if (!wAMUserSettings.UseDocIconsForEdocs && !string.IsNullOrEmpty(ext) && !useLFIcon)
+            string iconFolder = large ? "Assets/images/icons/thumbnails/" : "Assets/images/icons/";
+            WAMUserSettings userSettings = repo.SettingsCache.GetUserSettings(repo, checkExpired: true);
+            bool useExtensionIcon = false;
+            string iconFile = string.Empty;
+            if (!userSettings.UseDocIconsForEdocs && !string.IsNullOrEmpty(ext) && !useLFIcon)
             {
-                flag = true;
-                text2 = "edocs/" + ext;
+                useExtensionIcon = true;
+                iconFile = "edocs/" + ext;
                 // Large extension icons are .gif and small ones are .png.
-                text2 += large ? ".gif" : ".png";
-                if (Server != null && !File.Exists(Server.MapPath("~/" + text + text2)))
+                iconFile += large ? ".gif" : ".png";
+                if (Server != null && !File.Exists(Server.MapPath("~/" + iconFolder + iconFile)))
                 {
-                    text2 = "edocs/noimage.gif";
+                    iconFile = "edocs/noimage.gif";
                 }
             }
             else if ((flags & 0x40) > 0)
             {
-                text2 = (large ? "RecordFolder32.gif" : "RecordFolder.gif");
+                iconFile = (large ? "RecordFolder32.gif" : "RecordFolder.gif");
             }
             else if ((flags & 0x80) > 0)
             {
-                text2 = (large ? "RecordSeries32.gif" : "RecordSeries.gif");
+                iconFile = (large ? "RecordSeries32.gif" : "RecordSeries.gif");
             }
             else if ((flags & 0x100) > 0)
             {
-                text2 = (large ? "folder32.gif" : "Folder.gif");
+                iconFile = (large ? "folder32.gif" : "Folder.gif");
             }
             else
             {
-                text2 = (large ? "batch-icon32.gif" : "batch-icon.gif");
+                iconFile = (large ? "batch-icon32.gif" : "batch-icon.gif");
             }
-            if (!flag)
+            if (!useExtensionIcon)
             {
                 if (templateColorObj != null)
                 {
-                    int colorIndex = 0;
-                    int colorIndex2 = 0;
-                    int colorIndex3 = 0;
+                    int red = 0;
+                    int green = 0;
+                    int blue = 0;
                     if (templateColorObj is LfColor)
                     {
-                        colorIndex = ((LfColor)templateColorObj).R;
-                        colorIndex2 = ((LfColor)templateColorObj).G;
-                        colorIndex3 = ((LfColor)templateColorObj).B;
+                        red = ((LfColor)templateColorObj).R;
+                        green = ((LfColor)templateColorObj).G;
+                        blue = ((LfColor)templateColorObj).B;
                     }
                     else
                     {
-                        colorIndex = ((int)templateColorObj & 0xFF);
-                        colorIndex2 = ((int)templateColorObj & 0xFF00) >> 8;
-                        colorIndex3 = (((int)templateColorObj & 0xFF0000) >> 16);
+                        red = ((int)templateColorObj & 0xFF);
+                        green = ((int)templateColorObj & 0xFF00) >> 8;
+                        blue = (((int)templateColorObj & 0xFF0000) >> 16);
                     }
-                    int indexFromColor = WAMTemplateColorUtil.Instance.GetIndexFromColor(colorIndex, colorIndex2, colorIndex3);
-                    text2 = string.Format("color/{0}/", indexFromColor) + text2;
+                    int indexFromColor = WAMTemplateColorUtil.Instance.GetIndexFromColor(red, green, blue);
+                    iconFile = string.Format("color/{0}/", indexFromColor) + iconFile;
                 }
                 else if (templateId > 0)
                 {
                     // Template ids cycle through seven colour slots: for example, id 1 gives index
                     // 11 and id 8 also gives 11.
-                    int num = (templateId - 1) % 7;
-                    int[] array = new int[7]
+                    int colorSlot = (templateId - 1) % 7;
+                    int[] templateColorIndexes = new int[7]
                     {
                         11,
                         1,
@@ -554,16 +549,16 @@ namespace Obnevio.WebAccessMobileCommon
                         10,
                         4
                     };
-                    int num2 = array[num];
-                    text2 = string.Format("color/{0}/", num2) + text2;
+                    int colorIndex = templateColorIndexes[colorSlot];
+                    iconFile = string.Format("color/{0}/", colorIndex) + iconFile;
                 }
             }
             // Colour folders are looked up under the small icon base even for large icons.
-            if (large && text2.IndexOf("color/") == 0)
+            if (large && iconFile.IndexOf("color/") == 0)
             {
-                text = "Assets/images/icons/";
+                iconFolder = "Assets/images/icons/";
             }
-            return text + text2;
+            return iconFolder + iconFile;
         }
 
         /// <summary>
@@ -721,19 +716,19 @@ namespace Obnevio.WebAccessMobileCommon
                 }
                 // Negative types are assumed to be documents; this cast throws otherwise.
                 DocumentInfo docInfo = (DocumentInfo)entry;
-                bool flag = docInfo.IsUnderVersionControl && docInfo.IsCheckedOut;
+                bool isCheckedOut = docInfo.IsUnderVersionControl && docInfo.IsCheckedOut;
                 // A persistent lock is left in place, together with its check-out. An unlocked
                 // document can still have its check-out undone.
                 if (!docInfo.IsLocked)
                 {
-                    if (flag && undoCheckout)
+                    if (isCheckedOut && undoCheckout)
                     {
                         docInfo.UndoCheckOut();
                     }
                 }
                 else if (!docInfo.IsPersistentlyLocked)
                 {
-                    if (flag && undoCheckout)
+                    if (isCheckedOut && undoCheckout)
                     {
                         docInfo.UndoCheckOut();
                     }
