@@ -29,7 +29,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 {
     public class EntryHandler : BaseWAIHttpHandler, IReadOnlySessionState, IRequiresSessionState
     {
-        private const int max_itemnumber = 10;
+        private const int min_server_major_version = 10;
 
         #region GetEntryPath
         /// <summary>
@@ -2026,9 +2026,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WAMRepository repo = GetRepositoryByName(repository);
             Version version = new Version(repo.Server.VersionNumber / 100, repo.Server.VersionNumber % 100);
             // The server reports its version as one integer, major times one hundred plus minor,
-            // so 1004 becomes 10.4. It is compared against max_itemnumber taken as a major
+            // so 1004 becomes 10.4. It is compared against min_server_major_version taken as a major
             // version, so any server below 10.0 is rejected before the starred area is touched.
-            if (version < new Version(max_itemnumber, 0))
+            if (version < new Version(min_server_major_version, 0))
             {
                 throw new Exception(WebAccessMobileResources.StringTable.GetErrorString("EIC_UNSUPPORTED_SERVER_VERSION"));
             }
@@ -2082,7 +2082,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             // Same version split as the starred path: 903 becomes 9.3, which is below 10.0 and
             // throws the unsupported-server error before any listing or user area work starts.
             Version version = new Version(repo.Server.VersionNumber / 100, repo.Server.VersionNumber % 100);
-            if (version < new Version(max_itemnumber, 0))
+            if (version < new Version(min_server_major_version, 0))
             {
                 throw new Exception(WebAccessMobileResources.StringTable.GetErrorString("EIC_UNSUPPORTED_SERVER_VERSION"));
             }
@@ -2182,10 +2182,10 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             WAMRepository repo = GetRepositoryByName(repository);
 
             // The version number is split into major (integer divided by 100) and minor
-            // (remainder), so 1100 gives 11.0. Servers below major max_itemnumber are refused
+            // (remainder), so 1100 gives 11.0. Servers below major min_server_major_version are refused
             // before the starred area is looked up or created.
             Version version = new Version(repo.Server.VersionNumber / 100, repo.Server.VersionNumber % 100);
-            if (version < new Version(max_itemnumber, 0))
+            if (version < new Version(min_server_major_version, 0))
             {
                 throw new Exception(WebAccessMobileResources.StringTable.GetErrorString("EIC_UNSUPPORTED_SERVER_VERSION"));
             }
@@ -2213,7 +2213,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             // Same major and minor split as the other recent and starred methods; the check must
             // run before the recent areas are looked up, because those lookups may create them.
             Version version = new Version(repo.Server.VersionNumber / 100, repo.Server.VersionNumber % 100);
-            if (version < new Version(max_itemnumber, 0))
+            if (version < new Version(min_server_major_version, 0))
             {
                 throw new Exception(WebAccessMobileResources.StringTable.GetErrorString("EIC_UNSUPPORTED_SERVER_VERSION"));
             }
