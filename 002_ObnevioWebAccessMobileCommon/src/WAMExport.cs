@@ -30,7 +30,7 @@ namespace Obnevio.WebAccessMobileCommon
         public bool hasWarningLog;
         public Token LogToken;
 
-        // Temp workaround for WEBD-4532 export selected document doesn't use watermark user setting. 
+        // Temp workaround: export selected document doesn't use watermark user setting. 
         public int WatermarkSelectDoc = -1;//-1 unset
         //export fail message
         public string FailMsg = string.Empty;

@@ -545,7 +545,7 @@ namespace Obnevio.WebAccessMobile.App_Services
                     {
                         doc.CheckOut();
 
-                        // issue 158243: reset comment on checkout
+                        // reset comment on checkout
                         doc.Comment = String.Empty;
                         doc.Save();
                     }

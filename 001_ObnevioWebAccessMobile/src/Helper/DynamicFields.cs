@@ -154,7 +154,6 @@ namespace Obnevio.WebAccessMobile.Helper
         m_fieldData[fieldName] = fieldValue;
       }
 
-      // REF: PUS-37144
       IFormLogicRuleInfo[] formLogicRules = m_template.GetFormLogicRules();
 
       SerializableDictionary<string, object> rslt = new SerializableDictionary<string, object>();
@@ -177,7 +176,6 @@ namespace Obnevio.WebAccessMobile.Helper
       // Make sure every single template field is included in the fieldvalue collection.
       // Not all fields are updated, so we'll be getting a bunch of null ex.s for unchanged
       // fields, which would result in no results everytime a form logic field got changed.
-      // See PUS-45476 for more details. 
       foreach (FieldInfo fieldInfo in m_template.Fields)
       {
         if (!m_fieldData.ContainsField(fieldInfo.Name))

@@ -172,7 +172,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                         {
                             // lockEdoc = false locks with the FOLDER extent rather than ENTIRE.
                             // This is only reachable for documents on servers at 10.4 or later.
-                            var locktype = lockEdoc ? LockExtent.ENTIRE : LockExtent.FOLDER; //lockEdoc is a bug fix of WC-856
+                            var locktype = lockEdoc ? LockExtent.ENTIRE : LockExtent.FOLDER;
                             entry.LockWithCheck(LockType.Check, extent: locktype);
                         }
                     }
@@ -1205,7 +1205,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
             // Delete reasons are read from the FieldChanged event type. CheckDeleteReason uses the
             // same type, so both agree on what counts as valid.
-            using (var reasons = Auditing.GetAuditReasons(sess.UserName, AuditEventType.FieldChanged, sess)) //I'm not sure if we are forcing to use FieldChanged. I'm doing this way to get around WC-1597
+            using (var reasons = Auditing.GetAuditReasons(sess.UserName, AuditEventType.FieldChanged, sess)) //I'm not sure if we are forcing to use FieldChanged.
             {
                 var reasonsList = reasons.Select((reason) => new Dictionary<string, object>() { { "ReasonID", reason.Id }, { "ReasonText", reason.ReasonText } }).ToList();  // ReasonList is ListingRow
                 var retVal = new SerializableDictionary<string, object>() { { "Reasons", reasonsList } };
@@ -1222,7 +1222,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             // are allowed.
             if (auditReasonID > 0)
             {
-                using (var reasons = Auditing.GetAuditReasons(sess.UserName, AuditEventType.FieldChanged, sess))//I'm not sure if we are forcing to use FieldChanged. I'm doing this way to get around WC-1597
+                using (var reasons = Auditing.GetAuditReasons(sess.UserName, AuditEventType.FieldChanged, sess))//I'm not sure if we are forcing to use FieldChanged.
                 {
                     bool found = false;
                     int count = 0;
@@ -1486,7 +1486,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                     retVal["ID"] = folder.Id;
 
-                    // This is the workaround for WC-2576 in which the new folder wouldn't inherit the Class Level set on its parent folder.
+                    // This is the workaround for a new folder not inheriting the Class Level set on its parent folder.
                     // Check if the Class Level remains the same after the folder is created
                     if (folder.ClassificationLevel != pFolder.ClassificationLevel)
                     {
@@ -2404,7 +2404,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             string mobilePathType = uri.Scheme.ToLower();
             string webPathType = mobileUri.Scheme.ToLower();
 
-            //Dirty fix for WC-2117. Electron has issues when solely depending on HTTP and HTTPS, so we override that.
+            //Electron has issues when solely depending on HTTP and HTTPS, so we override that.
             webPathType = (webPathType == "http") ? "lfmobile" : "lfmobile";
 
             string baseNameMobile = uri.Host;

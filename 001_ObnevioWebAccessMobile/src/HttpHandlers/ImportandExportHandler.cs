@@ -111,12 +111,10 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 int dpi_y = pageInfo.ImageYResolution;
 
                 float res = 1;
-		        // Skunk works fix for 19738
 		        float bmpSizeFactor = 1;
                 if (dpi_x != dpi_y)
                 {
                     res = (float)dpi_x / dpi_y;
-			// Skunk works fix for 19738
                     bmpSizeFactor = (res < 1) ? (1 / res) : res;
                 }
 

@@ -1623,7 +1623,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                         // adds the labels "draft" and "final" after clearing all existing labels.
                         foreach (string label in curVersionChange.label.Split(';'))
                         {
-                            curVersion.AddLabel(label, LabelConflictStrategy.FailOnSessionConflict); //Bug 122967: Remove the single Label when updating the Version Label Item. 
+                            curVersion.AddLabel(label, LabelConflictStrategy.FailOnSessionConflict); //Remove the single Label when updating the Version Label Item. 
                         }
                     }
                     curVersion.Save();
@@ -1659,7 +1659,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     {
                         foreach (string label in curVersionChange.label.Split(';'))
                         {
-                            curVersion.AddLabel(label, LabelConflictStrategy.FailOnSessionConflict); //Bug 122967: Remove the single Label when updating the Version Label Item. 
+                            curVersion.AddLabel(label, LabelConflictStrategy.FailOnSessionConflict); //Remove the single Label when updating the Version Label Item. 
                         }
                     }
                     curVersion.Save();
@@ -1679,7 +1679,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     {
                         foreach (string label in curVersionChange.label.Split(';'))
                         {
-                            curVersion.AddLabel(label, LabelConflictStrategy.FailOnSessionConflict); //Bug 122967: Remove the single Label when updating the Version Label Item. 
+                            curVersion.AddLabel(label, LabelConflictStrategy.FailOnSessionConflict); //Remove the single Label when updating the Version Label Item. 
                         }
                     }
                     curVersion.Save();
@@ -2634,7 +2634,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             results["Owner"] = en.Owner;
             results["IsIndexed"] = en.IsIndexed;
 
-            // Retrieve the geometry data from the entry geo table. Bug #136317.
+            // Retrieve the geometry data from the entry geo table.
             try
             {
                 var entryGeo = Entry.GetGeographyData(en.Path, (Session)en.Session);

@@ -527,7 +527,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             {
                 LogException(ex);
 
-                // ESC-1601 catch the exception from the GDI decoder when the data is missing 2 bytes at the end:
+                // catch the exception from the GDI decoder when the data is missing 2 bytes at the end:
                 var reader = new BinaryReader(new MemoryStream(data));
                 int biSize = reader.ReadInt32();
                 if (biSize == 40)

@@ -186,7 +186,7 @@ namespace Obnevio.WebAccessMobile.Listings
                     pageSize = 20;
                 }
 
-                // 115789: If client calls this method before search has actually completed, better to launch search for them rather than quietly giving them empty results
+                // If client calls this method before search has actually completed, better to launch search for them rather than quietly giving them empty results
                 if (this.m_listing == null)
                 {
                     this.CreateInternalListing(m_sort);

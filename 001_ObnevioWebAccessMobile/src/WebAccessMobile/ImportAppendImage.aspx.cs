@@ -239,7 +239,7 @@ namespace Obnevio.WebAccessMobile.WebAccessMobile
             {
                 Dictionary<string, Object> infoDict = new Dictionary<string, Object>();
 
-                //L989359: Unhandled exception thrown during appending images causes appending fail 
+                //Unhandled exception thrown during appending images causes appending fail 
                 if (exc.InnerException != null)
                 {
                     exc = ErrorHandler.Standardize(exc.InnerException);

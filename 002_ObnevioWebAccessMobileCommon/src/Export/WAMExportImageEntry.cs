@@ -500,7 +500,7 @@ namespace Obnevio.WebAccessMobileCommon.Export
                     try
                     {
                         // Calculate user settings only if needed
-                        //WAM9-672 Export PDF as TIFF
+                        //Export PDF as TIFF
                         if (format == WA_Document_Format.DOCUMENT_FORMAT_PDF)
                         {
                             PdfExportOptions options = PdfExportOptions.None;
