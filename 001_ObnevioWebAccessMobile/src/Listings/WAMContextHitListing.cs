@@ -37,9 +37,9 @@ namespace Obnevio.WebAccessMobile.Listings
         protected override void CreateInternalListing()
         {
             // The page size follows the device type the same way as in the search result listing:
-            // 20 for non-web devices, PAGE_SIZE for web.
+            // PAGE_SIZE_IPAD for non-web devices, PAGE_SIZE for web.
             if (WAMConnectionManager.GetDeviceType(HttpContext.Current.Request) != (int)Obnevio.WebAccessMobile.Model.DeviceType.Computer)
-                m_listing = m_search.GetContextHitListing(m_document.Id, 20);
+                m_listing = m_search.GetContextHitListing(m_document.Id, PAGE_SIZE_IPAD);
             else
                 m_listing = m_search.GetContextHitListing(m_document.Id, PAGE_SIZE);
         }

@@ -418,7 +418,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 // not throw.
                 byte a = (byte)((float)DIFF * nTile);
                 byte g0 = (byte)((float)DIFF * (1 - nTile));
-                byte g1 = (byte)(0);
+                byte g1 = 0;
 
                 switch (normal)
                 {
