@@ -302,8 +302,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                 {
                     try
                     {
-                        var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                        var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                        var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                        var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                         dbg.Result = new OPEntryResult(OPEntry.Create(mgr, session, entry, options));
                     }
                     catch (Exception ex)
@@ -322,8 +322,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     dbg.Result = new OPEntryResult(OPEntry.Create(session, entryId));
                 }
                 catch (Exception ex)
@@ -341,8 +341,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     dbg.Result = new OPEntryResult(OPEntry.Create(session, entryPath));
                 }
                 catch (Exception ex)
@@ -379,8 +379,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     dbg.Result = new OPEntryResult(OPEntry.CopyEntry(session, origPath, destPath, newName, ConvertOptions(options)));
                 }
                 catch (Exception ex)
@@ -398,8 +398,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     dbg.Result = new OPEntryResult(OPEntry.MoveEntryTo(session, origPath, destPath, newName, ConvertOptions(options)));
                 }
                 catch (Exception ex)
@@ -419,8 +419,8 @@ namespace Obnevio.WebAccessMobile.App_Services
                 {
                     try
                     {
-                        var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                        var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                        var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                        var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                         var doc = mgr.GetDocument(session, entryId);
                         // The delete is only marked on the document object; Save commits it. The
                         // cached copy in the document manager is cleared afterwards so later calls
@@ -446,8 +446,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     // entryId and extEntryId are looked up in this order. isSource chooses which
                     // of the two becomes the link source, and the other becomes the target. The
                     // link is created with an empty comment.
@@ -474,8 +474,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     // The folder is located by path here and by id in GetSuggestedNameById. Both
                     // return the folder's suggested child name, based on the requested name.
                     var folderInfo = Folder.GetFolderInfo(folderPath, session);
@@ -496,8 +496,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     var folderInfo = Folder.GetFolderInfo(folderId, session);
                     dbg.Result = new OPStringResult(folderInfo.GetNameSuggestionForChild(name));
                 }
@@ -516,8 +516,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var repo = mgr1.GetRepositoryByName(repositoryName, false);
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var repo = connectionManager.GetRepositoryByName(repositoryName, false);
                     // Listings are built from the repository object, not only its session, and
                     // materialized into an array so they can be XML-serialized.
                     dbg.Result = new OPListingResult(OPEntryListing.Create(repo, entryId, columns).ToArray());
@@ -537,8 +537,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var repo = mgr1.GetRepositoryByName(repositoryName, false);
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var repo = connectionManager.GetRepositoryByName(repositoryName, false);
                     dbg.Result = new OPListingResult(OPEntryListing.CreateUserArea(repo, userAreaName, columns).ToArray());
                 }
                 catch (Exception ex)
@@ -556,8 +556,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var repo = mgr1.GetRepositoryByName(repositoryName, false);
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var repo = connectionManager.GetRepositoryByName(repositoryName, false);
                     dbg.Result = new OPListingResult(OPEntryListing.CreateSearch(repo, term, columns).ToArray());
                 }
                 catch (Exception ex)
@@ -575,8 +575,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var repo = mgr1.GetRepositoryByName(repositoryName, false);
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var repo = connectionManager.GetRepositoryByName(repositoryName, false);
                     dbg.Result = new OPListingResult(OPEntryListing.CreateSingle(repo, entryId, columns).ToArray());
                 }
                 catch (Exception ex)
@@ -594,8 +594,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     dbg.Result = new OPDataResult<OPVolume[]>(OPVolume.CreateVolumeCollection(session).ToArray());
                 }
                 catch (Exception ex)
@@ -613,8 +613,8 @@ namespace Obnevio.WebAccessMobile.App_Services
             {
                 try
                 {
-                    var mgr1 = WAMConnectionManager.GetConnectionManager(this.Session);
-                    var session = mgr1.GetRepositoryByName(repositoryName, false).Session;
+                    var connectionManager = WAMConnectionManager.GetConnectionManager(this.Session);
+                    var session = connectionManager.GetRepositoryByName(repositoryName, false).Session;
                     dbg.Result = new OPDataResult<OPClassificationLevel[]>(OPClassificationLevel.CreateClassificationCollection(session).ToArray());
                 }
                 catch (Exception ex)
