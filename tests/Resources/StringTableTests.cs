@@ -104,7 +104,8 @@ namespace Obnevio.Tests.Resources
             Assert.Empty(wrong);
         }
 
-        // The text of each .cs file of the parts (the folders 00* beside the solution).
+        // The text of each .cs file of the parts (the project folders beside the solution, other
+        // than the stand-ins and the tests).
         private static string[] SourceTexts()
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
@@ -112,7 +113,9 @@ namespace Obnevio.Tests.Resources
             {
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             }
-            return (from dir in Directory.GetDirectories(root, "00*")
+            return (from dir in Directory.GetDirectories(root)
+                    where Directory.GetFiles(dir, "*.csproj").Length > 0
+                        && Path.GetFileName(dir) != "stubs" && Path.GetFileName(dir) != "tests"
                     from file in Directory.GetFiles(dir, "*.cs", SearchOption.AllDirectories)
                     select File.ReadAllText(file)).ToArray();
         }
