@@ -1,12 +1,12 @@
 #!/usr/bin/env bash
-# Builds the web application and serves its folder (001_ObnevioWebAccessMobile) with
+# Builds the web application and serves its folder (WebAccessMobile) with
 # fastcgi-mono-server4 behind nginx, both on 127.0.0.1 (ports in scripts/ports.sh).
 # Logs and pid files go to .run/. Stop with scripts/stop.sh.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 . scripts/ports.sh
 TOP=$PWD
-WEBROOT=$TOP/001_ObnevioWebAccessMobile
+WEBROOT=$TOP/WebAccessMobile
 RUN=$TOP/.run
 mkdir -p "$RUN/tmp"
 dotnet build "$WEBROOT/WebAccessMobile.csproj" -nologo -v q
