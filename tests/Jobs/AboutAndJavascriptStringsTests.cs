@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 36: the About dialog shows the licensed organization and version, and the script
+    // The About dialog shows the licensed organization and version, and the script
     // strings page takes the client's last language when the licence has it. No licence can be
     // verified here.
     [Collection("Repository")]

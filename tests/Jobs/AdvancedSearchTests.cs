@@ -8,7 +8,7 @@ using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 8: advanced search, through CreateSearchHandler as the handler dispatch calls it.
+    // Advanced search, through CreateSearchHandler as the handler dispatch calls it.
     [Collection("Repository")]
     public class AdvancedSearchTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 33: the API description lists every [WAMWebMethod] with its parameters; no log-in.
+    // The API description lists every [WAMWebMethod] with its parameters; no log-in.
     [Collection("Repository")]
     public class ApiInfoTests
     {

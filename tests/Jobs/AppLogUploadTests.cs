@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 34: the mobile app uploads its logs, signed with the hash of the first log's id and
+    // The mobile app uploads its logs, signed with the hash of the first log's id and
     // device id and the shared secret; no log-in.
     [Collection("Repository")]
     public class AppLogUploadTests

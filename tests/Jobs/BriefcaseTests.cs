@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 28: a document is exported into a briefcase (a task; the file is downloaded by its
+    // A document is exported into a briefcase (a task; the file is downloaded by its
     // token) and the briefcase imported into another folder (a task that may stop to ask how
     // its templates are matched).
     [Collection("Repository")]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 23: business processes, through BusinessProcessHandler as the handler dispatch calls it.
+    // Business processes, through BusinessProcessHandler as the handler dispatch calls it.
     // What is expected is read from the processes the workflow server stand-in defines.
     [Collection("Repository")]
     public class BusinessProcessesTests

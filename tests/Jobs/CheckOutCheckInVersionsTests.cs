@@ -8,7 +8,7 @@ using static Obnevio.Tests.Jobs.MoveCopyDeleteTests;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 15 beyond lock and unlock: check out, check in (with a file uploaded as the client
+    // Beyond lock and unlock: check out, check in (with a file uploaded as the client
     // uploads it), check in as a new version, version control, undo check-out, check-out details
     // and comment, and the version history, through the entry and document handlers.
     [Collection("Repository")]

@@ -12,7 +12,7 @@ using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 30: the configuration page's service, on the tests' copy of the settings file (the
+    // The configuration page's service, on the tests' copy of the settings file (the
     // setters save it).
     [Collection("Repository")]
     public class ConfigurationPageTests

@@ -6,7 +6,7 @@ using static Obnevio.Tests.Jobs.MoveCopyDeleteTests;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 16 beyond folders: a new document and the name suggestion the client asks for first,
+    // Beyond folders: a new document and the name suggestion the client asks for first,
     // through the entry handler.
     [Collection("Repository")]
     public class CreateDocumentTests

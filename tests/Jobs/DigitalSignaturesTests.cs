@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 22: digital signatures, through SigningHandler as the handler dispatch calls it. The
+    // Digital signatures, through SigningHandler as the handler dispatch calls it. The
     // test plays the client: it signs the manifest the handler gives with a key of its own.
     [Collection("Repository")]
     public class DigitalSignaturesTests

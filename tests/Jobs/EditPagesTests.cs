@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 13: edit a document's pages (move, rotate, delete), through DocumentHandler as the
+    // Edit a document's pages (move, rotate, delete), through DocumentHandler as the
     // handler dispatch calls it, on a document of its own in the seed's empty folder.
     [Collection("Repository")]
     public class EditPagesTests

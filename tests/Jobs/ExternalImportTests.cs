@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 27: the app begins an external import into a folder; the import service posts the
+    // The app begins an external import into a folder; the import service posts the
     // files with the import token; the app reads the progress and the files it got.
     [Collection("Repository")]
     public class ExternalImportTests

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 32: the client asks whether a feature is on for its account; no log-in.
+    // The client asks whether a feature is on for its account; no log-in.
     [Collection("Repository")]
     public class FeatureFlagTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 3: logging in to a forms server goes through the licence first; it refuses here.
+    // Logging in to a forms server goes through the licence first; it refuses here.
     [Collection("Repository")]
     public class FormsLoginTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // The handler methods of the jobs behind a log-in (shared/jobs.md section 2), called directly
+    // The handler methods of the jobs behind a log-in, called directly
     // as the handler base calls them, with the logged-in session of LoggedInSession.
     [Collection("Repository")]
     public class HandlerJobTests

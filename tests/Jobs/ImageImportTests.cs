@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 26, the image import: an uploaded scan is made a page of a document by a task
+    // The image import: an uploaded scan is made a page of a document by a task
     // (DocumentHandler.SaveImageAsync) or by the ImportAppendImage.aspx page. Both read the
     // licence before the page is processed (ImportImageOperation :433, ImportAppendImage.aspx
     // :178), and it refuses here: what runs before it is the document's lock and, for the task, the

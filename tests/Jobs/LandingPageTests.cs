@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 35: the app's landing page: the buttons set in the settings, and each button's icon
+    // The app's landing page: the buttons set in the settings, and each button's icon
     // (a file next to the settings file); no log-in.
     [Collection("Repository")]
     public class LandingPageTests

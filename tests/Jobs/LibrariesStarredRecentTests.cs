@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 19: libraries, starred and recent entries, through ListingHandler and EntryHandler as
+    // Libraries, starred and recent entries, through ListingHandler and EntryHandler as
     // the handler dispatch calls them.
     [Collection("Repository")]
     public class LibrariesStarredRecentTests

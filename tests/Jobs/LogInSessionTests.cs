@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 2 behind the log-in itself (which the licence refuses): whether the session is logged
+    // Behind the log-in itself (which the licence refuses): whether the session is logged
     // in, switching repository, logging out, a session with no logged-in repository, changing the
     // password, the connection a log-in of the same device and user reuses, the sharing key, and
     // the device's details.

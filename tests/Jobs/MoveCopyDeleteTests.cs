@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 17 beyond rename: move (polled as a task), copy, delete several entries with a delete
+    // Beyond rename: move (polled as a task), copy, delete several entries with a delete
     // reason, through the entry handler; the listings show what each left behind.
     [Collection("Repository")]
     public class MoveCopyDeleteTests

@@ -13,7 +13,7 @@ using static Obnevio.WebAccessMobile.App_Services.OfficeIntegrationService;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 29: the Office plug-in's service, on the session a log-in made.
+    // The Office plug-in's service, on the session a log-in made.
     [Collection("Repository")]
     public class OfficeIntegrationTests
     {

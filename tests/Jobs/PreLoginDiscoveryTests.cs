@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 1: what a client asks before it logs in. The repository list ends where the licence is
+    // What a client asks before it logs in. The repository list ends where the licence is
     // read: no licence can be verified here, so the licence's refusal is the answer.
     [Collection("Repository")]
     public class PreLoginDiscoveryTests

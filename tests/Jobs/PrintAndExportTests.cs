@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 24: print and export, through PrintHandler as the handler dispatch calls it and the
+    // Print and export, through PrintHandler as the handler dispatch calls it and the
     // export pages' own work as their asynchronous step runs it.
     [Collection("Repository")]
     public class PrintAndExportTests

@@ -11,7 +11,7 @@ using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 4: the mobile app subscribes a device to a repository's push notifications, and
+    // The mobile app subscribes a device to a repository's push notifications, and
     // unsubscribes it; the notification host (at the address in the settings) keeps them.
     [Collection("Repository")]
     public class PushNotificationTests

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 9: search results (run, page in another order, cancel), through the handlers as the
+    // Search results (run, page in another order, cancel), through the handlers as the
     // dispatch calls them.
     [Collection("Repository")]
     public class SearchResultsTests

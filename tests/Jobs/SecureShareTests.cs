@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 25: documents shared by link through the file-share service at the endpoint in the
+    // Documents shared by link through the file-share service at the endpoint in the
     // settings (its stand-in on this machine), listed for the user who sent them, then revoked
     // for one recipient.
     [Collection("Repository")]

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 22: the image of a signature (SignatureImage.aspx), through SignatureImageHandler's
+    // The image of a signature (SignatureImage.aspx), through SignatureImageHandler's
     // ProcessRequest, for a signature the signing handler kept.
     [Collection("Repository")]
     public class SignatureImageTests

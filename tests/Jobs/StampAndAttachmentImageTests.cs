@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 20: the images of stamps and attached files, through the handlers' ProcessRequest as the
+    // The images of stamps and attached files, through the handlers' ProcessRequest as the
     // server hands them a request.
     [Collection("Repository")]
     public class StampAndAttachmentImageTests

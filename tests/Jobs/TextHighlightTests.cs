@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 11: a selection on a page gives the text range of the words under it
+    // A selection on a page gives the text range of the words under it
     // (DocumentHandler.GetStartEndPosList), and that range is highlighted on the same words
     // (DocumentHandler.GetCoveredWordsByStartEnd).
     [Collection("Repository")]

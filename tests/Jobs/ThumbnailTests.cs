@@ -10,7 +10,7 @@ using OpenOption = Obnevio.WebAccessMobileCommon.Util.OpenOption;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 12: page thumbnails, through GetThumbnailHandler's rendering as its ProcessRequest calls it.
+    // Page thumbnails, through GetThumbnailHandler's rendering as its ProcessRequest calls it.
     [Collection("Repository")]
     public class ThumbnailTests
     {

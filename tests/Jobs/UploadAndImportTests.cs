@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 26: a file is uploaded (a token for it comes back), then saved into a document as its
+    // A file is uploaded (a token for it comes back), then saved into a document as its
     // electronic file by a task whose progress the client polls.
     [Collection("Repository")]
     public class UploadAndImportTests

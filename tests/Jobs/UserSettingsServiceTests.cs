@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 31: "do not show again" in the Yes/No dialog is kept in the user's settings.
+    // "do not show again" in the Yes/No dialog is kept in the user's settings.
     [Collection("Repository")]
     public class UserSettingsServiceTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Obnevio.Tests.Jobs
 {
-    // Job 10: page-image tiles, through ImportandExportHandler.ProcessRequest as the server hands it
+    // Page-image tiles, through ImportandExportHandler.ProcessRequest as the server hands it
     // a posted request, and GetTileDataIPhone.aspx's asynchronous step and reply.
     [Collection("Repository")]
     public class ViewDocumentTileTests

@@ -89,7 +89,7 @@ namespace Obnevio.Tests.Server
         [Fact]
         public void RegisteredOperation_IsReportedToTheNextCall()
         {
-            // Job 21 before log-in: the operation runs in the background, which Mono's ASP.NET queue
+            // Before log-in: the operation runs in the background, which Mono's ASP.NET queue
             // refuses when served (no host), so BackgroundThreadPoolWrapper hands it to the thread pool.
             HttpResponseMessage registered = m_server.Send(HttpMethod.Post, "/HttpHandlers/TaskHandler.ashx/RegisterPseudoOperation", "{\"args\":{\"repository\":\"Repo1\"}}");
             string token = (string)JObject.Parse(registered.Content.ReadAsStringAsync().Result)["d"]["Token"];
