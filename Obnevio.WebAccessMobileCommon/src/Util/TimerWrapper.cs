@@ -171,19 +171,17 @@ namespace Obnevio.WebAccessMobileCommon.Util
 				{
 					timers = s_timers.ToArray();
 				}
+				foreach (TimerWrapper timerWrapper in timers)
 				{
-					foreach (TimerWrapper timerWrapper in timers)
+					try
 					{
-						try
-						{
-							timerWrapper.Dispose();
-						}
-						catch (Exception e)
-						{
-                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
-						}
-
+						timerWrapper.Dispose();
 					}
+					catch (Exception e)
+					{
+                            AppServerLogger.LogException(e, WAMLoggingOptions.LogLevel.Critical);
+					}
+
 				}
 			}
 			catch (Exception e)
