@@ -36,10 +36,21 @@ namespace Obnevio.Tests.Server
         [Fact]
         public void VerifyAccountsDialog_AnswersWhetherTheAccountIsAWindowsOne_OrWhyItFails()
         {
-            const string page = "/Dialogs/VerifyAccountsDialog.aspx?auth=0&s=localhost&r=Repo1&ssl=false&username=admin&password=";
+            const string page = "/Dialogs/VerifyAccountsDialog.aspx?auth=0&s=localhost&r=Repo1&ssl=false";
 
-            Assert.Equal("false", m_server.Send(HttpMethod.Get, page + "adminpass").Content.ReadAsStringAsync().Result);
-            Assert.DoesNotContain(m_server.Send(HttpMethod.Get, page + "wrong").Content.ReadAsStringAsync().Result, new[] { "", "false", "true" });
+            Assert.Equal("false", m_server.Send(HttpMethod.Post, page, form: "username=admin&password=adminpass").Content.ReadAsStringAsync().Result);
+            Assert.DoesNotContain(m_server.Send(HttpMethod.Post, page, form: "username=admin&password=wrong").Content.ReadAsStringAsync().Result, new[] { "", "false", "true" });
+            // Credentials in the address are not read.
+            Assert.DoesNotContain(m_server.Send(HttpMethod.Get, page + "&username=admin&password=adminpass").Content.ReadAsStringAsync().Result, new[] { "", "false", "true" });
+        }
+
+        [Fact]
+        public void VolumeSelection_ListsTheVolumesOfTheAccountPostedInTheForm_NotOfOneInTheAddress()
+        {
+            const string page = "/Dialogs/VolumeSelection.aspx?volid=[]&s=localhost&r=Repo1&ssl=false";
+
+            Assert.Contains("type=\"radio\" name=\"VolumeSelectId\"", m_server.Send(HttpMethod.Post, page, form: "u=admin&p=adminpass").Content.ReadAsStringAsync().Result);
+            Assert.DoesNotContain("type=\"radio\" name=\"VolumeSelectId\"", m_server.Send(HttpMethod.Get, page + "&u=admin&p=adminpass").Content.ReadAsStringAsync().Result);
         }
 
         [Fact]

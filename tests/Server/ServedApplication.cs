@@ -53,8 +53,8 @@ namespace Obnevio.Tests.Server
             }
         }
 
-        /// <summary>A request as a browser-like client sends it, with the given cookies (none kept).</summary>
-        public HttpResponseMessage Send(HttpMethod method, string path, string json = null, string cookies = null)
+        /// <summary>A request as a browser-like client sends it, with the given cookies (none kept); a form is posted url-encoded.</summary>
+        public HttpResponseMessage Send(HttpMethod method, string path, string json = null, string cookies = null, string form = null)
         {
             using (HttpClient client = new HttpClient(new HttpClientHandler { UseCookies = false }))
             {
@@ -67,6 +67,10 @@ namespace Obnevio.Tests.Server
                 if (json != null)
                 {
                     request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                }
+                if (form != null)
+                {
+                    request.Content = new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded");
                 }
                 HttpResponseMessage response = client.SendAsync(request).Result;
                 response.Content.LoadIntoBufferAsync().Wait();

@@ -17,8 +17,9 @@ namespace Obnevio.WebAccessMobile.Dialogs
             string serverName = Request.QueryString["s"];
             string repoName = Request.QueryString["r"];
             string useSSL = Request.QueryString["ssl"];
-            string username = Request.QueryString["username"];
-            string password = Request.QueryString["password"];
+            // The credentials come in the posted form, not in the address.
+            string username = Request.Form["username"];
+            string password = Request.Form["password"];
             int auth = Convert.ToInt32(Request.QueryString["auth"]);
 
             WindowsImpersonationContext imp = null;

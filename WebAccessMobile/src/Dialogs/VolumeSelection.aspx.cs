@@ -169,8 +169,9 @@ namespace Obnevio.WebAccessMobile.Dialogs
             string repoName = Request.QueryString["r"];
             string useSSL = Request.QueryString["ssl"];
             string wa = Request.QueryString["wa"];
-            string username = Request.QueryString["u"];
-            string password = Request.QueryString["p"];
+            // The credentials come in the posted form, not in the address.
+            string username = Request.Form["u"];
+            string password = Request.Form["p"];
             string defaultVolume = Request.QueryString["de"];
             
             // Retrieve all volumes from the server
