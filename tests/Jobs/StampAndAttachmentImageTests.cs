@@ -95,6 +95,17 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void StampPreview_PaddingAndBorderBeyondTheLimitAreDrawnAtTheLimit()
+        {
+            using (var login = new LoggedInSession())
+            using (var limit = new Bitmap(new MemoryStream(Preview(login, "RECEIVED", "&paddingX=300&paddingY=300&borderSize=300"))))
+            using (var beyond = new Bitmap(new MemoryStream(Preview(login, "RECEIVED", "&paddingX=1000&paddingY=1000&borderSize=1000"))))
+            {
+                Assert.Equal(limit.Size, beyond.Size);
+            }
+        }
+
         /// <summary>The common stamp's image as the client asks for it.</summary>
         private static HttpContext CommonStamp(LoggedInSession login, string id, int colour)
         {

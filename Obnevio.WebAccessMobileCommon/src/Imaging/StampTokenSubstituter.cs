@@ -224,6 +224,11 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
         fontSize = 300f;
       }
 
+      // Enforce a size limitation on the padding and the border as well
+      paddingX = Math.Min(paddingX, 300);
+      paddingY = Math.Min(paddingY, 300);
+      borderSize = Math.Min(borderSize, 300);
+
       // Pre-Measure the text size with a temporary bitmap
       SizeF textSize = new SizeF(1, 1);
       Font font = null;
