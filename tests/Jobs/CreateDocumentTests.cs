@@ -53,5 +53,20 @@ namespace Obnevio.Tests.Jobs
                 Assert.True((bool)suggestion["IsUnderVersionControl"]);
             }
         }
+
+        [Fact]
+        public void NewVersion_UnderANameTooLongForAnyDocument_IsNotCreated()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                foreach (bool willAddPages in new[] { true, false })
+                {
+                    var reply = handler.CreateNewDocument(Repo, WorkFolder, new string('n', 300), false, DefaultVolume, willAddPages, newVersion: true);
+
+                    Assert.False((bool)reply["DocumentCreated"]);
+                }
+            }
+        }
     }
 }

@@ -1643,7 +1643,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
 
                         return response;
                     }
-                    catch {}
+                    catch
+                    {
+                        // No entry of that name: nothing was created.
+                        return response;
+                    }
                 }
                 // The browse listing for the parent and sort order is rebuilt so rowNum reflects
                 // the newly added document.
@@ -1658,7 +1662,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             catch (Exception ex)
             {
                 AppServerLogger.LogException(ex);
-                return ProcessCreateNewDocumentException(ex, newDocument, newDocName, isImageProcessingAvailable);
+                return ProcessCreateNewDocumentException(ex, repository, newDocument, newDocName, isImageProcessingAvailable);
             }
         }
         #endregion
@@ -2634,6 +2638,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 }
             }
 
+            // With newVersion and no versioned document of that name there is nothing to reuse.
+            if (newDocument == null)
+            {
+                return null;
+            }
             // The document is opened and its object pinned in the open-entry cache so later
             // page-import and unlock calls find the same handle.
             repo.OpenEntries.OpenEntry(newDocument.Id); // Open and persist the doc to the cache
@@ -2720,6 +2729,11 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 }
             }
 
+            // With newVersion and no versioned document of that name there is nothing to reuse.
+            if (newDocument == null)
+            {
+                return null;
+            }
             repo.OpenEntries.OpenEntry(newDocument.Id); // Open and persist the doc to the cache
             repo.OpenEntries.PersistEntry(newDocument.Id, newDocument);
             return newDocument;
@@ -2748,7 +2762,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             }
         }
 
-        private WAMListing<WAMEntryListing.Row>.Page ProcessCreateNewDocumentException(Exception ex, DocumentInfo newDocument, string givenDocumentName, bool isImageProcessingAvailable)
+        private WAMListing<WAMEntryListing.Row>.Page ProcessCreateNewDocumentException(Exception ex, string repository, DocumentInfo newDocument, string givenDocumentName, bool isImageProcessingAvailable)
         {
             WAMListing<WAMEntryListing.Row>.Page retVal = new WAMListing<WAMEntryListing.Row>.Page();
             // The exception's HResult is converted to a repository error code to choose the reply.
@@ -2769,7 +2783,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 case LfErrorEnum.VOLUME_LOCKED:
                     retVal["DocumentCreated"] = false;
                     retVal["IsImageProcessingAvailable"] = isImageProcessingAvailable;
-                    retVal["Volumes"] = GetVolumesString(newDocument.Session.Repository.Name);
+                    retVal["Volumes"] = GetVolumesString(repository);
 
                     break;
 
