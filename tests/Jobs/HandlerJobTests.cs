@@ -89,6 +89,17 @@ namespace Obnevio.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void Metadata_ATimeFieldSavedWithoutTokensIsSaved()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var reply = UpdateMetadata(login, 6, "\"fieldChanges\":[{\"fieldId\":" + Seed.FieldId("Received At") + ",\"value\":\"10:30:00\"}]");
+
+                Assert.True((bool)reply["d"], reply.ToString());
+            }
+        }
+
         private static Newtonsoft.Json.Linq.JObject UpdateMetadata(LoggedInSession login, int entryId, string changes) =>
             PostedRequest.Call(login, new MetadataHandler(), "HttpHandlers/MetadataHandler.ashx/UpdateMetadata",
                 "{\"entryID\":" + entryId + ",\"metadataChanges\":{" + changes + "},\"autoUnlock\":true}");

@@ -1085,9 +1085,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 {
                     Dictionary<string, object?> additionalTokensTime = new Dictionary<string, object?>();
 
-                    // additionalTokens is dereferenced here without a check. A request that
-                    // changes a Time field must therefore carry the "additionalTokens" key.
-                    foreach (KeyValuePair<string, object?> kvp in additionalTokens)
+                    // A request without the "additionalTokens" key has no tokens to narrow.
+                    foreach (KeyValuePair<string, object?> kvp in additionalTokens ?? new Dictionary<string, object?>())
                     {
                         if (kvp.Value is DateTime)
                         {
