@@ -3,6 +3,7 @@ using System.Linq;
 using System.Xml.XPath;
 using Obnevio.WebAccessMobile.HttpHandlers;
 using Obnevio.WebAccessMobile.Listings;
+using Obnevio.WebAccessMobileResources;
 using Xunit;
 using Settings = Obnevio.WebAccessMobileConfig.Configuration;
 
@@ -27,6 +28,19 @@ namespace Obnevio.Tests.Jobs
                     .Select(e => (string)e.Attribute("name")).Where(name => name.StartsWith("Inv", System.StringComparison.OrdinalIgnoreCase)).OrderBy(name => name));
                 Assert.Equal(expected, page.Rows.Select(row => (string)row["Name"]));
                 Assert.Equal(page.Rows.Count, page.TotalRows);
+            }
+        }
+
+        [Fact]
+        public void AdvancedSearch_ByTemplate_MarksItsHitsAsTemplateHits()
+        {
+            using (new LoggedInSession())
+            {
+                string searchId = new CreateSearchHandler().CreateAdvancedSearch(Repo, "{LF:templateid=" + Seed.TemplateId("Invoice") + "}");
+                var page = (WAMListing<WAMEntryListing.Row>.Page)new ListingHandler().GetSearchListingPage(Repo, searchId, 0, (int)ListSortingType.Name_Asc);
+
+                Assert.NotEmpty(page.Rows);
+                Assert.All(page.Rows, row => Assert.EndsWith(StringTable.GetString("TEMPLATE"), (string)row["FirstHit"]));
             }
         }
 

@@ -158,6 +158,13 @@ namespace Obnevio.WebAccessMobile.Listings
                         this[keyFirstHit] = StringTable.GetString("NO_CONTEXT_HITS_AVAILABLE");
                         this[keyHitType] = "DefaultHit";
                     }
+
+                    if (usetemplate)
+                    {
+                        // Appends the template label after any existing hit text, or uses it
+                        // alone when the text is empty.
+                        this[keyFirstHit] = string.IsNullOrEmpty(this[keyFirstHit]?.ToString()) ? StringTable.GetString("TEMPLATE") : this[keyFirstHit] + " , " + StringTable.GetString("TEMPLATE");
+                    }
                 }
                 catch (Exception e)
                 {
