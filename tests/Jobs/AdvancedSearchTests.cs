@@ -45,6 +45,17 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void EntryRights_AreCheckedByTheTokensOfThePermissionString()
+        {
+            using (var login = new LoggedInSession("jdoe", "jdoepass"))
+            {
+                var entry = Obnevio.RepositoryAccess.Entry.GetEntryInfo(6, login.Repository.Session);
+                Assert.True(WAMEntryListing.HasNecessaryEntryRights(entry, "BrsRea"));
+                Assert.True(WAMEntryListing.HasNecessaryEntryRights(entry, "Brs---"));
+            }
+        }
+
+        [Fact]
         public void PreConfiguredSearch_IsTheOneSetForTheRepositoryAndType()
         {
             using (new LoggedInSession())

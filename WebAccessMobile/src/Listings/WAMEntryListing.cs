@@ -137,13 +137,13 @@ namespace Obnevio.WebAccessMobile.Listings
             // A null or empty requirement always passes.
             if (requiredRightString == null || requiredRightString.Length == 0)
                 return true;
-            string entryRightsString = entry.GetEffectiveRights().ToString();
+            string entryRightsString = Row.getPermissionstring(entry.GetEffectiveRights());
             if (entryRightsString == null || requiredRightString.Length == 0)
                 return false;
             // The required string is read in 3-character slots, so its length must be a multiple
             // of 3 or Substring throws. A "---" slot means that right is not required. For
             // example, "Brs---Rea" requires only the "Brs" and "Rea" tokens. Each slot is searched
-            // for in the text of GetEffectiveRights().ToString().
+            // for in the entry's permission string, which uses the same tokens.
             for (int i = 0; i < requiredRightString.Length; i += 3)
             {
                 string cRight = requiredRightString.Substring(i, 3);
@@ -589,7 +589,7 @@ namespace Obnevio.WebAccessMobile.Listings
                 }
             }
 
-            private string getPermissionstring(Obnevio.RepositoryAccess.EntryRights rights)
+            internal static string getPermissionstring(Obnevio.RepositoryAccess.EntryRights rights)
             {
                 // Builds 20 fixed three-character slots in a fixed order, with "---" for each
                 // missing right. The result is always 60 characters long; for example, Browse
