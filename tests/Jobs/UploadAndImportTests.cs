@@ -75,6 +75,21 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void UploadedImage_ThatCannotBeReadAsPages_FailsTheTask()
+        {
+            using (var login = new LoggedInSession())
+            {
+                var handler = new DocumentHandler();
+                int docId = handler.CreateEmptyDocument(Repo, "Scan " + Guid.NewGuid().ToString("N").Substring(0, 6), 4, "DEFAULT", false, true).DocumentId;
+                string token = Upload(login, "scan.png", Encoding.UTF8.GetBytes("no image"), docId);
+
+                var status = WaitFor(handler.SaveDocumentAsync(Repo, new ImportEdocParameters { DocumentId = docId, TempFileToken = token, GenerateTexts = false }));
+
+                Assert.False(string.IsNullOrEmpty(status.Error));
+            }
+        }
+
+        [Fact]
         public void Upload_OfTwoFilesUnderOneFieldName_StoresEach()
         {
             using (var login = new LoggedInSession())

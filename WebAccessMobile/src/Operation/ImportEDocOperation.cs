@@ -459,8 +459,8 @@ namespace Obnevio.WebAccessMobile.Operation
                 TempFileManager.AddPath(WebPath);
 
                 // Formats on the conversion list become page images, except on a new version or
-                // for txt, which use the branches below. A conversion failure is only logged, and
-                // the import goes on to save an empty result.
+                // for txt, which use the branches below. A conversion failure is logged and fails
+                // the import.
                 if (GetFileConversionList().ToLower().Contains(ext.ToLower()) && !m_newVersion && ext.ToLower() != "txt")
                 {
                     try
@@ -470,6 +470,7 @@ namespace Obnevio.WebAccessMobile.Operation
                     catch (Exception convEx)
                     {
                         AppServerLogger.LogException(convEx, WAMLoggingOptions.LogLevel.Informational);
+                        throw;
                     }
                 }
                 else
