@@ -246,11 +246,11 @@ namespace Obnevio.WebAccessMobileCommon.Pages
                     br.Close();
                 // Marks the download ended even when streaming failed or stopped early.
                 PostStream();
+                // Cleanup temp file; Response.End ends the request, so nothing after it runs
+                System.IO.File.Delete(this.GetFilePath());
+                TempFileManager.RemovePath(this.GetFilePath());
                 Response.End();
             }
-            // Cleanup temp file
-            System.IO.File.Delete(this.GetFilePath());
-            TempFileManager.RemovePath(this.GetFilePath());
         }
     }
 }
