@@ -61,6 +61,27 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void Tile_ThatFailedToBeDrawnIsDrawnWhenAskedAgain()
+        {
+            using (var login = new LoggedInSession())
+            {
+                string searchId = new CreateSearchHandler().CreateQuickSearch(LoggedInSession.RepositoryName, "invoice", true, true, true, false, false, "", "");
+                var settings = login.Repository.SettingsCache.GetUserSettings(login.Repository, true);
+                settings["[SETTINGS]ImageSearchHitColor"] = "no colour";
+                try
+                {
+                    Assert.Empty(Tile(login, 1, searchId));
+                }
+                finally
+                {
+                    settings["[SETTINGS]ImageSearchHitColor"] = "";
+                }
+
+                Assert.NotEmpty(Tile(login, 1, searchId));
+            }
+        }
+
+        [Fact]
         public void Tile_WithAKeyMissingIsAnEmptyPng()
         {
             using (var login = new LoggedInSession())

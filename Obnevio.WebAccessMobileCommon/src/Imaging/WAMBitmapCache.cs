@@ -275,8 +275,13 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                     cache = m_mruCache.QueryCache(key.ToString(), (k) => ExportFunc(repo,key, doc, version, page, format, pagePriority, anno, excludeanno));
                 }
             }
-            // m_dict is the store behind m_mruCache, so this write is what lookups see. When
-            // ExportFunc failed, null is stored here.
+            // m_dict is the store behind m_mruCache, so this write is what lookups see. A failed
+            // export (null) is not kept, so the next request exports the page again.
+            if (cache == null)
+            {
+                m_mruCache.Remove(key.ToString());
+                return null;
+            }
             m_dict[key.ToString()] = cache;
             try
             {
@@ -325,6 +330,11 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                                 cache.Dispose();
                             cache = m_mruCache.QueryCache(key.ToString(), (k) => ExportFunc(repo,key, doc, version, page, format, pagePriority, anno, excludeanno));
                         }
+                    }
+                    if (cache == null)
+                    {
+                        m_mruCache.Remove(key.ToString());
+                        return null;
                     }
                     m_dict[key.ToString()] = cache;
                     cache.MarkAccessed();
