@@ -83,6 +83,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
             }
             catch
             {
+                throw;
             }
             finally
             {
