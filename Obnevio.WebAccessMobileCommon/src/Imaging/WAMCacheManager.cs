@@ -25,7 +25,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
         {
             private readonly WeakReference m_cache;
 
-            internal IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry> Cache => m_cache.Target as IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>;
+            internal IDictionary<string, WAMBitmapCache.CacheEntry> Cache => m_cache.Target as IDictionary<string, WAMBitmapCache.CacheEntry>;
 
             /// <summary>
             /// Checks Target as well, since the cache can be collected between the two reads.
@@ -136,7 +136,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             }
             try
             {
-                List<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>> caches;
+                List<IDictionary<string, WAMBitmapCache.CacheEntry>> caches;
                 using (new LockWrapper(_lock))
                 {
                     // Prunes collected caches and snapshots the live ones under the lock, so the
@@ -146,13 +146,13 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                     {
                         return;
                     }
-                    caches = m_caches.Select((CacheItem weakRef) => weakRef.Cache).Where((IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry> dict) => dict != null).ToList();
+                    caches = m_caches.Select((CacheItem weakRef) => weakRef.Cache).Where((IDictionary<string, WAMBitmapCache.CacheEntry> dict) => dict != null).ToList();
                 }
-                foreach (Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> expiredEntry in GetExpiredEntries(caches))
+                foreach (Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> expiredEntry in GetExpiredEntries(caches))
                 {
                     // Removal can fail when the entry was already removed elsewhere; only the
                     // caller whose Remove succeeds disposes the entry, so it is disposed once.
-                    if (expiredEntry.First.Remove(expiredEntry.Second.Key))
+                    if (expiredEntry.First.Remove(expiredEntry.Second.Key.ToString()))
                     {
                         expiredEntry.Second.Dispose();
                     }
@@ -161,9 +161,9 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 // used entries.
                 if (m_maxDiskSpace == 0)
                 {
-                    foreach (Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> overUserLimit in GetOverUserLimit(caches))
+                    foreach (Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> overUserLimit in GetOverUserLimit(caches))
                     {
-                        if (overUserLimit.First.Remove(overUserLimit.Second.Key))
+                        if (overUserLimit.First.Remove(overUserLimit.Second.Key.ToString()))
                         {
                             overUserLimit.Second.Dispose();
                         }
@@ -172,20 +172,20 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 else
                 {
                     // Sums FileSize over every entry still present after expiry removal.
-                    long totalSize = caches.Aggregate(0L, (long sum, IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry> entry) => sum + entry.Aggregate(0L, (long s, KeyValuePair<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry> e) => s + e.Value.FileSize));
+                    long totalSize = caches.Aggregate(0L, (long sum, IDictionary<string, WAMBitmapCache.CacheEntry> entry) => sum + entry.Aggregate(0L, (long s, KeyValuePair<string, WAMBitmapCache.CacheEntry> e) => s + e.Value.FileSize));
                     if (!(totalSize < m_maxDiskSpace))
                     {
                         // Example: 60 GB used against a 50 GB cap gives 10 GB to free; entries are
                         // removed until that goes to zero or below, so the last removal may
                         // overshoot.
                         long bytesToFree = totalSize - m_maxDiskSpace;
-                        foreach (Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> item in PrioritizeForDeletion(caches))
+                        foreach (Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> item in PrioritizeForDeletion(caches))
                         {
                             if (bytesToFree <= 0)
                             {
                                 break;
                             }
-                            if (item.First.Remove(item.Second.Key))
+                            if (item.First.Remove(item.Second.Key.ToString()))
                             {
                                 // Only bytes of entries actually removed count toward the target.
                                 bytesToFree -= item.Second.FileSize;
@@ -205,16 +205,16 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             }
         }
 
-        private IEnumerable<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> GetExpiredEntries(List<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>> caches)
+        private IEnumerable<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> GetExpiredEntries(List<IDictionary<string, WAMBitmapCache.CacheEntry>> caches)
         {
             // An entry last accessed before this cutoff is expired; with a two-minute expiration
             // at 10:05, anything untouched since before 10:03 qualifies.
             DateTime AgeCutoff = DateTime.Now - CacheExpiration;
-            foreach (IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry> cache in caches)
+            foreach (IDictionary<string, WAMBitmapCache.CacheEntry> cache in caches)
             {
                 foreach (WAMBitmapCache.CacheEntry item in cache.Values.Where((WAMBitmapCache.CacheEntry e) => e.LastAccess < AgeCutoff))
                 {
-                    yield return new Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, item);
+                    yield return new Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, item);
                 }
             }
         }
@@ -224,29 +224,29 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
         /// first, oldest first across all caches, then the entries within limits, also oldest
         /// first.
         /// </summary>
-        private IEnumerable<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> PrioritizeForDeletion(List<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>> caches)
+        private IEnumerable<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> PrioritizeForDeletion(List<IDictionary<string, WAMBitmapCache.CacheEntry>> caches)
         {
-            List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> withinLimits = new List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
-            List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> overLimits = new List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
-            foreach (IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry> cache in caches)
+            List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> withinLimits = new List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
+            List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> overLimits = new List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
+            foreach (IDictionary<string, WAMBitmapCache.CacheEntry> cache in caches)
             {
-                List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> cacheWithinLimit = new List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
-                List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> cacheOverLimit = new List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
+                List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> cacheWithinLimit = new List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
+                List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> cacheOverLimit = new List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
                 // Most recent first, so the first UserLimit entries land in the within-limit list;
                 // a UserLimit of zero or less puts every entry over the limit.
                 foreach (WAMBitmapCache.CacheEntry item in from cacheEntry in cache.Values
                                                            orderby cacheEntry.LastAccess descending
                                                            select cacheEntry)
                 {
-                    (cacheWithinLimit.Count < UserLimit ? cacheWithinLimit : cacheOverLimit).Add(new Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, item));
+                    (cacheWithinLimit.Count < UserLimit ? cacheWithinLimit : cacheOverLimit).Add(new Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, item));
                 }
                 overLimits.AddRange(cacheOverLimit);
                 withinLimits.AddRange(cacheWithinLimit);
             }
-            IEnumerable<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> orderedOverLimits = from p in overLimits
+            IEnumerable<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> orderedOverLimits = from p in overLimits
                                                                                                                                                   orderby p.Second.LastAccess
                                                                                                                                                   select p;
-            IEnumerable<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> orderedWithinLimits = from p in withinLimits
+            IEnumerable<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> orderedWithinLimits = from p in withinLimits
                                                                                                                                                     orderby p.Second.LastAccess
                                                                                                                                                     select p;
             return orderedOverLimits.Concat(orderedWithinLimits);
@@ -255,16 +255,16 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
         /// <summary>
         /// Per cache, skips the UserLimit most recently accessed entries and yields the rest.
         /// </summary>
-        private IEnumerable<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> GetOverUserLimit(List<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>> caches)
+        private IEnumerable<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> GetOverUserLimit(List<IDictionary<string, WAMBitmapCache.CacheEntry>> caches)
         {
-            IEnumerable<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> result = new List<Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
-            foreach (IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry> cache in caches)
+            IEnumerable<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>> result = new List<Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>>();
+            foreach (IDictionary<string, WAMBitmapCache.CacheEntry> cache in caches)
             {
                 // Deferred query: each cache is sorted only when the result is enumerated during
                 // cleanup, not when this method returns.
                 result = result.Concat((from cacheEntry in cache.Values
                                        orderby cacheEntry.LastAccess descending
-                                       select cacheEntry).Skip(UserLimit).Select((WAMBitmapCache.CacheEntry entry) => new Pair<IDictionary<WAMBitmapCache.WAMCacheKey, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, entry)));
+                                       select cacheEntry).Skip(UserLimit).Select((WAMBitmapCache.CacheEntry entry) => new Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry>(cache, entry)));
             }
             return result;
         }
