@@ -122,6 +122,37 @@ namespace Obnevio.Tests.Jobs
             Assert.Equal("2", service.GetIndexEX());
         }
 
+        // At the debug trace level every level reaches the trace log, an error message with its
+        // event and session ids.
+        [Fact]
+        public void TraceLog_AtTheDebugLevel_TakesEveryLevel_AndErrorsWithTheirIds()
+        {
+            PostedRequest.Start(null, "ConfigurationPageService.asmx/SetLogging", verb: "POST"); // where NLog's configuration is found
+            var configuration = Settings.Instance.GetConfiguration();
+            var traceLevel = configuration.WAMLoggingOptions.TraceLogLevel;
+            var nlogConfiguration = NLog.LogManager.Configuration;
+            var trace = new NLog.Targets.MemoryTarget { Layout = "${level}|${message}" };
+            try
+            {
+                configuration.WAMLoggingOptions.TraceLogLevel = WAMLoggingOptions.LogLevel.Debug;
+                NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(trace, NLog.LogLevel.Trace);
+
+                Obnevio.WebAccessMobileCommon.Util.AppServerLogger.LogError("Total {0} of {1}", Obnevio.WebAccessMobileCommon.Util.AppServerLogger.ErrorType.Generic);
+                Obnevio.WebAccessMobileCommon.Util.AppServerLogger.LogDebugException(new InvalidOperationException("debug"));
+                Obnevio.WebAccessMobileCommon.Util.AppServerLogger.LogInformationalException(new InvalidOperationException("informational"));
+
+                Assert.Contains(trace.Logs, l => l.StartsWith("Error|EventId = ") && l.EndsWith(", SessionId:Global, Message:Total {0} of {1}"));
+                Assert.Contains(trace.Logs, l => l.StartsWith("Debug|EventId = "));
+                Assert.Contains(trace.Logs, l => l.StartsWith("Info|EventId = "));
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = nlogConfiguration;
+                configuration.WAMLoggingOptions.TraceLogLevel = traceLevel;
+                configuration.Save();
+            }
+        }
+
         // Logging, map settings and volumes as the page sends and reads them: the logging options
         // reload NLog's configuration, the maps come as the script service's serializer fills them.
         [Fact]

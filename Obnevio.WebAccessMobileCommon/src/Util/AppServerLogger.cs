@@ -1250,9 +1250,9 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 sessionId = "Global";
             }
 
-            // Only the four named levels reach NLog. Any other value below IMPORTANT matches no
-            // case and writes nothing.
-            if (messageLogLevel <= LogLevel.Important)
+            // Only the four named levels reach NLog. Any other value matches no case and writes
+            // nothing.
+            if (messageLogLevel <= LogLevel.Debug)
             {
                 switch (messageLogLevel)
                 {
@@ -1279,7 +1279,7 @@ namespace Obnevio.WebAccessMobileCommon.Util
 
         /// <summary>
         /// Writes a plain error message to NLog at the matching severity, then to the ETW debug
-        /// channel. The message is passed as NLog's message argument.
+        /// channel. The message is passed to NLog as an argument after the event and session ids.
         /// </summary>
         private static void InternalTraceError(string message, CurrentOperationContext operationContext, LogLevel messageLogLevel)
         {
@@ -1295,21 +1295,21 @@ namespace Obnevio.WebAccessMobileCommon.Util
                 sessionId = "Global";
             }
 
-            if (messageLogLevel <= LogLevel.Important)
+            if (messageLogLevel <= LogLevel.Debug)
             {
                 switch (messageLogLevel)
                 {
                     case LogLevel.Critical:
-                        nLogger.Fatal(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
+                        nLogger.Fatal("EventId = {0}, SessionId:{1}, Message:{2}", eventId, sessionId, message);
                         break;
                     case LogLevel.Important:
-                        nLogger.Error(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
+                        nLogger.Error("EventId = {0}, SessionId:{1}, Message:{2}", eventId, sessionId, message);
                         break;
                     case LogLevel.Informational:
-                        nLogger.Info(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
+                        nLogger.Info("EventId = {0}, SessionId:{1}, Message:{2}", eventId, sessionId, message);
                         break;
                     case LogLevel.Debug:
-                        nLogger.Debug(message, "EventId = {0}, SessionId:{1}", eventId, sessionId);
+                        nLogger.Debug("EventId = {0}, SessionId:{1}, Message:{2}", eventId, sessionId, message);
                         break;
                 }
             }
