@@ -2855,10 +2855,7 @@ public sealed class WAMConnectionManager
                             // remove the previous connection with a mismatched saml token
                             try
                             {
-                                using (Web.Util.Lock.GetWriterLock(m_connectionServiceProxyReadWriteLock))
-                                {
-                                    AuthenticationServiceFactory.GetConnectionServiceProxy().RemoveConnection(authCode, "Public");
-                                }
+                                AuthenticationServiceFactory.GetConnectionServiceProxy().RemoveConnection(authCode, "Public");
                             }
                             // We dont do anything here because there is no modification to the current user session
                             catch (Exception)
