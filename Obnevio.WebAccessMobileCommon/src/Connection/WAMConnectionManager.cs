@@ -3048,6 +3048,7 @@ public sealed class WAMConnectionManager
                 {
                     HttpCookie authenticationCookie = new HttpCookie("SamlAuthCode", HttpUtility.UrlEncode(response.AuthenticationCode));
                     authenticationCookie.Secure = HttpContext.Current.Request.IsSecureConnection;
+                    authenticationCookie.HttpOnly = true;
                     authenticationCookie.Expires = DateTime.Now.AddHours(12);
                     HttpContext.Current.Response.SetCookie(authenticationCookie);
                 }
