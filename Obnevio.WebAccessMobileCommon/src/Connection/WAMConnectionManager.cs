@@ -1256,7 +1256,7 @@ public sealed class WAMConnectionManager
                     throw;
                 }
             }
-            await Task.Delay(new TimeSpan(0, 0, 0, currentRetry)); // delay the retry in seconds with progressively increasing length of wait.
+            await Task.Delay(new TimeSpan(0, 0, 0, currentRetry)).ConfigureAwait(false); // delay the retry in seconds with progressively increasing length of wait.
         }
     }
 
