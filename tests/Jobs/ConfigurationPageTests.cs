@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web.Script.Serialization;
 using Newtonsoft.Json.Linq;
 using Obnevio.WebAccessMobile;
+using Obnevio.WebAccessMobileCommon.Util;
 using Obnevio.WebAccessMobileConfig.Configurations;
 using Obnevio.WebAccessMobileConfig.DataContract;
 using Microsoft.Win32;
@@ -137,9 +138,9 @@ namespace Obnevio.Tests.Jobs
                 configuration.WAMLoggingOptions.TraceLogLevel = WAMLoggingOptions.LogLevel.Debug;
                 NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(trace, NLog.LogLevel.Trace);
 
-                Obnevio.WebAccessMobileCommon.Util.AppServerLogger.LogError("Total {0} of {1}", Obnevio.WebAccessMobileCommon.Util.AppServerLogger.ErrorType.Generic);
-                Obnevio.WebAccessMobileCommon.Util.AppServerLogger.LogDebugException(new InvalidOperationException("debug"));
-                Obnevio.WebAccessMobileCommon.Util.AppServerLogger.LogInformationalException(new InvalidOperationException("informational"));
+                AppServerLogger.LogError("Total {0} of {1}", AppServerLogger.ErrorType.Generic);
+                AppServerLogger.LogDebugException(new InvalidOperationException("debug"));
+                AppServerLogger.LogInformationalException(new InvalidOperationException("informational"));
 
                 Assert.Contains(trace.Logs, l => l.StartsWith("Error|EventId = ") && l.EndsWith(", SessionId:Global, Message:Total {0} of {1}"));
                 Assert.Contains(trace.Logs, l => l.StartsWith("Debug|EventId = "));
