@@ -259,17 +259,20 @@ namespace Obnevio.RepositoryAccess
     {
         internal readonly DocumentInfo Document;
         internal readonly StorePage P;
+        // The pages it is numbered among: the document's, or those of one of its versions.
+        private readonly List<StorePage> numberedAmong;
 
-        internal PageInfo(DocumentInfo document, StorePage page)
+        internal PageInfo(DocumentInfo document, StorePage page, List<StorePage> numberedAmong = null)
         {
             Document = document;
             Session = document.Session;
             P = page;
+            this.numberedAmong = numberedAmong;
         }
 
         public int EntryId => Document.Id;
         public long PageId => P.Id;
-        public int PageNumber => EntryInfo.Read(() => Document.E.Pages.IndexOf(P) + 1);
+        public int PageNumber => EntryInfo.Read(() => (numberedAmong ?? Document.E.Pages).IndexOf(P) + 1);
         public int Version => 0;
         public int Flags => 0;
         public bool HasImage => true;
@@ -551,9 +554,9 @@ namespace Obnevio.RepositoryAccess
         });
 
         public string GetLocalName() => doc.Name;
-        public PageInfo GetPageInfo(int pageNumber) => new PageInfo(doc, V.Pages[pageNumber - 1]);
-        public IEnumerable<PageInfo> GetPageInfos() => V.Pages.Select(p => new PageInfo(doc, p)).ToList();
-        public IEnumerable<PageInfo> GetPageInfos(PageSet pages) => pages.Numbers.Where(n => n >= 1 && n <= V.Pages.Count).Select(n => new PageInfo(doc, V.Pages[n - 1])).ToList();
+        public PageInfo GetPageInfo(int pageNumber) => new PageInfo(doc, V.Pages[pageNumber - 1], V.Pages);
+        public IEnumerable<PageInfo> GetPageInfos() => V.Pages.Select(p => new PageInfo(doc, p, V.Pages)).ToList();
+        public IEnumerable<PageInfo> GetPageInfos(PageSet pages) => pages.Numbers.Where(n => n >= 1 && n <= V.Pages.Count).Select(n => new PageInfo(doc, V.Pages[n - 1], V.Pages)).ToList();
         public DocumentStatistics GetStatistics() => new DocumentStatistics(V.Pages);
         IDocumentStatistics IDocumentContents.GetStatistics() => GetStatistics();
         public FieldValueCollection GetFieldValues() => EntryInfo.Read(() => new FieldValueCollection(V.Fields, doc.Store) { TemplateName = V.Template });
