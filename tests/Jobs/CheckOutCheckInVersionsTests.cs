@@ -105,6 +105,21 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void UndoCheckOut_OfAFolderAndADocument_StillEndsTheDocumentsCheckOut()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                int docId = NewDocument();
+                handler.PutUnderVersionControl(Repo, docId);
+                Assert.True(handler.CheckoutEntry(Repo, docId, "abandoned"));
+
+                Assert.True(handler.UndoCheckoutEntry(Repo, new[] { WorkFolder, docId }));
+                Assert.Null(Owner(docId));
+            }
+        }
+
+        [Fact]
         public void CheckInAsNewVersion_PutsALockedDocumentUnderVersionControlWithTheUpload()
         {
             using (var login = new LoggedInSession())
@@ -139,6 +154,23 @@ namespace Obnevio.Tests.Jobs
                 handler.PutUnderVersionControl(Repo, folder, "", true, true, false);
 
                 Assert.All(docs, d => Assert.NotNull(History(d)));
+            }
+        }
+
+        [Fact]
+        public void VersionControlOfAFolder_HoldingAShortcut_StillVersionsTheDocumentsAfterIt()
+        {
+            using (new LoggedInSession())
+            {
+                var handler = new EntryHandler();
+                int folder = (int)handler.CreateNewFolder(Repo, WorkFolder, NewName("Tracked"), false)["ID"];
+                // The seed's shortcut (entry 9), copied in first.
+                handler.CopyEntries(Repo, new[] { 9 }, folder, true);
+                int docId = MoveCopyDeleteTests.NewDocument(folder, NewName("Top"));
+
+                handler.PutUnderVersionControl(Repo, folder, "", true, true, false);
+
+                Assert.NotNull(History(docId));
             }
         }
 

@@ -180,6 +180,18 @@ namespace Obnevio.Tests.Jobs
         }
 
         [Fact]
+        public void Metadata_OfAFolder_WithEveryPartAsked_HasNoSignatures()
+        {
+            using (new LoggedInSession())
+            {
+                var metadata = new MetadataHandler().GetEntryMetadata(Repo, 2, 127, false);
+
+                Assert.False(metadata.ContainsKey("DigitalSignatures"));
+                Assert.NotNull(metadata["Fields"]);
+            }
+        }
+
+        [Fact]
         public void FormLogic_TheChoicesFollowTheParentFieldsValue()
         {
             using (new LoggedInSession())

@@ -18,10 +18,10 @@ namespace Obnevio.Tests.Jobs
     [Collection("Repository")]
     public class ViewDocumentTileTests
     {
-        private static byte[] Tile(LoggedInSession login, int pagenum, string searchId = "")
+        private static byte[] Tile(LoggedInSession login, int pagenum, string searchId = "", int docId = 5, int version = 0)
         {
-            string json = "{\"args\":{\"repository\":\"" + LoggedInSession.RepositoryName + "\",\"id\":5,\"pagenum\":" + pagenum + ",\"scale\":100,\"x\":0,\"y\":0," +
-                "\"rotation\":0,\"landscapeMode\":0,\"annotation\":0,\"width\":256,\"height\":256,\"searchID\":\"" + searchId + "\",\"time\":0}}";
+            string json = "{\"args\":{\"repository\":\"" + LoggedInSession.RepositoryName + "\",\"id\":" + docId + ",\"pagenum\":" + pagenum + ",\"scale\":100,\"x\":0,\"y\":0," +
+                "\"rotation\":0,\"landscapeMode\":0,\"annotation\":0,\"width\":256,\"height\":256,\"searchID\":\"" + searchId + "\",\"time\":0,\"version\":" + version + "}}";
             HttpContext context = PostedRequest.Start(login, "HttpHandlers/ImportandExportHandler.ashx", verb: "POST",
                 contentType: "application/json", body: PostedRequest.Json(json));
             new ImportandExportHandler().ProcessRequest(context);
@@ -78,6 +78,28 @@ namespace Obnevio.Tests.Jobs
                 }
 
                 Assert.NotEmpty(Tile(login, 1, searchId));
+            }
+        }
+
+        [Fact]
+        public void Tile_OfAPage_AfterAnOlderVersionWasViewed_IsOfThatPage()
+        {
+            using (var login = new LoggedInSession())
+            {
+                const string Repo = LoggedInSession.RepositoryName;
+                var entries = new EntryHandler();
+                var copy = entries.CopyEntries(Repo, new[] { 5 }, MoveCopyDeleteTests.WorkFolder, true);
+                int docId = entries.GetEntryIdFromPath(Repo, entries.GetEntryPath(Repo, MoveCopyDeleteTests.WorkFolder) + "\\" + copy.TgtLocNames.Single());
+                entries.RenameEntry(Repo, docId, MoveCopyDeleteTests.NewName("Pages"), false);
+                entries.PutUnderVersionControl(Repo, docId);
+                // Version 1 keeps the pages in their order; now the first page is second.
+                new DocumentHandler().MovePagesWithinDocument(Repo, docId, new[] { 2 }, 1);
+
+                byte[] firstOfVersion1 = Tile(login, 1, docId: docId, version: 1);
+                // Its neighbouring pages are drawn in the background.
+                System.Threading.Thread.Sleep(2000);
+
+                Assert.Equal(firstOfVersion1, Tile(login, 2, docId: docId));
             }
         }
 

@@ -539,10 +539,14 @@ public sealed class WAMConnectionManager
 
     public void AutoReconnect(string repoName, HttpContext context)
     {
-        WAMRepository repo = GetNewRepositoryByName(repoName);
-        Func<bool> computePrecondition = () => WAMConnectionManager.IsLoggedIn(repo);
+        // The repository is replaced inside the synchronized section. A thread that waited there
+        // skips the reconnect when another thread has already replaced the repository it found
+        // and logged it in.
+        Guid lostInstance = GetRepositoryByName(repoName).InstanceGuid;
+        Func<bool> computePrecondition = () => GetRepositoryByName(repoName).InstanceGuid != lostInstance && WAMConnectionManager.IsLoggedIn(GetRepositoryByName(repoName));
         Action reconnect = () =>
         {
+            WAMRepository repo = GetNewRepositoryByName(repoName);
             WAMConnectionManager.MakeConnectionFromAuthCode(repo);
             LoggedInRepo = repoName;
             repo.ClearCache(true);
@@ -2987,6 +2991,7 @@ public sealed class WAMConnectionManager
                 else
                 {
                     AppServerLogger.LogException(lex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Authentication, null);
+                    throw;
                 }
             }
 

@@ -282,7 +282,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 m_mruCache.Remove(key.ToString());
                 return null;
             }
-            m_dict[key.ToString()] = cache;
+            lock (m_dict) m_dict[key.ToString()] = cache;
             try
             {
                 // Neighbours and the thumbnail are prepared on the thread pool after the requested
@@ -290,7 +290,16 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                 // ignored.
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate (Object unused)
                 {
-                    PreLoadingCache(repo,key, doc, version, page, format, pagePriority, anno, excludeanno);
+                    // A failure here has no caller to reach, so it is logged rather than left to
+                    // end the process.
+                    try
+                    {
+                        PreLoadingCache(repo,key, doc, version, page, format, pagePriority, anno, excludeanno);
+                    }
+                    catch (Exception ex)
+                    {
+                        AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical, AppServerLogger.ErrorType.Generic);
+                    }
                 });
             }
             catch(Exception e)
@@ -336,7 +345,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                         m_mruCache.Remove(key.ToString());
                         return null;
                     }
-                    m_dict[key.ToString()] = cache;
+                    lock (m_dict) m_dict[key.ToString()] = cache;
                     cache.MarkAccessed();
                     return cache.token;
                 }
@@ -360,12 +369,12 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             //loading next page
             if (page.PageNumber < count)
             {
-                WAMPage wampage   =  new  WAMPage(repo, doc.Id, 0, page.PageNumber + 1);
+                WAMPage wampage   =  new  WAMPage(repo, doc.Id, version, page.PageNumber + 1);
                 PageInfo pageinfo = wampage.Page;
                 DateTime lastModified = wampage.DocumentInfo.LastModifiedTime;
                 string userSID = repo.Session.UserIdentity.ToString();
 
-                WAMCacheKey keynext = new WAMCacheKey(repo.Name, pageinfo.PageId, 0, key.Scale, key.Rotation, lastModified, key.SearchGuid, key.TimeStamp, userSID, anno, excludeanno, key.usingipad);
+                WAMCacheKey keynext = new WAMCacheKey(repo.Name, pageinfo.PageId, version, key.Scale, key.Rotation, lastModified, key.SearchGuid, key.TimeStamp, userSID, anno, excludeanno, key.usingipad);
                 CacheEntry cachenext = FindCacheEntryWithoutChange(keynext);
                 if(cachenext==null)
                   LoadingPageBackGround(repo, keynext, doc, version, pageinfo, format, pagePriority, anno, excludeanno);
@@ -380,12 +389,12 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             thumbscale =key.Scale*2/100;
             if (thumbscale <= 100)
             {
-                WAMPage wampage = new WAMPage(repo, doc.Id, 0, page.PageNumber);
+                WAMPage wampage = new WAMPage(repo, doc.Id, version, page.PageNumber);
                 PageInfo pageinfo = wampage.Page;
                 DateTime lastModified = wampage.DocumentInfo.LastModifiedTime;
                 string userSID = repo.Session.UserIdentity.ToString();
 
-                WAMCacheKey keynext = new WAMCacheKey(repo.Name, pageinfo.PageId, 0, thumbscale*100, key.Rotation, lastModified, key.SearchGuid, key.TimeStamp, userSID, anno, excludeanno, key.usingipad);
+                WAMCacheKey keynext = new WAMCacheKey(repo.Name, pageinfo.PageId, version, thumbscale*100, key.Rotation, lastModified, key.SearchGuid, key.TimeStamp, userSID, anno, excludeanno, key.usingipad);
                 CacheEntry cachenext = FindCacheEntryWithoutChange(keynext);
                 if (cachenext == null)
                     LoadingPageBackGround(repo, keynext, doc, version, pageinfo, format, pagePriority, anno, excludeanno);
@@ -394,12 +403,12 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
             //loading previous page
             if (page.PageNumber > 1)
             {
-                WAMPage wampage = new WAMPage(repo, doc.Id, 0, page.PageNumber - 1);
+                WAMPage wampage = new WAMPage(repo, doc.Id, version, page.PageNumber - 1);
                 PageInfo pageinfo = wampage.Page;
                 DateTime lastModified = wampage.DocumentInfo.LastModifiedTime;
                 string userSID = repo.Session.UserIdentity.ToString();
 
-                WAMCacheKey keynext = new WAMCacheKey(repo.Name, pageinfo.PageId, 0, key.Scale, key.Rotation, lastModified, key.SearchGuid, key.TimeStamp, userSID, anno, excludeanno , key.usingipad);
+                WAMCacheKey keynext = new WAMCacheKey(repo.Name, pageinfo.PageId, version, key.Scale, key.Rotation, lastModified, key.SearchGuid, key.TimeStamp, userSID, anno, excludeanno , key.usingipad);
                 CacheEntry cachenext = FindCacheEntryWithoutChange(keynext);
                 if (cachenext == null)
                     LoadingPageBackGround(repo, keynext, doc, version, pageinfo, format, pagePriority, anno, excludeanno);
@@ -685,7 +694,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                     return null;
                 }
                 cacheVal.MarkAccessed();
-                m_dict[key.ToString()] = cacheVal;
+                lock (m_dict) m_dict[key.ToString()] = cacheVal;
                 return cacheVal;
             }
             return null;
@@ -711,7 +720,7 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                     m_mruCache.Remove(key.ToString());
                     return null;
                 }
-                m_dict[key.ToString()] = cacheVal;
+                lock (m_dict) m_dict[key.ToString()] = cacheVal;
                 return cacheVal;
             }
             return null;

@@ -148,24 +148,32 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                     }
                     caches = m_caches.Select((CacheItem weakRef) => weakRef.Cache).Where((IDictionary<string, WAMBitmapCache.CacheEntry> dict) => dict != null).ToList();
                 }
-                foreach (Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> expiredEntry in GetExpiredEntries(caches))
+                foreach (Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> expiredEntry in GetExpiredEntries(caches).ToList())
                 {
                     // Removal can fail when the entry was already removed elsewhere; only the
                     // caller whose Remove succeeds disposes the entry, so it is disposed once.
-                    if (expiredEntry.First.Remove(expiredEntry.Second.Key.ToString()))
+                    // The entries are listed first, as a removal ends a running enumeration, and
+                    // each removal holds the cache's lock, which its request threads also take.
+                    lock (expiredEntry.First)
                     {
-                        expiredEntry.Second.Dispose();
+                        if (expiredEntry.First.Remove(expiredEntry.Second.Key.ToString()))
+                        {
+                            expiredEntry.Second.Dispose();
+                        }
                     }
                 }
                 // Zero means no byte cap: each cache is trimmed to its UserLimit most recently
                 // used entries.
                 if (m_maxDiskSpace == 0)
                 {
-                    foreach (Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> overUserLimit in GetOverUserLimit(caches))
+                    foreach (Pair<IDictionary<string, WAMBitmapCache.CacheEntry>, WAMBitmapCache.CacheEntry> overUserLimit in GetOverUserLimit(caches).ToList())
                     {
-                        if (overUserLimit.First.Remove(overUserLimit.Second.Key.ToString()))
+                        lock (overUserLimit.First)
                         {
-                            overUserLimit.Second.Dispose();
+                            if (overUserLimit.First.Remove(overUserLimit.Second.Key.ToString()))
+                            {
+                                overUserLimit.Second.Dispose();
+                            }
                         }
                     }
                 }
@@ -185,11 +193,14 @@ namespace Obnevio.WebAccessMobileCommon.Imaging
                             {
                                 break;
                             }
-                            if (item.First.Remove(item.Second.Key.ToString()))
+                            lock (item.First)
                             {
-                                // Only bytes of entries actually removed count toward the target.
-                                bytesToFree -= item.Second.FileSize;
-                                item.Second.Dispose();
+                                if (item.First.Remove(item.Second.Key.ToString()))
+                                {
+                                    // Only bytes of entries actually removed count toward the target.
+                                    bytesToFree -= item.Second.FileSize;
+                                    item.Second.Dispose();
+                                }
                             }
                         }
                     }

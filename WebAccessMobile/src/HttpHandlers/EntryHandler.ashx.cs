@@ -540,8 +540,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         }
         /// <summary>
         /// Sets AutoVersionChildren to the opposite of isStop on this folder, then walks the
-        /// children. Shortcut rows are treated like folders and recursed into when applytosubFolder
-        /// is set.
+        /// children. Subfolders are recursed into when applytosubFolder is set; shortcut rows are
+        /// passed over, since their targets are not children of this folder.
         /// </summary>
         private void VersionChildrenRecursive(FolderInfo folder, bool applytosubFolder, bool trackallDoc, bool isStop)
         {
@@ -574,7 +574,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                             break;
                         case EntryType.Folder:
                         case EntryType.Shortcut:
-                            if (applytosubFolder)
+                            if (applytosubFolder && entryType == EntryType.Folder)
                             {
                                 using (FolderInfo childFolder = Obnevio.RepositoryAccess.Folder.GetFolderInfo((int)row[SystemColumn.EntryId], folder.Session))
                                 {
@@ -606,16 +606,15 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                         EntryInfo entry = repo.OpenEntries.GetEntry(entry_ID, OpenOption.DiscardCached, ShortcutOption.FollowShortcut);
                         if (entry == null)
                         {
-                            // A return inside this loop ends the whole action, so the remaining
-                            // ids in the array are not processed after a missing entry or a
-                            // folder.
-                            return;
+                            // A missing entry or a folder is skipped, and the remaining ids in the
+                            // array are still processed.
+                            continue;
                         }
 
                         EntryType entryType = entry.EntryType;
                         if (entryType >= EntryType.Folder)
                         {
-                            return; //Folder can't be checked out
+                            continue; //Folder can't be checked out
                         }
 
                         //This person is allowed to checkout the doc
@@ -1498,10 +1497,10 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                     folder.Save();
 
                     folder.Dispose();
-                    pFolder.Dispose();
 
                     retVal["Name"] = newFolName;
                     retVal["AvailableName"] = pFolder.GetNameSuggestionForChild(newFolName);
+                    pFolder.Dispose();
 
                     // The token counter advances only after a successful create, so failed
                     // attempts do not consume a number.
@@ -2746,9 +2745,9 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
         /// </summary>
         private void PrepareAsyncJob(string repo, int docId)
         {
-            // Here the repository name comes first and the device id second when building the
-            // cache id for the new import job.
-            var entryCacheID = new ImportEntryCacheID(repo, WAMConnectionManager.GetDeviceId(HttpContext.Current.Request));
+            // The device id comes first and the repository name second, as where the job is
+            // signalled and dissociated.
+            var entryCacheID = new ImportEntryCacheID(WAMConnectionManager.GetDeviceId(HttpContext.Current.Request), repo);
             try
             {
                 var importJobId = new ImportJobID(entryCacheID, docId, HttpContext.Current.Session);

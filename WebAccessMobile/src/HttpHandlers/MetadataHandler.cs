@@ -69,7 +69,8 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
             AppServerLogger.TraceMethod();
 
             // A bit set in flags means that part is fetched. Keys for parts that are not fetched
-            // stay null. "DigitalSignatures" is the exception: it is added only when requested.
+            // stay null. "DigitalSignatures" is the exception: it is added only when requested,
+            // and only for documents.
             MetadataFlags fetchedMetadata = (MetadataFlags)flags;
             WAMRepository repo = GetRepositoryByName(repository);
 
@@ -119,7 +120,7 @@ namespace Obnevio.WebAccessMobile.HttpHandlers
                 {
                     response["Properties"] = GetEntryPropertyData(en, verbose);
                 }
-                if ((fetchedMetadata & MetadataFlags.FETCH_DIGITALSIGNATURE) != 0)
+                if ((fetchedMetadata & MetadataFlags.FETCH_DIGITALSIGNATURE) != 0 && en.EntryType == EntryType.Document)
                 {
                     response["DigitalSignatures"] = GetEntryDigitalData(en, verbose);
                 }

@@ -364,18 +364,27 @@ namespace Obnevio.WebAccessMobile.ImportAppendImage
                 var session = WebAccessMobileSession.GetSessionObject(e.ImportJobID.Session);
                 var repository = session.ConnectionManager.GetRepositoryByName(e.ImportJobID.ImportEntryCacheID.Repo, false, "", "");
 
-                // Unlocks the document and then closes it; only COM errors are caught, and any
-                // other error escapes to the caller that raised the event.
-                repository.OpenEntries.OpenEntry(e.ImportJobID.LFDocID).Unlock();
-                repository.OpenEntries.Close(e.ImportJobID.LFDocID);
-                // The job is detached from its connection only after the unlock succeeds.
-                WAMConnectionManager.DissociateAsyncJobFromConnection(e.ImportJobID.ToAsyncJobID());
+                // Unlocks the document and then closes it, also when the unlock fails. Errors are
+                // logged here rather than escaping to the caller that raised the event.
+                try
+                {
+                    repository.OpenEntries.OpenEntry(e.ImportJobID.LFDocID).Unlock();
+                }
+                finally
+                {
+                    repository.OpenEntries.Close(e.ImportJobID.LFDocID);
+                }
 
                 AppServerLogger.TraceMessage($"Document Unlocked. DocID={e.ImportJobID.LFDocID}");
             }
-            catch (System.Runtime.InteropServices.COMException ex)
+            catch (System.Exception ex)
             {
                 AppServerLogger.LogException(ex, WAMLoggingOptions.LogLevel.Critical);
+            }
+            finally
+            {
+                // The job is detached from its connection whether or not the unlock succeeded.
+                WAMConnectionManager.DissociateAsyncJobFromConnection(e.ImportJobID.ToAsyncJobID());
             }
         }
 

@@ -387,7 +387,7 @@ namespace Obnevio.WebAccessMobile.Listings
                     // on the entry's template. Otherwise the search string itself is shown.
                     if (hit.IsIndexed)
                     {
-                        var indexedFields = Template.GetInfo(entryId, search.Session).Fields;
+                        var indexedFields = Template.GetInfo(Entry.GetEntryInfo(entryId, search.Session).TemplateName, search.Session).Fields;
                         var count = 0;
                         foreach (var fieldHit in indexedFields)
                         {
