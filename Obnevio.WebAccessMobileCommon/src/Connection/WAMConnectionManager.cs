@@ -543,7 +543,11 @@ public sealed class WAMConnectionManager
         // skips the reconnect when another thread has already replaced the repository it found
         // and logged it in.
         Guid lostInstance = GetRepositoryByName(repoName).InstanceGuid;
-        Func<bool> computePrecondition = () => GetRepositoryByName(repoName).InstanceGuid != lostInstance && WAMConnectionManager.IsLoggedIn(GetRepositoryByName(repoName));
+        Func<bool> computePrecondition = () =>
+        {
+            WAMRepository current = GetRepositoryByName(repoName);
+            return current.InstanceGuid != lostInstance && WAMConnectionManager.IsLoggedIn(current);
+        };
         Action reconnect = () =>
         {
             WAMRepository repo = GetNewRepositoryByName(repoName);
